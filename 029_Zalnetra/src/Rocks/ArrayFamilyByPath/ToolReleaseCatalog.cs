@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+
+namespace Rocks.ArrayFamilyByPath
+{
+    /// <summary>
+    /// Holds one tool's name, current version and its release history for the What's New view.
+    /// Releases keep the order they are passed in, which in the catalog is newest first.
+    /// </summary>
+    internal sealed class ToolReleaseInfo
+    {
+        /// <summary>
+        /// Version is the tool's current version and is stored apart from the release entries.
+        /// Nothing here checks that it matches the first release, so both must be bumped together.
+        /// </summary>
+        public ToolReleaseInfo(string toolName, string version, params ToolRelease[] releases)
+        {
+            ToolName = toolName;
+            Version = version;
+            // A null array becomes an empty list, so Releases is never null. The params array is
+            // copied, so later edits to the caller's array don't reach this list.
+            Releases = new List<ToolRelease>(releases ?? new ToolRelease[0]);
+        }
+
+        public string ToolName { get; private set; }
+        public string Version { get; private set; }
+        public IList<ToolRelease> Releases { get; private set; }
+    }
+
+    /// <summary>
+    /// One release entry: its version, its date and its change notes, kept in the order given.
+    /// </summary>
+    internal sealed class ToolRelease
+    {
+        /// <summary>
+        /// Dates carry no time part. The catalog uses midnight dates only.
+        /// </summary>
+        public ToolRelease(string version, DateTime date, params string[] changes)
+        {
+            Version = version;
+            Date = date;
+            // A null changes array gives an empty list, so a release with no notes shows only its
+            // version and date.
+            Changes = new List<string>(changes ?? new string[0]);
+        }
+
+        public string Version { get; private set; }
+        public DateTime Date { get; private set; }
+        public IList<string> Changes { get; private set; }
+    }
+
+    /// <summary>
+    /// Static release history for each tool. Every entry is listed newest first, and the entry's
+    /// Version argument repeats the first release's version (for example "0.2.0" or "0.4.0"). When
+    /// adding a release, put it at the top and raise the Version argument to match.
+    /// </summary>
+    internal static class ToolReleaseCatalog
+    {
+        /// <summary>
+        /// Shared by the 0.1.0 release of every tool except Interactive 3D PDF, which has its own
+        /// dates.
+        /// </summary>
+        private static readonly DateTime InitialReleaseDate = new DateTime(2026, 8, 14);
+        /// <summary>
+        /// Shared by the 0.1.1 release of every tool that has one. Changing it moves the date shown
+        /// for all of those releases.
+        /// </summary>
+        private static readonly DateTime CurrentReleaseDate = new DateTime(2026, 8, 15);
+
+        public static readonly ToolReleaseInfo ArrayByPath = new ToolReleaseInfo(
+            "Array By Path",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Added theme-aware transparent ribbon artwork."),
+            new ToolRelease(
+                "0.1.3",
+                new DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Added unified geometric Sansation buttons, dark controls, and clearer disabled states."),
+            new ToolRelease(
+                "0.1.2",
+                new DateTime(2026, 8, 20),
+                "Moved Revit element and path picking outside the modal tool window to prevent stalls.",
+                "Reopens the tool with selected objects and current settings preserved.",
+                "Pressing Esc during selection now returns safely to the tool."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified dialog spacing, typography, button styling, and visual rendering."));
+
+        public static readonly ToolReleaseInfo AutoJoin = new ToolReleaseInfo(
+            "Auto Join",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Unified window surfaces, lists, headings, notes, and action states across both themes."),
+            new ToolRelease(
+                "0.1.2",
+                new DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Unified button, list, field, note, and section-title styling."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified dialog spacing, typography, button styling, and visual rendering."));
+
+        public static readonly ToolReleaseInfo FloorLayersTags = new ToolReleaseInfo(
+            "Floor Layers Tags",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities across both floor-layer dialogs.",
+                "Unified neutral light controls with the established dark engineering interface."),
+            new ToolRelease(
+                "0.1.2",
+                new DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface across both floor-layer dialogs.",
+                "Unified fields, selectors, notes, geometric buttons, and version history."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified the Floor Layers and tag-placement dialog typography and spacing."));
+
+        /// <summary>
+        /// The 0.2.1 and 0.2.0 releases share a date. Their order in the list, not the date,
+        /// decides which is shown first.
+        /// </summary>
+        public static readonly ToolReleaseInfo MassiveDelete = new ToolReleaseInfo(
+            "Massive Delete",
+            "0.2.1",
+            new ToolRelease(
+                "0.2.1",
+                new DateTime(2026, 8, 27),
+                "Removed the overlap between the Scope label and its selection list.",
+                "Improved responsive anchoring for the scope, lists, preview, and footer actions."),
+            new ToolRelease(
+                "0.2.0",
+                new DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Preserved clear destructive states and readable selection controls in both themes."),
+            new ToolRelease(
+                "0.1.2",
+                new DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Added a consistent red destructive treatment while preserving clear disabled text."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Added more separation between the tool title and Scope row."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Default scope is now Entire model.",
+                "The category list now shows only categories containing elements in the current model.",
+                "Restored the original Dynamo default category selection.",
+                "Added category search, Select All, and Clear Selection controls.",
+                "Corrected the ribbon icon sizing and placement.",
+                "Added in-tool version tracking and unified dialog branding."));
+
+        /// <summary>
+        /// This history follows its own numbering and dates, so it does not use the shared
+        /// release-date fields.
+        /// </summary>
+        public static readonly ToolReleaseInfo InteractiveThreeDPdf = new ToolReleaseInfo(
+            "Interactive 3D PDF",
+            "0.4.0",
+            new ToolRelease(
+                "0.4.0",
+                new DateTime(2026, 8, 31),
+                "Saved output path, detail, linked-model, and open-after-export inputs inside each Revit project, with session fallback.",
+                "Added Open File and Open File Location actions to the completion report.",
+                "Replaced the fixed total triangle limit and conversion timeout with chunked scene streaming and one-mesh-at-a-time conversion."),
+            new ToolRelease(
+                "0.3.1",
+                new DateTime(2026, 8, 27),
+                "Made the exporter window resizable from every edge and corner with a safe minimum size.",
+                "Added responsive anchoring for content, actions, margins, and the version footer.",
+                "Verified the default, minimum, expanded, and 150 percent DPI layouts."),
+            new ToolRelease(
+                "0.3.0",
+                new DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Unified export controls and release history with the dual-theme ZENTANOR system."),
+            new ToolRelease(
+                "0.2.3",
+                new DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Unified export controls, notes, version footer, and geometric button styling."),
+            new ToolRelease(
+                "0.2.2",
+                new DateTime(2026, 8, 21),
+                "Removed the ViewCube, navigation title, rail background, and footer branding.",
+                "Changed navigation to eight equal compact buttons floating at the far-right page edge.",
+                "Kept Home black and centered every view label precisely."),
+            new ToolRelease(
+                "0.2.1",
+                new DateTime(2026, 8, 20),
+                "Corrected the PDF camera axis so every saved view looks toward the model.",
+                "Changed Home and every navigation view to fit the complete exported geometry with a comfortable margin.",
+                "Redesigned the navigation rail as a compact minimal view grid."),
+            new ToolRelease(
+                "0.2.0",
+                new DateTime(2026, 8, 20),
+                "Added a persistent CORVEL ViewCube navigation rail beside the interactive model.",
+                "Added Home, Isometric, Front, Back, Left, Right, Top, and Bottom saved views.",
+                "Linked every navigation control with standard PDF GoTo3DView actions without JavaScript."),
+            new ToolRelease(
+                "0.1.1",
+                new DateTime(2026, 8, 20),
+                "Matched the interactive model camera direction and framing to the active Revit 3D view.",
+                "Preserved Perspective and Isometric projection styles in the exported PDF.",
+                "Centered the initial orbit point and added a close-fit fallback when Revit framing data is unavailable."),
+            new ToolRelease(
+                "0.1.0",
+                new DateTime(2026, 8, 20),
+                "Added true interactive ZENTANOR model export from the active Revit 3D view.",
+                "Added Balanced, Detailed, and Maximum geometry detail levels.",
+                "Added optional visible Revit link export and session option memory.",
+                "Added a high-resolution current-view preview inside the PDF.",
+                "Bundled the open-source ZENTANOR converter with no paid external application required."));
+    }
+}

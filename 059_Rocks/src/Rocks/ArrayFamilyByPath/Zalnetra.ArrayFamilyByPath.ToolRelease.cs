@@ -1,0 +1,241 @@
+namespace Rocks.ArrayFamilyByPath
+{
+    /// <summary>
+    /// Holds one tool's release history. Version is stored apart from Releases and nothing here
+    /// checks that it matches the first release's version.
+    /// </summary>
+    internal sealed class ToolReleaseInfo
+    {
+        /// <summary>
+        /// Releases are kept in the order given, and every catalog entry below lists the newest
+        /// release first.
+        /// </summary>
+        public ToolReleaseInfo(string toolName, string version, params ToolRelease[] releases)
+        {
+            ToolName = toolName;
+            Version = version;
+            // Copies the releases into a new list, so later changes to the caller's array do not
+            // show through; a null array gives an empty history instead of a null list.
+            Releases = new System.Collections.Generic.List<ToolRelease>(releases ?? new ToolRelease[0]);
+        }
+
+        public string ToolName { get; private set; }
+        public string Version { get; private set; }
+        public System.Collections.Generic.IList<ToolRelease> Releases { get; private set; }
+    }
+
+    /// <summary>
+    /// One dated release entry of a tool, holding its version text and the change lines shown for
+    /// it.
+    /// </summary>
+    internal sealed class ToolRelease
+    {
+        public ToolRelease(string version, System.DateTime date, params string[] changes)
+        {
+            Version = version;
+            Date = date;
+            // A null changes array gives an empty list, so readers can always enumerate Changes
+            // without a null check.
+            Changes = new System.Collections.Generic.List<string>(changes ?? new string[0]);
+        }
+
+        public string Version { get; private set; }
+        public System.DateTime Date { get; private set; }
+        public System.Collections.Generic.IList<string> Changes { get; private set; }
+    }
+
+    /// <summary>
+    /// Fixed release histories for several related tools. The data is read-only at the field level,
+    /// but the IList instances it holds can still be changed by callers.
+    /// </summary>
+    internal static class ToolReleaseCatalog
+    {
+        /// <summary>
+        /// The two shared dates are used by the 0.1.0 and 0.1.1 entries of several tools. Changing
+        /// either one changes every tool that refers to it.
+        /// </summary>
+        private static readonly System.DateTime InitialReleaseDate = new System.DateTime(2026, 8, 14);
+        private static readonly System.DateTime CurrentReleaseDate = new System.DateTime(2026, 8, 15);
+
+        /// <summary>
+        /// The version argument must be kept equal to the newest release below, because the
+        /// constructor does not derive or check it.
+        /// </summary>
+        public static readonly ToolReleaseInfo ArrayByPath = new ToolReleaseInfo(
+            "Array By Path",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new System.DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Added theme-aware transparent ribbon artwork."),
+            new ToolRelease(
+                "0.1.3",
+                new System.DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Added unified geometric Sansation buttons, dark controls, and clearer disabled states."),
+            new ToolRelease(
+                "0.1.2",
+                new System.DateTime(2026, 8, 20),
+                "Moved Revit element and path picking outside the modal tool window to prevent stalls.",
+                "Reopens the tool with selected objects and current settings preserved.",
+                "Pressing Esc during selection now returns safely to the tool."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified dialog spacing, typography, button styling, and visual rendering."));
+
+        public static readonly ToolReleaseInfo AutoJoin = new ToolReleaseInfo(
+            "Auto Join",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new System.DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Unified window surfaces, lists, headings, notes, and action states across both themes."),
+            new ToolRelease(
+                "0.1.2",
+                new System.DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Unified button, list, field, note, and section-title styling."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified dialog spacing, typography, button styling, and visual rendering."));
+
+        public static readonly ToolReleaseInfo FloorLayersTags = new ToolReleaseInfo(
+            "Floor Layers Tags",
+            "0.2.0",
+            new ToolRelease(
+                "0.2.0",
+                new System.DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities across both floor-layer dialogs.",
+                "Unified neutral light controls with the established dark engineering interface."),
+            new ToolRelease(
+                "0.1.2",
+                new System.DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface across both floor-layer dialogs.",
+                "Unified fields, selectors, notes, geometric buttons, and version history."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Enabled smoother compatible text rendering for buttons."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Added in-tool version tracking and a scrollable What's New history.",
+                "Unified the Floor Layers and tag-placement dialog typography and spacing."));
+
+        /// <summary>
+        /// Two releases here share one date, so Date alone cannot order these entries; their order
+        /// comes only from their position in the list.
+        /// </summary>
+        public static readonly ToolReleaseInfo MassiveDelete = new ToolReleaseInfo(
+            "Massive Delete",
+            "0.2.1",
+            new ToolRelease(
+                "0.2.1",
+                new System.DateTime(2026, 8, 27),
+                "Removed the overlap between the Scope label and its selection list.",
+                "Improved responsive anchoring for the scope, lists, preview, and footer actions."),
+            new ToolRelease(
+                "0.2.0",
+                new System.DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Preserved clear destructive states and readable selection controls in both themes."),
+            new ToolRelease(
+                "0.1.2",
+                new System.DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Added a consistent red destructive treatment while preserving clear disabled text."),
+            new ToolRelease(
+                "0.1.1",
+                CurrentReleaseDate,
+                "Changed all buttons to Sansation Regular for clearer small-size text rendering.",
+                "Added more separation between the tool title and Scope row."),
+            new ToolRelease(
+                "0.1.0",
+                InitialReleaseDate,
+                "Default scope is now Entire model.",
+                "The category list now shows only categories containing elements in the current model.",
+                "Restored the original Dynamo default category selection.",
+                "Added category search, Select All, and Clear Selection controls.",
+                "Corrected the ribbon icon sizing and placement.",
+                "Added in-tool version tracking and unified dialog branding."));
+
+        /// <summary>
+        /// This tool's history is longer than the others and several entries share a date, so a
+        /// reader must rely on the list order rather than the dates.
+        /// </summary>
+        public static readonly ToolReleaseInfo InteractiveThreeDPdf = new ToolReleaseInfo(
+            "Interactive 3D PDF",
+            "0.4.0",
+            new ToolRelease(
+                "0.4.0",
+                new System.DateTime(2026, 8, 31),
+                "Saved output path, detail, linked-model, and open-after-export inputs inside each Revit project, with session fallback.",
+                "Added Open File and Open File Location actions to the completion report.",
+                "Replaced the fixed total triangle limit and conversion timeout with chunked scene streaming and one-mesh-at-a-time conversion."),
+            new ToolRelease(
+                "0.3.1",
+                new System.DateTime(2026, 8, 27),
+                "Made the exporter window resizable from every edge and corner with a safe minimum size.",
+                "Added responsive anchoring for content, actions, margins, and the version footer.",
+                "Verified the default, minimum, expanded, and 150 percent DPI layouts."),
+            new ToolRelease(
+                "0.3.0",
+                new System.DateTime(2026, 8, 27),
+                "Added automatic light and dark ZENTANOR identities that follow the Revit theme.",
+                "Unified export controls and release history with the dual-theme ZENTANOR system."),
+            new ToolRelease(
+                "0.2.3",
+                new System.DateTime(2026, 8, 26),
+                "Adopted the ZENTANOR dark engineering interface and custom window chrome.",
+                "Unified export controls, notes, version footer, and geometric button styling."),
+            new ToolRelease(
+                "0.2.2",
+                new System.DateTime(2026, 8, 21),
+                "Removed the ViewCube, navigation title, rail background, and footer branding.",
+                "Changed navigation to eight equal compact buttons floating at the far-right page edge.",
+                "Kept Home black and centered every view label precisely."),
+            new ToolRelease(
+                "0.2.1",
+                new System.DateTime(2026, 8, 20),
+                "Corrected the PDF camera axis so every saved view looks toward the model.",
+                "Changed Home and every navigation view to fit the complete exported geometry with a comfortable margin.",
+                "Redesigned the navigation rail as a compact minimal view grid."),
+            new ToolRelease(
+                "0.2.0",
+                new System.DateTime(2026, 8, 20),
+                "Added a persistent ZALNETRA ViewCube navigation rail beside the interactive model.",
+                "Added Home, Isometric, Front, Back, Left, Right, Top, and Bottom saved views.",
+                "Linked every navigation control with standard PDF GoTo3DView actions without JavaScript."),
+            new ToolRelease(
+                "0.1.1",
+                new System.DateTime(2026, 8, 20),
+                "Matched the interactive model camera direction and framing to the active Revit 3D view.",
+                "Preserved Perspective and Isometric projection styles in the exported PDF.",
+                "Centered the initial orbit point and added a close-fit fallback when Revit framing data is unavailable."),
+            new ToolRelease(
+                "0.1.0",
+                new System.DateTime(2026, 8, 20),
+                "Added true interactive ZENTANOR model export from the active Revit 3D view.",
+                "Added Balanced, Detailed, and Maximum geometry detail levels.",
+                "Added optional visible Revit link export and session option memory.",
+                "Added a high-resolution current-view preview inside the PDF.",
+                "Bundled the open-source ZENTANOR converter with no paid external application required."));
+    }
+}

@@ -1,0 +1,39 @@
+using System; using System.Collections.Generic; using System.IO; using System.Reflection; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Windows.Controls; using System.Windows.Media; using Zalnetra.QuasaLin.AccessControl; using Zalnetra.QuasaLin.ModuleHost;
+namespace Zalnetra.QuasaLin.AccessControl {
+/// <summary>
+/// SameContent leaves out Automatic and Audience, so two offers that differ only in those settings
+/// count as the same release. It returns false for null.
+/// </summary>
+internal sealed class NativeUpdateReleaseOffer { internal readonly string ReleaseId,Version,Digest,MetadataSha256,Kind,Audience; internal readonly int Year; internal readonly bool Automatic; internal NativeUpdateReleaseOffer(string release,string version,string digest,string metadata,int year,string kind,bool automatic,string audience){ReleaseId=release;Version=version;Digest=digest;MetadataSha256=metadata;Year=year;Kind=kind;Automatic=automatic;Audience=audience;} internal bool SameContent(NativeUpdateReleaseOffer other){return other!=null&&other.ReleaseId==ReleaseId&&other.Digest==Digest&&other.MetadataSha256==MetadataSha256&&other.Version==Version&&other.Year==Year&&other.Kind==Kind;}}
+/// <summary>
+/// VerifiedTimestamp is a raw Stopwatch tick count taken when the session is built. It only
+/// compares with other Stopwatch timestamps and is not a wall-clock time.
+/// </summary>
+internal sealed class NativeUpdateReleaseSession { internal readonly NativeAccessState Binding; internal readonly NativeUpdateReleaseOffer Offer; internal readonly long PolicyRevision; internal long VerifiedTimestamp; internal NativeUpdateReleaseSession(NativeAccessState state,NativeUpdateReleaseOffer offer,long revision){Binding=state;Offer=offer;PolicyRevision=revision;VerifiedTimestamp=System.Diagnostics.Stopwatch.GetTimestamp();}}
+/// <summary>
+/// Throws at construction on a null transport, so later calls never check it.
+/// </summary>
+internal sealed class NativeUpdateReleaseProtocol { readonly NativeAccessHttpsTransport transport; internal NativeUpdateReleaseProtocol(NativeAccessHttpsTransport value){if(value==null)throw new ArgumentNullException("value");transport=value;}
+ /// <summary>
+ /// Only years 2019 to 2026 and the kinds "tools" and "application" are accepted; anything else
+ /// throws before any request is sent. The request bytes are cleared in finally, whether the post
+ /// succeeds, fails or is cancelled.
+ /// </summary>
+ internal async Task<NativeUpdateReleaseSession> ReadAsync(NativeAccessState state,int year,string kind,CancellationToken cancel){if(year<2019||year>2026||(kind!="tools"&&kind!="application"))throw new ArgumentException("Invalid update target.");byte[] request=NativeAccessProtocol.Json("action","release-policy","year",year,"kind",kind,"foundationVersion","0.20.155");try{NativeAccessResponse response=await transport.PostAsync(NativeAccessOperation.ReleasePolicy,request,state.Token,cancel).ConfigureAwait(false);return Parse(NativeAccessProtocol.Data(response,200),state,year,kind);}finally{Array.Clear(request,0,request.Length);}}
+ /// <summary>
+ /// Rejects any reply whose contract or account, device, installation or key thumbprint differs
+ /// from the session state, so a policy meant for another binding is never accepted. With
+ /// offerState "none" the offer object must be empty and the session carries a null Offer. The
+ /// revision cap 9007199254740991 is 2^53-1, the largest integer a JSON double holds exactly. The
+ /// offer year and kind must equal the requested ones, so a reply for 2024 answers no request for
+ /// 2025.
+ /// </summary>
+ internal static NativeUpdateReleaseSession Parse(Dictionary<string,ZentanorJsonValue> data,NativeAccessState state,int year,string kind){NativeAccessProtocol.Exact(data,"contract","accountId","deviceId","installationId","keyThumbprint","policyRevision","offerState","offer");if(NativeAccessProtocol.Text(data,"contract")!="zentanor.update-release-policy/1"||NativeAccessProtocol.Text(data,"accountId")!=state.AccountId||NativeAccessProtocol.Text(data,"deviceId")!=state.DeviceId||NativeAccessProtocol.Text(data,"installationId")!=state.InstallationId||NativeAccessProtocol.Text(data,"keyThumbprint")!=state.KeyThumbprint)throw new InvalidDataException("Update policy identity binding differs.");ZentanorJsonValue revision,offerValue;if(!data.TryGetValue("policyRevision",out revision)||!revision.IntegerValue.HasValue||revision.IntegerValue.Value<0||revision.IntegerValue.Value>9007199254740991L||!data.TryGetValue("offer",out offerValue)||offerValue.ObjectValue==null)throw new InvalidDataException("Invalid update policy.");string offerState=NativeAccessProtocol.Text(data,"offerState");if(offerState=="none"){NativeAccessProtocol.Exact(offerValue.ObjectValue,new string[0]);return new NativeUpdateReleaseSession(state,null,revision.IntegerValue.Value);} if(offerState!="available")throw new InvalidDataException("Invalid update availability.");Dictionary<string,ZentanorJsonValue> offer=offerValue.ObjectValue;NativeAccessProtocol.Exact(offer,"releaseId","version","digest","metadataSha256","year","kind","automatic","audience");string release=NativeAccessProtocol.Text(offer,"releaseId");string version=NativeAccessProtocol.Text(offer,"version");string digest=NativeAccessProtocol.Text(offer,"digest");string metadata=NativeAccessProtocol.Text(offer,"metadataSha256");string automatic=NativeAccessProtocol.Text(offer,"automatic");string audience=NativeAccessProtocol.Text(offer,"audience");Version foundation;if(!NativeAccessState.Match(release,"[A-Za-z0-9_-]{8,80}")||!NativeAccessState.Match(version,@"(0|[1-9][0-9]{0,8})(\.(0|[1-9][0-9]{0,8})){2,3}")||!Version.TryParse(version,out foundation)||!NativeAccessState.Match(digest,"[A-F0-9]{64}")||!NativeAccessState.Match(metadata,"[A-F0-9]{64}")||NativeAccessProtocol.Number(offer,"year",2019,2026)!=year||NativeAccessProtocol.Text(offer,"kind")!=kind||(automatic!="enabled"&&automatic!="disabled")||(audience!="owner-preview"&&audience!="all-accounts"))throw new InvalidDataException("Invalid update release offer.");return new NativeUpdateReleaseSession(state,new NativeUpdateReleaseOffer(release,version,digest,metadata,year,kind,automatic=="enabled",audience),revision.IntegerValue.Value);}
+ /// <summary>
+ /// Status must be one of the six listed states. Code may be empty or up to 80 lowercase letters,
+ /// digits or hyphens. The call throws unless the server answers with exactly one "recorded" field
+ /// equal to "yes".
+ /// </summary>
+ internal async Task ReportAsync(NativeAccessState state,NativeUpdateReleaseOffer offer,string status,string code,CancellationToken cancel){if(offer==null||!NativeAccessState.Match(status,"available|downloading|staged|applied|deferred|failed")||!NativeAccessState.Match(code,"[a-z0-9-]{0,80}"))throw new ArgumentException("Invalid update report.");Dictionary<string,object> fields=new Dictionary<string,object>{{"releaseId",offer.ReleaseId},{"year",offer.Year},{"kind",offer.Kind},{"status",status},{"code",code}};byte[] request=NativeAccessProtocol.Json("action","update-report","report",fields);try{NativeAccessResponse response=await transport.PostAsync(NativeAccessOperation.UpdateReport,request,state.Token,cancel).ConfigureAwait(false);Dictionary<string,ZentanorJsonValue> data=NativeAccessProtocol.Data(response,200);NativeAccessProtocol.Exact(data,"recorded");if(NativeAccessProtocol.Text(data,"recorded")!="yes")throw new InvalidDataException("Update report was not accepted.");}finally{Array.Clear(request,0,request.Length);}}}
+public sealed class NativeToolDecision { public readonly bool Allowed; public readonly string Message; public readonly bool Refreshed; internal NativeToolDecision(bool allowed,string message,bool refreshed=false){Allowed=allowed;Message=message;Refreshed=refreshed;}}
+}

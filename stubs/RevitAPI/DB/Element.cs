@@ -1,0 +1,85 @@
+// Stand-in for Revit's Element: what a model file holds for each element (id, unique id, name,
+// category, type, owner view, parameters, location), attached to its Document.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB
+{
+    public class Element : IDisposable
+    {
+        [JsonProperty("Id")] internal long id;
+        [JsonProperty("UniqueId")] internal string uniqueId;
+        [JsonProperty("Name")] internal string name = "";
+        [JsonProperty("Category")] internal BuiltInCategory category = BuiltInCategory.INVALID;
+        [JsonProperty("TypeId")] internal long typeId = -1;
+        [JsonProperty("OwnerViewId")] internal long ownerViewId = -1;
+        [JsonProperty("Pinned")] internal bool pinned;
+        [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
+        [JsonProperty("Location")] internal Location location;
+
+        [JsonIgnore] internal Document document;
+
+        public ElementId Id => new ElementId(id);
+        public string UniqueId => uniqueId;
+        public Document Document => document;
+        public bool IsValidObject => document != null && document.Contains(id);
+        public virtual string Name
+        {
+            get => name;
+            set { document?.EnsureModifiable(); document?.CheckNameFree(this, value); name = value; }
+        }
+        public Category Category => document?.GetCategory(category);
+        public ElementId OwnerViewId => new ElementId(ownerViewId);
+        public bool ViewSpecific => ownerViewId >= 0;
+        public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
+        public Location Location => location;
+        public ParameterSet Parameters => new ParameterSet(parameters);
+
+        public ElementId GetTypeId() => new ElementId(typeId);
+        public virtual void ChangeTypeId(ElementId id) { document?.EnsureModifiable(); typeId = id.Value; }
+        public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
+        public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
+        public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
+        public IList<Parameter> GetParameters(string name) => parameters.Where(x => x.name == name).ToList();
+        public IList<Parameter> GetOrderedParameters() => parameters.ToList();
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+
+        public void Dispose() { }
+
+        /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>
+        internal virtual string NameScope => null;
+        /// <summary>Whether deleting the element with this id deletes this one too.</summary>
+        internal virtual bool DependsOn(long other) => typeId == other || ownerViewId == other;
+
+        internal void Attach(Document doc)
+        {
+            document = doc;
+            foreach (Parameter p in parameters) p.Owner = this;
+        }
+    }
+
+    public class ElementType : Element
+    {
+        [JsonProperty("FamilyName")] internal string familyName = "";
+        public string FamilyName => familyName;
+        public virtual bool CanBeRenamed => true;
+        internal override string NameScope => "type:" + GetType().Name + ":" + category + ":" + familyName;
+    }
+
+    public class ProjectInfo : Element { }
+
+    public class Category
+    {
+        internal Category(Document doc, BuiltInCategory id, string name) { this.doc = doc; BuiltInCategory = id; Name = name; }
+        private readonly Document doc;
+        public string Name { get; }
+        public BuiltInCategory BuiltInCategory { get; }
+        public ElementId Id => new ElementId((long)BuiltInCategory);
+        public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
+        public Category Parent => null;
+        public static Category GetCategory(Document document, BuiltInCategory id) => document.GetCategory(id);
+        public static Category GetCategory(Document document, ElementId id) => document.GetCategory((BuiltInCategory)id.Value);
+    }
+}

@@ -1,0 +1,45 @@
+// Stand-in for Revit's enumerations: the members the built code names. Numbers the code casts to
+// (e.g. (BuiltInParameter)(-1005252)) need no member; a model file names parameters by number or name.
+namespace Autodesk.Revit.DB
+{
+    public enum StorageType { None, Integer, Double, String, ElementId }
+
+    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, RoofType, CeilingType, ViewTypeSheet }
+
+    public enum BuiltInParameter
+    {
+        INVALID = -1,
+        ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        ALL_MODEL_TYPE_NAME = -1002002,
+        ALL_MODEL_MARK = -1001203,
+        ELEM_TYPE_PARAM = -1002052,
+        SYMBOL_NAME_PARAM = -1002002 + 1,
+        VIEW_NAME = -1005100,
+        SHEET_NUMBER = -1007401,
+        SHEET_NAME = -1007400,
+        VIEWPORT_VIEW_NAME = -1005251,
+    }
+
+    public enum BuiltInCategory
+    {
+        INVALID = -1,
+        OST_Viewports = -2000510,
+        OST_Views = -2000279,
+        OST_Sheets = -2003100,
+        OST_ProjectInformation = -2003101,
+        OST_GenericModel = -2000151,
+        OST_Walls = -2000011,
+        OST_Doors = -2000023,
+        OST_Windows = -2000014,
+        OST_Floors = -2000032,
+        OST_Rooms = -2000160,
+        OST_Furniture = -2000080,
+        OST_Levels = -2000240,
+        OST_Grids = -2000220,
+        OST_Dimensions = -2000260,
+        OST_TextNotes = -2000300,
+        OST_IOSModelGroups = -2000095,
+    }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+}

@@ -1,0 +1,96 @@
+// Stand-in for Revit's Parameter and Definition: a named value on an element, kept in the model
+// file; setting one needs an open transaction like in Revit.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB
+{
+    public class Definition
+    {
+        internal Definition(Parameter owner) { this.owner = owner; }
+        private readonly Parameter owner;
+        public string Name => owner.name;
+        public BuiltInParameter BuiltInParameter => owner.builtIn;
+    }
+
+    public class InternalDefinition : Definition
+    {
+        internal InternalDefinition(Parameter owner) : base(owner) { }
+    }
+
+    public class Parameter
+    {
+        [JsonProperty("Name")] internal string name = "";
+        [JsonProperty("BuiltIn")] internal BuiltInParameter builtIn = BuiltInParameter.INVALID;
+        [JsonProperty("StorageType")] internal StorageType storage = StorageType.None;
+        [JsonProperty("Value")] internal object value;
+        [JsonProperty("ReadOnly")] internal bool readOnly;
+        [JsonProperty("Guid")] internal string guid;
+
+        internal Element Owner;
+
+        public Parameter() { }
+
+        public Definition Definition => new InternalDefinition(this);
+        public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
+        public Element Element => Owner;
+        public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();
+        public bool IsReadOnly => readOnly;
+        public bool HasValue => value != null;
+        public bool IsShared => !string.IsNullOrEmpty(guid);
+        public Guid GUID => IsShared ? new Guid(guid) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("Not a shared parameter.");
+
+        private StorageType InferStorage()
+        {
+            if (value is string) return StorageType.String;
+            if (value is double || value is float) return StorageType.Double;
+            if (value is long || value is int || value is bool) return StorageType.Integer;
+            return StorageType.None;
+        }
+
+        public double AsDouble() => value == null ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture);
+        public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+        public string AsString() => StorageType == StorageType.String ? value as string : null;
+        public ElementId AsElementId() => value == null ? ElementId.InvalidElementId : new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture));
+        public string AsValueString()
+        {
+            switch (StorageType)
+            {
+                case StorageType.Double: return AsDouble().ToString(CultureInfo.InvariantCulture);
+                case StorageType.Integer: return AsInteger().ToString(CultureInfo.InvariantCulture);
+                case StorageType.ElementId:
+                    Element e = Owner?.Document?.GetElement(AsElementId());
+                    return e == null ? null : e.Name;
+                default: return AsString();
+            }
+        }
+
+        public bool Set(string v) => Assign(StorageType.String, v);
+        public bool Set(double v) => Assign(StorageType.Double, v);
+        public bool Set(int v) => Assign(StorageType.Integer, (long)v);
+        public bool Set(ElementId v) => Assign(StorageType.ElementId, v == null ? -1L : v.Value);
+
+        private bool Assign(StorageType kind, object v)
+        {
+            if (readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
+            if (StorageType != StorageType.None && StorageType != kind) return false;
+            Owner?.Document?.EnsureModifiable();
+            storage = kind;
+            value = v;
+            return true;
+        }
+    }
+
+    public class ParameterSet : IEnumerable<Parameter>
+    {
+        private readonly List<Parameter> items;
+        internal ParameterSet(IEnumerable<Parameter> items) { this.items = new List<Parameter>(items); }
+        public int Size => items.Count;
+        public bool IsEmpty => items.Count == 0;
+        public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+}

@@ -1,0 +1,79 @@
+// Stand-in for Revit's views, sheets and viewports.
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
+
+    public class View : Element
+    {
+        [JsonProperty("ViewType")] internal ViewType viewType = ViewType.FloorPlan;
+        [JsonProperty("IsTemplate")] internal bool isTemplate;
+        [JsonProperty("Scale")] internal int scale = 100;
+        [JsonProperty("HiddenIds")] internal List<long> hidden = new List<long>();
+
+        public ViewType ViewType => viewType;
+        public bool IsTemplate => isTemplate;
+        public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
+        public bool CanBePrinted => !isTemplate && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser;
+        public ElementId GenLevel => ElementId.InvalidElementId;
+        internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
+
+        public void HideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.AddRange(ids.Select(i => i.Value).Where(i => !hidden.Contains(i))); }
+        public void UnhideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.RemoveAll(i => ids.Any(x => x.Value == i)); }
+        public bool IsElementHidden(ElementId id) => hidden.Contains(id.Value);
+    }
+
+    public class ViewPlan : View { }
+    public class View3D : View { }
+    public class ViewSection : View { }
+    public class ViewDrafting : View { }
+
+    public class ViewSheet : View
+    {
+        [JsonProperty("SheetNumber")] internal string sheetNumber = "";
+        public ViewSheet() { viewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get => sheetNumber; set { document?.EnsureModifiable(); sheetNumber = value; } }
+        public ICollection<ElementId> GetAllViewports() => document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id).ToList();
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.ViewId));
+    }
+
+    public class Viewport : Element
+    {
+        [JsonProperty("ViewId")] internal long viewId = -1;
+        [JsonProperty("SheetId")] internal long sheetId = -1;
+        [JsonProperty("Center")] internal XYZ center = XYZ.Zero;
+
+        public ElementId ViewId => new ElementId(viewId);
+        public ElementId SheetId => new ElementId(sheetId);
+        public XYZ GetBoxCenter() => center;
+        public void SetBoxCenter(XYZ point) { document?.EnsureModifiable(); center = point; }
+        internal override bool DependsOn(long other) => base.DependsOn(other) || viewId == other || sheetId == other;
+
+        public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point)
+        {
+            document.EnsureModifiable();
+            if (!CanAddViewToSheet(document, sheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to the sheet.");
+            return document.AddElement(new Viewport
+            {
+                viewId = viewId.Value, sheetId = sheetId.Value, center = point, ownerViewId = sheetId.Value,
+                category = BuiltInCategory.OST_Viewports, typeId = document.GetDefaultElementTypeId(ElementTypeGroup.ViewportType).Value,
+            });
+        }
+        public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId)
+            => document.GetElement(sheetId) is ViewSheet && document.GetElement(viewId) is View v && !(v is ViewSheet) && !v.IsTemplate
+               && !document.elements.OfType<Viewport>().Any(p => p.viewId == viewId.Value);
+    }
+
+    public class Reference
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
+        public ElementId ElementId { get; }
+        public ElementId LinkedElementId => ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; }
+        public string ConvertToStableRepresentation(Document document) => document.GetElement(ElementId)?.UniqueId;
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for Revit's UI applications and command plumbing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
+    public class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> items = new List<Category>();
+        public bool Insert(Category c) { items.Add(c); return true; }
+        public int Size => items.Count;
+        public bool IsEmpty => items.Count == 0;
+        public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+
+    public class ExternalCommandData
+    {
+        /// <summary>Stand-in only: the host hands the running application to a command.</summary>
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; }
+        public View View => Application.ActiveUIDocument?.ActiveView;
+        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
+    }
+
+    public class UIApplication
+    {
+        private UIDocument active;
+
+        /// <summary>Stand-in only: the host's application, shared by commands and add-ins.</summary>
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; Current = this; }
+
+        internal static UIApplication Current;
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument => active;
+        public Ribbon Ribbon { get; } = new Ribbon();
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+
+        public event EventHandler<IdlingEventArgs> Idling;
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+
+        public UIDocument OpenAndActivateDocument(string path)
+        {
+            Document doc = Application.OpenDocumentFile(path);
+            return Activate(doc);
+        }
+
+        /// <summary>Stand-in only: makes a document the active one.</summary>
+        public UIDocument Activate(Document doc)
+        {
+            Application.Adopt(doc);
+            active = new UIDocument(doc);
+            return active;
+        }
+
+        /// <summary>Stand-in only: the host raises Idling between window messages.</summary>
+        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        internal void RaiseViewActivated(View previous, View current) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(previous, current));
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
+        public RibbonPanel CreateRibbonPanel(string panelName) => Ribbon.CreatePanel(null, panelName);
+        public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);
+        public List<RibbonPanel> GetRibbonPanels() => Ribbon.Panels(null);
+    }
+
+    public class UIControlledApplication
+    {
+        /// <summary>Stand-in only: what an add-in's OnStartup receives.</summary>
+        public UIControlledApplication(UIApplication application) { UIApplication = application; }
+
+        internal UIApplication UIApplication { get; }
+        public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication => UIApplication.Application.ControlledApplication;
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+        public string ActiveAddInId => "";
+
+        public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => UIApplication.CreateRibbonPanel(tabName, panelName);
+        public RibbonPanel CreateRibbonPanel(string panelName) => UIApplication.CreateRibbonPanel(panelName);
+        public void CreateRibbonTab(string tabName) => UIApplication.CreateRibbonTab(tabName);
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => UIApplication.GetRibbonPanels(tabName);
+        public List<RibbonPanel> GetRibbonPanels() => UIApplication.GetRibbonPanels();
+    }
+
+    public class UIDocument
+    {
+        /// <summary>Stand-in only: the UI side of an open document.</summary>
+        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(document); }
+        public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; }
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set
+            {
+                if (value == null || value.Document != Document) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not in this document.");
+                View previous = Document.ActiveView;
+                Document.activeViewId = value.Id.Value;
+                UIApplication.Current?.RaiseViewActivated(previous, value);
+            }
+        }
+        public View ActiveGraphicalView => ActiveView;
+        public void RefreshActiveView() { }
+        public void ShowElements(ICollection<ElementId> ids) { }
+        public void ShowElements(ElementId id) { }
+        public void ShowElements(Element element) { }
+        public bool SaveAndClose() => Document.Close(true);
+    }
+}

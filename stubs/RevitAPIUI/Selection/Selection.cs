@@ -1,0 +1,124 @@
+// Stand-in for Revit's Selection: the current selection lives in the document; picks are answered
+// in order from PickAnswers (the host fills it from its command line, tests from their own calls).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512, CodePoints = 1024 }
+    public enum PickBoxStyle { Crossing, Enclosing, Directional }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    public class PickedBox
+    {
+        internal PickedBox(XYZ min, XYZ max) { Min = min; Max = max; }
+        public XYZ Min { get; }
+        public XYZ Max { get; }
+    }
+
+    /// <summary>
+    /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
+    /// "p:x,y,z" a point, "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
+    /// </summary>
+    public static class PickAnswers
+    {
+        private static readonly Queue<string> answers = new Queue<string>();
+        public static void Enqueue(params string[] values) { foreach (string v in values) answers.Enqueue(v); }
+        public static void Clear() => answers.Clear();
+        public static int Count => answers.Count;
+
+        internal static string Next(string kind)
+        {
+            if (answers.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+            string answer = answers.Dequeue();
+            if (answer == "cancel") throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+            if (!answer.StartsWith(kind + ":", StringComparison.Ordinal)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The pick answer \"" + answer + "\" does not answer a " + kind + " pick.");
+            return answer.Substring(kind.Length + 1);
+        }
+        internal static double[] Numbers(string text) => text.Split(',').Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    public class Selection
+    {
+        private readonly Document doc;
+        internal Selection(Document doc) { this.doc = doc; }
+
+        public ICollection<ElementId> GetElementIds() => doc.selection.Where(i => doc.GetElement(new ElementId(i)) != null).Select(i => new ElementId(i)).ToList();
+        public void SetElementIds(ICollection<ElementId> ids) { doc.selection = ids.Select(i => i.Value).Distinct().ToList(); }
+        public IList<Reference> GetReferences() => GetElementIds().Select(i => new Reference(doc.GetElement(i))).ToList();
+        public void SetReferences(IList<Reference> references) => SetElementIds(references.Select(r => r.ElementId).ToList());
+
+        public Reference PickObject(ObjectType type) => PickObject(type, null, null);
+        public Reference PickObject(ObjectType type, string prompt) => PickObject(type, null, prompt);
+        public Reference PickObject(ObjectType type, ISelectionFilter filter) => PickObject(type, filter, null);
+        public Reference PickObject(ObjectType type, ISelectionFilter filter, string prompt)
+        {
+            // A click on an element the filter refuses does nothing; the next answer is taken.
+            while (true)
+            {
+                IList<Reference> picked = Picked(PickAnswers.Next("e"), filter);
+                if (picked.Count > 0) return picked[0];
+            }
+        }
+
+        public IList<Reference> PickObjects(ObjectType type) => PickObjects(type, null, null);
+        public IList<Reference> PickObjects(ObjectType type, string prompt) => PickObjects(type, null, prompt);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter) => PickObjects(type, filter, null);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e"), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt, IList<Reference> preSelected) => Picked(PickAnswers.Next("e"), filter);
+
+        public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
+        public IList<Element> PickElementsByRectangle(string prompt) => PickElementsByRectangle(null, prompt);
+        public IList<Element> PickElementsByRectangle(ISelectionFilter filter) => PickElementsByRectangle(filter, null);
+        public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
+        {
+            PickedBox box = Box(PickAnswers.Next("r"));
+            View view = doc.ActiveView;
+            // Enclosing: every element the active view shows whose extent lies inside the rectangle.
+            return doc.elements.Where(e => view != null && FilteredElementCollector.IsVisibleIn(e, view))
+                .Where(e => Inside(e.get_BoundingBox(view), box) && (filter == null || filter.AllowElement(e))).ToList();
+        }
+
+        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
+        public XYZ PickPoint(string prompt) => PickPoint(ObjectSnapTypes.None, prompt);
+        public XYZ PickPoint(ObjectSnapTypes snap) => PickPoint(snap, null);
+        public XYZ PickPoint(ObjectSnapTypes snap, string prompt)
+        {
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p"));
+            return new XYZ(v[0], v[1], v.Length > 2 ? v[2] : 0);
+        }
+
+        public PickedBox PickBox(PickBoxStyle style) => Box(PickAnswers.Next("r"));
+        public PickedBox PickBox(PickBoxStyle style, string prompt) => Box(PickAnswers.Next("r"));
+
+        private IList<Reference> Picked(string ids, ISelectionFilter filter)
+        {
+            List<Reference> result = new List<Reference>();
+            foreach (string part in ids.Split(','))
+            {
+                Element e = doc.GetElement(new ElementId(long.Parse(part, CultureInfo.InvariantCulture)));
+                if (e == null || (filter != null && !filter.AllowElement(e))) continue;
+                result.Add(new Reference(e));
+            }
+            return result;
+        }
+
+        private static PickedBox Box(string text)
+        {
+            double[] v = PickAnswers.Numbers(text);
+            return new PickedBox(new XYZ(Math.Min(v[0], v[2]), Math.Min(v[1], v[3]), 0), new XYZ(Math.Max(v[0], v[2]), Math.Max(v[1], v[3]), 0));
+        }
+
+        private static bool Inside(BoundingBoxXYZ b, PickedBox box)
+            => b != null && b.Min.X >= box.Min.X && b.Min.Y >= box.Min.Y && b.Max.X <= box.Max.X && b.Max.Y <= box.Max.Y;
+    }
+}

@@ -1,0 +1,134 @@
+// Stand-in for Revit itself (the host program). It does Revit's part and no more:
+//   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
+//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
+// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
+// --model opens a JSON model as the active document; --run runs an external command class, or a
+// public static method taking UIApplication; --pick answers selection picks in order (see
+// PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
+// is open, raised external events and Idling run between window messages, and the host ends when
+// the last window closes; --save writes the document back to JSON.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+
+namespace RevitHost
+{
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            string year = "2024", model = null, save = null, runAssembly = null, runType = null;
+            List<string> addins = new List<string>(), forms = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--year": year = value; i++; break;
+                    case "--addin": addins.Add(value); i++; break;
+                    case "--model": model = value; i++; break;
+                    case "--save": save = value; i++; break;
+                    case "--pick": PickAnswers.Enqueue(value); i++; break;
+                    case "--form": forms.Add(value); i++; break;
+                    case "--run": runAssembly = value; runType = args[i + 2]; i += 2; break;
+                    default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
+                }
+            }
+
+            Application.EnableVisualStyles();
+            Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application(year);
+            UIApplication ui = new UIApplication(app);
+            if (model != null) ui.OpenAndActivateDocument(model);
+
+            FormScript script = new FormScript();
+            foreach (string steps in forms) script.Then(steps);
+
+            List<KeyValuePair<IExternalApplication, UIControlledApplication>> started = new List<KeyValuePair<IExternalApplication, UIControlledApplication>>();
+            int code = 0;
+            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
+            if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
+
+            if (runAssembly != null) code = Run(ui, runAssembly, runType);
+            PumpWhileWindowsOpen(ui);
+
+            foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
+                Console.WriteLine("OnShutdown " + addin.Key.GetType().FullName + ": " + addin.Key.OnShutdown(addin.Value));
+            script.Dispose();
+            if (save != null && ui.ActiveUIDocument != null)
+            {
+                ui.ActiveUIDocument.Document.SaveAs(save);
+                Console.WriteLine("Saved " + save);
+            }
+            return code;
+        }
+
+        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui)
+        {
+            string folder = Path.GetDirectoryName(Path.GetFullPath(manifest));
+            foreach (XElement addin in XDocument.Load(manifest).Root.Elements("AddIn"))
+            {
+                string path = (string)addin.Element("Assembly");
+                string type = (string)addin.Element("FullClassName");
+                if (!Path.IsPathRooted(path)) path = Path.Combine(folder, path);
+                if ((string)addin.Attribute("Type") != "Application")
+                {
+                    Console.WriteLine("Command add-in " + (string)addin.Element("Name") + ": " + type);
+                    continue;
+                }
+                IExternalApplication application = (IExternalApplication)Assembly.LoadFrom(path).GetType(type, true).GetConstructor(Type.EmptyTypes).Invoke(null);
+                UIControlledApplication controlled = new UIControlledApplication(ui);
+                Result result = application.OnStartup(controlled);
+                Console.WriteLine("OnStartup " + type + ": " + result);
+                yield return new KeyValuePair<IExternalApplication, UIControlledApplication>(application, controlled);
+            }
+        }
+
+        /// <summary>Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication.</summary>
+        public static int Run(UIApplication ui, string assemblyPath, string target)
+        {
+            int split = target.IndexOf("::", StringComparison.Ordinal);
+            Type type = Assembly.LoadFrom(assemblyPath).GetType(split < 0 ? target : target.Substring(0, split), true);
+            if (split >= 0)
+            {
+                MethodInfo method = type.GetMethod(target.Substring(split + 2), BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIApplication) }, null);
+                if (method == null) throw new MissingMethodException(type.FullName, target.Substring(split + 2));
+                method.Invoke(null, new object[] { ui });
+                Console.WriteLine("Ran " + target);
+                return 0;
+            }
+            IExternalCommand command = (IExternalCommand)Activator.CreateInstance(type);
+            string message = "";
+            Result result = command.Execute(new ExternalCommandData(ui), ref message, new ElementSet());
+            Console.WriteLine("Result " + result + (string.IsNullOrEmpty(message) ? "" : ": " + message));
+            return result == Result.Failed ? 1 : 0;
+        }
+
+        /// <summary>Revit's idle loop: while a modeless window is open, run raised external events and Idling between messages.</summary>
+        public static void PumpWhileWindowsOpen(UIApplication ui)
+        {
+            EventHandler idle = delegate
+            {
+                ExternalEvent.RunPending(ui);
+                ui.RaiseIdling();
+                if (Application.OpenForms.Count == 0) Application.ExitThread();
+            };
+            ExternalEvent.RunPending(ui);
+            if (Application.OpenForms.Count == 0) return;
+            Application.Idle += idle;
+            Timer tick = new Timer { Interval = 50 };
+            tick.Tick += delegate { idle(null, EventArgs.Empty); };
+            tick.Start();
+            Application.Run();
+            tick.Dispose();
+            Application.Idle -= idle;
+        }
+    }
+}

@@ -2,6 +2,7 @@
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the button whose Name or Text is X, "close" closes the window. Steps are
 // separated by ';' on the command line. Every window's title and texts are printed when it opens.
+// A control with no Name is found by the label before it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -60,8 +61,18 @@ namespace RevitHost
         }
 
         public static Control Find(Form form, string name)
-            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name)
+            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name) ?? NextToLabel(form, name)
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
+
+        /// <summary>The first control after the label with this text ("Selection=..." sets the list that follows the label "Selection").</summary>
+        private static Control NextToLabel(Form form, string text)
+        {
+            Label label = All(form).OfType<Label>().FirstOrDefault(l => l.Text == text);
+            if (label == null) return null;
+            Control.ControlCollection siblings = label.Parent.Controls;
+            for (int i = siblings.GetChildIndex(label) + 1; i < siblings.Count; i++) if (!(siblings[i] is Label)) return siblings[i];
+            return null;
+        }
 
         public static void Apply(Form form, string script)
         {

@@ -18,6 +18,9 @@ namespace Autodesk.Revit.DB
         SHEET_NUMBER = -1007401,
         SHEET_NAME = -1007400,
         VIEWPORT_VIEW_NAME = -1005251,
+        TEXT_FONT = -1005153,
+        TEXT_SIZE = -1005152,
+        TEXT_WIDTH_SCALE = -1005154,
     }
 
     public enum BuiltInCategory

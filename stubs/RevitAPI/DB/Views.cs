@@ -13,9 +13,11 @@ namespace Autodesk.Revit.DB
         [JsonProperty("IsTemplate")] internal bool isTemplate;
         [JsonProperty("Scale")] internal int scale = 100;
         [JsonProperty("HiddenIds")] internal List<long> hidden = new List<long>();
+        [JsonProperty("ViewDirection")] internal XYZ viewDirection;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
+        public XYZ ViewDirection => viewDirection ?? XYZ.BasisZ;
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
         public bool CanBePrinted => !isTemplate && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser;
         public ElementId GenLevel => ElementId.InvalidElementId;

@@ -41,7 +41,7 @@ namespace Zalnetra.ZeroDimensionCleaner
             {
                 // A new cluster starts when a label begins more than one gap past the running
                 // right edge; single-label clusters are never moved.
-                if (cluster == null || item.Minimum > clusterMaximum + gap)
+                if (cluster == null || item.Minimum > clusterMaximum + gap - 1E-7)
                 {
                     if (cluster != null && cluster.Count > 1) clusters.Add(cluster);
                     cluster = new List<Working>();
@@ -100,7 +100,7 @@ namespace Zalnetra.ZeroDimensionCleaner
             Working hit;
             // Steps left past each obstacle that comes within a gap until a free spot is found; it
             // always moves away from the obstacle, so the loop moves in one direction.
-            while ((hit = occupied.FirstOrDefault(item => center + halfWidth + gap > item.Minimum && center - halfWidth - gap < item.Maximum)) != null)
+            while ((hit = occupied.FirstOrDefault(item => center + halfWidth + gap > item.Minimum + 1E-7 && center - halfWidth - gap < item.Maximum - 1E-7)) != null)
                 center = hit.Minimum - gap - halfWidth;
             return center;
         }
@@ -109,7 +109,7 @@ namespace Zalnetra.ZeroDimensionCleaner
         {
             double center = edge + halfWidth;
             Working hit;
-            while ((hit = occupied.FirstOrDefault(item => center + halfWidth + gap > item.Minimum && center - halfWidth - gap < item.Maximum)) != null)
+            while ((hit = occupied.FirstOrDefault(item => center + halfWidth + gap > item.Minimum + 1E-7 && center - halfWidth - gap < item.Maximum - 1E-7)) != null)
                 center = hit.Maximum + gap + halfWidth;
             return center;
         }

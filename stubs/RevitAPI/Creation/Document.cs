@@ -1,0 +1,35 @@
+// Stand-in for Revit's creation API (Autodesk.Revit.Creation): the factory a document hands out
+// as Document.Create. New elements go into the document through AddElement.
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.Creation
+{
+    public class ItemFactoryBase
+    {
+        internal readonly Autodesk.Revit.DB.Document document;
+        internal ItemFactoryBase(Autodesk.Revit.DB.Document document) { this.document = document; }
+
+        /// <summary>A dimension along the line's direction, measuring between the references in the order given.</summary>
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            document.EnsureModifiable();
+            if (view == null || line == null || references == null || dimensionType == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            if (references.Size < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("A dimension needs at least two references.");
+            if (references.Any(r => document.GetElement(r.ElementId) == null)) throw new Autodesk.Revit.Exceptions.ArgumentException("A reference is not in the document.");
+            return document.AddElement(new Dimension
+            {
+                curve = Line.CreateUnbound(line.Origin, line.Direction),
+                references = references.Select(r => new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }).ToList(),
+                ownerViewId = view.Id.Value,
+                typeId = dimensionType.Id.Value,
+                category = BuiltInCategory.OST_Dimensions,
+            });
+        }
+    }
+
+    public class Document : ItemFactoryBase
+    {
+        internal Document(Autodesk.Revit.DB.Document document) : base(document) { }
+    }
+}

@@ -42,8 +42,8 @@ namespace Zalnetra.QuasaLin.CustomToolModule {
         }
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){
             if(context==null)throw new ArgumentNullException("context");
-            // First-boot stops go ahead without asking the tool whether it is busy.
-            if(context.Reason==ZentanorModuleStopReason.FirstBootAccountSwitch||context.Reason==ZentanorModuleStopReason.FirstBootNewUser)return ZentanorModuleStopDecision.Ready();
+            // Revit shutdown and activation-failure cleanup go ahead without asking the tool whether it is busy.
+            if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.ActivationFailureCleanup)return ZentanorModuleStopDecision.Ready();
             var a=GetActivity();return (a.IsBusy||a.HasPendingWork)?ZentanorModuleStopDecision.Busy(a.Detail):ZentanorModuleStopDecision.Ready();
         }
         public ZentanorModuleStateEnvelope ExportState(){

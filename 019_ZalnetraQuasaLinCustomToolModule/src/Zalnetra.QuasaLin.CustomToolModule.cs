@@ -59,9 +59,9 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // Directory preparation and final unload are never refused; only other stop reasons
+            // Activation-failure cleanup and Revit shutdown are never refused; only other stop reasons
             // consult the current activity.
-            if (context.Reason == ZentanorModuleStopReason.DirectoryPreparation || context.Reason == ZentanorModuleStopReason.FinalUnload) return ZentanorModuleStopDecision.Ready();
+            if (context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup || context.Reason == ZentanorModuleStopReason.RevitShutdown) return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             return activity.IsBusy || activity.HasPendingWork ? ZentanorModuleStopDecision.Busy(activity.Detail) : ZentanorModuleStopDecision.Ready();
         }

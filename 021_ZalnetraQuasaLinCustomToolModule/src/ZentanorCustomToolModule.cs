@@ -68,9 +68,9 @@ namespace Zalnetra.QuasaLin.CustomToolModule {
         }
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context) {
             if (context == null) throw new ArgumentNullException("context");
-            // Revit shutdown and module disposal are never blocked, even when the tool still
+            // Revit shutdown and activation-failure cleanup are never blocked, even when the tool still
             // reports pending work.
-            if (context.Reason == ZentanorModuleStopReason.RevitShutdown || context.Reason == ZentanorModuleStopReason.ModuleDisposal) return ZentanorModuleStopDecision.Ready();
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown || context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup) return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             // Any busy or pending activity, including a failed quiescence check, turns into a Busy
             // decision carrying the activity's detail text.

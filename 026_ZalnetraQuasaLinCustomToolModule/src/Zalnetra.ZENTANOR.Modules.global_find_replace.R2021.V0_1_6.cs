@@ -46,9 +46,9 @@ public sealed class ZentanorCustomToolModule : IZentanorModuleV1, IZentanorRibbo
     }
     public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context) {
         if (context == null) throw new ArgumentNullException("context");
-        // When the host itself failed or is recovering from a crash, the tool is not asked about
+        // When an activation failed or Revit is shutting down, the tool is not asked about
         // pending work and stopping always proceeds.
-        if (context.Reason == ZentanorModuleStopReason.HostFailed || context.Reason == ZentanorModuleStopReason.HostCrashRecovery) return ZentanorModuleStopDecision.Ready();
+        if (context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup || context.Reason == ZentanorModuleStopReason.RevitShutdown) return ZentanorModuleStopDecision.Ready();
         var activity = GetActivity();
         return activity.IsBusy || activity.HasPendingWork ? ZentanorModuleStopDecision.Busy(activity.Detail) : ZentanorModuleStopDecision.Ready();
     }

@@ -86,9 +86,9 @@ public sealed class ZentanorCustomToolModule : IZentanorModuleV1, IZentanorRibbo
     public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
     {
         if (context == null) throw new ArgumentNullException("context");
-        // On host restart or shutdown the process goes away, so stop proceeds without asking the
+        // On Revit shutdown or activation-failure cleanup, stop proceeds without asking the
         // tool.
-        if (context.Reason == ZentanorModuleStopReason.HostRestart || context.Reason == ZentanorModuleStopReason.HostShutdown)
+        if (context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup || context.Reason == ZentanorModuleStopReason.RevitShutdown)
             return ZentanorModuleStopDecision.Ready();
         ZentanorModuleActivity activity = GetActivity();
         return (!activity.IsBusy && !activity.HasPendingWork)

@@ -119,10 +119,10 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // When the host is closing or a package operation is running, the module reports ready
+            // When Revit is shutting down or a failed activation is cleaned up, the module reports ready
             // without asking the runtime whether it is busy.
-            if (context.Reason == ZentanorModuleStopReason.HostClosing ||
-                context.Reason == ZentanorModuleStopReason.PackageOperation)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             return activity.IsBusy || activity.HasPendingWork

@@ -86,9 +86,9 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // Uninstall and coordinator restart are never blocked, even while the tool reports
+            // Revit shutdown and activation-failure cleanup are never blocked, even while the tool reports
             // pending work.
-            if (context.Reason == ZentanorModuleStopReason.Uninstall || context.Reason == ZentanorModuleStopReason.CoordinatorRestart)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown || context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             return activity.IsBusy || activity.HasPendingWork

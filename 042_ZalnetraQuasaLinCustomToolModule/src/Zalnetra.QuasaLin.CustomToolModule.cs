@@ -55,9 +55,9 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // Disable and uninstall are accepted regardless of activity; other reasons only
+            // Revit shutdown and activation-failure cleanup are accepted regardless of activity; other reasons only
             // proceed when the tool reports neither busy nor pending.
-            if (context.Reason == ZentanorModuleStopReason.PersistentDisable || context.Reason == ZentanorModuleStopReason.Uninstall) return ZentanorModuleStopDecision.Ready();
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown || context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup) return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity a = GetActivity();
             if (!a.IsBusy && !a.HasPendingWork) return ZentanorModuleStopDecision.Ready();
             return ZentanorModuleStopDecision.Busy(a.Detail);

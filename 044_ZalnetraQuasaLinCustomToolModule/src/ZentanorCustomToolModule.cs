@@ -95,10 +95,10 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // On shutdown or session reinitialization the stop goes ahead without asking the tool
+            // On shutdown or activation-failure cleanup the stop goes ahead without asking the tool
             // whether it is idle.
-            if (context.Reason == ZentanorModuleStopReason.ApplicationShutdown ||
-                context.Reason == ZentanorModuleStopReason.SessionReinitializing)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             // Busy or pending work both block the stop, and the activity's detail text is passed

@@ -31,7 +31,7 @@ runtime.GetType(ZentanorCustomBuildInfo.QuiescenceType,true).GetMethod(ZentanorC
 if(q==null||q.ReturnType!=typeof(bool)) throw new MissingMethodException("A bool quiescence hook is required.");if(!(bool)q.Invoke(null,null)) return new ZentanorModuleActivity(false,
 true,"Finish or close the tool and wait for its pending Revit work to complete.");}catch(Exception ex){return new ZentanorModuleActivity(false,true,"Tool cleanup could not be verified: "
 +ex.Message);}} return ZentanorModuleActivity.Idle;} public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){ if(context==null) throw new
-ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.ApplicationFailure) return
+ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.ActivationFailureCleanup) return
 ZentanorModuleStopDecision.Ready();var a=GetActivity(); return a.IsBusy||a.HasPendingWork?ZentanorModuleStopDecision.Busy(a.Detail):ZentanorModuleStopDecision.Ready();} public ZentanorModuleStateEnvelope
 ExportState(){var p=new byte[0]; if(runtime!=null){var id=IdentityService();p=(byte[])Call("ExportSession",new Type[]{typeof(Func<object,string>)},new object[]{(Func<object,
 string>)id.GetOrCreateToken});} return new ZentanorModuleStateEnvelope{ModuleId="cpt-view-history",SchemaVersion=1,Scope="process-session",ScopeKey="",Payload=p};}

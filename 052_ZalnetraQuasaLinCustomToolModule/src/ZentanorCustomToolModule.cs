@@ -26,7 +26,7 @@ public sealed class ZentanorCustomToolModule : IZentanorModuleV1, IZentanorRibbo
  /// Revit shutdown and assembly updates are always accepted. Every other stop reason waits until
  /// GetActivity reports neither busy nor pending work.
  /// </summary>
- public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context) { if(context==null)throw new ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.AssemblyUpdate) return ZentanorModuleStopDecision.Ready(); var a=GetActivity(); return !a.IsBusy && !a.HasPendingWork ? ZentanorModuleStopDecision.Ready() : ZentanorModuleStopDecision.Busy(a.Detail); }
+ public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context) { if(context==null)throw new ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.Upgrade) return ZentanorModuleStopDecision.Ready(); var a=GetActivity(); return !a.IsBusy && !a.HasPendingWork ? ZentanorModuleStopDecision.Ready() : ZentanorModuleStopDecision.Busy(a.Detail); }
  public ZentanorModuleStateEnvelope ExportState() {var payload=new byte[0];return new ZentanorModuleStateEnvelope{ModuleId=ZentanorCustomBuildInfo.ModuleId,SchemaVersion=1,Scope="process-session",ScopeKey="",Payload=payload};}
  public void ImportState(ZentanorModuleStateEnvelope state) {
   // The envelope must match this module's id, schema 1, process-session scope and an empty scope

@@ -76,8 +76,8 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         {
             if (context == null) throw new ArgumentNullException("context");
             // Update and finalizing stops proceed without consulting activity.
-            if (context.Reason == ZentanorModuleStopReason.Update ||
-                context.Reason == ZentanorModuleStopReason.Finalizing)
+            if (context.Reason == ZentanorModuleStopReason.Upgrade ||
+                context.Reason == ZentanorModuleStopReason.RevitShutdown)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             // Either busy or pending work blocks a user-initiated stop, and the activity detail is

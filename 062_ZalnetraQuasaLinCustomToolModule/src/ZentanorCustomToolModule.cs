@@ -88,9 +88,9 @@ namespace Zalnetra.QuasaLin.CustomToolModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // A failed or policy-blocked stop is accepted at once without consulting the tool.
-            if (context.Reason == ZentanorModuleStopReason.Failed ||
-                context.Reason == ZentanorModuleStopReason.RuntimePolicyBlocked)
+            // An activation-failure cleanup or shutdown stop is accepted at once without consulting the tool.
+            if (context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup ||
+                context.Reason == ZentanorModuleStopReason.RevitShutdown)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = GetActivity();
             // The stop is ready only when the activity is neither busy nor has pending work.

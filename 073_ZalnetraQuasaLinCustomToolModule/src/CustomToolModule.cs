@@ -36,7 +36,7 @@ namespace Zalnetra.QuasaLin.CustomToolModule
   /// <summary>
   /// Forced stops and process exit skip the activity check and always report ready.
   /// </summary>
-  public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){ if(context==null)throw new ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.Forced||context.Reason==ZentanorModuleStopReason.ProcessExit)return ZentanorModuleStopDecision.Ready(); var a=GetActivity(); if(!a.IsBusy&&!a.HasPendingWork)return ZentanorModuleStopDecision.Ready(); return ZentanorModuleStopDecision.Busy(a.Detail);}
+  public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){ if(context==null)throw new ArgumentNullException("context"); if(context.Reason==ZentanorModuleStopReason.ActivationFailureCleanup||context.Reason==ZentanorModuleStopReason.RevitShutdown)return ZentanorModuleStopDecision.Ready(); var a=GetActivity(); if(!a.IsBusy&&!a.HasPendingWork)return ZentanorModuleStopDecision.Ready(); return ZentanorModuleStopDecision.Busy(a.Detail);}
   public ZentanorModuleStateEnvelope ExportState(){byte[] p=new byte[0];return new ZentanorModuleStateEnvelope(){ModuleId="cpt-plane-alignment-check",SchemaVersion=1,Scope="process-session",ScopeKey="",Payload=p};}
   /// <summary>
   /// Validation order matters: the envelope fields are checked first, then any non-empty payload is

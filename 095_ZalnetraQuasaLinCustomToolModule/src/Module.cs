@@ -36,7 +36,7 @@ namespace Zalnetra.QuasaLin.CustomToolModule {
   /// Host shutdown and recovery rollback never wait on the tool. Any other reason stops only when
   /// the tool is neither busy nor holding pending work, and the busy detail goes back to the host.
   /// </summary>
-  public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){if(context==null){throw new ArgumentNullException("context");}if(context.Reason==ZentanorModuleStopReason.HostShutdown||context.Reason==ZentanorModuleStopReason.RecoveryRollback){return ZentanorModuleStopDecision.Ready();}ZentanorModuleActivity activity=GetActivity();if(!activity.IsBusy&&!activity.HasPendingWork){return ZentanorModuleStopDecision.Ready();}return ZentanorModuleStopDecision.Busy(activity.Detail);}
+  public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context){if(context==null){throw new ArgumentNullException("context");}if(context.Reason==ZentanorModuleStopReason.RevitShutdown||context.Reason==ZentanorModuleStopReason.Rollback){return ZentanorModuleStopDecision.Ready();}ZentanorModuleActivity activity=GetActivity();if(!activity.IsBusy&&!activity.HasPendingWork){return ZentanorModuleStopDecision.Ready();}return ZentanorModuleStopDecision.Busy(activity.Detail);}
   public ZentanorModuleStateEnvelope ExportState(){byte[]p=new byte[0];return new ZentanorModuleStateEnvelope{ModuleId="cpt-easy-place-views",SchemaVersion=1,Scope="process-session",ScopeKey="",Payload=p};}
   /// <summary>
   /// The envelope must match this module's id, schema 1, process-session scope and an empty scope

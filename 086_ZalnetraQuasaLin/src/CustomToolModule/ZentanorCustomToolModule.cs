@@ -46,7 +46,7 @@ if(method==null||method.ReturnType!=typeof(bool))throw new MissingMethodExceptio
 /// Application shutdown and host faults are never delayed by pending work. For any other reason the
 /// module is ready only when it is neither busy nor has pending work.
 /// </summary>
-public P.ZentanorModuleStopDecision PrepareStop(P.ZentanorModuleStopContext context){if(context==null)throw new ArgumentNullException("context");if(context.Reason==P.ZentanorModuleStopReason.ApplicationShutdown||context.Reason==P.ZentanorModuleStopReason.HostFault)return P.ZentanorModuleStopDecision.Ready();var activity=GetActivity();return (!activity.IsBusy&&!activity.HasPendingWork)?P.ZentanorModuleStopDecision.Ready():P.ZentanorModuleStopDecision.Busy(activity.Detail);}
+public P.ZentanorModuleStopDecision PrepareStop(P.ZentanorModuleStopContext context){if(context==null)throw new ArgumentNullException("context");if(context.Reason==P.ZentanorModuleStopReason.RevitShutdown||context.Reason==P.ZentanorModuleStopReason.ActivationFailureCleanup)return P.ZentanorModuleStopDecision.Ready();var activity=GetActivity();return (!activity.IsBusy&&!activity.HasPendingWork)?P.ZentanorModuleStopDecision.Ready():P.ZentanorModuleStopDecision.Busy(activity.Detail);}
 public P.ZentanorModuleStateEnvelope ExportState(){byte[] payload=new byte[0];return new P.ZentanorModuleStateEnvelope{ModuleId=ZentanorCustomBuildInfo.ModuleId,SchemaVersion=1,Scope="process-session",ScopeKey="",Payload=payload};}
 /// <summary>
 /// Only an empty payload is accepted, because no transient schema is supported yet. A nonempty

@@ -75,7 +75,7 @@ namespace Zalnetra.QuasaLin.CustomToolModule
             if (context == null) throw new ArgumentNullException("context");
             // Update and rollback stops always proceed without checking activity. Other stop
             // reasons defer while the tool is busy or has pending work.
-            if (context.Reason == ZentanorModuleStopReason.Update || context.Reason == ZentanorModuleStopReason.Rollback) return ZentanorModuleStopDecision.Ready();
+            if (context.Reason == ZentanorModuleStopReason.Upgrade || context.Reason == ZentanorModuleStopReason.Rollback) return ZentanorModuleStopDecision.Ready();
             var activity = GetActivity();
             return activity.IsBusy || activity.HasPendingWork ? ZentanorModuleStopDecision.Busy(activity.Detail) : ZentanorModuleStopDecision.Ready();
         }

@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
         private readonly Parameter owner;
         public string Name => owner.name;
         public BuiltInParameter BuiltInParameter => owner.builtIn;
+        public ForgeTypeId GetDataType() => new ForgeTypeId(owner.Spec);
+        public ParameterType ParameterType => UnitTable.OldType(owner.Spec);
     }
 
     public class InternalDefinition : Definition
@@ -29,6 +31,10 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Value")] internal object value;
         [JsonProperty("ReadOnly")] internal bool readOnly;
         [JsonProperty("Guid")] internal string guid;
+        /// <summary>The spec's TypeId (e.g. "autodesk.spec.aec:length-2.0.0"); none: by storage type.</summary>
+        [JsonProperty("Spec")] internal string spec;
+        /// <summary>The display unit's TypeId (e.g. "autodesk.unit.unit:meters-1.0.1"); none: the spec's metric unit.</summary>
+        [JsonProperty("Unit")] internal string unit;
 
         internal Element Owner;
 
@@ -42,6 +48,17 @@ namespace Autodesk.Revit.DB
         public bool HasValue => value != null;
         public bool IsShared => !string.IsNullOrEmpty(guid);
         public Guid GUID => IsShared ? new Guid(guid) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("Not a shared parameter.");
+
+        internal string Spec => spec ?? (StorageType == StorageType.Double ? SpecTypeId.Number.TypeId : StorageType == StorageType.Integer ? SpecTypeId.Int.Integer.TypeId
+            : StorageType == StorageType.String ? SpecTypeId.String.Text.TypeId : "");
+        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId(DisplayUnit());
+        public DisplayUnitType DisplayUnitType => UnitTable.Find(DisplayUnit()).Old;
+        private string DisplayUnit()
+        {
+            string id = unit ?? UnitTable.DefaultUnit(Spec);
+            if (id == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter's spec has no unit.");
+            return id;
+        }
 
         private StorageType InferStorage()
         {

@@ -153,5 +153,12 @@ namespace Autodesk.Revit.DB
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
     }
-    public class FailureMessageAccessor { }
+    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
+    public class FailureMessageAccessor
+    {
+        internal FailureSeverity severity;
+        internal string description = "";
+        public FailureSeverity GetSeverity() => severity;
+        public string GetDescriptionText() => description;
+    }
 }

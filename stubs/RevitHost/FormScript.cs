@@ -1,7 +1,7 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the button whose Name or Text is X, "close" closes the window. Steps are
-// separated by ';' on the command line. Every window's title and texts are printed when it opens.
+// "click=X" clicks the button whose Name or Text is X, "close" closes the window, "show" prints the
+// window's texts again (as they are now, grid rows too). Steps are separated by ';' on the command line. Every window's title and texts are printed when it opens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,7 +27,7 @@ namespace RevitHost
         public int Pending => steps.Count;
 
         public FormScript Then(Action<Form> step) { steps.Enqueue(step); return this; }
-        public FormScript Then(string script) { steps.Enqueue(f => Apply(f, script)); return this; }
+        public FormScript Then(string script) { steps.Enqueue(f => Apply(f, script, this)); return this; }
 
         private void Poll()
         {
@@ -48,7 +48,10 @@ namespace RevitHost
         }
 
         public static string Describe(Form form)
-            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase).Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
+
+        private static string TextOf(Control c)
+            => c is DataGridView grid ? string.Join(" | ", grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join(", ", r.Cells.Cast<DataGridViewCell>().Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture))))) : c.Text;
 
         public static IEnumerable<Control> All(Control parent)
         {
@@ -63,13 +66,16 @@ namespace RevitHost
             => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name)
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
 
-        public static void Apply(Form form, string script)
+        public static void Apply(Form form, string script) => Apply(form, script, null);
+
+        private static void Apply(Form form, string script, FormScript owner)
         {
             foreach (string raw in script.Split(';'))
             {
                 string action = raw.Trim();
                 if (action.Length == 0) continue;
                 if (action == "close") { form.Close(); return; }
+                if (action == "show") { string text = Describe(form); owner?.Shown.Add(text); Console.WriteLine("[Window] " + text); continue; }
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { ((IButtonControl)Find(form, value)).PerformClick(); continue; }
@@ -93,6 +99,8 @@ namespace RevitHost
                     int index = items.FindIndex(o => l.GetItemText(o) == value);
                     if (index < 0) throw new InvalidOperationException("No item \"" + value + "\" in " + control.Name + ".");
                     l.SelectedIndex = index;
+                    // A user's choice also commits it, which setting the index alone does not raise.
+                    if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
                 default: control.Text = value; break;
             }

@@ -79,7 +79,6 @@ namespace RevitHost
             return null;
         }
 
-        public static void Apply(Form form, string script)
         public static void Apply(Form form, string script) => Apply(form, script, null);
 
         private static void Apply(Form form, string script, FormScript owner)

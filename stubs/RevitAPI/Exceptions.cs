@@ -35,6 +35,10 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentOutOfRangeException(string message) : base(message) { }
     }
+    public class FileArgumentAlreadyExistsException : ArgumentException
+    {
+        public FileArgumentAlreadyExistsException(string message) : base(message) { }
+    }
     public class InvalidObjectException : InvalidOperationException
     {
         public InvalidObjectException(string message) : base(message) { }

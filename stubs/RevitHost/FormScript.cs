@@ -1,6 +1,7 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the button whose Name or Text is X, "close" closes the window. Steps are
+// "click=X" clicks the button whose Name or Text is X, "close" closes the window; "X[n]" names the
+// n-th control whose Name, button text or class name is X (e.g. "ComboBox[2]=Desk"). Steps are
 // separated by ';' on the command line. Every window's title and texts are printed when it opens.
 using System;
 using System.Collections.Generic;
@@ -60,8 +61,17 @@ namespace RevitHost
         }
 
         public static Control Find(Form form, string name)
-            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name)
+            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name) ?? Nth(form, name)
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
+
+        /// <summary>"X[n]": the n-th control (from 1, in window order) whose Name, button text or class name is X, for controls with no name of their own.</summary>
+        private static Control Nth(Form form, string name)
+        {
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(name, @"^(.+)\[(\d+)\]$");
+            if (!m.Success) return null;
+            string key = m.Groups[1].Value;
+            return All(form).Where(c => c.Name == key || (c is ButtonBase && c.Text == key) || c.GetType().Name == key).ElementAtOrDefault(int.Parse(m.Groups[2].Value) - 1);
+        }
 
         public static void Apply(Form form, string script)
         {
@@ -85,9 +95,11 @@ namespace RevitHost
                 case RadioButton r: r.Checked = bool.Parse(value); break;
                 case NumericUpDown n: n.Value = decimal.Parse(value, CultureInfo.InvariantCulture); break;
                 case CheckedListBox l:
-                    foreach (string item in value.Split('|'))
+                    // Items are split on '|' unless one item's text is the whole value.
+                    foreach (string item in l.Items.Cast<object>().Any(o => l.GetItemText(o) == value) ? new[] { value } : value.Split('|'))
                         for (int i = 0; i < l.Items.Count; i++) if (l.GetItemText(l.Items[i]) == item) l.SetItemChecked(i, true);
                     break;
+                case ComboBox c when c.DropDownStyle != ComboBoxStyle.DropDownList && c.FindStringExact(value) < 0: c.Text = value; break;
                 case ListControl l:
                     IList<object> items = l is ComboBox cb ? cb.Items.Cast<object>().ToList() : ((ListBox)l).Items.Cast<object>().ToList();
                     int index = items.FindIndex(o => l.GetItemText(o) == value);

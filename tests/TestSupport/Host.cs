@@ -23,6 +23,8 @@ namespace TestSupport
             // Settings files go to a folder of this run, not the user's own.
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            // Mono reads HOME once at start; LocalApplicationData follows XDG_DATA_HOME when it is set.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
             Environment.SetEnvironmentVariable("HOME", root);
         }
 

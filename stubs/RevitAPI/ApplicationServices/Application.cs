@@ -48,6 +48,14 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
+        /// <summary>Reads the shared parameter file SharedParametersFilename names; null when none is set, it is missing or it is not one.</summary>
+        public DefinitionFile OpenSharedParameterFile()
+        {
+            if (string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)) return null;
+            try { return DefinitionFile.Read(SharedParametersFilename); }
+            catch (FormatException) { return null; }
+        }
+
         /// <summary>Stand-in only: makes a document built in memory one of the application's open documents.</summary>
         public Document Adopt(Document doc)
         {

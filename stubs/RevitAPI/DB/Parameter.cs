@@ -11,14 +11,25 @@ namespace Autodesk.Revit.DB
     public class Definition
     {
         internal Definition(Parameter owner) { this.owner = owner; }
+        /// <summary>A definition of its own (a family parameter's, a shared parameter file's), not an element parameter's.</summary>
+        internal Definition(string name, ForgeTypeId dataType, ForgeTypeId group) { ownName = name; this.dataType = dataType; this.group = group; }
         private readonly Parameter owner;
-        public string Name => owner.name;
-        public BuiltInParameter BuiltInParameter => owner.builtIn;
+        private readonly string ownName;
+        private readonly ForgeTypeId dataType, group;
+        public string Name => owner != null ? owner.name : ownName;
+        public BuiltInParameter BuiltInParameter => owner != null ? owner.builtIn : BuiltInParameter.INVALID;
+        public ForgeTypeId GetDataType() => dataType ?? new ForgeTypeId();
+        public ForgeTypeId GetGroupTypeId() => group ?? new ForgeTypeId();
     }
 
     public class InternalDefinition : Definition
     {
         internal InternalDefinition(Parameter owner) : base(owner) { }
+        internal InternalDefinition(ParameterElement element)
+            : base(element.name, new ForgeTypeId(element.dataType), new ForgeTypeId(element.group)) { this.element = element; }
+        private readonly ParameterElement element;
+        public bool Visible => element == null || element.visible;
+        public bool HideWhenNoValue => element != null && element.hideWhenNoValue;
     }
 
     public class Parameter

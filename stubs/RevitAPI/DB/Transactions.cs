@@ -152,6 +152,14 @@ namespace Autodesk.Revit.DB
     public class FailuresAccessor
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
+        public void DeleteWarning(FailureMessageAccessor message)
+        {
+            if (message.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.ArgumentException("Only a warning can be deleted.");
+        }
     }
-    public class FailureMessageAccessor { }
+    public class FailureMessageAccessor
+    {
+        internal FailureSeverity severity = FailureSeverity.Warning;
+        public FailureSeverity GetSeverity() => severity;
+    }
 }

@@ -152,11 +152,14 @@ namespace Autodesk.Revit.DB
     public class FailuresAccessor
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
+        public void DeleteWarning(FailureMessageAccessor message)
+        {
+            if (message.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.ArgumentException("Only a warning can be deleted.");
+        }
     }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
     public class FailureMessageAccessor
     {
-        internal FailureSeverity severity;
+        internal FailureSeverity severity = FailureSeverity.Warning;
         internal string description = "";
         public FailureSeverity GetSeverity() => severity;
         public string GetDescriptionText() => description;

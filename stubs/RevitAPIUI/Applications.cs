@@ -84,6 +84,7 @@ namespace Autodesk.Revit.UI
         public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => Ribbon.Panels(null);
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Ribbon.RegisterDockablePane(id, title, provider);
     }
 
     public class UIControlledApplication
@@ -104,6 +105,8 @@ namespace Autodesk.Revit.UI
         public void CreateRibbonTab(string tabName) => UIApplication.CreateRibbonTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => UIApplication.GetRibbonPanels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => UIApplication.GetRibbonPanels();
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIApplication.RegisterDockablePane(id, title, provider);
+        public void RegisterContextMenu(string applicationName, IContextMenuCreator creator) => UIApplication.Ribbon.RegisterContextMenu(applicationName, creator);
     }
 
     public class UIDocument

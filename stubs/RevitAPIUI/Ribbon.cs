@@ -12,6 +12,23 @@ namespace Autodesk.Revit.UI
         private readonly List<string> tabs = new List<string>();
         private readonly List<RibbonPanel> panels = new List<RibbonPanel>();
         public IList<string> Tabs => tabs;
+        /// <summary>Stand-in only: the dockable panes and context menu creators add-ins registered.</summary>
+        public IList<RegisteredDockablePane> DockablePanes { get; } = new List<RegisteredDockablePane>();
+        public IList<KeyValuePair<string, IContextMenuCreator>> ContextMenus { get; } = new List<KeyValuePair<string, IContextMenuCreator>>();
+
+        internal void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
+        {
+            if (id == null || provider == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(id == null ? "id" : "provider");
+            if (DockablePanes.Any(p => p.Id.Equals(id))) throw new Autodesk.Revit.Exceptions.ArgumentException("A dockable pane with this id is already registered.");
+            DockablePaneProviderData data = new DockablePaneProviderData();
+            provider.SetupDockablePane(data);
+            DockablePanes.Add(new RegisteredDockablePane(id, title, provider, data));
+        }
+        internal void RegisterContextMenu(string name, IContextMenuCreator creator)
+        {
+            if (creator == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("creator");
+            ContextMenus.Add(new KeyValuePair<string, IContextMenuCreator>(name, creator));
+        }
 
         internal void CreateTab(string name)
         {
@@ -41,12 +58,17 @@ namespace Autodesk.Revit.UI
                     foreach (RibbonItem item in panel.GetItems()) Describe(text, item, "    ");
                 }
             }
+            foreach (RegisteredDockablePane pane in DockablePanes)
+                text.AppendLine("Dockable pane " + pane.Id.Guid + " \"" + pane.Title + "\" (" + pane.Data.InitialState.DockPosition + ")");
+            foreach (KeyValuePair<string, IContextMenuCreator> menu in ContextMenus)
+                text.AppendLine("Context menu \"" + menu.Key + "\" from " + menu.Value.GetType().FullName);
             return text.ToString();
         }
         private static void Describe(StringBuilder text, RibbonItem item, string indent)
         {
-            text.AppendLine(indent + item.ItemType + " " + item.Name + " \"" + item.ItemText + "\"" + (item is PushButton b ? " -> " + b.ClassName : ""));
+            text.AppendLine(indent + item.ItemType + " " + item.Name + " \"" + item.ItemText + "\"" + (item is PushButton b ? " -> " + b.ClassName : "") + (item.Visible ? "" : " (hidden)"));
             if (item is PulldownButton pulldown) foreach (RibbonItem child in pulldown.GetItems()) Describe(text, child, indent + "  ");
+            if (item is ComboBox combo) foreach (ComboBoxMember member in combo.GetItems()) text.AppendLine(indent + "  Member " + member.Name + " \"" + member.ItemText + "\"" + (member == combo.Current ? " (current)" : ""));
         }
     }
 
@@ -137,6 +159,7 @@ namespace Autodesk.Revit.UI
     {
         private readonly List<RibbonItem> items = new List<RibbonItem>();
         internal PulldownButton(PulldownButtonData data) : base(data, RibbonItemType.PulldownButton) { }
+        internal PulldownButton(PulldownButtonData data, RibbonItemType type) : base(data, type) { }
         public PushButton AddPushButton(PushButtonData data) { PushButton b = new PushButton(data); items.Add(b); return b; }
         public void AddSeparator() { }
         public IList<RibbonItem> GetItems() => items.ToList();

@@ -9,7 +9,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Principal;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using Zalnetra.QuasaLin.AccessControl.Updates;
 using Zalnetra.QuasaLin.ModuleHost.Migration;
 #endregion
 

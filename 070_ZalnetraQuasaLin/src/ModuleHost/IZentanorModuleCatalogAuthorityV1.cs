@@ -1,7 +1,6 @@
 #region Namespaces
 using Autodesk.Revit.UI;
 using Zalnetra.QuasaLin.AccessControl;
-using Zalnetra.QuasaLin.AccessControl.Updates;
 using Zalnetra.QuasaLin.LiveRibbon;
 using Zalnetra.QuasaLin.ModuleHost.Migration;
 using System;

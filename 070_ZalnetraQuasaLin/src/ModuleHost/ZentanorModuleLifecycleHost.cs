@@ -163,7 +163,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
         {
             lock (gate)
             {
-                if (transitionActive) return ZentanorCommandReadiness.Busy;
+                if (transitionActive) return ZentanorCommandReadiness.Pending;
                 ZentanorCommandRoute route;
                 ActiveModule module;
                 // A route whose generation differs from the active module's is treated as
@@ -171,7 +171,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
                 if (!commands.TryGetValue(commandId, out route) ||
                     !active.TryGetValue(route.ModuleId, out module) ||
                     module.Generation != route.Generation)
-                    return ZentanorCommandReadiness.Unavailable;
+                    return ZentanorCommandReadiness.Refused;
                 IZentanorModuleCommandReadinessV1 providerReadiness =
                     module.Instance as IZentanorModuleCommandReadinessV1;
                 // A module that does not report command readiness is treated as always Ready.
@@ -297,7 +297,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
                         if (lease == null) throw new InvalidOperationException("The host did not issue a command busy lease.");
                         return new ZentanorCommandDispatch(current, lease);
                     }
-                    case ZentanorCommandReadiness.Busy:
+                    case ZentanorCommandReadiness.Pending:
                         throw new InvalidOperationException("The active command is waiting for provider verification.");
                     default:
                         throw new InvalidOperationException("The active command provider is unavailable.");
@@ -1016,7 +1016,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
             try
             {
                 module.Stop(new ZentanorModuleStopContext(
-                    ZentanorModuleStopReason.FailedActivationCleanup, DateTime.UtcNow));
+                    ZentanorModuleStopReason.ActivationFailureCleanup, DateTime.UtcNow));
                 return true;
             }
             catch (Exception error)
@@ -1031,7 +1031,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
             try
             {
                 module.Stop(new ZentanorModuleStopContext(
-                    ZentanorModuleStopReason.HostShutdown, DateTime.UtcNow));
+                    ZentanorModuleStopReason.RevitShutdown, DateTime.UtcNow));
             }
             catch (Exception error)
             {

@@ -93,7 +93,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
                         if (package.ToolsPublish && entry is IZentanorToolsPublishPreparationV1 && active.ContainsKey(package.ModuleId)) return new ZentanorModuleActivationResult { Outcome = ZentanorModuleActivationOutcome.Rejected, ModuleId = package.ModuleId, Detail = "Prepare managed Publish through the signed Tools update before switching." };
                     }
                     var result = lifecycle.Activate(entry);
-                    if (result.Outcome == ZentanorModuleActivationOutcome.Accepted)
+                    if (result.Outcome == ZentanorModuleActivationOutcome.Activated)
                     {
                         ZentanorVerifiedModulePackage old;
                         if (active.TryGetValue(package.ModuleId, out old))
@@ -291,7 +291,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
             {
                 if (disposed) throw new ObjectDisposedException("ZentanorSignedModuleLoader");
                 var result = lifecycle.Deactivate(moduleId);
-                if (result.Outcome == ZentanorModuleActivationOutcome.Accepted || result.Outcome == ZentanorModuleActivationOutcome.NoChange)
+                if (result.Outcome == ZentanorModuleActivationOutcome.Activated || result.Outcome == ZentanorModuleActivationOutcome.NoChange)
                 {
                     ZentanorVerifiedModulePackage package;
                     if (active.TryGetValue(moduleId, out package))

@@ -167,7 +167,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Migration
             // A legacy envelope and a legacy source path must be present together or absent
             // together. Only the BothAbsent selector may lack them, and BothAbsent must lack them.
             // LegacyRevision is optional but limited to 160 characters.
-            if (hasLegacy != !String.IsNullOrWhiteSpace(value.LegacySourcePath) || hasLegacy && (value.LegacyEnvelope.Length < 1 || value.LegacyEnvelope.Length > MaximumLegacyEnvelope) || (!hasLegacy && value.Selector != ZentanorMigrationSelector.BothAbsent) || (hasLegacy && value.Selector == ZentanorMigrationSelector.BothAbsent) || (value.LegacyRevision != null && value.LegacyRevision.Length > 160))
+            if (hasLegacy != !String.IsNullOrWhiteSpace(value.LegacySourcePath) || hasLegacy && (value.LegacyEnvelope.Length < 1 || value.LegacyEnvelope.Length > MaximumLegacyEnvelope) || (!hasLegacy && value.Selector != ZentanorMigrationSelector.NativeOnly) || (hasLegacy && value.Selector == ZentanorMigrationSelector.NativeOnly) || (value.LegacyRevision != null && value.LegacyRevision.Length > 160))
             { throw new InvalidDataException("Legacy checkpoint provenance is invalid."); }
         }
         internal static ZentanorMigrationSignedSnapshot Clone(ZentanorMigrationSignedSnapshot value)

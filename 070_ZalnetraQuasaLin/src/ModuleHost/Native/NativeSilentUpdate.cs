@@ -13,7 +13,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Threading;
 using Zalnetra.QuasaLin.AccessControl;
-using Zalnetra.QuasaLin.AccessControl.Updates;
 using Zalnetra.QuasaLin.LiveRibbon;
 using Zalnetra.QuasaLin.ModuleHost.Migration;
 #endregion

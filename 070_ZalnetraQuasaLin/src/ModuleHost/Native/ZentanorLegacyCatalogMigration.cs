@@ -141,7 +141,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                     if ((item.ModuleId == "door-window-views") != (row.Source == ZentanorRibbonToolSource.Package)) throw new InvalidDataException("Legacy tool source does not match the verified native route.");
                     // Only the Tools panel maps to "tools". Every other legacy panel value lands
                     // in "experimental".
-                    clone.PanelId = row.Panel == ZentanorRibbonPanel.Tools ? "tools" : "experimental";
+                    clone.PanelId = row.Panel == ZentanorRibbonPanelKind.Tools ? "tools" : "experimental";
                     clone.Order = row.Order;
                     clone.Text = row.Text;
                     clone.ToolTip = row.ToolTip;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Zalnetra.TalritecRuntime.Contracts;
-using Zalnetra.ZENTANOR.Runtime;
 
 namespace Zalnetra.QuasaLin.ModuleHost.Native
 {

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace Zalnetra.QuasaLin.ModuleHost.Native
 {
-    internal sealed class ZentanorNativeRibbonResources : Zalnetra.ZENTANOR.Runtime.IZentanorRibbonResourceTrustV1
+    internal sealed class ZentanorNativeRibbonResources : IZentanorRibbonResourceTrustV1
     {
         private readonly string root;
         private readonly string catalogHash;

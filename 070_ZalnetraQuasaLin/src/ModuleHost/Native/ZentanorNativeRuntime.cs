@@ -116,7 +116,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
 
                 // A startup that failed short of Initialized is retried here; an exception returns
                 // false with the message rather than propagating to the caller.
-                if (initialization.State != ZentanorNativeInitializationState.Initialized &&
+                if (initialization.State != ZentanorNativeInitializationState.Ready &&
                     startupApplication != null)
                 {
                     try
@@ -576,7 +576,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
             {
                 // Reports failure rather than throwing while the platform is absent or a restart
                 // is pending.
-                return bootstrap == null || RestartRequired ? ZentanorCommandReadiness.Failed :
+                return bootstrap == null || RestartRequired ? ZentanorCommandReadiness.Refused :
                     bootstrap.GetCommandReadiness("pdc-model-sync");
             }
         }
@@ -747,9 +747,9 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                             if (route.ModuleId == "pdc-revit-exporter")
                             {
                                 var readiness = bootstrap.GetCommandReadiness(commandId);
-                                if (readiness != ZentanorCommandReadiness.Available)
+                                if (readiness != ZentanorCommandReadiness.Ready)
                                 {
-                                    message = readiness == ZentanorCommandReadiness.Busy ?
+                                    message = readiness == ZentanorCommandReadiness.Pending ?
                                         "PDC Publish is verifying the active provider. Try again when verification completes." :
                                         "The active PDC Publish provider was not verified.";
                                     return Result.Cancelled;
@@ -888,7 +888,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 {
                     return;
                 }
-                bool light = ZentanorNativeTheme.IsLight();
+                bool light = Rocks.ArrayFamilyByPath.ZalnetraUi.IsLightTheme;
                 if (appliedRibbonLightTheme == light)
                 {
                     return;
@@ -1124,7 +1124,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 ZentanorExternalCommandTransition.EnsureIdle(currentCatalog, catalog, services.GetOutstandingLeaseCount);
                 composer.Prepare(catalog.Ribbon);
                 new ZentanorRibbonSurface().ValidateAndApply(catalog.Ribbon, new ZentanorRibbonPreflightComposer(composer),
-                    new ZentanorNativeRibbonResources(catalog), ZentanorNativeTheme.IsLight());
+                    new ZentanorNativeRibbonResources(catalog), Rocks.ArrayFamilyByPath.ZalnetraUi.IsLightTheme);
             }
 
             public void PreflightActivate(ZentanorNativeModuleEntry entry)
@@ -1166,7 +1166,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 try
                 {
                     var result = bootstrap.ActivateSigned(entry.ManifestPath, DateTime.UtcNow);
-                    if (result.Outcome != ZentanorModuleActivationOutcome.Updated &&
+                    if (result.Outcome != ZentanorModuleActivationOutcome.Activated &&
                         result.Outcome != ZentanorModuleActivationOutcome.NoChange)
                     {
                         Fail("activation", entry.ModuleId, result);
@@ -1183,7 +1183,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
             public void Remove(string moduleId)
             {
                 var result = bootstrap.Deactivate(moduleId);
-                if (result.Outcome != ZentanorModuleActivationOutcome.Updated &&
+                if (result.Outcome != ZentanorModuleActivationOutcome.Activated &&
                     result.Outcome != ZentanorModuleActivationOutcome.NoChange)
                 {
                     Fail("removal", moduleId, result);
@@ -1204,7 +1204,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 // Strength is applied from the prepared ribbon choice before the surface is
                 // validated and drawn.
                 ZentanorNativeRuntime.SetGraphicStrength(composer.GetChoice("ZENTANOR_GraphicProperties_Strength"));
-                bool lightTheme = ZentanorNativeTheme.IsLight();
+                bool lightTheme = Rocks.ArrayFamilyByPath.ZalnetraUi.IsLightTheme;
                 new ZentanorRibbonSurface().ValidateAndApply(catalog.Ribbon, composer,
                     new ZentanorNativeRibbonResources(catalog), lightTheme);
                 // Recorded so RefreshRibbonTheme does not redraw for a theme that was just

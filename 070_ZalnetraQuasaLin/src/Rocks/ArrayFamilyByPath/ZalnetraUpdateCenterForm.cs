@@ -353,7 +353,7 @@ namespace Rocks.ArrayFamilyByPath
                 var readiness = ZentanorNativeRuntime.ManagedPublishReadiness();
                 // Keeps polling every tick while the previous Publish is still being verified
                 // after a failed tool update.
-                if (readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Checking) return;
+                if (readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Pending) return;
                 waitingForPublishRestore = false;
                 statusValue.Text = readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Ready
                     ? "Tool update failed. Previous Publish is ready."
@@ -599,7 +599,7 @@ namespace Rocks.ArrayFamilyByPath
                 if (!updated && publish && !ZentanorNativeRuntime.RestartRequired)
                 {
                     var readiness = ZentanorNativeRuntime.ManagedPublishReadiness();
-                    waitingForPublishRestore = readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Checking;
+                    waitingForPublishRestore = readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Pending;
                     statusValue.Text = waitingForPublishRestore
                         ? "Tool update failed. Verifying previous Publish."
                         : readiness == Zalnetra.QuasaLin.Modules.ZentanorCommandReadiness.Ready

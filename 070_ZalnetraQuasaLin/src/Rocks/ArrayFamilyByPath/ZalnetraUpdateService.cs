@@ -212,9 +212,9 @@ namespace Rocks.ArrayFamilyByPath
                     next = new ZalnetraUpdateSnapshot
                     {
                         Status = comparison > 0
-                            ? ZalnetraUpdateStatus.UpdateAvailable
+                            ? ZalnetraUpdateStatus.Available
                             : comparison < 0
-                                ? ZalnetraUpdateStatus.DeveloperChannel
+                                ? ZalnetraUpdateStatus.AheadOfPublished
                                 : ZalnetraUpdateStatus.Current,
                         Manifest = manifest
                     };

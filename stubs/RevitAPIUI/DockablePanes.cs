@@ -1,0 +1,47 @@
+// Stand-in for Revit's dockable panes: registering a pane records it and asks its provider to set it
+// up at once, as Revit does, so the host can print the panes an add-in registered.
+using System;
+
+namespace Autodesk.Revit.UI
+{
+    public enum DockPosition { Top = 56, Left = 59, Right = 60, Bottom = 57, Floating = 64, Tabbed = 65 }
+
+    public class DockablePaneId : IEquatable<DockablePaneId>
+    {
+        public DockablePaneId(Guid value) { Guid = value; }
+        public Guid Guid { get; }
+        public bool Equals(DockablePaneId other) => other != null && other.Guid == Guid;
+        public override bool Equals(object obj) => Equals(obj as DockablePaneId);
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    public class DockablePaneState
+    {
+        public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
+        public DockablePaneId TabBehind { get; set; }
+    }
+
+    public class DockablePaneProviderData
+    {
+        // Kept as object so the stand-in loads where WPF is absent (Mono); only a provider that sets an element needs WPF.
+        internal object element;
+        public System.Windows.FrameworkElement FrameworkElement { get => (System.Windows.FrameworkElement)element; set => element = value; }
+        public DockablePaneState InitialState { get; set; } = new DockablePaneState();
+        public bool VisibleByDefault { get; set; } = true;
+    }
+
+    public interface IDockablePaneProvider
+    {
+        void SetupDockablePane(DockablePaneProviderData data);
+    }
+
+    /// <summary>Stand-in only: a pane an add-in registered, with what its provider set up.</summary>
+    public class RegisteredDockablePane
+    {
+        internal RegisteredDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider, DockablePaneProviderData data) { Id = id; Title = title; Provider = provider; Data = data; }
+        public DockablePaneId Id { get; }
+        public string Title { get; }
+        public IDockablePaneProvider Provider { get; }
+        public DockablePaneProviderData Data { get; }
+    }
+}

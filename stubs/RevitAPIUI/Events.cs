@@ -16,4 +16,5 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
         public Document Document => CurrentActiveView?.Document;
     }
+    public class ThemeChangedEventArgs : RevitAPIEventArgs { }
 }

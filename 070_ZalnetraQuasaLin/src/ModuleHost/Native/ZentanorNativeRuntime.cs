@@ -1010,6 +1010,8 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 var preparedCustomPanels = ZentanorCustomToolFoundation.Register(application);
                 var preparedComposer = new ZentanorRevitRibbonComposer(preparedZentanorPanel, preparedExperimentalPanel, assemblyPath, preparedCustomPanels, preparedDevelopmentPanel);
                 var preparedServices = new ZentanorRevitHostServices(application, preparedZentanorPanel, preparedExperimentalPanel, preparedComposer, preparedYear);
+                application.RegisterContextMenu("ZENTANOR", new ZentanorGraphicPropertiesContextMenuCreator(assemblyPath));
+                application.ThemeChanged += delegate { RefreshRibbonTheme(); };
                 // Fields are assigned only after every ribbon object was built, so a failure
                 // earlier in this phase leaves the previous state unchanged.
                 revitYear = preparedYear;

@@ -14,7 +14,7 @@ namespace Autodesk.Revit.UI
         public IList<string> Tabs => tabs;
         /// <summary>Stand-in only: the dockable panes and context menu creators add-ins registered.</summary>
         public IList<RegisteredDockablePane> DockablePanes { get; } = new List<RegisteredDockablePane>();
-        public IList<KeyValuePair<string, IContextMenuCreator>> ContextMenus { get; } = new List<KeyValuePair<string, IContextMenuCreator>>();
+        internal IList<KeyValuePair<string, IContextMenuCreator>> ContextMenus { get; } = new List<KeyValuePair<string, IContextMenuCreator>>();
 
         internal void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
@@ -72,7 +72,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum RibbonItemType { PushButton, PulldownButton, SplitButton, ToggleButton, RadioButtonGroup, ComboBox, TextBox, SplitButtonOne }
+    public enum RibbonItemType { PushButton, PulldownButton, SplitButton, ToggleButton, RadioButtonGroup, ComboBox, TextBox, SplitButtonOne, ComboBoxMember }
 
     public class RibbonPanel
     {

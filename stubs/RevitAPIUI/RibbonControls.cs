@@ -40,7 +40,7 @@ namespace Autodesk.Revit.UI
 
     public class ComboBoxMember : RibbonItem
     {
-        internal ComboBoxMember(ComboBoxMemberData data) : base(data, RibbonItemType.ComboBox) { GroupName = data.GroupName; }
+        internal ComboBoxMember(ComboBoxMemberData data) : base(data, RibbonItemType.ComboBoxMember) { GroupName = data.GroupName; }
         public string GroupName { get; }
     }
 

@@ -112,7 +112,7 @@ namespace Zalnetra.QuasaLin.AccessControl
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             for (int attempt = 0; ; attempt++)
             {
-                try { return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose); }
+                try { return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.WriteThrough); }
                 catch (IOException) { if (attempt == 199) throw new IOException("The account store is busy."); System.Threading.Thread.Sleep(5); }
             }
         }

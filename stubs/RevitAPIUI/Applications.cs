@@ -60,6 +60,7 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
 
         public UIDocument OpenAndActivateDocument(string path)
         {
@@ -84,6 +85,7 @@ namespace Autodesk.Revit.UI
         public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => Ribbon.Panels(null);
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Ribbon.RegisterDockablePane(id, title, provider);
     }
 
     public class UIControlledApplication
@@ -98,12 +100,15 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
+        public event EventHandler<ThemeChangedEventArgs> ThemeChanged { add => UIApplication.ThemeChanged += value; remove => UIApplication.ThemeChanged -= value; }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => UIApplication.CreateRibbonPanel(tabName, panelName);
         public RibbonPanel CreateRibbonPanel(string panelName) => UIApplication.CreateRibbonPanel(panelName);
         public void CreateRibbonTab(string tabName) => UIApplication.CreateRibbonTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => UIApplication.GetRibbonPanels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => UIApplication.GetRibbonPanels();
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIApplication.RegisterDockablePane(id, title, provider);
+        public void RegisterContextMenu(string applicationName, IContextMenuCreator creator) => UIApplication.Ribbon.RegisterContextMenu(applicationName, creator);
     }
 
     public class UIDocument

@@ -10,6 +10,7 @@ using RevitHost;
 using TestSupport;
 using Xunit;
 using Zalnetra.JalveLio.SharedParameterTransfer;
+using ComboBox = System.Windows.Forms.ComboBox;
 
 namespace SharedParameterTransfer.Tests
 {

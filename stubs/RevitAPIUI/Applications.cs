@@ -56,7 +56,12 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument => active;
         public Ribbon Ribbon { get; } = new Ribbon();
-        public IntPtr MainWindowHandle => IntPtr.Zero;
+        /// <summary>
+        /// Revit's main window: the handle of a plain hidden control, so that Mono's Show(owner), which
+        /// looks the owner up as a control, finds one (and no owning form, as with a foreign window).
+        /// </summary>
+        public IntPtr MainWindowHandle => (mainWindow ?? (mainWindow = new System.Windows.Forms.Control())).Handle;
+        private System.Windows.Forms.Control mainWindow;
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
@@ -93,7 +98,7 @@ namespace Autodesk.Revit.UI
 
         internal UIApplication UIApplication { get; }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication => UIApplication.Application.ControlledApplication;
-        public IntPtr MainWindowHandle => IntPtr.Zero;
+        public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
         public string ActiveAddInId => "";
 
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace RevitHost
@@ -48,7 +49,11 @@ namespace RevitHost
         }
 
         public static string Describe(Form form)
-            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase).Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+
+        /// <summary>A control's text; a grid gives its rows, cells joined by ", ".</summary>
+        private static string Text(Control c)
+            => c is DataGridView g ? string.Join(" | ", g.Rows.Cast<DataGridViewRow>().Select(r => string.Join(", ", r.Cells.Cast<DataGridViewCell>().Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture))))) : c.Text;
 
         public static IEnumerable<Control> All(Control parent)
         {
@@ -73,6 +78,7 @@ namespace RevitHost
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { ((IButtonControl)Find(form, value)).PerformClick(); continue; }
+                if (name == "wait") { Wait(form, Find(form, value)); continue; }
                 Set(Find(form, name), value);
             }
         }
@@ -93,9 +99,28 @@ namespace RevitHost
                     int index = items.FindIndex(o => l.GetItemText(o) == value);
                     if (index < 0) throw new InvalidOperationException("No item \"" + value + "\" in " + control.Name + ".");
                     l.SelectedIndex = index;
+                    // A user's choice also commits it, as the tool's SelectionChangeCommitted handlers expect.
+                    if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
                 default: control.Text = value; break;
             }
+        }
+
+        /// <summary>
+        /// "wait=X": lets Revit run (window messages, raised external events, Idling) until control X is
+        /// enabled with its window shown, as a user waits for a modeless tool's work; then prints the texts.
+        /// </summary>
+        public static void Wait(Form form, Control control)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            do
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+                if (form.IsDisposed) return;
+                if (DateTime.UtcNow > end) throw new TimeoutException("\"" + control.Name + "\" stayed disabled in \"" + form.Text + "\".");
+            } while (!control.Enabled || !form.Visible);
+            Console.WriteLine("[Ready] " + Describe(form));
         }
 
         public void Dispose() { timer.Stop(); timer.Dispose(); }

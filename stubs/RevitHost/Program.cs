@@ -44,6 +44,7 @@ namespace RevitHost
             }
 
             Application.EnableVisualStyles();
+            PickAnswers.Waiting = prompt => Console.WriteLine("[Pick] " + prompt);
             Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application(year);
             UIApplication ui = new UIApplication(app);
             if (model != null) ui.OpenAndActivateDocument(model);
@@ -118,17 +119,22 @@ namespace RevitHost
             {
                 ExternalEvent.RunPending(ui);
                 ui.RaiseIdling();
-                if (Application.OpenForms.Count == 0) Application.ExitThread();
             };
             ExternalEvent.RunPending(ui);
             if (Application.OpenForms.Count == 0) return;
-            Application.Idle += idle;
             Timer tick = new Timer { Interval = 50 };
             tick.Tick += delegate { idle(null, EventArgs.Empty); };
             tick.Start();
-            Application.Run();
+            // Pumped here rather than by Application.Run: Mono's ExitThread ends the loop only on the
+            // first thread that ran windows, and tests run the host on a thread each.
+            while (true)
+            {
+                Application.DoEvents();
+                idle(null, EventArgs.Empty);
+                if (Application.OpenForms.Count == 0) break;
+                System.Threading.Thread.Sleep(10);
+            }
             tick.Dispose();
-            Application.Idle -= idle;
         }
     }
 }

@@ -23,6 +23,7 @@ namespace TestSupport
             // Settings files go to a folder of this run, not the user's own.
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
             Environment.SetEnvironmentVariable("HOME", root);
         }
 

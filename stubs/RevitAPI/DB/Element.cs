@@ -35,6 +35,8 @@ namespace Autodesk.Revit.DB
         public bool ViewSpecific => ownerViewId >= 0;
         public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
         public Location Location => location;
+        /// <summary>The group this element is a member of (invalid when none).</summary>
+        public ElementId GroupId => document?.elements.OfType<Group>().FirstOrDefault(g => g.memberIds.Contains(id))?.Id ?? ElementId.InvalidElementId;
         public ParameterSet Parameters => new ParameterSet(parameters);
 
         public ElementId GetTypeId() => new ElementId(typeId);

@@ -43,7 +43,9 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
             doc.openTransaction = null;
             doc.undoHistory.Add(name);
-            return status = TransactionStatus.Committed;
+            status = TransactionStatus.Committed;
+            doc.application?.RaiseDocumentChanged(doc);
+            return status;
         }
         public TransactionStatus RollBack() => RollBack(options);
         public TransactionStatus RollBack(FailureHandlingOptions failureOptions)
@@ -96,7 +98,15 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The group has not been started.");
             if (doc.openTransaction != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction inside the group is still open.");
             doc.openGroups--;
-            if (result == TransactionStatus.RolledBack) { doc.Restore(snapshot); return status = result; }
+            if (result == TransactionStatus.RolledBack)
+            {
+                // Rolling back committed transactions changes the document again.
+                bool undone = doc.undoHistory.Count > undoMark;
+                doc.Restore(snapshot);
+                status = result;
+                if (undone) doc.application?.RaiseDocumentChanged(doc);
+                return status;
+            }
             if (doc.undoHistory.Count > undoMark)
             {
                 doc.undoHistory.RemoveRange(undoMark, doc.undoHistory.Count - undoMark);

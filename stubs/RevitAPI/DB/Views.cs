@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("IsTemplate")] internal bool isTemplate;
         [JsonProperty("Scale")] internal int scale = 100;
         [JsonProperty("HiddenIds")] internal List<long> hidden = new List<long>();
+        [JsonProperty("ElementOverrides")] internal Dictionary<long, OverrideGraphicSettings> overrides = new Dictionary<long, OverrideGraphicSettings>();
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -24,6 +25,24 @@ namespace Autodesk.Revit.DB
         public void HideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.AddRange(ids.Select(i => i.Value).Where(i => !hidden.Contains(i))); }
         public void UnhideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.RemoveAll(i => ids.Any(x => x.Value == i)); }
         public bool IsElementHidden(ElementId id) => hidden.Contains(id.Value);
+
+        /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
+        public bool AreGraphicsOverridesAllowed()
+            => viewType != ViewType.Undefined && viewType != ViewType.Schedule && viewType != ViewType.ColumnSchedule && viewType != ViewType.PanelSchedule
+               && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser && viewType != ViewType.Report && viewType != ViewType.CostReport
+               && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
+        public OverrideGraphicSettings GetElementOverrides(ElementId id)
+        {
+            OverrideGraphicSettings s;
+            return overrides.TryGetValue(id.Value, out s) ? new OverrideGraphicSettings(s) : new OverrideGraphicSettings();
+        }
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings)
+        {
+            if (!AreGraphicsOverridesAllowed()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not allow graphic overrides.");
+            if (document?.GetElement(id) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
+            document.EnsureModifiable();
+            overrides[id.Value] = new OverrideGraphicSettings(settings);
+        }
     }
 
     public class ViewPlan : View { }

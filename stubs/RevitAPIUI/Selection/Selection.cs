@@ -35,9 +35,12 @@ namespace Autodesk.Revit.UI.Selection
         public static void Enqueue(params string[] values) { foreach (string v in values) answers.Enqueue(v); }
         public static void Clear() => answers.Clear();
         public static int Count => answers.Count;
+        /// <summary>Stand-in only: told each pick's prompt while the pick waits (the host prints it; tests look at the model then).</summary>
+        public static Action<string> Waiting;
 
-        internal static string Next(string kind)
+        internal static string Next(string kind, string prompt = null)
         {
+            Waiting?.Invoke(prompt);
             if (answers.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException();
             string answer = answers.Dequeue();
             if (answer == "cancel") throw new Autodesk.Revit.Exceptions.OperationCanceledException();
@@ -65,7 +68,7 @@ namespace Autodesk.Revit.UI.Selection
             // A click on an element the filter refuses does nothing; the next answer is taken.
             while (true)
             {
-                IList<Reference> picked = Picked(PickAnswers.Next("e"), filter);
+                IList<Reference> picked = Picked(PickAnswers.Next("e", prompt), filter);
                 if (picked.Count > 0) return picked[0];
             }
         }
@@ -73,15 +76,15 @@ namespace Autodesk.Revit.UI.Selection
         public IList<Reference> PickObjects(ObjectType type) => PickObjects(type, null, null);
         public IList<Reference> PickObjects(ObjectType type, string prompt) => PickObjects(type, null, prompt);
         public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter) => PickObjects(type, filter, null);
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e"), filter);
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt, IList<Reference> preSelected) => Picked(PickAnswers.Next("e"), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt, IList<Reference> preSelected) => Picked(PickAnswers.Next("e", prompt), filter);
 
         public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
         public IList<Element> PickElementsByRectangle(string prompt) => PickElementsByRectangle(null, prompt);
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter) => PickElementsByRectangle(filter, null);
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
-            PickedBox box = Box(PickAnswers.Next("r"));
+            PickedBox box = Box(PickAnswers.Next("r", prompt));
             View view = doc.ActiveView;
             // Enclosing: every element the active view shows whose extent lies inside the rectangle.
             return doc.elements.Where(e => view != null && FilteredElementCollector.IsVisibleIn(e, view))
@@ -93,12 +96,12 @@ namespace Autodesk.Revit.UI.Selection
         public XYZ PickPoint(ObjectSnapTypes snap) => PickPoint(snap, null);
         public XYZ PickPoint(ObjectSnapTypes snap, string prompt)
         {
-            double[] v = PickAnswers.Numbers(PickAnswers.Next("p"));
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
             return new XYZ(v[0], v[1], v.Length > 2 ? v[2] : 0);
         }
 
         public PickedBox PickBox(PickBoxStyle style) => Box(PickAnswers.Next("r"));
-        public PickedBox PickBox(PickBoxStyle style, string prompt) => Box(PickAnswers.Next("r"));
+        public PickedBox PickBox(PickBoxStyle style, string prompt) => Box(PickAnswers.Next("r", prompt));
 
         private IList<Reference> Picked(string ids, ISelectionFilter filter)
         {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI.Selection;
 
 namespace Zalnetra.JalveLio.MirrorCheck

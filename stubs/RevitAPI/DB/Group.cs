@@ -1,0 +1,27 @@
+// Stand-in for Revit's Group: a placed group names its members (family instances, other groups).
+// Deleting the group deletes its members; its extent is the union of its members' extents.
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB
+{
+    public class Group : Element
+    {
+        [JsonProperty("MemberIds")] internal List<long> memberIds = new List<long>();
+
+        public IList<ElementId> GetMemberIds() => memberIds.Where(i => document != null && document.Contains(i)).Select(i => new ElementId(i)).ToList();
+        internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
+
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            List<BoundingBoxXYZ> boxes = GetMemberIds().Select(i => document.GetElement(i).get_BoundingBox(view)).Where(b => b != null).ToList();
+            if (boxes.Count == 0) return base.get_BoundingBox(view);
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
+            };
+        }
+    }
+}

@@ -1,6 +1,7 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the button whose Name or Text is X, "close" closes the window. Steps are
+// "click=X" clicks the button whose Name or Text is X, "wait=X" lets Revit run until control X is
+// enabled (a modeless tool's work is done) and prints the window, "close" closes the window. Steps are
 // separated by ';' on the command line. Every window's title and texts are printed when it opens.
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,16 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the button whose Name or Text is X, "close" closes the window, "show" prints the
-// window's texts again (as they are now, grid rows too); "X[n]" names the n-th control whose Name,
-// button text or class name is X (e.g. "ComboBox[2]=Desk"), and a control with no Name is also found
-// by the label before it. Steps are separated by ';' on the command line. Every window's title and
+// "click=X" clicks the button whose Name or Text is X, "wait=X" lets Revit run until control X is
+// enabled (a modeless tool's work is done) and prints the window, "close" closes the window, "show"
+// prints the window's texts again (as they are now, grid rows too); "X[n]" names the n-th control whose
+// Name, button text or class name is X (e.g. "ComboBox[2]=Desk"), and a control with no Name is also
+// found by the label before it. Steps are separated by ';' on the command line. Every window's title and
 // texts are printed when it opens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace RevitHost
@@ -101,6 +103,7 @@ namespace RevitHost
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { ((IButtonControl)Find(form, value)).PerformClick(); continue; }
+                if (name == "wait") { Wait(form, Find(form, value)); continue; }
                 Set(Find(form, name), value);
             }
         }
@@ -128,6 +131,23 @@ namespace RevitHost
                     break;
                 default: control.Text = value; break;
             }
+        }
+
+        /// <summary>
+        /// "wait=X": lets Revit run (window messages, raised external events, Idling) until control X is
+        /// enabled with its window shown, as a user waits for a modeless tool's work; then prints the texts.
+        /// </summary>
+        public static void Wait(Form form, Control control)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            do
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+                if (form.IsDisposed) return;
+                if (DateTime.UtcNow > end) throw new TimeoutException("\"" + control.Name + "\" stayed disabled in \"" + form.Text + "\".");
+            } while (!control.Enabled || !form.Visible);
+            Console.WriteLine("[Ready] " + Describe(form));
         }
 
         public void Dispose() { timer.Stop(); timer.Dispose(); }

@@ -1,6 +1,6 @@
 // Stand-in for Revit's loadable families in a project: Family (which keeps its family document,
 // opened by Document.EditFamily and replaced by Document.LoadFamily), its types (FamilySymbol) and
-// their placed instances (FamilyInstance).
+// their placed instances (FamilyInstance), which keep whether they have been mirrored.
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -27,6 +27,12 @@ namespace Autodesk.Revit.DB
 
     public class FamilyInstance : Element
     {
+        [JsonProperty("Mirrored")] internal bool mirrored;
+
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
+        /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
+        public bool Mirrored => mirrored;
+        /// <summary>A group member goes with its group.</summary>
+        internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
     }
 }

@@ -23,6 +23,7 @@ namespace TestSupport
             // Settings files go to a folder of this run, not the user's own.
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
             Environment.SetEnvironmentVariable("HOME", root);
         }
 
@@ -49,6 +50,9 @@ namespace TestSupport
             Exception failure = null;
             Thread thread = new Thread(() =>
             {
+                // Mono only starts a timer on a thread that already has its message queue; making it
+                // here lets the script's timer run on a later thread whose window is never activated.
+                Application.DoEvents();
                 using (FormScript script = new FormScript())
                 using (System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 30000 })
                 {
@@ -74,5 +78,23 @@ namespace TestSupport
             if (failure != null) throw new Exception("Tool run failed", failure);
             return shown;
         }
+
+        /// <summary>
+        /// Runs a tool that leaves a modeless window open: after it returns, its thread runs window
+        /// messages, raised external events and Idling as the host does, until the last window
+        /// closes (by hand: under Mono, Application.Run ends on the first such thread only).
+        /// </summary>
+        public static List<string> RunModeless(UIApplication ui, Action tool, params object[] steps)
+            => Run(() =>
+            {
+                tool();
+                while (Application.OpenForms.Count > 0)
+                {
+                    Application.DoEvents();
+                    ExternalEvent.RunPending(ui);
+                    ui.RaiseIdling();
+                    Thread.Sleep(10);
+                }
+            }, steps);
     }
 }

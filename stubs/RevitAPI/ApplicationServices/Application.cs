@@ -40,6 +40,12 @@ namespace Autodesk.Revit.ApplicationServices
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        /// <summary>Stand-in only: the comments written to the journal, oldest first.</summary>
+        public List<string> Journal { get; } = new List<string>();
+        public void WriteJournalComment(string comment, bool timeStamp) => Journal.Add(comment);
+
         public Document OpenDocumentFile(string path)
         {
             Document doc = Document.Load(path);

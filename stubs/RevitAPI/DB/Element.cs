@@ -49,7 +49,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
 
         /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>
-        internal virtual string NameScope => null;
+        internal virtual string NameScope => category == BuiltInCategory.OST_VolumeOfInterest ? "scope-box" : null;
         /// <summary>Whether deleting the element with this id deletes this one too.</summary>
         internal virtual bool DependsOn(long other) => typeId == other || ownerViewId == other;
 
@@ -64,7 +64,13 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("FamilyName")] internal string familyName = "";
         public string FamilyName => familyName;
-        public virtual bool CanBeRenamed => true;
+        [JsonProperty("CanBeRenamed")] internal bool canBeRenamed = true;
+        public virtual bool CanBeRenamed => canBeRenamed;
+        public override string Name
+        {
+            get => base.Name;
+            set { if (!CanBeRenamed) throw new Autodesk.Revit.Exceptions.InvalidOperationException("This type cannot be renamed."); base.Name = value; }
+        }
         internal override string NameScope => "type:" + GetType().Name + ":" + category + ":" + familyName;
     }
 
@@ -73,13 +79,23 @@ namespace Autodesk.Revit.DB
     public class Category
     {
         internal Category(Document doc, BuiltInCategory id, string name) { this.doc = doc; BuiltInCategory = id; Name = name; }
+        private Category(Document doc, SubcategoryElement element, Category parent) : this(doc, BuiltInCategory.INVALID, element.name) { subcategoryId = element.id; this.parent = parent; }
         private readonly Document doc;
+        private readonly long subcategoryId;
+        private readonly Category parent;
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public ElementId Id => new ElementId((long)BuiltInCategory);
-        public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
-        public Category Parent => null;
+        public ElementId Id => new ElementId(parent != null ? subcategoryId : (long)BuiltInCategory);
+        public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
+        public Category Parent => parent;
+        public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
         public static Category GetCategory(Document document, BuiltInCategory id) => document.GetCategory(id);
-        public static Category GetCategory(Document document, ElementId id) => document.GetCategory((BuiltInCategory)id.Value);
+        public static Category GetCategory(Document document, ElementId id)
+        {
+            if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);
+            SubcategoryElement element = document.GetElement(id) as SubcategoryElement;
+            Category parent = element == null ? null : GetCategory(document, new ElementId((long)element.parent));
+            return parent == null ? null : new Category(document, element, parent);
+        }
     }
 }

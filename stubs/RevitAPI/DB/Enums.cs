@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         SHEET_NUMBER = -1007401,
         SHEET_NAME = -1007400,
         VIEWPORT_VIEW_NAME = -1005251,
+        VOLUME_OF_INTEREST_NAME = -1012205,
     }
 
     public enum BuiltInCategory
@@ -39,6 +40,14 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_TextNotes = -2000300,
         OST_IOSModelGroups = -2000095,
+        OST_IOSDetailGroups = -2000096,
+        OST_Lines = -2000051,
+        OST_CLines = -2000083,
+        OST_VolumeOfInterest = -2006000,
+        OST_DuctSystem = -2008015,
+        OST_PipingSystem = -2008043,
+        OST_DetailComponents = -2002000,
+        OST_TitleBlocks = -2000280,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }

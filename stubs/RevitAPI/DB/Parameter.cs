@@ -53,7 +53,9 @@ namespace Autodesk.Revit.DB
 
         public double AsDouble() => value == null ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture);
         public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
-        public string AsString() => StorageType == StorageType.String ? value as string : null;
+        public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
+        /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
+        private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;
         public ElementId AsElementId() => value == null ? ElementId.InvalidElementId : new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture));
         public string AsValueString()
         {
@@ -77,6 +79,7 @@ namespace Autodesk.Revit.DB
         {
             if (readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             if (StorageType != StorageType.None && StorageType != kind) return false;
+            if (ShowsName) Owner.Name = (string)v;
             Owner?.Document?.EnsureModifiable();
             storage = kind;
             value = v;

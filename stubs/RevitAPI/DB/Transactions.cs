@@ -153,5 +153,9 @@ namespace Autodesk.Revit.DB
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
     }
-    public class FailureMessageAccessor { }
+    public class FailureMessageAccessor
+    {
+        internal string description = "";
+        public string GetDescriptionText() => description;
+    }
 }

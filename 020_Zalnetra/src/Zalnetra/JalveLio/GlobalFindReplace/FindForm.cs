@@ -63,9 +63,9 @@ namespace Zalnetra.JalveLio.GlobalFindReplace
             // that cannot be checked are drawn in the secondary colour.
             grid.CellPainting+=(sender,e)=>{ if(e.RowIndex<0 || e.RowIndex>=visible.Count || e.ColumnIndex!=0) return; e.PaintBackground(e.ClipBounds,true); var row=visible[e.RowIndex]; var box=Glyph(e.CellBounds); using(var pen=new Pen(validPreview && row.CanCheck ? ZalnetraUi.TextPrimary : ZalnetraUi.TextSecondary)) { e.Graphics.DrawRectangle(pen,box); if(selection.Checked.Contains(row.Key)) { e.Graphics.DrawLine(pen,box.Left+3,box.Top+8,box.Left+7,box.Top+12); e.Graphics.DrawLine(pen,box.Left+7,box.Top+12,box.Right-2,box.Top+3); } } e.Handled=true; };
             // A click counts as a toggle only when it lands inside the 16-pixel glyph, measured in
-            // cell coordinates; Ctrl is passed on so the selection can tell an additive click from
-            // a plain one.
-            grid.CellMouseClick+=(sender,e)=>{ if(!validPreview || e.Button!=MouseButtons.Left || e.RowIndex<0 || e.ColumnIndex!=0 || !Glyph(new Rectangle(0,0,grid.Columns[0].Width,grid.Rows[e.RowIndex].Height)).Contains(e.X,e.Y)) return; selection.Toggle(visible,e.RowIndex,(ModifierKeys & Keys.Control)!=0); UpdateChecks(); };
+            // cell coordinates; Shift is passed on so the selection can toggle the range from the
+            // anchor row.
+            grid.CellMouseClick+=(sender,e)=>{ if(!validPreview || e.Button!=MouseButtons.Left || e.RowIndex<0 || e.ColumnIndex!=0 || !Glyph(new Rectangle(0,0,grid.Columns[0].Width,grid.Rows[e.RowIndex].Height)).Contains(e.X,e.Y)) return; selection.Toggle(visible,e.RowIndex,(ModifierKeys & Keys.Shift)!=0); UpdateChecks(); };
             grid.ColumnHeaderMouseClick+=(sender,e)=> { if(e.ColumnIndex<=0 || busy) return; var header=grid.Columns[e.ColumnIndex].HeaderText; descending=header==sort ? !descending : false; sort=header; Filter(false); };
             grid.CellToolTipTextNeeded+=(sender,e)=>{ if(e.RowIndex>=0 && e.RowIndex<visible.Count) e.ToolTipText=Details(visible[e.RowIndex]); };
             // Space toggles the checks of all selected rows that can be checked: if any of them is

@@ -18,7 +18,7 @@ namespace Zalnetra.JalveLio.GlobalFindReplace
             // Empty text or text over 4096 characters throws, and the message is shown to the
             // user.
             if (settings.Find.Length > 4096)
-                throw new InvalidOperationException("Search text exceeds4096 characters.");
+                throw new InvalidOperationException("Search text exceeds 4096 characters.");
             string pattern = Regex.Escape(settings.Find);
             // Revit names routinely continue across underscores.
             if (settings.WholeWord)

@@ -1,0 +1,13 @@
+// Stand-in for Revit's HVAC zones and duct systems: named elements.
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public class Zone : Element
+    {
+        internal override string NameScope => "zone";
+    }
+
+    public class MechanicalSystem : Element
+    {
+        internal override string NameScope => "mep-system";
+    }
+}

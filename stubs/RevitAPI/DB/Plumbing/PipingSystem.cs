@@ -1,0 +1,8 @@
+// Stand-in for Revit's PipingSystem: a named element.
+namespace Autodesk.Revit.DB.Plumbing
+{
+    public class PipingSystem : Element
+    {
+        internal override string NameScope => "mep-system";
+    }
+}

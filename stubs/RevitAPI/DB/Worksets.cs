@@ -1,0 +1,61 @@
+// Stand-in for Revit's worksets: kept in the document (Worksets), listed by FilteredWorksetCollector
+// and renamed through WorksetTable; names are unique among the document's worksets.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB
+{
+    public enum WorksetKind { OtherWorksets, UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset }
+
+    public class WorksetId
+    {
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+        public WorksetId(int id) { IntegerValue = id; }
+        public int IntegerValue { get; }
+        public override bool Equals(object obj) => obj is WorksetId other && other.IntegerValue == IntegerValue;
+        public override int GetHashCode() => IntegerValue;
+        public override string ToString() => IntegerValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    public class Workset
+    {
+        [JsonProperty("Id")] internal int id;
+        [JsonProperty("Name")] internal string name = "";
+        [JsonProperty("Kind")] internal WorksetKind kind = WorksetKind.UserWorkset;
+        public WorksetId Id => new WorksetId(id);
+        public string Name => name;
+        public WorksetKind Kind => kind;
+        public bool IsOpen => true;
+    }
+
+    public class WorksetTable
+    {
+        private readonly Document doc;
+        internal WorksetTable(Document doc) { this.doc = doc; }
+        public Workset GetWorkset(WorksetId id) => doc.worksets.FirstOrDefault(w => w.id == id.IntegerValue);
+        public static bool IsWorksetNameUnique(Document document, string name) => !document.worksets.Any(w => w.name == name);
+        public static void RenameWorkset(Document document, WorksetId worksetId, string name)
+        {
+            Workset workset = document.worksets.FirstOrDefault(w => w.id == worksetId.IntegerValue);
+            if (workset == null || workset.kind != WorksetKind.UserWorkset) throw new Autodesk.Revit.Exceptions.ArgumentException("Only a user workset can be renamed.");
+            if (string.IsNullOrEmpty(name) || document.worksets.Any(w => w != workset && w.name == name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The workset name \"" + name + "\" is already in use or empty.");
+            document.EnsureModifiable();
+            workset.name = name;
+        }
+    }
+
+    public class FilteredWorksetCollector : IEnumerable<Workset>, System.IDisposable
+    {
+        private readonly Document doc;
+        private WorksetKind? kind;
+        public FilteredWorksetCollector(Document document) { doc = document; }
+        public FilteredWorksetCollector OfKind(WorksetKind value) { kind = value; return this; }
+        public IList<Workset> ToWorksets() => this.ToList();
+        public ICollection<WorksetId> ToWorksetIds() => this.Select(w => w.Id).ToList();
+        public IEnumerator<Workset> GetEnumerator() => doc.worksets.Where(w => kind == null || w.kind == kind).OrderBy(w => w.id).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+    }
+}

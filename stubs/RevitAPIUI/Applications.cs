@@ -60,6 +60,7 @@ namespace Autodesk.Revit.UI
         /// Revit's main window: the handle of a plain hidden control, so that Mono's Show(owner), which
         /// looks the owner up as a control, finds one (and no owning form, as with a foreign window).
         /// </summary>
+        /// <summary>Revit's main window: a hidden window that is none of the add-in's forms, so owners made from its handle resolve.</summary>
         public IntPtr MainWindowHandle => (mainWindow ?? (mainWindow = new System.Windows.Forms.Control())).Handle;
         private System.Windows.Forms.Control mainWindow;
 

@@ -1,11 +1,12 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the button whose Name or Text is X, "wait=X" lets Revit run until control X is
-// enabled (a modeless tool's work is done) and prints the window, "close" closes the window, "show"
-// prints the window's texts again (as they are now, grid rows too); "X[n]" names the n-th control whose
-// Name, button text or class name is X (e.g. "ComboBox[2]=Desk"), and a control with no Name is also
-// found by the label before it. Steps are separated by ';' on the command line. Every window's title and
-// texts are printed when it opens.
+// "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle),
+// "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
+// "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name, holds
+// the rest of the steps until the window shows the text X (for modeless windows whose work runs later),
+// then prints the window again. "X[n]" names the n-th control whose Name, button text or class name is
+// X (e.g. "ComboBox[2]=Desk"), and a control with no Name is also found by the label beside it. Steps
+// are separated by ';' on the command line. Every window's title and texts are printed when it opens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,7 +33,7 @@ namespace RevitHost
         public int Pending => steps.Count;
 
         public FormScript Then(Action<Form> step) { steps.Enqueue(step); return this; }
-        public FormScript Then(string script) { steps.Enqueue(f => Apply(f, script, this)); return this; }
+        public FormScript Then(string script) { steps.Enqueue(f => Apply(f, script, Shown)); return this; }
 
         private void Poll()
         {
@@ -55,9 +56,10 @@ namespace RevitHost
         public static string Describe(Form form)
             => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
 
+        /// <summary>A control's text; a grid gives its rows, the cells that hold a value joined by " / ".</summary>
         private static string TextOf(Control c)
-            => c is DataGridView grid ? string.Join(" | ", grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join(", ", r.Cells.Cast<DataGridViewCell>().Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture))))) : c.Text;
-
+            => c is DataGridView grid ? string.Join(" | ", grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" / ", r.Cells.Cast<DataGridViewCell>()
+                   .Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture)).Where(v => !string.IsNullOrWhiteSpace(v))))) : c.Text;
         public static IEnumerable<Control> All(Control parent)
         {
             foreach (Control c in parent.Controls)
@@ -68,7 +70,7 @@ namespace RevitHost
         }
 
         public static Control Find(Form form, string name)
-            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name) ?? Nth(form, name) ?? NextToLabel(form, name)
+            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name) ?? Nth(form, name) ?? Labelled(form, name)
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
 
         /// <summary>"X[n]": the n-th control (from 1, in window order) whose Name, button text or class name is X, for controls with no name of their own.</summary>
@@ -80,32 +82,67 @@ namespace RevitHost
             return All(form).Where(c => c.Name == key || (c is ButtonBase && c.Text == key) || c.GetType().Name == key).ElementAtOrDefault(int.Parse(m.Groups[2].Value) - 1);
         }
 
-        /// <summary>The first control after the label with this text ("Selection=..." sets the list that follows the label "Selection").</summary>
-        private static Control NextToLabel(Form form, string text)
+        /// <summary>The input a label names: the control after the label in its container (before it when the label comes last).</summary>
+        private static Control Labelled(Form form, string text)
         {
             Label label = All(form).OfType<Label>().FirstOrDefault(l => l.Text == text);
-            if (label == null) return null;
+            if (label == null || label.Parent == null) return null;
             Control.ControlCollection siblings = label.Parent.Controls;
-            for (int i = siblings.GetChildIndex(label) + 1; i < siblings.Count; i++) if (!(siblings[i] is Label)) return siblings[i];
-            return null;
+            int i = siblings.IndexOf(label);
+            Control next = i + 1 < siblings.Count ? siblings[i + 1] : i > 0 ? siblings[i - 1] : null;
+            return next == null ? null : new[] { next }.Concat(All(next)).FirstOrDefault(c => !(c is Label || c is Panel || c is GroupBox));
         }
 
         public static void Apply(Form form, string script) => Apply(form, script, null);
 
-        private static void Apply(Form form, string script, FormScript owner)
+        /// <summary>Runs the steps on the window; what a "show" or "wait" step sees is added to shown.</summary>
+        public static void Apply(Form form, string script, List<string> shown)
         {
-            foreach (string raw in script.Split(';'))
+            string[] actions = script.Split(';');
+            for (int index = 0; index < actions.Length; index++)
             {
-                string action = raw.Trim();
+                string action = actions[index].Trim();
                 if (action.Length == 0) continue;
                 if (action == "close") { form.Close(); return; }
-                if (action == "show") { string text = Describe(form); owner?.Shown.Add(text); Console.WriteLine("[Window] " + text); continue; }
+                if (action == "show") { string text = Describe(form); shown?.Add(text); Console.WriteLine("[Window] " + text); continue; }
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
-                if (name == "click") { ((IButtonControl)Find(form, value)).PerformClick(); continue; }
-                if (name == "wait") { Wait(form, Find(form, value)); continue; }
+                if (name == "click") { Click(Find(form, value)); continue; }
+                if (name == "wait")
+                {
+                    Control button = All(form).FirstOrDefault(c => c is ButtonBase && (c.Name == value || c.Text == value));
+                    if (button != null) { Wait(form, button); continue; }
+                    WaitForText(form, value, string.Join(";", actions.Skip(index + 1)), shown);
+                    return;
+                }
                 Set(Find(form, name), value);
             }
+        }
+
+        private static void Click(Control control)
+        {
+            if (control is IButtonControl button) { button.PerformClick(); return; }
+            // A left click in the middle of the control, in the order Windows Forms raises it.
+            MouseEventArgs at = new MouseEventArgs(MouseButtons.Left, 1, control.Width / 2, control.Height / 2, 0);
+            foreach (string handler in new[] { "OnMouseDown", "OnClick", "OnMouseClick", "OnMouseUp" })
+                typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { handler == "OnClick" ? EventArgs.Empty : at });
+        }
+
+        /// <summary>"wait=TEXT": the rest of the steps run once the window shows TEXT; what it then shows is added to shown.</summary>
+        private static void WaitForText(Form form, string text, string rest, List<string> shown)
+        {
+            Timer poll = new Timer { Interval = 50 };
+            poll.Tick += delegate
+            {
+                if (form.IsDisposed) { poll.Dispose(); return; }
+                string seen = Describe(form);
+                if (!seen.Contains(text)) return;
+                poll.Dispose();
+                shown?.Add(seen);
+                Console.WriteLine("[Window] " + seen);
+                Apply(form, rest, shown);
+            };
+            poll.Start();
         }
 
         public static void Set(Control control, string value)
@@ -127,7 +164,7 @@ namespace RevitHost
                     if (index < 0) throw new InvalidOperationException("No item \"" + value + "\" in " + control.Name + ".");
                     l.SelectedIndex = index;
                     // A user's choice also commits it, which setting the index alone does not raise.
-                    if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
+                    if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
                 default: control.Text = value; break;
             }

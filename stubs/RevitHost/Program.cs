@@ -120,21 +120,24 @@ namespace RevitHost
                 ExternalEvent.RunPending(ui);
                 ui.RaiseIdling();
             };
-            ExternalEvent.RunPending(ui);
+            idle(null, EventArgs.Empty);
             if (Application.OpenForms.Count == 0) return;
-            Timer tick = new Timer { Interval = 50 };
-            tick.Tick += delegate { idle(null, EventArgs.Empty); };
-            tick.Start();
-            // Pumped here rather than by Application.Run: Mono's ExitThread ends the loop only on the
-            // first thread that ran windows, and tests run the host on a thread each.
-            while (true)
+            // The tick also runs them inside nested message loops (a modal window, a form step's wait).
+            using (Timer tick = new Timer { Interval = 50 })
             {
-                Application.DoEvents();
-                idle(null, EventArgs.Empty);
-                if (Application.OpenForms.Count == 0) break;
-                System.Threading.Thread.Sleep(10);
+                tick.Tick += idle;
+                tick.Start();
+                // Pumped here rather than by Application.Run: Mono's ExitThread ends the loop only on the
+                // first thread that ran windows, and tests run the host on a thread each.
+                while (Application.OpenForms.Count > 0)
+                {
+                    Application.DoEvents();
+                    idle(null, EventArgs.Empty);
+                    System.Threading.Thread.Sleep(10);
+                }
             }
-            tick.Dispose();
         }
+
+
     }
 }

@@ -45,7 +45,7 @@ namespace MirrorCheck.Tests
 
         /// <summary>Runs the tool as wrapper 044 does and keeps Revit idling until its window closes.</summary>
         private static List<string> Run(UIApplication ui, params object[] steps)
-            => Host.Run(() => { MirrorCheckCommand.RunFromPyRevit(ui); Program.PumpWhileWindowsOpen(ui); }, steps);
+            => Host.RunModeless(ui, () => MirrorCheckCommand.RunFromPyRevit(ui), steps);
 
         /// <summary>Answers the window with a script, then reads its result rows ("id state") and status, and closes it.</summary>
         private static Action<Form> Answer(string script, List<string> rows, string[] status = null) => form =>

@@ -71,7 +71,7 @@ namespace ParameterModifier.Tests
             UIApplication ui = Open();
             var shown = Run(ui, Offset + ";formula=+100;click=Preview;show;close");
 
-            Assert.Contains("Shelf A [201], 304.8 mm, 404.8 mm, Ready | Shelf B [202], 609.6 mm, 709.6 mm, Ready", shown[1]);
+            Assert.Contains("Shelf A [201] / 304.8 mm / 404.8 mm / Ready | Shelf B [202] / 609.6 mm / 709.6 mm / Ready", shown[1]);
             Assert.Equal(1.0, Value(ui, 201, "Offset"));
             Assert.Empty(Doc(ui).UndoHistory);
         }
@@ -109,7 +109,7 @@ namespace ParameterModifier.Tests
             Assert.Equal(new[] { "named:Offset|Double|autodesk.spec.aec:length-2.0.0", "-50", "area" }, new[] { saved.ParameterKey, saved.Formula, saved.SelectionMode });
 
             var shown = Run(ui, "click=Preview;show;close");
-            Assert.Contains("Shelf A [201], 304.8 mm, 254.8 mm, Ready", shown[1]);
+            Assert.Contains("Shelf A [201] / 304.8 mm / 254.8 mm / Ready", shown[1]);
         }
 
         [Theory]

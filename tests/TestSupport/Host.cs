@@ -51,6 +51,9 @@ namespace TestSupport
             Exception failure = null;
             Thread thread = new Thread(() =>
             {
+                // Mono only starts a timer on a thread that already has its message queue; making it
+                // here lets the script's timer run on a later thread whose window is never activated.
+                Application.DoEvents();
                 using (FormScript script = new FormScript())
                 using (System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 30000 })
                 {
@@ -76,5 +79,13 @@ namespace TestSupport
             if (failure != null) throw new Exception("Tool run failed", failure);
             return shown;
         }
+
+        /// <summary>
+        /// Runs a tool that leaves a modeless window open: after it returns, its thread runs window
+        /// messages, raised external events and Idling as the host does, until the last window
+        /// closes (by hand: under Mono, Application.Run ends on the first such thread only).
+        /// </summary>
+        public static List<string> RunModeless(UIApplication ui, Action tool, params object[] steps)
+            => Run(() => { tool(); Program.PumpWhileWindowsOpen(ui); }, steps);
     }
 }

@@ -44,6 +44,9 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
         internal void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc));
         internal void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc));
+        /// <summary>Stand-in only: the comments written to the journal, oldest first.</summary>
+        public List<string> Journal { get; } = new List<string>();
+        public void WriteJournalComment(string comment, bool timeStamp) => Journal.Add(comment);
 
         public Document OpenDocumentFile(string path)
         {

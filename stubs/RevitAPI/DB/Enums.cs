@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
         TEXT_FONT = -1005153,
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
+        VOLUME_OF_INTEREST_NAME = -1012205,
     }
 
     public enum BuiltInCategory
@@ -42,6 +43,14 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_TextNotes = -2000300,
         OST_IOSModelGroups = -2000095,
+        OST_IOSDetailGroups = -2000096,
+        OST_Lines = -2000051,
+        OST_CLines = -2000083,
+        OST_VolumeOfInterest = -2006000,
+        OST_DuctSystem = -2008015,
+        OST_PipingSystem = -2008043,
+        OST_DetailComponents = -2002000,
+        OST_TitleBlocks = -2000280,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }

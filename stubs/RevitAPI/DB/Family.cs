@@ -1,6 +1,7 @@
 // Stand-in for Revit's loadable families in a project: Family (which keeps its family document,
 // opened by Document.EditFamily and replaced by Document.LoadFamily), its types (FamilySymbol) and
-// their placed instances (FamilyInstance), which keep whether they have been mirrored.
+// their placed instances (FamilyInstance), which keep whether they have been mirrored. A family is
+// named in its category (FamilyCategory, else its own Category).
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -13,7 +14,8 @@ namespace Autodesk.Revit.DB
 
         public bool IsEditable => isEditable;
         public bool IsInPlace => isInPlace;
-        public Category FamilyCategory => Category;
+        [JsonProperty("FamilyCategory")] internal BuiltInCategory familyCategory = BuiltInCategory.INVALID;
+        public Category FamilyCategory => document?.GetCategory(familyCategory != BuiltInCategory.INVALID ? familyCategory : category);
         internal override string NameScope => "family";
     }
 
@@ -22,6 +24,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("FamilyId")] internal long familyId = -1;
 
         public Family Family => document?.GetElement(new ElementId(familyId)) as Family;
+        internal override string NameScope => "symbol:" + familyId;
         internal override bool DependsOn(long other) => base.DependsOn(other) || familyId == other;
     }
 

@@ -1,13 +1,30 @@
 // Stand-in for Revit's FamilyManager and FamilyParameter: the parameters of a family document,
-// kept as ParameterElements in the document (so transactions roll them back). Adding a shared
-// parameter takes an ExternalDefinition from a shared parameter file.
+// kept as ParameterElements in the document (so transactions roll them back), and its named types
+// and the current one (FamilyTypes, CurrentFamilyType). Adding a shared parameter takes an
+// ExternalDefinition from a shared parameter file.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    public class FamilyType
+    {
+        [JsonProperty("Name")] internal string name = "";
+        public string Name => name;
+    }
+
+    public class FamilyTypeSet : IEnumerable
+    {
+        private readonly List<FamilyType> items;
+        internal FamilyTypeSet(IEnumerable<FamilyType> items) { this.items = items.ToList(); }
+        public int Size => items.Count;
+        public bool IsEmpty => items.Count == 0;
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
+    }
+
     public class FamilyManager
     {
         private readonly Document doc;
@@ -38,6 +55,28 @@ namespace Autodesk.Revit.DB
             doc.EnsureModifiable();
             if (!parameter.IsInstance) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only an instance parameter can be a reporting parameter.");
             parameter.element.isReporting = true;
+        }
+
+        public FamilyTypeSet Types => new FamilyTypeSet(doc.familyTypes);
+        public FamilyType CurrentType
+        {
+            get => doc.familyTypes.FirstOrDefault(t => t.name == doc.currentFamilyType);
+            set
+            {
+                if (value == null || !doc.familyTypes.Any(t => t.name == value.name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a type of this family.");
+                doc.EnsureModifiable();
+                doc.currentFamilyType = value.name;
+            }
+        }
+
+        public void RenameCurrentType(string typeName)
+        {
+            FamilyType current = CurrentType ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("There is no current type.");
+            if (string.IsNullOrEmpty(typeName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type name is empty.");
+            if (doc.familyTypes.Any(t => t != current && t.name == typeName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + typeName + "\" is already in use.");
+            doc.EnsureModifiable();
+            current.name = typeName;
+            doc.currentFamilyType = typeName;
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Revit's graphic overrides: Color, OverrideGraphicSettings (kept per element by each
-// view, see View.SetElementOverrides) and fill patterns (FillPatternElement, FillPattern).
+// view, see View.SetElementOverrides).
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -56,18 +56,5 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { cutPatternId = id.Value; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { cutPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool value) { cutPatternVisible = value; return this; }
-    }
-
-    public class FillPattern
-    {
-        internal FillPattern(string name, bool solid) { Name = name; IsSolidFill = solid; }
-        public string Name { get; }
-        public bool IsSolidFill { get; }
-    }
-
-    public class FillPatternElement : Element
-    {
-        [JsonProperty("IsSolidFill")] internal bool isSolidFill;
-        public FillPattern GetFillPattern() => new FillPattern(name, isSolidFill);
     }
 }

@@ -56,7 +56,9 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument => active;
         public Ribbon Ribbon { get; } = new Ribbon();
-        public IntPtr MainWindowHandle => IntPtr.Zero;
+        /// <summary>Revit's main window: a hidden control of the calling thread, so tools can own their windows by it.</summary>
+        public IntPtr MainWindowHandle => (mainWindow ?? (mainWindow = new System.Windows.Forms.Control())).Handle;
+        [ThreadStatic] private static System.Windows.Forms.Control mainWindow;
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;

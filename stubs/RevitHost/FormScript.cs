@@ -2,6 +2,9 @@
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the button whose Name or Text is X, "close" closes the window. Steps are
 // separated by ';' on the command line. Every window's title and texts are printed when it opens.
+// A control is also found by the name of the window's field that holds it. A click on a disabled
+// button, and "wait=X", wait until X is enabled (a modeless window busy with the host's work); the
+// rest of the step then goes on. Each window's texts are printed again when it closes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,6 +27,8 @@ namespace RevitHost
 
         /// <summary>Texts of every window that opened, in order (title first, then its labels).</summary>
         public List<string> Shown { get; } = new List<string>();
+        /// <summary>Texts of every window as it closed, in order.</summary>
+        public List<string> Closed { get; } = new List<string>();
         public int Pending => steps.Count;
 
         public FormScript Then(Action<Form> step) { steps.Enqueue(step); return this; }
@@ -35,6 +40,7 @@ namespace RevitHost
             {
                 if (!form.Visible || seen.Contains(form)) continue;
                 seen.Add(form);
+                form.FormClosed += delegate { string last = Describe(form); Closed.Add(last); Console.WriteLine("[Closed] " + last); };
                 string text = Describe(form);
                 Shown.Add(text);
                 Console.WriteLine("[Window] " + text);
@@ -48,7 +54,11 @@ namespace RevitHost
         }
 
         public static string Describe(Form form)
-            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase).Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+
+        /// <summary>A control's text; a grid's rows, its cells joined by ", ".</summary>
+        private static string Text(Control c)
+            => c is DataGridView g ? string.Join(" | ", g.Rows.Cast<DataGridViewRow>().Select(r => string.Join(", ", r.Cells.Cast<DataGridViewCell>().Select(x => Convert.ToString(x.FormattedValue))))) : c.Text;
 
         public static IEnumerable<Control> All(Control parent)
         {
@@ -61,17 +71,29 @@ namespace RevitHost
 
         public static Control Find(Form form, string name)
             => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name)
+               ?? form.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(form) as Control
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
 
         public static void Apply(Form form, string script)
         {
-            foreach (string raw in script.Split(';'))
+            string[] actions = script.Split(';');
+            for (int i = 0; i < actions.Length; i++)
             {
-                string action = raw.Trim();
+                string action = actions[i].Trim();
                 if (action.Length == 0) continue;
                 if (action == "close") { form.Close(); return; }
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
+                if ((name == "click" || name == "wait") && !Find(form, value).Enabled)
+                {
+                    // Try again shortly, from this action on, while the window lives.
+                    string rest = string.Join(";", actions.Skip(i));
+                    Timer again = new Timer { Interval = 50 };
+                    again.Tick += delegate { again.Dispose(); if (!form.IsDisposed) Apply(form, rest); };
+                    again.Start();
+                    return;
+                }
+                if (name == "wait") continue;
                 if (name == "click") { ((IButtonControl)Find(form, value)).PerformClick(); continue; }
                 Set(Find(form, name), value);
             }

@@ -118,7 +118,6 @@ namespace RevitHost
             {
                 ExternalEvent.RunPending(ui);
                 ui.RaiseIdling();
-                if (Application.OpenForms.Count == 0) Application.ExitThread();
             };
             ExternalEvent.RunPending(ui);
             if (Application.OpenForms.Count == 0) return;
@@ -126,9 +125,13 @@ namespace RevitHost
             Timer tick = new Timer { Interval = 50 };
             tick.Tick += delegate { idle(null, EventArgs.Empty); };
             tick.Start();
-            Application.Run();
+            // A loop of its own: under Mono, Application.Run/ExitThread end only on the first thread
+            // that showed windows, so a second run in one process (tests) would never end.
+            while (Application.OpenForms.Count > 0) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
             tick.Dispose();
             Application.Idle -= idle;
+            // Revit goes on idling after the last window closed; tools finish their cleanup there.
+            idle(null, EventArgs.Empty);
         }
     }
 }

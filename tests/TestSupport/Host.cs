@@ -28,6 +28,9 @@ namespace TestSupport
 
         public static string Folder => root;
 
+        /// <summary>Texts of the windows the last run closed, each as it closed.</summary>
+        public static List<string> Closed { get; private set; } = new List<string>();
+
         /// <summary>Opens a model written as JSON text and makes it the active document.</summary>
         public static UIApplication Open(string json, string year = "2024")
         {
@@ -65,6 +68,7 @@ namespace TestSupport
                     try { tool(); }
                     catch (Exception ex) { failure = failure ?? ex; }
                     shown = script.Shown;
+                    Closed = script.Closed;
                     if (failure == null && script.Pending > 0) failure = new InvalidOperationException(script.Pending + " window step(s) were not used; shown: " + string.Join(" / ", shown));
                 }
             });

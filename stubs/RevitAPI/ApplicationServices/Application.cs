@@ -40,6 +40,11 @@ namespace Autodesk.Revit.ApplicationServices
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        internal void RaiseDocumentChanged(Document doc, string transaction) => DocumentChanged?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc, transaction));
+        internal void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc));
+
         public Document OpenDocumentFile(string path)
         {
             Document doc = Document.Load(path);

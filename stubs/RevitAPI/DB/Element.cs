@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        [JsonProperty("GroupId")] internal long groupId = -1;
 
         [JsonIgnore] internal Document document;
 
@@ -35,6 +36,7 @@ namespace Autodesk.Revit.DB
         public bool ViewSpecific => ownerViewId >= 0;
         public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
         public Location Location => location;
+        public ElementId GroupId => new ElementId(groupId);
         public ParameterSet Parameters => new ParameterSet(parameters);
 
         public ElementId GetTypeId() => new ElementId(typeId);
@@ -45,6 +47,8 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetParameters(string name) => parameters.Where(x => x.name == name).ToList();
         public IList<Parameter> GetOrderedParameters() => parameters.ToList();
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+        /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
         public void Dispose() { }
 
@@ -52,6 +56,8 @@ namespace Autodesk.Revit.DB
         internal virtual string NameScope => null;
         /// <summary>Whether deleting the element with this id deletes this one too.</summary>
         internal virtual bool DependsOn(long other) => typeId == other || ownerViewId == other;
+        /// <summary>Moves the element's geometry (ElementTransformUtils); subclasses move what they keep.</summary>
+        internal virtual void MoveBy(XYZ delta) { document?.EnsureModifiable(); location?.Move(delta); }
 
         internal void Attach(Document doc)
         {

@@ -39,6 +39,11 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_TextNotes = -2000300,
         OST_IOSModelGroups = -2000095,
+        OST_DoorTags = -2000460,
+        OST_RoomTags = -2000480,
+        OST_DetailComponents = -2002000,
+        OST_Lines = -2000051,
+        OST_CLines = -2000530,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }

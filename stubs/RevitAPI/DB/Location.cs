@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal abstract BoundingBoxXYZ Bounds();
+        public virtual bool Move(XYZ translation) => false;
     }
 
     public class LocationPoint : Location
@@ -15,6 +16,7 @@ namespace Autodesk.Revit.DB
         public XYZ Point { get => point; set => point = value; }
         public double Rotation => rotation;
         internal override BoundingBoxXYZ Bounds() => new BoundingBoxXYZ { Min = point, Max = point };
+        public override bool Move(XYZ translation) { point += translation; return true; }
     }
 
     public class BoundingBoxXYZ

@@ -43,6 +43,7 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
             doc.openTransaction = null;
             doc.undoHistory.Add(name);
+            doc.application?.RaiseDocumentChanged(doc, name);
             return status = TransactionStatus.Committed;
         }
         public TransactionStatus RollBack() => RollBack(options);
@@ -153,5 +154,9 @@ namespace Autodesk.Revit.DB
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
     }
-    public class FailureMessageAccessor { }
+    public class FailureMessageAccessor
+    {
+        internal string description = "";
+        public string GetDescriptionText() => description;
+    }
 }

@@ -13,12 +13,20 @@ namespace Autodesk.Revit.DB
         [JsonProperty("IsTemplate")] internal bool isTemplate;
         [JsonProperty("Scale")] internal int scale = 100;
         [JsonProperty("HiddenIds")] internal List<long> hidden = new List<long>();
+        [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
+        [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
+        [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
         public bool CanBePrinted => !isTemplate && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser;
         public ElementId GenLevel => ElementId.InvalidElementId;
+        public XYZ Origin => origin;
+        public XYZ RightDirection => rightDirection;
+        public XYZ UpDirection => upDirection;
+        /// <summary>Towards the viewer: right x up.</summary>
+        public XYZ ViewDirection => rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
 
         public void HideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.AddRange(ids.Select(i => i.Value).Where(i => !hidden.Contains(i))); }
@@ -71,9 +79,24 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
+        /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
+        internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        internal readonly int index = -1;
+        internal readonly string kind;
         public ElementId ElementId { get; }
         public ElementId LinkedElementId => ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; }
-        public string ConvertToStableRepresentation(Document document) => document.GetElement(ElementId)?.UniqueId;
+        public string ConvertToStableRepresentation(Document document)
+        {
+            string uniqueId = document.GetElement(ElementId)?.UniqueId;
+            return index < 0 || uniqueId == null ? uniqueId : uniqueId + ":" + index + ":" + kind;
+        }
+        public static Reference ParseFromStableRepresentation(Document document, string representation)
+        {
+            string[] parts = (representation ?? "").Split(':');
+            Element e = document.GetElement(parts[0]);
+            if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The representation names no element of this document.");
+            return parts.Length == 3 ? new Reference(e.Id, int.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture), parts[2]) : new Reference(e);
+        }
     }
 }

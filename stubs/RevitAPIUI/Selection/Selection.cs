@@ -28,6 +28,7 @@ namespace Autodesk.Revit.UI.Selection
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "p:x,y,z" a point, "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
+    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
     /// </summary>
     public static class PickAnswers
     {
@@ -65,7 +66,7 @@ namespace Autodesk.Revit.UI.Selection
             // A click on an element the filter refuses does nothing; the next answer is taken.
             while (true)
             {
-                IList<Reference> picked = Picked(PickAnswers.Next("e"), filter);
+                IList<Reference> picked = Picked(PickAnswers.Next("e"), filter, type);
                 if (picked.Count > 0) return picked[0];
             }
         }
@@ -100,13 +101,23 @@ namespace Autodesk.Revit.UI.Selection
         public PickedBox PickBox(PickBoxStyle style) => Box(PickAnswers.Next("r"));
         public PickedBox PickBox(PickBoxStyle style, string prompt) => Box(PickAnswers.Next("r"));
 
-        private IList<Reference> Picked(string ids, ISelectionFilter filter)
+        private IList<Reference> Picked(string ids, ISelectionFilter filter, ObjectType type = ObjectType.Element)
         {
             List<Reference> result = new List<Reference>();
             foreach (string part in ids.Split(','))
             {
-                Element e = doc.GetElement(new ElementId(long.Parse(part, CultureInfo.InvariantCulture)));
+                string[] sub = part.Split('/');
+                Element e = doc.GetElement(new ElementId(long.Parse(sub[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
+                int index = sub.Length > 1 ? int.Parse(sub[1], CultureInfo.InvariantCulture) : 0;
+                if (type == ObjectType.Edge || type == ObjectType.Face)
+                {
+                    // Only geometry the element has can be picked; anything else is a click on nothing.
+                    Reference r = new Reference(e.Id, index, type == ObjectType.Edge ? "LINEAR" : "SURFACE");
+                    GeometryObject g = e.GetGeometryObjectFromReference(r);
+                    if (type == ObjectType.Edge ? g is Edge : g is Face) result.Add(r);
+                    continue;
+                }
                 result.Add(new Reference(e));
             }
             return result;

@@ -17,7 +17,7 @@ namespace Zalnetra.JalveLio.AnnotationAlign
   /// </summary>
   public string Mode="Center",Selection="Current selection",Reference="Line / datum element";
   internal static string FileName{get{return Path.Combine(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR",@"work\tool-settings\AnnotationAlign\settings.xml");}}
-  internal static AlignSettings Load(string path=null){try{using(FileStream s=File.OpenRead(path??FileName))return(AlignSettings)new XmlSerializer(typeof(AlignSettings)).Deserialize(s);}catch{return new AlignSettings();}}
+  internal static AlignSettings Load(string path=null){try{using(FileStream s=File.OpenRead(Path.GetFullPath(path??FileName)))return(AlignSettings)new XmlSerializer(typeof(AlignSettings)).Deserialize(s);}catch{return new AlignSettings();}}
   internal void Save(string path=null)
   {
    string full=Path.GetFullPath(path??FileName);string root=Path.GetFullPath(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR");

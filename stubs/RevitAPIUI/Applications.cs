@@ -57,12 +57,11 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument => active;
         public Ribbon Ribbon { get; } = new Ribbon();
         /// <summary>
-        /// Revit's main window: the handle of a plain hidden control, so that Mono's Show(owner), which
+        /// Revit's main window: a hidden control of the calling thread, so that Mono's Show(owner), which
         /// looks the owner up as a control, finds one (and no owning form, as with a foreign window).
         /// </summary>
-        /// <summary>Revit's main window: a hidden window that is none of the add-in's forms, so owners made from its handle resolve.</summary>
         public IntPtr MainWindowHandle => (mainWindow ?? (mainWindow = new System.Windows.Forms.Control())).Handle;
-        private System.Windows.Forms.Control mainWindow;
+        [ThreadStatic] private static System.Windows.Forms.Control mainWindow;
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;

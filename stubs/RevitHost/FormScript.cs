@@ -2,11 +2,12 @@
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle),
 // "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
-// "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name, holds
-// the rest of the steps until the window shows the text X (for modeless windows whose work runs later),
-// then prints the window again. "X[n]" names the n-th control whose Name, button text or class name is
-// X (e.g. "ComboBox[2]=Desk"), and a control with no Name is also found by the label beside it. Steps
-// are separated by ';' on the command line. Every window's title and texts are printed when it opens.
+// "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
+// holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
+// later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
+// name is X (e.g. "ComboBox[2]=Desk"); a control with no Name is also found by the name of the window's
+// field that holds it, or by the label beside it. Steps are separated by ';' on the command line. Every
+// window's title and texts are printed when it opens, and again when it closes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,6 +31,8 @@ namespace RevitHost
 
         /// <summary>Texts of every window that opened, in order (title first, then its labels).</summary>
         public List<string> Shown { get; } = new List<string>();
+        /// <summary>Texts of every window as it closed, in order.</summary>
+        public List<string> Closed { get; } = new List<string>();
         public int Pending => steps.Count;
 
         public FormScript Then(Action<Form> step) { steps.Enqueue(step); return this; }
@@ -41,6 +44,7 @@ namespace RevitHost
             {
                 if (!form.Visible || seen.Contains(form)) continue;
                 seen.Add(form);
+                form.FormClosed += delegate { string last = Describe(form); Closed.Add(last); Console.WriteLine("[Closed] " + last); };
                 string text = Describe(form);
                 Shown.Add(text);
                 Console.WriteLine("[Window] " + text);
@@ -70,7 +74,9 @@ namespace RevitHost
         }
 
         public static Control Find(Form form, string name)
-            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name) ?? Nth(form, name) ?? Labelled(form, name)
+            => All(form).FirstOrDefault(c => c.Name == name) ?? All(form).FirstOrDefault(c => c is ButtonBase && c.Text == name)
+               ?? form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(form) as Control
+               ?? Nth(form, name) ?? Labelled(form, name)
                ?? throw new InvalidOperationException("No control \"" + name + "\" in \"" + form.Text + "\".");
 
         /// <summary>"X[n]": the n-th control (from 1, in window order) whose Name, button text or class name is X, for controls with no name of their own.</summary>

@@ -136,8 +136,8 @@ namespace RevitHost
                     System.Threading.Thread.Sleep(10);
                 }
             }
+            // Revit goes on idling after the last window closed; tools finish their cleanup there.
+            idle(null, EventArgs.Empty);
         }
-
-
     }
 }

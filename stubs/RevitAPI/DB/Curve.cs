@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve
+    public abstract class Curve : GeometryObject
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);

@@ -51,6 +51,8 @@ namespace Autodesk.Revit.DB
         OST_PipingSystem = -2008043,
         OST_DetailComponents = -2002000,
         OST_TitleBlocks = -2000280,
+        OST_DoorTags = -2000460,
+        OST_RoomTags = -2000480,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }

@@ -68,8 +68,9 @@ namespace Platform.Tests
         internal sealed class RecordingPort : IZentanorNativeCatalogTransitionPort
         {
             internal readonly List<string> Calls = new List<string>();
-            internal readonly HashSet<string> Failing = new HashSet<string>();
-            private void Call(string call) { Calls.Add(call); if (Failing.Contains(call)) throw new InvalidOperationException(call + " failed."); }
+            private readonly HashSet<string> failing;
+            internal RecordingPort(params string[] fail) { failing = new HashSet<string>(fail); }
+            private void Call(string call) { Calls.Add(call); if (failing.Contains(call)) throw new InvalidOperationException(call + " failed."); }
             public void SetAuthority(ZentanorNativeCatalog catalog) => Call("authority " + catalog.CatalogSha256);
             public void ClearAuthority() => Call("clear authority");
             public void PreflightRibbon(ZentanorNativeCatalog catalog) => Call("preflight ribbon");
@@ -90,10 +91,9 @@ namespace Platform.Tests
             Modules = modules.Select(m => m.Split(' ')).Select(m => new ZentanorNativeModuleEntry { ModuleId = m[0], Release = m[1], ManifestSha256 = m[1] }).ToList()
         };
 
-        private static RecordingPort Apply(ZentanorNativeCatalog previous, ZentanorNativeCatalog next, params string[] failing)
+        private static RecordingPort Apply(ZentanorNativeCatalog previous, ZentanorNativeCatalog next)
         {
             RecordingPort port = new RecordingPort();
-            port.Failing.UnionWith(failing);
             ZentanorNativeCatalogTransition.Apply(previous, next, port);
             return port;
         }
@@ -112,19 +112,16 @@ namespace Platform.Tests
         public void TransitionRollsBackWhatItBeganAndNamesAFailedRollback()
         {
             ZentanorNativeCatalog first = Native("one", "a 1.0.0"), second = Native("two", "c 1.0.0");
-            RecordingPort port = new RecordingPort();
-            port.Failing.Add("activate c");
+            RecordingPort port = new RecordingPort("activate c");
             Assert.Equal("activate c failed.", Assert.Throws<InvalidOperationException>(() => ZentanorNativeCatalogTransition.Apply(first, second, port)).Message);
             Assert.Equal(new[] { "activate c", "authority one", "rollback", "restore one" }, port.Calls.Skip(5));
 
             // Before the checkpoint opens there is nothing to roll back; a first load clears authority.
-            port = new RecordingPort();
-            port.Failing.Add("preflight ribbon");
+            port = new RecordingPort("preflight ribbon");
             Assert.Throws<InvalidOperationException>(() => ZentanorNativeCatalogTransition.Apply(null, second, port));
             Assert.Equal(new[] { "authority two", "preflight ribbon", "clear authority", "restore none" }, port.Calls);
 
-            port = new RecordingPort();
-            port.Failing.UnionWith(new[] { "commit", "rollback" });
+            port = new RecordingPort("commit", "rollback");
             string message = Assert.Throws<InvalidOperationException>(() => ZentanorNativeCatalogTransition.Apply(first, second, port)).Message;
             Assert.Equal("commit failed. Rollback failed: checkpoint:rollback failed.. Restart Revit before retrying.", message);
         }

@@ -48,9 +48,7 @@ namespace Platform.Tests
             Assert.Equal("one", Encoding.UTF8.GetString(store.Read(now).ReplaySnapshot.NativePayload));
 
             // An activation failure rolls the open checkpoint back to the committed catalog.
-            CatalogTests.RecordingPort failing = new CatalogTests.RecordingPort();
-            failing.Failing.Add("activate two");
-            ZentanorMigrationReloadResult second = controller.Apply(Snapshot("two"), now, failing);
+            ZentanorMigrationReloadResult second = controller.Apply(Snapshot("two"), now, new CatalogTests.RecordingPort("activate two"));
             Assert.False(second.Applied);
             Assert.Equal("activate two failed.", second.Detail);
             Assert.Equal("one", controller.CurrentCatalog.CatalogSha256);

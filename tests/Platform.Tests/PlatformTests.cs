@@ -15,7 +15,7 @@ namespace Platform.Tests
     {
         private const string Model = "{ \"Title\": \"Platform\", \"Elements\": [] }";
 
-        internal static string Captured(Action action)
+        private static string Captured(Action action)
         {
             TextWriter original = Console.Out;
             StringWriter text = new StringWriter();

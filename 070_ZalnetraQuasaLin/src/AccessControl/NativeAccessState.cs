@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -27,9 +26,9 @@ namespace Zalnetra.QuasaLin.AccessControl
         internal NativeAccessState(string deviceId, string installationId, string keyThumbprint, string issuer, string subject,
             string accountId, string email, string token, DateTime expiresUtc, long revision)
         {
-            DeviceId = deviceId ?? ""; InstallationId = installationId ?? ""; KeyThumbprint = keyThumbprint ?? "";
-            Issuer = issuer ?? ""; Subject = subject ?? ""; AccountId = accountId ?? ""; Email = email ?? ""; Token = token ?? "";
-            ExpiresUtc = DateTime.SpecifyKind(expiresUtc, DateTimeKind.Utc); Revision = revision;
+            DeviceId = deviceId; InstallationId = installationId; KeyThumbprint = keyThumbprint;
+            Issuer = issuer; Subject = subject; AccountId = accountId; Email = email; Token = token;
+            ExpiresUtc = expiresUtc; Revision = revision;
         }
 
         /// <summary>
@@ -60,36 +59,23 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         internal byte[] Serialize()
         {
-            using (MemoryStream stream = new MemoryStream())
-            using (BinaryWriter writer = new BinaryWriter(stream, new UTF8Encoding(false, true)))
+            return WindowsProtectedFile.Encode(1, writer =>
             {
-                writer.Write(1);
                 foreach (string text in new[] { DeviceId, InstallationId, KeyThumbprint, Issuer, Subject, AccountId, Email, Token }) writer.Write(text);
                 writer.Write(ExpiresUtc.Ticks);
                 writer.Write(Revision);
-                writer.Flush();
-                return stream.ToArray();
-            }
+            });
         }
 
         internal static NativeAccessState Deserialize(byte[] bytes)
         {
-            try
+            return WindowsProtectedFile.Decode(bytes, 1, "Account session", reader =>
             {
-                using (MemoryStream stream = new MemoryStream(bytes, false))
-                using (BinaryReader reader = new BinaryReader(stream, new UTF8Encoding(false, true)))
-                {
-                    if (reader.ReadInt32() != 1) throw new InvalidDataException("Account session version is unsupported.");
-                    string[] text = new string[8];
-                    for (int index = 0; index < text.Length; index++) text[index] = reader.ReadString();
-                    NativeAccessState state = new NativeAccessState(text[0], text[1], text[2], text[3], text[4], text[5], text[6], text[7],
-                        new DateTime(reader.ReadInt64(), DateTimeKind.Utc), reader.ReadInt64());
-                    if (stream.Position != stream.Length) throw new InvalidDataException("Account session is noncanonical.");
-                    return state;
-                }
-            }
-            catch (InvalidDataException) { throw; }
-            catch (Exception error) { throw new InvalidDataException("Account session is corrupt.", error); }
+                string[] text = new string[8];
+                for (int index = 0; index < text.Length; index++) text[index] = reader.ReadString();
+                return new NativeAccessState(text[0], text[1], text[2], text[3], text[4], text[5], text[6], text[7],
+                    new DateTime(reader.ReadInt64(), DateTimeKind.Utc), reader.ReadInt64());
+            });
         }
     }
 
@@ -103,8 +89,7 @@ namespace Zalnetra.QuasaLin.AccessControl
         public readonly byte[] Body;
         private readonly DateTime? date;
 
-        internal NativeAccessResponse(int status, string mediaType, byte[] body) : this(status, mediaType, body, null) { }
-        internal NativeAccessResponse(int status, string mediaType, byte[] body, DateTime? serverDate)
+        internal NativeAccessResponse(int status, string mediaType, byte[] body, DateTime? serverDate = null)
         {
             Status = status; MediaType = mediaType; Body = body ?? new byte[0]; date = serverDate;
         }
@@ -112,7 +97,7 @@ namespace Zalnetra.QuasaLin.AccessControl
         /// <summary>The service's own Date header when it sent one, else the given time.</summary>
         internal DateTime ProofTimeUtc(DateTime fallback)
         {
-            return date.HasValue ? DateTime.SpecifyKind(date.Value, DateTimeKind.Utc) : fallback;
+            return date ?? fallback;
         }
     }
 
@@ -141,8 +126,7 @@ namespace Zalnetra.QuasaLin.AccessControl
             for (int index = 0; index < bound.Length; index++) if (lines[index + 2] != bound[index]) return false;
             long expiresMs;
             if (!NativeAccessState.Match(lines[lines.Length - 1], "[0-9]{1,15}") || !long.TryParse(lines[lines.Length - 1], NumberStyles.None, CultureInfo.InvariantCulture, out expiresMs)) return false;
-            DateTime expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(expiresMs);
-            if (nowUtc >= expires) { expired = true; return false; }
+            if (nowUtc >= DateTimeOffset.FromUnixTimeMilliseconds(expiresMs).UtcDateTime) { expired = true; return false; }
             signed = Encoding.UTF8.GetBytes(signingInput);
             return true;
         }

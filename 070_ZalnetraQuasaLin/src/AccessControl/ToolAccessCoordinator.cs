@@ -8,47 +8,37 @@ using Zalnetra.QuasaLin.ModuleHost;
 namespace Zalnetra.QuasaLin.AccessControl
 {
     /// <summary>
-    /// What the offline cache holds for one account on one device: the check sequence, the check
-    /// in flight (0 when none) and the last lease the service signed.
+    /// What the offline cache holds for one account on one device: the sequence of the last check
+    /// begun, whether that check is still in flight and the last lease the service signed.
     /// </summary>
     public sealed class ToolAccessCacheState
     {
-        internal static readonly ToolAccessCacheState Empty = new ToolAccessCacheState(0, 0, null);
+        internal static readonly ToolAccessCacheState Empty = new ToolAccessCacheState(0, false, null);
         internal readonly long Sequence;
-        internal readonly long PendingSequence;
+        internal readonly bool Pending;
         internal readonly string LeaseJws;
 
-        internal ToolAccessCacheState(long sequence, long pending, string leaseJws) { Sequence = sequence; PendingSequence = pending; LeaseJws = leaseJws; }
+        internal ToolAccessCacheState(long sequence, bool pending, string leaseJws) { Sequence = sequence; Pending = pending; LeaseJws = leaseJws; }
 
-        internal bool IsEmpty { get { return Sequence == 0 && PendingSequence == 0 && LeaseJws == null; } }
+        internal bool IsEmpty { get { return Sequence == 0 && !Pending && LeaseJws == null; } }
 
         internal byte[] Serialize()
         {
-            using (MemoryStream stream = new MemoryStream())
-            using (BinaryWriter writer = new BinaryWriter(stream, new UTF8Encoding(false, true)))
+            return WindowsProtectedFile.Encode(2, writer =>
             {
-                writer.Write(2); writer.Write(Sequence); writer.Write(PendingSequence);
+                writer.Write(Sequence); writer.Write(Pending);
                 writer.Write(LeaseJws != null); if (LeaseJws != null) writer.Write(LeaseJws);
-                writer.Flush();
-                return stream.ToArray();
-            }
+            });
         }
 
         internal static ToolAccessCacheState Deserialize(byte[] bytes)
         {
-            try
+            return WindowsProtectedFile.Decode(bytes, 2, "Tool access cache", reader =>
             {
-                using (MemoryStream stream = new MemoryStream(bytes, false))
-                using (BinaryReader reader = new BinaryReader(stream, new UTF8Encoding(false, true)))
-                {
-                    if (reader.ReadInt32() != 2) throw new InvalidDataException("Tool access cache version is unsupported.");
-                    ToolAccessCacheState state = new ToolAccessCacheState(reader.ReadInt64(), reader.ReadInt64(), reader.ReadBoolean() ? reader.ReadString() : null);
-                    if (stream.Position != stream.Length || state.Sequence < 0 || state.PendingSequence < 0) throw new InvalidDataException("Tool access cache is noncanonical.");
-                    return state;
-                }
-            }
-            catch (InvalidDataException) { throw; }
-            catch (Exception error) { throw new InvalidDataException("Tool access cache is corrupt.", error); }
+                ToolAccessCacheState state = new ToolAccessCacheState(reader.ReadInt64(), reader.ReadBoolean(), reader.ReadBoolean() ? reader.ReadString() : null);
+                if (state.Sequence < 0) throw new InvalidDataException("Tool access cache is noncanonical.");
+                return state;
+            });
         }
     }
 
@@ -68,7 +58,6 @@ namespace Zalnetra.QuasaLin.AccessControl
         internal ToolAccessCoordinator(IToolAccessCacheStore store, string trustedKeyId, RSAParameters trustedKey, string account, string device,
             string installation, string thumbprint, int version)
         {
-            if (store == null || string.IsNullOrEmpty(trustedKeyId) || trustedKey.Modulus == null || trustedKey.Exponent == null) throw new ArgumentException("Pinned access trust and cache required.");
             cache = store; keyId = trustedKeyId; publicKey = trustedKey;
             accountId = account; deviceId = device; installationId = installation; keyThumbprint = thumbprint; leaseVersion = version;
         }
@@ -82,7 +71,7 @@ namespace Zalnetra.QuasaLin.AccessControl
                 cache.Transact(state =>
                 {
                     sequence = state.Sequence + 1;
-                    return new ToolAccessCacheState(sequence, sequence, state.LeaseJws);
+                    return new ToolAccessCacheState(sequence, true, state.LeaseJws);
                 });
                 return sequence;
             }
@@ -111,7 +100,7 @@ namespace Zalnetra.QuasaLin.AccessControl
             bool allowed = false;
             cache.Transact(state =>
             {
-                if (sequence == 0 || state.PendingSequence != sequence) return state;
+                if (!state.Pending || state.Sequence != sequence) return state;
                 string kept = state.LeaseJws;
                 if (outcome == ToolOnlineOutcome.Success)
                 {
@@ -125,7 +114,7 @@ namespace Zalnetra.QuasaLin.AccessControl
                     ToolLease saved = Verify(kept, utcNow);
                     allowed = saved != null && covers(saved);
                 }
-                return new ToolAccessCacheState(state.Sequence, 0, kept);
+                return new ToolAccessCacheState(state.Sequence, false, kept);
             });
             return allowed;
         }
@@ -159,11 +148,7 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         private string Saved()
         {
-            IToolAccessCacheSnapshotStore snapshots = cache as IToolAccessCacheSnapshotStore;
-            if (snapshots != null) return snapshots.ReadSnapshot().LeaseJws;
-            string lease = null;
-            cache.Transact(state => { lease = state.LeaseJws; return state; });
-            return lease;
+            return ((IToolAccessCacheSnapshotStore)cache).ReadSnapshot().LeaseJws;
         }
 
         private ToolLease Verify(string leaseJws, DateTime utcNow)
@@ -172,6 +157,7 @@ namespace Zalnetra.QuasaLin.AccessControl
             try { return ToolLeaseVerifier.Verify(leaseJws, keyId, publicKey, leaseVersion, accountId, deviceId, installationId, keyThumbprint, utcNow); }
             catch (InvalidDataException) { return null; }
             catch (CryptographicException) { return null; }
+            catch (FormatException) { return null; }
         }
     }
 
@@ -203,8 +189,8 @@ namespace Zalnetra.QuasaLin.AccessControl
         internal static ToolLease Verify(string jws, string keyId, RSAParameters key, int version, string accountId, string deviceId,
             string installationId, string keyThumbprint, DateTime utcNow)
         {
-            string[] parts = jws == null ? null : jws.Split('.');
-            if (parts == null || parts.Length != 3 || jws.Length > 16384) throw new InvalidDataException("Tool lease is malformed.");
+            string[] parts = jws.Split('.');
+            if (parts.Length != 3 || jws.Length > 16384) throw new InvalidDataException("Tool lease is malformed.");
             Dictionary<string, ZentanorJsonValue> header = ZentanorStrictJsonReader.Read(Decode(parts[0])).ObjectValue;
             NativeAccessProtocol.Exact(header, "alg", "kid", "typ");
             string contract = "zentanor.tool-lease/" + version.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -231,9 +217,8 @@ namespace Zalnetra.QuasaLin.AccessControl
             HashSet<string> names = new HashSet<string>(StringComparer.Ordinal);
             foreach (ZentanorJsonValue tool in tools.ArrayValue)
                 if (tool.StringValue == null || !names.Add(tool.StringValue)) throw new InvalidDataException("Tool lease is malformed.");
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            DateTime issued = epoch.AddMilliseconds(Milliseconds(payload, "issuedAtMs"));
-            DateTime offlineUntil = epoch.AddMilliseconds(Milliseconds(payload, "offlineUntilMs"));
+            DateTime issued = DateTimeOffset.FromUnixTimeMilliseconds(Milliseconds(payload, "issuedAtMs")).UtcDateTime;
+            DateTime offlineUntil = DateTimeOffset.FromUnixTimeMilliseconds(Milliseconds(payload, "offlineUntilMs")).UtcDateTime;
             if (!permanent && (utcNow < issued.AddMinutes(-5) || utcNow >= offlineUntil)) throw new InvalidDataException("Tool lease is not current.");
             return new ToolLease(names, offlineUntil, permanent);
         }
@@ -254,8 +239,8 @@ namespace Zalnetra.QuasaLin.AccessControl
     }
 
     /// <summary>
-    /// Reads the lease endpoint's answer: 200 with a lease is Success, 401 asks for a new sign-in,
-    /// 403 is a refusal, 502 to 504 mean the service is unreachable, anything else is invalid.
+    /// Reads the lease endpoint's answer: 200 with a lease is Success, 403 is a refusal, 502 to 504
+    /// mean the service is unreachable, anything else is invalid (the caller reads 401 itself).
     /// </summary>
     internal sealed class ToolAccessHttpResponse
     {
@@ -264,7 +249,6 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         internal static ToolAccessHttpResponse Parse(int status, string mediaType, byte[] body)
         {
-            if (status == 401) return new ToolAccessHttpResponse { Outcome = ToolOnlineOutcome.AuthenticationRequired };
             if (status == 403) return new ToolAccessHttpResponse { Outcome = ToolOnlineOutcome.Denied };
             if (status == 502 || status == 503 || status == 504) return new ToolAccessHttpResponse { Outcome = ToolOnlineOutcome.Unreachable };
             try

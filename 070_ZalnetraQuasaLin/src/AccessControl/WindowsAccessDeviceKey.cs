@@ -15,15 +15,15 @@ namespace Zalnetra.QuasaLin.AccessControl
         private WindowsAccessDeviceKey(RSACryptoServiceProvider key)
         {
             rsa = key;
-            KeyThumbprint = Thumbprint(rsa.ExportParameters(false));
+            // RFC 7638: SHA-256 of the public JWK's members e, kty, n in lexical order with no whitespace.
+            using (SHA256 sha = SHA256.Create()) KeyThumbprint = Base64Url(sha.ComputeHash(Encoding.UTF8.GetBytes(ExportPublicJwk())));
         }
 
-        internal string KeyThumbprint { get; private set; }
+        internal string KeyThumbprint { get; }
 
         /// <summary>Creates a fresh key under the name; an existing container of that name is refused.</summary>
         internal static WindowsAccessDeviceKey CreateNew(string name, int keySize)
         {
-            if (string.IsNullOrEmpty(name) || keySize < 2048 || keySize > 4096) throw new ArgumentException("Device key name and size are required.");
             if (Exists(name)) throw new CryptographicException("A device key with this name already exists.");
             RSACryptoServiceProvider key = new RSACryptoServiceProvider(keySize, Parameters(name, CspProviderFlags.NoFlags));
             key.PersistKeyInCsp = true;
@@ -32,7 +32,6 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         internal static WindowsAccessDeviceKey OpenExisting(string name)
         {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("Device key name is required.");
             RSACryptoServiceProvider key = new RSACryptoServiceProvider(Parameters(name, CspProviderFlags.UseExistingKey));
             key.PersistKeyInCsp = true;
             return new WindowsAccessDeviceKey(key);
@@ -41,7 +40,6 @@ namespace Zalnetra.QuasaLin.AccessControl
         /// <summary>RSASSA-PKCS1-v1_5 with SHA-256 over the challenge's signing bytes.</summary>
         internal byte[] SignChallenge(byte[] signingInput)
         {
-            if (signingInput == null || signingInput.Length == 0) throw new ArgumentException("Signing input is required.");
             return rsa.SignData(signingInput, CryptoConfig.MapNameToOID("SHA256"));
         }
 
@@ -63,13 +61,6 @@ namespace Zalnetra.QuasaLin.AccessControl
         private static CspParameters Parameters(string name, CspProviderFlags flags)
         {
             return new CspParameters(1) { KeyContainerName = name, KeyNumber = (int)KeyNumber.Signature, Flags = flags };
-        }
-
-        private static string Thumbprint(RSAParameters key)
-        {
-            // RFC 7638: SHA-256 of the members e, kty, n in lexical order with no whitespace.
-            using (SHA256 sha = SHA256.Create())
-                return Base64Url(sha.ComputeHash(Encoding.UTF8.GetBytes("{\"e\":\"" + Base64Url(key.Exponent) + "\",\"kty\":\"RSA\",\"n\":\"" + Base64Url(key.Modulus) + "\"}")));
         }
 
         private static string Base64Url(byte[] value) { return Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }

@@ -32,13 +32,12 @@ namespace Zalnetra.QuasaLin.AccessControl
         /// </summary>
         internal NativeAccessState Transact(Func<NativeAccessState, NativeAccessState> mutation)
         {
-            if (mutation == null) throw new ArgumentNullException("mutation");
             lock (Sync)
             using (WindowsProtectedFile.Lock(path))
             {
                 NativeAccessState prior = Load();
                 NativeAccessState next = mutation(prior);
-                if (next == null) WindowsProtectedFile.Delete(path);
+                if (next == null) File.Delete(path);
                 else if (!object.ReferenceEquals(next, prior)) WindowsProtectedFile.Write(path, next.Serialize(), "native-session");
                 return next;
             }
@@ -65,12 +64,11 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         public void Transact(Func<ToolAccessCacheState, ToolAccessCacheState> mutation)
         {
-            if (mutation == null) throw new ArgumentNullException("mutation");
             lock (Sync)
             using (WindowsProtectedFile.Lock(path))
             {
                 ToolAccessCacheState next = mutation(Load());
-                if (next == null || next.IsEmpty) WindowsProtectedFile.Delete(path);
+                if (next == null || next.IsEmpty) File.Delete(path);
                 else WindowsProtectedFile.Write(path, next.Serialize(), "tool-access");
             }
         }
@@ -90,7 +88,6 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         private static string Key(NativeAccessState state)
         {
-            if (state == null) throw new ArgumentNullException("state");
             using (SHA256 sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(state.AccountId + "\n" + state.DeviceId + "\n" + state.InstallationId + "\n"))).Replace("-", "").Substring(0, 32);
         }
@@ -139,7 +136,36 @@ namespace Zalnetra.QuasaLin.AccessControl
             finally { if (File.Exists(temporary)) File.Delete(temporary); }
         }
 
-        internal static void Delete(string path) { if (File.Exists(path)) File.Delete(path); }
+        /// <summary>A record's bytes: its format version, then what write puts.</summary>
+        internal static byte[] Encode(int version, Action<BinaryWriter> write)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            using (BinaryWriter writer = new BinaryWriter(stream, new UTF8Encoding(false, true)))
+            {
+                writer.Write(version);
+                write(writer);
+                writer.Flush();
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>Reads a record Encode wrote; another version, bytes left over or a short or corrupt record are refused.</summary>
+        internal static T Decode<T>(byte[] bytes, int version, string name, Func<BinaryReader, T> read)
+        {
+            try
+            {
+                using (MemoryStream stream = new MemoryStream(bytes, false))
+                using (BinaryReader reader = new BinaryReader(stream, new UTF8Encoding(false, true)))
+                {
+                    if (reader.ReadInt32() != version) throw new InvalidDataException(name + " version is unsupported.");
+                    T value = read(reader);
+                    if (stream.Position != stream.Length) throw new InvalidDataException(name + " is noncanonical.");
+                    return value;
+                }
+            }
+            catch (InvalidDataException) { throw; }
+            catch (Exception error) { throw new InvalidDataException(name + " is corrupt.", error); }
+        }
 
         private static byte[] Entropy(string path, string purpose)
         {

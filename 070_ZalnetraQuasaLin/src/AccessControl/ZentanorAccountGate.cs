@@ -34,8 +34,7 @@ namespace Zalnetra.QuasaLin.AccessControl
 
         public static bool Authorize(string toolId)
         {
-            NativeAccessClient current = Client;
-            if (current.AllowsLocally(toolId)) return true;
+            if (Client.AllowsLocally(toolId)) return true;
             using (ZentanorAccountForm form = new ZentanorAccountForm(toolId)) return form.ShowDialog() == DialogResult.OK;
         }
     }

@@ -18,7 +18,6 @@ namespace Zalnetra.QuasaLin.ModuleHost.Migration
 
         public ZentanorMigrationCheckpointCoordinator(IZentanorMigrationCheckpointStore checkpointStore, IZentanorMigrationSnapshotVerifier<TCatalog> snapshotVerifier)
         {
-            if (checkpointStore == null || snapshotVerifier == null) throw new ArgumentNullException();
             store = checkpointStore;
             verifier = snapshotVerifier;
         }
@@ -122,7 +121,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Migration
             ActivationCatalog = catalog;
         }
 
-        public TCatalog ActivationCatalog { get; private set; }
+        public TCatalog ActivationCatalog { get; }
 
         internal void CommitCandidate(DateTime utcNow) { revision = store.CommitCandidate(write.OperationId, revision, utcNow).Revision; }
         internal void CommitDecision(DateTime utcNow) { revision = store.CommitDecision(write.OperationId, revision, utcNow).Revision; }
@@ -148,7 +147,6 @@ namespace Zalnetra.QuasaLin.ModuleHost.Migration
     {
         internal static ZentanorMigrationCommitResult Commit<TCatalog>(ZentanorMigrationCheckpointTransaction<TCatalog> checkpoint, IZentanorMigrationRuntimeCommitPort runtime, DateTime utcNow)
         {
-            if (checkpoint == null || runtime == null) throw new ArgumentNullException();
             try { checkpoint.CommitCandidate(utcNow); }
             catch (Exception error)
             {

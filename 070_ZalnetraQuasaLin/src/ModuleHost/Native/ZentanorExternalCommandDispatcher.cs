@@ -14,8 +14,6 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
     {
         public static Result Execute(ZentanorExternalCommandEntry entry, ExternalCommandData data, ref string message, ElementSet elements)
         {
-            if (entry == null) throw new ArgumentNullException("entry");
-            if (string.IsNullOrEmpty(entry.AddressedAssemblyPath)) throw new InvalidDataException("The external package has no verified location.");
             Assembly assembly = ZentanorPinnedAssemblyLoader.LoadExact(entry.AddressedAssemblyPath, entry.AssemblyIdentity, entry.AssemblyLength, entry.AssemblySha256);
             // The exact-case lookup keeps the signed entry type name strict, as for module commands.
             IExternalCommand command = Activator.CreateInstance(assembly.GetType(entry.EntryType, true, false)) as IExternalCommand;

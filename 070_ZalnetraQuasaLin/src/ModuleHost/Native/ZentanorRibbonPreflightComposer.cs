@@ -1,4 +1,3 @@
-using System;
 using Zalnetra.QuasaLin.Modules;
 
 namespace Zalnetra.QuasaLin.ModuleHost.Native
@@ -12,11 +11,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
     {
         private readonly ZentanorRevitRibbonComposer live;
 
-        public ZentanorRibbonPreflightComposer(ZentanorRevitRibbonComposer composer)
-        {
-            if (composer == null) throw new ArgumentNullException("composer");
-            live = composer;
-        }
+        public ZentanorRibbonPreflightComposer(ZentanorRevitRibbonComposer composer) { live = composer; }
 
         public IZentanorRibbonSurfaceTransactionV1 BeginUpdate() { return new Trial(live.BeginUpdate()); }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using System.Linq;
 
 namespace Zalnetra.QuasaLin.Revit.PlatformObjectHost
 {
@@ -12,11 +12,7 @@ namespace Zalnetra.QuasaLin.Revit.PlatformObjectHost
     {
         internal static IEnumerable<string> Identities
         {
-            get
-            {
-                foreach (AssemblyName reference in typeof(ZentanorGeneratedHostAssemblyTrust).Assembly.GetReferencedAssemblies())
-                    yield return reference.FullName;
-            }
+            get { return typeof(ZentanorGeneratedHostAssemblyTrust).Assembly.GetReferencedAssemblies().Select(reference => reference.FullName); }
         }
     }
 }

@@ -5,17 +5,14 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ApplicationException : System.ApplicationException
     {
-        public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
     }
     public class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
     }
     public class InvalidOperationException : ApplicationException
     {
-        public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
     public class ModificationOutsideTransactionException : InvalidOperationException
@@ -24,7 +21,6 @@ namespace Autodesk.Revit.Exceptions
     }
     public class ArgumentException : System.ArgumentException
     {
-        public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
     }
     public class ArgumentNullException : ArgumentException
@@ -38,9 +34,5 @@ namespace Autodesk.Revit.Exceptions
     public class FileArgumentAlreadyExistsException : ArgumentException
     {
         public FileArgumentAlreadyExistsException(string message) : base(message) { }
-    }
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
     }
 }

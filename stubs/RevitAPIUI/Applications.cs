@@ -20,28 +20,11 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
-    public interface IExternalCommandAvailability
-    {
-        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
-    }
-
-    public class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> items = new List<Category>();
-        public bool Insert(Category c) { items.Add(c); return true; }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
     public class ExternalCommandData
     {
         /// <summary>Stand-in only: the host hands the running application to a command.</summary>
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public View View => Application.ActiveUIDocument?.ActiveView;
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
@@ -86,7 +69,6 @@ namespace Autodesk.Revit.UI
         internal void RaiseViewActivated(View previous, View current) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(previous, current));
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
-        public RibbonPanel CreateRibbonPanel(string panelName) => Ribbon.CreatePanel(null, panelName);
         public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => Ribbon.Panels(null);
@@ -100,18 +82,12 @@ namespace Autodesk.Revit.UI
 
         internal UIApplication UIApplication { get; }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication => UIApplication.Application.ControlledApplication;
-        public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
-        public string ActiveAddInId => "";
 
-        public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
         public event EventHandler<ThemeChangedEventArgs> ThemeChanged { add => UIApplication.ThemeChanged += value; remove => UIApplication.ThemeChanged -= value; }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => UIApplication.CreateRibbonPanel(tabName, panelName);
-        public RibbonPanel CreateRibbonPanel(string panelName) => UIApplication.CreateRibbonPanel(panelName);
         public void CreateRibbonTab(string tabName) => UIApplication.CreateRibbonTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => UIApplication.GetRibbonPanels(tabName);
-        public List<RibbonPanel> GetRibbonPanels() => UIApplication.GetRibbonPanels();
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIApplication.RegisterDockablePane(id, title, provider);
         public void RegisterContextMenu(string applicationName, IContextMenuCreator creator) => UIApplication.Ribbon.RegisterContextMenu(applicationName, creator);
     }
@@ -133,11 +109,6 @@ namespace Autodesk.Revit.UI
                 UIApplication.Current?.RaiseViewActivated(previous, value);
             }
         }
-        public View ActiveGraphicalView => ActiveView;
         public void RefreshActiveView() { }
-        public void ShowElements(ICollection<ElementId> ids) { }
-        public void ShowElements(ElementId id) { }
-        public void ShowElements(Element element) { }
-        public bool SaveAndClose() => Document.Close(true);
     }
 }

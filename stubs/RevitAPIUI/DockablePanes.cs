@@ -4,7 +4,7 @@ using System;
 
 namespace Autodesk.Revit.UI
 {
-    public enum DockPosition { Top = 56, Left = 59, Right = 60, Bottom = 57, Floating = 64, Tabbed = 65 }
+    public enum DockPosition { Right = 60, Tabbed = 65 }
 
     public class DockablePaneId : IEquatable<DockablePaneId>
     {
@@ -18,7 +18,6 @@ namespace Autodesk.Revit.UI
     public class DockablePaneState
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
-        public DockablePaneId TabBehind { get; set; }
     }
 
     public class DockablePaneProviderData
@@ -27,7 +26,6 @@ namespace Autodesk.Revit.UI
         internal object element;
         public System.Windows.FrameworkElement FrameworkElement { get => (System.Windows.FrameworkElement)element; set => element = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
-        public bool VisibleByDefault { get; set; } = true;
     }
 
     public interface IDockablePaneProvider

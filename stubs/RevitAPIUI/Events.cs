@@ -1,10 +1,9 @@
-// Stand-in for Revit's UI events (Autodesk.Revit.UI.Events).
-using System;
+// Stand-in for Revit's UI events (Autodesk.Revit.UI.Events); as in Revit, they derive from DB.Events.RevitAPIEventArgs.
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class RevitAPIEventArgs : EventArgs { }
     public class IdlingEventArgs : RevitAPIEventArgs
     {
         public void SetRaiseWithoutDelay() { }
@@ -14,7 +13,6 @@ namespace Autodesk.Revit.UI.Events
         internal ViewActivatedEventArgs(View previous, View current) { PreviousActiveView = previous; CurrentActiveView = current; }
         public View PreviousActiveView { get; }
         public View CurrentActiveView { get; }
-        public Document Document => CurrentActiveView?.Document;
     }
     public class ThemeChangedEventArgs : RevitAPIEventArgs { }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Pending, Denied }
 
     public interface IExternalEventHandler
     {
@@ -47,7 +47,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum UITheme { Light, Dark }
+    public enum UITheme { Light }
     public static class UIThemeManager
     {
         /// <summary>Stand-in: the theme the host runs with.</summary>

@@ -72,7 +72,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum RibbonItemType { PushButton, PulldownButton, SplitButton, ToggleButton, RadioButtonGroup, ComboBox, TextBox, SplitButtonOne, ComboBoxMember }
+    public enum RibbonItemType { PushButton, PulldownButton, SplitButton, ComboBox, ComboBoxMember }
 
     public class RibbonPanel
     {
@@ -81,8 +81,6 @@ namespace Autodesk.Revit.UI
         internal string TabName { get; }
         public string Name { get; set; }
         public string Title { get; set; }
-        public bool Visible { get; set; } = true;
-        public bool Enabled { get; set; } = true;
         public IList<RibbonItem> GetItems() => items.ToList();
         public RibbonItem AddItem(RibbonItemData data)
         {
@@ -91,10 +89,6 @@ namespace Autodesk.Revit.UI
             items.Add(item);
             return item;
         }
-        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => new[] { AddItem(a), AddItem(b) };
-        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => new[] { AddItem(a), AddItem(b), AddItem(c) };
-        public void AddSeparator() { }
-        public void AddSlideOut() { }
     }
 
     public abstract class RibbonItemData
@@ -103,11 +97,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string Text { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        // Kept as object so the stand-in loads where WPF is absent (Mono); only a caller that sets an image needs WPF.
-        internal object image, largeImage;
-        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)image; set => image = value; }
-        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)largeImage; set => largeImage = value; }
         internal abstract RibbonItem Create();
     }
 
@@ -134,7 +123,8 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(RibbonItemData data, RibbonItemType type) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; image = data.image; largeImage = data.largeImage; ItemType = type; }
+        protected RibbonItem(RibbonItemData data, RibbonItemType type) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; ItemType = type; }
+        // Kept as object so the stand-in loads where WPF is absent (Mono); only a caller that sets an image needs WPF.
         private object image, largeImage;
         public string Name { get; }
         public string ItemText { get; set; }

@@ -17,12 +17,6 @@ namespace Autodesk.Revit.UI
     {
         internal SplitButton(SplitButtonData data) : base(data, RibbonItemType.SplitButton) { }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton CurrentButton
-        {
-            get => current ?? GetItems().OfType<PushButton>().FirstOrDefault();
-            set => current = value;
-        }
-        private PushButton current;
     }
 
     public class ComboBoxData : RibbonItemData
@@ -77,7 +71,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class ComboBoxCurrentChangedEventArgs : RevitAPIEventArgs
+    public class ComboBoxCurrentChangedEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
     {
         internal ComboBoxCurrentChangedEventArgs(ComboBoxMember oldValue, ComboBoxMember newValue) { OldValue = oldValue; NewValue = newValue; }
         public ComboBoxMember OldValue { get; }

@@ -11,15 +11,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal readonly Application application;
         internal ControlledApplication(Application application) { this.application = application; }
         public string VersionNumber => application.VersionNumber;
-        public string VersionName => application.VersionName;
-        public string VersionBuild => application.VersionBuild;
-        public string SubVersionNumber => application.SubVersionNumber;
-        public LanguageType Language => application.Language;
-        public string CurrentUserAddinsLocation => application.CurrentUserAddinsLocation;
-        public string AllUsersAddinsLocation => application.AllUsersAddinsLocation;
     }
-
-    public enum LanguageType { Unknown = -1, English_USA = 0, German, Spanish, French, Italian, Dutch, Chinese_Simplified, Chinese_Traditional, Japanese, Korean, Russian, Czech, Polish, Hungarian, Brazilian_Portuguese, English_GB }
 
     public class Application
     {
@@ -29,14 +21,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Application(string versionNumber) { VersionNumber = versionNumber; }
 
         public string VersionNumber { get; }
-        public string VersionName => "Autodesk Revit " + VersionNumber;
-        public string VersionBuild => VersionNumber + "0000_0000(x64)";
-        public string SubVersionNumber => VersionNumber + ".0";
-        public LanguageType Language => LanguageType.English_USA;
-        public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
-        public string CurrentUserAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);
-        public string AllUsersAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 
@@ -80,8 +65,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Document> items;
         internal DocumentSet(IEnumerable<Document> items) { this.items = new List<Document>(items); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator<Document> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -89,11 +72,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> items = new List<Element>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public bool Insert(Element e) { if (items.Contains(e)) return false; items.Add(e); return true; }
-        public bool Contains(Element e) => items.Contains(e);
-        public void Clear() => items.Clear();
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Elbow")] internal XYZ elbow;
         [JsonIgnore] internal Element owner;
         public XYZ End { get => end; set { owner?.document?.EnsureModifiable(); end = value; } }
-        public XYZ Elbow { get => elbow ?? end; set { owner?.document?.EnsureModifiable(); elbow = value; } }
     }
 
     public class TextNote : Element

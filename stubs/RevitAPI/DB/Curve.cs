@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ Direction => direction.Normalize();
         public override bool IsBound => length.HasValue;
-        public double Length => length ?? double.PositiveInfinity;
 
         public override XYZ GetEndPoint(int index)
         {
@@ -61,11 +60,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("XDirection")] internal XYZ xDirection = XYZ.BasisX;
         [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
 
-        public XYZ Center => center;
-        public double Radius => radius;
-        public XYZ XDirection => xDirection;
-        public XYZ YDirection => yDirection;
-        public XYZ Normal => xDirection.CrossProduct(yDirection).Normalize();
         public override bool IsBound => false;
         public override XYZ GetEndPoint(int index) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
 

@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
     public class Level : DatumPlane
     {
         [JsonProperty("Elevation")] internal double elevation;
-        public double Elevation => elevation;
         /// <summary>The stand-in's project base point is the origin, so project and internal elevations agree.</summary>
         public double ProjectElevation => elevation;
         internal override string NameScope => "level";
@@ -29,8 +28,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("BubbleEnd")] internal XYZ bubbleEnd = XYZ.Zero;
         [JsonProperty("FreeEnd")] internal XYZ freeEnd = XYZ.BasisY;
         [JsonProperty("CutVector")] internal XYZ cutVector = XYZ.BasisZ;
-        public XYZ BubbleEnd => bubbleEnd;
-        public XYZ FreeEnd => freeEnd;
         public XYZ Direction => (freeEnd - bubbleEnd).Normalize();
         /// <summary>The plane holds the line from bubble to free end and the cut vector.</summary>
         public XYZ Normal => Direction.CrossProduct(cutVector).Normalize();

@@ -40,9 +40,6 @@ namespace Autodesk.Revit.DB
         public DimensionSegmentArray Segments => new DimensionSegmentArray(Enumerable.Range(0, NumberOfSegments).Select(i => new DimensionSegment(this, i)));
 
         public double? Value => Count == 1 ? Measure(0) : (double?)null;
-        public string ValueString => Single().ValueString;
-        public XYZ Origin => Single().Origin;
-        public bool IsLocked { get => Single().IsLocked; set => Single().IsLocked = value; }
         public string Above { get => Single().Above; set => Single().Above = value; }
         public string Below { get => Single().Below; set => Single().Below = value; }
         public string Prefix { get => Single().Prefix; set => Single().Prefix = value; }
@@ -50,7 +47,6 @@ namespace Autodesk.Revit.DB
         public string ValueOverride { get => Single().ValueOverride; set => Single().ValueOverride = value; }
         public XYZ TextPosition { get => Single().TextPosition; set => Single().TextPosition = value; }
         public XYZ LeaderEndPosition { get => Single().LeaderEndPosition; set => Single().LeaderEndPosition = value; }
-        public bool IsTextPositionAdjustable() => Single().IsTextPositionAdjustable();
 
         private DimensionSegment Single()
         {
@@ -98,13 +94,8 @@ namespace Autodesk.Revit.DB
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             if (curve == null || references.Count == 0) return null;
-            List<XYZ> points = Enumerable.Range(0, references.Count).Select(i => curve.PointAt(ParameterOf(i)))
-                .Concat(Enumerable.Range(0, Count).Select(i => new DimensionSegment(this, i).TextPosition)).ToList();
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            };
+            return AnnotationGeometry.Box(Enumerable.Range(0, references.Count).Select(i => curve.PointAt(ParameterOf(i)))
+                .Concat(Enumerable.Range(0, Count).Select(i => new DimensionSegment(this, i).TextPosition)));
         }
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || references.Any(r => r.elementId == other);
@@ -159,8 +150,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DimensionSegment> items;
         internal DimensionSegmentArray(IEnumerable<DimensionSegment> items) { this.items = items.ToList(); }
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public DimensionSegment get_Item(int index) => items[index];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")] public DimensionSegment this[int index] => items[index];
         public IEnumerator<DimensionSegment> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();

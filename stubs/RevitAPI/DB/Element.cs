@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         }
         public Category Category => document?.GetCategory(category);
         public ElementId OwnerViewId => new ElementId(ownerViewId);
-        public bool ViewSpecific => ownerViewId >= 0;
         public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
         public Location Location => location;
         /// <summary>The group this element is a member of (invalid when none).</summary>
@@ -40,12 +39,9 @@ namespace Autodesk.Revit.DB
         public ParameterSet Parameters => new ParameterSet(parameters);
 
         public ElementId GetTypeId() => new ElementId(typeId);
-        public virtual void ChangeTypeId(ElementId id) { document?.EnsureModifiable(); typeId = id.Value; }
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        public IList<Parameter> GetParameters(string name) => parameters.Where(x => x.name == name).ToList();
-        public IList<Parameter> GetOrderedParameters() => parameters.ToList();
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
@@ -95,7 +91,6 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
-        public static Category GetCategory(Document document, BuiltInCategory id) => document.GetCategory(id);
         public static Category GetCategory(Document document, ElementId id)
         {
             if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);

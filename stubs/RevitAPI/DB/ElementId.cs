@@ -10,13 +10,10 @@ namespace Autodesk.Revit.DB
 
         public ElementId(int id) { Value = id; }
         public ElementId(long id) { Value = id; }
-        public ElementId(BuiltInCategory category) { Value = (long)category; }
-        public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
         public long Value { get; }
         public int IntegerValue => (int)Value;
 
-        public int Compare(ElementId other) => CompareTo(other);
         public int CompareTo(ElementId other) => other == null ? 1 : Value.CompareTo(other.Value);
         public bool Equals(ElementId other) => !ReferenceEquals(other, null) && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
@@ -25,7 +22,5 @@ namespace Autodesk.Revit.DB
 
         public static bool operator ==(ElementId a, ElementId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for Revit's ElementTransformUtils: moving elements changes their stored geometry.
-using System.Collections.Generic;
-
 namespace Autodesk.Revit.DB
 {
     public static class ElementTransformUtils
@@ -11,11 +9,6 @@ namespace Autodesk.Revit.DB
             if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
             document.EnsureModifiable();
             e.MoveBy(translation);
-        }
-
-        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-        {
-            foreach (ElementId id in elementsToMove) MoveElement(document, id, translation);
         }
     }
 }

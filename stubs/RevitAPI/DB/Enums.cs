@@ -2,22 +2,13 @@
 // (e.g. (BuiltInParameter)(-1005252)) need no member; a model file names parameters by number or name.
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { None, Integer, Double, String }
 
-    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, RoofType, CeilingType, ViewTypeSheet }
+    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
 
     public enum BuiltInParameter
     {
         INVALID = -1,
-        ALL_MODEL_INSTANCE_COMMENTS = -1010106,
-        ALL_MODEL_TYPE_NAME = -1002002,
-        ALL_MODEL_MARK = -1001203,
-        ELEM_TYPE_PARAM = -1002052,
-        SYMBOL_NAME_PARAM = -1002002 + 1,
-        VIEW_NAME = -1005100,
-        SHEET_NUMBER = -1007401,
-        SHEET_NAME = -1007400,
-        VIEWPORT_VIEW_NAME = -1005251,
         TEXT_FONT = -1005153,
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
@@ -55,5 +46,5 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Invalid, Model, Annotation }
 }

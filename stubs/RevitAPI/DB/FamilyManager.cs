@@ -20,8 +20,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyType> items;
         internal FamilyTypeSet(IEnumerable<FamilyType> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -98,8 +96,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyParameter> items;
         internal FamilyParameterSet(IEnumerable<FamilyParameter> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
 
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
 
         public bool Equals(ForgeTypeId other) => !ReferenceEquals(other, null) && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);

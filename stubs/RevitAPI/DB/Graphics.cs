@@ -37,9 +37,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>No override is an invalid colour, as in Revit.</summary>
         public Color ProjectionLineColor => projectionLineColor ?? Color.InvalidColorValue;
-        public Color CutLineColor => cutLineColor ?? Color.InvalidColorValue;
         public bool Halftone => halftone;
-        public int Transparency => transparency;
         public ElementId SurfaceForegroundPatternId => new ElementId(surfacePatternId);
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { projectionLineColor = color; return this; }

@@ -17,11 +17,7 @@ namespace Autodesk.Revit.DB
         {
             List<BoundingBoxXYZ> boxes = GetMemberIds().Select(i => document.GetElement(i).get_BoundingBox(view)).Where(b => b != null).ToList();
             if (boxes.Count == 0) return base.get_BoundingBox(view);
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
-                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
-            };
+            return AnnotationGeometry.Box(boxes.SelectMany(b => new[] { b.Min, b.Max }));
         }
     }
 }

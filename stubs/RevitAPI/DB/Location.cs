@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Max")] private XYZ max = XYZ.Zero;
         public XYZ Min { get => min; set => min = value; }
         public XYZ Max { get => max; set => max = value; }
-        public bool Enabled { get; set; } = true;
         public Transform Transform { get; set; } = Transform.Identity;
     }
 }

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         private readonly string ownName;
         private readonly ForgeTypeId dataType, group;
         public string Name => owner != null ? owner.name : ownName;
-        public BuiltInParameter BuiltInParameter => owner != null ? owner.builtIn : BuiltInParameter.INVALID;
         public ForgeTypeId GetDataType() => owner != null ? new ForgeTypeId(owner.Spec) : dataType ?? new ForgeTypeId();
         public ParameterType ParameterType => UnitTable.OldType(GetDataType().TypeId);
         public ForgeTypeId GetGroupTypeId() => group ?? new ForgeTypeId();
@@ -52,7 +51,6 @@ namespace Autodesk.Revit.DB
 
         public Definition Definition => new InternalDefinition(this);
         public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
-        public Element Element => Owner;
         public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();
         public bool IsReadOnly => readOnly;
         public bool HasValue => value != null;
@@ -83,24 +81,10 @@ namespace Autodesk.Revit.DB
         public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
         /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
         private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;
-        public ElementId AsElementId() => value == null ? ElementId.InvalidElementId : new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-        public string AsValueString()
-        {
-            switch (StorageType)
-            {
-                case StorageType.Double: return AsDouble().ToString(CultureInfo.InvariantCulture);
-                case StorageType.Integer: return AsInteger().ToString(CultureInfo.InvariantCulture);
-                case StorageType.ElementId:
-                    Element e = Owner?.Document?.GetElement(AsElementId());
-                    return e == null ? null : e.Name;
-                default: return AsString();
-            }
-        }
 
         public bool Set(string v) => Assign(StorageType.String, v);
         public bool Set(double v) => Assign(StorageType.Double, v);
         public bool Set(int v) => Assign(StorageType.Integer, (long)v);
-        public bool Set(ElementId v) => Assign(StorageType.ElementId, v == null ? -1L : v.Value);
 
         private bool Assign(StorageType kind, object v)
         {
@@ -118,8 +102,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> items;
         internal ParameterSet(IEnumerable<Parameter> items) { this.items = new List<Parameter>(items); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

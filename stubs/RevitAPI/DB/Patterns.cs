@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FillPatternTarget { Drafting, Model }
+    public enum FillPatternTarget { Drafting }
 
     public class FillPatternElement : Element
     {

@@ -4,7 +4,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public enum PrintRange { Current, Visible, Select }
+    public enum PrintRange { Current, Select }
 
     public interface IPrintSetting { string Name { get; } }
     public interface IViewSheetSet { string Name { get; } }

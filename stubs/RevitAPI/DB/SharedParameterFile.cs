@@ -85,7 +85,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly DefinitionFile file;
         internal DefinitionGroups(DefinitionFile file) { this.file = file; }
-        public int Size => file.groups.Count;
         public DefinitionGroup get_Item(string name) => file.groups.FirstOrDefault(g => g.Name == name);
         public DefinitionGroup Create(string name)
         {
@@ -113,7 +112,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly DefinitionGroup group;
         internal Definitions(DefinitionGroup group) { this.group = group; }
-        public int Size => group.definitions.Count;
         public Definition get_Item(string name) => group.definitions.FirstOrDefault(d => d.Name == name);
         public Definition Create(ExternalDefinitionCreationOptions options)
         {

@@ -16,8 +16,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly System.Collections.Generic.List<Category> items;
         internal CategoryNameMap(System.Collections.Generic.IEnumerable<Category> items) { this.items = new System.Collections.Generic.List<Category>(items); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public System.Collections.Generic.IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

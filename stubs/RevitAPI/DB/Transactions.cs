@@ -4,7 +4,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public class Transaction : IDisposable
     {
@@ -14,19 +14,12 @@ namespace Autodesk.Revit.DB
         private TransactionStatus status = TransactionStatus.Uninitialized;
         private FailureHandlingOptions options = new FailureHandlingOptions();
 
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name) { doc = document; this.name = name; }
 
-        public bool IsValidObject => true;
-        public string GetName() => name;
-        public void SetName(string value) => name = value;
         public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
         public void SetFailureHandlingOptions(FailureHandlingOptions value) => options = value;
 
-        public TransactionStatus Start(string transactionName) { name = transactionName; return Start(); }
         public TransactionStatus Start()
         {
             if (status != TransactionStatus.Uninitialized) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
@@ -69,18 +62,10 @@ namespace Autodesk.Revit.DB
         private int undoMark;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
-        public TransactionGroup(Document document) : this(document, null) { }
         public TransactionGroup(Document document, string name) { doc = document; this.name = name; }
 
-        public bool IsValidObject => true;
-        public bool IsFailureHandlingForcedModal { get; set; }
-        public string GetName() => name;
-        public void SetName(string value) => name = value;
         public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
-        public TransactionStatus Start(string groupName) { name = groupName; return Start(); }
         public TransactionStatus Start()
         {
             if (status != TransactionStatus.Uninitialized) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The group has already been started.");
@@ -91,7 +76,6 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
         public TransactionStatus Assimilate() => End(TransactionStatus.Committed);
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
         private TransactionStatus End(TransactionStatus result)
         {
@@ -147,10 +131,8 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         public FailureHandlingOptions SetClearAfterRollback(bool value) => this;
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool value) => this;
         public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessor;
         internal IFailuresPreprocessor Preprocessor;
     }
 
@@ -158,7 +140,7 @@ namespace Autodesk.Revit.DB
     {
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+    public enum FailureProcessingResult { Continue, ProceedWithRollBack }
     public class FailuresAccessor
     {
         public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();

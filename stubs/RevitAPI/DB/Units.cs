@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
 
     public enum DisplayUnitType
     {
-        DUT_UNDEFINED = -2, DUT_GENERAL = 0, DUT_METERS, DUT_CENTIMETERS, DUT_MILLIMETERS, DUT_DECIMAL_FEET, DUT_DECIMAL_INCHES,
+        DUT_GENERAL = 0, DUT_METERS, DUT_CENTIMETERS, DUT_MILLIMETERS, DUT_DECIMAL_FEET, DUT_DECIMAL_INCHES,
         DUT_SQUARE_FEET, DUT_SQUARE_METERS, DUT_CUBIC_FEET, DUT_CUBIC_METERS, DUT_DECIMAL_DEGREES, DUT_RADIANS,
     }
 
@@ -55,7 +55,6 @@ namespace Autodesk.Revit.DB
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTable.Find(unitTypeId?.TypeId).PerInternal;
         public static double ConvertFromInternalUnits(double value, DisplayUnitType displayUnitType) => value * UnitTable.Find(displayUnitType).PerInternal;
         public static double ConvertToInternalUnits(double value, DisplayUnitType displayUnitType) => value / UnitTable.Find(displayUnitType).PerInternal;
-        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => UnitTable.DefaultUnit(specTypeId?.TypeId) != null;
     }
 
     /// <summary>The display units known here: how many of each make one internal unit.</summary>

@@ -22,8 +22,6 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
-        public bool CanBePrinted => !isTemplate && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser;
-        public ElementId GenLevel => ElementId.InvalidElementId;
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
@@ -31,10 +29,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
-
-        public void HideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.AddRange(ids.Select(i => i.Value).Where(i => !hidden.Contains(i))); }
-        public void UnhideElements(ICollection<ElementId> ids) { document?.EnsureModifiable(); hidden.RemoveAll(i => ids.Any(x => x.Value == i)); }
-        public bool IsElementHidden(ElementId id) => hidden.Contains(id.Value);
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
         public bool AreGraphicsOverridesAllowed()
@@ -64,9 +58,6 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("SheetNumber")] internal string sheetNumber = "";
         public ViewSheet() { viewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get => sheetNumber; set { document?.EnsureModifiable(); sheetNumber = value; } }
-        public ICollection<ElementId> GetAllViewports() => document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id).ToList();
-        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.ViewId));
     }
 
     public class Viewport : Element
@@ -75,25 +66,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("SheetId")] internal long sheetId = -1;
         [JsonProperty("Center")] internal XYZ center = XYZ.Zero;
 
-        public ElementId ViewId => new ElementId(viewId);
-        public ElementId SheetId => new ElementId(sheetId);
-        public XYZ GetBoxCenter() => center;
-        public void SetBoxCenter(XYZ point) { document?.EnsureModifiable(); center = point; }
         internal override bool DependsOn(long other) => base.DependsOn(other) || viewId == other || sheetId == other;
 
-        public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point)
-        {
-            document.EnsureModifiable();
-            if (!CanAddViewToSheet(document, sheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to the sheet.");
-            return document.AddElement(new Viewport
-            {
-                viewId = viewId.Value, sheetId = sheetId.Value, center = point, ownerViewId = sheetId.Value,
-                category = BuiltInCategory.OST_Viewports, typeId = document.GetDefaultElementTypeId(ElementTypeGroup.ViewportType).Value,
-            });
-        }
-        public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId)
-            => document.GetElement(sheetId) is ViewSheet && document.GetElement(viewId) is View v && !(v is ViewSheet) && !v.IsTemplate
-               && !document.elements.OfType<Viewport>().Any(p => p.viewId == viewId.Value);
     }
 
     public class Reference
@@ -105,7 +79,6 @@ namespace Autodesk.Revit.DB
         internal readonly int index = -1;
         internal readonly string kind;
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; }
         public string ConvertToStableRepresentation(Document document)
         {

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
 
     public class WorksetId
     {
-        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
         public WorksetId(int id) { IntegerValue = id; }
         public int IntegerValue { get; }
         public override bool Equals(object obj) => obj is WorksetId other && other.IntegerValue == IntegerValue;
@@ -27,7 +26,6 @@ namespace Autodesk.Revit.DB
         public WorksetId Id => new WorksetId(id);
         public string Name => name;
         public WorksetKind Kind => kind;
-        public bool IsOpen => true;
     }
 
     public class WorksetTable
@@ -35,7 +33,6 @@ namespace Autodesk.Revit.DB
         private readonly Document doc;
         internal WorksetTable(Document doc) { this.doc = doc; }
         public Workset GetWorkset(WorksetId id) => doc.worksets.FirstOrDefault(w => w.id == id.IntegerValue);
-        public static bool IsWorksetNameUnique(Document document, string name) => !document.worksets.Any(w => w.name == name);
         public static void RenameWorkset(Document document, WorksetId worksetId, string name)
         {
             Workset workset = document.worksets.FirstOrDefault(w => w.id == worksetId.IntegerValue);
@@ -53,7 +50,6 @@ namespace Autodesk.Revit.DB
         public FilteredWorksetCollector(Document document) { doc = document; }
         public FilteredWorksetCollector OfKind(WorksetKind value) { kind = value; return this; }
         public IList<Workset> ToWorksets() => this.ToList();
-        public ICollection<WorksetId> ToWorksetIds() => this.Select(w => w.Id).ToList();
         public IEnumerator<Workset> GetEnumerator() => doc.worksets.Where(w => kind == null || w.kind == kind).OrderBy(w => w.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }

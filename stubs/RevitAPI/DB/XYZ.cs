@@ -15,46 +15,28 @@ namespace Autodesk.Revit.DB
         [JsonProperty] private readonly double y;
         [JsonProperty] private readonly double z;
 
-        public XYZ() { }
         public XYZ(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
 
         public double X => x;
         public double Y => y;
         public double Z => z;
-        public double this[int index] => index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new ArgumentOutOfRangeException(nameof(index));
 
         public XYZ Add(XYZ o) => new XYZ(x + o.x, y + o.y, z + o.z);
         public XYZ Subtract(XYZ o) => new XYZ(x - o.x, y - o.y, z - o.z);
         public XYZ Multiply(double f) => new XYZ(x * f, y * f, z * f);
         public XYZ Divide(double f) => new XYZ(x / f, y / f, z / f);
-        public XYZ Negate() => new XYZ(-x, -y, -z);
         public double DotProduct(XYZ o) => x * o.x + y * o.y + z * o.z;
         public XYZ CrossProduct(XYZ o) => new XYZ(y * o.z - z * o.y, z * o.x - x * o.z, x * o.y - y * o.x);
-        public double TripleProduct(XYZ a, XYZ b) => DotProduct(a.CrossProduct(b));
         public double GetLength() => Math.Sqrt(x * x + y * y + z * z);
         public XYZ Normalize() { double l = GetLength(); return l == 0 ? new XYZ(0, 0, 0) : Divide(l); }
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
-        public double AngleTo(XYZ o)
-        {
-            double l = GetLength() * o.GetLength();
-            return l == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / l)));
-        }
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            XYZ a = this.Subtract(normal.Multiply(DotProduct(normal))), b = right.Subtract(normal.Multiply(right.DotProduct(normal)));
-            double angle = Math.Atan2(normal.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
-        public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
-        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
         public static XYZ operator /(XYZ a, double f) => a.Divide(f);
 
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", x, y, z);

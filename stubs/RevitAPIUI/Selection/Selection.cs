@@ -8,9 +8,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512, CodePoints = 1024 }
-    public enum PickBoxStyle { Crossing, Enclosing, Directional }
+    public enum ObjectType { Nothing, Element, Edge, Face }
 
     public interface ISelectionFilter
     {
@@ -27,7 +25,7 @@ namespace Autodesk.Revit.UI.Selection
 
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
-    /// "p:x,y,z" a point, "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
+    /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
     /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
     /// </summary>
     public static class PickAnswers
@@ -35,7 +33,6 @@ namespace Autodesk.Revit.UI.Selection
         private static readonly Queue<string> answers = new Queue<string>();
         public static void Enqueue(params string[] values) { foreach (string v in values) answers.Enqueue(v); }
         public static void Clear() => answers.Clear();
-        public static int Count => answers.Count;
         /// <summary>Stand-in only: told each pick's prompt while the pick waits (the host prints it; tests look at the model then).</summary>
         public static Action<string> Waiting;
 
@@ -58,12 +55,8 @@ namespace Autodesk.Revit.UI.Selection
 
         public ICollection<ElementId> GetElementIds() => doc.selection.Where(i => doc.GetElement(new ElementId(i)) != null).Select(i => new ElementId(i)).ToList();
         public void SetElementIds(ICollection<ElementId> ids) { doc.selection = ids.Select(i => i.Value).Distinct().ToList(); }
-        public IList<Reference> GetReferences() => GetElementIds().Select(i => new Reference(doc.GetElement(i))).ToList();
-        public void SetReferences(IList<Reference> references) => SetElementIds(references.Select(r => r.ElementId).ToList());
 
-        public Reference PickObject(ObjectType type) => PickObject(type, null, null);
         public Reference PickObject(ObjectType type, string prompt) => PickObject(type, null, prompt);
-        public Reference PickObject(ObjectType type, ISelectionFilter filter) => PickObject(type, filter, null);
         public Reference PickObject(ObjectType type, ISelectionFilter filter, string prompt)
         {
             // A click on an element the filter refuses does nothing; the next answer is taken.
@@ -74,15 +67,8 @@ namespace Autodesk.Revit.UI.Selection
             }
         }
 
-        public IList<Reference> PickObjects(ObjectType type) => PickObjects(type, null, null);
-        public IList<Reference> PickObjects(ObjectType type, string prompt) => PickObjects(type, null, prompt);
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter) => PickObjects(type, filter, null);
         public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter);
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt, IList<Reference> preSelected) => Picked(PickAnswers.Next("e", prompt), filter);
 
-        public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
-        public IList<Element> PickElementsByRectangle(string prompt) => PickElementsByRectangle(null, prompt);
-        public IList<Element> PickElementsByRectangle(ISelectionFilter filter) => PickElementsByRectangle(filter, null);
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
             PickedBox box = Box(PickAnswers.Next("r", prompt));
@@ -91,18 +77,6 @@ namespace Autodesk.Revit.UI.Selection
             return doc.elements.Where(e => view != null && FilteredElementCollector.IsVisibleIn(e, view))
                 .Where(e => Inside(e.get_BoundingBox(view), box) && (filter == null || filter.AllowElement(e))).ToList();
         }
-
-        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
-        public XYZ PickPoint(string prompt) => PickPoint(ObjectSnapTypes.None, prompt);
-        public XYZ PickPoint(ObjectSnapTypes snap) => PickPoint(snap, null);
-        public XYZ PickPoint(ObjectSnapTypes snap, string prompt)
-        {
-            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
-            return new XYZ(v[0], v[1], v.Length > 2 ? v[2] : 0);
-        }
-
-        public PickedBox PickBox(PickBoxStyle style) => Box(PickAnswers.Next("r"));
-        public PickedBox PickBox(PickBoxStyle style, string prompt) => Box(PickAnswers.Next("r", prompt));
 
         private IList<Reference> Picked(string ids, ISelectionFilter filter, ObjectType type = ObjectType.Element)
         {

@@ -5,30 +5,23 @@ using System.IO;
 
 namespace System.Windows.Media
 {
-    public abstract class ImageSource : Freezable
-    {
-        public abstract double Width { get; }
-        public abstract double Height { get; }
-    }
+    public abstract class ImageSource : Freezable { }
 }
 
 namespace System.Windows.Media.Imaging
 {
-    public enum BitmapCacheOption { Default = 0, OnDemand = 0, OnLoad = 1, None = 2 }
+    public enum BitmapCacheOption { Default = 0, OnLoad = 1 }
 
     public abstract class BitmapSource : ImageSource
     {
         public int PixelWidth { get; protected set; }
         public int PixelHeight { get; protected set; }
-        public override double Width => PixelWidth;
-        public override double Height => PixelHeight;
     }
 
     public class BitmapImage : BitmapSource, ISupportInitialize
     {
         private bool initializing;
         public BitmapImage() { }
-        public BitmapImage(Uri uriSource) { BeginInit(); UriSource = uriSource; EndInit(); }
         public Uri UriSource { get; set; }
         public BitmapCacheOption CacheOption { get; set; }
 

@@ -1,19 +1,12 @@
-// Stand-in for WPF's framework elements (PresentationFramework): a Border holds one child.
+// Stand-in for WPF's framework elements (PresentationFramework): the Border code hands to hosts.
 namespace System.Windows
 {
-    public class FrameworkElement : UIElement
-    {
-        public string Name { get; set; } = "";
-        public object Tag { get; set; }
-    }
+    public class FrameworkElement : UIElement { }
 }
 
 namespace System.Windows.Controls
 {
-    public class Decorator : FrameworkElement
-    {
-        public virtual UIElement Child { get; set; }
-    }
+    public class Decorator : FrameworkElement { }
 
     public class Border : Decorator { }
 }

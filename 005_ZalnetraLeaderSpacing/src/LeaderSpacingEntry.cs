@@ -5,6 +5,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using InvalidOperationException = Autodesk.Revit.Exceptions.InvalidOperationException;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 
 namespace Zalnetra.LeaderSpacing
 {

@@ -3,3 +3,5 @@
 // types added later go in their own files under these namespaces.
 namespace Autodesk.Revit.DB.Architecture { internal static class NamespaceStandIn { } }
 namespace Autodesk.Revit.DB.ExtensibleStorage { internal static class NamespaceStandIn { } }
+namespace Autodesk.Revit.DB.Visual { internal static class NamespaceStandIn { } }
+namespace Autodesk.Revit.DB.PointClouds { internal static class NamespaceStandIn { } }

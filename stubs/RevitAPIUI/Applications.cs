@@ -109,6 +109,8 @@ namespace Autodesk.Revit.UI
                 UIApplication.Current?.RaiseViewActivated(previous, value);
             }
         }
+        /// <summary>The active view when it shows graphics (not a schedule, report or browser).</summary>
+        public View ActiveGraphicalView => Document.ActiveView != null && Document.ActiveView.AreGraphicsOverridesAllowed() ? Document.ActiveView : null;
         public void RefreshActiveView() { }
     }
 }

@@ -10,13 +10,19 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB
 {
     public enum LeaderEndCondition { Attached, Free }
+    public enum LeaderShape { Straight, Kinked, Arc }
 
     public class Leader
     {
         [JsonProperty("End")] internal XYZ end = XYZ.Zero;
         [JsonProperty("Elbow")] internal XYZ elbow;
+        [JsonProperty("IsReadOnly")] internal bool isReadOnly;
         [JsonIgnore] internal Element owner;
         public XYZ End { get => end; set { owner?.document?.EnsureModifiable(); end = value; } }
+        /// <summary>A leader with an elbow is kinked; without one it is straight.</summary>
+        public LeaderShape LeaderShape => elbow == null ? LeaderShape.Straight : LeaderShape.Kinked;
+        public bool IsReadOnly => isReadOnly;
+        public XYZ Elbow { get => elbow ?? end; set { owner?.document?.EnsureModifiable(); elbow = value; } }
     }
 
     public class TextNote : Element
@@ -73,6 +79,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("TaggedIds")] internal List<long> tagged = new List<long>();
         /// <summary>Free leader ends by tagged element id.</summary>
         [JsonProperty("LeaderEnds")] internal Dictionary<long, XYZ> ends = new Dictionary<long, XYZ>();
+        /// <summary>Leader elbows by tagged element id; a leader without one is straight.</summary>
+        [JsonProperty("LeaderElbows")] internal Dictionary<long, XYZ> elbows = new Dictionary<long, XYZ>();
         /// <summary>Stand-in only: the size of the tag's label in paper feet.</summary>
         [JsonProperty("Width")] internal double width = 0.02;
         [JsonProperty("Height")] internal double height = 0.008;
@@ -102,9 +110,27 @@ namespace Autodesk.Revit.DB
             ends[reference.ElementId.Value] = point;
         }
 
+        public bool HasLeaderElbow(Reference reference) { CheckLeader(reference); return elbows.ContainsKey(reference.ElementId.Value); }
+        public XYZ GetLeaderElbow(Reference reference)
+        {
+            if (!HasLeaderElbow(reference)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The leader has no elbow.");
+            return elbows[reference.ElementId.Value];
+        }
+        public void SetLeaderElbow(Reference reference, XYZ point)
+        {
+            CheckLeader(reference);
+            document?.EnsureModifiable();
+            elbows[reference.ElementId.Value] = point;
+        }
+
         private void CheckFreeLeader(Reference reference)
         {
             if (!hasLeader || endCondition != LeaderEndCondition.Free) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tag has no free leader end.");
+            CheckLeader(reference);
+        }
+        private void CheckLeader(Reference reference)
+        {
+            if (!hasLeader) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tag has no leader.");
             if (reference == null || !tagged.Contains(reference.ElementId.Value)) throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not tagged by this tag.");
         }
 
@@ -124,12 +150,16 @@ namespace Autodesk.Revit.DB
         private XYZ GetEnd(long id) { XYZ end; return ends.TryGetValue(id, out end) ? end : AttachedEnd(id); }
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || tagged.Contains(other);
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); head += delta; if (hasLeader && endCondition == LeaderEndCondition.Free) MoveEnds(delta); }
+        internal override void MoveBy(XYZ delta)
+        {
+            base.MoveBy(delta); head += delta; if (hasLeader && endCondition == LeaderEndCondition.Free) MoveEnds(delta);
+            foreach (long id in elbows.Keys.ToList()) elbows[id] += delta;
+        }
 
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             List<XYZ> points = AnnotationGeometry.Label(this, head, width, height);
-            if (hasLeader) points.AddRange(tagged.Select(i => endCondition == LeaderEndCondition.Free ? GetEnd(i) : AttachedEnd(i)));
+            if (hasLeader) points.AddRange(tagged.Select(i => endCondition == LeaderEndCondition.Free ? GetEnd(i) : AttachedEnd(i)).Concat(elbows.Values));
             return AnnotationGeometry.Box(points);
         }
     }
@@ -138,6 +168,7 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("TagHeadPosition")] internal XYZ head;
         [JsonProperty("HasLeader")] internal bool hasLeader;
+        [JsonProperty("LeaderElbow")] internal XYZ elbow;
         /// <summary>Stand-in only: the size of the tag's label in paper feet.</summary>
         [JsonProperty("Width")] internal double width = 0.02;
         [JsonProperty("Height")] internal double height = 0.008;
@@ -157,20 +188,27 @@ namespace Autodesk.Revit.DB
         public bool HasLeader
         {
             get => hasLeader;
-            set { document?.EnsureModifiable(); if (value && !hasLeader) head = Point.point; hasLeader = value; if (!value) head = null; }
+            set { document?.EnsureModifiable(); if (value && !hasLeader) head = Point.point; hasLeader = value; if (!value) head = elbow = null; }
         }
         public XYZ LeaderEnd
         {
             get => Point.point;
             set { document?.EnsureModifiable(); Point.point = value; }
         }
+        /// <summary>Where the leader bends; a leader drawn without one bends at its end.</summary>
+        public XYZ LeaderElbow
+        {
+            get { if (!hasLeader) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tag has no leader."); return elbow ?? Point.point; }
+            set { document?.EnsureModifiable(); if (!hasLeader) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tag has no leader."); elbow = value; }
+        }
 
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); if (head != null) head += delta; }
+        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); if (head != null) head += delta; if (elbow != null) elbow += delta; }
 
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             List<XYZ> points = AnnotationGeometry.Label(this, TagHeadPosition, width, height);
             if (hasLeader) points.Add(Point.point);
+            if (hasLeader && elbow != null) points.Add(elbow);
             return AnnotationGeometry.Box(points);
         }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Rocks.ArrayFamilyByPath;
+using View = Autodesk.Revit.DB.View;
 
 namespace Zalnetra.SheetStage;
 

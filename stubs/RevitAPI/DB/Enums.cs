@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
     public enum BuiltInCategory
@@ -44,6 +45,7 @@ namespace Autodesk.Revit.DB
         OST_TitleBlocks = -2000280,
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
+        OST_Viewers = -2000291,
     }
 
     public enum CategoryType { Invalid, Model, Annotation }

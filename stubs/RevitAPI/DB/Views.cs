@@ -57,7 +57,15 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         [JsonProperty("SheetNumber")] internal string sheetNumber = "";
+        [JsonProperty("IsPlaceholder")] internal bool isPlaceholder;
+        /// <summary>The sheet's extent in sheet feet (an A1 sheet when not given).</summary>
+        [JsonProperty("Outline")] internal BoundingBoxUV outline = new BoundingBoxUV(0, 0, 841 / 304.8, 594 / 304.8);
         public ViewSheet() { viewType = ViewType.DrawingSheet; }
+
+        public string SheetNumber => sheetNumber;
+        public bool IsPlaceholder => isPlaceholder;
+        public BoundingBoxUV Outline => outline;
+        public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id));
     }
 
     public class Viewport : Element
@@ -68,6 +76,28 @@ namespace Autodesk.Revit.DB
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || viewId == other || sheetId == other;
 
+        public ElementId ViewId => new ElementId(viewId);
+        public ElementId SheetId => new ElementId(sheetId);
+        public XYZ GetBoxCenter() => center;
+
+        /// <summary>
+        /// A view goes on a sheet once (a legend on many); sheets, templates and schedules do not go
+        /// on as viewports.
+        /// </summary>
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
+        {
+            View view = document.GetElement(viewId) as View;
+            return document.GetElement(viewSheetId) is ViewSheet && view != null && !(view is ViewSheet) && !view.isTemplate && view.viewType != ViewType.Schedule
+                && (view.viewType == ViewType.Legend || !document.elements.OfType<Viewport>().Any(v => v.viewId == view.id));
+        }
+
+        /// <summary>Places the view on the sheet with its box centred on the point.</summary>
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.EnsureModifiable();
+            if (!CanAddViewToSheet(document, viewSheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to this sheet.");
+            return document.AddElement(new Viewport { viewId = viewId.Value, sheetId = viewSheetId.Value, center = point, ownerViewId = viewSheetId.Value, category = BuiltInCategory.OST_Viewports });
+        }
     }
 
     public class Reference

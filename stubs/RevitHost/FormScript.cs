@@ -172,9 +172,15 @@ namespace RevitHost
                     // A user's choice also commits it, which setting the index alone does not raise.
                     if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
+                case TreeView t:
+                    t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
+                    break;
                 default: control.Text = value; break;
             }
         }
+
+        private static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes)
+            => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
 
         /// <summary>
         /// "wait=X": lets Revit run (window messages, raised external events, Idling) until control X is

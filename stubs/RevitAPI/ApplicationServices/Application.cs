@@ -21,6 +21,8 @@ namespace Autodesk.Revit.ApplicationServices
         public Application(string versionNumber) { VersionNumber = versionNumber; }
 
         public string VersionNumber { get; }
+        /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>
+        public double ShortCurveTolerance => 0.00256;
         public string SharedParametersFilename { get; set; } = "";
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);

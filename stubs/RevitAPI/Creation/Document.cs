@@ -26,10 +26,25 @@ namespace Autodesk.Revit.Creation
                 category = BuiltInCategory.OST_Dimensions,
             });
         }
+
+        /// <summary>A detail line drawn in the view (the stand-in draws straight lines only), in the Lines category.</summary>
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
+        {
+            document.EnsureModifiable();
+            if (view == null || geometryCurve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            if (view is View3D || view.IsTemplate || document.GetElement(view.Id) != view) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot hold detail curves.");
+            if (!(geometryCurve is Line) || !geometryCurve.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve is not a bound line.");
+            return document.AddElement(new DetailLine { start = geometryCurve.GetEndPoint(0), end = geometryCurve.GetEndPoint(1), ownerViewId = view.Id.Value, category = BuiltInCategory.OST_Lines });
+        }
     }
 
     public class Document : ItemFactoryBase
     {
         internal Document(Autodesk.Revit.DB.Document document) : base(document) { }
+    }
+
+    public class FamilyItemFactory : ItemFactoryBase
+    {
+        internal FamilyItemFactory(Autodesk.Revit.DB.Document document) : base(document) { }
     }
 }

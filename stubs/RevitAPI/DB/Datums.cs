@@ -39,7 +39,19 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Start")] internal XYZ start = XYZ.Zero;
         [JsonProperty("End")] internal XYZ end = XYZ.BasisX;
+        [JsonProperty("LineStyleId")] internal long lineStyleId = -1;
         public Curve GeometryCurve => Line.CreateBound(start, end);
+        /// <summary>The graphics style the curve is drawn in (a line style).</summary>
+        public Element LineStyle
+        {
+            get => document?.GetElement(new ElementId(lineStyleId));
+            set
+            {
+                if (!(value is GraphicsStyle) || value.document != document) throw new Autodesk.Revit.Exceptions.ArgumentException("The line style is not a graphics style of this document.");
+                document?.EnsureModifiable();
+                lineStyleId = value.id;
+            }
+        }
         internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; }
         public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(new[] { start, end });
     }

@@ -91,6 +91,7 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => doc.elements.OfType<GraphicsStyle>().FirstOrDefault(s => s.styleCategoryId == Id.Value && s.styleType == type);
         public static Category GetCategory(Document document, ElementId id)
         {
             if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);

@@ -18,6 +18,13 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
+        [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
+        [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
+        /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
+        [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
+        /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
+        [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -29,6 +36,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
+
+        public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
+        public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
         public bool AreGraphicsOverridesAllowed()

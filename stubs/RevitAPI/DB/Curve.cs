@@ -1,6 +1,8 @@
 // Stand-in for Revit's curves: Line (bound or unbound) and Arc, with real vector maths. A curve
 // also measures points for the dimensions drawn along it (see Dimension).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -11,6 +13,8 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
         public abstract Curve CreateTransformed(Transform transform);
+        /// <summary>Points along the curve from its start to its end.</summary>
+        public abstract IList<XYZ> Tessellate();
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
         internal abstract double ParameterOf(XYZ point);
@@ -30,6 +34,9 @@ namespace Autodesk.Revit.DB
         public override bool IsBound => length.HasValue;
         public override double Length => length ?? double.PositiveInfinity;
         public override Curve CreateTransformed(Transform transform) => new Line { origin = transform.OfPoint(origin), direction = transform.OfVector(Direction).Normalize(), length = length };
+        public override IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+        /// <summary>Stand-in only: a model file may give a bound line by its two end points.</summary>
+        [JsonProperty("Points")] private XYZ[] Points { get => null; set { Line l = CreateBound(value[0], value[1]); origin = l.origin; direction = l.direction; length = l.length; } }
 
         public override XYZ GetEndPoint(int index)
         {
@@ -63,15 +70,53 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Radius")] internal double radius = 1;
         [JsonProperty("XDirection")] internal XYZ xDirection = XYZ.BasisX;
         [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
+        /// <summary>A bound arc runs from its start angle to its end angle (radians from XDirection towards YDirection); without them it is the whole circle.</summary>
+        [JsonProperty("StartAngle")] internal double? startAngle;
+        [JsonProperty("EndAngle")] internal double? endAngle;
 
-        public override bool IsBound => false;
-        public override double Length => 2 * Math.PI * radius;
+        public override bool IsBound => startAngle.HasValue && endAngle.HasValue;
+        public override double Length => radius * (IsBound ? endAngle.Value - startAngle.Value : 2 * Math.PI);
         public override Curve CreateTransformed(Transform transform)
-            => new Arc { center = transform.OfPoint(center), radius = radius * transform.OfVector(xDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize() };
-        public override XYZ GetEndPoint(int index) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
+            => new Arc { center = transform.OfPoint(center), radius = radius * transform.OfVector(xDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize(), startAngle = startAngle, endAngle = endAngle };
+        public override XYZ GetEndPoint(int index)
+        {
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
+            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
+            return PointAt(index == 0 ? startAngle.Value : endAngle.Value);
+        }
+        /// <summary>A point every 7.5 degrees or less, both ends included (a whole circle closes on its start).</summary>
+        public override IList<XYZ> Tessellate()
+        {
+            double from = startAngle ?? 0, to = endAngle ?? 2 * Math.PI;
+            int steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(to - from) / (Math.PI / 24)));
+            return Enumerable.Range(0, steps + 1).Select(i => PointAt(from + (to - from) * i / steps)).ToList();
+        }
 
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection), (point - center).DotProduct(xDirection));
         internal override XYZ PointAt(double parameter) => center + xDirection * (radius * Math.Cos(parameter)) + yDirection * (radius * Math.Sin(parameter));
+        internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
+    }
+
+    public class Ellipse : Curve
+    {
+        [JsonProperty("Center")] internal XYZ center = XYZ.Zero;
+        [JsonProperty("RadiusX")] internal double radiusX = 1;
+        [JsonProperty("RadiusY")] internal double radiusY = 1;
+        [JsonProperty("XDirection")] internal XYZ xDirection = XYZ.BasisX;
+        [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
+        [JsonProperty("StartParameter")] internal double startParameter;
+        [JsonProperty("EndParameter")] internal double endParameter = 2 * Math.PI;
+
+        public override bool IsBound => true;
+        public override XYZ GetEndPoint(int index) => PointAt(index == 0 ? startParameter : endParameter);
+        public override double Length => Enumerable.Range(0, 64).Sum(i => PointAt(Step(i)).DistanceTo(PointAt(Step(i + 1))));
+        public override Curve CreateTransformed(Transform transform)
+            => new Ellipse { center = transform.OfPoint(center), radiusX = radiusX * transform.OfVector(xDirection).GetLength(), radiusY = radiusY * transform.OfVector(yDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize(), startParameter = startParameter, endParameter = endParameter };
+        public override IList<XYZ> Tessellate() => Enumerable.Range(0, 49).Select(i => PointAt(startParameter + (endParameter - startParameter) * i / 48)).ToList();
+        private double Step(int i) => startParameter + (endParameter - startParameter) * i / 64;
+
+        internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection) / radiusY, (point - center).DotProduct(xDirection) / radiusX);
+        internal override XYZ PointAt(double parameter) => center + xDirection * (radiusX * Math.Cos(parameter)) + yDirection * (radiusY * Math.Sin(parameter));
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
     }
 }

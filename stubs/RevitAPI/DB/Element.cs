@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
 
         [JsonIgnore] internal Document document;
 
@@ -43,6 +44,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+        public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 

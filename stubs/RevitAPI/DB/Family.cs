@@ -35,6 +35,16 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
+        /// <summary>Its own geometry, else its type's placed at its location point, turned by its rotation about Z.</summary>
+        public override GeometryElement get_Geometry(Options options)
+        {
+            GeometryElement own = base.get_Geometry(options), type = Symbol?.get_Geometry(options);
+            if (own != null || type == null) return own;
+            Transform t = Transform.Identity;
+            LocationPoint at = location as LocationPoint;
+            if (at != null) { t.Origin = at.point; t.BasisX = new XYZ(System.Math.Cos(at.rotation), System.Math.Sin(at.rotation), 0); t.BasisY = new XYZ(-System.Math.Sin(at.rotation), System.Math.Cos(at.rotation), 0); }
+            return new GeometryElement(new[] { new GeometryInstance(type, t) });
+        }
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
     }

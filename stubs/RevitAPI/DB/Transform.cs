@@ -12,5 +12,20 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; }
         public XYZ OfVector(XYZ v) => BasisX.Multiply(v.X).Add(BasisY.Multiply(v.Y)).Add(BasisZ.Multiply(v.Z));
         public XYZ OfPoint(XYZ p) => Origin.Add(OfVector(p));
+        /// <summary>This transform after the other: (this × right).OfPoint(p) = this.OfPoint(right.OfPoint(p)).</summary>
+        public Transform Multiply(Transform right) => new Transform { Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ) };
+        public Transform Inverse
+        {
+            get
+            {
+                // The inverse basis is made of the cross products of the basis over the determinant (its rows).
+                double det = BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
+                if (System.Math.Abs(det) < 1e-12) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transform cannot be inverted.");
+                XYZ r0 = BasisY.CrossProduct(BasisZ) / det, r1 = BasisZ.CrossProduct(BasisX) / det, r2 = BasisX.CrossProduct(BasisY) / det;
+                Transform t = new Transform { BasisX = new XYZ(r0.X, r1.X, r2.X), BasisY = new XYZ(r0.Y, r1.Y, r2.Y), BasisZ = new XYZ(r0.Z, r1.Z, r2.Z) };
+                t.Origin = t.OfVector(Origin).Multiply(-1);
+                return t;
+            }
+        }
     }
 }

@@ -120,7 +120,10 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
         internal readonly int index = -1;
         internal readonly string kind;
+        /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>
+        internal Reference(ElementId linkInstanceId, ElementId linkedElementId) { ElementId = linkInstanceId; LinkedElementId = linkedElementId; }
         public ElementId ElementId { get; }
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; }
         public string ConvertToStableRepresentation(Document document)
         {

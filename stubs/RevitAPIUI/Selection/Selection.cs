@@ -8,7 +8,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, Edge, Face }
+    public enum ObjectType { Nothing, Element, Edge, Face, LinkedElement }
 
     public interface ISelectionFilter
     {
@@ -26,7 +26,8 @@ namespace Autodesk.Revit.UI.Selection
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
-    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
+    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
+    /// a linked element pick names the element of the link instance's model: "e:50/301".
     /// </summary>
     public static class PickAnswers
     {
@@ -67,7 +68,7 @@ namespace Autodesk.Revit.UI.Selection
             }
         }
 
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
 
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
@@ -87,6 +88,12 @@ namespace Autodesk.Revit.UI.Selection
                 Element e = doc.GetElement(new ElementId(long.Parse(sub[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
                 int index = sub.Length > 1 ? int.Parse(sub[1], CultureInfo.InvariantCulture) : 0;
+                if (type == ObjectType.LinkedElement)
+                {
+                    Reference linked = new Reference(e.Id, new ElementId(index));
+                    if ((e as RevitLinkInstance)?.GetLinkDocument()?.GetElement(linked.LinkedElementId) != null && (filter == null || filter.AllowReference(linked, null))) result.Add(linked);
+                    continue;
+                }
                 if (type == ObjectType.Edge || type == ObjectType.Face)
                 {
                     // Only geometry the element has can be picked; anything else is a click on nothing.

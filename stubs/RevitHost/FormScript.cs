@@ -7,7 +7,8 @@
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
 // name is X (e.g. "ComboBox[2]=Desk"); a control with no Name is also found by the name of the window's
 // field that holds it, or by the label beside it. Steps are separated by ';' on the command line. Every
-// window's title and texts are printed when it opens, and again when it closes.
+// window's title and texts are printed when it opens, and again when it closes (a control that draws
+// itself and declares itself static text is read as a label).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -58,7 +59,7 @@ namespace RevitHost
         }
 
         public static string Describe(Form form)
-            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
+            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView || (c.AccessibleRole == AccessibleRole.StaticText && c.Visible)).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
 
         /// <summary>A control's text; a grid gives its rows, the cells that hold a value joined by " / ".</summary>
         private static string TextOf(Control c)

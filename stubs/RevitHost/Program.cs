@@ -1,9 +1,11 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
+//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
+//             [--form STEPS]... [--save OUT.json]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
-// public static method taking UIApplication; --pick answers selection picks in order (see
+// public static method taking UIApplication; --main runs a program's entry point with the arguments
+// that follow it (up to the next --option); --pick answers selection picks in order (see
 // PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
 // is open, raised external events and Idling run between window messages, and the host ends when
 // the last window closes; --save writes the document back to JSON.
@@ -25,8 +27,8 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
-            string year = "2024", model = null, save = null, runAssembly = null, runType = null;
-            List<string> addins = new List<string>(), forms = new List<string>();
+            string year = "2024", model = null, save = null, runAssembly = null, runType = null, mainProgram = null;
+            List<string> addins = new List<string>(), forms = new List<string>(), mainArgs = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -39,6 +41,10 @@ namespace RevitHost
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
                     case "--run": runAssembly = value; runType = args[i + 2]; i += 2; break;
+                    case "--main":
+                        mainProgram = value; i++;
+                        while (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal)) mainArgs.Add(args[++i]);
+                        break;
                     default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
                 }
             }
@@ -58,6 +64,7 @@ namespace RevitHost
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
 
             if (runAssembly != null) code = Run(ui, runAssembly, runType);
+            if (mainProgram != null) code = RunMain(mainProgram, mainArgs.ToArray());
             PumpWhileWindowsOpen(ui);
 
             foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
@@ -110,6 +117,21 @@ namespace RevitHost
             Result result = command.Execute(new ExternalCommandData(ui), ref message, new ElementSet());
             Console.WriteLine("Result " + result + (string.IsNullOrEmpty(message) ? "" : ": " + message));
             return result == Result.Failed ? 1 : 0;
+        }
+
+        /// <summary>
+        /// Runs a program's entry point (Main) with the given arguments; prints and returns its exit code. An
+        /// exception in the program's window messages is printed and the program goes on, as after Continue in
+        /// the exception dialog Windows shows (Mono would end the message loop instead).
+        /// </summary>
+        public static int RunMain(string programPath, string[] programArgs)
+        {
+            Application.ThreadException += (sender, e) => Console.WriteLine("[Exception] " + e.Exception.Message);
+            MethodInfo entry = Assembly.LoadFrom(programPath).EntryPoint;
+            object exit = entry.Invoke(null, entry.GetParameters().Length == 0 ? null : new object[] { programArgs });
+            int code = exit is int value ? value : 0;
+            Console.WriteLine("Exit code " + code);
+            return code;
         }
 
         /// <summary>Revit's idle loop: while a modeless window is open, run raised external events and Idling between messages.</summary>

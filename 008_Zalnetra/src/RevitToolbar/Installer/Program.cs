@@ -42,10 +42,10 @@ namespace Zalnetra.RevitToolbar.Installer
             "ZalnetraRevitToolbarInstaller.exe";
         private const string AddinFileName = "ZALNETRA.RevitToolbar.addin";
         private const string LegacySampleAddinFileName = "ROCKS.ArrayFamilyByPath.Sample.addin";
-        private const string TogetherAgentFileName = "ZENTANOR.Together.Agent.exe";
-        private const string TogetherAgentDirectoryName = "agent";
+        internal const string TogetherAgentFileName = "ZENTANOR.Together.Agent.exe";
+        internal const string TogetherAgentDirectoryName = "agent";
         private const string TogetherAgentRunValueName = "ZENTANOR Together Agent";
-        private const string TogetherShortcutFileName = "ZENTANOR Together.lnk";
+        internal const string TogetherShortcutFileName = "ZENTANOR Together.lnk";
         private const string PdfProExecutableName = "BRIVOTO.PdfPro.exe";
         private const string PdfProShortcutFileName = "BRIVOTO PDF Pro.lnk";
         private const string PdfProApplicationRegistryPath =

@@ -1,9 +1,9 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
+//             [--run ASSEMBLY.dll TYPE[::METHOD]]... [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
-// public static method taking UIApplication; --pick answers selection picks in order (see
+// public static method taking UIApplication (repeated: one after the other in the same session); --pick answers selection picks in order (see
 // PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
 // is open, raised external events and Idling run between window messages, and the host ends when
 // the last window closes; --save writes the document back to JSON.
@@ -25,7 +25,8 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
-            string year = "2024", model = null, save = null, runAssembly = null, runType = null;
+            string year = "2024", model = null, save = null;
+            List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>();
             List<string> addins = new List<string>(), forms = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -38,7 +39,7 @@ namespace RevitHost
                     case "--save": save = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
-                    case "--run": runAssembly = value; runType = args[i + 2]; i += 2; break;
+                    case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
                     default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
                 }
             }
@@ -57,8 +58,12 @@ namespace RevitHost
             foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
 
-            if (runAssembly != null) code = Run(ui, runAssembly, runType);
-            PumpWhileWindowsOpen(ui);
+            foreach (KeyValuePair<string, string> run in runs)
+            {
+                code = Math.Max(code, Run(ui, run.Key, run.Value));
+                PumpWhileWindowsOpen(ui);
+            }
+            if (runs.Count == 0) PumpWhileWindowsOpen(ui);
 
             foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
                 Console.WriteLine("OnShutdown " + addin.Key.GetType().FullName + ": " + addin.Key.OnShutdown(addin.Value));

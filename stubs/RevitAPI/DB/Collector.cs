@@ -46,6 +46,13 @@ namespace Autodesk.Revit.DB
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { doc = document; }
+        public FilteredElementCollector(Document document, ElementId viewId)
+        {
+            doc = document;
+            View view = document.GetElement(viewId) as View;
+            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
+            tests.Add(e => IsVisibleIn(e, view));
+        }
 
         /// <summary>What a view shows: elements it owns, and model elements with a place that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
@@ -56,6 +63,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
 
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();

@@ -46,6 +46,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
+        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
+        public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
 
         /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>

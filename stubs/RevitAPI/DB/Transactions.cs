@@ -4,7 +4,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending }
 
     public class Transaction : IDisposable
     {

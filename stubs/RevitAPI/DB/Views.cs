@@ -5,6 +5,8 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    public enum TemporaryViewMode { TemporaryHideIsolate }
+
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
     public class View : Element
@@ -18,6 +20,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
+        /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
+        [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
+        [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -35,6 +40,36 @@ namespace Autodesk.Revit.DB
             => viewType != ViewType.Undefined && viewType != ViewType.Schedule && viewType != ViewType.ColumnSchedule && viewType != ViewType.PanelSchedule
                && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser && viewType != ViewType.Report && viewType != ViewType.CostReport
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
+        /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
+        public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
+        public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
+        {
+            RequireTemporaryModes();
+            isolatedIds = elementIds.Select(i => i.Value).ToList();
+            isolatedCategories = null;
+        }
+        public void IsolateCategoriesTemporary(ICollection<ElementId> categoryIds)
+        {
+            RequireTemporaryModes();
+            if (categoryIds.Any(c => !CanCategoryBeHiddenTemporary(c))) throw new Autodesk.Revit.Exceptions.ArgumentException("A category cannot be isolated in this view.");
+            isolatedCategories = categoryIds.Select(i => i.Value).ToList();
+            isolatedIds = null;
+        }
+        public bool CanCategoryBeHiddenTemporary(ElementId categoryId) => CanUseTemporaryVisibilityModes() && Category.GetCategory(document, categoryId) != null;
+        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId elementId)
+        {
+            Element e = document?.GetElement(elementId);
+            if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
+            if (mode != TemporaryViewMode.TemporaryHideIsolate || !IsTemporaryHideIsolateActive()) return true;
+            return isolatedIds != null ? isolatedIds.Contains(e.id) : isolatedCategories.Contains((long)e.category);
+        }
+        private void RequireTemporaryModes()
+        {
+            if (!CanUseTemporaryVisibilityModes()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not support temporary hide/isolate.");
+        }
+
         public OverrideGraphicSettings GetElementOverrides(ElementId id)
         {
             OverrideGraphicSettings s;

@@ -369,10 +369,10 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // On process shutdown or external termination the stop cannot be refused, so readiness
+            // On Revit shutdown or activation-failure cleanup the stop cannot be refused, so readiness
             // is returned without checking activity.
-            if (context.Reason == ZentanorModuleStopReason.ProcessShutdown ||
-                context.Reason == ZentanorModuleStopReason.ExternalTermination)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
             {
                 return ZentanorModuleStopDecision.Ready();
             }

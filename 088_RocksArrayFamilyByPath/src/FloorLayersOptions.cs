@@ -308,7 +308,7 @@ namespace Rocks.ArrayFamilyByPath
             }
             Options = new FloorLayersOptions
             {
-                ParameterSource = zalnetraParameterRadioButton.Checked ? FloorLayersParameterSource.ZalnetraFamilyParameter : FloorLayersParameterSource.ExistingProjectParameter,
+                ParameterSource = zalnetraParameterRadioButton.Checked ? FloorLayersParameterSource.ZalnetraDefault : FloorLayersParameterSource.ExistingProjectParameter,
                 ParameterName = parameterNameTextBox.Text,
                 TargetParameterGuid = selectedParameter == null || zalnetraParameterRadioButton.Checked ? null : selectedParameter.Guid.ToString("D"),
                 TargetParameterIsInstance = !zalnetraParameterRadioButton.Checked && selectedParameter != null && selectedParameter.IsInstance,

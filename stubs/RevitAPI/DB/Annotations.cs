@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB
 {
     public enum LeaderEndCondition { Attached, Free }
+    public enum TagOrientation { Horizontal, Vertical }
 
     public class Leader
     {
@@ -76,6 +77,20 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the size of the tag's label in paper feet.</summary>
         [JsonProperty("Width")] internal double width = 0.02;
         [JsonProperty("Height")] internal double height = 0.008;
+
+        /// <summary>A tag of the given tag type on the referenced element, its head at the point, owned by the view.</summary>
+        public static IndependentTag Create(Document document, ElementId symbolId, ElementId ownerViewId, Reference reference, bool addLeader, TagOrientation orientation, XYZ point)
+        {
+            document.EnsureModifiable();
+            FamilySymbol symbol = document.GetElement(symbolId) as FamilySymbol;
+            if (symbol == null || !(document.GetElement(ownerViewId) is View) || document.GetElement(reference) == null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The tag type, view or reference is not in the document.");
+            return document.AddElement(new IndependentTag
+            {
+                typeId = symbolId.Value, category = symbol.category, ownerViewId = ownerViewId.Value,
+                tagged = new List<long> { reference.ElementId.Value }, hasLeader = addLeader, head = point,
+            });
+        }
 
         public bool HasLeader { get => hasLeader; set { document?.EnsureModifiable(); hasLeader = value; } }
         public LeaderEndCondition LeaderEndCondition { get => endCondition; set { document?.EnsureModifiable(); endCondition = value; } }

@@ -44,6 +44,7 @@ namespace Autodesk.Revit.DB
         OST_TitleBlocks = -2000280,
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
+        OST_FloorTags = -2005026,
     }
 
     public enum CategoryType { Invalid, Model, Annotation }

@@ -24,12 +24,13 @@ namespace Autodesk.Revit.DB
 
     public class InternalDefinition : Definition
     {
-        internal InternalDefinition(Parameter owner) : base(owner) { }
+        internal InternalDefinition(Parameter owner) : base(owner) { BuiltInParameter = owner.builtIn; }
         internal InternalDefinition(ParameterElement element)
             : base(element.name, new ForgeTypeId(element.dataType), new ForgeTypeId(element.group)) { this.element = element; }
         private readonly ParameterElement element;
         public bool Visible => element == null || element.visible;
         public bool HideWhenNoValue => element != null && element.hideWhenNoValue;
+        public BuiltInParameter BuiltInParameter { get; } = BuiltInParameter.INVALID;
     }
 
     public class Parameter

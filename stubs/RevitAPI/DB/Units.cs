@@ -16,7 +16,11 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec.aec:number-2.0.0");
         public static class Int { public static ForgeTypeId Integer => new ForgeTypeId("autodesk.spec:spec.int64-2.0.0"); }
         public static class Boolean { public static ForgeTypeId YesNo => new ForgeTypeId("autodesk.spec:spec.bool-1.0.0"); }
-        public static class String { public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0"); }
+        public static class String
+        {
+            public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
+            public static ForgeTypeId MultilineText => new ForgeTypeId("autodesk.spec.string:multilineText-1.0.0");
+        }
     }
 
     public static class UnitTypeId

@@ -173,10 +173,10 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // Unload and Replace are always accepted; only other reasons wait for the tool to
+            // Revit shutdown and Upgrade are always accepted; only other reasons wait for the tool to
             // become idle.
-            if (context.Reason == ZentanorModuleStopReason.Unload ||
-                context.Reason == ZentanorModuleStopReason.Replace)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.Upgrade)
             {
                 return ZentanorModuleStopDecision.Ready();
             }

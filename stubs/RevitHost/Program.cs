@@ -1,14 +1,14 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
+//             [--run ASSEMBLY.dll TYPE[::METHOD]]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
 //             [--form STEPS]... [--save OUT.json]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
-// public static method taking UIApplication; --main runs a program's entry point with the arguments
-// that follow it (up to the next --option); --pick answers selection picks in order (see
-// PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
-// is open, raised external events and Idling run between window messages, and the host ends when
-// the last window closes; --save writes the document back to JSON.
+// public static method taking UIApplication (repeated: one after the other in the same session); --main
+// runs a program's entry point with the arguments that follow it (up to the next --option); --pick
+// answers selection picks in order (see PickAnswers); --form answers the next window that opens (see
+// FormScript); while a modeless window is open, raised external events and Idling run between window
+// messages, and the host ends when the last window closes; --save writes the document back to JSON.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +27,8 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
-            string year = "2024", model = null, save = null, runAssembly = null, runType = null, mainProgram = null;
+            string year = "2024", model = null, save = null, mainProgram = null;
+            List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>();
             List<string> addins = new List<string>(), forms = new List<string>(), mainArgs = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -40,7 +41,7 @@ namespace RevitHost
                     case "--save": save = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
-                    case "--run": runAssembly = value; runType = args[i + 2]; i += 2; break;
+                    case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
                     case "--main":
                         mainProgram = value; i++;
                         while (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal)) mainArgs.Add(args[++i]);
@@ -63,9 +64,13 @@ namespace RevitHost
             foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
 
-            if (runAssembly != null) code = Run(ui, runAssembly, runType);
+            foreach (KeyValuePair<string, string> run in runs)
+            {
+                code = Math.Max(code, Run(ui, run.Key, run.Value));
+                PumpWhileWindowsOpen(ui);
+            }
             if (mainProgram != null) code = RunMain(mainProgram, mainArgs.ToArray());
-            PumpWhileWindowsOpen(ui);
+            if (runs.Count == 0) PumpWhileWindowsOpen(ui);
 
             foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
                 Console.WriteLine("OnShutdown " + addin.Key.GetType().FullName + ": " + addin.Key.OnShutdown(addin.Value));

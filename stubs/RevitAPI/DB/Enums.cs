@@ -46,6 +46,7 @@ namespace Autodesk.Revit.DB
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
+        OST_FloorTags = -2005026,
     }
 
     public enum CategoryType { Invalid, Model, Annotation }

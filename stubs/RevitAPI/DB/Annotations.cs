@@ -15,8 +15,12 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("End")] internal XYZ end = XYZ.Zero;
         [JsonProperty("Elbow")] internal XYZ elbow;
+        /// <summary>A datum head's leader: where the head sits.</summary>
+        [JsonProperty("Anchor")] internal XYZ anchor;
         [JsonIgnore] internal Element owner;
         public XYZ End { get => end; set { owner?.document?.EnsureModifiable(); end = value; } }
+        public XYZ Elbow { get => elbow; set { owner?.document?.EnsureModifiable(); elbow = value; } }
+        public XYZ Anchor { get => anchor; set { owner?.document?.EnsureModifiable(); anchor = value; } }
     }
 
     public class TextNote : Element

@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);
+        public abstract double Length { get; }
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
         internal abstract double ParameterOf(XYZ point);
@@ -26,6 +27,7 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ Direction => direction.Normalize();
         public override bool IsBound => length.HasValue;
+        public override double Length => length ?? double.PositiveInfinity;
 
         public override XYZ GetEndPoint(int index)
         {
@@ -61,6 +63,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
 
         public override bool IsBound => false;
+        public override double Length => 2 * Math.PI * radius;
         public override XYZ GetEndPoint(int index) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
 
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection), (point - center).DotProduct(xDirection));

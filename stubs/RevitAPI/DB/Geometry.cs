@@ -1,6 +1,7 @@
-// Stand-in for Revit's geometry objects: edges, planar faces and planes, with real vector maths
-// (curves: Curve.cs).
+// Stand-in for Revit's geometry objects: edges, planar faces, planes and sketch planes (work planes,
+// elements kept by normal and origin), with real vector maths (curves: Curve.cs).
 using System;
+using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
@@ -32,5 +33,17 @@ namespace Autodesk.Revit.DB
         }
         public XYZ Normal { get; }
         public XYZ Origin { get; }
+    }
+
+    public class SketchPlane : Element
+    {
+        [JsonProperty("Normal")] internal XYZ normal = XYZ.BasisZ;
+        [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(normal, origin);
+        public static SketchPlane Create(Document document, Plane plane)
+        {
+            document.EnsureModifiable();
+            return document.AddElement(new SketchPlane { name = "Work plane", normal = plane.Normal, origin = plane.Origin });
+        }
     }
 }

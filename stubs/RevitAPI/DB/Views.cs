@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -25,6 +26,12 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        /// <summary>The view's work plane (null when it has none).</summary>
+        public SketchPlane SketchPlane
+        {
+            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+            set { document?.EnsureModifiable(); sketchPlaneId = value == null ? -1 : value.id; }
+        }
         /// <summary>Towards the viewer: right x up.</summary>
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();

@@ -8,7 +8,8 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, Edge, Face }
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+    [Flags] public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4 }
 
     public interface ISelectionFilter
     {
@@ -26,7 +27,8 @@ namespace Autodesk.Revit.UI.Selection
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
-    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
+    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
+    /// a point on an element gives the point: "e:12@x;y;z" (or "e:12@x;y,13@x;y"). A point pick is "p:x,y,z".
     /// </summary>
     public static class PickAnswers
     {
@@ -67,7 +69,18 @@ namespace Autodesk.Revit.UI.Selection
             }
         }
 
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
+
+        /// <summary>A point clicked in the active view, on its work plane (Revit refuses the pick without one).</summary>
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string prompt)
+        {
+            SketchPlane plane = doc.ActiveView?.SketchPlane;
+            if (plane == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view has no work plane.");
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
+            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0);
+            Plane p = plane.GetPlane();
+            return point - p.Normal * (point - p.Origin).DotProduct(p.Normal);
+        }
 
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
@@ -84,8 +97,14 @@ namespace Autodesk.Revit.UI.Selection
             foreach (string part in ids.Split(','))
             {
                 string[] sub = part.Split('/');
-                Element e = doc.GetElement(new ElementId(long.Parse(sub[0], CultureInfo.InvariantCulture)));
+                Element e = doc.GetElement(new ElementId(long.Parse(sub[0].Split('@')[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
+                if (type == ObjectType.PointOnElement)
+                {
+                    double[] at = sub[0].Contains("@") ? PickAnswers.Numbers(sub[0].Split('@')[1].Replace(';', ',')) : null;
+                    result.Add(new Reference(e.Id, at == null ? null : new XYZ(at[0], at.Length > 1 ? at[1] : 0, at.Length > 2 ? at[2] : 0)));
+                    continue;
+                }
                 int index = sub.Length > 1 ? int.Parse(sub[1], CultureInfo.InvariantCulture) : 0;
                 if (type == ObjectType.Edge || type == ObjectType.Face)
                 {

@@ -84,6 +84,7 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication => UIApplication.Application.ControlledApplication;
 
         public event EventHandler<ThemeChangedEventArgs> ThemeChanged { add => UIApplication.ThemeChanged += value; remove => UIApplication.ThemeChanged -= value; }
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => UIApplication.CreateRibbonPanel(tabName, panelName);
         public void CreateRibbonTab(string tabName) => UIApplication.CreateRibbonTab(tabName);
@@ -110,5 +111,39 @@ namespace Autodesk.Revit.UI
             }
         }
         public void RefreshActiveView() { }
+
+        /// <summary>Zooms the active view to the elements it shows of these (the box around them).</summary>
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to show.");
+            View view = ActiveView;
+            if (view == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("No good view could be found to show the elements.");
+            view.zoomCorners = UIView.Around(elementIds.Select(Document.GetElement).Where(e => e != null && FilteredElementCollector.IsVisibleIn(e, view)), view)
+                ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("No good view could be found to show the elements.");
+        }
+
+        /// <summary>The open views: the active one.</summary>
+        public IList<UIView> GetOpenUIViews() => ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(ActiveView) };
+    }
+
+    public class UIView
+    {
+        private readonly View view;
+        internal UIView(View view) { this.view = view; }
+        public ElementId ViewId => view.Id;
+        /// <summary>The corners of what the view shows: where it was zoomed to, else around all it shows.</summary>
+        public IList<XYZ> GetZoomCorners()
+            => view.zoomCorners ?? Around(view.Document.elements.Where(e => FilteredElementCollector.IsVisibleIn(e, view)), view) ?? new[] { view.Origin, view.Origin };
+
+        internal static XYZ[] Around(IEnumerable<Element> elements, View view)
+        {
+            List<BoundingBoxXYZ> boxes = elements.Select(e => e.get_BoundingBox(view)).Where(b => b != null).ToList();
+            if (boxes.Count == 0) return null;
+            return new[]
+            {
+                new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z))
+            };
+        }
     }
 }

@@ -1,9 +1,11 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD]] [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
+//             [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
-// public static method taking UIApplication; --pick answers selection picks in order (see
+// public static method taking UIApplication (and the numbers given) or, as a wrapper starts its
+// runtime, UIControlledApplication; --view activates a view as a user does; runs and views go in
+// their order, each view activation printed; --pick answers selection picks in order (see
 // PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
 // is open, raised external events and Idling run between window messages, and the host ends when
 // the last window closes; --save writes the document back to JSON.
@@ -25,8 +27,9 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
-            string year = "2024", model = null, save = null, runAssembly = null, runType = null;
+            string year = "2024", model = null, save = null;
             List<string> addins = new List<string>(), forms = new List<string>();
+            List<string[]> runs = new List<string[]>();
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -38,7 +41,8 @@ namespace RevitHost
                     case "--save": save = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
-                    case "--run": runAssembly = value; runType = args[i + 2]; i += 2; break;
+                    case "--run": runs.Add(new[] { value, args[i + 2] }); i += 2; break;
+                    case "--view": runs.Add(new[] { value }); i++; break;
                     default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
                 }
             }
@@ -48,6 +52,7 @@ namespace RevitHost
             Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application(year);
             UIApplication ui = new UIApplication(app);
             if (model != null) ui.OpenAndActivateDocument(model);
+            ui.ViewActivated += (sender, e) => Console.WriteLine("[View] " + e.CurrentActiveView.Name + " [" + e.CurrentActiveView.Id + "]");
 
             FormScript script = new FormScript();
             foreach (string steps in forms) script.Then(steps);
@@ -57,7 +62,11 @@ namespace RevitHost
             foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
 
-            if (runAssembly != null) code = Run(ui, runAssembly, runType);
+            foreach (string[] run in runs)
+            {
+                if (run.Length == 1) ui.ActiveUIDocument.ActiveView = (Autodesk.Revit.DB.View)ui.ActiveUIDocument.Document.GetElement(new ElementId(long.Parse(run[0])));
+                else code = Math.Max(code, Run(ui, run[0], run[1]));
+            }
             PumpWhileWindowsOpen(ui);
 
             foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
@@ -92,16 +101,23 @@ namespace RevitHost
             }
         }
 
-        /// <summary>Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication.</summary>
+        /// <summary>
+        /// Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication
+        /// (then the numbers in TYPE::METHOD(N,...)) or UIControlledApplication.
+        /// </summary>
         public static int Run(UIApplication ui, string assemblyPath, string target)
         {
             int split = target.IndexOf("::", StringComparison.Ordinal);
             Type type = Assembly.LoadFrom(assemblyPath).GetType(split < 0 ? target : target.Substring(0, split), true);
             if (split >= 0)
             {
-                MethodInfo method = type.GetMethod(target.Substring(split + 2), BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIApplication) }, null);
-                if (method == null) throw new MissingMethodException(type.FullName, target.Substring(split + 2));
-                method.Invoke(null, new object[] { ui });
+                string[] call = target.Substring(split + 2).TrimEnd(')').Split('(');
+                List<object> values = call.Length > 1 ? call[1].Split(',').Select(n => (object)int.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToList() : new List<object>();
+                MethodInfo method = type.GetMethod(call[0], BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIApplication) }.Concat(values.Select(v => typeof(int))).ToArray(), null);
+                if (method != null) values.Insert(0, ui);
+                else if ((method = type.GetMethod(call[0], BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIControlledApplication) }, null)) != null) values.Insert(0, new UIControlledApplication(ui));
+                else throw new MissingMethodException(type.FullName, call[0]);
+                method.Invoke(null, values.ToArray());
                 Console.WriteLine("Ran " + target);
                 return 0;
             }

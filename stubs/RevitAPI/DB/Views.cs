@@ -19,6 +19,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
+        /// <summary>What the view is zoomed to (min and max corners; null: it shows all it holds).</summary>
+        [JsonProperty("ZoomCorners")] internal XYZ[] zoomCorners;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;

@@ -46,11 +46,11 @@ namespace Autodesk.Revit.DB
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { doc = document; }
-        /// <summary>The elements the view shows.</summary>
-        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
+        public FilteredElementCollector(Document document, ElementId viewId)
         {
+            doc = document;
             View view = document.GetElement(viewId) as View;
-            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view of this document.");
+            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             tests.Add(e => IsVisibleIn(e, view));
         }
 

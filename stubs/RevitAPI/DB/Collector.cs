@@ -54,10 +54,11 @@ namespace Autodesk.Revit.DB
             tests.Add(e => IsVisibleIn(e, view));
         }
 
-        /// <summary>What a view shows: elements it owns, and model elements with a place that it does not hide.</summary>
+        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
+            if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
             return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
         }
 

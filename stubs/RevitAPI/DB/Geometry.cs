@@ -1,7 +1,8 @@
 // Stand-in for Revit's geometry objects: edges, faces with their edge loops, solids, polylines,
-// instances of a type's geometry and planes, with real vector maths (curves: Curve.cs). An element
-// keeps its geometry in the model file ("Geometry": solids of planar faces, loose curves, polylines);
-// a solid keeps only its planar faces, each with its loops of curves in order.
+// instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
+// origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
+// ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
+// each with its loops of curves in order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -125,5 +126,17 @@ namespace Autodesk.Revit.DB
         }
         public XYZ Normal { get; }
         public XYZ Origin { get; }
+    }
+
+    public class SketchPlane : Element
+    {
+        [JsonProperty("Normal")] internal XYZ normal = XYZ.BasisZ;
+        [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(normal, origin);
+        public static SketchPlane Create(Document document, Plane plane)
+        {
+            document.EnsureModifiable();
+            return document.AddElement(new SketchPlane { name = "Work plane", normal = plane.Normal, origin = plane.Origin });
+        }
     }
 }

@@ -27,6 +27,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
         /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
         [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
+        /// <summary>What the view is zoomed to (min and max corners; null: it shows all it holds).</summary>
+        [JsonProperty("ZoomCorners")] internal XYZ[] zoomCorners;
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
@@ -37,6 +40,12 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        /// <summary>The view's work plane (null when it has none).</summary>
+        public SketchPlane SketchPlane
+        {
+            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+            set { document?.EnsureModifiable(); sketchPlaneId = value == null ? -1 : value.id; }
+        }
         /// <summary>Towards the viewer: right x up.</summary>
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();

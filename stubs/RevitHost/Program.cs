@@ -1,7 +1,8 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
 //             [--run ASSEMBLY.dll TYPE[::METHOD]] [--pick ANSWER]... [--form STEPS]... [--save OUT.json]
-// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
+// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built,
+// then the manifest's commands as Revit's External Tools menu lists them;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
 // public static method taking UIApplication; --pick answers selection picks in order (see
 // PickAnswers); --form answers the next window that opens (see FormScript); while a modeless window
@@ -54,8 +55,10 @@ namespace RevitHost
 
             List<KeyValuePair<IExternalApplication, UIControlledApplication>> started = new List<KeyValuePair<IExternalApplication, UIControlledApplication>>();
             int code = 0;
-            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
+            List<string> tools = new List<string>();
+            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui, tools));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
+            if (tools.Count > 0) Console.WriteLine("External Tools:\n" + string.Join("\n", tools));
 
             if (runAssembly != null) code = Run(ui, runAssembly, runType);
             PumpWhileWindowsOpen(ui);
@@ -71,7 +74,7 @@ namespace RevitHost
             return code;
         }
 
-        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui)
+        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui, List<string> tools)
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(manifest));
             foreach (XElement addin in XDocument.Load(manifest).Root.Elements("AddIn"))
@@ -81,7 +84,7 @@ namespace RevitHost
                 if (!Path.IsPathRooted(path)) path = Path.Combine(folder, path);
                 if ((string)addin.Attribute("Type") != "Application")
                 {
-                    Console.WriteLine("Command add-in " + (string)addin.Element("Name") + ": " + type);
+                    tools.Add("  " + ((string)addin.Element("Text") ?? (string)addin.Element("Name")) + ": " + type + " (" + (string)addin.Element("Assembly") + ")");
                     continue;
                 }
                 IExternalApplication application = (IExternalApplication)Assembly.LoadFrom(path).GetType(type, true).GetConstructor(Type.EmptyTypes).Invoke(null);

@@ -14,10 +14,10 @@ namespace Platform.Tests
 {
     public class CatalogTests
     {
-        private static string Hash(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""); }
+        internal static string Hash(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""); }
 
         /// <summary>Trust handed to the store behind the signed trust list: one test key under one id.</summary>
-        private sealed class TestTrust : IZentanorModuleSigningTrustV1
+        internal sealed class TestTrust : IZentanorModuleSigningTrustV1
         {
             internal readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
             public bool TryGetPublicKey(string keyId, DateTime utcNow, out RSAParameters publicKey)

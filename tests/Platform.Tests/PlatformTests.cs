@@ -2,11 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Drawing;
+using System.Drawing.Imaging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using TestSupport;
 using Xunit;
 using Zalnetra.QuasaLin.ModuleHost;
+using Zalnetra.QuasaLin.ModuleHost.Migration;
 using Zalnetra.QuasaLin.ModuleHost.Native;
 
 namespace Platform.Tests
@@ -73,17 +78,31 @@ namespace Platform.Tests
             finally { platform.OnShutdown(controlled); }
         }
 
-        /// <summary>Phase 2 of the start, as it runs once the trust list and checkpoint are prepared.</summary>
-        private static ZentanorRevitRibbonComposer Compose(UIApplication ui, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
+        private static object Runtime(string member, params object[] args)
         {
-            UIControlledApplication controlled = new UIControlledApplication(ui);
-            controlled.CreateRibbonTab("ZENTANOR");
-            RibbonPanel tools = controlled.CreateRibbonPanel("ZENTANOR", "Tools");
-            RibbonPanel experimental = controlled.CreateRibbonPanel("ZENTANOR", "Experimental");
-            RibbonPanel integration = controlled.CreateRibbonPanel("ZENTANOR", "Integration");
-            custom = ZentanorCustomToolFoundation.Register(controlled);
-            ZentanorRevitRibbonComposer composer = new ZentanorRevitRibbonComposer(tools, experimental, "Zalnetra.RevitToolbar.dll", custom, integration);
-            services = new ZentanorRevitHostServices(controlled, tools, experimental, composer, 2024);
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            if (args.Length == 0) return typeof(ZentanorNativeRuntime).GetField(member, flags).GetValue(null);
+            return typeof(ZentanorNativeRuntime).GetMethod(member, flags).Invoke(null, args);
+        }
+
+        /// <summary>
+        /// The test's copy of phase 2 of the start (ZentanorNativeRuntime.InitializeModular), which runs only
+        /// once phase 1 has read the signed trust list; the panels come from the runtime's own lookup.
+        /// </summary>
+        private static ZentanorRevitRibbonComposer Compose(UIApplication ui, int year, string channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
+        {
+            UIControlledApplication application = new UIControlledApplication(ui);
+            string assemblyPath = typeof(ZentanorNativeRuntime).Assembly.Location;
+            RibbonPanel tools = (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Tools");
+            RibbonPanel experimental = (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Experimental");
+            if (tools.GetItems().Count != 0 || experimental.GetItems().Count != 0)
+                throw new InvalidOperationException("Another ZENTANOR ribbon host is active. Restart Revit after correcting the duplicate registration.");
+            RibbonPanel development = year == 2024 && channel == "Review" ? (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Integration") : null;
+            custom = ZentanorCustomToolFoundation.Register(application);
+            ZentanorRevitRibbonComposer composer = new ZentanorRevitRibbonComposer(tools, experimental, assemblyPath, custom, development);
+            services = new ZentanorRevitHostServices(application, tools, experimental, composer, year);
+            application.RegisterContextMenu("ZENTANOR", new ZentanorGraphicPropertiesContextMenuCreator(assemblyPath));
+            application.ThemeChanged += delegate { ZentanorNativeRuntime.RefreshRibbonTheme(); };
             return composer;
         }
 
@@ -93,7 +112,7 @@ namespace Platform.Tests
         public void PhaseTwoComposesTheFixedRibbonHiddenUntilACatalogIsApplied()
         {
             UIApplication ui = Host.Open(Model);
-            ZentanorRevitRibbonComposer composer = Compose(ui, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
+            ZentanorRevitRibbonComposer composer = Compose(ui, 2024, "Review", out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
 
             Assert.Equal(new[] { "ZENTANOR", "ZENTANOR JALVELIO" }, ui.Ribbon.Tabs);
             Assert.Equal(new[] { "cpt-annotations", "cpt-coordination", "cpt-dimensions", "cpt-families", "cpt-inspect", "cpt-navigation", "cpt-parameters", "cpt-sheets" }, custom.Keys);
@@ -137,7 +156,7 @@ namespace Platform.Tests
         public void DispatchResolvesASlotToTheCommandTheComposerBoundAndKeepsItOnRollback()
         {
             UIApplication ui = Host.Open(Model);
-            ZentanorRevitRibbonComposer composer = Compose(ui, out _, out _);
+            ZentanorRevitRibbonComposer composer = Compose(ui, 2024, "Production", out _, out _);
             composer.Prepare(new ZentanorRibbonCatalogV1 { Items = new[] {
                 Item("b-tool", "tools", 20, "b-run"), Item("a-tool", "tools", 10, "a-run"), Item("cpt-x", "cpt-families", 0, "cpt-x-run") } });
             using (IZentanorRibbonSurfaceTransactionV1 update = composer.BeginUpdate()) update.Commit();
@@ -156,6 +175,82 @@ namespace Platform.Tests
             composer.BeginUpdate().Dispose();
             Assert.True(composer.TryGetCommand("tools", 0, out string kept));
             Assert.Equal("a-run", kept);
+        }
+        private static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
+        private static string Write(string path, byte[] bytes)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, bytes);
+            return CatalogTests.Hash(bytes);
+        }
+
+        [Fact]
+        public void AppliedCatalogStartsMirrorChecksWrapperWhoseSlotReachesItsRuntimePin()
+        {
+            // Phase 1 as the start runs it, with a trust of the test's own where the signed trust list stands.
+            const int year = 2026;
+            string root = ZentanorNativePaths.Root(year), channel = ZentanorNativePaths.Channel(root);
+            string catalogPath = Path.Combine(root, channel, "native.catalog.v1.txt"), packageRoot = Path.Combine(root, channel, "packages");
+            CatalogTests.TestTrust trust = new CatalogTests.TestTrust();
+            ZentanorWindowsMigrationCheckpointStore store = new ZentanorWindowsMigrationCheckpointStore(Path.Combine(root, channel, "checkpoint"), "catalog.bin",
+                "ZENTANOR:catalog-migration:v1:" + channel + ":" + year, new ZentanorCurrentUserDpapiProtector());
+            ZentanorMigrationSnapshotAdapter adapter = new ZentanorMigrationSnapshotAdapter(catalogPath, packageRoot, channel, year, trust);
+            UIApplication ui = Host.Open(Model, year.ToString());
+            ZentanorRevitRibbonComposer composer = Compose(ui, year, channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
+            foreach (KeyValuePair<string, object> field in new Dictionary<string, object> {
+                ["revitYear"] = year, ["channel"] = channel, ["catalogPath"] = catalogPath, ["packageRoot"] = packageRoot, ["signingTrust"] = trust,
+                ["checkpointStore"] = store, ["snapshotAdapter"] = adapter, ["composer"] = composer, ["services"] = services,
+                ["migration"] = new ZentanorMigratingCatalogController(new ZentanorMigrationCheckpointCoordinator<ZentanorNativeCatalog>(store, adapter)) })
+                typeof(ZentanorNativeRuntime).GetField(field.Key, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, field.Value);
+
+            // Wrapper 044 and the runtime built here beside it, in a package signed with the test key.
+            string bin = Path.GetDirectoryName(Path.GetDirectoryName(new Uri(typeof(PlatformTests).Assembly.CodeBase).LocalPath));
+            string package = Path.Combine(packageRoot, "Revit" + year, "cpt-mirror-check", "0.1.2");
+            string files = string.Join(",", new[] { "Zalnetra.ZENTANOR.Modules.cpt_mirror_check.R2026.V0_1_2.dll", "runtime/Zalnetra.MirrorCheck_0_1_2.dll" }.Select(file =>
+            {
+                byte[] bytes = File.ReadAllBytes(Path.Combine(bin, file));
+                return "{\"path\":\"" + file + "\",\"length\":" + bytes.Length + ",\"sha256\":\"" + Write(Path.Combine(package, file), bytes) + "\"}";
+            }));
+            byte[] manifest = Encoding.UTF8.GetBytes("{\"schema\":\"zentanor-module-package/v1\",\"moduleId\":\"cpt-mirror-check\",\"release\":\"0.1.2\",\"revitYear\":2026,\"runtime\":\"net8\"," +
+                "\"activationPolicy\":\"signed-envelope-required\",\"signatureStatus\":\"signed-production\",\"surfaceSchemaSha256\":\"406BA31C4156DD5EDBF53F11E3A7DC60A32A5337A58B4DDC1FF221962F3E6002\",\"files\":[" + files + "]}");
+            Write(Path.Combine(package, "package-content.v1.json.envelope"), trust.Envelope(manifest));
+            string manifestHash = Write(Path.Combine(package, "package-content.v1.json"), manifest);
+            // The catalog names it on the Inspect panel, with its icons among the catalog's resources.
+            MemoryStream png = new MemoryStream();
+            using (Bitmap icon = new Bitmap(16, 16)) icon.Save(png, ImageFormat.Png);
+            string iconHash = Write(Path.Combine(root, channel, "resources", "mirror.png"), png.ToArray());
+            byte[] catalog = Encoding.UTF8.GetBytes("ZENTANOR-NATIVE-CATALOG/5\nchannel=" + channel + "\nrevitYear=2026\ncatalogId=test-catalog\nissuedAtUtc=" +
+                DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "\nexpiresAtUtc=2035-01-01T00:00:00Z\ncustom=cpt-mirror-check|0.1.2|" + manifestHash +
+                "|test-key|cpt-inspect|10|ZENTANOR_MirrorCheck|" + B64("Mirror Check") + "|" + B64("Finds mirrored elements.") + "|" + B64("") + "|1|1|" +
+                string.Concat(Enumerable.Repeat("mirror.png|" + iconHash + "|", 4)) + "cpt-mirror-check|Zalnetra.QuasaLin.CustomToolModule.ZentanorToolCommand0|built-in|cpt.mirror-check\n" +
+                "opening=door-window-views|0.3.1|2020\nend\n");
+            Write(catalogPath + ".envelope", trust.Envelope(catalog));
+            Write(catalogPath, catalog);
+            try
+            {
+                // The runtime's own reload: the transition port loads, verifies and starts the module, then shows and binds its slot.
+                Assert.True(ZentanorNativeRuntime.Reload(out string detail), detail);
+                PushButton slot = (PushButton)custom["cpt-inspect"].GetItems()[0];
+                Assert.True(slot.Visible && slot.Enabled);
+                Assert.Equal("Mirror Check", slot.ItemText);
+                Assert.Equal(typeof(ZentanorCustomInspectSlot01).FullName, slot.ClassName);
+
+                // Dispatched by the runtime, the slot stops at the account gate (its window closed unanswered) ...
+                Result result = Result.Succeeded;
+                string message = null;
+                Host.Run(() => message = Run(ui, new ZentanorCustomInspectSlot01(), out result), "close");
+                Assert.Equal(Result.Cancelled, result);
+                // ... behind which it runs the command the module bound, whose wrapper refuses the runtime built here by its pin.
+                ZentanorModulePlatformBootstrap bootstrap = (ZentanorModulePlatformBootstrap)Runtime("bootstrap");
+                ZentanorCommandRoute route = bootstrap.ResolveCommand("cpt-mirror-check");
+                Assert.Equal("Zalnetra.QuasaLin.CustomToolModule.ZentanorToolCommand0", route.EntryType);
+                using (bootstrap.BeginDispatch(route))
+                    message = Run(ui, (IExternalCommand)Activator.CreateInstance(route.ModuleAssembly.GetType(route.EntryType, true, false)), out result);
+                Assert.Equal(Result.Failed, result);
+                Assert.Equal("Custom runtime digest mismatch.", message);
+            }
+            finally { ZentanorNativeRuntime.Shutdown(); }
         }
     }
 }

@@ -5,7 +5,11 @@ using System.IO;
 
 namespace System.Windows.Media
 {
-    public abstract class ImageSource : Freezable { }
+    public abstract class ImageSource : Freezable
+    {
+        // Mono's Freezable leaves Freeze unimplemented, so an image answers that it cannot be frozen.
+        protected override bool FreezeCore(bool isChecking) => false;
+    }
 }
 
 namespace System.Windows.Media.Imaging

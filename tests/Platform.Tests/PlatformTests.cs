@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
-using System.Drawing;
-using System.Drawing.Imaging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using TestSupport;
 using Xunit;
 using Zalnetra.QuasaLin.ModuleHost;
-using Zalnetra.QuasaLin.ModuleHost.Migration;
 using Zalnetra.QuasaLin.ModuleHost.Native;
 
 namespace Platform.Tests
@@ -89,7 +85,7 @@ namespace Platform.Tests
         /// The test's copy of phase 2 of the start (ZentanorNativeRuntime.InitializeModular), which runs only
         /// once phase 1 has read the signed trust list; the panels come from the runtime's own lookup.
         /// </summary>
-        private static ZentanorRevitRibbonComposer Compose(UIApplication ui, int year, string channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
+        internal static ZentanorRevitRibbonComposer Compose(UIApplication ui, int year, string channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
         {
             UIControlledApplication application = new UIControlledApplication(ui);
             string assemblyPath = typeof(ZentanorNativeRuntime).Assembly.Location;
@@ -176,62 +172,16 @@ namespace Platform.Tests
             Assert.True(composer.TryGetCommand("tools", 0, out string kept));
             Assert.Equal("a-run", kept);
         }
-        private static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-
-        private static string Write(string path, byte[] bytes)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, bytes);
-            return CatalogTests.Hash(bytes);
-        }
-
         [Fact]
         public void AppliedCatalogStartsMirrorChecksWrapperWhoseSlotReachesItsRuntimePin()
         {
-            // Phase 1 as the start runs it, with a trust of the test's own where the signed trust list stands.
-            const int year = 2026;
-            string root = ZentanorNativePaths.Root(year), channel = ZentanorNativePaths.Channel(root);
-            string catalogPath = Path.Combine(root, channel, "native.catalog.v1.txt"), packageRoot = Path.Combine(root, channel, "packages");
-            CatalogTests.TestTrust trust = new CatalogTests.TestTrust();
-            ZentanorWindowsMigrationCheckpointStore store = new ZentanorWindowsMigrationCheckpointStore(Path.Combine(root, channel, "checkpoint"), "catalog.bin",
-                "ZENTANOR:catalog-migration:v1:" + channel + ":" + year, new ZentanorCurrentUserDpapiProtector());
-            ZentanorMigrationSnapshotAdapter adapter = new ZentanorMigrationSnapshotAdapter(catalogPath, packageRoot, channel, year, trust);
-            UIApplication ui = Host.Open(Model, year.ToString());
-            ZentanorRevitRibbonComposer composer = Compose(ui, year, channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
-            foreach (KeyValuePair<string, object> field in new Dictionary<string, object> {
-                ["revitYear"] = year, ["channel"] = channel, ["catalogPath"] = catalogPath, ["packageRoot"] = packageRoot, ["signingTrust"] = trust,
-                ["checkpointStore"] = store, ["snapshotAdapter"] = adapter, ["composer"] = composer, ["services"] = services,
-                ["migration"] = new ZentanorMigratingCatalogController(new ZentanorMigrationCheckpointCoordinator<ZentanorNativeCatalog>(store, adapter)) })
-                typeof(ZentanorNativeRuntime).GetField(field.Key, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, field.Value);
-
-            // Wrapper 044 and the runtime built here beside it, in a package signed with the test key.
-            string bin = Path.GetDirectoryName(Path.GetDirectoryName(new Uri(typeof(PlatformTests).Assembly.CodeBase).LocalPath));
-            string package = Path.Combine(packageRoot, "Revit" + year, "cpt-mirror-check", "0.1.2");
-            string files = string.Join(",", new[] { "Zalnetra.ZENTANOR.Modules.cpt_mirror_check.R2026.V0_1_2.dll", "runtime/Zalnetra.MirrorCheck_0_1_2.dll" }.Select(file =>
-            {
-                byte[] bytes = File.ReadAllBytes(Path.Combine(bin, file));
-                return "{\"path\":\"" + file + "\",\"length\":" + bytes.Length + ",\"sha256\":\"" + Write(Path.Combine(package, file), bytes) + "\"}";
-            }));
-            byte[] manifest = Encoding.UTF8.GetBytes("{\"schema\":\"zentanor-module-package/v1\",\"moduleId\":\"cpt-mirror-check\",\"release\":\"0.1.2\",\"revitYear\":2026,\"runtime\":\"net8\"," +
-                "\"activationPolicy\":\"signed-envelope-required\",\"signatureStatus\":\"signed-production\",\"surfaceSchemaSha256\":\"406BA31C4156DD5EDBF53F11E3A7DC60A32A5337A58B4DDC1FF221962F3E6002\",\"files\":[" + files + "]}");
-            Write(Path.Combine(package, "package-content.v1.json.envelope"), trust.Envelope(manifest));
-            string manifestHash = Write(Path.Combine(package, "package-content.v1.json"), manifest);
-            // The catalog names it on the Inspect panel, with its icons among the catalog's resources.
-            MemoryStream png = new MemoryStream();
-            using (Bitmap icon = new Bitmap(16, 16)) icon.Save(png, ImageFormat.Png);
-            string iconHash = Write(Path.Combine(root, channel, "resources", "mirror.png"), png.ToArray());
-            byte[] catalog = Encoding.UTF8.GetBytes("ZENTANOR-NATIVE-CATALOG/5\nchannel=" + channel + "\nrevitYear=2026\ncatalogId=test-catalog\nissuedAtUtc=" +
-                DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "\nexpiresAtUtc=2035-01-01T00:00:00Z\ncustom=cpt-mirror-check|0.1.2|" + manifestHash +
-                "|test-key|cpt-inspect|10|ZENTANOR_MirrorCheck|" + B64("Mirror Check") + "|" + B64("Finds mirrored elements.") + "|" + B64("") + "|1|1|" +
-                string.Concat(Enumerable.Repeat("mirror.png|" + iconHash + "|", 4)) + "cpt-mirror-check|Zalnetra.QuasaLin.CustomToolModule.ZentanorToolCommand0|built-in|cpt.mirror-check\n" +
-                "opening=door-window-views|0.3.1|2020\nend\n");
-            Write(catalogPath + ".envelope", trust.Envelope(catalog));
-            Write(catalogPath, catalog);
+            SignedInstall install = new SignedInstall();
+            UIApplication ui = install.Ui;
             try
             {
                 // The runtime's own reload: the transition port loads, verifies and starts the module, then shows and binds its slot.
-                Assert.True(ZentanorNativeRuntime.Reload(out string detail), detail);
-                PushButton slot = (PushButton)custom["cpt-inspect"].GetItems()[0];
+                install.InstallAndReload();
+                PushButton slot = (PushButton)install.Custom["cpt-inspect"].GetItems()[0];
                 Assert.True(slot.Visible && slot.Enabled);
                 Assert.Equal("Mirror Check", slot.ItemText);
                 Assert.Equal(typeof(ZentanorCustomInspectSlot01).FullName, slot.ClassName);

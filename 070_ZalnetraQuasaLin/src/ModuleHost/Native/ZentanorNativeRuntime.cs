@@ -189,7 +189,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 if (trialState != null)
                 {
                     var boundTrial = trialState;
-                    var trialOrigin = new Uri("https://zentanor-updates.example/");
+                    var trialOrigin = new Uri("https://downloads.toolhost.example/");
                     var transport = new Zalnetra.QuasaLin.ToolTransport.ZentanorToolHttpsTransport(
                         trialOrigin, TimeSpan.FromMinutes(5d), boundTrial.Token);
                     long verified = 0;
@@ -366,7 +366,7 @@ namespace Zalnetra.QuasaLin.ModuleHost.Native
                 {
                     throw new InvalidOperationException("The installed foundation must activate on a later normal Revit startup.");
                 }
-                var origin = new Uri("https://zentanor-updates.example/");
+                var origin = new Uri("https://downloads.toolhost.example/");
                 var transport = new Zalnetra.QuasaLin.ToolTransport.ZentanorToolHttpsTransport(
                     origin, TimeSpan.FromMinutes(5d), session.Binding.Token, session.Offer.ReleaseId);
                 string disposition;

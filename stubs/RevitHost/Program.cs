@@ -2,7 +2,8 @@
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
 //             [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
 //             [--form STEPS]... [--save OUT.json]
-// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
+// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built,
+// then the manifest's commands as Revit's External Tools menu lists them;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
 // public static method taking UIApplication (and the numbers given) or, as a wrapper starts its runtime,
 // UIControlledApplication (repeated: one after the other in the same session); --view activates a view
@@ -65,8 +66,10 @@ namespace RevitHost
 
             List<KeyValuePair<IExternalApplication, UIControlledApplication>> started = new List<KeyValuePair<IExternalApplication, UIControlledApplication>>();
             int code = 0;
-            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
+            List<string> tools = new List<string>();
+            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui, tools));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
+            if (tools.Count > 0) Console.WriteLine("External Tools:\n" + string.Join("\n", tools));
 
             foreach (KeyValuePair<string, string> run in runs)
             {
@@ -88,7 +91,7 @@ namespace RevitHost
             return code;
         }
 
-        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui)
+        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui, List<string> tools)
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(manifest));
             foreach (XElement addin in XDocument.Load(manifest).Root.Elements("AddIn"))
@@ -98,7 +101,7 @@ namespace RevitHost
                 if (!Path.IsPathRooted(path)) path = Path.Combine(folder, path);
                 if ((string)addin.Attribute("Type") != "Application")
                 {
-                    Console.WriteLine("Command add-in " + (string)addin.Element("Name") + ": " + type);
+                    tools.Add("  " + ((string)addin.Element("Text") ?? (string)addin.Element("Name")) + ": " + type + " (" + (string)addin.Element("Assembly") + ")");
                     continue;
                 }
                 IExternalApplication application = (IExternalApplication)Assembly.LoadFrom(path).GetType(type, true).GetConstructor(Type.EmptyTypes).Invoke(null);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using TestSupport;
@@ -73,17 +74,31 @@ namespace Platform.Tests
             finally { platform.OnShutdown(controlled); }
         }
 
-        /// <summary>Phase 2 of the start, as it runs once the trust list and checkpoint are prepared.</summary>
-        private static ZentanorRevitRibbonComposer Compose(UIApplication ui, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
+        private static object Runtime(string member, params object[] args)
         {
-            UIControlledApplication controlled = new UIControlledApplication(ui);
-            controlled.CreateRibbonTab("ZENTANOR");
-            RibbonPanel tools = controlled.CreateRibbonPanel("ZENTANOR", "Tools");
-            RibbonPanel experimental = controlled.CreateRibbonPanel("ZENTANOR", "Experimental");
-            RibbonPanel integration = controlled.CreateRibbonPanel("ZENTANOR", "Integration");
-            custom = ZentanorCustomToolFoundation.Register(controlled);
-            ZentanorRevitRibbonComposer composer = new ZentanorRevitRibbonComposer(tools, experimental, "Zalnetra.RevitToolbar.dll", custom, integration);
-            services = new ZentanorRevitHostServices(controlled, tools, experimental, composer, 2024);
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            if (args.Length == 0) return typeof(ZentanorNativeRuntime).GetField(member, flags).GetValue(null);
+            return typeof(ZentanorNativeRuntime).GetMethod(member, flags).Invoke(null, args);
+        }
+
+        /// <summary>
+        /// The test's copy of phase 2 of the start (ZentanorNativeRuntime.InitializeModular), which runs only
+        /// once phase 1 has read the signed trust list; the panels come from the runtime's own lookup.
+        /// </summary>
+        internal static ZentanorRevitRibbonComposer Compose(UIApplication ui, int year, string channel, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom)
+        {
+            UIControlledApplication application = new UIControlledApplication(ui);
+            string assemblyPath = typeof(ZentanorNativeRuntime).Assembly.Location;
+            RibbonPanel tools = (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Tools");
+            RibbonPanel experimental = (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Experimental");
+            if (tools.GetItems().Count != 0 || experimental.GetItems().Count != 0)
+                throw new InvalidOperationException("Another ZENTANOR ribbon host is active. Restart Revit after correcting the duplicate registration.");
+            RibbonPanel development = year == 2024 && channel == "Review" ? (RibbonPanel)Runtime("GetOrCreatePanel", application, "ZENTANOR", "Integration") : null;
+            custom = ZentanorCustomToolFoundation.Register(application);
+            ZentanorRevitRibbonComposer composer = new ZentanorRevitRibbonComposer(tools, experimental, assemblyPath, custom, development);
+            services = new ZentanorRevitHostServices(application, tools, experimental, composer, year);
+            application.RegisterContextMenu("ZENTANOR", new ZentanorGraphicPropertiesContextMenuCreator(assemblyPath));
+            application.ThemeChanged += delegate { ZentanorNativeRuntime.RefreshRibbonTheme(); };
             return composer;
         }
 
@@ -93,7 +108,7 @@ namespace Platform.Tests
         public void PhaseTwoComposesTheFixedRibbonHiddenUntilACatalogIsApplied()
         {
             UIApplication ui = Host.Open(Model);
-            ZentanorRevitRibbonComposer composer = Compose(ui, out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
+            ZentanorRevitRibbonComposer composer = Compose(ui, 2024, "Review", out ZentanorRevitHostServices services, out Dictionary<string, RibbonPanel> custom);
 
             Assert.Equal(new[] { "ZENTANOR", "ZENTANOR JALVELIO" }, ui.Ribbon.Tabs);
             Assert.Equal(new[] { "cpt-annotations", "cpt-coordination", "cpt-dimensions", "cpt-families", "cpt-inspect", "cpt-navigation", "cpt-parameters", "cpt-sheets" }, custom.Keys);
@@ -137,7 +152,7 @@ namespace Platform.Tests
         public void DispatchResolvesASlotToTheCommandTheComposerBoundAndKeepsItOnRollback()
         {
             UIApplication ui = Host.Open(Model);
-            ZentanorRevitRibbonComposer composer = Compose(ui, out _, out _);
+            ZentanorRevitRibbonComposer composer = Compose(ui, 2024, "Production", out _, out _);
             composer.Prepare(new ZentanorRibbonCatalogV1 { Items = new[] {
                 Item("b-tool", "tools", 20, "b-run"), Item("a-tool", "tools", 10, "a-run"), Item("cpt-x", "cpt-families", 0, "cpt-x-run") } });
             using (IZentanorRibbonSurfaceTransactionV1 update = composer.BeginUpdate()) update.Commit();
@@ -156,6 +171,36 @@ namespace Platform.Tests
             composer.BeginUpdate().Dispose();
             Assert.True(composer.TryGetCommand("tools", 0, out string kept));
             Assert.Equal("a-run", kept);
+        }
+        [Fact]
+        public void AppliedCatalogStartsMirrorChecksWrapperWhoseSlotReachesItsRuntimePin()
+        {
+            SignedInstall install = new SignedInstall();
+            UIApplication ui = install.Ui;
+            try
+            {
+                // The runtime's own reload: the transition port loads, verifies and starts the module, then shows and binds its slot.
+                install.InstallAndReload();
+                PushButton slot = (PushButton)install.Custom["cpt-inspect"].GetItems()[0];
+                Assert.True(slot.Visible && slot.Enabled);
+                Assert.Equal("Mirror Check", slot.ItemText);
+                Assert.Equal(typeof(ZentanorCustomInspectSlot01).FullName, slot.ClassName);
+
+                // Dispatched by the runtime, the slot stops at the account gate (its window closed unanswered) ...
+                Result result = Result.Succeeded;
+                string message = null;
+                Host.Run(() => message = Run(ui, new ZentanorCustomInspectSlot01(), out result), "close");
+                Assert.Equal(Result.Cancelled, result);
+                // ... behind which it runs the command the module bound, whose wrapper refuses the runtime built here by its pin.
+                ZentanorModulePlatformBootstrap bootstrap = (ZentanorModulePlatformBootstrap)Runtime("bootstrap");
+                ZentanorCommandRoute route = bootstrap.ResolveCommand("cpt-mirror-check");
+                Assert.Equal("Zalnetra.QuasaLin.CustomToolModule.ZentanorToolCommand0", route.EntryType);
+                using (bootstrap.BeginDispatch(route))
+                    message = Run(ui, (IExternalCommand)Activator.CreateInstance(route.ModuleAssembly.GetType(route.EntryType, true, false)), out result);
+                Assert.Equal(Result.Failed, result);
+                Assert.Equal("Custom runtime digest mismatch.", message);
+            }
+            finally { ZentanorNativeRuntime.Shutdown(); }
         }
     }
 }

@@ -164,6 +164,10 @@ namespace RevitHost
                     foreach (string item in l.Items.Cast<object>().Any(o => l.GetItemText(o) == value) ? new[] { value } : value.Split('|'))
                         for (int i = 0; i < l.Items.Count; i++) if (l.GetItemText(l.Items[i]) == item) l.SetItemChecked(i, true);
                     break;
+                case TreeView t:
+                    // A tree node is chosen by its text, at any depth.
+                    t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
+                    break;
                 case ComboBox c when c.DropDownStyle != ComboBoxStyle.DropDownList && c.FindStringExact(value) < 0: c.Text = value; break;
                 case ListControl l:
                     IList<object> items = l is ComboBox cb ? cb.Items.Cast<object>().ToList() : ((ListBox)l).Items.Cast<object>().ToList();
@@ -176,6 +180,9 @@ namespace RevitHost
                 default: control.Text = value; break;
             }
         }
+
+        private static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes)
+            => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
 
         /// <summary>
         /// "wait=X": lets Revit run (window messages, raised external events, Idling) until control X is

@@ -61,6 +61,9 @@ namespace Autodesk.Revit.DB
             return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
         }
 
+        /// <summary>Views that show elements (not templates) can be collected.</summary>
+        public static bool IsViewValidForElementIteration(Document document, ElementId viewId) => document.GetElement(viewId) is View view && !view.IsTemplate;
+
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));

@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB
         private readonly ForgeTypeId unitTypeId;
         public FormatOptions(ForgeTypeId unitTypeId) { this.unitTypeId = unitTypeId; }
         public ForgeTypeId GetUnitTypeId() => unitTypeId;
+        /// <summary>The rounding shown: whole millimetres, else two decimals.</summary>
+        public double Accuracy => unitTypeId?.TypeId == UnitTypeId.Millimeters.TypeId ? 1 : 0.01;
     }
 }

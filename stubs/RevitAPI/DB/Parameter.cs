@@ -79,6 +79,19 @@ namespace Autodesk.Revit.DB
 
         public double AsDouble() => value == null ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture);
         public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+        public ElementId AsElementId() => StorageType == StorageType.ElementId ? new ElementId(Convert.ToInt64(value ?? -1L, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
+        /// <summary>The value as Revit shows it: numbers in their display unit, yes/no as Yes/No, an id as its element's name.</summary>
+        public string AsValueString()
+        {
+            if (value == null) return null;
+            switch (StorageType)
+            {
+                case StorageType.Double: return UnitFormatUtils.FormatIn(AsDouble(), DisplayUnit());
+                case StorageType.Integer: return Spec == SpecTypeId.Boolean.YesNo.TypeId ? (AsInteger() != 0 ? "Yes" : "No") : AsInteger().ToString(CultureInfo.InvariantCulture);
+                case StorageType.ElementId: return Owner?.Document?.GetElement(AsElementId())?.Name;
+                default: return AsString();
+            }
+        }
         public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
         /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
         private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;

@@ -560,6 +560,9 @@ namespace ZENTANOR.FilterSelectionPlus.UI
             row.Controls.Add(secondValue, 2, 0);
             // choiceValue and valueHint share cell (0,0) and span the whole row with the text
             // boxes. RefreshValueEditor makes only the relevant ones visible.
+            // Windows Forms lays out only the visible ones; Mono places every control and can only
+            // add columns for an overlapping one that spans the row, so the row grows sideways.
+            row.GrowStyle = TableLayoutPanelGrowStyle.AddColumns;
             row.Controls.Add(choiceValue, 0, 0); row.SetColumnSpan(choiceValue, 3);
             row.Controls.Add(valueHint, 0, 0); row.SetColumnSpan(valueHint, 3);
             return row;

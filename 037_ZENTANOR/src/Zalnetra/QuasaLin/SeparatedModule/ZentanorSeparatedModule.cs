@@ -109,10 +109,10 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // Update and uninstall stop without waiting for the tool to become idle; other reasons
+            // Upgrade and Revit shutdown stop without waiting for the tool to become idle; other reasons
             // report Busy while a window or request is open.
-            if (context.Reason == ZentanorModuleStopReason.Update ||
-                context.Reason == ZentanorModuleStopReason.Uninstall)
+            if (context.Reason == ZentanorModuleStopReason.Upgrade ||
+                context.Reason == ZentanorModuleStopReason.RevitShutdown)
             {
                 return ZentanorModuleStopDecision.Ready();
             }

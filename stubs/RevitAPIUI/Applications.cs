@@ -14,6 +14,12 @@ namespace Autodesk.Revit.UI
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
     }
 
+    /// <summary>Whether a command's button is enabled (its PushButtonData.AvailabilityClassName).</summary>
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
     public interface IExternalApplication
     {
         Result OnStartup(UIControlledApplication application);

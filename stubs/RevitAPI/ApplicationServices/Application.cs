@@ -75,4 +75,14 @@ namespace Autodesk.Revit.DB
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
+
+    /// <summary>The categories of the selected elements, as a command's availability class is handed them.</summary>
+    public class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> items = new List<Category>();
+        public int Size => items.Count;
+        public bool Insert(Category category) { if (items.Exists(c => c.Id == category.Id)) return false; items.Add(category); return true; }
+        public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
 }

@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        [JsonProperty("Entities")] internal List<ExtensibleStorage.Entity> entities;
 
         [JsonIgnore] internal Document document;
 
@@ -46,6 +47,20 @@ namespace Autodesk.Revit.DB
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
+        /// <summary>The entity of the schema stored on the element; an invalid one where there is none.</summary>
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema)
+            => entities?.FirstOrDefault(e => e.schemaId == schema.GUID)?.Copy() ?? new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity)
+        {
+            if (!entity.IsValid()) throw new Autodesk.Revit.Exceptions.ArgumentException("The entity has no schema.");
+            document?.EnsureModifiable();
+            if (entities == null) entities = new List<ExtensibleStorage.Entity>();
+            entities.RemoveAll(e => e.schemaId == entity.schemaId);
+            entities.Add(entity.Copy());
+        }
+
+        /// <summary>Hidden in the view by element (View.HideElements).</summary>
+        public bool IsHidden(View view) => view.hidden.Contains(id);
         /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
         public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
@@ -61,6 +76,7 @@ namespace Autodesk.Revit.DB
         {
             document = doc;
             foreach (Parameter p in parameters) p.Owner = this;
+            if (entities != null) foreach (ExtensibleStorage.Entity e in entities) e.RegisterSchema();
         }
     }
 

@@ -70,6 +70,23 @@ namespace Autodesk.Revit.DB
             if (!CanUseTemporaryVisibilityModes()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not support temporary hide/isolate.");
         }
 
+        /// <summary>Hides elements in the view (HiddenIds); an element the view cannot show or hide is refused.</summary>
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            foreach (ElementId id in elementIds)
+            {
+                Element e = document.GetElement(id);
+                if (e == null || !e.CanBeHidden(this)) throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
+                hidden.Add(e.id);
+            }
+        }
+        public void UnhideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            hidden.RemoveAll(id => elementIds.Any(e => e.Value == id));
+        }
+
         public OverrideGraphicSettings GetElementOverrides(ElementId id)
         {
             OverrideGraphicSettings s;
@@ -115,6 +132,8 @@ namespace Autodesk.Revit.DB
         internal readonly string kind;
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; }
+        /// <summary>The element inside a link a reference points at; references here are to the host's own elements.</summary>
+        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public string ConvertToStableRepresentation(Document document)
         {
             string uniqueId = document.GetElement(ElementId)?.UniqueId;

@@ -171,10 +171,10 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         {
             if (context == null) throw new ArgumentNullException("context");
 
-            // The connection is closing or the tool is being removed, so stopping proceeds without
+            // Revit is shutting down or a failed activation is cleaned up, so stopping proceeds without
             // checking activity.
-            if (context.Reason == ZentanorModuleStopReason.HostConnectionClosing ||
-                context.Reason == ZentanorModuleStopReason.ToolPermanentlyRemoved)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
             {
                 return ZentanorModuleStopDecision.Ready();
             }

@@ -1,0 +1,123 @@
+// Stand-in for Revit's extensible storage: schemas (registered for the session, as Revit keeps them
+// across open documents, and again from any entity a loaded model holds) and entities, kept on their
+// element in the model file as the schema's id, name and field values.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum AccessLevel { Public, Vendor, Application }
+
+    public class Field
+    {
+        internal Field(string name, Type valueType) { FieldName = name; ValueType = valueType; }
+        public string FieldName { get; }
+        public Type ValueType { get; }
+    }
+
+    public class FieldBuilder
+    {
+        internal FieldBuilder(Field field) { this.field = field; }
+        internal readonly Field field;
+    }
+
+    public class Schema
+    {
+        private static readonly Dictionary<Guid, Schema> registry = new Dictionary<Guid, Schema>();
+        internal Schema(Guid guid, string name, IEnumerable<Field> fields) { GUID = guid; SchemaName = name; this.fields = fields.ToList(); }
+        private readonly List<Field> fields;
+        public Guid GUID { get; }
+        public string SchemaName { get; }
+        public static Schema Lookup(Guid guid) { lock (registry) { Schema s; return registry.TryGetValue(guid, out s) ? s : null; } }
+        public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
+        public IList<Field> ListFields() => fields.ToList();
+
+        /// <summary>The first schema of an id stays, as in Revit.</summary>
+        internal static Schema Register(Schema schema)
+        {
+            lock (registry)
+            {
+                Schema existing;
+                if (registry.TryGetValue(schema.GUID, out existing)) return existing;
+                registry[schema.GUID] = schema;
+                return schema;
+            }
+        }
+    }
+
+    public class SchemaBuilder
+    {
+        private readonly Guid guid;
+        private readonly List<Field> fields = new List<Field>();
+        private string name;
+        public SchemaBuilder(Guid guid) { this.guid = guid; }
+        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetDocumentation(string documentation) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        {
+            if (fields.Any(f => f.FieldName == fieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The schema already has a field " + fieldName + ".");
+            Field field = new Field(fieldName, fieldType);
+            fields.Add(field);
+            return new FieldBuilder(field);
+        }
+        public Schema Finish()
+        {
+            if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The schema has no name.");
+            if (Schema.Lookup(guid) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A schema with this GUID already exists.");
+            return Schema.Register(new Schema(guid, name, fields));
+        }
+    }
+
+    public class Entity
+    {
+        [JsonProperty("Schema")] internal Guid schemaId;
+        [JsonProperty("SchemaName")] internal string schemaName;
+        /// <summary>Field names with their value types (type names), so the schema can be known again.</summary>
+        [JsonProperty("Fields")] internal Dictionary<string, string> fieldTypes = new Dictionary<string, string>();
+        [JsonProperty("Values")] internal Dictionary<string, object> values = new Dictionary<string, object>();
+
+        /// <summary>An entity of no schema: what GetEntity returns where none is stored.</summary>
+        public Entity() { }
+        public Entity(Schema schema)
+        {
+            schemaId = schema.GUID;
+            schemaName = schema.SchemaName;
+            foreach (Field f in schema.ListFields()) fieldTypes[f.FieldName] = f.ValueType.FullName;
+        }
+
+        public bool IsValid() => schemaId != Guid.Empty;
+        public Schema Schema => IsValid() ? Schema.Lookup(schemaId) : null;
+
+        public void Set<FieldType>(Field field, FieldType value)
+        {
+            if (!IsValid() || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
+            if (typeof(FieldType) != field.ValueType) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not have the field's type.");
+            values[field.FieldName] = value;
+        }
+
+        public FieldType Get<FieldType>(Field field)
+        {
+            if (!IsValid() || field == null || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
+            object value;
+            return values.TryGetValue(field.FieldName, out value) && value != null ? (FieldType)Convert.ChangeType(value, typeof(FieldType)) : default(FieldType);
+        }
+
+        /// <summary>Makes the entity's schema known to the session when a model that holds it is opened.</summary>
+        internal void RegisterSchema()
+        {
+            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => new Field(f.Key, Type.GetType(f.Value, true)))));
+        }
+
+        internal Entity Copy()
+        {
+            Entity copy = new Entity { schemaId = schemaId, schemaName = schemaName };
+            copy.fieldTypes = new Dictionary<string, string>(fieldTypes);
+            copy.values = new Dictionary<string, object>(values);
+            return copy;
+        }
+    }
+}

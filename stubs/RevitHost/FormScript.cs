@@ -164,10 +164,6 @@ namespace RevitHost
                     foreach (string item in l.Items.Cast<object>().Any(o => l.GetItemText(o) == value) ? new[] { value } : value.Split('|'))
                         for (int i = 0; i < l.Items.Count; i++) if (l.GetItemText(l.Items[i]) == item) l.SetItemChecked(i, true);
                     break;
-                case TreeView t:
-                    // A tree node is chosen by its text, at any depth.
-                    t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
-                    break;
                 case ComboBox c when c.DropDownStyle != ComboBoxStyle.DropDownList && c.FindStringExact(value) < 0: c.Text = value; break;
                 case ListControl l:
                     IList<object> items = l is ComboBox cb ? cb.Items.Cast<object>().ToList() : ((ListBox)l).Items.Cast<object>().ToList();
@@ -176,6 +172,9 @@ namespace RevitHost
                     l.SelectedIndex = index;
                     // A user's choice also commits it, which setting the index alone does not raise.
                     if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
+                    break;
+                case TreeView t:
+                    t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
                     break;
                 default: control.Text = value; break;
             }

@@ -20,8 +20,6 @@ namespace Autodesk.Revit.DB
         public bool IsValid => !invalid;
     }
 
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-
     public class OverrideGraphicSettings
     {
         [JsonProperty("ProjectionLineColor")] internal Color projectionLineColor;

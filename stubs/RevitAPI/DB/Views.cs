@@ -20,6 +20,13 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
+        [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
+        [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
+        /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
+        [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
+        /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
+        [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
@@ -34,6 +41,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
+
+        public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
+        public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
         public bool AreGraphicsOverridesAllowed()
@@ -109,7 +121,15 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         [JsonProperty("SheetNumber")] internal string sheetNumber = "";
+        [JsonProperty("IsPlaceholder")] internal bool isPlaceholder;
+        /// <summary>The sheet's extent in sheet feet (an A1 sheet when not given).</summary>
+        [JsonProperty("Outline")] internal BoundingBoxUV outline = new BoundingBoxUV(0, 0, 841 / 304.8, 594 / 304.8);
         public ViewSheet() { viewType = ViewType.DrawingSheet; }
+
+        public string SheetNumber => sheetNumber;
+        public bool IsPlaceholder => isPlaceholder;
+        public BoundingBoxUV Outline => outline;
+        public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id));
     }
 
     public class Viewport : Element
@@ -120,6 +140,28 @@ namespace Autodesk.Revit.DB
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || viewId == other || sheetId == other;
 
+        public ElementId ViewId => new ElementId(viewId);
+        public ElementId SheetId => new ElementId(sheetId);
+        public XYZ GetBoxCenter() => center;
+
+        /// <summary>
+        /// A view goes on a sheet once (a legend on many); sheets, templates and schedules do not go
+        /// on as viewports.
+        /// </summary>
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
+        {
+            View view = document.GetElement(viewId) as View;
+            return document.GetElement(viewSheetId) is ViewSheet && view != null && !(view is ViewSheet) && !view.isTemplate && view.viewType != ViewType.Schedule
+                && (view.viewType == ViewType.Legend || !document.elements.OfType<Viewport>().Any(v => v.viewId == view.id));
+        }
+
+        /// <summary>Places the view on the sheet with its box centred on the point.</summary>
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.EnsureModifiable();
+            if (!CanAddViewToSheet(document, viewSheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to this sheet.");
+            return document.AddElement(new Viewport { viewId = viewId.Value, sheetId = viewSheetId.Value, center = point, ownerViewId = viewSheetId.Value, category = BuiltInCategory.OST_Viewports });
+        }
     }
 
     public class Reference
@@ -130,10 +172,11 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
         internal readonly int index = -1;
         internal readonly string kind;
+        /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>
+        internal Reference(ElementId linkInstanceId, ElementId linkedElementId) { ElementId = linkInstanceId; LinkedElementId = linkedElementId; }
         public ElementId ElementId { get; }
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; }
-        /// <summary>The element inside a link a reference points at; references here are to the host's own elements.</summary>
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public string ConvertToStableRepresentation(Document document)
         {
             string uniqueId = document.GetElement(ElementId)?.UniqueId;

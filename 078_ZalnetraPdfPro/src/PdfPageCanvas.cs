@@ -77,7 +77,7 @@ namespace Zalnetra.PdfPro
             {
                 using (var brush = new SolidBrush(Color.FromArgb(220, 255, 249, 209))) graphics.FillRectangle(brush, bounds);
                 using (var pen = new Pen(Color.FromArgb(180, 32, 32))) graphics.DrawRectangle(pen, bounds.X, bounds.Y, bounds.Width, bounds.Height);
-                TextRenderer.DrawText(graphics, mark.Kind == PdfMarkKind.Note ? "Note" : mark.Text, Font, Rectangle.Round(bounds), Color.FromArgb(180, 32, 32), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(graphics, mark.Kind == PdfMarkKind.Comment ? "Note" : mark.Text, Font, Rectangle.Round(bounds), Color.FromArgb(180, 32, 32), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
 

@@ -87,11 +87,11 @@ namespace Zalnetra.PdfPro
 
         internal void ApplyTheme()
         {
-            Zalnetra.PdfPro.WinForms.ZalnetraUi.ApplyFonts(this);
-            BackColor = Zalnetra.PdfPro.WinForms.ZalnetraUi.PanelBackground;
-            Viewport.BackColor = Zalnetra.PdfPro.WinForms.ZalnetraUi.WindowBackground;
-            Inspector.BackColor = Zalnetra.PdfPro.WinForms.ZalnetraUi.InputBackground;
-            Inspector.ForeColor = Zalnetra.PdfPro.WinForms.ZalnetraUi.TextPrimary;
+            Rocks.ArrayFamilyByPath.ZalnetraUi.ApplyFonts(this);
+            BackColor = Rocks.ArrayFamilyByPath.ZalnetraUi.PanelBackground;
+            Viewport.BackColor = Rocks.ArrayFamilyByPath.ZalnetraUi.WindowBackground;
+            Inspector.BackColor = Rocks.ArrayFamilyByPath.ZalnetraUi.InputBackground;
+            Inspector.ForeColor = Rocks.ArrayFamilyByPath.ZalnetraUi.TextPrimary;
             ApplyBreakpoint();
         }
 
@@ -107,7 +107,7 @@ namespace Zalnetra.PdfPro
 
         internal void ShowDetails()
         {
-            UpdateDetails(delegate { Zalnetra.PdfPro.WinForms.ZalnetraUi.ShowReport(FindForm(), "BRIVOTO PDF Pro", "Document and review notes", Inspector.Text); });
+            UpdateDetails(delegate { Rocks.ArrayFamilyByPath.ZalnetraUi.ShowReport(FindForm(), "BRIVOTO PDF Pro", "Document and review notes", Inspector.Text); });
         }
 
         internal void RebuildPages(int select)
@@ -129,7 +129,7 @@ namespace Zalnetra.PdfPro
         {
             if (args.Index < 0 || args.Index >= Session.Pages.Count) return;
             bool selected = (args.State & DrawItemState.Selected) != 0;
-            using (Brush brush = new SolidBrush(selected ? Zalnetra.PdfPro.WinForms.ZalnetraUi.RaisedBackground : Zalnetra.PdfPro.WinForms.ZalnetraUi.InputBackground)) args.Graphics.FillRectangle(brush, args.Bounds);
+            using (Brush brush = new SolidBrush(selected ? Rocks.ArrayFamilyByPath.ZalnetraUi.RaisedBackground : Rocks.ArrayFamilyByPath.ZalnetraUi.InputBackground)) args.Graphics.FillRectangle(brush, args.Bounds);
             Bitmap image; if (thumbnails.TryGetValue(args.Index, out image))
             {
                 var canvasArea = Rectangle.Inflate(args.Bounds, -12, -24); double ratio = Math.Min(canvasArea.Width / (double)image.Width, canvasArea.Height / (double)image.Height);
@@ -138,8 +138,8 @@ namespace Zalnetra.PdfPro
             }
             else ScheduleThumbnail(args.Index);
             var text = new Rectangle(args.Bounds.X + 8, args.Bounds.Bottom - 24, args.Bounds.Width - 16, 20);
-            TextRenderer.DrawText(args.Graphics, "Page " + (args.Index + 1), Font, text, Zalnetra.PdfPro.WinForms.ZalnetraUi.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            if (selected) using (var pen = new Pen(Zalnetra.PdfPro.WinForms.ZalnetraUi.BorderStrong)) args.Graphics.DrawRectangle(pen, args.Bounds.X, args.Bounds.Y, args.Bounds.Width - 1, args.Bounds.Height - 1);
+            TextRenderer.DrawText(args.Graphics, "Page " + (args.Index + 1), Font, text, Rocks.ArrayFamilyByPath.ZalnetraUi.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            if (selected) using (var pen = new Pen(Rocks.ArrayFamilyByPath.ZalnetraUi.BorderStrong)) args.Graphics.DrawRectangle(pen, args.Bounds.X, args.Bounds.Y, args.Bounds.Width - 1, args.Bounds.Height - 1);
         }
 
         private void ScheduleThumbnail(int index)
@@ -185,7 +185,7 @@ namespace Zalnetra.PdfPro
             double dpi;
             using (var g = CreateGraphics())
             {
-                dpi = Zalnetra.PdfPro.WinForms.BrivotoPdfBrandPresentation.GetControlDpi(this, g);
+                dpi = Rocks.ArrayFamilyByPath.BrivotoPdfBrandPresentation.GetControlDpi(this, g);
             }
             int viewportWidth = Viewport.ClientSize.Width, viewportHeight = Viewport.ClientSize.Height;
             bool fitSnapshot = fit;

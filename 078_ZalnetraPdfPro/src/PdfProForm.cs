@@ -381,7 +381,7 @@ namespace Zalnetra.PdfPro
             Current.Canvas.ActiveTool = mode == "Edit" && markType.SelectedIndex > 0
                 ? (PdfMarkKind?)(markType.SelectedIndex == 1 ? PdfMarkKind.Comment
                     : markType.SelectedIndex == 2 ? PdfMarkKind.Highlight
-                    : markType.SelectedIndex == 3 ? PdfMarkKind.Freehand : PdfMarkKind.Stamp)
+                    : markType.SelectedIndex == 3 ? PdfMarkKind.Ink : PdfMarkKind.Stamp)
                 : null;
             Current.Canvas.MarkText = reviewText.Text;
             if (Current.Canvas.ActiveTool != null)

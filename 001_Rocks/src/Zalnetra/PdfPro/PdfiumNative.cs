@@ -28,10 +28,10 @@ namespace Zalnetra.PdfPro {
         internal static void Initialize(string dllPath) {
             // Once module is set, later calls return at once, even when given a different path.
             lock (Gate) {
-                if (module != nint.Zero) return;
+                if (module != IntPtr.Zero) return;
                 // Pointer size decides the x64 check, so a 32-bit process fails here before the
                 // file is touched.
-                if (nint.Size != 8)
+                if (IntPtr.Size != 8)
                     throw new PlatformNotSupportedException(
                         "BRIVOTO PDF Pro requires Windows x64.");
                 if (!System.IO.Path.IsPathRooted(dllPath))
@@ -52,10 +52,10 @@ namespace Zalnetra.PdfPro {
                 // LOAD_LIBRARY_SEARCH_SYSTEM32. Dependencies resolve only from the DLL's own
                 // folder and System32, not from the current directory or PATH.
                 module = LoadLibraryEx(System.IO.Path.GetFullPath(dllPath),
-                    nint.Zero, 0x00000100 | 0x00000800);
+                    IntPtr.Zero, 0x00000100 | 0x00000800);
                 // SetLastError on the import lets GetLastWin32Error report the loader's failure
                 // code.
-                if (module == nint.Zero) {
+                if (module == IntPtr.Zero) {
                     throw new System.ComponentModel.Win32Exception(
                         Marshal.GetLastWin32Error(), "Cannot load the BRIVOTO PDF Pro runtime.");
                 }
@@ -71,7 +71,7 @@ namespace Zalnetra.PdfPro {
         /// </summary>
         internal static T Bind<T>(string name) where T : class {
             nint symbol = GetProcAddress(module, name);
-            if (symbol == nint.Zero) throw new EntryPointNotFoundException(name);
+            if (symbol == IntPtr.Zero) throw new EntryPointNotFoundException(name);
             return Marshal.GetDelegateForFunctionPointer(symbol, typeof(T)) as T;
         }
 

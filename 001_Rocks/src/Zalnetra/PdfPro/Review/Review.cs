@@ -417,7 +417,7 @@ namespace Zalnetra.PdfPro.Review
                     }
                     // Every entry, including a Note, also gets a rectangle anchored at its first
                     // point to carry the text.
-                    Add(edit, entry.Page, PdfMarkKind.Rectangle, new List<PointF> { points[0] }, text);
+                    Add(edit, entry.Page, PdfMarkKind.Comment, new List<PointF> { points[0] }, text);
                 }
                 cancellation.ThrowIfCancellationRequested();
                 writer.SaveCopy(edit, target);

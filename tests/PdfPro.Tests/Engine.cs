@@ -33,6 +33,9 @@ namespace PdfPro.Tests
             native.GetField("module", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, pdfium);
             geometry.GetField("module", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, qpdf);
             PdfiumNative.Bind<PdfiumNative.Void0>("FPDF_InitLibrary")();
+            // Mono's owner-drawn ListBox can throw while painting a list that is being refilled; as
+            // Windows Forms does with such an exception, report it and keep the window's loop running.
+            Application.ThreadException += (sender, e) => Console.WriteLine("[ThreadException] " + e.Exception.Message);
         }
 
         internal static IPdfReader Reader => new PdfiumReader("/unused/pdfium.dll", "/unused/qpdf");
@@ -61,6 +64,18 @@ namespace PdfPro.Tests
                 document.Save(path);
             }
             return path;
+        }
+
+        private static bool loopEnds = true;
+
+        /// <summary>
+        /// Under Mono, Application.Run ends by itself when its form closes only on the first thread that
+        /// ran windows; each later test thread ends its loop as the process's only loop would end.
+        /// </summary>
+        internal static void EndLoopOnClose(Form form)
+        {
+            if (loopEnds) { loopEnds = false; return; }
+            form.FormClosed += delegate { Application.ExitThread(); };
         }
 
         /// <summary>Runs the program's Main with the arguments, as its process would.</summary>

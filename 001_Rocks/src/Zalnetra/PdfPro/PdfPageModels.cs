@@ -35,6 +35,6 @@ namespace Zalnetra.PdfPro
     /// <summary>The file is encrypted and the password given (or none) does not open it.</summary>
     public sealed class PdfPasswordException : Exception
     {
-        public PdfPasswordException() : base("This PDF is protected. Enter its password to open it.") { }
+        public PdfPasswordException() : base("This PDF is password-protected, and the password given does not open it.") { }
     }
 }

@@ -50,14 +50,14 @@ namespace Zalnetra.PdfPro {
 
         /// <summary>
         /// Device and long-path prefixes are refused. A root shorter than 3 characters, such as
-        /// "C:", would make a drive-relative path.
+        /// "C:", would make a drive-relative path (on Windows; a Unix root "/" is absolute).
         /// </summary>
         internal static string ValidatePdfPath(string value) {
             if (string.IsNullOrWhiteSpace(value) || !Path.IsPathRooted(value) || value.IndexOf('\0') >= 0
                 || value.StartsWith(@"\\?\", StringComparison.Ordinal) || value.StartsWith(@"\\.\", StringComparison.Ordinal))
                 throw new InvalidDataException("An absolute local or UNC PDF file path is required.");
             string root = Path.GetPathRoot(value);
-            if (root.Length < 3) throw new InvalidDataException("Drive-relative paths are not supported.");
+            if (root.Length < 3 && Path.DirectorySeparatorChar == '\\') throw new InvalidDataException("Drive-relative paths are not supported.");
             string full = Path.GetFullPath(value);
             if (!string.Equals(Path.GetExtension(full), ".pdf", StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
                 throw new FileNotFoundException("The requested PDF is unavailable.", full);

@@ -1,7 +1,7 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
-// "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle),
-// "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
+// "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle;
+// else the item X of one of the window's menus), "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
 // "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
@@ -113,7 +113,7 @@ namespace RevitHost
                 if (action == "show") { string text = Describe(form); shown?.Add(text); Console.WriteLine("[Window] " + text); continue; }
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
-                if (name == "click") { Click(Find(form, value)); continue; }
+                if (name == "click") { ToolStripItem item = MenuItem(form, value); if (item != null) item.PerformClick(); else Click(Find(form, value)); continue; }
                 if (name == "wait")
                 {
                     Control button = All(form).FirstOrDefault(c => c is ButtonBase && (c.Name == value || c.Text == value));
@@ -123,6 +123,21 @@ namespace RevitHost
                 }
                 Set(Find(form, name), value);
             }
+        }
+
+        /// <summary>
+        /// The item named X (or "X[n]", the n-th so named) of the menus the window holds (context menus it
+        /// shows, menu bars), when no control is X.
+        /// </summary>
+        private static ToolStripItem MenuItem(Form form, string text)
+        {
+            if (All(form).Any(c => c.Name == text || (c is ButtonBase && c.Text == text))) return null;
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(text, @"^(.+)\[(\d+)\]$");
+            string key = m.Success ? m.Groups[1].Value : text;
+            IEnumerable<ToolStrip> menus = form.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Select(f => f.GetValue(form)).OfType<ToolStrip>().Concat(All(form).OfType<ToolStrip>());
+            return menus.SelectMany(menu => menu.Items.Cast<ToolStripItem>()).Where(i => i.Text == key || i.Name == key)
+                .ElementAtOrDefault(m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0);
         }
 
         private static void Click(Control control)

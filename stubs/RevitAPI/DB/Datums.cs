@@ -39,9 +39,12 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Start")] internal XYZ start = XYZ.Zero;
         [JsonProperty("End")] internal XYZ end = XYZ.BasisX;
-        public Curve GeometryCurve => Line.CreateBound(start, end);
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; }
-        public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(new[] { start, end });
+        /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
+        [JsonProperty("Curve")] internal Curve curve;
+        public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);
+        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; curve = curve?.Transformed(Transform.CreateTranslation(delta)); }
+        internal override void TransformBy(Transform transform) { base.TransformBy(transform); start = transform.OfPoint(start); end = transform.OfPoint(end); curve = curve?.Transformed(transform); }
+        public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(curve?.Tessellate() ?? new[] { start, end });
     }
 
     public class DetailCurve : CurveElement { }

@@ -32,6 +32,7 @@ namespace Autodesk.Revit.DB
         }
         public Category Category => document?.GetCategory(category);
         public ElementId OwnerViewId => new ElementId(ownerViewId);
+        public bool ViewSpecific => ownerViewId >= 0;
         public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
         public Location Location => location;
         /// <summary>The group this element is a member of (invalid when none).</summary>
@@ -54,6 +55,8 @@ namespace Autodesk.Revit.DB
         internal virtual bool DependsOn(long other) => typeId == other || ownerViewId == other;
         /// <summary>Moves the element's geometry (ElementTransformUtils); subclasses move what they keep.</summary>
         internal virtual void MoveBy(XYZ delta) { document?.EnsureModifiable(); location?.Move(delta); }
+        /// <summary>Moves the element by a rigid transform (ElementTransformUtils rotations and copies).</summary>
+        internal virtual void TransformBy(Transform transform) { document?.EnsureModifiable(); location?.TransformBy(transform); }
 
         internal void Attach(Document doc)
         {

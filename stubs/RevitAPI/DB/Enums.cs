@@ -2,7 +2,7 @@
 // (e.g. (BuiltInParameter)(-1005252)) need no member; a model file names parameters by number or name.
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None, Integer, Double, String }
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
 

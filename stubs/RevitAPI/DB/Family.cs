@@ -35,6 +35,8 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
+        /// <summary>+Y turned by the location's rotation.</summary>
+        public XYZ FacingOrientation => location is LocationPoint p ? new XYZ(-System.Math.Sin(p.Rotation), System.Math.Cos(p.Rotation), 0) : XYZ.BasisY;
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
     }

@@ -7,6 +7,8 @@ namespace Autodesk.Revit.DB
     {
         internal abstract BoundingBoxXYZ Bounds();
         public virtual bool Move(XYZ translation) => false;
+        /// <summary>Moves the place by a rigid transform (copies, rotations).</summary>
+        internal abstract void TransformBy(Transform transform);
     }
 
     public class LocationPoint : Location
@@ -17,6 +19,22 @@ namespace Autodesk.Revit.DB
         public double Rotation => rotation;
         internal override BoundingBoxXYZ Bounds() => new BoundingBoxXYZ { Min = point, Max = point };
         public override bool Move(XYZ translation) { point += translation; return true; }
+        /// <summary>The rotation follows the facing direction, +Y turned by the rotation: (-sin r, cos r, 0).</summary>
+        internal override void TransformBy(Transform transform)
+        {
+            XYZ facing = transform.OfVector(new XYZ(-System.Math.Sin(rotation), System.Math.Cos(rotation), 0));
+            point = transform.OfPoint(point);
+            rotation = System.Math.Atan2(-facing.X, facing.Y);
+        }
+    }
+
+    public class LocationCurve : Location
+    {
+        [JsonProperty("Curve")] internal Curve curve;
+        public Curve Curve => curve;
+        internal override BoundingBoxXYZ Bounds() => AnnotationGeometry.Box(curve.Tessellate());
+        public override bool Move(XYZ translation) { curve = curve.Transformed(Transform.CreateTranslation(translation)); return true; }
+        internal override void TransformBy(Transform transform) => curve = curve.Transformed(transform);
     }
 
     public class BoundingBoxXYZ

@@ -26,6 +26,8 @@ namespace Autodesk.Revit.DB
 
         internal static string Write(object value) => JsonConvert.SerializeObject(value, Settings);
         internal static T Read<T>(string json) => JsonConvert.DeserializeObject<T>(json, Settings);
+        /// <summary>A deep copy, as a model file would give it back.</summary>
+        internal static T Clone<T>(T value) => Read<T>(JsonConvert.SerializeObject(value, typeof(T), Settings));
 
         /// <summary>Copies every instance field of source into target (same runtime type).</summary>
         internal static void CopyFields(object source, object target)

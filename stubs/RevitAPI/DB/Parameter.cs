@@ -85,6 +85,8 @@ namespace Autodesk.Revit.DB
         public bool Set(string v) => Assign(StorageType.String, v);
         public bool Set(double v) => Assign(StorageType.Double, v);
         public bool Set(int v) => Assign(StorageType.Integer, (long)v);
+        public bool Set(ElementId v) => Assign(StorageType.ElementId, v.Value);
+        public ElementId AsElementId() => StorageType == StorageType.ElementId && value != null ? new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
 
         private bool Assign(StorageType kind, object v)
         {

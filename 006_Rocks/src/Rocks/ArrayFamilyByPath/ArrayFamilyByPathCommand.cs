@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -8,6 +9,7 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
+using InvalidOperationException = System.InvalidOperationException;
 using View = Autodesk.Revit.DB.View;
 
 namespace Rocks.ArrayFamilyByPath {
@@ -20,87 +22,8 @@ namespace Rocks.ArrayFamilyByPath {
                 return Result.Failed;
             }
 
-            Document doc = uidoc.Document;
-
             try {
-                // The working options are a copy, so cancelling the dialog leaves the remembered
-                // session options unchanged; they are only replaced once input succeeds.
-                ArrayOptions options = ZalnetraSessionSettings.Clone(ZalnetraSessionSettings.LastArrayOptions);
-                ElementId sourceElementId = ElementId.InvalidElementId;
-                ElementId pathElementId = ElementId.InvalidElementId;
-                Result inputResult = PromptForArrayInputs(uidoc, doc, ref options, ref sourceElementId, ref pathElementId);
-
-                if (inputResult != Result.Succeeded) {
-                    return inputResult;
-                }
-
-                ZalnetraSessionSettings.LastArrayOptions = ZalnetraSessionSettings.Clone(options);
-
-                Element sourceElement = doc.GetElement(sourceElementId);
-                if (sourceElement == null) {
-                    message = "The selected element is no longer available.";
-                    return Result.Failed;
-                }
-
-                Element pathElement = doc.GetElement(pathElementId);
-                CurveElement pathCurveElement = pathElement as CurveElement;
-                if (pathCurveElement == null || pathCurveElement.GeometryCurve == null) {
-                    message = "The selected path is not a valid Revit curve element.";
-                    return Result.Failed;
-                }
-
-                Curve pathCurve = pathCurveElement.GeometryCurve;
-                List<PlacementPoint> points = BuildPlacementPoints(pathCurve, options);
-                // Happens when one or two points exist and both are removed by the first/last
-                // options.
-                if (points.Count == 0) {
-                    ZalnetraUi.ShowMessage(null, "Array By Path", "Nothing to Place", "No points remain after removing first/last items.", MessageBoxIcon.Warning);
-                    return Result.Cancelled;
-                }
-
-                XYZ sourceOrigin = GetElementOrigin(sourceElement, doc.ActiveView);
-                XYZ sourceDirection = GetElementReferenceDirection(sourceElement);
-                int createdPositions = 0;
-                int createdElements = 0;
-
-                using (Transaction tx = new Transaction(doc, "ZALNETRA - Array By Path")) {
-                    tx.Start();
-                    try {
-                        foreach (PlacementPoint placementPoint in points) {
-                            // Each copy is moved so that the source's origin lands on the path
-                            // point; the origin must come from the same rule that the rotation
-                            // centre uses, or rotated copies drift off the path.
-                            XYZ translation = placementPoint.Point - sourceOrigin;
-                            ICollection<ElementId> copiedIds = CopyElementForArray(doc, sourceElement, translation);
-
-                            if (copiedIds == null || copiedIds.Count == 0) {
-                                throw new InvalidOperationException("Revit did not return a copied element for the selected source.");
-                            }
-
-                            double rotation = GetPlacementRotation(placementPoint.Tangent, sourceDirection, options);
-                            // Skipping near-zero angles avoids a rotate call, and the unpin/repin
-                            // work that goes with it, for every unrotated copy.
-                            if (Math.Abs(rotation) > 1e-9) {
-                                RotateCopiedElements(doc, copiedIds, placementPoint.Point, rotation);
-                            }
-
-                            if (options.CopyInstanceParameters) {
-                                CopyWritableElementParameters(sourceElement, doc, copiedIds);
-                            }
-
-                            createdPositions++;
-                            createdElements += copiedIds.Count;
-                        }
-                        tx.Commit();
-                    } catch {
-                        if (tx.GetStatus() == TransactionStatus.Started) {
-                            tx.RollBack();
-                        }
-                        throw;
-                    }
-                }
-
-                ZalnetraUi.ShowMessage(null, "Array By Path", "Array Complete", FormatCreatedMessage(createdPositions, createdElements), MessageBoxIcon.Information);
+                ArrayByPathController.Open(commandData.Application, uidoc);
                 return Result.Succeeded;
             }
             catch (OperationCanceledException) {
@@ -114,44 +37,74 @@ namespace Rocks.ArrayFamilyByPath {
         }
 
         /// <summary>
-        /// The dialog closes with Retry whenever the user wants to pick in the model, since picking
-        /// needs the dialog gone. The loop then reopens it with the options and ids gathered so
-        /// far, until OK or Cancel.
+        /// Run from the options window (see ArrayByPathController): copies the remembered source
+        /// along the remembered path in one transaction. Failures are thrown to the controller,
+        /// which shows them.
         /// </summary>
-        private static Result PromptForArrayInputs(UIDocument uidoc, Document doc, ref ArrayOptions options, ref ElementId sourceElementId, ref ElementId pathElementId) {
-            while (true) {
-                ArraySelectionRequest request;
-                using (ArrayOptionsForm dialog = new ArrayOptionsForm(doc, options, sourceElementId, pathElementId)) {
-                    DialogResult action = dialog.ShowDialog();
-                    if (action == DialogResult.Cancel) {
-                        return Result.Cancelled;
+        internal static void RunArray(UIDocument uidoc, ArrayOptions options, ArraySelectionMemory memory, ArrayOptionsForm form) {
+            Document doc = uidoc.Document;
+            Element sourceElement = string.IsNullOrEmpty(memory.SourceUniqueId) ? null : doc.GetElement(memory.SourceUniqueId);
+            if (sourceElement == null) {
+                throw new InvalidOperationException("The selected element is no longer available.");
+            }
+
+            List<CurveElement> pathCurveElements = memory.PathUniqueIds.Select(id => doc.GetElement(id) as CurveElement).ToList();
+            if (pathCurveElements.Any(e => e == null || e.GeometryCurve == null)) {
+                throw new InvalidOperationException("The selected path is not a valid Revit curve element.");
+            }
+
+            ArrayPath pathCurve = new ArrayPath(pathCurveElements.Select(e => e.GeometryCurve).ToList());
+            List<PlacementPoint> points = BuildPlacementPoints(pathCurve, options);
+            // Happens when one or two points exist and both are removed by the first/last
+            // options.
+            if (points.Count == 0) {
+                ZalnetraUi.ShowMessage(form, "Array By Path", "Nothing to Place", "No points remain after removing first/last items.", MessageBoxIcon.Warning);
+                return;
+            }
+
+            XYZ sourceOrigin = GetElementOrigin(sourceElement, doc.ActiveView);
+            XYZ sourceDirection = GetElementReferenceDirection(sourceElement);
+            int createdPositions = 0;
+            int createdElements = 0;
+
+            using (Transaction tx = new Transaction(doc, "ZALNETRA - Array By Path")) {
+                tx.Start();
+                try {
+                    foreach (PlacementPoint placementPoint in points) {
+                        // Each copy is moved so that the source's origin lands on the path
+                        // point; the origin must come from the same rule that the rotation
+                        // centre uses, or rotated copies drift off the path.
+                        XYZ translation = placementPoint.Point - sourceOrigin;
+                        ICollection<ElementId> copiedIds = CopyElementForArray(doc, sourceElement, translation);
+
+                        if (copiedIds == null || copiedIds.Count == 0) {
+                            throw new InvalidOperationException("Revit did not return a copied element for the selected source.");
+                        }
+
+                        double rotation = GetPlacementRotation(placementPoint.Tangent, sourceDirection, options);
+                        // Skipping near-zero angles avoids a rotate call, and the unpin/repin
+                        // work that goes with it, for every unrotated copy.
+                        if (Math.Abs(rotation) > 1e-9) {
+                            RotateCopiedElements(doc, copiedIds, placementPoint.Point, rotation);
+                        }
+
+                        if (options.CopyInstanceParameters) {
+                            CopyWritableElementParameters(sourceElement, doc, copiedIds);
+                        }
+
+                        createdPositions++;
+                        createdElements += copiedIds.Count;
                     }
-
-                    // Persist current form state so inner selection do not wipe out configure user options.
-                    if (dialog.Options != null) {
-                        options = ZalnetraSessionSettings.Clone(dialog.Options);
+                    tx.Commit();
+                } catch {
+                    if (tx.GetStatus() == TransactionStatus.Started) {
+                        tx.RollBack();
                     }
-
-                    if (action == DialogResult.OK) {
-                        sourceElementId = dialog.SourceElementId;
-                        pathElementId = dialog.PathElementId;
-                        return Result.Succeeded;
-                    }
-
-                    if (action != DialogResult.Retry) {
-                        return Result.Cancelled;
-                    }
-
-                    request = dialog.SelectionRequest;
-                }
-
-                if (request == ArraySelectionRequest.SourceElement) {
-                    sourceElementId = PickElementId(uidoc, new ArraySourceSelectionFilter(), "Select one element to array.", sourceElementId);
-                }
-                else if (request == ArraySelectionRequest.PathElement) {
-                    pathElementId = PickElementId(uidoc, new CurveElementSelectionFilter(), "Select a model line or detail line to use as the array path.", pathElementId);
+                    throw;
                 }
             }
+
+            ZalnetraUi.ShowMessage(form, "Array By Path", "Array Complete", FormatCreatedMessage(createdPositions, createdElements), MessageBoxIcon.Information);
         }
 
         private static ElementId PickElementId(UIDocument uidoc, Autodesk.Revit.UI.Selection.ISelectionFilter filter, string prompt, ElementId fallbackElementId) {
@@ -165,7 +118,7 @@ namespace Rocks.ArrayFamilyByPath {
             }
         }
 
-        private static List<PlacementPoint> BuildPlacementPoints(Curve curve, ArrayOptions options) {
+        private static List<PlacementPoint> BuildPlacementPoints(ArrayPath curve, ArrayOptions options) {
             int pointCount = GetPointCount(curve, options);
             List<PlacementPoint> points = new List<PlacementPoint>();
 
@@ -182,16 +135,15 @@ namespace Rocks.ArrayFamilyByPath {
                 // points keep their slots and the rest stay evenly spaced. With 5 points the
                 // parameters are 0, 0.25, 0.5, 0.75 and 1; a single point sits at the curve start.
                 double parameter = pointCount == 1 ? 0.0 : i / (double)(pointCount - 1);
-                XYZ point = curve.Evaluate(parameter, true);
-                XYZ tangent = GetTangent(curve, parameter);
+                curve.Evaluate(parameter * curve.Length, out XYZ point, out XYZ tangent);
                 points.Add(new PlacementPoint(point, tangent));
             }
 
             return points;
         }
 
-        private static int GetPointCount(Curve curve, ArrayOptions options) {
-            if (options.Method == ArrayMethod.ByNumberOfItems) {
+        private static int GetPointCount(ArrayPath curve, ArrayOptions options) {
+            if (options.Method == ArrayMethod.ByCount) {
                 // Counts of zero or less still place one copy; combined with RemoveFirst or
                 // RemoveLast this can leave no points at all.
                 return Math.Max(1, options.Count);
@@ -511,16 +463,5 @@ namespace Rocks.ArrayFamilyByPath {
             public XYZ Point { get; private set; }
             public XYZ Tangent { get; private set; }
         }
-    }
-
-    internal class ArrayOptions {
-        public ArrayMethod Method { get; set; }
-        public int Count { get; set; }
-        public double DistanceMillimeters { get; set; }
-        public double RotationDegrees { get; set; }
-        public bool RemoveFirst { get; set; }
-        public bool RemoveLast { get; set; }
-        public bool AlignToPath { get; set; }
-        public bool CopyInstanceParameters { get; set; }
     }
 }

@@ -17,6 +17,12 @@ namespace Rocks.ArrayFamilyByPath
     {
         None,
         SourceElement,
-        PathElement
+        PathElement,
+        SourceCurrent,
+        SourceArea,
+        PathChain,
+        PathCurrent,
+        PathArea,
+        Run
     }
 }

@@ -170,15 +170,15 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         }
 
         /// <summary>
-        /// When the application is closing or restarting, the module reports Ready even if busy.
+        /// When Revit shuts down or a failed activation is cleaned up, the module reports Ready even if busy.
         /// For other reasons it is Ready only when idle with no pending work, and otherwise returns
         /// Busy with the activity detail.
         /// </summary>
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            if (context.Reason == ZentanorModuleStopReason.ApplicationClosing
-                || context.Reason == ZentanorModuleStopReason.Restart)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown
+                || context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
             {
                 return ZentanorModuleStopDecision.Ready();
             }

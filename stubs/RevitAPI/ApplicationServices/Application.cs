@@ -2,6 +2,7 @@
 // open documents, and opening model files (JSON, see ModelFile).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.ApplicationServices
@@ -21,13 +22,25 @@ namespace Autodesk.Revit.ApplicationServices
         public Application(string versionNumber) { VersionNumber = versionNumber; }
 
         public string VersionNumber { get; }
+        public string VersionBuild => VersionNumber + " stand-in";
+        /// <summary>Stand-in only: the journal is kept in memory (Journal), not in a file.</summary>
+        public string RecordingJournalFilename => "";
         public string SharedParametersFilename { get; set; } = "";
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
-        internal void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc));
+        /// <summary>Tells what changed since the state saved in a snapshot (Document.Snapshot).</summary>
+        internal void RaiseDocumentChanged(Document doc, string before)
+        {
+            if (DocumentChanged == null) return;
+            Dictionary<long, string> old = ModelFile.Read<Document>(before).elements.ToDictionary(e => e.id, e => ModelFile.Write(e));
+            Dictionary<long, string> now = doc.elements.ToDictionary(e => e.id, e => ModelFile.Write(e));
+            Func<IEnumerable<long>, ICollection<ElementId>> ids = list => list.OrderBy(i => i).Select(i => new ElementId(i)).ToList();
+            DocumentChanged(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc, ids(now.Keys.Where(i => !old.ContainsKey(i))),
+                ids(now.Keys.Where(i => old.ContainsKey(i) && old[i] != now[i])), ids(old.Keys.Where(i => !now.ContainsKey(i)))));
+        }
         internal void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc));
         /// <summary>Stand-in only: the comments written to the journal, oldest first.</summary>
         public List<string> Journal { get; } = new List<string>();
@@ -49,6 +62,9 @@ namespace Autodesk.Revit.ApplicationServices
             catch (FormatException) { return null; }
         }
 
+        /// <summary>A new empty project, open in this application.</summary>
+        public Document NewProjectDocument(UnitSystem unitSystem) => Adopt(new Document { title = "Project" + (documents.Count + 1) });
+
         /// <summary>Stand-in only: makes a document built in memory one of the application's open documents.</summary>
         public Document Adopt(Document doc)
         {
@@ -61,6 +77,8 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB
 {
+    public enum UnitSystem { Imperial, Metric }
+
     public class DocumentSet : IEnumerable<Document>
     {
         private readonly List<Document> items;

@@ -41,6 +41,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("End")] internal XYZ end = XYZ.BasisX;
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
+        [JsonProperty("LineStyleId")] internal long lineStyleId = -1;
+        public Element LineStyle => document?.GetElement(new ElementId(lineStyleId));
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); lineStyleId = map(lineStyleId); }
         public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);
         internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; curve = curve?.Transformed(Transform.CreateTranslation(delta)); }
         internal override void TransformBy(Transform transform) { base.TransformBy(transform); start = transform.OfPoint(start); end = transform.OfPoint(end); curve = curve?.Transformed(transform); }

@@ -18,6 +18,14 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        [JsonProperty("LevelId")] internal long levelId = -1;
+        [JsonProperty("MaterialIds")] internal List<long> materialIds = new List<long>();
+        [JsonProperty("PaintMaterialIds")] internal List<long> paintMaterialIds = new List<long>();
+        [JsonProperty("CreatedPhaseId")] internal long createdPhaseId = -1;
+        [JsonProperty("DemolishedPhaseId")] internal long demolishedPhaseId = -1;
+        [JsonProperty("DesignOptionId")] internal long designOptionId = -1;
+        /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
+        [JsonProperty("Monitoring")] internal string monitoring;
 
         [JsonIgnore] internal Document document;
 
@@ -38,6 +46,30 @@ namespace Autodesk.Revit.DB
         /// <summary>The group this element is a member of (invalid when none).</summary>
         public ElementId GroupId => document?.elements.OfType<Group>().FirstOrDefault(g => g.memberIds.Contains(id))?.Id ?? ElementId.InvalidElementId;
         public ParameterSet Parameters => new ParameterSet(parameters);
+        public IList<Parameter> GetOrderedParameters() => parameters.ToList();
+        public ElementId LevelId => new ElementId(levelId);
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => (returnPaintMaterials ? paintMaterialIds : materialIds).Select(i => new ElementId(i)).ToList();
+        /// <summary>The assembly the element is a member of (invalid when none).</summary>
+        public ElementId AssemblyInstanceId => document?.elements.OfType<AssemblyInstance>().FirstOrDefault(a => a.memberIds.Contains(id))?.Id ?? ElementId.InvalidElementId;
+        public DesignOption DesignOption => document?.GetElement(new ElementId(designOptionId)) as DesignOption;
+        public bool IsMonitoringLinkElement() => monitoring == "Link";
+        public bool IsMonitoringLocalElement() => monitoring == "Local";
+        /// <summary>Elements with a phase of creation take part in phasing.</summary>
+        public bool HasPhases() => createdPhaseId > 0;
+        public bool ArePhasesModifiable() => HasPhases();
+        public ElementId CreatedPhaseId { get => new ElementId(createdPhaseId); set { SetPhase(value, ref createdPhaseId); } }
+        public ElementId DemolishedPhaseId { get => new ElementId(demolishedPhaseId); set { SetPhase(value, ref demolishedPhaseId); } }
+        private void SetPhase(ElementId value, ref long field)
+        {
+            if (!ArePhasesModifiable() || (value.Value > 0 && !(document?.GetElement(value) is Phase))) throw new Autodesk.Revit.Exceptions.ArgumentException("The phase cannot be set.");
+            document?.EnsureModifiable();
+            field = value.Value;
+        }
+        /// <summary>The elements that go when this one is deleted (its instances, owned elements...), passing the filter.</summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter)
+            => document.elements.Where(e => e.id != id && e.DependsOn(id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+        /// <summary>The stand-in keeps no solid geometry: an element has only its location (null).</summary>
+        public GeometryElement get_Geometry(Options options) => null;
 
         public ElementId GetTypeId() => new ElementId(typeId);
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
@@ -57,6 +89,13 @@ namespace Autodesk.Revit.DB
         internal virtual void MoveBy(XYZ delta) { document?.EnsureModifiable(); location?.Move(delta); }
         /// <summary>Moves the element by a rigid transform (ElementTransformUtils rotations and copies).</summary>
         internal virtual void TransformBy(Transform transform) { document?.EnsureModifiable(); location?.TransformBy(transform); }
+        /// <summary>Points the element's references to other elements at new ids (copies into another document).</summary>
+        internal virtual void Remap(Func<long, long> map)
+        {
+            typeId = map(typeId); levelId = map(levelId); designOptionId = map(designOptionId);
+            createdPhaseId = map(createdPhaseId); demolishedPhaseId = map(demolishedPhaseId);
+            materialIds = materialIds.Select(map).ToList(); paintMaterialIds = paintMaterialIds.Select(map).ToList();
+        }
 
         internal void Attach(Document doc)
         {
@@ -90,8 +129,14 @@ namespace Autodesk.Revit.DB
         private readonly Category parent;
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        /// <summary>A subcategory's line graphics (its element's); a category's own are black, weight 1, solid.</summary>
+        public Color LineColor => Subcategory?.lineColor ?? new Color(0, 0, 0);
+        public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => Subcategory?.lineWeight ?? 1;
+        public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => new ElementId(Subcategory?.linePatternId ?? -1);
+        private SubcategoryElement Subcategory => parent == null ? null : doc.GetElement(new ElementId(subcategoryId)) as SubcategoryElement;
         public ElementId Id => new ElementId(parent != null ? subcategoryId : (long)BuiltInCategory);
-        public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
+        public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation
+            : BuiltInCategory == BuiltInCategory.OST_ProjectInformation ? CategoryType.Internal : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
         public static Category GetCategory(Document document, ElementId id)

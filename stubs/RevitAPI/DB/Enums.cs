@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        PROPERTY_SET_NAME = -1140001,
     }
 
     public enum BuiltInCategory
@@ -46,5 +47,5 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 }

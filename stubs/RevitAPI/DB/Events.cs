@@ -2,6 +2,7 @@
 // DocumentChanged after a transaction commits (or a group of committed ones is rolled back) and
 // DocumentClosing before a document closes.
 using System;
+using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.Events
 {
@@ -11,8 +12,13 @@ namespace Autodesk.Revit.DB.Events
     public class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         private readonly Document document;
-        internal DocumentChangedEventArgs(Document document) { this.document = document; }
+        private readonly ICollection<ElementId> added, modified, deleted;
+        internal DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+        { this.document = document; this.added = added; this.modified = modified; this.deleted = deleted; }
         public Document GetDocument() => document;
+        public ICollection<ElementId> GetAddedElementIds() => added;
+        public ICollection<ElementId> GetModifiedElementIds() => modified;
+        public ICollection<ElementId> GetDeletedElementIds() => deleted;
     }
 
     public class DocumentClosingEventArgs : RevitAPIPreEventArgs

@@ -26,17 +26,46 @@ namespace Autodesk.Revit.DB
         public Family Family => document?.GetElement(new ElementId(familyId)) as Family;
         internal override string NameScope => "symbol:" + familyId;
         internal override bool DependsOn(long other) => base.DependsOn(other) || familyId == other;
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
     public class FamilyInstance : Element
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
+        [JsonProperty("HostId")] internal long hostId = -1;
+        [JsonProperty("SuperComponentId")] internal long superComponentId = -1;
+        /// <summary>An MEP family's connectors (see MEPModel).</summary>
+        [JsonProperty("Connectors")] internal System.Collections.Generic.List<Connector> connectors = new System.Collections.Generic.List<Connector>();
 
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
         /// <summary>+Y turned by the location's rotation.</summary>
         public XYZ FacingOrientation => location is LocationPoint p ? new XYZ(-System.Math.Sin(p.Rotation), System.Math.Cos(p.Rotation), 0) : XYZ.BasisY;
+        /// <summary>+X turned by the location's rotation, reversed when mirrored.</summary>
+        public XYZ HandOrientation => (location is LocationPoint p ? new XYZ(System.Math.Cos(p.Rotation), System.Math.Sin(p.Rotation), 0) : XYZ.BasisX) * (mirrored ? -1 : 1);
+        /// <summary>The family's frame in the model: hand, facing and up through the location point.</summary>
+        public Transform GetTransform()
+        {
+            Transform t = Transform.Identity;
+            t.Origin = (location as LocationPoint)?.Point ?? XYZ.Zero; t.BasisX = HandOrientation; t.BasisY = FacingOrientation;
+            return t;
+        }
+        public Element Host => document?.GetElement(new ElementId(hostId));
+        public Element SuperComponent => document?.GetElement(new ElementId(superComponentId));
+        public MEPModel MEPModel => connectors.Count == 0 ? null : new MEPModel(this);
+        /// <summary>A transform that reflects mirrors the instance once more.</summary>
+        internal override void TransformBy(Transform transform)
+        {
+            base.TransformBy(transform);
+            if (transform.Determinant < 0) mirrored = !mirrored;
+            foreach (Connector c in connectors) c.TransformBy(transform);
+        }
+        internal override void Remap(System.Func<long, long> map)
+        {
+            base.Remap(map); hostId = map(hostId); superComponentId = map(superComponentId);
+            foreach (Connector c in connectors) c.Remap(map);
+        }
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
     }

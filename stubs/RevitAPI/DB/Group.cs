@@ -1,4 +1,4 @@
-// Stand-in for Revit's Group: a placed group names its members (family instances, other groups).
+// Stand-in for Revit's Group (and AssemblyInstance): a placed group names its members (family instances, other groups).
 // Deleting the group deletes its members; its extent is the union of its members' extents.
 using System.Collections.Generic;
 using System.Linq;
@@ -6,6 +6,12 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>An assembly names its members, as a group does.</summary>
+    public class AssemblyInstance : Element
+    {
+        [JsonProperty("MemberIds")] internal List<long> memberIds = new List<long>();
+    }
+
     public class Group : Element
     {
         [JsonProperty("MemberIds")] internal List<long> memberIds = new List<long>();

@@ -4,6 +4,16 @@ namespace Autodesk.Revit.DB
 {
     public class Material : Element
     {
+        [Newtonsoft.Json.JsonProperty("Color")] internal Color color = new Color(127, 127, 127);
+        [Newtonsoft.Json.JsonProperty("Transparency")] internal int transparency;
+        [Newtonsoft.Json.JsonProperty("Shininess")] internal int shininess;
+        [Newtonsoft.Json.JsonProperty("Smoothness")] internal int smoothness = 50;
+        [Newtonsoft.Json.JsonProperty("UseRenderAppearanceForShading")] internal bool useRenderAppearance;
+        public Color Color => color;
+        public int Transparency => transparency;
+        public int Shininess => shininess;
+        public int Smoothness => smoothness;
+        public bool UseRenderAppearanceForShading => useRenderAppearance;
         internal override string NameScope => "material";
     }
 

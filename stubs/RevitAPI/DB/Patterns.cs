@@ -11,13 +11,15 @@ namespace Autodesk.Revit.DB
         [JsonProperty("IsSolidFill")] internal bool solid;
         [JsonProperty("Target")] internal FillPatternTarget target = FillPatternTarget.Drafting;
         public FillPattern GetFillPattern() => new FillPattern(name, target, solid);
+        /// <summary>Takes the pattern's data; its name names the element.</summary>
+        public void SetFillPattern(FillPattern fillPattern) { Name = fillPattern.Name; solid = fillPattern.IsSolidFill; }
         internal override string NameScope => "fill-pattern:" + target;
     }
 
     public class FillPattern : IDisposable
     {
         internal FillPattern(string name, FillPatternTarget target, bool solid) { Name = name; Target = target; IsSolidFill = solid; }
-        public string Name { get; }
+        public string Name { get; set; }
         public FillPatternTarget Target { get; }
         public bool IsSolidFill { get; }
         public void Dispose() { }

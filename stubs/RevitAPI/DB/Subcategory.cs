@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
     public class SubcategoryElement : Element
     {
         [JsonProperty("Parent")] internal BuiltInCategory parent = BuiltInCategory.INVALID;
+        [JsonProperty("LineColor")] internal Color lineColor;
+        [JsonProperty("LineWeight")] internal int? lineWeight;
+        [JsonProperty("LinePatternId")] internal long? linePatternId;
         internal override string NameScope => "subcategory:" + (long)parent;
         internal override bool DependsOn(long other) => base.DependsOn(other) || (long)parent == other;
     }

@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
             doc.openTransaction = null;
             doc.undoHistory.Add(name);
             status = TransactionStatus.Committed;
-            doc.application?.RaiseDocumentChanged(doc);
+            doc.application?.RaiseDocumentChanged(doc, snapshot);
             return status;
         }
         public TransactionStatus RollBack() => RollBack(options);
@@ -86,9 +86,10 @@ namespace Autodesk.Revit.DB
             {
                 // Rolling back committed transactions changes the document again.
                 bool undone = doc.undoHistory.Count > undoMark;
+                string before = doc.Snapshot();
                 doc.Restore(snapshot);
                 status = result;
-                if (undone) doc.application?.RaiseDocumentChanged(doc);
+                if (undone) doc.application?.RaiseDocumentChanged(doc, before);
                 return status;
             }
             if (doc.undoHistory.Count > undoMark)
@@ -153,7 +154,27 @@ namespace Autodesk.Revit.DB
     {
         internal FailureSeverity severity = FailureSeverity.Warning;
         internal string description = "";
+        internal FailureDefinitionId definition = new FailureDefinitionId(Guid.Empty);
         public FailureSeverity GetSeverity() => severity;
         public string GetDescriptionText() => description;
+        public FailureDefinitionId GetFailureDefinitionId() => definition;
+    }
+
+    public class FailureDefinitionId : IEquatable<FailureDefinitionId>
+    {
+        internal FailureDefinitionId(Guid guid) { Guid = guid; }
+        internal Guid Guid { get; }
+        public bool Equals(FailureDefinitionId other) => other != null && other.Guid == Guid;
+        public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    /// <summary>The failures the built code names, each by a number of the stand-in's own.</summary>
+    public static class BuiltInFailures
+    {
+        public static class GeneralFailures
+        {
+            public static FailureDefinitionId DuplicateValue => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000001"));
+        }
     }
 }

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB.Mechanical
         internal override string NameScope => "zone";
     }
 
-    public class MechanicalSystem : Element
+    public class MechanicalSystem : MEPSystem
     {
         internal override string NameScope => "mep-system";
     }

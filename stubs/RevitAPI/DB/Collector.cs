@@ -46,6 +46,13 @@ namespace Autodesk.Revit.DB
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { doc = document; }
+        public FilteredElementCollector(Document document, ElementId viewId)
+        {
+            doc = document;
+            View view = document.GetElement(viewId) as View;
+            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
+            tests.Add(e => IsVisibleIn(e, view));
+        }
 
         /// <summary>What a view shows: elements it owns, and model elements with a place that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("End")] internal XYZ end = XYZ.BasisX;
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
-        [JsonProperty("LineStyleId")] internal long lineStyleId = -1;
+        [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
         public Element LineStyle => document?.GetElement(new ElementId(lineStyleId));
         internal override void Remap(System.Func<long, long> map) { base.Remap(map); lineStyleId = map(lineStyleId); }
         public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);

@@ -18,12 +18,13 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
-        [JsonProperty("LevelId")] internal long levelId = -1;
-        [JsonProperty("MaterialIds")] internal List<long> materialIds = new List<long>();
-        [JsonProperty("PaintMaterialIds")] internal List<long> paintMaterialIds = new List<long>();
-        [JsonProperty("CreatedPhaseId")] internal long createdPhaseId = -1;
-        [JsonProperty("DemolishedPhaseId")] internal long demolishedPhaseId = -1;
-        [JsonProperty("DesignOptionId")] internal long designOptionId = -1;
+        // Written only when set, so that snapshots of the model stay small.
+        [JsonProperty("LevelId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long levelId = -1;
+        [JsonProperty("MaterialIds")] internal List<long> materialIds;
+        [JsonProperty("PaintMaterialIds")] internal List<long> paintMaterialIds;
+        [JsonProperty("CreatedPhaseId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long createdPhaseId = -1;
+        [JsonProperty("DemolishedPhaseId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long demolishedPhaseId = -1;
+        [JsonProperty("DesignOptionId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long designOptionId = -1;
         /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
         [JsonProperty("Monitoring")] internal string monitoring;
 
@@ -48,7 +49,7 @@ namespace Autodesk.Revit.DB
         public ParameterSet Parameters => new ParameterSet(parameters);
         public IList<Parameter> GetOrderedParameters() => parameters.ToList();
         public ElementId LevelId => new ElementId(levelId);
-        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => (returnPaintMaterials ? paintMaterialIds : materialIds).Select(i => new ElementId(i)).ToList();
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => ((returnPaintMaterials ? paintMaterialIds : materialIds) ?? new List<long>()).Select(i => new ElementId(i)).ToList();
         /// <summary>The assembly the element is a member of (invalid when none).</summary>
         public ElementId AssemblyInstanceId => document?.elements.OfType<AssemblyInstance>().FirstOrDefault(a => a.memberIds.Contains(id))?.Id ?? ElementId.InvalidElementId;
         public DesignOption DesignOption => document?.GetElement(new ElementId(designOptionId)) as DesignOption;
@@ -79,6 +80,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
+        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
+        public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
 
         /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>
@@ -94,7 +97,7 @@ namespace Autodesk.Revit.DB
         {
             typeId = map(typeId); levelId = map(levelId); designOptionId = map(designOptionId);
             createdPhaseId = map(createdPhaseId); demolishedPhaseId = map(demolishedPhaseId);
-            materialIds = materialIds.Select(map).ToList(); paintMaterialIds = paintMaterialIds.Select(map).ToList();
+            materialIds = materialIds?.Select(map).ToList(); paintMaterialIds = paintMaterialIds?.Select(map).ToList();
         }
 
         internal void Attach(Document doc)

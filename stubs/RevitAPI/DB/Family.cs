@@ -32,10 +32,10 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
-        [JsonProperty("HostId")] internal long hostId = -1;
-        [JsonProperty("SuperComponentId")] internal long superComponentId = -1;
+        [JsonProperty("HostId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long hostId = -1;
+        [JsonProperty("SuperComponentId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long superComponentId = -1;
         /// <summary>An MEP family's connectors (see MEPModel).</summary>
-        [JsonProperty("Connectors")] internal System.Collections.Generic.List<Connector> connectors = new System.Collections.Generic.List<Connector>();
+        [JsonProperty("Connectors")] internal System.Collections.Generic.List<Connector> connectors;
 
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
@@ -53,18 +53,18 @@ namespace Autodesk.Revit.DB
         }
         public Element Host => document?.GetElement(new ElementId(hostId));
         public Element SuperComponent => document?.GetElement(new ElementId(superComponentId));
-        public MEPModel MEPModel => connectors.Count == 0 ? null : new MEPModel(this);
+        public MEPModel MEPModel => connectors == null ? null : new MEPModel(this);
         /// <summary>A transform that reflects mirrors the instance once more.</summary>
         internal override void TransformBy(Transform transform)
         {
             base.TransformBy(transform);
             if (transform.Determinant < 0) mirrored = !mirrored;
-            foreach (Connector c in connectors) c.TransformBy(transform);
+            foreach (Connector c in connectors ?? new System.Collections.Generic.List<Connector>()) c.TransformBy(transform);
         }
         internal override void Remap(System.Func<long, long> map)
         {
             base.Remap(map); hostId = map(hostId); superComponentId = map(superComponentId);
-            foreach (Connector c in connectors) c.Remap(map);
+            foreach (Connector c in connectors ?? new System.Collections.Generic.List<Connector>()) c.Remap(map);
         }
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;

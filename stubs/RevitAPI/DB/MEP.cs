@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
 
         internal static IEnumerable<Connector> Of(Element e)
         {
-            List<Connector> list = e is MEPCurve curve ? curve.connectors : e is FamilyInstance instance ? instance.connectors : new List<Connector>();
+            List<Connector> list = (e is MEPCurve curve ? curve.connectors : (e as FamilyInstance)?.connectors) ?? new List<Connector>();
             foreach (Connector c in list) c.owner = e;
             return list;
         }

@@ -25,6 +25,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionBuild => VersionNumber + " stand-in";
         /// <summary>Stand-in only: the journal is kept in memory (Journal), not in a file.</summary>
         public string RecordingJournalFilename => "";
+        /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>
+        public double ShortCurveTolerance => 0.00256;
         public string SharedParametersFilename { get; set; } = "";
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);

@@ -1,9 +1,9 @@
-// Stand-in for Revit's curves: Line (bound or unbound) and Arc (bound when its end angles are
-// given), with real vector maths. A line's raw parameter is its length from the origin, an arc's the
-// angle from its X direction. A curve also measures points for the dimensions drawn along it (see
-// Dimension).
+// Stand-in for Revit's curves: Line (bound or unbound), Arc and Ellipse, with real vector maths. A
+// line's raw parameter is its length from the origin, an arc's the angle from its X direction. A
+// curve also measures points for the dimensions drawn along it (see Dimension).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -12,6 +12,10 @@ namespace Autodesk.Revit.DB
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);
+        public abstract double Length { get; }
+        public abstract Curve CreateTransformed(Transform transform);
+        /// <summary>Points along the curve from its start to its end.</summary>
+        public abstract IList<XYZ> Tessellate();
 
         public double GetEndParameter(int index)
         {
@@ -19,7 +23,6 @@ namespace Autodesk.Revit.DB
             if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
             return index == 0 ? StartParameter : EndParameter;
         }
-        public double Length => Math.Abs(GetEndParameter(1) - GetEndParameter(0)) * LengthPerParameter;
         public double ComputeRawParameter(double normalizedParameter) => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
         /// <summary>The point (Origin) and the first and second derivatives (BasisX, BasisY) at a parameter.</summary>
@@ -37,23 +40,16 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);
-        /// <summary>Points along the curve: a line's ends, an arc every 10 degrees or less.</summary>
-        public IList<XYZ> Tessellate()
-        {
-            int steps = this is Line ? 1 : Math.Max(1, (int)Math.Ceiling(Math.Abs(EndParameter - StartParameter) / (Math.PI / 18)));
-            List<XYZ> points = new List<XYZ>();
-            for (int i = 0; i <= steps; i++) points.Add(PointAt(StartParameter + (EndParameter - StartParameter) * i / steps));
-            return points;
-        }
         public void Dispose() { }
 
         internal abstract double StartParameter { get; }
         internal abstract double EndParameter { get; }
-        internal abstract double LengthPerParameter { get; }
         /// <summary>The first or second derivative of the point by the raw parameter.</summary>
         internal abstract XYZ DerivativeAt(double parameter, int order);
-        /// <summary>A copy of the curve moved by a transform.</summary>
-        internal abstract Curve Transformed(Transform transform);
+        internal static void CheckBounds(double startParameter, double endParameter)
+        {
+            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must follow the start parameter.");
+        }
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
         internal abstract double ParameterOf(XYZ point);
@@ -71,6 +67,11 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ Direction => direction.Normalize();
         public override bool IsBound => length.HasValue;
+        public override double Length => length ?? double.PositiveInfinity;
+        public override Curve CreateTransformed(Transform transform) => new Line { origin = transform.OfPoint(origin), direction = transform.OfVector(Direction).Normalize(), length = length };
+        public override IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+        /// <summary>Stand-in only: a model file may give a bound line by its two end points.</summary>
+        [JsonProperty("Points")] private XYZ[] Points { get => null; set { Line l = CreateBound(value[0], value[1]); origin = l.origin; direction = l.direction; length = l.length; } }
 
         public override XYZ GetEndPoint(int index)
         {
@@ -99,16 +100,14 @@ namespace Autodesk.Revit.DB
 
         internal override double StartParameter => 0;
         internal override double EndParameter => length ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The line is unbound.");
-        internal override double LengthPerParameter => 1;
         internal override XYZ DerivativeAt(double parameter, int order) => order == 1 ? Direction : XYZ.Zero;
         public override Curve CreateReversed() => CreateBound(GetEndPoint(1), GetEndPoint(0));
         public override void MakeBound(double startParameter, double endParameter)
         {
-            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must follow the start parameter.");
+            CheckBounds(startParameter, endParameter);
             origin = PointAt(startParameter);
             length = endParameter - startParameter;
         }
-        internal override Curve Transformed(Transform transform) => new Line { origin = transform.OfPoint(origin), direction = transform.OfVector(Direction), length = length };
     }
 
     public class Arc : Curve
@@ -117,12 +116,27 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Radius")] internal double radius = 1;
         [JsonProperty("XDirection")] internal XYZ xDirection = XYZ.BasisX;
         [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
-
+        /// <summary>A bound arc runs from its start angle to its end angle (radians from XDirection towards YDirection); without them it is the whole circle.</summary>
         [JsonProperty("StartAngle")] internal double? startAngle;
         [JsonProperty("EndAngle")] internal double? endAngle;
 
         public override bool IsBound => startAngle.HasValue && endAngle.HasValue;
-        public override XYZ GetEndPoint(int index) => PointAt(GetEndParameter(index));
+        public override double Length => radius * (IsBound ? endAngle.Value - startAngle.Value : 2 * Math.PI);
+        public override Curve CreateTransformed(Transform transform)
+            => new Arc { center = transform.OfPoint(center), radius = radius * transform.OfVector(xDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize(), startAngle = startAngle, endAngle = endAngle };
+        public override XYZ GetEndPoint(int index)
+        {
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
+            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
+            return PointAt(index == 0 ? startAngle.Value : endAngle.Value);
+        }
+        /// <summary>A point every 7.5 degrees or less, both ends included (a whole circle closes on its start).</summary>
+        public override IList<XYZ> Tessellate()
+        {
+            double from = startAngle ?? 0, to = endAngle ?? 2 * Math.PI;
+            int steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(to - from) / (Math.PI / 24)));
+            return Enumerable.Range(0, steps + 1).Select(i => PointAt(from + (to - from) * i / steps)).ToList();
+        }
 
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection), (point - center).DotProduct(xDirection));
         internal override XYZ PointAt(double parameter) => center + xDirection * (radius * Math.Cos(parameter)) + yDirection * (radius * Math.Sin(parameter));
@@ -130,7 +144,6 @@ namespace Autodesk.Revit.DB
 
         internal override double StartParameter => startAngle ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
         internal override double EndParameter => endAngle ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
-        internal override double LengthPerParameter => radius;
         internal override XYZ DerivativeAt(double parameter, int order) => order == 1
             ? (yDirection * Math.Cos(parameter) - xDirection * Math.Sin(parameter)) * radius
             : (xDirection * Math.Cos(parameter) + yDirection * Math.Sin(parameter)) * -radius;
@@ -138,11 +151,46 @@ namespace Autodesk.Revit.DB
         public override Curve CreateReversed() => new Arc { center = center, radius = radius, xDirection = xDirection, yDirection = yDirection * -1, startAngle = -EndParameter, endAngle = -StartParameter };
         public override void MakeBound(double startParameter, double endParameter)
         {
-            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must follow the start parameter.");
+            CheckBounds(startParameter, endParameter);
             startAngle = startParameter;
             endAngle = endParameter;
         }
-        internal override Curve Transformed(Transform transform)
-            => new Arc { center = transform.OfPoint(center), radius = radius, xDirection = transform.OfVector(xDirection), yDirection = transform.OfVector(yDirection), startAngle = startAngle, endAngle = endAngle };
+    }
+
+    public class Ellipse : Curve
+    {
+        [JsonProperty("Center")] internal XYZ center = XYZ.Zero;
+        [JsonProperty("RadiusX")] internal double radiusX = 1;
+        [JsonProperty("RadiusY")] internal double radiusY = 1;
+        [JsonProperty("XDirection")] internal XYZ xDirection = XYZ.BasisX;
+        [JsonProperty("YDirection")] internal XYZ yDirection = XYZ.BasisY;
+        [JsonProperty("StartParameter")] internal double startParameter;
+        [JsonProperty("EndParameter")] internal double endParameter = 2 * Math.PI;
+
+        public override bool IsBound => true;
+        public override XYZ GetEndPoint(int index) => PointAt(index == 0 ? startParameter : endParameter);
+        public override double Length => Enumerable.Range(0, 64).Sum(i => PointAt(Step(i)).DistanceTo(PointAt(Step(i + 1))));
+        public override Curve CreateTransformed(Transform transform)
+            => new Ellipse { center = transform.OfPoint(center), radiusX = radiusX * transform.OfVector(xDirection).GetLength(), radiusY = radiusY * transform.OfVector(yDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize(), startParameter = startParameter, endParameter = endParameter };
+        public override IList<XYZ> Tessellate() => Enumerable.Range(0, 49).Select(i => PointAt(startParameter + (endParameter - startParameter) * i / 48)).ToList();
+        private double Step(int i) => startParameter + (endParameter - startParameter) * i / 64;
+
+        internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection) / radiusY, (point - center).DotProduct(xDirection) / radiusX);
+        internal override XYZ PointAt(double parameter) => center + xDirection * (radiusX * Math.Cos(parameter)) + yDirection * (radiusY * Math.Sin(parameter));
+        internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
+
+        internal override double StartParameter => startParameter;
+        internal override double EndParameter => endParameter;
+        internal override XYZ DerivativeAt(double parameter, int order) => order == 1
+            ? yDirection * (radiusY * Math.Cos(parameter)) - xDirection * (radiusX * Math.Sin(parameter))
+            : (xDirection * (radiusX * Math.Cos(parameter)) + yDirection * (radiusY * Math.Sin(parameter))) * -1;
+        /// <summary>The same ellipse run the other way: with Y flipped, parameter a is the old parameter -a.</summary>
+        public override Curve CreateReversed() => new Ellipse { center = center, radiusX = radiusX, radiusY = radiusY, xDirection = xDirection, yDirection = yDirection * -1, startParameter = -endParameter, endParameter = -startParameter };
+        public override void MakeBound(double startParameter, double endParameter)
+        {
+            CheckBounds(startParameter, endParameter);
+            this.startParameter = startParameter;
+            this.endParameter = endParameter;
+        }
     }
 }

@@ -42,11 +42,21 @@ namespace Autodesk.Revit.DB
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
         [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
-        public Element LineStyle => document?.GetElement(new ElementId(lineStyleId));
-        internal override void Remap(System.Func<long, long> map) { base.Remap(map); lineStyleId = map(lineStyleId); }
         public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; curve = curve?.Transformed(Transform.CreateTranslation(delta)); }
-        internal override void TransformBy(Transform transform) { base.TransformBy(transform); start = transform.OfPoint(start); end = transform.OfPoint(end); curve = curve?.Transformed(transform); }
+        /// <summary>The graphics style the curve is drawn in (a line style).</summary>
+        public Element LineStyle
+        {
+            get => document?.GetElement(new ElementId(lineStyleId));
+            set
+            {
+                if (!(value is GraphicsStyle) || value.document != document) throw new Autodesk.Revit.Exceptions.ArgumentException("The line style is not a graphics style of this document.");
+                document?.EnsureModifiable();
+                lineStyleId = value.id;
+            }
+        }
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); lineStyleId = map(lineStyleId); }
+        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; curve = curve?.CreateTransformed(Transform.CreateTranslation(delta)); }
+        internal override void TransformBy(Transform transform) { base.TransformBy(transform); start = transform.OfPoint(start); end = transform.OfPoint(end); curve = curve?.CreateTransformed(transform); }
         public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(curve?.Tessellate() ?? new[] { start, end });
     }
 

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("DesignOptionId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long designOptionId = -1;
         /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
         [JsonProperty("Monitoring")] internal string monitoring;
+        [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
 
         [JsonIgnore] internal Document document;
 
@@ -69,14 +70,13 @@ namespace Autodesk.Revit.DB
         /// <summary>The elements that go when this one is deleted (its instances, owned elements...), passing the filter.</summary>
         public IList<ElementId> GetDependentElements(ElementFilter filter)
             => document.elements.Where(e => e.id != id && e.DependsOn(id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
-        /// <summary>The stand-in keeps no solid geometry: an element has only its location (null).</summary>
-        public GeometryElement get_Geometry(Options options) => null;
 
         public ElementId GetTypeId() => new ElementId(typeId);
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+        public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
@@ -142,6 +142,7 @@ namespace Autodesk.Revit.DB
             : BuiltInCategory == BuiltInCategory.OST_ProjectInformation ? CategoryType.Internal : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => doc.elements.OfType<GraphicsStyle>().FirstOrDefault(s => s.styleCategoryId == Id.Value && s.styleType == type);
         public static Category GetCategory(Document document, ElementId id)
         {
             if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);

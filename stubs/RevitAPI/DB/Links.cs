@@ -1,7 +1,7 @@
 // Stand-in for Revit's links and imports: Revit and CAD link types, link instances and imports. A
-// Revit link type names its model file ("Path", relative to the host's file), which is opened once per
-// host document when an instance asks for it (unloaded when the file is missing); an instance places
-// it by an origin and a turn about Z ("Origin", "Rotation" in radians).
+// link instance keeps the linked model (none: unloaded), placed at its origin turned about Z. Else
+// its Revit link type names the model file ("Path", relative to the host's file), which is opened
+// once per host document when an instance asks for it (unloaded when the file is missing).
 using System.IO;
 using Newtonsoft.Json;
 
@@ -27,13 +27,22 @@ namespace Autodesk.Revit.DB
     public class CADLinkType : ElementType { }
     public class RevitLinkInstance : Element
     {
+        [JsonProperty("LinkDocument")] internal Document linkDocument;
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("Rotation")] internal double rotation;
-        public Document GetLinkDocument() => (document?.GetElement(GetTypeId()) as RevitLinkType)?.LinkDocument();
+
+        public Document GetLinkDocument()
+        {
+            if (linkDocument == null) return (document?.GetElement(GetTypeId()) as RevitLinkType)?.LinkDocument();
+            linkDocument.Reindex();
+            return linkDocument;
+        }
         public Transform GetTotalTransform()
         {
-            Transform t = Transform.CreateRotationAtPoint(XYZ.BasisZ, rotation, XYZ.Zero);
+            Transform t = Transform.Identity;
             t.Origin = origin;
+            t.BasisX = new XYZ(System.Math.Cos(rotation), System.Math.Sin(rotation), 0);
+            t.BasisY = new XYZ(-System.Math.Sin(rotation), System.Math.Cos(rotation), 0);
             return t;
         }
     }

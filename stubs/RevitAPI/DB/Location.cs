@@ -33,8 +33,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Curve")] internal Curve curve;
         public Curve Curve => curve;
         internal override BoundingBoxXYZ Bounds() => AnnotationGeometry.Box(curve.Tessellate());
-        public override bool Move(XYZ translation) { curve = curve.Transformed(Transform.CreateTranslation(translation)); return true; }
-        internal override void TransformBy(Transform transform) => curve = curve.Transformed(transform);
+        public override bool Move(XYZ translation) { curve = curve.CreateTransformed(Transform.CreateTranslation(translation)); return true; }
+        internal override void TransformBy(Transform transform) => curve = curve.CreateTransformed(transform);
     }
 
     public class BoundingBoxXYZ

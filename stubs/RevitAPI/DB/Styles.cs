@@ -1,4 +1,5 @@
 // Stand-in for Revit's graphics styles and browser organizations (parameter elements: ParameterElement.cs).
+// A graphics style draws the category or subcategory it names (a line style: a subcategory of Lines).
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -7,9 +8,10 @@ namespace Autodesk.Revit.DB
 
     public class GraphicsStyle : Element
     {
-        /// <summary>The (sub)category whose graphics the style gives.</summary>
-        [JsonProperty("CategoryId")] internal long categoryId = -1;
-        public Category GraphicsStyleCategory => document == null ? null : Category.GetCategory(document, new ElementId(categoryId));
+        [JsonProperty("StyleCategoryId")] internal long styleCategoryId = -1;
+        [JsonProperty("GraphicsStyleType")] internal GraphicsStyleType styleType;
+        public GraphicsStyleType GraphicsStyleType => styleType;
+        public Category GraphicsStyleCategory => document == null ? null : Category.GetCategory(document, new ElementId(styleCategoryId));
     }
     public class BrowserOrganization : Element { }
 }

@@ -116,8 +116,10 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Start")] internal XYZ start = XYZ.Zero;
         [JsonProperty("End")] internal XYZ end = XYZ.BasisX;
-        [JsonProperty("LineStyleId")] internal long lineStyleId = -1;
-        public Curve GeometryCurve => Line.CreateBound(start, end);
+        /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
+        [JsonProperty("Curve")] internal Curve curve;
+        [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
+        public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);
         /// <summary>The graphics style the curve is drawn in (a line style).</summary>
         public Element LineStyle
         {
@@ -129,8 +131,10 @@ namespace Autodesk.Revit.DB
                 lineStyleId = value.id;
             }
         }
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; }
-        public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(new[] { start, end });
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); lineStyleId = map(lineStyleId); }
+        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); start += delta; end += delta; curve = curve?.CreateTransformed(Transform.CreateTranslation(delta)); }
+        internal override void TransformBy(Transform transform) { base.TransformBy(transform); start = transform.OfPoint(start); end = transform.OfPoint(end); curve = curve?.CreateTransformed(transform); }
+        public override BoundingBoxXYZ get_BoundingBox(View view) => AnnotationGeometry.Box(curve?.Tessellate() ?? new[] { start, end });
     }
 
     public class DetailCurve : CurveElement { }

@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
@@ -49,5 +50,5 @@ namespace Autodesk.Revit.DB
         OST_FloorTags = -2005026,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 }

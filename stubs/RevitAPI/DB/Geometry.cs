@@ -2,7 +2,8 @@
 // instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
 // origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
 // ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
-// each with its loops of curves in order.
+// each with its loops of curves in order. A face's mesh has the points of its loops as vertices (the
+// stand-in does not split faces into triangles).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,18 +16,21 @@ namespace Autodesk.Revit.DB
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
-    public class Options
+    public class Options : IDisposable
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
+        public bool ComputeReferences { get; set; }
+        public void Dispose() { }
     }
 
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>, IDisposable
     {
         private readonly List<GeometryObject> items;
         internal GeometryElement(IEnumerable<GeometryObject> items) { this.items = items.ToList(); }
         public IEnumerator<GeometryObject> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
     }
 
     /// <summary>A type's geometry placed by an instance's transform.</summary>
@@ -67,6 +71,40 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
+        /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
+        public double Area
+        {
+            get
+            {
+                List<double> areas = loops.Select(l => l.SelectMany(c => c.Tessellate()).ToList()).Select(ring =>
+                {
+                    XYZ sum = XYZ.Zero;
+                    for (int i = 0; i < ring.Count; i++) sum += ring[i].CrossProduct(ring[(i + 1) % ring.Count]);
+                    return sum.GetLength() / 2;
+                }).OrderByDescending(a => a).ToList();
+                return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum();
+            }
+        }
+        public Mesh Triangulate() => new Mesh(loops.SelectMany(l => l.SelectMany(c => c.Tessellate())).Distinct(new PointComparer()).ToList());
+
+        private sealed class PointComparer : IEqualityComparer<XYZ>
+        {
+            public bool Equals(XYZ a, XYZ b) => a.IsAlmostEqualTo(b);
+            public int GetHashCode(XYZ p) => 0;
+        }
+    }
+
+    public class Mesh : GeometryObject, IDisposable
+    {
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
+        public void Dispose() { }
+    }
+
+    public class Point : GeometryObject
+    {
+        [JsonProperty("Coord")] internal XYZ coord = XYZ.Zero;
+        public XYZ Coord => coord;
     }
 
     public class PlanarFace : Face

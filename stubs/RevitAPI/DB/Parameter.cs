@@ -102,7 +102,6 @@ namespace Autodesk.Revit.DB
         public bool Set(ElementId v) => Assign(StorageType.ElementId, v.Value);
         /// <summary>The stand-in keeps no global parameters: none drives a parameter.</summary>
         public ElementId GetAssociatedGlobalParameter() => ElementId.InvalidElementId;
-        public ElementId AsElementId() => StorageType == StorageType.ElementId && value != null ? new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
 
         private bool Assign(StorageType kind, object v)
         {

@@ -26,7 +26,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
             Func<string, int, int, bool> progress)
         {
             RoomRevitContext.ValidateView(document, view);
-            if (selectedRooms == null) throw new ArgumentNullException("selectedRooms");
+            if (selectedRooms == null) throw new System.ArgumentNullException("selectedRooms");
             if (dimensionType == null ||
                 dimensionType.StyleType != DimensionStyleType.Linear)
             {

@@ -215,7 +215,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
         /// <summary>
         /// A null elevation falls back to the project elevation of the view's associated level.
         /// </summary>
-        internal XYZ Xyz(Point2 point, double? elevation)
+        internal XYZ Xyz(Point2 point, double? elevation = null)
         { XYZ p = Right.Multiply(point.X).Add(Up.Multiply(point.Y)); return new XYZ(p.X, p.Y, elevation ?? Elevation); }
         internal XYZ Vector(Point2 vector) { return Right.Multiply(vector.X).Add(Up.Multiply(vector.Y)); }
     }

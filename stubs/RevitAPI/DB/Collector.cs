@@ -40,6 +40,28 @@ namespace Autodesk.Revit.DB
         protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { this.filters = filters.ToList(); }
     }
 
+    /// <summary>A box in model coordinates, by its min and max corners.</summary>
+    public class Outline : IDisposable
+    {
+        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
+        public void Dispose() { }
+    }
+
+    /// <summary>Elements whose model bounding box meets the outline (touching counts).</summary>
+    public class BoundingBoxIntersectsFilter : ElementQuickFilter
+    {
+        private readonly Outline outline;
+        public BoundingBoxIntersectsFilter(Outline outline) { this.outline = outline; }
+        public override bool PassesFilter(Element e)
+        {
+            BoundingBoxXYZ box = e.get_BoundingBox(null);
+            XYZ a = outline.MinimumPoint, b = outline.MaximumPoint;
+            return box != null && box.Min.X <= b.X && box.Max.X >= a.X && box.Min.Y <= b.Y && box.Max.Y >= a.Y && box.Min.Z <= b.Z && box.Max.Z >= a.Z;
+        }
+    }
+
     public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private readonly Document doc;
@@ -70,6 +92,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
+        public FilteredElementCollector OwnedByView(ElementId viewId) { tests.Add(e => e.ownerViewId == viewId.Value); return this; }
         public IList<Element> ToElements() => this.ToList();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();

@@ -23,7 +23,17 @@ namespace Autodesk.Revit.DB
             if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
             return index == 0 ? StartParameter : EndParameter;
         }
-        public double ComputeRawParameter(double normalizedParameter) => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
+        /// <summary>On an unbound curve a normalized parameter is the raw one.</summary>
+        public double ComputeRawParameter(double normalizedParameter) => !IsBound ? normalizedParameter : GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
+        /// <summary>The curve element this curve is the geometry of (CurveElement.GeometryCurve), else null.</summary>
+        internal Reference reference;
+        public Reference Reference => reference;
+        /// <summary>End 0 or 1 of a curve element's curve (null for a curve of no element).</summary>
+        public Reference GetEndPointReference(int index)
+        {
+            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
+            return reference == null ? null : new Reference(reference.ElementId, index, "END");
+        }
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
         /// <summary>The point (Origin) and the first and second derivatives (BasisX, BasisY) at a parameter.</summary>
         public Transform ComputeDerivatives(double parameter, bool normalized)

@@ -119,7 +119,10 @@ namespace Autodesk.Revit.DB
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
         [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
-        public Curve GeometryCurve => curve ?? Line.CreateBound(start, end);
+        public Curve GeometryCurve { get { Curve c = (curve ?? Line.CreateBound(start, end)).Clone(); c.reference = new Reference(this); return c; } }
+        /// <summary>An end reference (GetEndPointReference) names the curve's end point.</summary>
+        public override GeometryObject GetGeometryObjectFromReference(Reference reference)
+            => reference.kind == "END" && (reference.index == 0 || reference.index == 1) ? new Point { coord = GeometryCurve.GetEndPoint(reference.index) } : null;
         /// <summary>The graphics style the curve is drawn in (a line style).</summary>
         public Element LineStyle
         {

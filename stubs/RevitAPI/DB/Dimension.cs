@@ -11,7 +11,13 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public class DimensionType : ElementType { }
+    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, Diameter, LinearFixed, SpotSlope, Alignment }
+
+    public class DimensionType : ElementType
+    {
+        [JsonProperty("StyleType")] internal DimensionStyleType styleType = DimensionStyleType.Linear;
+        public DimensionStyleType StyleType => styleType;
+    }
 
     public class Dimension : Element
     {
@@ -31,10 +37,12 @@ namespace Autodesk.Revit.DB
             get
             {
                 ReferenceArray result = new ReferenceArray();
-                foreach (DimensionReference r in references) result.Append(new Reference(new ElementId(r.elementId), r.point));
+                foreach (DimensionReference r in references) result.Append(r.kind != null ? new Reference(new ElementId(r.elementId), r.index, r.kind) : new Reference(new ElementId(r.elementId), r.point));
                 return result;
             }
         }
+        /// <summary>Whether every element it measures is still in the document.</summary>
+        public bool AreReferencesAvailable => references.All(r => document?.GetElement(new ElementId(r.elementId)) != null);
 
         /// <summary>A one-segment dimension has no Segments; its value and texts are its own.</summary>
         public DimensionSegmentArray Segments => new DimensionSegmentArray(Enumerable.Range(0, NumberOfSegments).Select(i => new DimensionSegment(this, i)));
@@ -47,6 +55,7 @@ namespace Autodesk.Revit.DB
         public string ValueOverride { get => Single().ValueOverride; set => Single().ValueOverride = value; }
         public XYZ TextPosition { get => Single().TextPosition; set => Single().TextPosition = value; }
         public XYZ LeaderEndPosition { get => Single().LeaderEndPosition; set => Single().LeaderEndPosition = value; }
+        public XYZ Origin => Single().Origin;
 
         private DimensionSegment Single()
         {
@@ -99,6 +108,40 @@ namespace Autodesk.Revit.DB
         }
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || references.Any(r => r.elementId == other);
+        /// <summary>The line and the texts moved away from it move along; the measured points stay (a move off the line changes no value).</summary>
+        internal override void MoveBy(XYZ delta)
+        {
+            base.MoveBy(delta);
+            if (curve != null) curve = curve.CreateTransformed(Transform.CreateTranslation(delta));
+            foreach (DimensionSegmentState s in segments) { if (s.textPosition != null) s.textPosition += delta; if (s.leaderEnd != null) s.leaderEnd += delta; }
+        }
+
+        /// <summary>
+        /// Where a reference falls on a dimension line: the point it was picked at; a face or
+        /// reference plane square to the line at its origin; an edge, curve or end square to it at
+        /// its start or point; else none (the element's location point, read when measured). Others
+        /// are refused as Revit does.
+        /// </summary>
+        internal static XYZ Measured(Document document, Reference reference, Line line)
+        {
+            if (reference.GlobalPoint != null) return reference.GlobalPoint;
+            Element e = document.GetElement(reference.ElementId);
+            GeometryObject g = reference.kind == null ? null : e.GetGeometryObjectFromReference(reference);
+            if (g is PlanarFace face)
+            {
+                if (Math.Abs(face.FaceNormal.DotProduct(line.Direction)) < 1 - 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
+                return face.Origin;
+            }
+            Curve curve = (g as Edge)?.AsCurve() ?? (reference.kind == null ? (e as CurveElement)?.GeometryCurve : null);
+            if (curve is Line edge)
+            {
+                if (Math.Abs(edge.Direction.DotProduct(line.Direction)) > 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
+                return edge.GetEndPoint(0);
+            }
+            if (g is Point point) return point.Coord;
+            if (reference.kind != null || curve != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A reference cannot be measured along the dimension line.");
+            return null;
+        }
     }
 
     /// <summary>Stand-in only: what a dimension keeps of a reference (the element, and a point on its geometry).</summary>
@@ -106,6 +149,9 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("ElementId")] internal long elementId;
         [JsonProperty("Point")] internal XYZ point;
+        /// <summary>A sub-element reference's number and kind (see Reference).</summary>
+        [JsonProperty("Index", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1)] internal int index = -1;
+        [JsonProperty("Kind")] internal string kind;
     }
 
     /// <summary>Stand-in only: what a dimension keeps of a segment (null text position: where Revit puts it).</summary>

@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
+    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet, LinearDimensionType }
 
     public enum BuiltInParameter
     {
@@ -15,6 +15,8 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
+        VIEW_PHASE = -1012101,
+        ROOM_PHASE = -1012210,
     }
 
     public enum BuiltInCategory
@@ -48,6 +50,12 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_Columns = -2000100,
+        OST_StructuralColumns = -2001330,
+        OST_CurtainWallPanels = -2000170,
+        OST_CurtainWallMullions = -2000171,
+        OST_RoomSeparationLines = -2000066,
+        OST_LightingFixtures = -2001120,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

@@ -1,7 +1,10 @@
 // Stand-in for Revit's loadable families in a project: Family (which keeps its family document,
 // opened by Document.EditFamily and replaced by Document.LoadFamily), its types (FamilySymbol) and
 // their placed instances (FamilyInstance), which keep whether they have been mirrored. A family is
-// named in its category (FamilyCategory, else its own Category).
+// named in its category (FamilyCategory, else its own Category). An instance's centre planes are its
+// references (GetReferences).
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -29,6 +32,8 @@ namespace Autodesk.Revit.DB
         internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, NotAReference, StrongReference, WeakReference }
+
     public class FamilyInstance : Element
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
@@ -53,6 +58,23 @@ namespace Autodesk.Revit.DB
         }
         public Element Host => document?.GetElement(new ElementId(hostId));
         public Element SuperComponent => document?.GetElement(new ElementId(superComponentId));
+        /// <summary>The instances whose super component this one is.</summary>
+        public ICollection<ElementId> GetSubComponentIds() => document?.elements.OfType<FamilyInstance>().Where(i => i.superComponentId == id).Select(i => i.Id).ToList() ?? new List<ElementId>();
+        /// <summary>
+        /// The family's reference planes of a kind: its centre planes (left/right square to its hand
+        /// direction, front/back to its facing) through its location; the stand-in's families have no others.
+        /// </summary>
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
+            => referenceType == FamilyInstanceReferenceType.CenterLeftRight || referenceType == FamilyInstanceReferenceType.CenterFrontBack
+                ? new List<Reference> { new Reference(Id, (int)referenceType, "INSTANCE") } : new List<Reference>();
+        /// <summary>A centre plane reference (GetReferences) is a plane through the location.</summary>
+        public override GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            if (reference.kind != "INSTANCE") return null;
+            Transform t = GetTransform();
+            return reference.index == (int)FamilyInstanceReferenceType.CenterLeftRight ? new PlanarFace(t.BasisX, t.Origin)
+                : reference.index == (int)FamilyInstanceReferenceType.CenterFrontBack ? new PlanarFace(t.BasisY, t.Origin) : null;
+        }
         public MEPModel MEPModel => connectors == null ? null : new MEPModel(this);
         /// <summary>A transform that reflects mirrors the instance once more.</summary>
         internal override void TransformBy(Transform transform)

@@ -2,7 +2,8 @@
 // instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
 // origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
 // ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
-// each with its loops of curves in order. A face's mesh has the points of its loops as vertices (the
+// each with its loops of curves in order; its faces and edges are numbered for references, and a
+// planar face projects points into its UV and tells what lies inside its loops. A face's mesh has the points of its loops as vertices (the
 // stand-in does not split faces into triangles).
 using System;
 using System.Collections;
@@ -21,6 +22,8 @@ namespace Autodesk.Revit.DB
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
         public bool ComputeReferences { get; set; }
+        /// <summary>The view whose geometry is asked for (null: the model's).</summary>
+        public View View { get; set; }
         public void Dispose() { }
     }
 
@@ -36,16 +39,28 @@ namespace Autodesk.Revit.DB
     /// <summary>A type's geometry placed by an instance's transform.</summary>
     public class GeometryInstance : GeometryObject
     {
-        private readonly GeometryElement symbol;
+        internal readonly GeometryElement symbol;
         internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
+        /// <summary>The type's geometry placed in the model: solids of planar faces, curves and nested instances moved by the transform.</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Placed(g, Transform)));
+        private static GeometryObject Placed(GeometryObject g, Transform t)
+        {
+            if (g is Solid solid) return new Solid { faces = solid.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin)) { loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList() }).ToList() };
+            if (g is Curve curve) return curve.CreateTransformed(t);
+            if (g is GeometryInstance nested) return new GeometryInstance(nested.symbol, t.Multiply(nested.Transform));
+            return g;
+        }
     }
 
     public class Edge : GeometryObject
     {
         private readonly Curve curve;
         internal Edge(Curve curve) { this.curve = curve; }
+        /// <summary>The element's edge number index, when the edge came with its element's references.</summary>
+        internal Reference reference;
+        public Reference Reference => reference;
         public Curve AsCurve() => curve;
         /// <summary>The loops keep their curves head to tail, in the face's direction.</summary>
         public Curve AsCurveFollowingFace(Face faceForDir) => curve;
@@ -70,7 +85,44 @@ namespace Autodesk.Revit.DB
     public abstract class Face : GeometryObject
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
-        public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
+        /// <summary>The element's face number, and the number of its first edge, when it came with its element's references (Referenced).</summary>
+        internal Reference reference;
+        internal int firstEdge;
+        public Reference Reference => reference;
+        public EdgeArrayArray EdgeLoops
+        {
+            get
+            {
+                int next = firstEdge;
+                return new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c) { reference = reference == null ? null : new Reference(reference.ElementId, next++, "LINEAR") }).ToList())));
+            }
+        }
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => loops.Select(l => new CurveLoop(l)).ToList();
+
+        /// <summary>
+        /// Gives the faces and edges of an element's solids its references: faces numbered in order
+        /// from 0, edges numbered on from 0 through the faces' loops (the numbers its references name).
+        /// </summary>
+        internal static List<GeometryObject> Referenced(ElementId owner, List<GeometryObject> geometry)
+        {
+            int face = 0, edge = 0;
+            foreach (Face f in geometry.OfType<Solid>().SelectMany(s => s.faces))
+            {
+                f.reference = new Reference(owner, face++, "SURFACE");
+                f.firstEdge = edge;
+                edge += f.loops.Sum(l => l.Count);
+            }
+            return geometry;
+        }
+
+        /// <summary>The face or edge a reference made by Referenced names (null: none).</summary>
+        internal static GeometryObject Find(List<GeometryObject> geometry, Reference reference)
+        {
+            List<Face> faces = geometry.OfType<Solid>().SelectMany(s => s.faces).ToList();
+            if (reference.kind == "SURFACE") return reference.index >= 0 && reference.index < faces.Count ? faces[reference.index] : null;
+            if (reference.kind != "LINEAR") return null;
+            return faces.SelectMany(f => f.EdgeLoops.Cast<EdgeArray>().SelectMany(l => l.Cast<Edge>())).FirstOrDefault(e => e.reference.index == reference.index);
+        }
         /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
         public double Area
         {
@@ -115,6 +167,45 @@ namespace Autodesk.Revit.DB
         internal PlanarFace(XYZ normal, XYZ origin) { this.normal = normal.Normalize(); this.origin = origin; }
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
+        /// <summary>The face's U direction: level on a wall-like face (Z × normal), else the X axis laid in the plane.</summary>
+        public XYZ XVector => Math.Abs(FaceNormal.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(FaceNormal).Normalize() : FaceNormal.CrossProduct(XYZ.BasisX).CrossProduct(FaceNormal).Normalize();
+        public XYZ YVector => FaceNormal.CrossProduct(XVector);
+
+        /// <summary>The point dropped onto the face's plane: its UV, the point there and how far it was.</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+            XYZ offset = point - origin;
+            double distance = offset.DotProduct(FaceNormal);
+            return new IntersectionResult(new UV(offset.DotProduct(XVector), offset.DotProduct(YVector)), point - FaceNormal * distance, Math.Abs(distance));
+        }
+
+        /// <summary>Inside by the loops' parity (a point in the outer loop and in no hole); on a loop counts as inside.</summary>
+        public bool IsInside(UV point)
+        {
+            bool inside = false;
+            foreach (List<Curve> loop in loops)
+            {
+                List<UV> ring = loop.SelectMany(c => c.Tessellate()).Select(p => new UV((p - origin).DotProduct(XVector), (p - origin).DotProduct(YVector))).ToList();
+                for (int i = 0; i < ring.Count; i++)
+                {
+                    UV a = ring[i], b = ring[(i + 1) % ring.Count];
+                    double cross = (b.U - a.U) * (point.V - a.V) - (b.V - a.V) * (point.U - a.U);
+                    double along = (point.U - a.U) * (b.U - a.U) + (point.V - a.V) * (b.V - a.V), length = (b.U - a.U) * (b.U - a.U) + (b.V - a.V) * (b.V - a.V);
+                    if (length < 1e-18) continue;
+                    if (Math.Abs(cross) <= 1e-9 * Math.Max(1, Math.Sqrt(length)) && along >= -1e-9 && along <= length + 1e-9) return true;
+                    if ((a.V > point.V) != (b.V > point.V) && point.U < a.U + (point.V - a.V) * (b.U - a.U) / (b.V - a.V)) inside = !inside;
+                }
+            }
+            return inside;
+        }
+    }
+
+    public class IntersectionResult
+    {
+        internal IntersectionResult(UV uv, XYZ point, double distance) { UVPoint = uv; XYZPoint = point; Distance = distance; }
+        public UV UVPoint { get; }
+        public XYZ XYZPoint { get; }
+        public double Distance { get; }
     }
 
     public class FaceArray : IEnumerable

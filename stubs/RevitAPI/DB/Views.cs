@@ -33,6 +33,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
+        /// <summary>The view a dependent view belongs to (-1: the view is not dependent).</summary>
+        [JsonProperty("PrimaryViewId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long primaryViewId = -1;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -40,6 +42,7 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        public ElementId GetPrimaryViewId() => new ElementId(primaryViewId);
         /// <summary>The view's work plane (null when it has none).</summary>
         public SketchPlane SketchPlane
         {
@@ -122,7 +125,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View { }
+    public class ViewPlan : View
+    {
+        /// <summary>Offsets of the view range's planes from the view's level (the cut plane 1200 mm above it unless given).</summary>
+        [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> viewRange;
+        /// <summary>The level the plan shows (its LevelId).</summary>
+        public Level GenLevel => document?.GetElement(LevelId) as Level;
+        public PlanViewRange GetViewRange() => new PlanViewRange(LevelId, viewRange ?? new Dictionary<PlanViewPlane, double> { { PlanViewPlane.CutPlane, 1200 / 304.8 } });
+    }
     public class View3D : View { }
     public class ViewSection : View { }
     public class ViewDrafting : View { }

@@ -95,7 +95,9 @@ namespace Autodesk.Revit.UI
     public class UIDocument
     {
         /// <summary>Stand-in only: the UI side of an open document.</summary>
-        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(document); }
+        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(document); if (document.ActiveView != null) opened.Add(document.ActiveView.Id.Value); }
+        /// <summary>Views opened in this session: the one active at the start and each activated since.</summary>
+        private readonly List<long> opened = new List<long>();
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
         public View ActiveView
@@ -106,9 +108,18 @@ namespace Autodesk.Revit.UI
                 if (value == null || value.Document != Document) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not in this document.");
                 View previous = Document.ActiveView;
                 Document.activeViewId = value.Id.Value;
+                if (!opened.Contains(value.Id.Value)) opened.Add(value.Id.Value);
                 UIApplication.Current?.RaiseViewActivated(previous, value);
             }
         }
         public void RefreshActiveView() { }
+        public IList<UIView> GetOpenUIViews() => opened.Where(i => Document.GetElement(new ElementId(i)) is View).Select(i => new UIView(Document, new ElementId(i))).ToList();
+        /// <summary>Zooms the active view to the elements' extent.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            List<BoundingBoxXYZ> boxes = elementIds.Select(i => Document.GetElement(i) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("An element is not in the document."))
+                .Select(e => e.get_BoundingBox(null)).Where(b => b != null).ToList();
+            if (boxes.Count > 0 && ActiveView != null) new UIView(Document, ActiveView.Id).ZoomAndCenterRectangle(new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)), new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)));
+        }
     }
 }

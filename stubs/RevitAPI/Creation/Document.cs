@@ -1,5 +1,6 @@
 // Stand-in for Revit's creation API (Autodesk.Revit.Creation): the factory a document hands out
 // as Document.Create. New elements go into the document through AddElement.
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 
@@ -31,5 +32,19 @@ namespace Autodesk.Revit.Creation
     public class Document : ItemFactoryBase
     {
         internal Document(Autodesk.Revit.DB.Document document) : base(document) { }
+
+        /// <summary>A new group of the type at a point: a copy of each member the type defines, moved there.</summary>
+        public Group PlaceGroup(XYZ location, GroupType groupType)
+        {
+            document.EnsureModifiable();
+            if (location == null || groupType == null || groupType.Document != document) throw new Autodesk.Revit.Exceptions.ArgumentException("A point and a group type of this document are needed.");
+            List<Element> members = ModelFile.Read<List<Element>>(ModelFile.Write(groupType.definition));
+            foreach (Element member in members)
+            {
+                member.id = 0; member.uniqueId = null;
+                document.AddElement(member).MoveBy(location);
+            }
+            return document.AddElement(new Group { name = groupType.Name, category = groupType.category, typeId = groupType.id, memberIds = members.Select(m => m.id).ToList(), location = new LocationPoint { point = location } });
+        }
     }
 }

@@ -46,16 +46,24 @@ namespace Autodesk.Revit.DB
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { doc = document; }
+        /// <summary>The elements a view shows.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
+        {
+            View view = document.GetElement(viewId) as View;
+            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The id names no view of this document.");
+            tests.Add(e => IsVisibleIn(e, view));
+        }
 
         /// <summary>What a view shows: elements it owns, and model elements with a place that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
-            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id) && (view.isolated == null || view.isolated.Contains(e.id));
         }
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
 
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();

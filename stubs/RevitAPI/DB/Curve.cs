@@ -1,6 +1,8 @@
 // Stand-in for Revit's curves: Line (bound or unbound) and Arc, with real vector maths. A curve
 // also measures points for the dimensions drawn along it (see Dimension).
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -9,6 +11,17 @@ namespace Autodesk.Revit.DB
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);
+        /// <summary>A point at a raw parameter, or (normalized) at a fraction from the start to the end of a bound curve.</summary>
+        public XYZ Evaluate(double parameter, bool normalized)
+        {
+            if (!normalized) return PointAt(parameter);
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("An unbound curve has no normalized parameter.");
+            double start = ParameterOf(GetEndPoint(0));
+            return PointAt(start + parameter * (ParameterOf(GetEndPoint(1)) - start));
+        }
+        public IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+        public Curve CreateTransformed(Transform transform) => Transformed(transform);
+        internal abstract Curve Transformed(Transform transform);
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
         internal abstract double ParameterOf(XYZ point);
@@ -51,6 +64,7 @@ namespace Autodesk.Revit.DB
         internal override double ParameterOf(XYZ point) => (point - origin).DotProduct(Direction);
         internal override XYZ PointAt(double parameter) => origin + Direction * parameter;
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => viewDirection.CrossProduct(Direction).Normalize();
+        internal override Curve Transformed(Transform t) => new Line { origin = t.OfPoint(origin), direction = t.OfVector(Direction), length = length };
     }
 
     public class Arc : Curve
@@ -66,5 +80,15 @@ namespace Autodesk.Revit.DB
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection), (point - center).DotProduct(xDirection));
         internal override XYZ PointAt(double parameter) => center + xDirection * (radius * Math.Cos(parameter)) + yDirection * (radius * Math.Sin(parameter));
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
+        internal override Curve Transformed(Transform t) => new Arc { center = t.OfPoint(center), radius = radius, xDirection = t.OfVector(xDirection), yDirection = t.OfVector(yDirection) };
+    }
+
+    /// <summary>Curves joined end to end (a face's boundary).</summary>
+    public class CurveLoop : IEnumerable<Curve>
+    {
+        private readonly List<Curve> curves;
+        internal CurveLoop(IEnumerable<Curve> curves) { this.curves = new List<Curve>(curves); }
+        public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => curves.GetEnumerator();
     }
 }

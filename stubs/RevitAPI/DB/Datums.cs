@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Elevation")] internal double elevation;
         /// <summary>The stand-in's project base point is the origin, so project and internal elevations agree.</summary>
         public double ProjectElevation => elevation;
+        public double Elevation => elevation;
         internal override string NameScope => "level";
     }
 
@@ -28,9 +29,11 @@ namespace Autodesk.Revit.DB
         [JsonProperty("BubbleEnd")] internal XYZ bubbleEnd = XYZ.Zero;
         [JsonProperty("FreeEnd")] internal XYZ freeEnd = XYZ.BasisY;
         [JsonProperty("CutVector")] internal XYZ cutVector = XYZ.BasisZ;
-        public XYZ Direction => (freeEnd - bubbleEnd).Normalize();
-        /// <summary>The plane holds the line from bubble to free end and the cut vector.</summary>
-        public XYZ Normal => Direction.CrossProduct(cutVector).Normalize();
+        public XYZ BubbleEnd => bubbleEnd;
+        public XYZ FreeEnd => freeEnd;
+        /// <summary>The plane holds the line from bubble to free end and its direction, the cut vector.</summary>
+        public XYZ Direction => cutVector.Normalize();
+        public XYZ Normal => (freeEnd - bubbleEnd).Normalize().CrossProduct(Direction).Normalize();
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, bubbleEnd);
         internal override string NameScope => "reference-plane";
     }

@@ -1,5 +1,6 @@
 // Stand-in for Revit's Element: what a model file holds for each element (id, unique id, name,
-// category, type, owner view, parameters, location), attached to its Document.
+// category, type, owner view, parameters, location, geometry, materials, extensible storage
+// entities), attached to its Document.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +19,11 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        /// <summary>Solids and meshes in model coordinates (Solids.cs).</summary>
+        [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
+        [JsonProperty("MaterialIds")] internal List<long> materialIds;
+        /// <summary>Extensible storage: each schema's field values, by schema GUID.</summary>
+        [JsonProperty("Entities")] internal Dictionary<Guid, Dictionary<string, string>> entities;
 
         [JsonIgnore] internal Document document;
 
@@ -32,6 +38,7 @@ namespace Autodesk.Revit.DB
         }
         public Category Category => document?.GetCategory(category);
         public ElementId OwnerViewId => new ElementId(ownerViewId);
+        public bool ViewSpecific => ownerViewId >= 0;
         public bool Pinned { get => pinned; set { document?.EnsureModifiable(); pinned = value; } }
         public Location Location => location;
         /// <summary>The group this element is a member of (invalid when none).</summary>
@@ -42,9 +49,30 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
-        /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
-        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
+        /// <summary>The box of its geometry, else of its location.</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view)
+            => geometry != null && geometry.Count > 0 ? AnnotationGeometry.Box(geometry.SelectMany(g => (g as Solid)?.Points() ?? (g as Mesh)?.vertices)) : location?.Bounds();
+        public GeometryElement get_Geometry(Options options) => geometry == null || geometry.Count == 0 ? null : new GeometryElement(geometry);
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => (materialIds ?? new List<long>()).Select(i => new ElementId(i)).ToList();
+        /// <summary>The edge or face a sub-element reference names, numbered across the element's solids (null: no such geometry).</summary>
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            List<Solid> solids = geometry?.OfType<Solid>().ToList() ?? new List<Solid>();
+            List<GeometryObject> items = reference.kind == "SURFACE" ? solids.SelectMany(s => s.PlanarFaces()).Cast<GeometryObject>().ToList()
+                : solids.SelectMany(s => s.Edges).Cast<GeometryObject>().ToList();
+            return reference.index >= 0 && reference.index < items.Count ? items[reference.index] : null;
+        }
+
+        public Autodesk.Revit.DB.ExtensibleStorage.Entity GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema schema)
+        {
+            Dictionary<string, string> values;
+            return entities != null && entities.TryGetValue(schema.GUID, out values) ? new Autodesk.Revit.DB.ExtensibleStorage.Entity(schema, values) : new Autodesk.Revit.DB.ExtensibleStorage.Entity();
+        }
+        public void SetEntity(Autodesk.Revit.DB.ExtensibleStorage.Entity entity)
+        {
+            document?.EnsureModifiable();
+            (entities = entities ?? new Dictionary<Guid, Dictionary<string, string>>())[entity.Schema.GUID] = new Dictionary<string, string>(entity.values);
+        }
 
         public void Dispose() { }
 

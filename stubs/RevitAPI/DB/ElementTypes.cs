@@ -1,8 +1,16 @@
-// Stand-in for Revit's type classes that carry nothing beyond ElementType here: view family,
-// text note and filled region types (dimension types: Dimension.cs).
+// Stand-in for Revit's type classes that carry little beyond ElementType here: view family types
+// (their family), text note and filled region types (dimension types: Dimension.cs).
+using Newtonsoft.Json;
+
 namespace Autodesk.Revit.DB
 {
-    public class ViewFamilyType : ElementType { }
+    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, FloorPlan, CeilingPlan, Elevation, Section, Detail, Drafting, Sheet }
+
+    public class ViewFamilyType : ElementType
+    {
+        [JsonProperty("ViewFamily")] internal ViewFamily viewFamily;
+        public ViewFamily ViewFamily => viewFamily;
+    }
     public class TextNoteType : ElementType { }
     public class FilledRegionType : ElementType { }
 }

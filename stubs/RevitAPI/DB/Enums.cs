@@ -2,7 +2,7 @@
 // (e.g. (BuiltInParameter)(-1005252)) need no member; a model file names parameters by number or name.
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None, Integer, Double, String }
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
 
@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        VIEW_PHASE = -1012101,
+        VIEW_PHASE_FILTER = -1012102,
     }
 
     public enum BuiltInCategory

@@ -31,10 +31,21 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
+        [JsonProperty("HostId")] internal long hostId = -1;
 
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
+        public Element Host => document?.GetElement(new ElementId(hostId));
+        /// <summary>Its placement: turned by its location's rotation about Z, X reversed when mirrored.</summary>
+        public Transform GetTransform()
+        {
+            LocationPoint point = location as LocationPoint;
+            Transform t = Transform.CreateRotationAtPoint(XYZ.BasisZ, point?.Rotation ?? 0, XYZ.Zero);
+            t.Origin = point?.Point ?? XYZ.Zero;
+            if (mirrored) t.BasisX = t.BasisX.Negate();
+            return t;
+        }
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;
     }

@@ -1,6 +1,8 @@
 // Stand-in for Revit's geometry objects: edges, planar faces and planes, with real vector maths
-// (curves: Curve.cs).
+// (curves: Curve.cs; solids and meshes: Solids.cs).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -11,6 +13,7 @@ namespace Autodesk.Revit.DB
         private readonly Curve curve;
         internal Edge(Curve curve) { this.curve = curve; }
         public Curve AsCurve() => curve;
+        public IList<XYZ> Tessellate() => curve.Tessellate();
     }
 
     public abstract class Face : GeometryObject { }
@@ -18,8 +21,22 @@ namespace Autodesk.Revit.DB
     public class PlanarFace : Face
     {
         internal PlanarFace(XYZ normal, XYZ origin) { FaceNormal = normal.Normalize(); Origin = origin; }
+        /// <summary>A face bounded by one loop of corners, in order.</summary>
+        internal PlanarFace(XYZ normal, List<XYZ> corners) : this(normal, corners[0]) { this.corners = corners; }
+        private readonly List<XYZ> corners = new List<XYZ>();
         public XYZ FaceNormal { get; }
         public XYZ Origin { get; }
+        public double Area => Newell(corners).GetLength() / 2;
+        public IList<CurveLoop> GetEdgesAsCurveLoops()
+            => corners.Count < 2 ? new List<CurveLoop>() : new List<CurveLoop> { new CurveLoop(corners.Select((c, i) => (Curve)Line.CreateBound(c, corners[(i + 1) % corners.Count]))) };
+
+        /// <summary>Newell's normal of a closed polygon: twice its area, along its right-hand normal.</summary>
+        internal static XYZ Newell(IList<XYZ> points)
+        {
+            XYZ sum = XYZ.Zero;
+            for (int i = 0; i < points.Count; i++) sum += points[i].CrossProduct(points[(i + 1) % points.Count]);
+            return sum;
+        }
     }
 
     public class Plane

@@ -19,6 +19,14 @@ namespace Autodesk.Revit.DB
         public override bool Move(XYZ translation) { point += translation; return true; }
     }
 
+    public class LocationCurve : Location
+    {
+        [JsonProperty("Curve")] internal Curve curve;
+        public Curve Curve { get => curve; set => curve = value; }
+        internal override BoundingBoxXYZ Bounds() => curve != null && curve.IsBound ? AnnotationGeometry.Box(curve.Tessellate()) : null;
+        public override bool Move(XYZ translation) { curve = curve.CreateTransformed(Transform.CreateTranslation(translation)); return true; }
+    }
+
     public class BoundingBoxXYZ
     {
         [JsonProperty("Min")] private XYZ min = XYZ.Zero;

@@ -1,7 +1,25 @@
-// Stand-in for Revit's project organization elements: phases, phase filters, design options,
-// area schemes, named positions, view filters and sheet collections.
+// Stand-in for Revit's project organization elements: phases, phase filters (each status's
+// presentation; one not given is not shown), design options, area schemes, named positions, view
+// filters and sheet collections.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
 namespace Autodesk.Revit.DB
 {
+    public enum ElementOnPhaseStatus { None, Past, Existing, Demolished, New, Future, Temporary }
+    public enum PhaseStatusPresentation { DontShow, ShowByCategory, ShowOverriden }
+
+    public class PhaseArray : IEnumerable<Phase>
+    {
+        private readonly List<Phase> items;
+        internal PhaseArray(IEnumerable<Phase> items) { this.items = items.ToList(); }
+        public int Size => items.Count;
+        public IEnumerator<Phase> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+
     public class Phase : Element
     {
         internal override string NameScope => "phase";
@@ -9,6 +27,12 @@ namespace Autodesk.Revit.DB
 
     public class PhaseFilter : Element
     {
+        [JsonProperty("Presentation")] internal Dictionary<ElementOnPhaseStatus, PhaseStatusPresentation> presentation = new Dictionary<ElementOnPhaseStatus, PhaseStatusPresentation>();
+        public PhaseStatusPresentation GetPhaseStatusPresentation(ElementOnPhaseStatus status)
+        {
+            PhaseStatusPresentation shown;
+            return presentation.TryGetValue(status, out shown) ? shown : PhaseStatusPresentation.DontShow;
+        }
         internal override string NameScope => "phase-filter";
     }
 

@@ -79,12 +79,19 @@ namespace Autodesk.Revit.DB
         public double AsDouble() => value == null ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture);
         public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
+        public ElementId AsElementId() => StorageType == StorageType.ElementId && value != null ? new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
+        /// <summary>The value as shown: a number in its display unit, an element's name; null for text.</summary>
+        public string AsValueString()
+            => StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(AsDouble(), GetUnitTypeId()).ToString("0.###", CultureInfo.InvariantCulture)
+             : StorageType == StorageType.Integer ? AsInteger().ToString(CultureInfo.InvariantCulture)
+             : StorageType == StorageType.ElementId ? Owner?.Document?.GetElement(AsElementId())?.Name : null;
         /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
         private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;
 
         public bool Set(string v) => Assign(StorageType.String, v);
         public bool Set(double v) => Assign(StorageType.Double, v);
         public bool Set(int v) => Assign(StorageType.Integer, (long)v);
+        public bool Set(ElementId v) => Assign(StorageType.ElementId, v.Value);
 
         private bool Assign(StorageType kind, object v)
         {

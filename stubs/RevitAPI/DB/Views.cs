@@ -1,4 +1,7 @@
-// Stand-in for Revit's views, sheets and viewports.
+// Stand-in for Revit's views, sheets and viewports. A view keeps its crop box, template, temporary
+// isolation and zoom (the corners its UIView last showed); a plan its level and view range offsets; a
+// 3D view its section box and orientation.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -18,6 +21,11 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
+        [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
+        [JsonProperty("ViewTemplateId")] internal long templateId = -1;
+        [JsonProperty("TemporaryIsolated")] internal List<long> isolated;
+        [JsonProperty("ZoomCorners")] internal List<XYZ> zoom;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -29,6 +37,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
+        public bool CropBoxActive => cropBoxActive;
+        public BoundingBoxXYZ CropBox => cropBox;
+        public ElementId ViewTemplateId { get => new ElementId(templateId); set { document?.EnsureModifiable(); templateId = value.Value; } }
+        /// <summary>Shows only these elements until the temporary mode ends.</summary>
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) { document?.EnsureModifiable(); isolated = ids.Select(i => i.Value).ToList(); }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
         public bool AreGraphicsOverridesAllowed()
@@ -49,8 +62,65 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View { }
-    public class View3D : View { }
+    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+
+    public class ViewPlan : View
+    {
+        [JsonProperty("LevelId")] internal long levelId = -1;
+        /// <summary>Each plane's offset from the view's level, in feet.</summary>
+        [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
+        public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
+    }
+
+    public class PlanViewRange : IDisposable
+    {
+        private readonly long levelId;
+        private readonly Dictionary<PlanViewPlane, double> offsets;
+        internal PlanViewRange(long levelId, Dictionary<PlanViewPlane, double> offsets) { this.levelId = levelId; this.offsets = offsets; }
+        public ElementId GetLevelId(PlanViewPlane plane) => new ElementId(levelId);
+        public double GetOffset(PlanViewPlane plane) { double offset; return offsets.TryGetValue(plane, out offset) ? offset : 0; }
+        public void Dispose() { }
+    }
+
+    public class ViewOrientation3D
+    {
+        [JsonProperty("EyePosition")] internal XYZ eye;
+        [JsonProperty("UpDirection")] internal XYZ up;
+        [JsonProperty("ForwardDirection")] internal XYZ forward;
+        [JsonConstructor] private ViewOrientation3D() { }
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
+        public XYZ EyePosition => eye;
+        public XYZ UpDirection => up;
+        public XYZ ForwardDirection => forward;
+    }
+
+    public class View3D : View
+    {
+        [JsonProperty("IsPerspective")] internal bool perspective;
+        [JsonProperty("IsSectionBoxActive")] internal bool sectionBoxActive;
+        [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
+        [JsonProperty("Orientation")] internal ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
+
+        public bool IsPerspective => perspective;
+        public bool IsSectionBoxActive { get => sectionBoxActive; set { document?.EnsureModifiable(); sectionBoxActive = value; } }
+        public BoundingBoxXYZ GetSectionBox() => sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ box) { document?.EnsureModifiable(); sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max }; }
+        public ViewOrientation3D GetOrientation() => orientation;
+        public void SetOrientation(ViewOrientation3D value) { document?.EnsureModifiable(); orientation = value; }
+
+        /// <summary>A new isometric 3D view of a 3D view family type, with its phase parameters.</summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            document.EnsureModifiable();
+            if ((document.GetElement(viewFamilyTypeId) as ViewFamilyType)?.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view family type.");
+            return document.AddElement(new View3D
+            {
+                viewType = ViewType.ThreeD, typeId = viewFamilyTypeId.Value, name = "3D View " + (document.elements.OfType<View3D>().Count() + 1),
+                parameters = { new Parameter { name = "Phase", builtIn = BuiltInParameter.VIEW_PHASE, storage = StorageType.ElementId, value = -1L },
+                               new Parameter { name = "Phase Filter", builtIn = BuiltInParameter.VIEW_PHASE_FILTER, storage = StorageType.ElementId, value = -1L } },
+            });
+        }
+    }
     public class ViewSection : View { }
     public class ViewDrafting : View { }
 
@@ -76,10 +146,13 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        /// <summary>An element of a linked document, through the link instance that shows it.</summary>
+        internal Reference(ElementId linkInstanceId, ElementId linkedId) { ElementId = linkInstanceId; LinkedElementId = linkedId; }
         internal readonly int index = -1;
         internal readonly string kind;
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; }
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
         public string ConvertToStableRepresentation(Document document)
         {
             string uniqueId = document.GetElement(ElementId)?.UniqueId;

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, Edge, Face }
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
 
     public interface ISelectionFilter
     {
@@ -26,7 +26,9 @@ namespace Autodesk.Revit.UI.Selection
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
-    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
+    /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
+    /// a point-on-element pick does so for an edge ("e:12" picks the element); a linked-element pick
+    /// names the element of the link instance's document: "e:40/7" (link instance 40, its element 7).
     /// </summary>
     public static class PickAnswers
     {
@@ -67,7 +69,7 @@ namespace Autodesk.Revit.UI.Selection
             }
         }
 
-        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter);
+        public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
 
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
@@ -87,12 +89,18 @@ namespace Autodesk.Revit.UI.Selection
                 Element e = doc.GetElement(new ElementId(long.Parse(sub[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
                 int index = sub.Length > 1 ? int.Parse(sub[1], CultureInfo.InvariantCulture) : 0;
-                if (type == ObjectType.Edge || type == ObjectType.Face)
+                if (type == ObjectType.LinkedElement)
+                {
+                    Reference linked = new Reference(e.Id, new ElementId(index));
+                    if (sub.Length > 1 && (filter == null || filter.AllowReference(linked, null))) result.Add(linked);
+                    continue;
+                }
+                if (type == ObjectType.Edge || type == ObjectType.Face || (type == ObjectType.PointOnElement && sub.Length > 1))
                 {
                     // Only geometry the element has can be picked; anything else is a click on nothing.
-                    Reference r = new Reference(e.Id, index, type == ObjectType.Edge ? "LINEAR" : "SURFACE");
+                    Reference r = new Reference(e.Id, index, type == ObjectType.Face ? "SURFACE" : "LINEAR");
                     GeometryObject g = e.GetGeometryObjectFromReference(r);
-                    if (type == ObjectType.Edge ? g is Edge : g is Face) result.Add(r);
+                    if (type == ObjectType.Face ? g is Face : g is Edge) result.Add(r);
                     continue;
                 }
                 result.Add(new Reference(e));

@@ -75,7 +75,7 @@ namespace Zalnetra.GroupExclusions
             Scope.Dock = DockStyle.Fill; Scope.Margin = new Padding(0, 3, 0, 0);
             // Scope index 1 maps to picking groups, 2 to window selection, and any other index to
             // the current selection.
-            scan = Command("Inspect", delegate { Send(new ReportRequest { Kind = Scope.SelectedIndex == 1 ? RequestKind.PickGroups : Scope.SelectedIndex == 2 ? RequestKind.WindowSelection : RequestKind.CurrentSelection }); });
+            scan = Command("Inspect", delegate { Send(new ReportRequest { Kind = Scope.SelectedIndex == 1 ? RequestKind.Pick : Scope.SelectedIndex == 2 ? RequestKind.Area : RequestKind.Current }); });
             refresh = IconButton("\uE72C", "Refresh report", delegate { Send(new ReportRequest { Kind = RequestKind.Refresh }); });
             Search.Dock = DockStyle.Fill; Search.Margin = new Padding(0, 3, 8, 0); tips.SetToolTip(Search, "Filter excluded elements");
             Search.TextChanged += delegate { BindElements(); };

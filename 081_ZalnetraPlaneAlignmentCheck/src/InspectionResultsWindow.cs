@@ -9,7 +9,7 @@ namespace Zalnetra.PlaneAlignmentCheck;
 /// <summary>
 /// Resizable companion results window.
 /// </summary>
-internal sealed class InspectionResultsWindow : Form
+internal sealed partial class InspectionResultsWindow : Form
 {
     private bool arranging;
     private bool allowClose;
@@ -72,7 +72,7 @@ internal sealed class InspectionResultsWindow : Form
         {
             switch (result.Measurement.State)
             {
-                case AlignmentState.Aligned: aligned++; break;
+                case AlignmentState.Pass: aligned++; break;
                 case AlignmentState.Fail: failed++; break;
                 // Any state other than Aligned or Fail, including NotEvaluated, is counted as not
                 // evaluated, matching the "Not evaluated" text in AddRow.
@@ -283,7 +283,7 @@ internal sealed class InspectionResultsWindow : Form
         var measurement = result.Measurement;
         string state = measurement.State switch
         {
-            AlignmentState.Aligned => "Aligned",
+            AlignmentState.Pass => "Aligned",
             AlignmentState.Fail => "Failed",
             _ => "Not evaluated"
         };
@@ -301,7 +301,7 @@ internal sealed class InspectionResultsWindow : Form
         table.Rows[row].DefaultCellStyle.ForeColor = measurement.State switch
         {
             AlignmentState.Fail => Rocks.ArrayFamilyByPath.ZalnetraUi.Danger,
-            AlignmentState.Aligned => Rocks.ArrayFamilyByPath.ZalnetraUi.Positive,
+            AlignmentState.Pass => Rocks.ArrayFamilyByPath.ZalnetraUi.Positive,
             _ => Rocks.ArrayFamilyByPath.ZalnetraUi.TextSecondary
         };
     }

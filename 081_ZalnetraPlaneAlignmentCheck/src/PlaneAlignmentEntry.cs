@@ -259,7 +259,7 @@ namespace Zalnetra.PlaneAlignmentCheck
         internal bool Exact = true;
     }
 
-    internal sealed class PlaneAlignmentWindow : System.Windows.Forms.Form
+    internal sealed partial class PlaneAlignmentWindow : System.Windows.Forms.Form
     {
         private bool arranging;
         internal TargetSelectionRequest SelectionRequest { get; private set; }
@@ -620,7 +620,7 @@ namespace Zalnetra.PlaneAlignmentCheck
             Attempts++;
             // A closed document counts as done because nothing remains there to clean up. Any
             // other outcome clears Complete, even after an earlier success.
-            if (outcome == CleanupAttemptOutcome.Success || outcome == CleanupAttemptOutcome.DocumentClosed)
+            if (outcome == CleanupAttemptOutcome.VerifiedRemoved || outcome == CleanupAttemptOutcome.DocumentClosed)
             { Complete = true; LastFailure = null; }
             else { Complete = false; LastFailure = string.IsNullOrWhiteSpace(detail) ? outcome.ToString() : detail; }
         }

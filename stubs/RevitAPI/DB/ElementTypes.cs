@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, FloorPlan, CeilingPlan, Elevation, Section, Detail, Drafting, Sheet }
+    public enum ViewFamily { Invalid, ThreeDimensional }
 
     public class ViewFamilyType : ElementType
     {

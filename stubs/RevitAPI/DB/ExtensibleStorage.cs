@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Field
     {
@@ -21,13 +21,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private static readonly Dictionary<Guid, Schema> registered = new Dictionary<Guid, Schema>();
         private readonly List<Field> fields;
-        internal Schema(Guid guid, string name, IEnumerable<Field> fields) { GUID = guid; SchemaName = name; this.fields = fields.ToList(); }
+        internal Schema(Guid guid, IEnumerable<Field> fields) { GUID = guid; this.fields = fields.ToList(); }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
         public static Schema Lookup(Guid guid) { Schema schema; return registered.TryGetValue(guid, out schema) ? schema : null; }
         public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => fields.ToList();
 
         internal static Schema Register(Schema schema)
         {
@@ -37,7 +35,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         /// <summary>A schema that an opened document's entities use: its fields are the values they name (text).</summary>
         internal static void ComeWith(Guid guid, IEnumerable<string> names)
         {
-            if (!registered.ContainsKey(guid)) Register(new Schema(guid, guid.ToString("N"), names.Select(n => new Field(n, typeof(string)))));
+            if (!registered.ContainsKey(guid)) Register(new Schema(guid, names.Select(n => new Field(n, typeof(string)))));
         }
     }
 
@@ -45,14 +43,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid guid;
         private readonly List<Field> fields = new List<Field>();
-        private string name;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetSchemaName(string schemaName) => this;
         public SchemaBuilder SetDocumentation(string documentation) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public void AddSimpleField(string fieldName, Type fieldType) { fields.Add(new Field(fieldName, fieldType)); }
-        public Schema Finish() => Schema.Register(new Schema(guid, name, fields));
+        public Schema Finish() => Schema.Register(new Schema(guid, fields));
     }
 
     public class Entity

@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Group> items;
         internal GroupSet(IEnumerable<Group> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
     public class LocationCurve : Location
     {
         [JsonProperty("Curve")] internal Curve curve;
-        public Curve Curve { get => curve; set => curve = value; }
+        public Curve Curve => curve;
         internal override BoundingBoxXYZ Bounds() => curve != null && curve.IsBound ? AnnotationGeometry.Box(curve.Tessellate()) : null;
         public override bool Move(XYZ translation) { curve = curve.CreateTransformed(Transform.CreateTranslation(translation)); return true; }
     }

@@ -8,14 +8,13 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ElementOnPhaseStatus { None, Past, Existing, Demolished, New, Future, Temporary }
+    public enum ElementOnPhaseStatus { Existing, Demolished, New, Temporary }
     public enum PhaseStatusPresentation { DontShow, ShowByCategory, ShowOverriden }
 
     public class PhaseArray : IEnumerable<Phase>
     {
         private readonly List<Phase> items;
         internal PhaseArray(IEnumerable<Phase> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
         public IEnumerator<Phase> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

@@ -80,11 +80,10 @@ namespace Autodesk.Revit.DB
         public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
         public ElementId AsElementId() => StorageType == StorageType.ElementId && value != null ? new ElementId(Convert.ToInt64(value, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
-        /// <summary>The value as shown: a number in its display unit, an element's name; null for text.</summary>
+        /// <summary>The value as shown: a number (in its display unit); null for text.</summary>
         public string AsValueString()
             => StorageType == StorageType.Double ? UnitUtils.ConvertFromInternalUnits(AsDouble(), GetUnitTypeId()).ToString("0.###", CultureInfo.InvariantCulture)
-             : StorageType == StorageType.Integer ? AsInteger().ToString(CultureInfo.InvariantCulture)
-             : StorageType == StorageType.ElementId ? Owner?.Document?.GetElement(AsElementId())?.Name : null;
+             : StorageType == StorageType.Integer ? AsInteger().ToString(CultureInfo.InvariantCulture) : null;
         /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
         private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;
 

@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDetailLevel { Coarse, Fine }
 
     public class Options : IDisposable
     {
@@ -90,7 +90,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> items;
         internal EdgeArray(IEnumerable<Edge> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
         public IEnumerator<Edge> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+    public enum PlanViewPlane { CutPlane, ViewDepthPlane }
 
     public class ViewPlan : View
     {
@@ -88,10 +88,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("UpDirection")] internal XYZ up;
         [JsonProperty("ForwardDirection")] internal XYZ forward;
         [JsonConstructor] private ViewOrientation3D() { }
-        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
-        public XYZ EyePosition => eye;
-        public XYZ UpDirection => up;
-        public XYZ ForwardDirection => forward;
+        internal ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
     }
 
     public class View3D : View

@@ -65,7 +65,7 @@ namespace PlaneAlignmentCheck.Tests
         [Theory]
         [InlineData("Pick planar face", "e:30/3", "", "Planar face")]
         [InlineData("Pick reference plane", "e:20", "", "Reference plane: Facade line")]
-        [InlineData("Pick two lines", "e:30/5;e:30/8", "flipSide=true;", "Two straight lines")]
+        [InlineData("Pick two lines", "e:30/8;e:30/10", "flipSide=true;", "Two straight lines")]
         public void TheReferenceIsAFaceAReferencePlaneOrTwoLines(string button, string picks, string side, string described)
         {
             UIApplication ui = Host.Open(Sample);
@@ -90,11 +90,11 @@ namespace PlaneAlignmentCheck.Tests
         public void TheAnalysisShowsFailuresRedInATemporary3DViewThatClosingDeletes()
         {
             UIApplication ui = Host.Open(Sample);
-            View3D view = null; List<long> shown = null; Color red = null, aligned = null; string owner = null;
+            View3D view = null; List<bool> isolated = null; Color red = null, aligned = null; string owner = null;
             List<string> rows = Analyse(ui, new[] { "e:20" }, new[] { "click=Pick reference plane", "click=Analyse" }, form =>
             {
                 view = (View3D)ui.ActiveUIDocument.ActiveView;
-                shown = new FilteredElementCollector(Doc(ui), view.Id).ToElementIds().Select(i => i.Value).ToList();
+                isolated = new[] { 30, 31, 32, 33, 40 }.Select(i => view.IsElementVisibleInTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate, new ElementId(i))).ToList();
                 red = view.GetElementOverrides(new ElementId(31)).ProjectionLineColor;
                 aligned = view.GetElementOverrides(new ElementId(30)).ProjectionLineColor;
                 owner = view.GetEntity(Schema.Lookup(Ownership)).Get<string>(Schema.Lookup(Ownership).GetField("ViewUniqueId"));
@@ -103,7 +103,7 @@ namespace PlaneAlignmentCheck.Tests
             Assert.Equal(Expected, rows);
             Assert.Equal("ZENTANOR Plane Alignment - Temporary", view.Name);
             Assert.Equal(view.UniqueId, owner);
-            Assert.Equal(new long[] { 30, 31, 32, 33 }, shown);
+            Assert.Equal(new[] { true, true, true, true, false }, isolated);
             Assert.Equal(new byte[] { 220, 38, 38 }, new[] { red.Red, red.Green, red.Blue });
             Assert.False(aligned.IsValid);
             Assert.True(view.IsSectionBoxActive);

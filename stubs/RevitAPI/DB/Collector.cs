@@ -46,11 +46,11 @@ namespace Autodesk.Revit.DB
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { doc = document; }
-        /// <summary>The elements a view shows.</summary>
-        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
+        public FilteredElementCollector(Document document, ElementId viewId)
         {
+            doc = document;
             View view = document.GetElement(viewId) as View;
-            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The id names no view of this document.");
+            if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             tests.Add(e => IsVisibleIn(e, view));
         }
 
@@ -58,13 +58,15 @@ namespace Autodesk.Revit.DB
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
-            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id) && (view.isolated == null || view.isolated.Contains(e.id));
+            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
         }
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
 
+        public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
+        public IList<Element> ToElements() => this.ToList();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
-        /// <summary>Solids and meshes in model coordinates (Solids.cs).</summary>
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
         [JsonProperty("MaterialIds")] internal List<long> materialIds;
         /// <summary>Extensible storage: each schema's field values, by schema GUID.</summary>
@@ -49,17 +48,19 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        /// <summary>The box of its geometry, else of its location.</summary>
+        /// <summary>The box of its solids and meshes, else of its location.</summary>
         public virtual BoundingBoxXYZ get_BoundingBox(View view)
-            => geometry != null && geometry.Count > 0 ? AnnotationGeometry.Box(geometry.SelectMany(g => (g as Solid)?.Points() ?? (g as Mesh)?.vertices)) : location?.Bounds();
-        public GeometryElement get_Geometry(Options options) => geometry == null || geometry.Count == 0 ? null : new GeometryElement(geometry);
+        {
+            List<XYZ> points = (geometry ?? new List<GeometryObject>()).SelectMany(g => (g as Solid)?.Points() ?? (g as Mesh)?.vertices ?? new List<XYZ>()).ToList();
+            return points.Count > 0 ? AnnotationGeometry.Box(points) : location?.Bounds();
+        }
+        public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => (materialIds ?? new List<long>()).Select(i => new ElementId(i)).ToList();
         /// <summary>The edge or face a sub-element reference names, numbered across the element's solids (null: no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference)
         {
             List<Solid> solids = geometry?.OfType<Solid>().ToList() ?? new List<Solid>();
-            List<GeometryObject> items = reference.kind == "SURFACE" ? solids.SelectMany(s => s.PlanarFaces()).Cast<GeometryObject>().ToList()
-                : solids.SelectMany(s => s.Edges).Cast<GeometryObject>().ToList();
+            List<GeometryObject> items = reference.kind == "SURFACE" ? solids.SelectMany(s => s.faces).Cast<GeometryObject>().ToList() : solids.SelectMany(s => s.Edges.Cast<GeometryObject>()).ToList();
             return reference.index >= 0 && reference.index < items.Count ? items[reference.index] : null;
         }
 
@@ -74,6 +75,8 @@ namespace Autodesk.Revit.DB
             (entities = entities ?? new Dictionary<Guid, Dictionary<string, string>>())[entity.Schema.GUID] = new Dictionary<string, string>(entity.values);
         }
 
+        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
+        public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
 
         /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>
@@ -119,6 +122,7 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => doc.elements.OfType<GraphicsStyle>().FirstOrDefault(s => s.styleCategoryId == Id.Value && s.styleType == type);
         public static Category GetCategory(Document document, ElementId id)
         {
             if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         VIEW_PHASE = -1012101,
         VIEW_PHASE_FILTER = -1012102,
+        REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
     public enum BuiltInCategory
@@ -46,6 +47,8 @@ namespace Autodesk.Revit.DB
         OST_TitleBlocks = -2000280,
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
+        OST_Viewers = -2000291,
+        OST_FloorTags = -2005026,
     }
 
     public enum CategoryType { Invalid, Model, Annotation }

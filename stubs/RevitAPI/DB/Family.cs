@@ -37,14 +37,24 @@ namespace Autodesk.Revit.DB
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
         public Element Host => document?.GetElement(new ElementId(hostId));
-        /// <summary>Its placement: turned by its location's rotation about Z, X reversed when mirrored.</summary>
+        /// <summary>Its placement: at its location point, turned by its rotation about Z, X reversed when mirrored.</summary>
         public Transform GetTransform()
         {
-            LocationPoint point = location as LocationPoint;
-            Transform t = Transform.CreateRotationAtPoint(XYZ.BasisZ, point?.Rotation ?? 0, XYZ.Zero);
-            t.Origin = point?.Point ?? XYZ.Zero;
+            LocationPoint at = location as LocationPoint;
+            Transform t = Transform.Identity;
+            if (at != null) { t.Origin = at.point; t.BasisX = new XYZ(System.Math.Cos(at.rotation), System.Math.Sin(at.rotation), 0); t.BasisY = new XYZ(-System.Math.Sin(at.rotation), System.Math.Cos(at.rotation), 0); }
             if (mirrored) t.BasisX = t.BasisX.Negate();
             return t;
+        }
+        /// <summary>Its own geometry, else its type's placed at its location point, turned by its rotation about Z.</summary>
+        public override GeometryElement get_Geometry(Options options)
+        {
+            GeometryElement own = base.get_Geometry(options), type = Symbol?.get_Geometry(options);
+            if (own != null || type == null) return own;
+            Transform t = Transform.Identity;
+            LocationPoint at = location as LocationPoint;
+            if (at != null) { t.Origin = at.point; t.BasisX = new XYZ(System.Math.Cos(at.rotation), System.Math.Sin(at.rotation), 0); t.BasisY = new XYZ(-System.Math.Sin(at.rotation), System.Math.Cos(at.rotation), 0); }
+            return new GeometryElement(new[] { new GeometryInstance(type, t) });
         }
         /// <summary>A group member goes with its group.</summary>
         internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other;

@@ -1,6 +1,6 @@
-// Stand-in for Revit's views, sheets and viewports. A view keeps its crop box, template, temporary
-// isolation and zoom (the corners its UIView last showed); a plan its level and view range offsets; a
-// 3D view its section box and orientation.
+// Stand-in for Revit's views, sheets and viewports. A view keeps its template and zoom (the corners
+// its UIView last showed); a plan its level and view range offsets; a 3D view its section box and
+// orientation.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,6 +8,8 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    public enum TemporaryViewMode { TemporaryHideIsolate }
+
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
     public class View : Element
@@ -22,9 +24,16 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
         [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
+        /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
+        [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
+        /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
+        [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
+        /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
+        [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
+        [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
         [JsonProperty("ViewTemplateId")] internal long templateId = -1;
-        [JsonProperty("TemporaryIsolated")] internal List<long> isolated;
         [JsonProperty("ZoomCorners")] internal List<XYZ> zoom;
 
         public ViewType ViewType => viewType;
@@ -37,17 +46,48 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
-        public bool CropBoxActive => cropBoxActive;
-        public BoundingBoxXYZ CropBox => cropBox;
         public ElementId ViewTemplateId { get => new ElementId(templateId); set { document?.EnsureModifiable(); templateId = value.Value; } }
-        /// <summary>Shows only these elements until the temporary mode ends.</summary>
-        public void IsolateElementsTemporary(ICollection<ElementId> ids) { document?.EnsureModifiable(); isolated = ids.Select(i => i.Value).ToList(); }
+
+        public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
+        public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
         public bool AreGraphicsOverridesAllowed()
             => viewType != ViewType.Undefined && viewType != ViewType.Schedule && viewType != ViewType.ColumnSchedule && viewType != ViewType.PanelSchedule
                && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser && viewType != ViewType.Report && viewType != ViewType.CostReport
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
+        /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
+        public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
+        public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
+        {
+            RequireTemporaryModes();
+            isolatedIds = elementIds.Select(i => i.Value).ToList();
+            isolatedCategories = null;
+        }
+        public void IsolateCategoriesTemporary(ICollection<ElementId> categoryIds)
+        {
+            RequireTemporaryModes();
+            if (categoryIds.Any(c => !CanCategoryBeHiddenTemporary(c))) throw new Autodesk.Revit.Exceptions.ArgumentException("A category cannot be isolated in this view.");
+            isolatedCategories = categoryIds.Select(i => i.Value).ToList();
+            isolatedIds = null;
+        }
+        public bool CanCategoryBeHiddenTemporary(ElementId categoryId) => CanUseTemporaryVisibilityModes() && Category.GetCategory(document, categoryId) != null;
+        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId elementId)
+        {
+            Element e = document?.GetElement(elementId);
+            if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
+            if (mode != TemporaryViewMode.TemporaryHideIsolate || !IsTemporaryHideIsolateActive()) return true;
+            return isolatedIds != null ? isolatedIds.Contains(e.id) : isolatedCategories.Contains((long)e.category);
+        }
+        private void RequireTemporaryModes()
+        {
+            if (!CanUseTemporaryVisibilityModes()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not support temporary hide/isolate.");
+        }
+
         public OverrideGraphicSettings GetElementOverrides(ElementId id)
         {
             OverrideGraphicSettings s;
@@ -124,7 +164,15 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         [JsonProperty("SheetNumber")] internal string sheetNumber = "";
+        [JsonProperty("IsPlaceholder")] internal bool isPlaceholder;
+        /// <summary>The sheet's extent in sheet feet (an A1 sheet when not given).</summary>
+        [JsonProperty("Outline")] internal BoundingBoxUV outline = new BoundingBoxUV(0, 0, 841 / 304.8, 594 / 304.8);
         public ViewSheet() { viewType = ViewType.DrawingSheet; }
+
+        public string SheetNumber => sheetNumber;
+        public bool IsPlaceholder => isPlaceholder;
+        public BoundingBoxUV Outline => outline;
+        public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id));
     }
 
     public class Viewport : Element
@@ -135,6 +183,28 @@ namespace Autodesk.Revit.DB
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || viewId == other || sheetId == other;
 
+        public ElementId ViewId => new ElementId(viewId);
+        public ElementId SheetId => new ElementId(sheetId);
+        public XYZ GetBoxCenter() => center;
+
+        /// <summary>
+        /// A view goes on a sheet once (a legend on many); sheets, templates and schedules do not go
+        /// on as viewports.
+        /// </summary>
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
+        {
+            View view = document.GetElement(viewId) as View;
+            return document.GetElement(viewSheetId) is ViewSheet && view != null && !(view is ViewSheet) && !view.isTemplate && view.viewType != ViewType.Schedule
+                && (view.viewType == ViewType.Legend || !document.elements.OfType<Viewport>().Any(v => v.viewId == view.id));
+        }
+
+        /// <summary>Places the view on the sheet with its box centred on the point.</summary>
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.EnsureModifiable();
+            if (!CanAddViewToSheet(document, viewSheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to this sheet.");
+            return document.AddElement(new Viewport { viewId = viewId.Value, sheetId = viewSheetId.Value, center = point, ownerViewId = viewSheetId.Value, category = BuiltInCategory.OST_Viewports });
+        }
     }
 
     public class Reference
@@ -143,13 +213,13 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
-        /// <summary>An element of a linked document, through the link instance that shows it.</summary>
-        internal Reference(ElementId linkInstanceId, ElementId linkedId) { ElementId = linkInstanceId; LinkedElementId = linkedId; }
         internal readonly int index = -1;
         internal readonly string kind;
+        /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>
+        internal Reference(ElementId linkInstanceId, ElementId linkedElementId) { ElementId = linkInstanceId; LinkedElementId = linkedElementId; }
         public ElementId ElementId { get; }
-        public XYZ GlobalPoint { get; }
         public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; }
         public string ConvertToStableRepresentation(Document document)
         {
             string uniqueId = document.GetElement(ElementId)?.UniqueId;

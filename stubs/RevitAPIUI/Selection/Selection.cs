@@ -27,8 +27,8 @@ namespace Autodesk.Revit.UI.Selection
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
     /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
-    /// a point-on-element pick does so for an edge ("e:12" picks the element); a linked-element pick
-    /// names the element of the link instance's document: "e:40/7" (link instance 40, its element 7).
+    /// a linked element pick names the element of the link instance's model: "e:50/301"; a point-on-element
+    /// pick names an edge so ("e:12/3"), or takes the element ("e:12").
     /// </summary>
     public static class PickAnswers
     {
@@ -92,7 +92,7 @@ namespace Autodesk.Revit.UI.Selection
                 if (type == ObjectType.LinkedElement)
                 {
                     Reference linked = new Reference(e.Id, new ElementId(index));
-                    if (sub.Length > 1 && (filter == null || filter.AllowReference(linked, null))) result.Add(linked);
+                    if ((e as RevitLinkInstance)?.GetLinkDocument()?.GetElement(linked.LinkedElementId) != null && (filter == null || filter.AllowReference(linked, null))) result.Add(linked);
                     continue;
                 }
                 if (type == ObjectType.Edge || type == ObjectType.Face || (type == ObjectType.PointOnElement && sub.Length > 1))

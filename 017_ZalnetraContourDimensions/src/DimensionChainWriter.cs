@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Zalnetra.ContourDimensions {
     internal sealed class DimensionChainWriter {

@@ -41,6 +41,16 @@ namespace Zalnetra.ContourDimensions
             if (lineV < min - tolerance) return -1;
             throw new InvalidOperationException("Place the dimension line outside the selected geometry, on the side to measure.");
         }
+        /// <summary>
+        /// The line for automatic placement: the inset beyond the outermost edge on the side, above
+        /// the highest V for 1 and below the lowest for -1.
+        /// </summary>
+        public static double AutomaticPosition(IList<Edge2> edges, int side, double inset)
+        {
+            if (edges.Count == 0) throw new InvalidOperationException("No visible solid geometry found.");
+            if (side != -1 && side != 1) throw new ArgumentException("Invalid dimension side.");
+            return side == 1 ? edges.Max(e => Math.Max(e.A.V,e.B.V)) + inset : edges.Min(e => Math.Min(e.A.V,e.B.V)) - inset;
+        }
         public static List<FaceCandidate> Plan(IList<Edge2> edges, IList<FaceCandidate> candidates, int side, double tolerance)
         {
             if (side != -1 && side != 1) throw new ArgumentException("Invalid dimension side.");

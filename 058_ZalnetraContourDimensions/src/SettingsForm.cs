@@ -9,6 +9,10 @@ namespace Zalnetra.ContourDimensions
     {
         private readonly ComboBox direction;
         private readonly ComboBox type;
+        private readonly ComboBox selection;
+        private readonly ComboBox placement;
+        private readonly NumericUpDown offset;
+        private readonly ComboBox side;
 
         /// <summary>
         /// Index 1 is "Vertical" because of the item order added below, so reordering those items
@@ -20,29 +24,43 @@ namespace Zalnetra.ContourDimensions
         /// so read this only after OK, which needs at least one type.
         /// </summary>
         internal long TypeId { get { return ((TypeChoice)type.SelectedItem).Id; } }
+        /// <summary>
+        /// 0 measures along the view's right direction, 1 along its up direction, 2 both in turn.
+        /// </summary>
+        internal int Direction { get { return direction.SelectedIndex; } }
+        /// <summary>
+        /// 0 takes the preselection (a pick when there is none), 1 a pick, 2 a rectangle.
+        /// </summary>
+        internal int SelectionMode { get { return selection.SelectedIndex; } }
+        internal bool Automatic { get { return placement.SelectedIndex == 0; } }
+        internal double OffsetMillimetres { get { return (double)offset.Value; } }
+        /// <summary>
+        /// 1 places the line above (or right of) the contour, -1 below (or left of) it.
+        /// </summary>
+        internal int Side { get { return side.SelectedIndex == 1 ? -1 : 1; } }
 
         internal SettingsForm(int count, IList<TypeChoice> types)
         {
-            ClientSize = new Size(640, 304);
-            MinimumSize = new Size(560, 352);
+            ClientSize = new Size(640, 496);
+            MinimumSize = new Size(560, 544);
             StartPosition = FormStartPosition.CenterParent;
             ZalnetraUi.ConfigureToolForm(this, "Contour Dimensions | 0.1.1 Preview");
 
             var grid = new TableLayoutPanel
             {
-                Bounds = new Rectangle(28, 24, 584, 144), ColumnCount = 2, RowCount = 3,
+                Bounds = new Rectangle(28, 24, 584, 336), ColumnCount = 2, RowCount = 7,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, Margin = Padding.Empty
             };
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 144));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            for (var row = 0; row < 3; row++) grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
+            for (var row = 0; row < 7; row++) grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
             grid.Controls.Add(new Label { Text = count + " selected", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
             // The count label spans both columns so long counts are not clipped to the 144-pixel
             // label column.
             grid.SetColumnSpan(grid.GetControlFromPosition(0, 0), 2);
             grid.Controls.Add(new Label { Text = "Direction", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 1);
             direction = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 8) };
-            direction.Items.AddRange(new object[] { "Horizontal", "Vertical" });
+            direction.Items.AddRange(new object[] { "Horizontal", "Vertical", "Both" });
             direction.SelectedIndex = 0;
             DrawCombo(direction);
             grid.Controls.Add(direction, 1, 1);
@@ -55,10 +73,31 @@ namespace Zalnetra.ContourDimensions
             if (type.Items.Count > 0) type.SelectedIndex = 0;
             DrawCombo(type);
             grid.Controls.Add(type, 1, 2);
+            grid.Controls.Add(new Label { Text = "Selection", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 3);
+            selection = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 8) };
+            selection.Items.AddRange(new object[] { "Current selection", "Pick pieces", "Rectangle" });
+            selection.SelectedIndex = 0;
+            DrawCombo(selection);
+            grid.Controls.Add(selection, 1, 3);
+            grid.Controls.Add(new Label { Text = "Placement", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 4);
+            placement = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 8) };
+            placement.Items.AddRange(new object[] { "Automatic", "Pick position" });
+            placement.SelectedIndex = 0;
+            DrawCombo(placement);
+            grid.Controls.Add(placement, 1, 4);
+            grid.Controls.Add(new Label { Text = "Offset (mm)", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 5);
+            offset = new NumericUpDown { Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 8), Minimum = 0, Maximum = 100000, Value = 10 };
+            grid.Controls.Add(offset, 1, 5);
+            grid.Controls.Add(new Label { Text = "Side", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 6);
+            side = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 8) };
+            side.Items.AddRange(new object[] { "Above / right", "Below / left" });
+            side.SelectedIndex = 0;
+            DrawCombo(side);
+            grid.Controls.Add(side, 1, 6);
 
             var actions = new TableLayoutPanel
             {
-                Bounds = new Rectangle(28, 224, 584, 40), ColumnCount = 2,
+                Bounds = new Rectangle(28, 416, 584, 40), ColumnCount = 2,
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Margin = Padding.Empty
             };
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));

@@ -19,6 +19,10 @@ namespace Autodesk.Revit.Exceptions
     {
         public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
     }
+    public class RegenerationFailedException : ApplicationException
+    {
+        public RegenerationFailedException(string message) : base(message) { }
+    }
     public class ArgumentException : System.ArgumentException
     {
         public ArgumentException(string message) : base(message) { }

@@ -20,7 +20,8 @@ namespace Autodesk.Revit.Creation
             return document.AddElement(new Dimension
             {
                 curve = Line.CreateUnbound(line.Origin, line.Direction),
-                references = references.Select(r => new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }).ToList(),
+                references = references.Select(r => r.index < 0 ? new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }
+                    : new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint ?? document.GetElement(r.ElementId).PointOf(r), index = r.index, kind = r.kind }).ToList(),
                 ownerViewId = view.Id.Value,
                 typeId = dimensionType.Id.Value,
                 category = BuiltInCategory.OST_Dimensions,

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
     public abstract class ElementFilter : IDisposable
     {
         public abstract bool PassesFilter(Element element);
+        public bool PassesFilter(Document document, ElementId id) => PassesFilter(document.GetElement(id));
         public void Dispose() { }
     }
     public abstract class ElementQuickFilter : ElementFilter { }
@@ -54,11 +55,11 @@ namespace Autodesk.Revit.DB
             tests.Add(e => IsVisibleIn(e, view));
         }
 
-        /// <summary>What a view shows: elements it owns, and model elements with a place that it does not hide.</summary>
+        /// <summary>What a view shows: elements it owns, and model elements with a place or geometry that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
-            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && (e.location != null || e.geometry != null) && !view.hidden.Contains(e.id);
         }
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));

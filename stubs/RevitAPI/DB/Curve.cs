@@ -1,6 +1,7 @@
 // Stand-in for Revit's curves: Line (bound or unbound) and Arc, with real vector maths. A curve
 // also measures points for the dimensions drawn along it (see Dimension).
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -9,6 +10,17 @@ namespace Autodesk.Revit.DB
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);
+        /// <summary>Points along the curve; a bound line's are its ends.</summary>
+        public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+
+        /// <summary>Set when the curve is read from an element's geometry with references computed.</summary>
+        internal Element owner;
+        internal int index;
+        public Reference GetEndPointReference(int end)
+        {
+            if (end != 0 && end != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("end");
+            return owner == null || !IsBound ? null : new Reference(owner.Id, index * 2 + end, "END");
+        }
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
         internal abstract double ParameterOf(XYZ point);

@@ -11,7 +11,13 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public class DimensionType : ElementType { }
+    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, LinearFixed }
+
+    public class DimensionType : ElementType
+    {
+        [JsonProperty("StyleType")] internal DimensionStyleType styleType;
+        public DimensionStyleType StyleType => styleType;
+    }
 
     public class Dimension : Element
     {
@@ -24,6 +30,9 @@ namespace Autodesk.Revit.DB
         public View View => document?.GetElement(OwnerViewId) as View;
         public DimensionType DimensionType => document?.GetElement(GetTypeId()) as DimensionType;
         public bool AreSegmentsEqual => areSegmentsEqual;
+        public bool AreReferencesAvailable => references.All(r => document != null && document.Contains(r.elementId));
+        /// <summary>The middle of the dimension, between its first and last references.</summary>
+        public XYZ Origin => curve.PointAt((ParameterOf(0) + ParameterOf(references.Count - 1)) / 2);
         public int NumberOfSegments => Count > 1 ? Count : 0;
 
         public ReferenceArray References
@@ -31,7 +40,7 @@ namespace Autodesk.Revit.DB
             get
             {
                 ReferenceArray result = new ReferenceArray();
-                foreach (DimensionReference r in references) result.Append(new Reference(new ElementId(r.elementId), r.point));
+                foreach (DimensionReference r in references) result.Append(new Reference(new ElementId(r.elementId), r.point, r.index ?? -1, r.kind));
                 return result;
             }
         }
@@ -106,6 +115,9 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("ElementId")] internal long elementId;
         [JsonProperty("Point")] internal XYZ point;
+        /// <summary>A reference to the element's geometry (a face, a curve end; see GeometryElement.cs).</summary>
+        [JsonProperty("Index")] internal int? index;
+        [JsonProperty("Kind")] internal string kind;
     }
 
     /// <summary>Stand-in only: what a dimension keeps of a segment (null text position: where Revit puts it).</summary>

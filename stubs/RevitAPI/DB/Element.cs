@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
+        /// <summary>Its geometry (GeometryElement.cs): boxes as solids, meshes, curves, instances.</summary>
+        [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
 
         [JsonIgnore] internal Document document;
 
@@ -42,11 +44,51 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => geometry != null ? GeometryBox() : location == null ? null : location.Bounds();
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
-        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => OwnGeometry(reference);
+
+        /// <summary>Null when the element has no geometry.</summary>
+        public GeometryElement get_Geometry(Options options)
+        {
+            if (geometry == null) return null;
+            int faces = 0, curves = 0;
+            foreach (GeometryObject item in geometry)
+            {
+                Solid solid = item as Solid;
+                Curve curve = item as Curve;
+                if (solid != null) { solid.owner = options.ComputeReferences ? this : null; solid.firstFace = faces; faces += solid.Faces.Size; }
+                if (curve != null) { curve.owner = options.ComputeReferences ? this : null; curve.index = curves++; }
+            }
+            return new GeometryElement(geometry.Where(g => options.IncludeNonVisibleObjects || g.Visibility != Visibility.Invisible));
+        }
+
+        private BoundingBoxXYZ GeometryBox()
+        {
+            List<XYZ> points = geometry.OfType<Solid>().SelectMany(s => new[] { s.min, s.max }).Concat(geometry.OfType<Mesh>().SelectMany(m => m.vertices))
+                .Concat(geometry.OfType<Curve>().Where(c => c.IsBound).SelectMany(c => c.Tessellate())).ToList();
+            return points.Count == 0 ? null : AnnotationGeometry.Box(points);
+        }
+
+        /// <summary>A face of the element's solids ("SURFACE") or the curve an end belongs to ("END").</summary>
+        internal GeometryObject OwnGeometry(Reference reference)
+        {
+            if (geometry == null || reference.index < 0) return null;
+            if (reference.kind == "SURFACE")
+                return get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true }).OfType<Solid>().SelectMany(s => s.Faces).ElementAtOrDefault(reference.index);
+            return reference.kind == "END" ? geometry.OfType<Curve>().ElementAtOrDefault(reference.index / 2) : null;
+        }
+
+        /// <summary>Where a reference to this element's geometry lies: a point of the face, the curve's end.</summary>
+        internal XYZ PointOf(Reference reference)
+        {
+            GeometryObject g = OwnGeometry(reference);
+            if (g is PlanarFace) return ((PlanarFace)g).Origin;
+            return g is Curve ? ((Curve)g).GetEndPoint(reference.index % 2) : null;
+        }
 
         /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
+        public bool IsHidden(View view) => view.hidden.Contains(id);
         public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
 

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId(int id) { Value = id; }
         public ElementId(long id) { Value = id; }
+        public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
         public long Value { get; }
         public int IntegerValue => (int)Value;

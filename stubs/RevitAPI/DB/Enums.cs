@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        VIS_GRAPHICS_CATEGORIES = -1006963,
+        VIS_GRAPHICS_FILTERS = -1006967,
     }
 
     public enum BuiltInCategory

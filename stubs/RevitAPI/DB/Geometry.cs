@@ -1,10 +1,19 @@
 // Stand-in for Revit's geometry objects: edges, planar faces and planes, with real vector maths
-// (curves: Curve.cs).
+// (curves: Curve.cs; an element's solids, meshes and instances: GeometryElement.cs).
 using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class GeometryObject { }
+    public abstract class GeometryObject
+    {
+        /// <summary>The graphics style (a subcategory) drawing it, and whether it shows; unset: none, visible.</summary>
+        [JsonProperty("GraphicsStyleId")] internal long? graphicsStyleId;
+        [JsonProperty("Visibility")] internal Visibility? visibility;
+        public ElementId GraphicsStyleId => new ElementId(graphicsStyleId ?? -1);
+        public Visibility Visibility => visibility ?? Visibility.Visible;
+    }
 
     public class Edge : GeometryObject
     {
@@ -13,7 +22,20 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => curve;
     }
 
-    public abstract class Face : GeometryObject { }
+    public abstract class Face : GeometryObject
+    {
+        /// <summary>The face's outline, corners in order (empty: not known).</summary>
+        internal List<XYZ> corners = new List<XYZ>();
+        /// <summary>Set when the face is read from an element with references computed.</summary>
+        public Reference Reference { get; internal set; }
+        /// <summary>A fan of triangles over the outline.</summary>
+        public Mesh Triangulate()
+        {
+            Mesh mesh = new Mesh();
+            for (int i = 1; i + 1 < corners.Count; i++) mesh.vertices.AddRange(new[] { corners[0], corners[i], corners[i + 1] });
+            return mesh;
+        }
+    }
 
     public class PlanarFace : Face
     {

@@ -1,5 +1,9 @@
 // Stand-in for Revit's project organization elements: phases, phase filters, design options,
 // area schemes, named positions, view filters and sheet collections.
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
 namespace Autodesk.Revit.DB
 {
     public class Phase : Element
@@ -24,13 +28,20 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => "project-location";
     }
 
+    /// <summary>Filters the elements of its categories; the stand-in keeps no rules, so it takes all of them.</summary>
     public class ParameterFilterElement : Element
     {
+        [JsonProperty("Categories")] internal List<long> categories = new List<long>();
+        public ICollection<ElementId> GetCategories() => categories.Select(c => new ElementId(c)).ToList();
+        /// <summary>Null: no rules.</summary>
+        public ElementFilter GetElementFilter() => null;
         internal override string NameScope => "filter";
     }
 
     public class SelectionFilterElement : Element
     {
+        [JsonProperty("ElementIds")] internal List<long> elementIds = new List<long>();
+        public ICollection<ElementId> GetElementIds() => elementIds.Select(i => new ElementId(i)).ToList();
         internal override string NameScope => "filter";
     }
 

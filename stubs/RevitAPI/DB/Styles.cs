@@ -1,6 +1,11 @@
 // Stand-in for Revit's graphics styles and browser organizations (parameter elements: ParameterElement.cs).
 namespace Autodesk.Revit.DB
 {
-    public class GraphicsStyle : Element { }
+    /// <summary>Draws geometry in its category (a subcategory element's id, or a built-in category's number).</summary>
+    public class GraphicsStyle : Element
+    {
+        [Newtonsoft.Json.JsonProperty("StyleCategoryId")] internal long styleCategoryId = -1;
+        public Category GraphicsStyleCategory => Category.GetCategory(document, new ElementId(styleCategoryId));
+    }
     public class BrowserOrganization : Element { }
 }

@@ -11,5 +11,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; }
         public XYZ OfVector(XYZ v) => BasisX.Multiply(v.X).Add(BasisY.Multiply(v.Y)).Add(BasisZ.Multiply(v.Z));
         public XYZ OfPoint(XYZ p) => Origin.Add(OfVector(p));
+        /// <summary>This transform applied after the other one.</summary>
+        public Transform Multiply(Transform right) => new Transform { Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ) };
     }
 }

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -23,6 +23,14 @@ namespace Autodesk.Revit.DB
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
+        /// <summary>Visibility/Graphics: hidden categories (or all model ones), the filters applied, the template governing them.</summary>
+        [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
+        [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
+        [JsonProperty("Filters")] internal List<ViewFilterSetting> filters;
+        [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
+        /// <summary>Of a template: the settings it leaves to its views.</summary>
+        [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -42,6 +50,26 @@ namespace Autodesk.Revit.DB
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
         /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public ElementId ViewTemplateId => new ElementId(viewTemplateId);
+        /// <summary>The work plane points are picked on.</summary>
+        public SketchPlane SketchPlane
+        {
+            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+            set { document?.EnsureModifiable(); sketchPlaneId = value?.id ?? -1; }
+        }
+        /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
+        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
+        public bool AreModelCategoriesHidden => modelCategoriesHidden;
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories != null && hiddenCategories.Contains(categoryId.Value);
+        public ICollection<ElementId> GetFilters() => (filters ?? new List<ViewFilterSetting>()).Select(f => new ElementId(f.filterId)).ToList();
+        public bool GetIsFilterEnabled(ElementId filterId) => Filter(filterId).enabled;
+        public bool GetFilterVisibility(ElementId filterId) => Filter(filterId).visible;
+        private ViewFilterSetting Filter(ElementId filterId)
+            => filters?.FirstOrDefault(f => f.filterId == filterId.Value) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+        /// <summary>The stand-in keeps no temporary view properties.</summary>
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && IsTemporaryHideIsolateActive();
         public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
@@ -84,6 +112,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>Stand-in only: a filter applied to a view, on (enabled) and showing its elements (visible) unless set.</summary>
+    internal class ViewFilterSetting
+    {
+        [JsonProperty("FilterId")] internal long filterId;
+        [JsonProperty("Enabled")] internal bool enabled = true;
+        [JsonProperty("Visible")] internal bool visible = true;
+    }
+
     public class ViewPlan : View { }
     public class View3D : View { }
     public class ViewSection : View { }
@@ -111,6 +147,7 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        internal Reference(ElementId id, XYZ point, int index, string kind) : this(id, index, kind) { GlobalPoint = point; }
         internal readonly int index = -1;
         internal readonly string kind;
         public ElementId ElementId { get; }

@@ -10,6 +10,8 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType { Nothing, Element, Edge, Face }
 
+    [System.Flags] public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2 }
+
     public interface ISelectionFilter
     {
         bool AllowElement(Element elem);
@@ -25,7 +27,7 @@ namespace Autodesk.Revit.UI.Selection
 
     /// <summary>
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
-    /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
+    /// "r:x1,y1,x2,y2" a rectangle, "p:x,y,z" a point, "cancel" presses Esc. No answer left is Esc too.
     /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0).
     /// </summary>
     public static class PickAnswers
@@ -76,6 +78,16 @@ namespace Autodesk.Revit.UI.Selection
             // Enclosing: every element the active view shows whose extent lies inside the rectangle.
             return doc.elements.Where(e => view != null && FilteredElementCollector.IsVisibleIn(e, view))
                 .Where(e => Inside(e.get_BoundingBox(view), box) && (filter == null || filter.AllowElement(e))).ToList();
+        }
+
+        /// <summary>A point on the active view's work plane (the answer's point, projected onto it).</summary>
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string prompt)
+        {
+            SketchPlane plane = doc.ActiveView?.SketchPlane;
+            if (plane == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view has no work plane.");
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
+            XYZ point = new XYZ(v[0], v[1], v.Length > 2 ? v[2] : 0);
+            return point - plane.normal * (point - plane.origin).DotProduct(plane.normal);
         }
 
         private IList<Reference> Picked(string ids, ISelectionFilter filter, ObjectType type = ObjectType.Element)

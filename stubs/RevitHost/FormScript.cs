@@ -172,9 +172,20 @@ namespace RevitHost
                     // A user's choice also commits it, which setting the index alone does not raise.
                     if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
+                case TreeView t:
+                    // Each named node ("a|b") is selected and Space pressed on it, as a user ticks it.
+                    foreach (string item in value.Split('|'))
+                    {
+                        t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == item) ?? throw new InvalidOperationException("No node \"" + item + "\" in " + control.Name + ".");
+                        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(t, new object[] { new KeyEventArgs(Keys.Space) });
+                    }
+                    break;
                 default: control.Text = value; break;
             }
         }
+
+        private static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes)
+            => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
 
         /// <summary>
         /// "wait=X": lets Revit run (window messages, raised external events, Idling) until control X is

@@ -1,13 +1,15 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle),
-// "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
+// "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too),
+// "key=K" presses key K (e.g. Space) on the control the last "name=value" set (a tree node: selected).
 // "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
 // name is X (e.g. "ComboBox[2]=Desk"); a control with no Name is also found by the name of the window's
 // field that holds it, or by the label beside it. Steps are separated by ';' on the command line. Every
-// window's title and texts are printed when it opens, and again when it closes.
+// window's title and texts are printed when it opens, and again when it closes (a control that draws
+// itself and declares itself static text is read as a label).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -58,7 +60,7 @@ namespace RevitHost
         }
 
         public static string Describe(Form form)
-            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
+            => form.Text + " | " + string.Join(" | ", All(form).Where(c => c is Label || c is TextBoxBase || c is DataGridView || (c.AccessibleRole == AccessibleRole.StaticText && c.Visible)).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
 
         /// <summary>A control's text; a grid gives its rows, the cells that hold a value joined by " / ".</summary>
         private static string TextOf(Control c)
@@ -105,6 +107,7 @@ namespace RevitHost
         public static void Apply(Form form, string script, List<string> shown)
         {
             string[] actions = script.Split(';');
+            Control last = form;
             for (int index = 0; index < actions.Length; index++)
             {
                 string action = actions[index].Trim();
@@ -114,6 +117,7 @@ namespace RevitHost
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { Click(Find(form, value)); continue; }
+                if (name == "key") { typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(last, new object[] { new KeyEventArgs((Keys)Enum.Parse(typeof(Keys), value)) }); continue; }
                 if (name == "wait")
                 {
                     Control button = All(form).FirstOrDefault(c => c is ButtonBase && (c.Name == value || c.Text == value));
@@ -121,7 +125,7 @@ namespace RevitHost
                     WaitForText(form, value, string.Join(";", actions.Skip(index + 1)), shown);
                     return;
                 }
-                Set(Find(form, name), value);
+                Set(last = Find(form, name), value);
             }
         }
 
@@ -173,12 +177,7 @@ namespace RevitHost
                     if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
                 case TreeView t:
-                    // Each named node ("a|b") is selected and Space pressed on it, as a user ticks it.
-                    foreach (string item in value.Split('|'))
-                    {
-                        t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == item) ?? throw new InvalidOperationException("No node \"" + item + "\" in " + control.Name + ".");
-                        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(t, new object[] { new KeyEventArgs(Keys.Space) });
-                    }
+                    t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
                     break;
                 default: control.Text = value; break;
             }

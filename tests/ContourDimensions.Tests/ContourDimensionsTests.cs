@@ -22,11 +22,11 @@ namespace ContourDimensions.Tests
   { ""$type"": ""ViewPlan"", ""Id"": 30, ""Name"": ""Level 1"", ""HiddenIds"": [24] },
   { ""$type"": ""ViewSection"", ""Id"": 31, ""Name"": ""Section"", ""ViewType"": ""Section"", ""Origin"": [0, -10, 0], ""RightDirection"": [1, 0, 0], ""UpDirection"": [0, 0, 1] },
   { ""$type"": ""View3D"", ""Id"": 32, ""Name"": ""3D"", ""ViewType"": ""ThreeD"" },
-  { ""$type"": ""Element"", ""Id"": 20, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [0, 0, 0], ""Max"": [10, 2, 1] } ] },
-  { ""$type"": ""Element"", ""Id"": 21, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [10, 0, 0], ""Max"": [14, 4, 3] } ] },
-  { ""$type"": ""Element"", ""Id"": 22, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [14, 0, 0], ""Max"": [18, 3, 2] } ] },
+  { ""$type"": ""Element"", ""Id"": 20, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[0, 0, 0], [10, 2, 1]] } ] },
+  { ""$type"": ""Element"", ""Id"": 21, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[10, 0, 0], [14, 4, 3]] } ] },
+  { ""$type"": ""Element"", ""Id"": 22, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[14, 0, 0], [18, 3, 2]] } ] },
   { ""$type"": ""Element"", ""Id"": 23, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Line"", ""Origin"": [14, 0, 2], ""Direction"": [1, 0, 0], ""Length"": 4 } ] },
-  { ""$type"": ""Element"", ""Id"": 24, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [18, 0, 0], ""Max"": [20, 6, 1] } ] },
+  { ""$type"": ""Element"", ""Id"": 24, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[18, 0, 0], [20, 6, 1]] } ] },
   { ""$type"": ""Group"", ""Id"": 25, ""Category"": ""OST_IOSModelGroups"", ""MemberIds"": [22, 23] } ] }";
 
         private const double Offset = 10 / 304.8;

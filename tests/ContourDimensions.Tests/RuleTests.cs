@@ -50,7 +50,7 @@ namespace ContourDimensions.Tests
         // Dimension 40 along x at y = 5 on faces f1, f2 of element 20 (unique id u20).
         private const string Dimensioned = @"{ ""ActiveViewId"": 30, ""Elements"": [
   { ""$type"": ""ViewPlan"", ""Id"": 30, ""Name"": ""Level 1"" },
-  { ""$type"": ""Element"", ""Id"": 20, ""UniqueId"": ""u20"", ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [0, 0, 0], ""Max"": [10, 2, 1] } ] },
+  { ""$type"": ""Element"", ""Id"": 20, ""UniqueId"": ""u20"", ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[0, 0, 0], [10, 2, 1]] } ] },
   { ""$type"": ""Dimension"", ""Id"": 40, ""Category"": ""OST_Dimensions"", ""OwnerViewId"": 30, ""Curve"": { ""$type"": ""Line"", ""Origin"": [0, 5, 0], ""Direction"": [1, 0, 0] },
     ""References"": [ { ""ElementId"": 20, ""Index"": 1, ""Kind"": ""SURFACE"" }, { ""ElementId"": 20, ""Index"": 0, ""Kind"": ""SURFACE"" } ] } ] }";
 
@@ -71,8 +71,8 @@ namespace ContourDimensions.Tests
         private const string Pieces = @"{ ""ActiveViewId"": 30, ""Selection"": [20, 21, 22], ""Elements"": [
   { ""$type"": ""DimensionType"", ""Id"": 10, ""Name"": ""Linear"", ""Category"": ""OST_Dimensions"" },
   { ""$type"": ""ViewPlan"", ""Id"": 30, ""Name"": ""Level 1"", VIEW },
-  { ""$type"": ""Element"", ""Id"": 20, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [0, 0, 0], ""Max"": [10, 2, 1] } ] },
-  { ""$type"": ""Element"", ""Id"": 21, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Min"": [10, 0, 0], ""Max"": [14, 4, 3], ""GraphicsStyleId"": 61 } ] },
+  { ""$type"": ""Element"", ""Id"": 20, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[0, 0, 0], [10, 2, 1]] } ] },
+  { ""$type"": ""Element"", ""Id"": 21, ""Category"": ""OST_GenericModel"", ""Geometry"": [ { ""$type"": ""Solid"", ""Box"": [[10, 0, 0], [14, 4, 3]], ""GraphicsStyleId"": 61 } ] },
   { ""$type"": ""Element"", ""Id"": 22, ""Category"": ""OST_Furniture"", ""Geometry"": [ { ""$type"": ""Mesh"", ""Vertices"": [ [14, 0, 0], [20, 0, 0], [20, 6, 0] ] } ] },
   { ""$type"": ""SelectionFilterElement"", ""Id"": 60, ""Name"": ""Upstands"", ""ElementIds"": [21] },
   { ""$type"": ""SubcategoryElement"", ""Id"": 62, ""Name"": ""Hidden parts"", ""Parent"": ""OST_GenericModel"" },

@@ -84,7 +84,7 @@ namespace MassiveDelete.Tests
         public void CleanupIsPreviewedWithItsDependentsRolledBackThenDeleted()
         {
             UIApplication ui = Host.Open(Model);
-            Run(ui, out List<string> shown, "click=Clear Selection;cleanupTree=Walls (1)|View templates (1);click=Preview;show;click=Run", "close", "close");
+            Run(ui, out List<string> shown, "click=Clear Selection;cleanupTree=Walls (1);key=Space;cleanupTree=View templates (1);key=Space;click=Preview;show;click=Run", "close", "close");
 
             Assert.Contains("Unused types | Walls: 1\nReview required | View templates: 1\nElements Revit would delete with them: 1.", shown.Single(w => w.Contains("Optional Cleanup Preview")).Replace("\r", ""));
             Assert.Contains("Model: 0; Non-model: 0; Cleanup: 2; Cleanup dependents: 1.", Preview(shown));
@@ -97,7 +97,7 @@ namespace MassiveDelete.Tests
         {
             UIApplication ui = Host.Open(Model);
             Result result = Run(ui, out List<string> shown,
-                "click=Clear Selection;cleanupTree=View filters (1);scopeComboBox=Active view;click=Preview;scopeComboBox=Entire model;click=Preview;includePinnedCheckBox=true;click=Run;click=Cancel", "close", "close");
+                "click=Clear Selection;cleanupTree=View filters (1);key=Space;scopeComboBox=Active view;click=Preview;scopeComboBox=Entire model;click=Preview;includePinnedCheckBox=true;click=Run;click=Cancel", "close", "close");
 
             Assert.Contains("Select at least one existing category or file.", shown[1]);
             Assert.Contains("View filters: 1", shown[2]);
@@ -111,7 +111,7 @@ namespace MassiveDelete.Tests
             string file = Path.Combine(Host.Folder, "selections.json");
             File.Delete(file);
             UIApplication ui = Host.Open(Model);
-            Run(ui, out _, "nonModelTree=TextNotes (2);click=Export Selections;click=Cancel", "ComboBox[2]=" + file + ";click=Save", "close");
+            Run(ui, out _, "nonModelTree=TextNotes (2);key=Space;click=Export Selections;click=Cancel", "ComboBox[2]=" + file + ";click=Save", "close");
             string exported = File.ReadAllText(file);
             Assert.Contains(@"""selections"":[""annotation:OST_Dimensions"",""model:OST_Doors"",""model:OST_IOSModelGroups"",""model:OST_Walls""]", exported);
 

@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Pinned")] internal bool pinned;
         [JsonProperty("Parameters")] internal List<Parameter> parameters = new List<Parameter>();
         [JsonProperty("Location")] internal Location location;
-        /// <summary>Its geometry (GeometryElement.cs): boxes as solids, meshes, curves, instances.</summary>
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
 
         [JsonIgnore] internal Document document;
@@ -44,12 +43,12 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => geometry != null ? GeometryBox() : location == null ? null : location.Bounds();
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => location != null ? location.Bounds() : geometry != null ? GeometryBox() : null;
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => OwnGeometry(reference);
 
-        /// <summary>Null when the element has no geometry.</summary>
-        public GeometryElement get_Geometry(Options options)
+        /// <summary>Its own geometry (null: none); with references computed, its faces and curve ends are numbered in order.</summary>
+        public virtual GeometryElement get_Geometry(Options options)
         {
             if (geometry == null) return null;
             int faces = 0, curves = 0;
@@ -57,7 +56,7 @@ namespace Autodesk.Revit.DB
             {
                 Solid solid = item as Solid;
                 Curve curve = item as Curve;
-                if (solid != null) { solid.owner = options.ComputeReferences ? this : null; solid.firstFace = faces; faces += solid.Faces.Size; }
+                if (solid != null) foreach (Face face in solid.faces) face.Reference = options.ComputeReferences ? new Reference(Id, faces++, "SURFACE") : null;
                 if (curve != null) { curve.owner = options.ComputeReferences ? this : null; curve.index = curves++; }
             }
             return new GeometryElement(geometry.Where(g => options.IncludeNonVisibleObjects || g.Visibility != Visibility.Invisible));
@@ -65,8 +64,8 @@ namespace Autodesk.Revit.DB
 
         private BoundingBoxXYZ GeometryBox()
         {
-            List<XYZ> points = geometry.OfType<Solid>().SelectMany(s => new[] { s.min, s.max }).Concat(geometry.OfType<Mesh>().SelectMany(m => m.vertices))
-                .Concat(geometry.OfType<Curve>().Where(c => c.IsBound).SelectMany(c => c.Tessellate())).ToList();
+            List<XYZ> points = geometry.OfType<Solid>().SelectMany(s => s.faces).SelectMany(f => f.loops).SelectMany(l => l).Concat(geometry.OfType<Curve>().Where(c => c.IsBound))
+                .SelectMany(c => c.Tessellate()).Concat(geometry.OfType<Mesh>().SelectMany(m => m.vertices)).Concat(geometry.OfType<PolyLine>().SelectMany(p => p.points)).ToList();
             return points.Count == 0 ? null : AnnotationGeometry.Box(points);
         }
 
@@ -74,8 +73,7 @@ namespace Autodesk.Revit.DB
         internal GeometryObject OwnGeometry(Reference reference)
         {
             if (geometry == null || reference.index < 0) return null;
-            if (reference.kind == "SURFACE")
-                return get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true }).OfType<Solid>().SelectMany(s => s.Faces).ElementAtOrDefault(reference.index);
+            if (reference.kind == "SURFACE") return geometry.OfType<Solid>().SelectMany(s => s.faces).ElementAtOrDefault(reference.index);
             return reference.kind == "END" ? geometry.OfType<Curve>().ElementAtOrDefault(reference.index / 2) : null;
         }
 
@@ -87,8 +85,8 @@ namespace Autodesk.Revit.DB
             return g is Curve ? ((Curve)g).GetEndPoint(reference.index % 2) : null;
         }
 
-        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
         public bool IsHidden(View view) => view.hidden.Contains(id);
+        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
         public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
         public void Dispose() { }
 
@@ -135,6 +133,7 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => doc.elements.OfType<GraphicsStyle>().FirstOrDefault(s => s.styleCategoryId == Id.Value && s.styleType == type);
         public static Category GetCategory(Document document, ElementId id)
         {
             if (id.Value < 0) return document.GetCategory((BuiltInCategory)id.Value);

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         VIS_GRAPHICS_CATEGORIES = -1006963,
         VIS_GRAPHICS_FILTERS = -1006967,
+        REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
     public enum BuiltInCategory
@@ -50,6 +51,7 @@ namespace Autodesk.Revit.DB
         OST_TitleBlocks = -2000280,
         OST_DoorTags = -2000460,
         OST_RoomTags = -2000480,
+        OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
     }
 

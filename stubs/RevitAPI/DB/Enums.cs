@@ -2,7 +2,7 @@
 // (e.g. (BuiltInParameter)(-1005252)) need no member; a model file names parameters by number or name.
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None, Integer, Double, String }
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
 
@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         VIS_GRAPHICS_CATEGORIES = -1006963,
         VIS_GRAPHICS_FILTERS = -1006967,
+        PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
@@ -55,5 +56,5 @@ namespace Autodesk.Revit.DB
         OST_FloorTags = -2005026,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 }

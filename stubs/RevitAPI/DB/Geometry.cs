@@ -1,9 +1,11 @@
 // Stand-in for Revit's geometry objects: edges, faces with their edge loops, solids, polylines,
-// instances of a type's geometry and planes, with real vector maths (curves: Curve.cs). An element
-// keeps its geometry in the model file ("Geometry": solids of planar faces, loose curves, polylines);
-// a solid keeps only its planar faces, each with its loops of curves in order; meshes: Mesh.cs). With
-// references computed, an element's faces are referenced by number across its solids ("uid:N:SURFACE")
-// and its curves' ends by curve ("uid:N:END", N = 2 x curve + end).
+// meshes, instances of a type's geometry, planes and sketch planes (work planes, elements kept by
+// normal and origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the
+// model file ("Geometry": solids of planar faces, loose curves, polylines, meshes); a solid keeps only
+// its planar faces, each with its loops of curves in order. A mesh keeps three vertices a triangle; a
+// face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
+// are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
+// ("uid:N:END", N = 2 x curve + end).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,12 +34,13 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>, IDisposable
     {
         private readonly List<GeometryObject> items;
         internal GeometryElement(IEnumerable<GeometryObject> items) { this.items = items.ToList(); }
         public IEnumerator<GeometryObject> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
     }
 
     /// <summary>A type's geometry placed by an instance's transform.</summary>
@@ -80,6 +83,20 @@ namespace Autodesk.Revit.DB
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
         /// <summary>Set when the face is read from an element with references computed.</summary>
         public Reference Reference { get; internal set; }
+        /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
+        public double Area
+        {
+            get
+            {
+                List<double> areas = loops.Select(l => l.SelectMany(c => c.Tessellate()).ToList()).Select(ring =>
+                {
+                    XYZ sum = XYZ.Zero;
+                    for (int i = 0; i < ring.Count; i++) sum += ring[i].CrossProduct(ring[(i + 1) % ring.Count]);
+                    return sum.GetLength() / 2;
+                }).OrderByDescending(a => a).ToList();
+                return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum();
+            }
+        }
         /// <summary>A fan of triangles over its outer (largest) loop.</summary>
         public Mesh Triangulate()
         {
@@ -90,6 +107,38 @@ namespace Autodesk.Revit.DB
             for (int i = 1; i + 1 < ring.Count; i++) mesh.vertices.AddRange(new[] { ring[0], ring[i], ring[i + 1] });
             return mesh;
         }
+    }
+
+    public enum Visibility { Visible, Invisible }
+
+    /// <summary>Triangles, three vertices each (the model file's "Vertices" in that order).</summary>
+    public class Mesh : GeometryObject, IDisposable
+    {
+        [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        /// <summary>Each vertex once.</summary>
+        public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
+        public int NumTriangles => vertices.Count / 3;
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public void Dispose() { }
+
+        private sealed class PointComparer : IEqualityComparer<XYZ>
+        {
+            public bool Equals(XYZ a, XYZ b) => a.IsAlmostEqualTo(b);
+            public int GetHashCode(XYZ p) => 0;
+        }
+    }
+
+    public class MeshTriangle
+    {
+        private readonly List<XYZ> vertices;
+        internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
+        public XYZ get_Vertex(int index) => vertices[index];
+    }
+
+    public class Point : GeometryObject
+    {
+        [JsonProperty("Coord")] internal XYZ coord = XYZ.Zero;
+        public XYZ Coord => coord;
     }
 
     public class PlanarFace : Face
@@ -168,5 +217,17 @@ namespace Autodesk.Revit.DB
         }
         public XYZ Normal { get; }
         public XYZ Origin { get; }
+    }
+
+    public class SketchPlane : Element
+    {
+        [JsonProperty("Normal")] internal XYZ normal = XYZ.BasisZ;
+        [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(normal, origin);
+        public static SketchPlane Create(Document document, Plane plane)
+        {
+            document.EnsureModifiable();
+            return document.AddElement(new SketchPlane { name = "Work plane", normal = plane.Normal, origin = plane.Origin });
+        }
     }
 }

@@ -27,6 +27,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
         /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
         [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
+        /// <summary>What the view is zoomed to (min and max corners; null: it shows all it holds).</summary>
+        [JsonProperty("ZoomCorners")] internal XYZ[] zoomCorners;
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
@@ -37,7 +40,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
         /// <summary>Of a template: the settings it leaves to its views.</summary>
         [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
-        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -45,6 +47,12 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        /// <summary>The view's work plane (null when it has none).</summary>
+        public SketchPlane SketchPlane
+        {
+            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+            set { document?.EnsureModifiable(); sketchPlaneId = value == null ? -1 : value.id; }
+        }
         /// <summary>Towards the viewer: right x up.</summary>
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
@@ -63,12 +71,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
         public ElementId ViewTemplateId => new ElementId(viewTemplateId);
-        /// <summary>The work plane points are picked on.</summary>
-        public SketchPlane SketchPlane
-        {
-            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
-            set { document?.EnsureModifiable(); sketchPlaneId = value?.id ?? -1; }
-        }
         /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
         public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
@@ -108,6 +110,23 @@ namespace Autodesk.Revit.DB
         private void RequireTemporaryModes()
         {
             if (!CanUseTemporaryVisibilityModes()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not support temporary hide/isolate.");
+        }
+
+        /// <summary>Hides elements in the view (HiddenIds); an element the view cannot show or hide is refused.</summary>
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            foreach (ElementId id in elementIds)
+            {
+                Element e = document.GetElement(id);
+                if (e == null || !e.CanBeHidden(this)) throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
+                hidden.Add(e.id);
+            }
+        }
+        public void UnhideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            hidden.RemoveAll(id => elementIds.Any(e => e.Value == id));
         }
 
         public OverrideGraphicSettings GetElementOverrides(ElementId id)

@@ -14,6 +14,12 @@ namespace Autodesk.Revit.UI
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
     }
 
+    /// <summary>Whether a command's button is enabled (its PushButtonData.AvailabilityClassName).</summary>
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
     public interface IExternalApplication
     {
         Result OnStartup(UIControlledApplication application);
@@ -98,9 +104,7 @@ namespace Autodesk.Revit.UI
     public class UIDocument
     {
         /// <summary>Stand-in only: the UI side of an open document.</summary>
-        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(document); if (document.ActiveView != null) opened.Add(document.ActiveView.Id.Value); }
-        /// <summary>Views opened in this session: the one active at the start and each activated since.</summary>
-        private readonly List<long> opened = new List<long>();
+        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(document); }
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
         public View ActiveView
@@ -111,20 +115,46 @@ namespace Autodesk.Revit.UI
                 if (value == null || value.Document != Document) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not in this document.");
                 View previous = Document.ActiveView;
                 Document.activeViewId = value.Id.Value;
-                if (!opened.Contains(value.Id.Value)) opened.Add(value.Id.Value);
                 UIApplication.Current?.RaiseViewActivated(previous, value);
             }
         }
         /// <summary>The active view when it shows graphics (not a schedule, report or browser).</summary>
         public View ActiveGraphicalView => Document.ActiveView != null && Document.ActiveView.AreGraphicsOverridesAllowed() ? Document.ActiveView : null;
         public void RefreshActiveView() { }
-        public IList<UIView> GetOpenUIViews() => opened.Where(i => Document.GetElement(new ElementId(i)) is View).Select(i => new UIView(Document, new ElementId(i))).ToList();
-        /// <summary>Zooms the active view to the elements' extent.</summary>
+
+        /// <summary>Zooms the active view to the elements it shows of these (the box around them).</summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {
-            List<BoundingBoxXYZ> boxes = elementIds.Select(i => Document.GetElement(i) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("An element is not in the document."))
-                .Select(e => e.get_BoundingBox(null)).Where(b => b != null).ToList();
-            if (boxes.Count > 0 && ActiveView != null) new UIView(Document, ActiveView.Id).ZoomAndCenterRectangle(new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)), new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)));
+            if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to show.");
+            View view = ActiveView;
+            if (view == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("No good view could be found to show the elements.");
+            view.zoomCorners = UIView.Around(elementIds.Select(Document.GetElement).Where(e => e != null && FilteredElementCollector.IsVisibleIn(e, view)), view)
+                ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("No good view could be found to show the elements.");
+        }
+
+        /// <summary>The open views: the active one.</summary>
+        public IList<UIView> GetOpenUIViews() => ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(ActiveView) };
+    }
+
+    public class UIView
+    {
+        private readonly View view;
+        internal UIView(View view) { this.view = view; }
+        public ElementId ViewId => view.Id;
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { view.zoomCorners = new[] { viewCorner1, viewCorner2 }; }
+        /// <summary>The corners of what the view shows: where it was zoomed to, else around all it shows.</summary>
+        public IList<XYZ> GetZoomCorners()
+            => view.zoomCorners ?? Around(view.Document.elements.Where(e => FilteredElementCollector.IsVisibleIn(e, view)), view) ?? new[] { view.Origin, view.Origin };
+
+        internal static XYZ[] Around(IEnumerable<Element> elements, View view)
+        {
+            List<BoundingBoxXYZ> boxes = elements.Select(e => e.get_BoundingBox(view)).Where(b => b != null).ToList();
+            if (boxes.Count == 0) return null;
+            return new[]
+            {
+                new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z))
+            };
         }
     }
 }

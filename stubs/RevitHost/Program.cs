@@ -1,10 +1,13 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD]]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
+//             [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
 //             [--form STEPS]... [--save OUT.json]
-// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built;
+// --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built,
+// then the manifest's commands as Revit's External Tools menu lists them;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
-// public static method taking UIApplication (repeated: one after the other in the same session); --main
+// public static method taking UIApplication (and the numbers given) or, as a wrapper starts its runtime,
+// UIControlledApplication (repeated: one after the other in the same session); --view activates a view
+// as a user does, in its place among the runs, each activation printed; --main
 // runs a program's entry point with the arguments that follow it (up to the next --option); --pick
 // answers selection picks in order (see PickAnswers); --form answers the next window that opens (see
 // FormScript); while a modeless window is open, raised external events and Idling run between window
@@ -42,6 +45,7 @@ namespace RevitHost
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
                     case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
+                    case "--view": runs.Add(new KeyValuePair<string, string>(null, value)); i++; break;
                     case "--main":
                         mainProgram = value; i++;
                         while (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal)) mainArgs.Add(args[++i]);
@@ -55,17 +59,21 @@ namespace RevitHost
             Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application(year);
             UIApplication ui = new UIApplication(app);
             if (model != null) ui.OpenAndActivateDocument(model);
+            ui.ViewActivated += (sender, e) => Console.WriteLine("[View] " + e.CurrentActiveView.Name + " [" + e.CurrentActiveView.Id + "]");
 
             FormScript script = new FormScript();
             foreach (string steps in forms) script.Then(steps);
 
             List<KeyValuePair<IExternalApplication, UIControlledApplication>> started = new List<KeyValuePair<IExternalApplication, UIControlledApplication>>();
             int code = 0;
-            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui));
+            List<string> tools = new List<string>();
+            foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui, tools));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
+            if (tools.Count > 0) Console.WriteLine("External Tools:\n" + string.Join("\n", tools));
 
             foreach (KeyValuePair<string, string> run in runs)
             {
+                if (run.Key == null) { ui.ActiveUIDocument.ActiveView = (Autodesk.Revit.DB.View)ui.ActiveUIDocument.Document.GetElement(new ElementId(long.Parse(run.Value))); continue; }
                 code = Math.Max(code, Run(ui, run.Key, run.Value));
                 PumpWhileWindowsOpen(ui);
             }
@@ -83,7 +91,7 @@ namespace RevitHost
             return code;
         }
 
-        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui)
+        private static IEnumerable<KeyValuePair<IExternalApplication, UIControlledApplication>> StartAddins(string manifest, UIApplication ui, List<string> tools)
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(manifest));
             foreach (XElement addin in XDocument.Load(manifest).Root.Elements("AddIn"))
@@ -93,7 +101,7 @@ namespace RevitHost
                 if (!Path.IsPathRooted(path)) path = Path.Combine(folder, path);
                 if ((string)addin.Attribute("Type") != "Application")
                 {
-                    Console.WriteLine("Command add-in " + (string)addin.Element("Name") + ": " + type);
+                    tools.Add("  " + ((string)addin.Element("Text") ?? (string)addin.Element("Name")) + ": " + type + " (" + (string)addin.Element("Assembly") + ")");
                     continue;
                 }
                 IExternalApplication application = (IExternalApplication)Assembly.LoadFrom(path).GetType(type, true).GetConstructor(Type.EmptyTypes).Invoke(null);
@@ -104,16 +112,23 @@ namespace RevitHost
             }
         }
 
-        /// <summary>Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication.</summary>
+        /// <summary>
+        /// Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication
+        /// (then the numbers in TYPE::METHOD(N,...)) or UIControlledApplication.
+        /// </summary>
         public static int Run(UIApplication ui, string assemblyPath, string target)
         {
             int split = target.IndexOf("::", StringComparison.Ordinal);
             Type type = Assembly.LoadFrom(assemblyPath).GetType(split < 0 ? target : target.Substring(0, split), true);
             if (split >= 0)
             {
-                MethodInfo method = type.GetMethod(target.Substring(split + 2), BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIApplication) }, null);
-                if (method == null) throw new MissingMethodException(type.FullName, target.Substring(split + 2));
-                method.Invoke(null, new object[] { ui });
+                string[] call = target.Substring(split + 2).TrimEnd(')').Split('(');
+                List<object> values = call.Length > 1 ? call[1].Split(',').Select(n => (object)int.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToList() : new List<object>();
+                MethodInfo method = type.GetMethod(call[0], BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIApplication) }.Concat(values.Select(v => typeof(int))).ToArray(), null);
+                if (method != null) values.Insert(0, ui);
+                else if ((method = type.GetMethod(call[0], BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(UIControlledApplication) }, null)) != null) values.Insert(0, new UIControlledApplication(ui));
+                else throw new MissingMethodException(type.FullName, call[0]);
+                method.Invoke(null, values.ToArray());
                 Console.WriteLine("Ran " + target);
                 return 0;
             }

@@ -2,6 +2,7 @@
 // open documents, and opening model files (JSON, see ModelFile).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.ApplicationServices
@@ -21,6 +22,9 @@ namespace Autodesk.Revit.ApplicationServices
         public Application(string versionNumber) { VersionNumber = versionNumber; }
 
         public string VersionNumber { get; }
+        public string VersionBuild => VersionNumber + " stand-in";
+        /// <summary>Stand-in only: the journal is kept in memory (Journal), not in a file.</summary>
+        public string RecordingJournalFilename => "";
         /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>
         public double ShortCurveTolerance => 0.00256;
         public string SharedParametersFilename { get; set; } = "";
@@ -29,7 +33,16 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
-        internal void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc));
+        /// <summary>Tells what changed since the state saved in a snapshot (Document.Snapshot).</summary>
+        internal void RaiseDocumentChanged(Document doc, string before)
+        {
+            if (DocumentChanged == null) return;
+            Dictionary<long, string> old = ModelFile.Read<Document>(before).elements.ToDictionary(e => e.id, e => ModelFile.Write(e));
+            Dictionary<long, string> now = doc.elements.ToDictionary(e => e.id, e => ModelFile.Write(e));
+            Func<IEnumerable<long>, ICollection<ElementId>> ids = list => list.OrderBy(i => i).Select(i => new ElementId(i)).ToList();
+            DocumentChanged(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc, ids(now.Keys.Where(i => !old.ContainsKey(i))),
+                ids(now.Keys.Where(i => old.ContainsKey(i) && old[i] != now[i])), ids(old.Keys.Where(i => !now.ContainsKey(i)))));
+        }
         internal void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc));
         /// <summary>Stand-in only: the comments written to the journal, oldest first.</summary>
         public List<string> Journal { get; } = new List<string>();
@@ -51,6 +64,9 @@ namespace Autodesk.Revit.ApplicationServices
             catch (FormatException) { return null; }
         }
 
+        /// <summary>A new empty project, open in this application.</summary>
+        public Document NewProjectDocument(UnitSystem unitSystem) => Adopt(new Document { title = "Project" + (documents.Count + 1) });
+
         /// <summary>Stand-in only: makes a document built in memory one of the application's open documents.</summary>
         public Document Adopt(Document doc)
         {
@@ -63,6 +79,8 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB
 {
+    public enum UnitSystem { Imperial, Metric }
+
     public class DocumentSet : IEnumerable<Document>
     {
         private readonly List<Document> items;
@@ -75,6 +93,16 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> items = new List<Element>();
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+
+    /// <summary>The categories of the selected elements, as a command's availability class is handed them.</summary>
+    public class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> items = new List<Category>();
+        public int Size => items.Count;
+        public bool Insert(Category category) { if (items.Exists(c => c.Id == category.Id)) return false; items.Add(category); return true; }
+        public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 }

@@ -18,12 +18,15 @@ namespace Autodesk.Revit.DB
         [JsonProperty("End")] internal XYZ end = XYZ.Zero;
         [JsonProperty("Elbow")] internal XYZ elbow;
         [JsonProperty("IsReadOnly")] internal bool isReadOnly;
+        /// <summary>A datum head's leader: where the head sits.</summary>
+        [JsonProperty("Anchor")] internal XYZ anchor;
         [JsonIgnore] internal Element owner;
         public XYZ End { get => end; set { owner?.document?.EnsureModifiable(); end = value; } }
         /// <summary>A leader with an elbow is kinked; without one it is straight.</summary>
         public LeaderShape LeaderShape => elbow == null ? LeaderShape.Straight : LeaderShape.Kinked;
         public bool IsReadOnly => isReadOnly;
         public XYZ Elbow { get => elbow ?? end; set { owner?.document?.EnsureModifiable(); elbow = value; } }
+        public XYZ Anchor { get => anchor; set { owner?.document?.EnsureModifiable(); anchor = value; } }
     }
 
     public class TextNote : Element

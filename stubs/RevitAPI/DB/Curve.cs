@@ -1,5 +1,6 @@
-// Stand-in for Revit's curves: Line (bound or unbound) and Arc, with real vector maths. A curve
-// also measures points for the dimensions drawn along it (see Dimension).
+// Stand-in for Revit's curves: Line (bound or unbound), Arc and Ellipse, with real vector maths. A
+// line's raw parameter is its length from the origin, an arc's the angle from its X direction. A
+// curve also measures points for the dimensions drawn along it (see Dimension).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve : GeometryObject
+    public abstract class Curve : GeometryObject, IDisposable
     {
         public abstract bool IsBound { get; }
         public abstract XYZ GetEndPoint(int index);
@@ -15,13 +16,48 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform transform);
         /// <summary>Points along the curve from its start to its end.</summary>
         public abstract IList<XYZ> Tessellate();
-        /// <summary>A point at a raw parameter, or (normalized) at a fraction from the start to the end of a bound curve.</summary>
-        public XYZ Evaluate(double parameter, bool normalized)
+
+        /// <summary>Set when the curve is read from an element's geometry with references computed.</summary>
+        internal Element owner;
+        internal int index;
+        public Reference GetEndPointReference(int end)
         {
-            if (!normalized) return PointAt(parameter);
-            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("An unbound curve has no normalized parameter.");
-            double start = ParameterOf(GetEndPoint(0));
-            return PointAt(start + parameter * (ParameterOf(GetEndPoint(1)) - start));
+            if (end != 0 && end != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("end");
+            return owner == null || !IsBound ? null : new Reference(owner.Id, index * 2 + end, "END");
+        }
+
+        public double GetEndParameter(int index)
+        {
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
+            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
+            return index == 0 ? StartParameter : EndParameter;
+        }
+        public double ComputeRawParameter(double normalizedParameter) => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
+        public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
+        /// <summary>The point (Origin) and the first and second derivatives (BasisX, BasisY) at a parameter.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double raw = normalized ? ComputeRawParameter(parameter) : parameter;
+            double scale = normalized ? GetEndParameter(1) - GetEndParameter(0) : 1;
+            Transform t = Transform.Identity;
+            t.Origin = PointAt(raw);
+            t.BasisX = DerivativeAt(raw, 1) * scale;
+            t.BasisY = DerivativeAt(raw, 2) * (scale * scale);
+            t.BasisZ = XYZ.Zero;
+            return t;
+        }
+        public abstract Curve CreateReversed();
+        public Curve Clone() => (Curve)MemberwiseClone();
+        public abstract void MakeBound(double startParameter, double endParameter);
+        public void Dispose() { }
+
+        internal abstract double StartParameter { get; }
+        internal abstract double EndParameter { get; }
+        /// <summary>The first or second derivative of the point by the raw parameter.</summary>
+        internal abstract XYZ DerivativeAt(double parameter, int order);
+        internal static void CheckBounds(double startParameter, double endParameter)
+        {
+            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must follow the start parameter.");
         }
 
         /// <summary>Where a point falls along the curve: a length on a line, an angle on an arc.</summary>
@@ -70,6 +106,17 @@ namespace Autodesk.Revit.DB
         internal override double ParameterOf(XYZ point) => (point - origin).DotProduct(Direction);
         internal override XYZ PointAt(double parameter) => origin + Direction * parameter;
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => viewDirection.CrossProduct(Direction).Normalize();
+
+        internal override double StartParameter => 0;
+        internal override double EndParameter => length ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The line is unbound.");
+        internal override XYZ DerivativeAt(double parameter, int order) => order == 1 ? Direction : XYZ.Zero;
+        public override Curve CreateReversed() => CreateBound(GetEndPoint(1), GetEndPoint(0));
+        public override void MakeBound(double startParameter, double endParameter)
+        {
+            CheckBounds(startParameter, endParameter);
+            origin = PointAt(startParameter);
+            length = endParameter - startParameter;
+        }
     }
 
     public class Arc : Curve
@@ -103,6 +150,20 @@ namespace Autodesk.Revit.DB
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection), (point - center).DotProduct(xDirection));
         internal override XYZ PointAt(double parameter) => center + xDirection * (radius * Math.Cos(parameter)) + yDirection * (radius * Math.Sin(parameter));
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
+
+        internal override double StartParameter => startAngle ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
+        internal override double EndParameter => endAngle ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The arc is unbound.");
+        internal override XYZ DerivativeAt(double parameter, int order) => order == 1
+            ? (yDirection * Math.Cos(parameter) - xDirection * Math.Sin(parameter)) * radius
+            : (xDirection * Math.Cos(parameter) + yDirection * Math.Sin(parameter)) * -radius;
+        /// <summary>The same arc run the other way: with Y flipped, angle a is the old angle -a.</summary>
+        public override Curve CreateReversed() => new Arc { center = center, radius = radius, xDirection = xDirection, yDirection = yDirection * -1, startAngle = -EndParameter, endAngle = -StartParameter };
+        public override void MakeBound(double startParameter, double endParameter)
+        {
+            CheckBounds(startParameter, endParameter);
+            startAngle = startParameter;
+            endAngle = endParameter;
+        }
     }
 
     public class Ellipse : Curve
@@ -126,5 +187,19 @@ namespace Autodesk.Revit.DB
         internal override double ParameterOf(XYZ point) => Math.Atan2((point - center).DotProduct(yDirection) / radiusY, (point - center).DotProduct(xDirection) / radiusX);
         internal override XYZ PointAt(double parameter) => center + xDirection * (radiusX * Math.Cos(parameter)) + yDirection * (radiusY * Math.Sin(parameter));
         internal override XYZ SideAt(double parameter, XYZ viewDirection) => (PointAt(parameter) - center).Normalize();
+
+        internal override double StartParameter => startParameter;
+        internal override double EndParameter => endParameter;
+        internal override XYZ DerivativeAt(double parameter, int order) => order == 1
+            ? yDirection * (radiusY * Math.Cos(parameter)) - xDirection * (radiusX * Math.Sin(parameter))
+            : (xDirection * (radiusX * Math.Cos(parameter)) + yDirection * (radiusY * Math.Sin(parameter))) * -1;
+        /// <summary>The same ellipse run the other way: with Y flipped, parameter a is the old parameter -a.</summary>
+        public override Curve CreateReversed() => new Ellipse { center = center, radiusX = radiusX, radiusY = radiusY, xDirection = xDirection, yDirection = yDirection * -1, startParameter = -endParameter, endParameter = -startParameter };
+        public override void MakeBound(double startParameter, double endParameter)
+        {
+            CheckBounds(startParameter, endParameter);
+            this.startParameter = startParameter;
+            this.endParameter = endParameter;
+        }
     }
 }

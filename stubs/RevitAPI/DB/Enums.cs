@@ -15,6 +15,9 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         VIEW_PHASE = -1012101,
         VIEW_PHASE_FILTER = -1012102,
+        VIS_GRAPHICS_CATEGORIES = -1006963,
+        VIS_GRAPHICS_FILTERS = -1006967,
+        PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
     }
 
@@ -25,6 +28,10 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000279,
         OST_Sheets = -2003100,
         OST_ProjectInformation = -2003101,
+        OST_ProjectBasePoint = -2001271,
+        OST_SharedBasePoint = -2001272,
+        OST_SketchLines = -2000045,
+        OST_Materials = -2000700,
         OST_GenericModel = -2000151,
         OST_Walls = -2000011,
         OST_Doors = -2000023,
@@ -51,5 +58,5 @@ namespace Autodesk.Revit.DB
         OST_FloorTags = -2005026,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 }

@@ -1,41 +1,49 @@
-// Stand-in for Revit's extensible storage (Autodesk.Revit.DB.ExtensibleStorage): schemas are
-// registered for the session by GUID (those whose entities a document holds come with it when it is
-// opened); an entity holds a schema's field values and is kept on its element in the model file.
+// Stand-in for Revit's extensible storage: schemas (registered for the session, as Revit keeps them
+// across open documents, and again from any entity a loaded model holds) and entities, kept on their
+// element in the model file as the schema's id, name and field values.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public }
+    public enum AccessLevel { Public, Vendor, Application }
 
     public class Field
     {
-        internal Field(string name, Type type) { FieldName = name; ValueType = type; }
+        internal Field(string name, Type valueType) { FieldName = name; ValueType = valueType; }
         public string FieldName { get; }
         public Type ValueType { get; }
     }
 
+    public class FieldBuilder
+    {
+        internal FieldBuilder(Field field) { this.field = field; }
+        internal readonly Field field;
+    }
+
     public class Schema
     {
-        private static readonly Dictionary<Guid, Schema> registered = new Dictionary<Guid, Schema>();
+        private static readonly Dictionary<Guid, Schema> registry = new Dictionary<Guid, Schema>();
+        internal Schema(Guid guid, string name, IEnumerable<Field> fields) { GUID = guid; SchemaName = name; this.fields = fields.ToList(); }
         private readonly List<Field> fields;
-        internal Schema(Guid guid, IEnumerable<Field> fields) { GUID = guid; this.fields = fields.ToList(); }
-
         public Guid GUID { get; }
-        public static Schema Lookup(Guid guid) { Schema schema; return registered.TryGetValue(guid, out schema) ? schema : null; }
+        public string SchemaName { get; }
+        public static Schema Lookup(Guid guid) { lock (registry) { Schema s; return registry.TryGetValue(guid, out s) ? s : null; } }
         public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
+        public IList<Field> ListFields() => fields.ToList();
 
+        /// <summary>The first schema of an id stays, as in Revit.</summary>
         internal static Schema Register(Schema schema)
         {
-            if (registered.ContainsKey(schema.GUID)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A schema with this GUID already exists.");
-            return registered[schema.GUID] = schema;
-        }
-        /// <summary>A schema that an opened document's entities use: its fields are the values they name (text).</summary>
-        internal static void ComeWith(Guid guid, IEnumerable<string> names)
-        {
-            if (!registered.ContainsKey(guid)) Register(new Schema(guid, names.Select(n => new Field(n, typeof(string)))));
+            lock (registry)
+            {
+                Schema existing;
+                if (registry.TryGetValue(schema.GUID, out existing)) return existing;
+                registry[schema.GUID] = schema;
+                return schema;
+            }
         }
     }
 
@@ -43,34 +51,73 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid guid;
         private readonly List<Field> fields = new List<Field>();
+        private string name;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public SchemaBuilder SetSchemaName(string schemaName) => this;
+        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
         public SchemaBuilder SetDocumentation(string documentation) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
-        public void AddSimpleField(string fieldName, Type fieldType) { fields.Add(new Field(fieldName, fieldType)); }
-        public Schema Finish() => Schema.Register(new Schema(guid, fields));
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        {
+            if (fields.Any(f => f.FieldName == fieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The schema already has a field " + fieldName + ".");
+            Field field = new Field(fieldName, fieldType);
+            fields.Add(field);
+            return new FieldBuilder(field);
+        }
+        public Schema Finish()
+        {
+            if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The schema has no name.");
+            if (Schema.Lookup(guid) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A schema with this GUID already exists.");
+            return Schema.Register(new Schema(guid, name, fields));
+        }
     }
 
     public class Entity
     {
-        internal readonly Dictionary<string, string> values = new Dictionary<string, string>();
-        public Entity() { }
-        public Entity(Schema schema) { Schema = schema; }
-        internal Entity(Schema schema, Dictionary<string, string> values) : this(schema) { this.values = new Dictionary<string, string>(values); }
+        [JsonProperty("Schema")] internal Guid schemaId;
+        [JsonProperty("SchemaName")] internal string schemaName;
+        /// <summary>Field names with their value types (type names), so the schema can be known again.</summary>
+        [JsonProperty("Fields")] internal Dictionary<string, string> fieldTypes = new Dictionary<string, string>();
+        [JsonProperty("Values")] internal Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public Schema Schema { get; }
-        public bool IsValid() => Schema != null;
-        public void Set<T>(Field field, T value)
+        /// <summary>An entity of no schema: what GetEntity returns where none is stored.</summary>
+        public Entity() { }
+        public Entity(Schema schema)
         {
-            if (Schema == null || field == null || Schema.GetField(field.FieldName) == null || field.ValueType != typeof(T)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not of this entity's schema or type.");
-            values[field.FieldName] = Convert.ToString(value, CultureInfo.InvariantCulture);
+            schemaId = schema.GUID;
+            schemaName = schema.SchemaName;
+            foreach (Field f in schema.ListFields()) fieldTypes[f.FieldName] = f.ValueType.FullName;
         }
-        public T Get<T>(Field field)
+
+        public bool IsValid() => schemaId != Guid.Empty;
+        public Schema Schema => IsValid() ? Schema.Lookup(schemaId) : null;
+
+        public void Set<FieldType>(Field field, FieldType value)
         {
-            if (Schema == null || field == null || Schema.GetField(field.FieldName) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not of this entity's schema.");
-            string value;
-            return values.TryGetValue(field.FieldName, out value) ? (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture) : default(T);
+            if (!IsValid() || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
+            if (typeof(FieldType) != field.ValueType) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not have the field's type.");
+            values[field.FieldName] = value;
+        }
+
+        public FieldType Get<FieldType>(Field field)
+        {
+            if (!IsValid() || field == null || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
+            object value;
+            return values.TryGetValue(field.FieldName, out value) && value != null ? (FieldType)Convert.ChangeType(value, typeof(FieldType)) : default(FieldType);
+        }
+
+        /// <summary>Makes the entity's schema known to the session when a model that holds it is opened.</summary>
+        internal void RegisterSchema()
+        {
+            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => new Field(f.Key, Type.GetType(f.Value, true)))));
+        }
+
+        internal Entity Copy()
+        {
+            Entity copy = new Entity { schemaId = schemaId, schemaName = schemaName };
+            copy.fieldTypes = new Dictionary<string, string>(fieldTypes);
+            copy.values = new Dictionary<string, object>(values);
+            return copy;
         }
     }
 }

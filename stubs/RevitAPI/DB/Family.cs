@@ -26,25 +26,45 @@ namespace Autodesk.Revit.DB
         public Family Family => document?.GetElement(new ElementId(familyId)) as Family;
         internal override string NameScope => "symbol:" + familyId;
         internal override bool DependsOn(long other) => base.DependsOn(other) || familyId == other;
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
     public class FamilyInstance : Element
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
-        [JsonProperty("HostId")] internal long hostId = -1;
+        [JsonProperty("HostId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long hostId = -1;
+        [JsonProperty("SuperComponentId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long superComponentId = -1;
+        /// <summary>An MEP family's connectors (see MEPModel).</summary>
+        [JsonProperty("Connectors")] internal System.Collections.Generic.List<Connector> connectors;
 
         public FamilySymbol Symbol => document?.GetElement(new ElementId(typeId)) as FamilySymbol;
         /// <summary>Whether it has been mirrored (an odd number of mirrors).</summary>
         public bool Mirrored => mirrored;
-        public Element Host => document?.GetElement(new ElementId(hostId));
-        /// <summary>Its placement: at its location point, turned by its rotation about Z, X reversed when mirrored.</summary>
+        /// <summary>+Y turned by the location's rotation.</summary>
+        public XYZ FacingOrientation => location is LocationPoint p ? new XYZ(-System.Math.Sin(p.Rotation), System.Math.Cos(p.Rotation), 0) : XYZ.BasisY;
+        /// <summary>+X turned by the location's rotation, reversed when mirrored.</summary>
+        public XYZ HandOrientation => (location is LocationPoint p ? new XYZ(System.Math.Cos(p.Rotation), System.Math.Sin(p.Rotation), 0) : XYZ.BasisX) * (mirrored ? -1 : 1);
+        /// <summary>The family's frame in the model: hand, facing and up through the location point.</summary>
         public Transform GetTransform()
         {
-            LocationPoint at = location as LocationPoint;
             Transform t = Transform.Identity;
-            if (at != null) { t.Origin = at.point; t.BasisX = new XYZ(System.Math.Cos(at.rotation), System.Math.Sin(at.rotation), 0); t.BasisY = new XYZ(-System.Math.Sin(at.rotation), System.Math.Cos(at.rotation), 0); }
-            if (mirrored) t.BasisX = t.BasisX.Negate();
+            t.Origin = (location as LocationPoint)?.Point ?? XYZ.Zero; t.BasisX = HandOrientation; t.BasisY = FacingOrientation;
             return t;
+        }
+        public Element Host => document?.GetElement(new ElementId(hostId));
+        public Element SuperComponent => document?.GetElement(new ElementId(superComponentId));
+        public MEPModel MEPModel => connectors == null ? null : new MEPModel(this);
+        /// <summary>A transform that reflects mirrors the instance once more.</summary>
+        internal override void TransformBy(Transform transform)
+        {
+            base.TransformBy(transform);
+            if (transform.Determinant < 0) mirrored = !mirrored;
+            foreach (Connector c in connectors ?? new System.Collections.Generic.List<Connector>()) c.TransformBy(transform);
+        }
+        internal override void Remap(System.Func<long, long> map)
+        {
+            base.Remap(map); hostId = map(hostId); superComponentId = map(superComponentId);
+            foreach (Connector c in connectors ?? new System.Collections.Generic.List<Connector>()) c.Remap(map);
         }
         /// <summary>Its own geometry, else its type's placed at its location point, turned by its rotation about Z.</summary>
         public override GeometryElement get_Geometry(Options options)

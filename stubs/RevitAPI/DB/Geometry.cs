@@ -1,7 +1,11 @@
 // Stand-in for Revit's geometry objects: edges, faces with their edge loops, solids, polylines,
-// instances of a type's geometry and planes, with real vector maths (curves: Curve.cs). An element
-// keeps its geometry in the model file ("Geometry": solids of planar faces, loose curves, polylines);
-// a solid keeps only its planar faces, each with its loops of curves in order; a mesh its vertices.
+// meshes, instances of a type's geometry, planes and sketch planes (work planes, elements kept by
+// normal and origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the
+// model file ("Geometry": solids of planar faces, loose curves, polylines, meshes); a solid keeps only
+// its planar faces, each with its loops of curves in order. A mesh keeps three vertices a triangle; a
+// face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
+// are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
+// ("uid:N:END", N = 2 x curve + end).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +14,14 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class GeometryObject { }
+    public abstract class GeometryObject
+    {
+        /// <summary>The graphics style (a subcategory) drawing it, and whether it shows; unset: none, visible.</summary>
+        [JsonProperty("GraphicsStyleId")] internal long? graphicsStyleId;
+        [JsonProperty("Visibility")] internal Visibility? visibility;
+        public ElementId GraphicsStyleId => new ElementId(graphicsStyleId ?? -1);
+        public Visibility Visibility => visibility ?? Visibility.Visible;
+    }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
@@ -18,16 +29,18 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
+        public View View { get; set; }
         public bool ComputeReferences { get; set; }
         public void Dispose() { }
     }
 
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>, IDisposable
     {
         private readonly List<GeometryObject> items;
         internal GeometryElement(IEnumerable<GeometryObject> items) { this.items = items.ToList(); }
         public IEnumerator<GeometryObject> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
     }
 
     /// <summary>A type's geometry placed by an instance's transform.</summary>
@@ -69,6 +82,64 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
+        /// <summary>Set when the face is read from an element with references computed.</summary>
+        public Reference Reference { get; internal set; }
+        /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
+        public double Area
+        {
+            get
+            {
+                List<double> areas = loops.Select(l => l.SelectMany(c => c.Tessellate()).ToList()).Select(ring =>
+                {
+                    XYZ sum = XYZ.Zero;
+                    for (int i = 0; i < ring.Count; i++) sum += ring[i].CrossProduct(ring[(i + 1) % ring.Count]);
+                    return sum.GetLength() / 2;
+                }).OrderByDescending(a => a).ToList();
+                return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum();
+            }
+        }
+        /// <summary>A fan of triangles over its outer (largest) loop.</summary>
+        public Mesh Triangulate()
+        {
+            List<XYZ> ring = loops.Select(l => l.SelectMany(c => c.Tessellate()).Aggregate(new List<XYZ>(), (r, q) => { if (r.Count == 0 || !r[r.Count - 1].IsAlmostEqualTo(q)) r.Add(q); return r; }))
+                .OrderByDescending(r => Enumerable.Range(0, r.Count).Aggregate(XYZ.Zero, (sum, i) => sum + r[i].CrossProduct(r[(i + 1) % r.Count])).GetLength()).FirstOrDefault() ?? new List<XYZ>();
+            if (ring.Count > 1 && ring[0].IsAlmostEqualTo(ring[ring.Count - 1])) ring.RemoveAt(ring.Count - 1);
+            Mesh mesh = new Mesh();
+            for (int i = 1; i + 1 < ring.Count; i++) mesh.vertices.AddRange(new[] { ring[0], ring[i], ring[i + 1] });
+            return mesh;
+        }
+    }
+
+    public enum Visibility { Visible, Invisible }
+
+    /// <summary>Triangles, three vertices each (the model file's "Vertices" in that order).</summary>
+    public class Mesh : GeometryObject, IDisposable
+    {
+        [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        /// <summary>Each vertex once.</summary>
+        public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
+        public int NumTriangles => vertices.Count / 3;
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public void Dispose() { }
+
+        private sealed class PointComparer : IEqualityComparer<XYZ>
+        {
+            public bool Equals(XYZ a, XYZ b) => a.IsAlmostEqualTo(b);
+            public int GetHashCode(XYZ p) => 0;
+        }
+    }
+
+    public class MeshTriangle
+    {
+        private readonly List<XYZ> vertices;
+        internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
+        public XYZ get_Vertex(int index) => vertices[index];
+    }
+
+    public class Point : GeometryObject
+    {
+        [JsonProperty("Coord")] internal XYZ coord = XYZ.Zero;
+        public XYZ Coord => coord;
     }
 
     public class PlanarFace : Face
@@ -79,8 +150,6 @@ namespace Autodesk.Revit.DB
         internal PlanarFace(XYZ normal, XYZ origin) { this.normal = normal.Normalize(); this.origin = origin; }
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
-        /// <summary>The largest loop's area less the holes'.</summary>
-        public double Area { get { List<double> areas = loops.Select(l => Math.Abs(Solid.Area(l.SelectMany(c => c.Tessellate()).ToList(), FaceNormal))).OrderByDescending(a => a).ToList(); return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum(); } }
         public IList<CurveLoop> GetEdgesAsCurveLoops() => loops.Select(l => new CurveLoop(l)).ToList();
     }
 
@@ -107,7 +176,25 @@ namespace Autodesk.Revit.DB
                 return new EdgeArray(edges.Select(c => new Edge(c)));
             }
         }
-        internal IEnumerable<XYZ> Points() => faces.SelectMany(f => f.loops).SelectMany(l => l).SelectMany(c => c.Tessellate());
+        /// <summary>Stand-in only: a model file may give an axis-aligned box by two corners (six faces).</summary>
+        [JsonProperty("Box")] private XYZ[] Box
+        {
+            get => null;
+            set
+            {
+                XYZ a = value[0], b = value[1];
+                Func<XYZ, XYZ[], Face> face = (normal, c) => new PlanarFace(normal, c[0]) { loops = { Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList() } };
+                faces = new List<Face>
+                {
+                    face(XYZ.BasisX * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, a.Y, b.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(a.X, b.Y, a.Z) }),
+                    face(XYZ.BasisX, new[] { new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(a.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY, new[] { new XYZ(a.X, b.Y, a.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, b.Y, a.Z) }),
+                    face(XYZ.BasisZ * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, b.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, a.Y, a.Z) }),
+                    face(XYZ.BasisZ, new[] { new XYZ(a.X, a.Y, b.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(a.X, b.Y, b.Z) }),
+                };
+            }
+        }
 
         /// <summary>
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height
@@ -119,18 +206,12 @@ namespace Autodesk.Revit.DB
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;
         });
 
-        internal static double Area(IList<XYZ> ring, XYZ normal)
+        private static double Area(IList<XYZ> ring, XYZ normal)
         {
             XYZ sum = XYZ.Zero;
             for (int i = 0; i < ring.Count; i++) sum += ring[i].CrossProduct(ring[(i + 1) % ring.Count]);
             return sum.DotProduct(normal) / 2;
         }
-    }
-
-    public class Mesh : GeometryObject
-    {
-        [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
-        public IList<XYZ> Vertices => vertices;
     }
 
     public class PolyLine : GeometryObject
@@ -149,5 +230,17 @@ namespace Autodesk.Revit.DB
         }
         public XYZ Normal { get; }
         public XYZ Origin { get; }
+    }
+
+    public class SketchPlane : Element
+    {
+        [JsonProperty("Normal")] internal XYZ normal = XYZ.BasisZ;
+        [JsonProperty("Origin")] internal XYZ origin = XYZ.Zero;
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(normal, origin);
+        public static SketchPlane Create(Document document, Plane plane)
+        {
+            document.EnsureModifiable();
+            return document.AddElement(new SketchPlane { name = "Work plane", normal = plane.Normal, origin = plane.Origin });
+        }
     }
 }

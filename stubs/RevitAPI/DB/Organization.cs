@@ -1,7 +1,6 @@
-// Stand-in for Revit's project organization elements: phases, phase filters (each status's
+// Stand-in for Revit's project organization elements: phases (a document's PhaseArray), phase filters (each status's
 // presentation; one not given is not shown), design options, area schemes, named positions, view
 // filters and sheet collections.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -11,17 +10,19 @@ namespace Autodesk.Revit.DB
     public enum ElementOnPhaseStatus { Existing, Demolished, New, Temporary }
     public enum PhaseStatusPresentation { DontShow, ShowByCategory, ShowOverriden }
 
-    public class PhaseArray : IEnumerable<Phase>
-    {
-        private readonly List<Phase> items;
-        internal PhaseArray(IEnumerable<Phase> items) { this.items = items.ToList(); }
-        public IEnumerator<Phase> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
     public class Phase : Element
     {
         internal override string NameScope => "phase";
+    }
+
+    public class PhaseArray : System.Collections.Generic.IEnumerable<Phase>
+    {
+        private readonly System.Collections.Generic.List<Phase> items;
+        internal PhaseArray(System.Collections.Generic.IEnumerable<Phase> items) { this.items = new System.Collections.Generic.List<Phase>(items); }
+        public int Size => items.Count;
+        public Phase this[int index] => items[index];
+        public System.Collections.Generic.IEnumerator<Phase> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 
     public class PhaseFilter : Element
@@ -47,13 +48,20 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => "project-location";
     }
 
+    /// <summary>Filters the elements of its categories; the stand-in keeps no rules, so it takes all of them.</summary>
     public class ParameterFilterElement : Element
     {
+        [JsonProperty("Categories")] internal List<long> categories = new List<long>();
+        public ICollection<ElementId> GetCategories() => categories.Select(c => new ElementId(c)).ToList();
+        /// <summary>Null: no rules.</summary>
+        public ElementFilter GetElementFilter() => null;
         internal override string NameScope => "filter";
     }
 
     public class SelectionFilterElement : Element
     {
+        [JsonProperty("ElementIds")] internal List<long> elementIds = new List<long>();
+        public ICollection<ElementId> GetElementIds() => elementIds.Select(i => new ElementId(i)).ToList();
         internal override string NameScope => "filter";
     }
 

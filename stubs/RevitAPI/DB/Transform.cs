@@ -27,5 +27,16 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
+        public double Determinant => BasisX.CrossProduct(BasisY).DotProduct(BasisZ);
+        /// <summary>A turn by angle (radians, right-handed) about an axis through a point.</summary>
+        internal static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
+        {
+            XYZ k = axis.Normalize();
+            // Rodrigues' formula for each basis vector.
+            System.Func<XYZ, XYZ> turn = v => v * System.Math.Cos(angle) + k.CrossProduct(v) * System.Math.Sin(angle) + k * (k.DotProduct(v) * (1 - System.Math.Cos(angle)));
+            Transform t = new Transform { Origin = XYZ.Zero, BasisX = turn(XYZ.BasisX), BasisY = turn(XYZ.BasisY), BasisZ = turn(XYZ.BasisZ) };
+            t.Origin = origin - t.OfVector(origin);
+            return t;
+        }
     }
 }

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -30,11 +30,19 @@ namespace Autodesk.Revit.DB
         [JsonProperty("CropShape")] internal List<List<XYZ>> cropShape;
         /// <summary>Stand-in only: where each split crop region is drawn, from its place in the model (none: not split).</summary>
         [JsonProperty("SplitOffsets")] internal List<XYZ> splitOffsets;
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
+        /// <summary>What the view is zoomed to (min and max corners; null: it shows all it holds).</summary>
+        [JsonProperty("ZoomCorners")] internal XYZ[] zoomCorners;
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
-        [JsonProperty("ViewTemplateId")] internal long templateId = -1;
-        [JsonProperty("ZoomCorners")] internal List<XYZ> zoom;
+        /// <summary>Visibility/Graphics: hidden categories (or all model ones), the filters applied, the template governing them.</summary>
+        [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
+        [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
+        [JsonProperty("Filters")] internal List<ViewFilterSetting> filters;
+        [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
+        /// <summary>Of a template: the settings it leaves to its views.</summary>
+        [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -42,11 +50,16 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        /// <summary>The view's work plane (null when it has none).</summary>
+        public SketchPlane SketchPlane
+        {
+            get => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+            set { document?.EnsureModifiable(); sketchPlaneId = value == null ? -1 : value.id; }
+        }
         /// <summary>Towards the viewer: right x up.</summary>
         /// <summary>Stored only when given; otherwise straight out of the view plane (right × up).</summary>
         public XYZ ViewDirection => viewDirection ?? rightDirection.CrossProduct(upDirection).Normalize();
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
-        public ElementId ViewTemplateId { get => new ElementId(templateId); set { document?.EnsureModifiable(); templateId = value.Value; } }
 
         public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
         public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
@@ -60,6 +73,20 @@ namespace Autodesk.Revit.DB
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
         /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public ElementId ViewTemplateId { get => new ElementId(viewTemplateId); set { document?.EnsureModifiable(); viewTemplateId = value.Value; } }
+        /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
+        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
+        public bool AreModelCategoriesHidden => modelCategoriesHidden;
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories != null && hiddenCategories.Contains(categoryId.Value);
+        public ICollection<ElementId> GetFilters() => (filters ?? new List<ViewFilterSetting>()).Select(f => new ElementId(f.filterId)).ToList();
+        public bool GetIsFilterEnabled(ElementId filterId) => Filter(filterId).enabled;
+        public bool GetFilterVisibility(ElementId filterId) => Filter(filterId).visible;
+        private ViewFilterSetting Filter(ElementId filterId)
+            => filters?.FirstOrDefault(f => f.filterId == filterId.Value) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+        /// <summary>The stand-in keeps no temporary view properties.</summary>
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && IsTemporaryHideIsolateActive();
         public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
@@ -88,6 +115,23 @@ namespace Autodesk.Revit.DB
             if (!CanUseTemporaryVisibilityModes()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view does not support temporary hide/isolate.");
         }
 
+        /// <summary>Hides elements in the view (HiddenIds); an element the view cannot show or hide is refused.</summary>
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            foreach (ElementId id in elementIds)
+            {
+                Element e = document.GetElement(id);
+                if (e == null || !e.CanBeHidden(this)) throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
+                hidden.Add(e.id);
+            }
+        }
+        public void UnhideElements(ICollection<ElementId> elementIds)
+        {
+            document.EnsureModifiable();
+            hidden.RemoveAll(id => elementIds.Any(e => e.Value == id));
+        }
+
         public OverrideGraphicSettings GetElementOverrides(ElementId id)
         {
             OverrideGraphicSettings s;
@@ -102,11 +146,18 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>Stand-in only: a filter applied to a view, on (enabled) and showing its elements (visible) unless set.</summary>
+    internal class ViewFilterSetting
+    {
+        [JsonProperty("FilterId")] internal long filterId;
+        [JsonProperty("Enabled")] internal bool enabled = true;
+        [JsonProperty("Visible")] internal bool visible = true;
+    }
+
     public enum PlanViewPlane { CutPlane, ViewDepthPlane }
 
     public class ViewPlan : View
     {
-        [JsonProperty("LevelId")] internal long levelId = -1;
         /// <summary>Each plane's offset from the view's level, in feet.</summary>
         [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
         public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
@@ -213,6 +264,7 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        internal Reference(ElementId id, XYZ point, int index, string kind) : this(id, index, kind) { GlobalPoint = point; }
         internal readonly int index = -1;
         internal readonly string kind;
         /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>

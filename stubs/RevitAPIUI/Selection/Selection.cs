@@ -9,6 +9,7 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+    [Flags] public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4 }
 
     public interface ISelectionFilter
     {
@@ -27,8 +28,9 @@ namespace Autodesk.Revit.UI.Selection
     /// Stand-in only: the user's answers to picks, in order. "e:12" or "e:12,13" picks elements,
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
     /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
-    /// a linked element pick names the element of the link instance's model: "e:50/301"; a point-on-element
-    /// pick names an edge so ("e:12/3"), or takes the element ("e:12").
+    /// a linked element pick names the element of the link instance's model: "e:50/301".
+    /// a point on an element gives the point: "e:12@x;y;z" (or "e:12@x;y,13@x;y"), or
+    /// names an edge so ("e:12/3"). A point pick is "p:x,y,z".
     /// </summary>
     public static class PickAnswers
     {
@@ -71,6 +73,17 @@ namespace Autodesk.Revit.UI.Selection
 
         public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
 
+        /// <summary>A point clicked in the active view, on its work plane (Revit refuses the pick without one).</summary>
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string prompt)
+        {
+            SketchPlane plane = doc.ActiveView?.SketchPlane;
+            if (plane == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view has no work plane.");
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
+            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0);
+            Plane p = plane.GetPlane();
+            return point - p.Normal * (point - p.Origin).DotProduct(p.Normal);
+        }
+
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
             PickedBox box = Box(PickAnswers.Next("r", prompt));
@@ -86,8 +99,14 @@ namespace Autodesk.Revit.UI.Selection
             foreach (string part in ids.Split(','))
             {
                 string[] sub = part.Split('/');
-                Element e = doc.GetElement(new ElementId(long.Parse(sub[0], CultureInfo.InvariantCulture)));
+                Element e = doc.GetElement(new ElementId(long.Parse(sub[0].Split('@')[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
+                if (type == ObjectType.PointOnElement && sub.Length == 1)
+                {
+                    double[] at = sub[0].Contains("@") ? PickAnswers.Numbers(sub[0].Split('@')[1].Replace(';', ',')) : null;
+                    result.Add(new Reference(e.Id, at == null ? null : new XYZ(at[0], at.Length > 1 ? at[1] : 0, at.Length > 2 ? at[2] : 0)));
+                    continue;
+                }
                 int index = sub.Length > 1 ? int.Parse(sub[1], CultureInfo.InvariantCulture) : 0;
                 if (type == ObjectType.LinkedElement)
                 {

@@ -1,7 +1,8 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle;
-// else the item X of one of the window's menus), "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
+// else the item X of one of the window's menus), "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too),
+// "key=K" presses key K (e.g. Space) on the control the last "name=value" set (a tree node: selected).
 // "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
@@ -106,6 +107,7 @@ namespace RevitHost
         public static void Apply(Form form, string script, List<string> shown)
         {
             string[] actions = script.Split(';');
+            Control last = form;
             for (int index = 0; index < actions.Length; index++)
             {
                 string action = actions[index].Trim();
@@ -115,6 +117,7 @@ namespace RevitHost
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { ToolStripItem item = MenuItem(form, value); if (item != null) item.PerformClick(); else Click(Find(form, value)); continue; }
+                if (name == "key") { typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(last, new object[] { new KeyEventArgs((Keys)Enum.Parse(typeof(Keys), value)) }); continue; }
                 if (name == "wait")
                 {
                     Control button = All(form).FirstOrDefault(c => c is ButtonBase && (c.Name == value || c.Text == value));
@@ -122,7 +125,7 @@ namespace RevitHost
                     WaitForText(form, value, string.Join(";", actions.Skip(index + 1)), shown);
                     return;
                 }
-                Set(Find(form, name), value);
+                Set(last = Find(form, name), value);
             }
         }
 

@@ -17,6 +17,15 @@ namespace Autodesk.Revit.DB
         /// <summary>Points along the curve from its start to its end.</summary>
         public abstract IList<XYZ> Tessellate();
 
+        /// <summary>Set when the curve is read from an element's geometry with references computed.</summary>
+        internal Element owner;
+        internal int index;
+        public Reference GetEndPointReference(int end)
+        {
+            if (end != 0 && end != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("end");
+            return owner == null || !IsBound ? null : new Reference(owner.Id, index * 2 + end, "END");
+        }
+
         public double GetEndParameter(int index)
         {
             if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
@@ -28,12 +37,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The curve element this curve is the geometry of (CurveElement.GeometryCurve), else null.</summary>
         internal Reference reference;
         public Reference Reference => reference;
-        /// <summary>End 0 or 1 of a curve element's curve (null for a curve of no element).</summary>
-        public Reference GetEndPointReference(int index)
-        {
-            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
-            return reference == null ? null : new Reference(reference.ElementId, index, "END");
-        }
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
         /// <summary>The point (Origin) and the first and second derivatives (BasisX, BasisY) at a parameter.</summary>
         public Transform ComputeDerivatives(double parameter, bool normalized)

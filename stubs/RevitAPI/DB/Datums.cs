@@ -97,6 +97,7 @@ namespace Autodesk.Revit.DB
         internal override Line ModelLine => Line.CreateBound(new XYZ(start.X, start.Y, elevation), new XYZ(end.X, end.Y, elevation));
         /// <summary>The stand-in's project base point is the origin, so project and internal elevations agree.</summary>
         public double ProjectElevation => elevation;
+        public double Elevation => elevation;
         internal override string NameScope => "level";
     }
 
@@ -105,9 +106,11 @@ namespace Autodesk.Revit.DB
         [JsonProperty("BubbleEnd")] internal XYZ bubbleEnd = XYZ.Zero;
         [JsonProperty("FreeEnd")] internal XYZ freeEnd = XYZ.BasisY;
         [JsonProperty("CutVector")] internal XYZ cutVector = XYZ.BasisZ;
-        public XYZ Direction => (freeEnd - bubbleEnd).Normalize();
-        /// <summary>The plane holds the line from bubble to free end and the cut vector.</summary>
-        public XYZ Normal => Direction.CrossProduct(cutVector).Normalize();
+        public XYZ BubbleEnd => bubbleEnd;
+        public XYZ FreeEnd => freeEnd;
+        /// <summary>The plane holds the line from bubble to free end and its direction, the cut vector.</summary>
+        public XYZ Direction => cutVector.Normalize();
+        public XYZ Normal => (freeEnd - bubbleEnd).Normalize().CrossProduct(Direction).Normalize();
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, bubbleEnd);
         internal override string NameScope => "reference-plane";
     }
@@ -119,7 +122,8 @@ namespace Autodesk.Revit.DB
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
         [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
-        public Curve GeometryCurve { get { Curve c = (curve ?? Line.CreateBound(start, end)).Clone(); c.reference = new Reference(this); return c; } }
+        /// <summary>Its curve, referring to the element (and, by GetEndPointReference, to its ends).</summary>
+        public Curve GeometryCurve { get { Curve c = (curve ?? Line.CreateBound(start, end)).Clone(); c.reference = new Reference(this); c.owner = this; c.index = 0; return c; } }
         /// <summary>An end reference (GetEndPointReference) names the curve's end point.</summary>
         public override GeometryObject GetGeometryObjectFromReference(Reference reference)
             => reference.kind == "END" && (reference.index == 0 || reference.index == 1) ? new Point { coord = GeometryCurve.GetEndPoint(reference.index) } : null;

@@ -11,11 +11,11 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, Diameter, LinearFixed, SpotSlope, Alignment }
+    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, LinearFixed }
 
     public class DimensionType : ElementType
     {
-        [JsonProperty("StyleType")] internal DimensionStyleType styleType = DimensionStyleType.Linear;
+        [JsonProperty("StyleType")] internal DimensionStyleType styleType;
         public DimensionStyleType StyleType => styleType;
     }
 
@@ -30,6 +30,9 @@ namespace Autodesk.Revit.DB
         public View View => document?.GetElement(OwnerViewId) as View;
         public DimensionType DimensionType => document?.GetElement(GetTypeId()) as DimensionType;
         public bool AreSegmentsEqual => areSegmentsEqual;
+        public bool AreReferencesAvailable => references.All(r => document != null && document.Contains(r.elementId));
+        /// <summary>The middle of the dimension, between its first and last references.</summary>
+        public XYZ Origin => curve.PointAt((ParameterOf(0) + ParameterOf(references.Count - 1)) / 2);
         public int NumberOfSegments => Count > 1 ? Count : 0;
 
         public ReferenceArray References
@@ -37,12 +40,11 @@ namespace Autodesk.Revit.DB
             get
             {
                 ReferenceArray result = new ReferenceArray();
-                foreach (DimensionReference r in references) result.Append(r.kind != null ? new Reference(new ElementId(r.elementId), r.index, r.kind) : new Reference(new ElementId(r.elementId), r.point));
+                foreach (DimensionReference r in references) result.Append(new Reference(new ElementId(r.elementId), r.point, r.index ?? -1, r.kind));
                 return result;
             }
         }
-        /// <summary>Whether every element it measures is still in the document.</summary>
-        public bool AreReferencesAvailable => references.All(r => document?.GetElement(new ElementId(r.elementId)) != null);
+
 
         /// <summary>A one-segment dimension has no Segments; its value and texts are its own.</summary>
         public DimensionSegmentArray Segments => new DimensionSegmentArray(Enumerable.Range(0, NumberOfSegments).Select(i => new DimensionSegment(this, i)));
@@ -55,7 +57,6 @@ namespace Autodesk.Revit.DB
         public string ValueOverride { get => Single().ValueOverride; set => Single().ValueOverride = value; }
         public XYZ TextPosition { get => Single().TextPosition; set => Single().TextPosition = value; }
         public XYZ LeaderEndPosition { get => Single().LeaderEndPosition; set => Single().LeaderEndPosition = value; }
-        public XYZ Origin => Single().Origin;
 
         private DimensionSegment Single()
         {
@@ -117,30 +118,25 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Where a reference falls on a dimension line: the point it was picked at; a face or
-        /// reference plane square to the line at its origin; an edge, curve or end square to it at
-        /// its start or point; else none (the element's location point, read when measured). Others
-        /// are refused as Revit does.
+        /// Where a reference to an element's geometry falls on a dimension line: a face or reference
+        /// plane square to the line at its origin, an edge square to it at its start, a point or a
+        /// curve's end where it is. Others are refused as Revit does.
         /// </summary>
         internal static XYZ Measured(Document document, Reference reference, Line line)
         {
-            if (reference.GlobalPoint != null) return reference.GlobalPoint;
             Element e = document.GetElement(reference.ElementId);
-            GeometryObject g = reference.kind == null ? null : e.GetGeometryObjectFromReference(reference);
+            GeometryObject g = e.GetGeometryObjectFromReference(reference);
             if (g is PlanarFace face)
             {
                 if (Math.Abs(face.FaceNormal.DotProduct(line.Direction)) < 1 - 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
                 return face.Origin;
             }
-            Curve curve = (g as Edge)?.AsCurve() ?? (reference.kind == null ? (e as CurveElement)?.GeometryCurve : null);
-            if (curve is Line edge)
+            if ((g as Edge)?.AsCurve() is Line edge)
             {
                 if (Math.Abs(edge.Direction.DotProduct(line.Direction)) > 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
                 return edge.GetEndPoint(0);
             }
-            if (g is Point point) return point.Coord;
-            if (reference.kind != null || curve != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A reference cannot be measured along the dimension line.");
-            return null;
+            return g is Point point ? point.Coord : e.PointOf(reference);
         }
     }
 
@@ -149,8 +145,8 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("ElementId")] internal long elementId;
         [JsonProperty("Point")] internal XYZ point;
-        /// <summary>A sub-element reference's number and kind (see Reference).</summary>
-        [JsonProperty("Index", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1)] internal int index = -1;
+        /// <summary>A reference to the element's geometry (a face, a curve end; see GeometryElement.cs).</summary>
+        [JsonProperty("Index")] internal int? index;
         [JsonProperty("Kind")] internal string kind;
     }
 

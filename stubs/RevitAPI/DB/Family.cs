@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A centre plane reference (GetReferences) is a plane through the location.</summary>
         public override GeometryObject GetGeometryObjectFromReference(Reference reference)
         {
-            if (reference.kind != "INSTANCE") return null;
+            if (reference.kind != "INSTANCE") return base.GetGeometryObjectFromReference(reference);
             Transform t = GetTransform();
             return reference.index == (int)FamilyInstanceReferenceType.CenterLeftRight ? new PlanarFace(t.BasisX, t.Origin)
                 : reference.index == (int)FamilyInstanceReferenceType.CenterFrontBack ? new PlanarFace(t.BasisY, t.Origin) : null;

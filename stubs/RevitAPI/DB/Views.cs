@@ -1,11 +1,14 @@
-// Stand-in for Revit's views, sheets and viewports.
+// Stand-in for Revit's views, sheets and viewports. A view keeps its template and zoom (the corners
+// its UIView last showed); a plan its level and view range offsets; a 3D view its section box and
+// orientation.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -35,6 +38,13 @@ namespace Autodesk.Revit.DB
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
         /// <summary>The view a dependent view belongs to (-1: the view is not dependent).</summary>
         [JsonProperty("PrimaryViewId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long primaryViewId = -1;
+        /// <summary>Visibility/Graphics: hidden categories (or all model ones), the filters applied, the template governing them.</summary>
+        [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
+        [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
+        [JsonProperty("Filters")] internal List<ViewFilterSetting> filters;
+        [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
+        /// <summary>Of a template: the settings it leaves to its views.</summary>
+        [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -66,6 +76,20 @@ namespace Autodesk.Revit.DB
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
         /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public ElementId ViewTemplateId { get => new ElementId(viewTemplateId); set { document?.EnsureModifiable(); viewTemplateId = value.Value; } }
+        /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
+        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
+        public bool AreModelCategoriesHidden => modelCategoriesHidden;
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories != null && hiddenCategories.Contains(categoryId.Value);
+        public ICollection<ElementId> GetFilters() => (filters ?? new List<ViewFilterSetting>()).Select(f => new ElementId(f.filterId)).ToList();
+        public bool GetIsFilterEnabled(ElementId filterId) => Filter(filterId).enabled;
+        public bool GetFilterVisibility(ElementId filterId) => Filter(filterId).visible;
+        private ViewFilterSetting Filter(ElementId filterId)
+            => filters?.FirstOrDefault(f => f.filterId == filterId.Value) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+        /// <summary>The stand-in keeps no temporary view properties.</summary>
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && IsTemporaryHideIsolateActive();
         public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
@@ -125,15 +149,71 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>Stand-in only: a filter applied to a view, on (enabled) and showing its elements (visible) unless set.</summary>
+    internal class ViewFilterSetting
+    {
+        [JsonProperty("FilterId")] internal long filterId;
+        [JsonProperty("Enabled")] internal bool enabled = true;
+        [JsonProperty("Visible")] internal bool visible = true;
+    }
+
+    public enum PlanViewPlane { CutPlane, ViewDepthPlane }
+
     public class ViewPlan : View
     {
-        /// <summary>Offsets of the view range's planes from the view's level (the cut plane 1200 mm above it unless given).</summary>
-        [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> viewRange;
+        /// <summary>Each plane's offset from the view's level, in feet.</summary>
+        [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
+        public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
         /// <summary>The level the plan shows (its LevelId).</summary>
         public Level GenLevel => document?.GetElement(LevelId) as Level;
-        public PlanViewRange GetViewRange() => new PlanViewRange(LevelId, viewRange ?? new Dictionary<PlanViewPlane, double> { { PlanViewPlane.CutPlane, 1200 / 304.8 } });
     }
-    public class View3D : View { }
+
+    public class PlanViewRange : IDisposable
+    {
+        private readonly long levelId;
+        private readonly Dictionary<PlanViewPlane, double> offsets;
+        internal PlanViewRange(long levelId, Dictionary<PlanViewPlane, double> offsets) { this.levelId = levelId; this.offsets = offsets; }
+        public ElementId GetLevelId(PlanViewPlane plane) => new ElementId(levelId);
+        public double GetOffset(PlanViewPlane plane) { double offset; return offsets.TryGetValue(plane, out offset) ? offset : 0; }
+        public void Dispose() { }
+    }
+
+    public class ViewOrientation3D
+    {
+        [JsonProperty("EyePosition")] internal XYZ eye;
+        [JsonProperty("UpDirection")] internal XYZ up;
+        [JsonProperty("ForwardDirection")] internal XYZ forward;
+        [JsonConstructor] private ViewOrientation3D() { }
+        internal ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
+    }
+
+    public class View3D : View
+    {
+        [JsonProperty("IsPerspective")] internal bool perspective;
+        [JsonProperty("IsSectionBoxActive")] internal bool sectionBoxActive;
+        [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
+        [JsonProperty("Orientation")] internal ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
+
+        public bool IsPerspective => perspective;
+        public bool IsSectionBoxActive { get => sectionBoxActive; set { document?.EnsureModifiable(); sectionBoxActive = value; } }
+        public BoundingBoxXYZ GetSectionBox() => sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ box) { document?.EnsureModifiable(); sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max }; }
+        public ViewOrientation3D GetOrientation() => orientation;
+        public void SetOrientation(ViewOrientation3D value) { document?.EnsureModifiable(); orientation = value; }
+
+        /// <summary>A new isometric 3D view of a 3D view family type, with its phase parameters.</summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            document.EnsureModifiable();
+            if ((document.GetElement(viewFamilyTypeId) as ViewFamilyType)?.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view family type.");
+            return document.AddElement(new View3D
+            {
+                viewType = ViewType.ThreeD, typeId = viewFamilyTypeId.Value, name = "3D View " + (document.elements.OfType<View3D>().Count() + 1),
+                parameters = { new Parameter { name = "Phase", builtIn = BuiltInParameter.VIEW_PHASE, storage = StorageType.ElementId, value = -1L },
+                               new Parameter { name = "Phase Filter", builtIn = BuiltInParameter.VIEW_PHASE_FILTER, storage = StorageType.ElementId, value = -1L } },
+            });
+        }
+    }
     public class ViewSection : View { }
     public class ViewDrafting : View { }
 
@@ -189,6 +269,7 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        internal Reference(ElementId id, XYZ point, int index, string kind) : this(id, index, kind) { GlobalPoint = point; }
         internal readonly int index = -1;
         internal readonly string kind;
         /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>

@@ -4,7 +4,7 @@
 // flipped), the interior face, the two ends, top and bottom, from its level's elevation up its
 // height, with a rectangular opening cut through it for each insert it hosts (a door or window:
 // "Width", "Height" and "Sill Height" parameters of the insert or its type), lined by its jambs, head
-// and sill. Faces are numbered in that order for references (see Face.Referenced).
+// and sill. Faces are numbered in that order for references (see Element.get_Geometry).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,13 +58,7 @@ namespace Autodesk.Revit.DB
         public CurtainGrid CurtainGrid => WallType?.Kind == WallKind.Curtain ? new CurtainGrid(this) : null;
         public IList<ElementId> GetStackedWallMemberIds() => (stackedMemberIds ?? new List<long>()).Select(i => new ElementId(i)).ToList();
 
-        public override GeometryElement get_Geometry(Options options) => new GeometryElement(Face.Referenced(Id, geometry ?? Box()));
-        public override GeometryObject GetGeometryObjectFromReference(Reference reference) => Face.Find(Face.Referenced(Id, geometry ?? Box()), reference);
-        public override BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            List<XYZ> points = (geometry ?? Box()).OfType<Solid>().SelectMany(s => s.faces).SelectMany(f => f.loops).SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
-            return points.Count == 0 ? base.get_BoundingBox(view) : AnnotationGeometry.Box(points);
-        }
+        internal override List<GeometryObject> Shape => geometry ?? Box();
 
         private Line Axis => (location as LocationCurve)?.Curve as Line;
 
@@ -147,7 +141,7 @@ namespace Autodesk.Revit.DB
             Wall wall = hostObject as Wall;
             if (wall == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The host object has no side faces.");
             XYZ outward = shellLayerType == ShellLayerType.Exterior ? wall.Orientation : wall.Orientation * -1;
-            return wall.get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.faces).OfType<PlanarFace>()
+            return wall.get_Geometry(new Options { ComputeReferences = true }).OfType<Solid>().SelectMany(s => s.faces).OfType<PlanarFace>()
                 .Where(f => f.FaceNormal.DotProduct(outward) > 1 - 1e-9).Select(f => f.Reference).ToList();
         }
     }

@@ -29,7 +29,8 @@ namespace Autodesk.Revit.UI.Selection
     /// "r:x1,y1,x2,y2" a rectangle, "cancel" presses Esc. No answer left is Esc too.
     /// An edge or face pick names the element's edge or face by number: "e:12/3" (plain "e:12" is number 0);
     /// a linked element pick names the element of the link instance's model: "e:50/301".
-    /// a point on an element gives the point: "e:12@x;y;z" (or "e:12@x;y,13@x;y"). A point pick is "p:x,y,z".
+    /// a point on an element gives the point: "e:12@x;y;z" (or "e:12@x;y,13@x;y"), or
+    /// names an edge so ("e:12/3"). A point pick is "p:x,y,z".
     /// </summary>
     public static class PickAnswers
     {
@@ -100,7 +101,7 @@ namespace Autodesk.Revit.UI.Selection
                 string[] sub = part.Split('/');
                 Element e = doc.GetElement(new ElementId(long.Parse(sub[0].Split('@')[0], CultureInfo.InvariantCulture)));
                 if (e == null || (filter != null && !filter.AllowElement(e))) continue;
-                if (type == ObjectType.PointOnElement)
+                if (type == ObjectType.PointOnElement && sub.Length == 1)
                 {
                     double[] at = sub[0].Contains("@") ? PickAnswers.Numbers(sub[0].Split('@')[1].Replace(';', ',')) : null;
                     result.Add(new Reference(e.Id, at == null ? null : new XYZ(at[0], at.Length > 1 ? at[1] : 0, at.Length > 2 ? at[2] : 0)));
@@ -113,12 +114,12 @@ namespace Autodesk.Revit.UI.Selection
                     if ((e as RevitLinkInstance)?.GetLinkDocument()?.GetElement(linked.LinkedElementId) != null && (filter == null || filter.AllowReference(linked, null))) result.Add(linked);
                     continue;
                 }
-                if (type == ObjectType.Edge || type == ObjectType.Face)
+                if (type == ObjectType.Edge || type == ObjectType.Face || (type == ObjectType.PointOnElement && sub.Length > 1))
                 {
                     // Only geometry the element has can be picked; anything else is a click on nothing.
-                    Reference r = new Reference(e.Id, index, type == ObjectType.Edge ? "LINEAR" : "SURFACE");
+                    Reference r = new Reference(e.Id, index, type == ObjectType.Face ? "SURFACE" : "LINEAR");
                     GeometryObject g = e.GetGeometryObjectFromReference(r);
-                    if (type == ObjectType.Edge ? g is Edge : g is Face) result.Add(r);
+                    if (type == ObjectType.Face ? g is Face : g is Edge) result.Add(r);
                     continue;
                 }
                 result.Add(new Reference(e));

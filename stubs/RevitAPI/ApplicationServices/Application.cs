@@ -28,6 +28,8 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>
         public double ShortCurveTolerance => 0.00256;
         public string SharedParametersFilename { get; set; } = "";
+        /// <summary>The Revit user name: the user signed in to this machine.</summary>
+        public string Username => System.Environment.UserName;
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 

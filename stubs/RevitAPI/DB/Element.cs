@@ -30,6 +30,9 @@ namespace Autodesk.Revit.DB
         /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
         [JsonProperty("Monitoring")] internal string monitoring;
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
+        /// <summary>In a workshared model: who has the element borrowed, and how central's copy stands (see WorksharingUtils).</summary>
+        [JsonProperty("Borrower")] internal string borrower;
+        [JsonProperty("CentralStatus")] internal ModelUpdatesStatus? centralStatus;
 
         [JsonIgnore] internal Document document;
 

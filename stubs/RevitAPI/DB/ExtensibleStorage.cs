@@ -1,6 +1,6 @@
 // Stand-in for Revit's extensible storage: schemas (registered for the session, as Revit keeps them
 // across open documents, and again from any entity a loaded model holds) and entities, kept on their
-// element in the model file as the schema's id, name and field values.
+// element in the model file as the schema's id, name, vendor and access levels and field values.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +27,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private static readonly Dictionary<Guid, Schema> registry = new Dictionary<Guid, Schema>();
         internal Schema(Guid guid, string name, IEnumerable<Field> fields) { GUID = guid; SchemaName = name; this.fields = fields.ToList(); }
+        internal Schema(Guid guid, string name, IEnumerable<Field> fields, string vendorId, AccessLevel read, AccessLevel write) : this(guid, name, fields) { VendorId = vendorId; ReadAccessLevel = read; WriteAccessLevel = write; }
+        public string VendorId { get; }
+        public AccessLevel ReadAccessLevel { get; }
+        public AccessLevel WriteAccessLevel { get; }
         private readonly List<Field> fields;
         public Guid GUID { get; }
         public string SchemaName { get; }
@@ -51,12 +55,14 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid guid;
         private readonly List<Field> fields = new List<Field>();
-        private string name;
+        private string name, vendorId;
+        private AccessLevel read, write;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
+        public SchemaBuilder SetVendorId(string vendorId) { this.vendorId = vendorId; return this; }
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
         public SchemaBuilder SetDocumentation(string documentation) => this;
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) { read = level; return this; }
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { write = level; return this; }
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
             if (fields.Any(f => f.FieldName == fieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The schema already has a field " + fieldName + ".");
@@ -68,7 +74,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The schema has no name.");
             if (Schema.Lookup(guid) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A schema with this GUID already exists.");
-            return Schema.Register(new Schema(guid, name, fields));
+            return Schema.Register(new Schema(guid, name, fields, vendorId, read, write));
         }
     }
 
@@ -76,6 +82,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         [JsonProperty("Schema")] internal Guid schemaId;
         [JsonProperty("SchemaName")] internal string schemaName;
+        [JsonProperty("VendorId")] internal string vendorId;
+        [JsonProperty("ReadAccess", DefaultValueHandling = DefaultValueHandling.Ignore)] internal AccessLevel read;
+        [JsonProperty("WriteAccess", DefaultValueHandling = DefaultValueHandling.Ignore)] internal AccessLevel write;
         /// <summary>Field names with their value types (type names), so the schema can be known again.</summary>
         [JsonProperty("Fields")] internal Dictionary<string, string> fieldTypes = new Dictionary<string, string>();
         [JsonProperty("Values")] internal Dictionary<string, object> values = new Dictionary<string, object>();
@@ -86,6 +95,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             schemaId = schema.GUID;
             schemaName = schema.SchemaName;
+            vendorId = schema.VendorId; read = schema.ReadAccessLevel; write = schema.WriteAccessLevel;
             foreach (Field f in schema.ListFields()) fieldTypes[f.FieldName] = f.ValueType.FullName;
         }
 
@@ -109,12 +119,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         /// <summary>Makes the entity's schema known to the session when a model that holds it is opened.</summary>
         internal void RegisterSchema()
         {
-            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => new Field(f.Key, Type.GetType(f.Value, true)))));
+            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => new Field(f.Key, Type.GetType(f.Value, true))), vendorId, read, write));
         }
 
         internal Entity Copy()
         {
-            Entity copy = new Entity { schemaId = schemaId, schemaName = schemaName };
+            Entity copy = new Entity { schemaId = schemaId, schemaName = schemaName, vendorId = vendorId, read = read, write = write };
             copy.fieldTypes = new Dictionary<string, string>(fieldTypes);
             copy.values = new Dictionary<string, object>(values);
             return copy;

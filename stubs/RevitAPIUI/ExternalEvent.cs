@@ -32,6 +32,9 @@ namespace Autodesk.Revit.UI
 
         public void Dispose() { disposed = true; pending.Remove(this); }
 
+        /// <summary>Stand-in only: whether a raised handler waits to run.</summary>
+        public static bool AnyPending => pending.Count > 0;
+
         /// <summary>Stand-in only: runs the raised handlers in order; returns how many ran.</summary>
         public static int RunPending(UIApplication app)
         {

@@ -1,8 +1,8 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
-// window that opens: "name=value" sets a control found by Name (text, list item, check, number),
+// window that opens: "name=value" sets a control found by Name (text, list item, check, number, grid rows by a cell),
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle;
 // else the item X of one of the window's menus), "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
-// "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
+// "wait=X" lets Revit run until the button named X is enabled (and the raised external events have run), or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
 // name is X (e.g. "ComboBox[2]=Desk"); a control with no Name is also found by the name of the window's
@@ -188,6 +188,12 @@ namespace RevitHost
                     // A user's choice also commits it, which setting the index alone does not raise.
                     if (l is ComboBox) typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(l, new object[] { EventArgs.Empty });
                     break;
+                case DataGridView g:
+                    // Rows are chosen by a cell's text ("a|b": several), as a user's click on them.
+                    string[] wanted = value.Split('|');
+                    g.ClearSelection();
+                    foreach (DataGridViewRow row in g.Rows) row.Selected = row.Cells.Cast<DataGridViewCell>().Any(x => wanted.Contains(Convert.ToString(x.Value, CultureInfo.InvariantCulture)));
+                    break;
                 case TreeView t:
                     t.SelectedNode = Nodes(t.Nodes).FirstOrDefault(n => n.Text == value) ?? throw new InvalidOperationException("No node \"" + value + "\" in " + control.Name + ".");
                     break;
@@ -211,7 +217,7 @@ namespace RevitHost
                 System.Threading.Thread.Sleep(10);
                 if (form.IsDisposed) return;
                 if (DateTime.UtcNow > end) throw new TimeoutException("\"" + control.Name + "\" stayed disabled in \"" + form.Text + "\".");
-            } while (!control.Enabled || !form.Visible);
+            } while (!control.Enabled || !form.Visible || Autodesk.Revit.UI.ExternalEvent.AnyPending);
             Console.WriteLine("[Ready] " + Describe(form));
         }
 

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal readonly Application application;
         internal ControlledApplication(Application application) { this.application = application; }
         public string VersionNumber => application.VersionNumber;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing { add => application.DocumentClosing += value; remove => application.DocumentClosing -= value; }
     }
 
     public class Application
@@ -23,6 +24,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionNumber { get; }
         public string VersionBuild => VersionNumber + " stand-in";
+        /// <summary>The Revit user name (Options > General); the stand-in starts from the system's user.</summary>
+        public string Username { get; set; } = Environment.UserName;
         /// <summary>Stand-in only: the journal is kept in memory (Journal), not in a file.</summary>
         public string RecordingJournalFilename => "";
         /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>

@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
             if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
-            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && (e.location != null || e is ModelCurve) && !view.hidden.Contains(e.id);
         }
 
         /// <summary>Views that show elements (not templates) can be collected.</summary>
@@ -72,6 +72,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
         public IList<Element> ToElements() => this.ToList();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
+        public Element FirstElement() => this.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(ToElementIds());

@@ -139,4 +139,5 @@ namespace Autodesk.Revit.DB
 
     public class DetailCurve : CurveElement { }
     public class DetailLine : DetailCurve { }
+    public class ModelCurve : CurveElement { }
 }

@@ -29,6 +29,8 @@ namespace Autodesk.Revit.DB
         /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
         [JsonProperty("Monitoring")] internal string monitoring;
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
+        /// <summary>Who created, last changed and now owns the element in a workshared model (WorksharingUtils).</summary>
+        [JsonProperty("Worksharing")] internal WorksharingTooltipInfo worksharing;
 
         [JsonIgnore] internal Document document;
 

@@ -15,6 +15,9 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
+        BASEPOINT_EASTWEST_PARAM = -1001577,
+        BASEPOINT_NORTHSOUTH_PARAM = -1001576,
+        BASEPOINT_ELEVATION_PARAM = -1001578,
     }
 
     public enum BuiltInCategory
@@ -48,6 +51,7 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_ProjectBasePoint = -2001271,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

@@ -9,4 +9,7 @@ namespace Autodesk.Revit.DB
         public ViewSchedule() { viewType = ViewType.Schedule; }
         public bool IsTitleblockRevisionSchedule => titleblockRevision;
     }
+
+    /// <summary>A schedule placed on a sheet (not model geometry).</summary>
+    public class ScheduleSheetInstance : Element { }
 }

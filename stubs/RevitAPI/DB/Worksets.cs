@@ -1,5 +1,6 @@
 // Stand-in for Revit's worksets: kept in the document (Worksets), listed by FilteredWorksetCollector
-// and renamed through WorksetTable; names are unique among the document's worksets.
+// and renamed through WorksetTable; names are unique among the document's worksets. WorksharingUtils reads an
+// element's creator, last editor and owner from the model file.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,5 +54,26 @@ namespace Autodesk.Revit.DB
         public IEnumerator<Workset> GetEnumerator() => doc.worksets.Where(w => kind == null || w.kind == kind).OrderBy(w => w.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }
+    }
+
+    public class WorksharingTooltipInfo
+    {
+        [JsonProperty("Creator")] internal string creator = "";
+        [JsonProperty("LastChangedBy")] internal string lastChangedBy = "";
+        [JsonProperty("Owner")] internal string owner = "";
+        public string Creator => creator;
+        public string LastChangedBy => lastChangedBy;
+        public string Owner => owner;
+    }
+
+    public static class WorksharingUtils
+    {
+        /// <summary>The element's creator, last editor and owner as the model keeps them ("Worksharing"); empty names where it keeps none.</summary>
+        public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId)
+        {
+            if (document == null || !document.IsWorkshared) throw new Autodesk.Revit.Exceptions.ArgumentException("The document is not workshared.");
+            Element element = document.GetElement(elementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
+            return element.worksharing ?? new WorksharingTooltipInfo();
+        }
     }
 }

@@ -72,6 +72,8 @@ namespace Autodesk.Revit.UI.Selection
 
         public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
 
+        public XYZ PickPoint(string prompt) => PickPoint(ObjectSnapTypes.None, prompt);
+
         /// <summary>A point clicked in the active view, on its work plane (Revit refuses the pick without one).</summary>
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string prompt)
         {

@@ -108,9 +108,9 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) throw new ArgumentNullException("context");
-            // A cleanup or unload stop never waits on the tool's activity.
-            if (context.Reason == ZentanorModuleStopReason.HostCleanup ||
-                context.Reason == ZentanorModuleStopReason.AdapterUnload)
+            // A shutdown or activation-failure cleanup stop never waits on the tool's activity.
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
                 return ZentanorModuleStopDecision.Ready();
             ZentanorModuleActivity activity = ZentanorToolQuiescence.GetActivity();
             if (!activity.IsBusy && !activity.HasPendingWork)

@@ -54,12 +54,12 @@ namespace Autodesk.Revit.DB
             tests.Add(e => IsVisibleIn(e, view));
         }
 
-        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place that it does not hide.</summary>
+        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place (or solids of their own) that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
             if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
-            return !(e is ElementType) && !(e is View) && (e.location != null || e is ModelCurve) && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && (e.location != null || e is ModelCurve || e.geometry != null) && !view.hidden.Contains(e.id);
         }
 
         /// <summary>Views that show elements (not templates) can be collected.</summary>

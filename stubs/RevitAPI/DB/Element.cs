@@ -78,7 +78,13 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
+        /// <summary>The box around its location and its own solids (none: null).</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            List<XYZ> corners = (geometry ?? new List<GeometryObject>()).OfType<Solid>().Where(s => s.faces.Count > 0).SelectMany(s => s.Box()).ToList();
+            if (location != null) { BoundingBoxXYZ place = location.Bounds(); corners.Add(place.Min); corners.Add(place.Max); }
+            return corners.Count == 0 ? null : AnnotationGeometry.Box(corners);
+        }
         public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;

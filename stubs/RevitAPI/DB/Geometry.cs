@@ -2,7 +2,7 @@
 // instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
 // origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
 // ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
-// each with its loops of curves in order. A face's mesh has the points of its loops as vertices (the
+// each with its loops of curves in order (a model file may give a box solid as "Box": [min, max]). A face's mesh has the points of its loops as vertices (the
 // stand-in does not split faces into triangles).
 using System;
 using System.Collections;
@@ -40,6 +40,8 @@ namespace Autodesk.Revit.DB
         internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
+        /// <summary>The type's geometry placed by the transform (solids, curves and nested instances).</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Solid.Transformed(g, Transform)));
     }
 
     public class Edge : GeometryObject
@@ -128,7 +130,16 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
+        /// <summary>A box given in a model file ("Box": [min, max]) becomes its six faces when read.</summary>
+        [JsonProperty("Box")] private XYZ[] box;
         public FaceArray Faces => new FaceArray(faces);
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void OnRead(System.Runtime.Serialization.StreamingContext context)
+        {
+            if (box != null) faces = CreateBox(box[0], box[1]).faces;
+            box = null;
+        }
 
         /// <summary>
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height
@@ -139,6 +150,71 @@ namespace Autodesk.Revit.DB
             List<double> areas = f.loops.Select(l => Math.Abs(Area(l.SelectMany(c => c.Tessellate()).ToList(), f.FaceNormal))).OrderByDescending(a => a).ToList();
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;
         });
+
+        /// <summary>The corners of the box around the solid's faces.</summary>
+        internal XYZ[] Box()
+        {
+            List<XYZ> p = faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate()))).ToList();
+            return new[] { new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
+        }
+
+        /// <summary>The common part of two boxes; true when they meet (touching included).</summary>
+        internal static bool Overlap(XYZ[] a, XYZ[] b, out XYZ min, out XYZ max)
+        {
+            min = new XYZ(Math.Max(a[0].X, b[0].X), Math.Max(a[0].Y, b[0].Y), Math.Max(a[0].Z, b[0].Z));
+            max = new XYZ(Math.Min(a[1].X, b[1].X), Math.Min(a[1].Y, b[1].Y), Math.Min(a[1].Z, b[1].Z));
+            const double gap = 1e-9;
+            return min.X <= max.X + gap && min.Y <= max.Y + gap && min.Z <= max.Z + gap;
+        }
+
+        /// <summary>A box solid: six planar faces, each a loop of four lines.</summary>
+        internal static Solid CreateBox(XYZ min, XYZ max)
+        {
+            Solid box = new Solid();
+            for (int axis = 0; axis < 3; axis++)
+                foreach (int side in new[] { 0, 1 })
+                {
+                    XYZ normal = Axis(axis) * (side == 0 ? -1 : 1);
+                    XYZ[] ring = Enumerable.Range(0, 4).Select(k => Corner(min, max, axis, side, k)).ToArray();
+                    PlanarFace face = new PlanarFace(normal, ring[0]);
+                    face.loops.Add(Enumerable.Range(0, 4).Select(k => (Curve)Line.CreateBound(ring[k], ring[(k + 1) % 4])).ToList());
+                    box.faces.Add(face);
+                }
+            return box;
+        }
+
+        private static XYZ Axis(int axis) => axis == 0 ? XYZ.BasisX : axis == 1 ? XYZ.BasisY : XYZ.BasisZ;
+
+        /// <summary>Corner k, in order round the face, of the box's face across the axis on its min (0) or max (1) side.</summary>
+        private static XYZ Corner(XYZ min, XYZ max, int axis, int side, int k)
+        {
+            double[] lo = { min.X, min.Y, min.Z }, hi = { max.X, max.Y, max.Z }, p = new double[3];
+            int u = (axis + 1) % 3, v = (axis + 2) % 3;
+            p[axis] = side == 0 ? lo[axis] : hi[axis];
+            p[u] = k == 1 || k == 2 ? hi[u] : lo[u];
+            p[v] = k >= 2 ? hi[v] : lo[v];
+            return new XYZ(p[0], p[1], p[2]);
+        }
+
+        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
+        internal static GeometryObject Transformed(GeometryObject g, Transform t)
+        {
+            switch (g)
+            {
+                case Solid s:
+                    Solid moved = new Solid();
+                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
+                    {
+                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin));
+                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
+                        moved.faces.Add(face);
+                    }
+                    return moved;
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
+                default: return g;
+            }
+        }
 
         private static double Area(IList<XYZ> ring, XYZ normal)
         {

@@ -22,7 +22,11 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => "phase-filter";
     }
 
-    public class DesignOption : Element { }
+    public class DesignOption : Element
+    {
+        [Newtonsoft.Json.JsonProperty("IsPrimary")] internal bool isPrimary;
+        public bool IsPrimary => isPrimary;
+    }
 
     public class AreaScheme : Element
     {

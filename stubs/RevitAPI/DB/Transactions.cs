@@ -1,6 +1,12 @@
 // Stand-in for Revit's transactions: Start saves the model state, RollBack restores it, Commit
 // keeps the change and names an undo step; a group merges its transactions into one undo step.
+// At Commit the failures posted in the transaction go to the transaction's preprocessor: it may
+// delete warnings or roll back; an error left over rolls the transaction back, warnings left over stay in the document
+// (Document.GetWarnings) until their elements are no longer joined.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
@@ -28,12 +34,18 @@ namespace Autodesk.Revit.DB
             if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has no name.");
             snapshot = doc.Snapshot();
             doc.openTransaction = this;
+            doc.posted.Clear();
             return status = TransactionStatus.Started;
         }
         public TransactionStatus Commit() => Commit(options);
         public TransactionStatus Commit(FailureHandlingOptions failureOptions)
         {
             if (status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+            FailuresAccessor failures = new FailuresAccessor(doc.PostedFailures());
+            if (failures.messages.Count > 0 && ((failureOptions.Preprocessor != null && failureOptions.Preprocessor.PreprocessFailures(failures) == FailureProcessingResult.ProceedWithRollBack)
+                || failures.messages.Any(m => m.severity != FailureSeverity.Warning)))
+                return RollBack(failureOptions);
+            doc.KeepWarnings(failures.messages.Select(m => m.message));
             doc.openTransaction = null;
             doc.undoHistory.Add(name);
             status = TransactionStatus.Committed;
@@ -45,6 +57,7 @@ namespace Autodesk.Revit.DB
         {
             if (status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
             doc.openTransaction = null;
+            doc.posted.Clear();
             doc.Restore(snapshot);
             return status = TransactionStatus.RolledBack;
         }
@@ -144,10 +157,14 @@ namespace Autodesk.Revit.DB
     public enum FailureProcessingResult { Continue, ProceedWithRollBack }
     public class FailuresAccessor
     {
-        public System.Collections.Generic.IList<FailureMessageAccessor> GetFailureMessages() => new System.Collections.Generic.List<FailureMessageAccessor>();
+        internal readonly List<FailureMessageAccessor> messages = new List<FailureMessageAccessor>();
+        public FailuresAccessor() { }
+        internal FailuresAccessor(IEnumerable<FailureMessage> posted) { messages.AddRange(posted.Select(m => new FailureMessageAccessor(m))); }
+        public IList<FailureMessageAccessor> GetFailureMessages() => messages.ToList();
         public void DeleteWarning(FailureMessageAccessor message)
         {
             if (message.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.ArgumentException("Only a warning can be deleted.");
+            messages.Remove(message);
         }
     }
     public class FailureMessageAccessor
@@ -155,9 +172,34 @@ namespace Autodesk.Revit.DB
         internal FailureSeverity severity = FailureSeverity.Warning;
         internal string description = "";
         internal FailureDefinitionId definition = new FailureDefinitionId(Guid.Empty);
+        internal FailureMessage message;
+        public FailureMessageAccessor() { }
+        internal FailureMessageAccessor(FailureMessage posted) { message = posted; severity = posted.severity; description = posted.description; definition = posted.GetFailureDefinitionId(); }
         public FailureSeverity GetSeverity() => severity;
         public string GetDescriptionText() => description;
         public FailureDefinitionId GetFailureDefinitionId() => definition;
+        public ICollection<ElementId> GetFailingElementIds() => message?.GetFailingElements() ?? new List<ElementId>();
+        public ICollection<ElementId> GetAdditionalElementIds() => message?.GetAdditionalElements() ?? new List<ElementId>();
+    }
+
+    /// <summary>A failure posted in a transaction, or a warning kept in the document ("Warnings": the failure by name, its elements).</summary>
+    public class FailureMessage
+    {
+        [JsonProperty("Failure")] internal string failure = "";
+        [JsonProperty("Severity")] internal FailureSeverity severity = FailureSeverity.Warning;
+        [JsonProperty("Description")] internal string description = "";
+        [JsonProperty("FailingIds")] internal List<long> failingIds = new List<long>();
+        [JsonProperty("AdditionalIds")] internal List<long> additionalIds = new List<long>();
+        [JsonConstructor] private FailureMessage() { }
+        internal FailureMessage(FailureDefinitionId id, FailureSeverity severity, string description, IEnumerable<long> failing)
+        {
+            failure = BuiltInFailures.NameOf(id); this.severity = severity; this.description = description; failingIds = failing.ToList();
+        }
+        public FailureSeverity GetSeverity() => severity;
+        public string GetDescriptionText() => description;
+        public FailureDefinitionId GetFailureDefinitionId() => BuiltInFailures.ByName(failure);
+        public ICollection<ElementId> GetFailingElements() => failingIds.Select(i => new ElementId(i)).ToList();
+        public ICollection<ElementId> GetAdditionalElements() => additionalIds.Select(i => new ElementId(i)).ToList();
     }
 
     public class FailureDefinitionId : IEquatable<FailureDefinitionId>
@@ -167,6 +209,8 @@ namespace Autodesk.Revit.DB
         public bool Equals(FailureDefinitionId other) => other != null && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
         public override int GetHashCode() => Guid.GetHashCode();
+        public static bool operator ==(FailureDefinitionId a, FailureDefinitionId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+        public static bool operator !=(FailureDefinitionId a, FailureDefinitionId b) => !(a == b);
     }
 
     /// <summary>The failures the built code names, each by a number of the stand-in's own.</summary>
@@ -176,5 +220,29 @@ namespace Autodesk.Revit.DB
         {
             public static FailureDefinitionId DuplicateValue => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000001"));
         }
+        public static class JoinElementsFailures
+        {
+            public static FailureDefinitionId CannotJoinDesignOptions => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000002"));
+            public static FailureDefinitionId JoiningDisjoint => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000003"));
+            public static FailureDefinitionId JoiningDisjointWarn => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000004"));
+        }
+        public static class DesignOptionFailures
+        {
+            public static FailureDefinitionId BadReferenceToSecondary => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000005"));
+            public static FailureDefinitionId BadReferenceToSecondaryWarn => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000006"));
+            public static FailureDefinitionId BadReferenceBetweenOptions => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000007"));
+            public static FailureDefinitionId BadReferenceBetweenOptionsWarn => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000008"));
+        }
+        public static class AutoJoinFailures
+        {
+            public static FailureDefinitionId DesignOptionCannotReference => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-000000000009"));
+            public static FailureDefinitionId DesignOptionAndWorksetViolation => new FailureDefinitionId(new Guid("5e1f0a3c-0000-4000-8000-00000000000a"));
+        }
+
+        /// <summary>Stand-in only: a failure by its member name (model files name kept warnings so), and back.</summary>
+        internal static FailureDefinitionId ByName(string name)
+            => Members().Where(m => m.Name == name).Select(m => (FailureDefinitionId)m.GetValue(null)).FirstOrDefault() ?? new FailureDefinitionId(Guid.Empty);
+        internal static string NameOf(FailureDefinitionId id) => Members().FirstOrDefault(m => id.Equals(m.GetValue(null)))?.Name ?? "";
+        private static IEnumerable<System.Reflection.PropertyInfo> Members() => typeof(BuiltInFailures).GetNestedTypes().SelectMany(t => t.GetProperties());
     }
 }

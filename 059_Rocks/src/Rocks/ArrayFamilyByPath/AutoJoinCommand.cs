@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Rocks.ArrayFamilyByPath
 {
@@ -562,9 +563,9 @@ namespace Rocks.ArrayFamilyByPath
     {
       foreach (BuiltInCategory uniqueBuiltInCategory in AutoJoinCommand.GetUniqueBuiltInCategories(categories))
       {
-        // Viewport scope collects only the elements visible in the active view; any other scope
+        // Active view scope collects only the elements visible in the active view; any other scope
         // collects from the whole document.
-        FilteredElementCollector elementCollector = options.Scope == AutoJoinScope.Viewport ? new FilteredElementCollector(doc, doc.ActiveView.Id) : new FilteredElementCollector(doc);
+        FilteredElementCollector elementCollector = options.Scope == AutoJoinScope.ActiveView ? new FilteredElementCollector(doc, doc.ActiveView.Id) : new FilteredElementCollector(doc);
         foreach (Autodesk.Revit.DB.Element element in elementCollector.OfCategory(uniqueBuiltInCategory).WhereElementIsNotElementType().ToElements())
           AutoJoinCommand.AddIfAllowed(elements, element, categories, allowedGenericFamilies);
       }

@@ -167,10 +167,10 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context)
         {
             if (context == null) { throw new ArgumentNullException("context"); }
-            // For a failed start or a forced unload, the module reports ready without checking
-            // activity.
-            if (context.Reason == ZentanorModuleStopReason.Failed
-                || context.Reason == ZentanorModuleStopReason.ForcedUnload) { return ZentanorModuleStopDecision.Ready(); }
+            // For an activation-failure cleanup or a shutdown, the module reports ready without
+            // checking activity.
+            if (context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup
+                || context.Reason == ZentanorModuleStopReason.RevitShutdown) { return ZentanorModuleStopDecision.Ready(); }
             ZentanorModuleActivity activity = ZentanorToolQuiescence.GetActivity();
             // The module is ready only when it is neither busy nor holding pending work.
             if (!activity.IsBusy && !activity.HasPendingWork) { return ZentanorModuleStopDecision.Ready(); }

@@ -141,6 +141,7 @@ namespace Autodesk.Revit.UI
         private readonly View view;
         internal UIView(View view) { this.view = view; }
         public ElementId ViewId => view.Id;
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { view.zoomCorners = new[] { viewCorner1, viewCorner2 }; }
         /// <summary>The corners of what the view shows: where it was zoomed to, else around all it shows.</summary>
         public IList<XYZ> GetZoomCorners()
             => view.zoomCorners ?? Around(view.Document.elements.Where(e => FilteredElementCollector.IsVisibleIn(e, view)), view) ?? new[] { view.Origin, view.Origin };

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
     public abstract class ElementFilter : IDisposable
     {
         public abstract bool PassesFilter(Element element);
+        public bool PassesFilter(Document document, ElementId id) => PassesFilter(document.GetElement(id));
         public void Dispose() { }
     }
     public abstract class ElementQuickFilter : ElementFilter { }
@@ -54,7 +55,7 @@ namespace Autodesk.Revit.DB
             tests.Add(e => IsVisibleIn(e, view));
         }
 
-        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place (or solids of their own) that it does not hide.</summary>
+        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place or geometry that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;

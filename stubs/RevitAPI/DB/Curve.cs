@@ -17,6 +17,15 @@ namespace Autodesk.Revit.DB
         /// <summary>Points along the curve from its start to its end.</summary>
         public abstract IList<XYZ> Tessellate();
 
+        /// <summary>Set when the curve is read from an element's geometry with references computed.</summary>
+        internal Element owner;
+        internal int index;
+        public Reference GetEndPointReference(int end)
+        {
+            if (end != 0 && end != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("end");
+            return owner == null || !IsBound ? null : new Reference(owner.Id, index * 2 + end, "END");
+        }
+
         public double GetEndParameter(int index)
         {
             if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");

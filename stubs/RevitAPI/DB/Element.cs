@@ -1,5 +1,6 @@
 // Stand-in for Revit's Element: what a model file holds for each element (id, unique id, name,
-// category, type, owner view, parameters, location), attached to its Document.
+// category, type, owner view, parameters, location, geometry, materials, extensible storage
+// entities), attached to its Document.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,16 +79,49 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
-        /// <summary>The box around its location and its own solids (none: null).</summary>
-        public virtual BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            List<XYZ> corners = (geometry ?? new List<GeometryObject>()).OfType<Solid>().Where(s => s.faces.Count > 0).SelectMany(s => s.Box()).ToList();
-            if (location != null) { BoundingBoxXYZ place = location.Bounds(); corners.Add(place.Min); corners.Add(place.Max); }
-            return corners.Count == 0 ? null : AnnotationGeometry.Box(corners);
-        }
-        public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
+        /// <summary>The box of its own geometry, else of its location.</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => (geometry != null ? GeometryBox() : null) ?? location?.Bounds();
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
-        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => OwnGeometry(reference);
+
+        /// <summary>Its own geometry (null: none); with references computed, its faces and curve ends are numbered in order.</summary>
+        public virtual GeometryElement get_Geometry(Options options)
+        {
+            if (geometry == null) return null;
+            int faces = 0, curves = 0;
+            foreach (GeometryObject item in geometry)
+            {
+                Solid solid = item as Solid;
+                Curve curve = item as Curve;
+                if (solid != null) foreach (Face face in solid.faces) face.Reference = options.ComputeReferences ? new Reference(Id, faces++, "SURFACE") : null;
+                if (curve != null) { curve.owner = options.ComputeReferences ? this : null; curve.index = curves++; }
+            }
+            return new GeometryElement(geometry.Where(g => options.IncludeNonVisibleObjects || g.Visibility != Visibility.Invisible));
+        }
+
+        private BoundingBoxXYZ GeometryBox()
+        {
+            List<XYZ> points = geometry.OfType<Solid>().SelectMany(s => s.faces).SelectMany(f => f.loops).SelectMany(l => l).Concat(geometry.OfType<Curve>().Where(c => c.IsBound))
+                .SelectMany(c => c.Tessellate()).Concat(geometry.OfType<Mesh>().SelectMany(m => m.vertices)).Concat(geometry.OfType<PolyLine>().SelectMany(p => p.points)).ToList();
+            return points.Count == 0 ? null : AnnotationGeometry.Box(points);
+        }
+
+        /// <summary>A face ("SURFACE") or edge ("LINEAR") numbered across the element's solids, or the curve an end belongs to ("END").</summary>
+        internal GeometryObject OwnGeometry(Reference reference)
+        {
+            if (geometry == null || reference.index < 0) return null;
+            if (reference.kind == "SURFACE") return geometry.OfType<Solid>().SelectMany(s => s.faces).ElementAtOrDefault(reference.index);
+            if (reference.kind == "LINEAR") return geometry.OfType<Solid>().SelectMany(s => s.Edges.Cast<GeometryObject>()).ElementAtOrDefault(reference.index);
+            return reference.kind == "END" ? geometry.OfType<Curve>().ElementAtOrDefault(reference.index / 2) : null;
+        }
+
+        /// <summary>Where a reference to this element's geometry lies: a point of the face, the curve's end.</summary>
+        internal XYZ PointOf(Reference reference)
+        {
+            GeometryObject g = OwnGeometry(reference);
+            if (g is PlanarFace) return ((PlanarFace)g).Origin;
+            return g is Curve ? ((Curve)g).GetEndPoint(reference.index % 2) : null;
+        }
 
         /// <summary>The entity of the schema stored on the element; an invalid one where there is none.</summary>
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema)

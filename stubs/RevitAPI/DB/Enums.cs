@@ -13,6 +13,10 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1005152,
         TEXT_WIDTH_SCALE = -1005154,
         VOLUME_OF_INTEREST_NAME = -1012205,
+        VIEW_PHASE = -1012101,
+        VIEW_PHASE_FILTER = -1012102,
+        VIS_GRAPHICS_CATEGORIES = -1006963,
+        VIS_GRAPHICS_FILTERS = -1006967,
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
         BASEPOINT_EASTWEST_PARAM = -1001577,
@@ -29,6 +33,10 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000279,
         OST_Sheets = -2003100,
         OST_ProjectInformation = -2003101,
+        OST_ProjectBasePoint = -2001271,
+        OST_SharedBasePoint = -2001272,
+        OST_SketchLines = -2000045,
+        OST_Materials = -2000700,
         OST_GenericModel = -2000151,
         OST_Walls = -2000011,
         OST_Doors = -2000023,
@@ -53,7 +61,6 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
-        OST_ProjectBasePoint = -2001271,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Whether two elements' solids meet (their boxes overlap or touch).</summary>
         private static bool Intersect(Element first, Element second)
-            => Solids(first).Any(a => Solids(second).Any(b => Solid.Overlap(a.Box(), b.Box(), out XYZ min, out XYZ max)));
+            => Solids(first).Any(a => Solids(second).Any(b => Solid.Overlap(a.Extent(), b.Extent(), out XYZ min, out XYZ max)));
     }
 
     public enum BooleanOperationsType { Intersect }
@@ -90,6 +90,6 @@ namespace Autodesk.Revit.DB
     public static class BooleanOperationsUtils
     {
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-            => Solid.Overlap(solid0.Box(), solid1.Box(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
+            => Solid.Overlap(solid0.Extent(), solid1.Extent(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
     }
 }

@@ -50,6 +50,8 @@ namespace Autodesk.Revit.DB
         internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
+        /// <summary>The type's geometry placed by the transform (solids, curves and nested instances).</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Solid.Transformed(g, Transform)));
     }
 
     public class Edge : GeometryObject
@@ -205,6 +207,50 @@ namespace Autodesk.Revit.DB
             List<double> areas = f.loops.Select(l => Math.Abs(Area(l.SelectMany(c => c.Tessellate()).ToList(), f.FaceNormal))).OrderByDescending(a => a).ToList();
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;
         });
+
+        /// <summary>The corners of the box around the solid's faces.</summary>
+        internal XYZ[] Extent()
+        {
+            List<XYZ> p = faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate()))).ToList();
+            return new[] { new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
+        }
+
+        /// <summary>The common part of two boxes; true when they meet (touching included).</summary>
+        internal static bool Overlap(XYZ[] a, XYZ[] b, out XYZ min, out XYZ max)
+        {
+            min = new XYZ(Math.Max(a[0].X, b[0].X), Math.Max(a[0].Y, b[0].Y), Math.Max(a[0].Z, b[0].Z));
+            max = new XYZ(Math.Min(a[1].X, b[1].X), Math.Min(a[1].Y, b[1].Y), Math.Min(a[1].Z, b[1].Z));
+            const double gap = 1e-9;
+            return min.X <= max.X + gap && min.Y <= max.Y + gap && min.Z <= max.Z + gap;
+        }
+
+        /// <summary>A box solid (six planar faces, as a model file's "Box").</summary>
+        internal static Solid CreateBox(XYZ min, XYZ max)
+        {
+            Solid box = new Solid();
+            box.Box = new[] { min, max };
+            return box;
+        }
+
+        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
+        internal static GeometryObject Transformed(GeometryObject g, Transform t)
+        {
+            switch (g)
+            {
+                case Solid s:
+                    Solid moved = new Solid();
+                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
+                    {
+                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin));
+                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
+                        moved.faces.Add(face);
+                    }
+                    return moved;
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
+                default: return g;
+            }
+        }
 
         private static double Area(IList<XYZ> ring, XYZ normal)
         {

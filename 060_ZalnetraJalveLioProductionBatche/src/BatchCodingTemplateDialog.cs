@@ -29,6 +29,57 @@ namespace Zalnetra.JalveLio.ProductionBatches
         /// touching parts.
         /// </summary>
         private int Selected { get { return grid.CurrentRow == null ? -1 : grid.CurrentRow.Index; } }
+        /// <summary>
+        /// Opens on the saved template of the batch's category; the batch number parameter is
+        /// offered as a code part source but never as an output, so coding cannot move a piece
+        /// out of its batch.
+        /// </summary>
+        internal BatchCodingTemplateDialog(string batch, BatchField[] fields, BatchField membership, CodingTemplate saved)
+            : base("Coding Template", new System.Drawing.Size(1032, 640), new[] { 28, 8, 0, 8, 36, 8, 24, 32, 8, 28, 8, 36 })
+        {
+            this.fields = fields;
+            parts = new System.Collections.Generic.List<CodePart>(saved.Parts);
+            Imported = new CodeRecord[0];
+            Body.Controls.Add(BatchLayout.Label("Batch " + batch, true), 0, 0);
+            grid = Grid("Source parameter", "Value format", "Unit", "Separator / text", "In type prefix", "In short hash");
+            grid.Columns[0].FillWeight = 200f;
+            grid.CellDoubleClick += PartDoubleClicked;
+            Body.Controls.Add(grid, 0, 2);
+            TableLayoutPanel partActions = BatchLayout.ActionRow("Add Part", "Edit Part", "Move Up", "Move Down", "Remove Part", "Dynamo Preset");
+            Wire(partActions, 0, AddPart);
+            Wire(partActions, 1, EditSelected);
+            Wire(partActions, 2, MoveUp);
+            Wire(partActions, 3, MoveDown);
+            Wire(partActions, 4, RemoveSelected);
+            Wire(partActions, 5, ResetPreset);
+            Body.Controls.Add(partActions, 0, 4);
+            BatchField[] outputs = fields.Where(field => membership == null || field.Key != membership.Key).ToArray();
+            data = Picker("Data Code output", outputs, saved.DataCode);
+            type = Picker("Type Code output", outputs, saved.TypeCode);
+            fingerprint = Picker("Fingerprint output (optional)", outputs, saved.Fingerprint);
+            digits = Input(saved.Digits.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            TableLayoutPanel options = BatchLayout.Table(7, 2);
+            for (int column = 0; column < 7; column++)
+                options.ColumnStyles.Add(column % 2 == 1 ? new ColumnStyle(SizeType.Absolute, 8f) : new ColumnStyle(SizeType.Percent, 25f));
+            BatchLayout.Heights(options, 24, 32);
+            AddOption(options, 0, "Data Code output", data);
+            AddOption(options, 2, "Type Code output", type);
+            AddOption(options, 4, "Fingerprint output (optional)", fingerprint);
+            AddOption(options, 6, "Short hash digits", digits);
+            Body.Controls.Add(options, 0, 6);
+            Body.SetRowSpan(options, 2);
+            status = BatchLayout.Label("");
+            Body.Controls.Add(status, 0, 9);
+            TableLayoutPanel actions = BatchLayout.ActionRow("Paste Issued Codes", "Preview Codes", "Cancel");
+            Wire(actions, 0, Import);
+            AcceptButton = Wire(actions, 1, Accept);
+            Button cancel = (Button)actions.Controls[2];
+            cancel.DialogResult = DialogResult.Cancel;
+            CancelButton = cancel;
+            Body.Controls.Add(actions, 0, 11);
+            ShowParts(0);
+            Complete(new System.Drawing.Size(832, 560));
+        }
         private static void AddOption(TableLayoutPanel options, int column, string label, Control input)
         {
             options.Controls.Add(BatchLayout.Label(label), column, 0);

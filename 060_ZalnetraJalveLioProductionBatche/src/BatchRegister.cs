@@ -20,7 +20,7 @@ namespace Zalnetra.JalveLio.ProductionBatches
         internal readonly string Key;
         internal readonly double? Number;
 
-        internal BatchValue(string text, string key, double? number)
+        internal BatchValue(string text, string key, double? number = null)
         {
             Text = text;
             Key = key;

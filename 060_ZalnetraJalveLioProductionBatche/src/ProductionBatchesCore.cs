@@ -21,7 +21,7 @@ namespace Zalnetra.JalveLio.ProductionBatches {
                     height == 0 ? System.Windows.Forms.SizeType.Percent : System.Windows.Forms.SizeType.Absolute,
                     height == 0 ? 100 : height));
         }
-        internal static System.Windows.Forms.Label Label(string text, bool section) {
+        internal static System.Windows.Forms.Label Label(string text, bool section = false) {
             var label = new System.Windows.Forms.Label {
                 Text = text, Dock = System.Windows.Forms.DockStyle.Fill,
                 AutoEllipsis = true, Margin = System.Windows.Forms.Padding.Empty,

@@ -1,7 +1,7 @@
 // Stand-in host: answers the windows a tool shows, as a user would. Each step answers the next
 // window that opens: "name=value" sets a control found by Name (text, list item, check, number),
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle;
-// else the item X of one of the window's menus), "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
+// else the item X of one of the window's menus; "X@r,c" a grid's cell, from 1), "rclick=X" right-clicks it, "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too).
 // "wait=X" lets Revit run until the button named X is enabled, or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
@@ -114,7 +114,8 @@ namespace RevitHost
                 if (action == "show") { string text = Describe(form); shown?.Add(text); Console.WriteLine("[Window] " + text); continue; }
                 int eq = action.IndexOf('=');
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
-                if (name == "click") { ToolStripItem item = MenuItem(form, value); if (item != null) item.PerformClick(); else Click(Find(form, value)); continue; }
+                if (name == "click") { ToolStripItem item = MenuItem(form, value); if (item != null) item.PerformClick(); else Click(form, value, MouseButtons.Left); continue; }
+                if (name == "rclick") { Click(form, value, MouseButtons.Right); continue; }
                 if (name == "wait")
                 {
                     Control button = All(form).FirstOrDefault(c => c is ButtonBase && (c.Name == value || c.Text == value));
@@ -141,11 +142,16 @@ namespace RevitHost
                 .ElementAtOrDefault(m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0);
         }
 
-        private static void Click(Control control)
+        /// <summary>"X@r,c": the middle of the cell in row r, column c (from 1) of grid X; else the middle of control X.</summary>
+        private static void Click(Form form, string name, MouseButtons mouse)
         {
-            if (control is IButtonControl button) { button.PerformClick(); return; }
-            // A left click in the middle of the control, in the order Windows Forms raises it.
-            MouseEventArgs at = new MouseEventArgs(MouseButtons.Left, 1, control.Width / 2, control.Height / 2, 0);
+            System.Text.RegularExpressions.Match cell = System.Text.RegularExpressions.Regex.Match(name, @"^(.+)@(\d+),(\d+)$");
+            Control control = Find(form, cell.Success ? cell.Groups[1].Value : name);
+            System.Drawing.Rectangle area = cell.Success && control is DataGridView grid
+                ? grid.GetCellDisplayRectangle(int.Parse(cell.Groups[3].Value) - 1, int.Parse(cell.Groups[2].Value) - 1, false) : control.ClientRectangle;
+            if (control is IButtonControl button && !cell.Success && mouse == MouseButtons.Left) { button.PerformClick(); return; }
+            // A click in the middle, in the order Windows Forms raises it.
+            MouseEventArgs at = new MouseEventArgs(mouse, 1, area.Left + area.Width / 2, area.Top + area.Height / 2, 0);
             foreach (string handler in new[] { "OnMouseDown", "OnClick", "OnMouseClick", "OnMouseUp" })
                 typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { handler == "OnClick" ? EventArgs.Empty : at });
         }

@@ -22,6 +22,14 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element e) => type.IsInstanceOfType(e) != inverted;
     }
 
+    public class ElementCategoryFilter : ElementQuickFilter
+    {
+        private readonly long category;
+        public ElementCategoryFilter(BuiltInCategory category) { this.category = (long)category; }
+        public ElementCategoryFilter(ElementId categoryId) { category = categoryId.Value; }
+        public override bool PassesFilter(Element e) => (long)e.category == category;
+    }
+
     public class ElementIsElementTypeFilter : ElementQuickFilter
     {
         private readonly bool inverted;

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
         VOLUME_OF_INTEREST_NAME = -1012205,
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
+        HASH_ID_KEY = -1153551,
     }
 
     public enum BuiltInCategory

@@ -72,6 +72,20 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
     }
 
+    /// <summary>An element that only holds entities (a tool's project data).</summary>
+    public class DataStorage : Element
+    {
+        public static DataStorage Create(Document document) { document.EnsureModifiable(); return document.AddElement(new DataStorage()); }
+    }
+
+    /// <summary>Passes elements that hold an entity of the schema.</summary>
+    public class ExtensibleStorageFilter : ElementQuickFilter
+    {
+        private readonly Guid schemaId;
+        public ExtensibleStorageFilter(Guid schemaGuid) { schemaId = schemaGuid; }
+        public override bool PassesFilter(Element e) => e.entities != null && e.entities.Any(x => x.schemaId == schemaId);
+    }
+
     public class Entity
     {
         [JsonProperty("Schema")] internal Guid schemaId;

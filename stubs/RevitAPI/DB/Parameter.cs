@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         internal Definition(Parameter owner) { this.owner = owner; }
         /// <summary>A definition of its own (a family parameter's, a shared parameter file's), not an element parameter's.</summary>
         internal Definition(string name, ForgeTypeId dataType, ForgeTypeId group) { ownName = name; this.dataType = dataType; this.group = group; }
-        private readonly Parameter owner;
+        internal readonly Parameter owner;
         private readonly string ownName;
         private readonly ForgeTypeId dataType, group;
         public string Name => owner != null ? owner.name : ownName;
@@ -31,6 +31,8 @@ namespace Autodesk.Revit.DB
         public bool Visible => element == null || element.visible;
         public bool HideWhenNoValue => element != null && element.hideWhenNoValue;
         public BuiltInParameter BuiltInParameter { get; } = BuiltInParameter.INVALID;
+        /// <summary>A project parameter's element id; an element parameter's own id.</summary>
+        public ElementId Id => element != null ? element.Id : owner.Id;
     }
 
     public class Parameter
@@ -51,6 +53,7 @@ namespace Autodesk.Revit.DB
         public Parameter() { }
 
         public Definition Definition => new InternalDefinition(this);
+        public Element Element => Owner;
         public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
         public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();
         public bool IsReadOnly => readOnly;

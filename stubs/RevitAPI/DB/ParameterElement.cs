@@ -3,6 +3,7 @@
 // for a shared one its GUID and description), how the family binds it (instance or type,
 // reporting) and the family's value for it. FamilyManager shows them as FamilyParameters.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
@@ -18,6 +19,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Visible")] internal bool visible = true;
         [JsonProperty("HideWhenNoValue")] internal bool hideWhenNoValue;
         [JsonProperty("Value")] internal object value;
+        /// <summary>In a project: the categories the project parameter is bound to (instance or type, by IsInstance).</summary>
+        [JsonProperty("BoundCategories")] internal List<BuiltInCategory> boundCategories;
 
         internal override string NameScope => "parameter";
     }

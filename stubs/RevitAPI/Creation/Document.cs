@@ -41,6 +41,20 @@ namespace Autodesk.Revit.Creation
     public class Document : ItemFactoryBase
     {
         internal Document(Autodesk.Revit.DB.Document document) : base(document) { }
+
+        /// <summary>A room tag of the document's first room tag type, on the room, its point at (u, v) on the room's floor.</summary>
+        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            document.EnsureModifiable();
+            Autodesk.Revit.DB.Architecture.Room room = document.GetElement(roomId.HostElementId) as Autodesk.Revit.DB.Architecture.Room;
+            if (room == null || !(document.GetElement(viewId) is View)) throw new Autodesk.Revit.Exceptions.ArgumentException("The room or view is not in the document.");
+            Autodesk.Revit.DB.Architecture.RoomTagType type = document.elements.OfType<Autodesk.Revit.DB.Architecture.RoomTagType>().OrderBy(t => t.id).FirstOrDefault();
+            return document.AddElement(new RoomTag
+            {
+                roomId = room.id, typeId = type == null ? -1 : type.id, ownerViewId = viewId.Value, category = BuiltInCategory.OST_RoomTags,
+                location = new LocationPoint { point = new XYZ(point.U, point.V, room.min.Z) },
+            });
+        }
     }
 
     public class FamilyItemFactory : ItemFactoryBase

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
     public enum LeaderEndCondition { Attached, Free }
     public enum LeaderShape { Straight, Kinked, Arc }
     public enum TagOrientation { Horizontal, Vertical }
+    public enum SpatialElementTagOrientation { Horizontal, Vertical, Model }
 
     public class Leader
     {
@@ -81,6 +82,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("HasLeader")] internal bool hasLeader;
         [JsonProperty("LeaderEndCondition")] internal LeaderEndCondition endCondition = LeaderEndCondition.Attached;
         [JsonProperty("TaggedIds")] internal List<long> tagged = new List<long>();
+        [JsonProperty("TagOrientation")] internal TagOrientation orientation;
         /// <summary>Free leader ends by tagged element id.</summary>
         [JsonProperty("LeaderEnds")] internal Dictionary<long, XYZ> ends = new Dictionary<long, XYZ>();
         /// <summary>Leader elbows by tagged element id; a leader without one is straight.</summary>
@@ -104,6 +106,21 @@ namespace Autodesk.Revit.DB
         }
 
         public bool HasLeader { get => hasLeader; set { document?.EnsureModifiable(); hasLeader = value; } }
+        public TagOrientation TagOrientation { get => orientation; set { document?.EnsureModifiable(); orientation = value; } }
+        public ICollection<ElementId> GetTaggedLocalElementIds() => tagged.Select(i => new ElementId(i)).ToList();
+        /// <summary>The label: the tagged element's (or its type's) parameter the tag type names, else the element's name.</summary>
+        public string TagText
+        {
+            get
+            {
+                Element host = tagged.Count == 0 ? null : document?.GetElement(new ElementId(tagged[0]));
+                string label = (document?.GetElement(new ElementId(typeId)) as FamilySymbol)?.label;
+                if (host == null) return "";
+                if (label == null) return host.Name;
+                Parameter p = host.LookupParameter(label) ?? document.GetElement(host.GetTypeId())?.LookupParameter(label);
+                return p == null ? "" : p.StorageType == StorageType.String ? p.AsString() ?? "" : p.AsValueString() ?? "";
+            }
+        }
         public LeaderEndCondition LeaderEndCondition { get => endCondition; set { document?.EnsureModifiable(); endCondition = value; } }
 
         /// <summary>Moving the head drags free leader ends along by the same amount.</summary>
@@ -187,6 +204,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("TagHeadPosition")] internal XYZ head;
         [JsonProperty("HasLeader")] internal bool hasLeader;
         [JsonProperty("LeaderElbow")] internal XYZ elbow;
+        [JsonProperty("TagOrientation")] internal SpatialElementTagOrientation orientation;
         /// <summary>Stand-in only: the size of the tag's label in paper feet.</summary>
         [JsonProperty("Width")] internal double width = 0.02;
         [JsonProperty("Height")] internal double height = 0.008;
@@ -220,6 +238,7 @@ namespace Autodesk.Revit.DB
             set { document?.EnsureModifiable(); if (!hasLeader) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The tag has no leader."); elbow = value; }
         }
 
+        public SpatialElementTagOrientation TagOrientation { get => orientation; set { document?.EnsureModifiable(); orientation = value; } }
         internal override void MoveBy(XYZ delta) { base.MoveBy(delta); if (head != null) head += delta; if (elbow != null) elbow += delta; }
 
         public override BoundingBoxXYZ get_BoundingBox(View view)
@@ -231,7 +250,22 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class RoomTag : SpatialElementTag { }
+    public class RoomTag : SpatialElementTag
+    {
+        [JsonProperty("RoomId")] internal long roomId = -1;
+        /// <summary>A tag of a room in a linked model (its room is not in this document).</summary>
+        [JsonProperty("TaggingLink")] internal bool taggingLink;
+
+        public ElementId TaggedLocalRoomId => taggingLink ? ElementId.InvalidElementId : new ElementId(roomId);
+        public Autodesk.Revit.DB.Architecture.Room Room => taggingLink ? null : document?.GetElement(new ElementId(roomId)) as Autodesk.Revit.DB.Architecture.Room;
+        public bool IsTaggingLink => taggingLink;
+        public bool IsOrphaned => !taggingLink && Room == null;
+        public Autodesk.Revit.DB.Architecture.RoomTagType RoomTagType
+        {
+            get => document?.GetElement(new ElementId(typeId)) as Autodesk.Revit.DB.Architecture.RoomTagType;
+            set { document?.EnsureModifiable(); typeId = value.id; }
+        }
+    }
 
     public class FilledRegion : Element
     {
@@ -239,6 +273,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Boundary")] internal List<XYZ> boundary = new List<XYZ>();
 
         internal override void MoveBy(XYZ delta) { base.MoveBy(delta); boundary = boundary.Select(p => p + delta).ToList(); }
+        public IList<CurveLoop> GetBoundaries() => new List<CurveLoop> { CurveLoop.Through(boundary) };
         public override BoundingBoxXYZ get_BoundingBox(View view) => boundary.Count == 0 ? null : AnnotationGeometry.Box(boundary);
 
         /// <summary>Edge N runs from corner N to the next; the face is the region's plane.</summary>

@@ -154,7 +154,9 @@ namespace Autodesk.Revit.DB
         public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => new ElementId(Subcategory?.linePatternId ?? -1);
         private SubcategoryElement Subcategory => parent == null ? null : doc.GetElement(new ElementId(subcategoryId)) as SubcategoryElement;
         public ElementId Id => new ElementId(parent != null ? subcategoryId : (long)BuiltInCategory);
-        public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes ? CategoryType.Annotation
+        /// <summary>The tag categories (named "...Tags").</summary>
+        public bool IsTagCategory => parent == null && BuiltInCategory.ToString().EndsWith("Tags", StringComparison.Ordinal);
+        public CategoryType CategoryType => parent != null ? parent.CategoryType : BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_Dimensions || BuiltInCategory == BuiltInCategory.OST_TextNotes || IsTagCategory ? CategoryType.Annotation
             : BuiltInCategory == BuiltInCategory.OST_ProjectInformation ? CategoryType.Internal : CategoryType.Model;
         public Category Parent => parent;
         public CategoryNameMap SubCategories => new CategoryNameMap(doc.elements.OfType<SubcategoryElement>().Where(e => (long)e.parent == Id.Value).OrderBy(e => e.id).Select(e => new Category(doc, e, this)));

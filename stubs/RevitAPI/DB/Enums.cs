@@ -16,6 +16,16 @@ namespace Autodesk.Revit.DB
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
         HASH_ID_KEY = -1153551,
+        SYMBOL_NAME_PARAM = -1002002,
+        ALL_MODEL_TYPE_NAME = -1002051,
+        ROOM_NAME = -1006921,
+        ROOM_NUMBER = -1006922,
+        ROOM_AREA = -1006902,
+        ROOM_PHASE_ID = -1012107,
+        VIEW_PHASE = -1012101,
+        VIEW_DESIGN_OPTION = -1012131,
+        OPTION_SET_ID = -1012033,
+        VIEWER_BOUND_FAR_CLIPPING = -1005113,
     }
 
     public enum BuiltInCategory
@@ -49,6 +59,12 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_WallTags = -2005020,
+        OST_WindowTags = -2000450,
+        OST_CeilingTags = -2005003,
+        OST_LightingFixtureTags = -2005009,
+        OST_Ceilings = -2000038,
+        OST_LightingFixtures = -2001120,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

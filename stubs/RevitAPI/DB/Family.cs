@@ -22,6 +22,12 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : ElementType
     {
         [JsonProperty("FamilyId")] internal long familyId = -1;
+        [JsonProperty("IsActive")] internal bool isActive = true;
+        /// <summary>A tag type: the tagged element's parameter its label shows (none: the element's name).</summary>
+        [JsonProperty("Label")] internal string label;
+
+        public bool IsActive => isActive;
+        public void Activate() { document?.EnsureModifiable(); isActive = true; }
 
         public Family Family => document?.GetElement(new ElementId(familyId)) as Family;
         internal override string NameScope => "symbol:" + familyId;

@@ -12,13 +12,18 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class GeometryObject { }
+    public abstract class GeometryObject
+    {
+        /// <summary>The stand-in's geometry has no graphics style of its own.</summary>
+        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
+    }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
     public class Options : IDisposable
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public View View { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
         public bool ComputeReferences { get; set; }
         public void Dispose() { }
@@ -98,7 +103,17 @@ namespace Autodesk.Revit.DB
     {
         internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
         public IList<XYZ> Vertices { get; }
+        /// <summary>A planar face's corners as a fan from the first (the stand-in's faces are convex).</summary>
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(0, (uint)index + 1, (uint)index + 2);
         public void Dispose() { }
+    }
+
+    public class MeshTriangle
+    {
+        private readonly uint[] indices;
+        internal MeshTriangle(params uint[] indices) { this.indices = indices; }
+        public uint get_Index(int index) => indices[index];
     }
 
     public class Point : GeometryObject
@@ -125,10 +140,41 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => faces.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public class Solid : GeometryObject, IDisposable
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
         public FaceArray Faces => new FaceArray(faces);
+        public void Dispose() { }
+
+        internal IEnumerable<XYZ> Corners => faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate())));
+        public BoundingBoxXYZ GetBoundingBox()
+        {
+            List<XYZ> points = Corners.ToList();
+            return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)) };
+        }
+        /// <summary>The mean of the distinct corners (the centre of a box).</summary>
+        public XYZ ComputeCentroid()
+        {
+            List<XYZ> points = new List<XYZ>();
+            foreach (XYZ p in Corners) if (!points.Any(q => q.IsAlmostEqualTo(p))) points.Add(p);
+            return points.Aggregate(XYZ.Zero, (sum, p) => sum + p) / points.Count;
+        }
+        /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
+            double enter = 0, leave = 1;
+            foreach (PlanarFace face in faces.OfType<PlanarFace>())
+            {
+                double along = face.FaceNormal.DotProduct(direction), outside = face.FaceNormal.DotProduct(start - face.Origin);
+                if (Math.Abs(along) < 1e-12) { if (outside > 1e-9) enter = leave = 0; continue; }
+                double t = -outside / along;
+                if (along < 0) enter = Math.Max(enter, t); else leave = Math.Min(leave, t);
+            }
+            List<Curve> inside = new List<Curve>();
+            if (leave - enter > 1e-9) inside.Add(Line.CreateBound(start + direction * enter, start + direction * leave));
+            return new SolidCurveIntersection(inside);
+        }
 
         /// <summary>
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height

@@ -22,7 +22,13 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => "phase-filter";
     }
 
-    public class DesignOption : Element { }
+    public class DesignOption : Element
+    {
+        [Newtonsoft.Json.JsonProperty("IsPrimary")] internal bool isPrimary;
+        public bool IsPrimary => isPrimary;
+        /// <summary>The stand-in edits no design option: the main model is active.</summary>
+        public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
+    }
 
     public class AreaScheme : Element
     {

@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB
 {
     public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -21,6 +22,10 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
+        [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
+        /// <summary>Categories hidden in the view (Visibility/Graphics), by id.</summary>
+        [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories = new List<long>();
         /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
         [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
         /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
@@ -54,6 +59,10 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
         public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
+        public ViewDetailLevel DetailLevel => detailLevel;
+        public bool CanCategoryBeHidden(ElementId categoryId) => !isTemplate && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories.Contains(categoryId.Value);
         internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>

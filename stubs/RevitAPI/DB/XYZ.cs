@@ -25,6 +25,7 @@ namespace Autodesk.Revit.DB
         public XYZ Subtract(XYZ o) => new XYZ(x - o.x, y - o.y, z - o.z);
         public XYZ Multiply(double f) => new XYZ(x * f, y * f, z * f);
         public XYZ Divide(double f) => new XYZ(x / f, y / f, z / f);
+        public XYZ Negate() => new XYZ(-x, -y, -z);
         public double DotProduct(XYZ o) => x * o.x + y * o.y + z * o.z;
         public XYZ CrossProduct(XYZ o) => new XYZ(y * o.z - z * o.y, z * o.x - x * o.z, x * o.y - y * o.x);
         public double GetLength() => Math.Sqrt(x * x + y * y + z * z);

@@ -1,0 +1,81 @@
+// Stand-in for Revit's solid operations on the stand-in's solids (convex, of planar faces): curve
+// intersection results, transformed copies, a cut by a half-space, and box solids (rooms).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
+
+    public class SolidCurveIntersectionOptions : IDisposable
+    {
+        public SolidCurveIntersectionMode ResultType { get; set; }
+        public void Dispose() { }
+    }
+
+    public class SolidCurveIntersection : IDisposable
+    {
+        private readonly List<Curve> segments;
+        internal SolidCurveIntersection(List<Curve> segments) { this.segments = segments; }
+        public int SegmentCount => segments.Count;
+        public Curve GetCurveSegment(int index) => segments[index];
+        public void Dispose() { }
+    }
+
+    public static class SolidUtils
+    {
+        public static Solid CreateTransformed(Solid solid, Transform transform)
+            => new Solid { faces = solid.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace(transform.OfVector(f.FaceNormal), transform.OfPoint(f.Origin))
+                { loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(transform)).ToList()).ToList() }).ToList() };
+
+        /// <summary>An axis-aligned box, its faces' normals outward.</summary>
+        internal static Solid Box(XYZ min, XYZ max)
+        {
+            XYZ P(int x, int y, int z) => new XYZ(x == 0 ? min.X : max.X, y == 0 ? min.Y : max.Y, z == 0 ? min.Z : max.Z);
+            Face F(XYZ normal, params XYZ[] corners) => new PlanarFace(normal, corners[0]) { loops = new List<List<Curve>> { CurveLoop.Through(corners).ToList() } };
+            return new Solid { faces = new List<Face> {
+                F(XYZ.BasisZ.Negate(), P(0,0,0), P(0,1,0), P(1,1,0), P(1,0,0)), F(XYZ.BasisZ, P(0,0,1), P(1,0,1), P(1,1,1), P(0,1,1)),
+                F(XYZ.BasisY.Negate(), P(0,0,0), P(1,0,0), P(1,0,1), P(0,0,1)), F(XYZ.BasisY, P(0,1,0), P(0,1,1), P(1,1,1), P(1,1,0)),
+                F(XYZ.BasisX.Negate(), P(0,0,0), P(0,0,1), P(0,1,1), P(0,1,0)), F(XYZ.BasisX, P(1,0,0), P(1,1,0), P(1,1,1), P(1,0,1)) } };
+        }
+    }
+
+    public static class BooleanOperationsUtils
+    {
+        /// <summary>The part of the solid on the plane's positive side: each face clipped, the cut closed by a cap; null when nothing is left.</summary>
+        public static Solid CutWithHalfSpace(Solid solid, Plane plane)
+        {
+            double Side(XYZ p) => (p - plane.Origin).DotProduct(plane.Normal);
+            List<Face> faces = new List<Face>();
+            List<XYZ> cut = new List<XYZ>();
+            foreach (PlanarFace face in solid.faces.OfType<PlanarFace>())
+            {
+                List<List<Curve>> loops = new List<List<Curve>>();
+                foreach (List<Curve> loop in face.loops)
+                {
+                    List<XYZ> ring = loop.Select(c => c.GetEndPoint(0)).ToList(), kept = new List<XYZ>();
+                    for (int i = 0; i < ring.Count; i++)
+                    {
+                        XYZ a = ring[i], b = ring[(i + 1) % ring.Count];
+                        double sa = Side(a), sb = Side(b);
+                        if (sa >= 0) kept.Add(a);
+                        if ((sa < 0) != (sb < 0)) { XYZ x = a + (b - a) * (sa / (sa - sb)); kept.Add(x); cut.Add(x); }
+                    }
+                    if (kept.Count >= 3) loops.Add(CurveLoop.Through(kept).ToList());
+                }
+                if (loops.Count > 0) faces.Add(new PlanarFace(face.FaceNormal, face.Origin) { loops = loops });
+            }
+            if (faces.Count == 0) return null;
+            List<XYZ> cap = new List<XYZ>();
+            foreach (XYZ p in cut) if (!cap.Any(q => q.IsAlmostEqualTo(p))) cap.Add(p);
+            if (cap.Count >= 3)
+            {
+                XYZ centre = cap.Aggregate(XYZ.Zero, (s, p) => s + p) / cap.Count, u = (cap[0] - centre).Normalize(), v = plane.Normal.CrossProduct(u);
+                cap = cap.OrderBy(p => -Math.Atan2((p - centre).DotProduct(v), (p - centre).DotProduct(u))).ToList();
+                faces.Add(new PlanarFace(plane.Normal.Negate(), centre) { loops = new List<List<Curve>> { CurveLoop.Through(cap).ToList() } });
+            }
+            return new Solid { faces = faces };
+        }
+    }
+}

@@ -1,5 +1,6 @@
 // Stand-in for Revit's creation API (Autodesk.Revit.Creation): the factory a document hands out
 // as Document.Create. New elements go into the document through AddElement.
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 
@@ -20,7 +21,8 @@ namespace Autodesk.Revit.Creation
             return document.AddElement(new Dimension
             {
                 curve = Line.CreateUnbound(line.Origin, line.Direction),
-                references = references.Select(r => new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }).ToList(),
+                references = references.Select(r => r.index < 0 ? new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }
+                    : new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint ?? document.GetElement(r.ElementId).PointOf(r), index = r.index, kind = r.kind }).ToList(),
                 ownerViewId = view.Id.Value,
                 typeId = dimensionType.Id.Value,
                 category = BuiltInCategory.OST_Dimensions,
@@ -54,6 +56,20 @@ namespace Autodesk.Revit.Creation
                 roomId = room.id, typeId = type == null ? -1 : type.id, ownerViewId = viewId.Value, category = BuiltInCategory.OST_RoomTags,
                 location = new LocationPoint { point = new XYZ(point.U, point.V, room.min.Z) },
             });
+        }
+
+        /// <summary>A new group of the type at a point: a copy of each member the type defines, moved there.</summary>
+        public Group PlaceGroup(XYZ location, GroupType groupType)
+        {
+            document.EnsureModifiable();
+            if (location == null || groupType == null || groupType.Document != document) throw new Autodesk.Revit.Exceptions.ArgumentException("A point and a group type of this document are needed.");
+            List<Element> members = ModelFile.Read<List<Element>>(ModelFile.Write(groupType.definition));
+            foreach (Element member in members)
+            {
+                member.id = 0; member.uniqueId = null;
+                document.AddElement(member).MoveBy(location);
+            }
+            return document.AddElement(new Group { name = groupType.Name, category = groupType.category, typeId = groupType.id, memberIds = members.Select(m => m.id).ToList(), location = new LocationPoint { point = location } });
         }
     }
 

@@ -1,9 +1,11 @@
 // Stand-in for Revit's geometry objects: edges, faces with their edge loops, solids, polylines,
-// instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
-// origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
-// ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
-// each with its loops of curves in order. A face's mesh has the points of its loops as vertices (the
-// stand-in does not split faces into triangles).
+// meshes, instances of a type's geometry, planes and sketch planes (work planes, elements kept by
+// normal and origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the
+// model file ("Geometry": solids of planar faces, loose curves, polylines, meshes); a solid keeps only
+// its planar faces, each with its loops of curves in order. A mesh keeps three vertices a triangle; a
+// face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
+// are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
+// ("uid:N:END", N = 2 x curve + end).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,8 +16,11 @@ namespace Autodesk.Revit.DB
 {
     public abstract class GeometryObject
     {
-        /// <summary>The stand-in's geometry has no graphics style of its own.</summary>
-        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
+        /// <summary>The graphics style (a subcategory) drawing it, and whether it shows; unset: none, visible.</summary>
+        [JsonProperty("GraphicsStyleId")] internal long? graphicsStyleId;
+        [JsonProperty("Visibility")] internal Visibility? visibility;
+        public ElementId GraphicsStyleId => new ElementId(graphicsStyleId ?? -1);
+        public Visibility Visibility => visibility ?? Visibility.Visible;
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
@@ -23,8 +28,8 @@ namespace Autodesk.Revit.DB
     public class Options : IDisposable
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public View View { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
+        public View View { get; set; }
         public bool ComputeReferences { get; set; }
         public void Dispose() { }
     }
@@ -52,6 +57,7 @@ namespace Autodesk.Revit.DB
         private readonly Curve curve;
         internal Edge(Curve curve) { this.curve = curve; }
         public Curve AsCurve() => curve;
+        public IList<XYZ> Tessellate() => curve.Tessellate();
         /// <summary>The loops keep their curves head to tail, in the face's direction.</summary>
         public Curve AsCurveFollowingFace(Face faceForDir) => curve;
     }
@@ -76,6 +82,8 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
+        /// <summary>Set when the face is read from an element with references computed.</summary>
+        public Reference Reference { get; internal set; }
         /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
         public double Area
         {
@@ -90,7 +98,34 @@ namespace Autodesk.Revit.DB
                 return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum();
             }
         }
-        public Mesh Triangulate() => new Mesh(loops.SelectMany(l => l.SelectMany(c => c.Tessellate())).Distinct(new PointComparer()).ToList());
+        /// <summary>A fan of triangles over its outer (largest) loop.</summary>
+        public Mesh Triangulate()
+        {
+            List<XYZ> ring = loops.Select(l => l.SelectMany(c => c.Tessellate()).Aggregate(new List<XYZ>(), (r, q) => { if (r.Count == 0 || !r[r.Count - 1].IsAlmostEqualTo(q)) r.Add(q); return r; }))
+                .OrderByDescending(r => Enumerable.Range(0, r.Count).Aggregate(XYZ.Zero, (sum, i) => sum + r[i].CrossProduct(r[(i + 1) % r.Count])).GetLength()).FirstOrDefault() ?? new List<XYZ>();
+            if (ring.Count > 1 && ring[0].IsAlmostEqualTo(ring[ring.Count - 1])) ring.RemoveAt(ring.Count - 1);
+            Mesh mesh = new Mesh();
+            for (int i = 1; i + 1 < ring.Count; i++) mesh.vertices.AddRange(new[] { ring[0], ring[i], ring[i + 1] });
+            return mesh;
+        }
+    }
+
+    public enum Visibility { Visible, Invisible }
+
+    /// <summary>Triangles, three vertices each (the model file's "Vertices" in that order).</summary>
+    public class Mesh : GeometryObject, IDisposable
+    {
+        [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        /// <summary>Each vertex once.</summary>
+        public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
+        public int NumTriangles => vertices.Count / 3;
+        public MeshTriangle get_Triangle(int index)
+        {
+            List<XYZ> corners = vertices.Skip(index * 3).Take(3).ToList();
+            IList<XYZ> distinct = Vertices;
+            return new MeshTriangle(corners) { indices = corners.Select(c => (uint)Enumerable.Range(0, distinct.Count).First(i => distinct[i].IsAlmostEqualTo(c))).ToArray() };
+        }
+        public void Dispose() { }
 
         private sealed class PointComparer : IEqualityComparer<XYZ>
         {
@@ -99,20 +134,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Mesh : GeometryObject, IDisposable
-    {
-        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
-        public IList<XYZ> Vertices { get; }
-        /// <summary>A planar face's corners as a fan from the first (the stand-in's faces are convex).</summary>
-        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(0, (uint)index + 1, (uint)index + 2);
-        public void Dispose() { }
-    }
-
     public class MeshTriangle
     {
-        private readonly uint[] indices;
-        internal MeshTriangle(params uint[] indices) { this.indices = indices; }
+        private readonly List<XYZ> vertices;
+        internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
+        public XYZ get_Vertex(int index) => vertices[index];
+        /// <summary>The corner's place in the mesh's Vertices.</summary>
+        internal uint[] indices;
         public uint get_Index(int index) => indices[index];
     }
 
@@ -130,6 +158,7 @@ namespace Autodesk.Revit.DB
         internal PlanarFace(XYZ normal, XYZ origin) { this.normal = normal.Normalize(); this.origin = origin; }
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => loops.Select(l => new CurveLoop(l)).ToList();
     }
 
     public class FaceArray : IEnumerable
@@ -174,6 +203,36 @@ namespace Autodesk.Revit.DB
             List<Curve> inside = new List<Curve>();
             if (leave - enter > 1e-9) inside.Add(Line.CreateBound(start + direction * enter, start + direction * leave));
             return new SolidCurveIntersection(inside);
+        }
+        /// <summary>Each edge of the faces' loops once (an edge two faces share is listed with the first).</summary>
+        public EdgeArray Edges
+        {
+            get
+            {
+                List<Curve> edges = new List<Curve>();
+                foreach (Curve c in faces.SelectMany(f => f.loops).SelectMany(l => l))
+                    if (!edges.Any(e => c.IsBound && e.IsBound && e.GetEndPoint(0).IsAlmostEqualTo(c.GetEndPoint(1)) && e.GetEndPoint(1).IsAlmostEqualTo(c.GetEndPoint(0)))) edges.Add(c);
+                return new EdgeArray(edges.Select(c => new Edge(c)));
+            }
+        }
+        /// <summary>Stand-in only: a model file may give an axis-aligned box by two corners (six faces).</summary>
+        [JsonProperty("Box")] private XYZ[] Box
+        {
+            get => null;
+            set
+            {
+                XYZ a = value[0], b = value[1];
+                Func<XYZ, XYZ[], Face> face = (normal, c) => new PlanarFace(normal, c[0]) { loops = { Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList() } };
+                faces = new List<Face>
+                {
+                    face(XYZ.BasisX * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, a.Y, b.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(a.X, b.Y, a.Z) }),
+                    face(XYZ.BasisX, new[] { new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(a.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY, new[] { new XYZ(a.X, b.Y, a.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, b.Y, a.Z) }),
+                    face(XYZ.BasisZ * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, b.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, a.Y, a.Z) }),
+                    face(XYZ.BasisZ, new[] { new XYZ(a.X, a.Y, b.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(a.X, b.Y, b.Z) }),
+                };
+            }
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("Curve")] internal Curve curve;
         public Curve Curve => curve;
-        internal override BoundingBoxXYZ Bounds() => AnnotationGeometry.Box(curve.Tessellate());
+        internal override BoundingBoxXYZ Bounds() => curve != null && curve.IsBound ? AnnotationGeometry.Box(curve.Tessellate()) : null;
         public override bool Move(XYZ translation) { curve = curve.CreateTransformed(Transform.CreateTranslation(translation)); return true; }
         internal override void TransformBy(Transform transform) => curve = curve.CreateTransformed(transform);
     }

@@ -1,7 +1,15 @@
-// Stand-in for Revit's project organization elements: phases (a document's PhaseArray), phase filters, design options,
-// area schemes, named positions, view filters and sheet collections.
+// Stand-in for Revit's project organization elements: phases (a document's PhaseArray), phase filters (each status's
+// presentation; one not given is not shown), design options, area schemes, named positions, view
+// filters and sheet collections.
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
 namespace Autodesk.Revit.DB
 {
+    public enum ElementOnPhaseStatus { Existing, Demolished, New, Temporary }
+    public enum PhaseStatusPresentation { DontShow, ShowByCategory, ShowOverriden }
+
     public class Phase : Element
     {
         internal override string NameScope => "phase";
@@ -19,6 +27,12 @@ namespace Autodesk.Revit.DB
 
     public class PhaseFilter : Element
     {
+        [JsonProperty("Presentation")] internal Dictionary<ElementOnPhaseStatus, PhaseStatusPresentation> presentation = new Dictionary<ElementOnPhaseStatus, PhaseStatusPresentation>();
+        public PhaseStatusPresentation GetPhaseStatusPresentation(ElementOnPhaseStatus status)
+        {
+            PhaseStatusPresentation shown;
+            return presentation.TryGetValue(status, out shown) ? shown : PhaseStatusPresentation.DontShow;
+        }
         internal override string NameScope => "phase-filter";
     }
 
@@ -40,13 +54,20 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => "project-location";
     }
 
+    /// <summary>Filters the elements of its categories; the stand-in keeps no rules, so it takes all of them.</summary>
     public class ParameterFilterElement : Element
     {
+        [JsonProperty("Categories")] internal List<long> categories = new List<long>();
+        public ICollection<ElementId> GetCategories() => categories.Select(c => new ElementId(c)).ToList();
+        /// <summary>Null: no rules.</summary>
+        public ElementFilter GetElementFilter() => null;
         internal override string NameScope => "filter";
     }
 
     public class SelectionFilterElement : Element
     {
+        [JsonProperty("ElementIds")] internal List<long> elementIds = new List<long>();
+        public ICollection<ElementId> GetElementIds() => elementIds.Select(i => new ElementId(i)).ToList();
         internal override string NameScope => "filter";
     }
 

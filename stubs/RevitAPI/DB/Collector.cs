@@ -23,6 +23,14 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element e) => type.IsInstanceOfType(e) != inverted;
     }
 
+    public class ElementCategoryFilter : ElementQuickFilter
+    {
+        private readonly long category;
+        public ElementCategoryFilter(BuiltInCategory category) { this.category = (long)category; }
+        public ElementCategoryFilter(ElementId categoryId) { category = categoryId.Value; }
+        public override bool PassesFilter(Element e) => (long)e.category == category;
+    }
+
     public class ElementIsElementTypeFilter : ElementQuickFilter
     {
         private readonly bool inverted;
@@ -68,6 +76,8 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
+        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter(false));
+        public FilteredElementCollector OwnedByView(ElementId viewId) { tests.Add(e => e.ownerViewId == viewId.Value); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }

@@ -24,6 +24,16 @@ namespace Autodesk.Revit.DB
         BASEPOINT_ELEVATION_PARAM = -1001578,
         WALL_STRUCTURAL_SIGNIFICANT = -1001560,
         FLOOR_PARAM_IS_STRUCTURAL = -1001552,
+        HASH_ID_KEY = -1153551,
+        SYMBOL_NAME_PARAM = -1002002,
+        ALL_MODEL_TYPE_NAME = -1002051,
+        ROOM_NAME = -1006921,
+        ROOM_NUMBER = -1006922,
+        ROOM_AREA = -1006902,
+        ROOM_PHASE_ID = -1012107,
+        VIEW_DESIGN_OPTION = -1012131,
+        OPTION_SET_ID = -1012033,
+        VIEWER_BOUND_FAR_CLIPPING = -1005113,
     }
 
     public enum BuiltInCategory
@@ -61,6 +71,12 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_WallTags = -2005020,
+        OST_WindowTags = -2000450,
+        OST_CeilingTags = -2005003,
+        OST_LightingFixtureTags = -2005009,
+        OST_Ceilings = -2000038,
+        OST_LightingFixtures = -2001120,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

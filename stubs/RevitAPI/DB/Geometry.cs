@@ -121,7 +121,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public MeshTriangle get_Triangle(int index)
+        {
+            List<XYZ> corners = vertices.Skip(index * 3).Take(3).ToList();
+            IList<XYZ> distinct = Vertices;
+            return new MeshTriangle(corners) { indices = corners.Select(c => (uint)Enumerable.Range(0, distinct.Count).First(i => distinct[i].IsAlmostEqualTo(c))).ToArray() };
+        }
         public void Dispose() { }
 
         private sealed class PointComparer : IEqualityComparer<XYZ>
@@ -136,6 +141,9 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> vertices;
         internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
         public XYZ get_Vertex(int index) => vertices[index];
+        /// <summary>The corner's place in the mesh's Vertices.</summary>
+        internal uint[] indices;
+        public uint get_Index(int index) => indices[index];
     }
 
     public class Point : GeometryObject
@@ -163,10 +171,41 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => faces.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public class Solid : GeometryObject, IDisposable
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
         public FaceArray Faces => new FaceArray(faces);
+        public void Dispose() { }
+
+        internal IEnumerable<XYZ> Corners => faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate())));
+        public BoundingBoxXYZ GetBoundingBox()
+        {
+            List<XYZ> points = Corners.ToList();
+            return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)) };
+        }
+        /// <summary>The mean of the distinct corners (the centre of a box).</summary>
+        public XYZ ComputeCentroid()
+        {
+            List<XYZ> points = new List<XYZ>();
+            foreach (XYZ p in Corners) if (!points.Any(q => q.IsAlmostEqualTo(p))) points.Add(p);
+            return points.Aggregate(XYZ.Zero, (sum, p) => sum + p) / points.Count;
+        }
+        /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
+            double enter = 0, leave = 1;
+            foreach (PlanarFace face in faces.OfType<PlanarFace>())
+            {
+                double along = face.FaceNormal.DotProduct(direction), outside = face.FaceNormal.DotProduct(start - face.Origin);
+                if (Math.Abs(along) < 1e-12) { if (outside > 1e-9) enter = leave = 0; continue; }
+                double t = -outside / along;
+                if (along < 0) enter = Math.Max(enter, t); else leave = Math.Min(leave, t);
+            }
+            List<Curve> inside = new List<Curve>();
+            if (leave - enter > 1e-9) inside.Add(Line.CreateBound(start + direction * enter, start + direction * leave));
+            return new SolidCurveIntersection(inside);
+        }
         /// <summary>Each edge of the faces' loops once (an edge two faces share is listed with the first).</summary>
         public EdgeArray Edges
         {

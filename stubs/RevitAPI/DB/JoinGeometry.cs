@@ -1,4 +1,4 @@
-// Stand-in for Revit's JoinGeometryUtils and BooleanOperationsUtils. A document keeps its joins
+// Stand-in for Revit's JoinGeometryUtils (BooleanOperationsUtils: SolidOperations.cs). A document keeps its joins
 // ("Joins": pairs [cutting, cut]); the first element of a new join cuts the second. Joining needs
 // solid geometry on both elements; elements of different design options (other than the main model
 // and primary options) are refused with the CannotJoinDesignOptions error, and a join of solids that
@@ -86,10 +86,4 @@ namespace Autodesk.Revit.DB
     }
 
     public enum BooleanOperationsType { Intersect }
-
-    public static class BooleanOperationsUtils
-    {
-        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-            => Solid.Overlap(solid0.Extent(), solid1.Extent(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
-    }
 }

@@ -40,6 +40,8 @@ namespace Autodesk.Revit.DB
     {
         [Newtonsoft.Json.JsonProperty("IsPrimary")] internal bool isPrimary;
         public bool IsPrimary => isPrimary;
+        /// <summary>The stand-in edits no design option: the main model is active.</summary>
+        public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
     }
 
     public class AreaScheme : Element

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB
 {
     public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -24,6 +25,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
+        [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
         /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
         [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
         /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
@@ -64,6 +67,8 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
         public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
+        public ViewDetailLevel DetailLevel => detailLevel;
         internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>

@@ -182,7 +182,7 @@ namespace LightingDimensions.Tests
             Assert.Equal("Project settings are incomplete. Device defaults were not substituted.", Assert.Throws<LightingSettingsException>(() => LightingSettings.Normalize(new JObject(new JProperty("offset_mm", 1)), true)).Message);
 
             // In a workshared model whose Project Information another user has borrowed, nothing is written.
-            ui = Open("\"Elements\": [", "\"IsWorkshared\": true, \"Elements\": [ { \"$type\": \"ProjectInfo\", \"Id\": 90, \"Name\": \"Project Information\", \"Category\": \"OST_ProjectInformation\", \"Borrower\": \"Alice\" },");
+            ui = Open("\"Elements\": [", "\"IsWorkshared\": true, \"Elements\": [ { \"$type\": \"ProjectInfo\", \"Id\": 90, \"Name\": \"Project Information\", \"Category\": \"OST_ProjectInformation\", \"Worksharing\": { \"Owner\": \"Alice\" } },");
             settings["dimension_type_uid"] = Uid(ui, 60);
             Assert.Equal("Project Information is being edited by Alice. Ask them to Sync and Relinquish, then Reload Latest.", Assert.Throws<LightingSettingsException>(() => LightingProjectStore.Save(Doc(ui), settings, null)).Message);
             Assert.Empty(Doc(ui).UndoHistory);

@@ -47,19 +47,12 @@ namespace Autodesk.Revit.DB
     /// <summary>A type's geometry placed by an instance's transform.</summary>
     public class GeometryInstance : GeometryObject
     {
-        internal readonly GeometryElement symbol;
+        private readonly GeometryElement symbol;
         internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
-        /// <summary>The type's geometry placed in the model: solids of planar faces, curves and nested instances moved by the transform.</summary>
-        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Placed(g, Transform)));
-        private static GeometryObject Placed(GeometryObject g, Transform t)
-        {
-            if (g is Solid solid) return new Solid { faces = solid.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin)) { loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList() }).ToList() };
-            if (g is Curve curve) return curve.CreateTransformed(t);
-            if (g is GeometryInstance nested) return new GeometryInstance(nested.symbol, t.Multiply(nested.Transform));
-            return g;
-        }
+        /// <summary>The type's geometry placed by the transform (solids, curves and nested instances).</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Solid.Transformed(g, Transform)));
     }
 
     public class Edge : GeometryObject
@@ -138,7 +131,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public MeshTriangle get_Triangle(int index)
+        {
+            List<XYZ> corners = vertices.Skip(index * 3).Take(3).ToList();
+            IList<XYZ> distinct = Vertices;
+            return new MeshTriangle(corners) { indices = corners.Select(c => (uint)Enumerable.Range(0, distinct.Count).First(i => distinct[i].IsAlmostEqualTo(c))).ToArray() };
+        }
         public void Dispose() { }
 
         private sealed class PointComparer : IEqualityComparer<XYZ>
@@ -153,6 +151,9 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> vertices;
         internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
         public XYZ get_Vertex(int index) => vertices[index];
+        /// <summary>The corner's place in the mesh's Vertices.</summary>
+        internal uint[] indices;
+        public uint get_Index(int index) => indices[index];
     }
 
     public class Point : GeometryObject
@@ -219,10 +220,41 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => faces.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public class Solid : GeometryObject, IDisposable
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
         public FaceArray Faces => new FaceArray(faces);
+        public void Dispose() { }
+
+        internal IEnumerable<XYZ> Corners => faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate())));
+        public BoundingBoxXYZ GetBoundingBox()
+        {
+            List<XYZ> points = Corners.ToList();
+            return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)) };
+        }
+        /// <summary>The mean of the distinct corners (the centre of a box).</summary>
+        public XYZ ComputeCentroid()
+        {
+            List<XYZ> points = new List<XYZ>();
+            foreach (XYZ p in Corners) if (!points.Any(q => q.IsAlmostEqualTo(p))) points.Add(p);
+            return points.Aggregate(XYZ.Zero, (sum, p) => sum + p) / points.Count;
+        }
+        /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
+            double enter = 0, leave = 1;
+            foreach (PlanarFace face in faces.OfType<PlanarFace>())
+            {
+                double along = face.FaceNormal.DotProduct(direction), outside = face.FaceNormal.DotProduct(start - face.Origin);
+                if (Math.Abs(along) < 1e-12) { if (outside > 1e-9) enter = leave = 0; continue; }
+                double t = -outside / along;
+                if (along < 0) enter = Math.Max(enter, t); else leave = Math.Min(leave, t);
+            }
+            List<Curve> inside = new List<Curve>();
+            if (leave - enter > 1e-9) inside.Add(Line.CreateBound(start + direction * enter, start + direction * leave));
+            return new SolidCurveIntersection(inside);
+        }
         /// <summary>Each edge of the faces' loops once (an edge two faces share is listed with the first).</summary>
         public EdgeArray Edges
         {
@@ -263,6 +295,50 @@ namespace Autodesk.Revit.DB
             List<double> areas = f.loops.Select(l => Math.Abs(Area(l.SelectMany(c => c.Tessellate()).ToList(), f.FaceNormal))).OrderByDescending(a => a).ToList();
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;
         });
+
+        /// <summary>The corners of the box around the solid's faces.</summary>
+        internal XYZ[] Extent()
+        {
+            List<XYZ> p = faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate()))).ToList();
+            return new[] { new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
+        }
+
+        /// <summary>The common part of two boxes; true when they meet (touching included).</summary>
+        internal static bool Overlap(XYZ[] a, XYZ[] b, out XYZ min, out XYZ max)
+        {
+            min = new XYZ(Math.Max(a[0].X, b[0].X), Math.Max(a[0].Y, b[0].Y), Math.Max(a[0].Z, b[0].Z));
+            max = new XYZ(Math.Min(a[1].X, b[1].X), Math.Min(a[1].Y, b[1].Y), Math.Min(a[1].Z, b[1].Z));
+            const double gap = 1e-9;
+            return min.X <= max.X + gap && min.Y <= max.Y + gap && min.Z <= max.Z + gap;
+        }
+
+        /// <summary>A box solid (six planar faces, as a model file's "Box").</summary>
+        internal static Solid CreateBox(XYZ min, XYZ max)
+        {
+            Solid box = new Solid();
+            box.Box = new[] { min, max };
+            return box;
+        }
+
+        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
+        internal static GeometryObject Transformed(GeometryObject g, Transform t)
+        {
+            switch (g)
+            {
+                case Solid s:
+                    Solid moved = new Solid();
+                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
+                    {
+                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin));
+                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
+                        moved.faces.Add(face);
+                    }
+                    return moved;
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
+                default: return g;
+            }
+        }
 
         private static double Area(IList<XYZ> ring, XYZ normal)
         {

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
 
         public string Number => number;
         /// <summary>The largest loop's area less the others' (each by the shoelace sum over its segments' ends).</summary>
-        public double Area
+        public virtual double Area
         {
             get
             {

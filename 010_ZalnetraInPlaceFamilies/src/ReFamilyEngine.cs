@@ -138,6 +138,7 @@ namespace Zalnetra.InPlaceFamilies {
                                 types.Verify(source.Symbol,symbol,report);
                             }else{
                             newDefinition=true;
+                            types=new TypeDataTransfer();instances=new InstanceDataTransfer();
                             // Twelve hex characters of a new GUID make the family name unique, for
                             // example "ZENTANOR_ReFamily_" followed by 12 characters.
                             string uid=Guid.NewGuid().ToString("N").Substring(0,12),name=Prefix+uid;

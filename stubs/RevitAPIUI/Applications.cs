@@ -141,6 +141,8 @@ namespace Autodesk.Revit.UI
         private readonly View view;
         internal UIView(View view) { this.view = view; }
         public ElementId ViewId => view.Id;
+        /// <summary>Shows all the view holds (forgets where it was zoomed to).</summary>
+        public void ZoomToFit() => view.zoomCorners = null;
         /// <summary>The corners of what the view shows: where it was zoomed to, else around all it shows.</summary>
         public IList<XYZ> GetZoomCorners()
             => view.zoomCorners ?? Around(view.Document.elements.Where(e => FilteredElementCollector.IsVisibleIn(e, view)), view) ?? new[] { view.Origin, view.Origin };

@@ -1,7 +1,7 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
 //             [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
-//             [--form STEPS]... [--save OUT.json]
+//             [--form STEPS]... [--save OUT.json] [--family-templates DIR]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built,
 // then the manifest's commands as Revit's External Tools menu lists them;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
@@ -11,7 +11,8 @@
 // runs a program's entry point with the arguments that follow it (up to the next --option); --pick
 // answers selection picks in order (see PickAnswers); --form answers the next window that opens (see
 // FormScript); while a modeless window is open, raised external events and Idling run between window
-// messages, and the host ends when the last window closes; --save writes the document back to JSON.
+// messages, and the host ends when the last window closes; --save writes the document back to JSON;
+// --family-templates is the folder of family templates Revit's options name (FamilyTemplatePath).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +31,7 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
-            string year = "2024", model = null, save = null, mainProgram = null;
+            string year = "2024", model = null, save = null, mainProgram = null, templates = null;
             List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>();
             List<string> addins = new List<string>(), forms = new List<string>(), mainArgs = new List<string>();
             for (int i = 0; i < args.Length; i++)
@@ -42,6 +43,7 @@ namespace RevitHost
                     case "--addin": addins.Add(value); i++; break;
                     case "--model": model = value; i++; break;
                     case "--save": save = value; i++; break;
+                    case "--family-templates": templates = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
                     case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
@@ -57,6 +59,7 @@ namespace RevitHost
             Application.EnableVisualStyles();
             PickAnswers.Waiting = prompt => Console.WriteLine("[Pick] " + prompt);
             Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application(year);
+            if (templates != null) app.FamilyTemplatePath = System.IO.Path.GetFullPath(templates);
             UIApplication ui = new UIApplication(app);
             if (model != null) ui.OpenAndActivateDocument(model);
             ui.ViewActivated += (sender, e) => Console.WriteLine("[View] " + e.CurrentActiveView.Name + " [" + e.CurrentActiveView.Id + "]");

@@ -28,6 +28,21 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>The shortest curve Revit draws, in feet (about 0.8 mm).</summary>
         public double ShortCurveTolerance => 0.00256;
         public string SharedParametersFilename { get; set; } = "";
+        /// <summary>The folder of family templates (set by the host stand-in: --family-templates).</summary>
+        public string FamilyTemplatePath { get; set; } = "";
+        private int newFamilies;
+
+        /// <summary>A new family document from a template (a family file in the model file form), named Family1, Family2...</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (string.IsNullOrEmpty(templateFileName) || !System.IO.File.Exists(templateFileName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The family template does not exist: " + templateFileName);
+            Document doc = ModelFile.Read<Document>(System.IO.File.ReadAllText(templateFileName));
+            if (!doc.isFamilyDocument || !(doc.elements.FirstOrDefault(e => e.id == doc.ownerFamilyId) is Family owner)) throw new Autodesk.Revit.Exceptions.ArgumentException("The file is not a family template: " + templateFileName);
+            doc.title = "Family" + ++newFamilies;
+            owner.name = doc.title;
+            doc.Reindex();
+            return Adopt(doc);
+        }
         public DocumentSet Documents => new DocumentSet(documents);
         public ControlledApplication ControlledApplication => new ControlledApplication(this);
 
@@ -59,9 +74,10 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Reads the shared parameter file SharedParametersFilename names; null when none is set, it is missing or it is not one.</summary>
         public DefinitionFile OpenSharedParameterFile()
         {
-            if (string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)) return null;
+            if (string.IsNullOrEmpty(SharedParametersFilename)) return null;
             try { return DefinitionFile.Read(SharedParametersFilename); }
             catch (FormatException) { return null; }
+            catch (System.IO.IOException) { return null; }
         }
 
         /// <summary>A new empty project, open in this application.</summary>

@@ -27,6 +27,18 @@ namespace Autodesk.Revit.Creation
             });
         }
 
+        /// <summary>An instance of an active type at the point (with its family's shared nested instances).</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+            => NewFamilyInstance(location, symbol, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+        {
+            document.EnsureModifiable();
+            if (location == null || symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            if (symbol.Document != document) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not in this document.");
+            if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            return FamilyInstance.Place(document, symbol, location, 0, level?.id ?? -1, null, -1);
+        }
+
         /// <summary>A detail line drawn in the view (the stand-in draws straight lines only), in the Lines category.</summary>
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {

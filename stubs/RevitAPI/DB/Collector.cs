@@ -29,6 +29,14 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element e) => (e is ElementType) != inverted;
     }
 
+    /// <summary>The instances of one family type.</summary>
+    public class FamilyInstanceFilter : ElementFilter
+    {
+        private readonly long symbol;
+        public FamilyInstanceFilter(Document document, ElementId familySymbolId) { symbol = familySymbolId.Value; }
+        public override bool PassesFilter(Element e) => e is FamilyInstance && e.typeId == symbol;
+    }
+
     public class LogicalOrFilter : ElementLogicalFilter
     {
         public LogicalOrFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
@@ -71,6 +79,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
         public IList<Element> ToElements() => this.ToList();
+        public int GetElementCount() => this.Count();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -120,6 +120,10 @@ namespace Autodesk.Revit.DB
         [JsonProperty("StartAngle")] internal double? startAngle;
         [JsonProperty("EndAngle")] internal double? endAngle;
 
+        public XYZ Center => center;
+        public double Radius => radius;
+        /// <summary>X direction × Y direction: the side from which the arc runs counter-clockwise.</summary>
+        public XYZ Normal => xDirection.CrossProduct(yDirection).Normalize();
         public override bool IsBound => startAngle.HasValue && endAngle.HasValue;
         public override double Length => radius * (IsBound ? endAngle.Value - startAngle.Value : 2 * Math.PI);
         public override Curve CreateTransformed(Transform transform)

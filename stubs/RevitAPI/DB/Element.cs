@@ -29,6 +29,7 @@ namespace Autodesk.Revit.DB
         /// <summary>What the element monitors through Copy/Monitor: "Link", "Local" or nothing.</summary>
         [JsonProperty("Monitoring")] internal string monitoring;
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
+        [JsonProperty("WorksetId", DefaultValueHandling = DefaultValueHandling.Ignore)] internal int worksetId;
 
         [JsonIgnore] internal Document document;
 
@@ -48,8 +49,15 @@ namespace Autodesk.Revit.DB
         public Location Location => location;
         /// <summary>The group this element is a member of (invalid when none).</summary>
         public ElementId GroupId => document?.elements.OfType<Group>().FirstOrDefault(g => g.memberIds.Contains(id))?.Id ?? ElementId.InvalidElementId;
-        public ParameterSet Parameters => new ParameterSet(parameters);
-        public IList<Parameter> GetOrderedParameters() => parameters.ToList();
+        public ParameterSet Parameters => new ParameterSet(AllParameters);
+        public IList<Parameter> GetOrderedParameters() => AllParameters.ToList();
+        /// <summary>The parameters the element has by this name (a name may repeat).</summary>
+        public IList<Parameter> GetParameters(string name) => AllParameters.Where(x => x.Definition.Name == name).ToList();
+        /// <summary>Its own parameters and those Revit computes for it (see FamilyInstance).</summary>
+        internal virtual IEnumerable<Parameter> AllParameters => parameters;
+        public WorksetId WorksetId => new WorksetId(worksetId);
+        /// <summary>The stand-in's geometry is the element's own: no other element generates it.</summary>
+        public ICollection<ElementId> GetGeneratingElementIds(GeometryObject geometryObject) => new List<ElementId>();
         public ElementId LevelId => new ElementId(levelId);
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => ((returnPaintMaterials ? paintMaterialIds : materialIds) ?? new List<long>()).Select(i => new ElementId(i)).ToList();
         /// <summary>The assembly the element is a member of (invalid when none).</summary>
@@ -73,9 +81,9 @@ namespace Autodesk.Revit.DB
             => document.elements.Where(e => e.id != id && e.DependsOn(id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
 
         public ElementId GetTypeId() => new ElementId(typeId);
-        public Parameter get_Parameter(BuiltInParameter p) => parameters.FirstOrDefault(x => x.builtIn == p);
-        public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
-        public Parameter LookupParameter(string name) => parameters.FirstOrDefault(x => x.name == name);
+        public Parameter get_Parameter(BuiltInParameter p) => AllParameters.FirstOrDefault(x => x.builtIn == p);
+        public Parameter get_Parameter(Guid guid) => AllParameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
+        public Parameter LookupParameter(string name) => AllParameters.FirstOrDefault(x => x.name == name);
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => location == null ? null : location.Bounds();
         public virtual GeometryElement get_Geometry(Options options) => geometry == null ? null : new GeometryElement(geometry);
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
@@ -135,6 +143,16 @@ namespace Autodesk.Revit.DB
             set { if (!CanBeRenamed) throw new Autodesk.Revit.Exceptions.InvalidOperationException("This type cannot be renamed."); base.Name = value; }
         }
         internal override string NameScope => "type:" + GetType().Name + ":" + category + ":" + familyName;
+        /// <summary>A copy of the type (its parameters and values) under a new name.</summary>
+        public virtual ElementType Duplicate(string name)
+        {
+            if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty.");
+            document.EnsureModifiable();
+            ElementType copy = ModelFile.Clone(this);
+            copy.id = 0; copy.uniqueId = null; copy.name = name;
+            document.CheckNameFree(copy, name);
+            return document.AddElement(copy);
+        }
     }
 
     public class ProjectInfo : Element { }

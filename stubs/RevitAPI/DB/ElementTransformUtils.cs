@@ -19,6 +19,8 @@ namespace Autodesk.Revit.DB
             e.MoveBy(translation);
         }
 
+        public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle) => RotateElements(document, new[] { elementToRotate }, axis, angle);
+
         public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle)
         {
             List<Element> elements = Existing(document, elementsToRotate);

@@ -99,6 +99,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             values[field.FieldName] = value;
         }
 
+        public void Set<FieldType>(string fieldName, FieldType value) => Set(Schema?.GetField(fieldName) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema."), value);
+        public FieldType Get<FieldType>(string fieldName) => Get<FieldType>(Schema?.GetField(fieldName));
+
         public FieldType Get<FieldType>(Field field)
         {
             if (!IsValid() || field == null || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
@@ -118,6 +121,16 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             copy.fieldTypes = new Dictionary<string, string>(fieldTypes);
             copy.values = new Dictionary<string, object>(values);
             return copy;
+        }
+    }
+
+    /// <summary>An element that only holds extensible-storage entities.</summary>
+    public class DataStorage : Element
+    {
+        public static DataStorage Create(Document document)
+        {
+            document.EnsureModifiable();
+            return document.AddElement(new DataStorage());
         }
     }
 }

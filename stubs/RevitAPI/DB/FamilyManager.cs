@@ -1,7 +1,8 @@
 // Stand-in for Revit's FamilyManager and FamilyParameter: the parameters of a family document,
 // kept as ParameterElements in the document (so transactions roll them back), and its named types
 // and the current one (FamilyTypes, CurrentFamilyType). Adding a shared parameter takes an
-// ExternalDefinition from a shared parameter file.
+// ExternalDefinition from a shared parameter file. A family parameter holds one value (the current
+// type's); an element parameter associated with it takes its value.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -46,6 +47,72 @@ namespace Autodesk.Revit.DB
                 userModifiable = definition.UserModifiable, hideWhenNoValue = definition.HideWhenNoValue, description = definition.Description ?? "",
             });
             return new FamilyParameter(added);
+        }
+
+        /// <summary>A family parameter of the family's own (not shared), of the spec given.</summary>
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, ForgeTypeId specTypeId, bool isInstance)
+            => Add(parameterName, groupTypeId, specTypeId?.TypeId, isInstance);
+        /// <summary>A family type parameter: it names a type of a family of the category.</summary>
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, Category familyCategory, bool isInstance)
+            => Add(parameterName, groupTypeId, FamilyTypeSpec + familyCategory.Id.Value, isInstance);
+        internal const string FamilyTypeSpec = "autodesk.revit.category.family:";
+        private FamilyParameter Add(string name, ForgeTypeId group, string spec, bool isInstance)
+        {
+            if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(spec)) throw new Autodesk.Revit.Exceptions.ArgumentException("A parameter needs a name and a spec.");
+            doc.EnsureModifiable();
+            if (doc.elements.OfType<ParameterElement>().Any(p => p.name == name)) throw new Autodesk.Revit.Exceptions.ArgumentException("A parameter named \"" + name + "\" already exists in the family.");
+            return new FamilyParameter(doc.AddElement(new ParameterElement { name = name, dataType = spec, group = group == null ? "" : group.TypeId, isInstance = isInstance }));
+        }
+
+        /// <summary>How a parameter of the spec keeps its value.</summary>
+        internal static StorageType StorageOf(string spec)
+        {
+            spec = spec ?? "";
+            if (spec.StartsWith("autodesk.spec:spec.string", System.StringComparison.Ordinal) || spec.StartsWith("autodesk.spec.string:", System.StringComparison.Ordinal)) return StorageType.String;
+            if (spec.StartsWith("autodesk.spec:spec.int", System.StringComparison.Ordinal) || spec.StartsWith("autodesk.spec:spec.bool", System.StringComparison.Ordinal)) return StorageType.Integer;
+            if (spec.StartsWith("autodesk.spec.reference:", System.StringComparison.Ordinal) || spec.StartsWith(FamilyTypeSpec, System.StringComparison.Ordinal)) return StorageType.ElementId;
+            return StorageType.Double;
+        }
+
+        /// <summary>Sets the current type's value; element parameters associated with it follow.</summary>
+        public void Set(FamilyParameter familyParameter, string value) => SetValue(familyParameter, StorageType.String, value);
+        public void Set(FamilyParameter familyParameter, double value) => SetValue(familyParameter, StorageType.Double, value);
+        public void Set(FamilyParameter familyParameter, int value) => SetValue(familyParameter, StorageType.Integer, (long)value);
+        public void Set(FamilyParameter familyParameter, ElementId value) => SetValue(familyParameter, StorageType.ElementId, value.Value);
+        private void SetValue(FamilyParameter parameter, StorageType storage, object value)
+        {
+            if (CurrentType == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The family has no current type.");
+            if (StorageOf(parameter.element.dataType) != storage) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not fit the parameter's storage type.");
+            doc.EnsureModifiable();
+            parameter.element.value = value;
+            foreach (Parameter p in doc.elements.SelectMany(e => e.parameters).Where(p => p.associatedId == parameter.element.id)) { p.storage = storage; p.value = value; }
+        }
+
+        /// <summary>A writable parameter of an element in this family document can be driven by a family parameter.</summary>
+        public bool CanElementParameterBeAssociated(Parameter elementParameter)
+            => elementParameter?.Owner?.Document == doc && !(elementParameter.Owner is ParameterElement) && !elementParameter.IsReadOnly;
+        public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter)
+        {
+            if (!CanElementParameterBeAssociated(elementParameter)) throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter cannot be associated.");
+            doc.EnsureModifiable();
+            Parameter stored = elementParameter.Owner.parameters.FirstOrDefault(p => p.builtIn == elementParameter.builtIn && p.name == elementParameter.name);
+            if (stored == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter is not stored on its element.");
+            if (familyParameter == null) { stored.associatedId = -1; return; }
+            if (StorageOf(familyParameter.element.dataType) != stored.StorageType) throw new Autodesk.Revit.Exceptions.ArgumentException("The parameters' types differ.");
+            stored.associatedId = familyParameter.element.id;
+            if (familyParameter.element.value != null) stored.value = familyParameter.element.value;
+        }
+        public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter)
+            => elementParameter != null && doc.GetElement(new ElementId(elementParameter.associatedId)) is ParameterElement p ? new FamilyParameter(p) : null;
+
+        public FamilyType NewType(string typeName)
+        {
+            if (string.IsNullOrEmpty(typeName) || doc.familyTypes.Any(t => t.name == typeName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type name is empty or already in use.");
+            doc.EnsureModifiable();
+            FamilyType type = new FamilyType { name = typeName };
+            doc.familyTypes.Add(type);
+            doc.currentFamilyType = typeName;
+            return type;
         }
 
         public void MakeReporting(FamilyParameter parameter)

@@ -12,7 +12,11 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class GeometryObject { }
+    public abstract class GeometryObject
+    {
+        /// <summary>The stand-in draws geometry in its element's category: no graphics style of its own.</summary>
+        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
+    }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
@@ -37,9 +41,31 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         private readonly GeometryElement symbol;
-        internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
+        private readonly long symbolId;
+        internal GeometryInstance(GeometryElement symbol, Transform transform, long symbolId = -1) { this.symbol = symbol; Transform = transform; this.symbolId = symbolId; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
+        public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(new ElementId(symbolId));
+        /// <summary>The type's geometry placed in the model: solids, curves and nested instances moved by the transform.</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(o => Place(o, Transform)));
+        internal static GeometryObject Place(GeometryObject o, Transform t)
+        {
+            switch (o)
+            {
+                case Solid s: return SolidUtils.CreateTransformed(s, t);
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.symbol, t.Multiply(i.Transform), i.symbolId);
+                case PolyLine p: return new PolyLine { points = p.points.Select(t.OfPoint).ToList() };
+                default: return o;
+            }
+        }
+    }
+
+    /// <summary>Names the type whose geometry an instance shows.</summary>
+    public class SymbolGeometryId
+    {
+        internal SymbolGeometryId(ElementId symbolId) { SymbolId = symbolId; }
+        public ElementId SymbolId { get; }
     }
 
     public class Edge : GeometryObject
@@ -70,6 +96,10 @@ namespace Autodesk.Revit.DB
     public abstract class Face : GeometryObject
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
+        [JsonProperty("MaterialId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
+        /// <summary>The same face moved by a rigid transform.</summary>
+        internal abstract Face Transformed(Transform t);
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
         /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
         public double Area
@@ -98,6 +128,8 @@ namespace Autodesk.Revit.DB
     {
         internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
         public IList<XYZ> Vertices { get; }
+        /// <summary>A face's mesh is its outline fanned from the first vertex.</summary>
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
         public void Dispose() { }
     }
 
@@ -115,6 +147,21 @@ namespace Autodesk.Revit.DB
         internal PlanarFace(XYZ normal, XYZ origin) { this.normal = normal.Normalize(); this.origin = origin; }
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
+        internal override Face Transformed(Transform t)
+            => new PlanarFace(t.OfVector(normal), t.OfPoint(origin)) { loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
+    }
+
+    /// <summary>A face on a circular cylinder: its axis through Origin and two radius vectors.</summary>
+    public class CylindricalFace : Face
+    {
+        [JsonProperty("Origin")] private XYZ origin = XYZ.Zero;
+        [JsonProperty("Axis")] private XYZ axis = XYZ.BasisZ;
+        [JsonProperty("Radius")] private XYZ[] radius = { XYZ.BasisX, XYZ.BasisY };
+        public XYZ Origin => origin;
+        public XYZ Axis => axis;
+        public XYZ get_Radius(int index) => radius[index];
+        internal override Face Transformed(Transform t)
+            => new CylindricalFace { origin = t.OfPoint(origin), axis = t.OfVector(axis), radius = radius.Select(t.OfVector).ToArray(), loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
     }
 
     public class FaceArray : IEnumerable
@@ -125,10 +172,67 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => faces.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public class Solid : GeometryObject, IDisposable
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
         public FaceArray Faces => new FaceArray(faces);
+        public void Dispose() { }
+        public double SurfaceArea => faces.Sum(f => f.Area);
+        /// <summary>Each edge once, though two faces bound it.</summary>
+        public EdgeArray Edges
+        {
+            get
+            {
+                List<Curve> edges = new List<Curve>();
+                foreach (Curve c in faces.SelectMany(f => f.loops).SelectMany(l => l))
+                {
+                    IList<XYZ> p = c.Tessellate();
+                    if (!edges.Any(e => { IList<XYZ> q = e.Tessellate(); return q.Count == p.Count && (q.Zip(p, (a, b) => a.IsAlmostEqualTo(b)).All(x => x) || q.Zip(p.Reverse(), (a, b) => a.IsAlmostEqualTo(b)).All(x => x)); })) edges.Add(c);
+                }
+                return new EdgeArray(edges.Select(c => new Edge(c)));
+            }
+        }
+        public BoundingBoxXYZ GetBoundingBox()
+        {
+            List<XYZ> p = faces.SelectMany(f => f.loops).SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
+            if (p.Count == 0) return new BoundingBoxXYZ();
+            return new BoundingBoxXYZ { Min = new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), Max = new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
+        }
+        /// <summary>
+        /// By the divergence theorem on the planar faces: the integral of x over the body is half the
+        /// faces' integrals of x² times the normal's x; each loop is fanned into triangles, the largest
+        /// loop counted outward and the others as holes.
+        /// </summary>
+        public XYZ ComputeCentroid()
+        {
+            double volume = Volume;
+            if (Math.Abs(volume) < 1e-15) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The solid has no volume.");
+            double[] sum = new double[3];
+            foreach (PlanarFace f in faces.OfType<PlanarFace>())
+            {
+                XYZ n = f.FaceNormal;
+                var rings = f.loops.Select(l => l.SelectMany(c => c.Tessellate()).ToList()).Select(ring =>
+                {
+                    double area = 0; double[] squares = new double[3];
+                    for (int i = 1; i + 1 < ring.Count; i++)
+                    {
+                        XYZ a = ring[0], b = ring[i], c = ring[i + 1];
+                        double t = (b - a).CrossProduct(c - a).DotProduct(n) / 2;
+                        area += t;
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double x = Axis(a, k), y = Axis(b, k), z = Axis(c, k);
+                            squares[k] += t / 6 * (x * x + y * y + z * z + x * y + y * z + z * x);
+                        }
+                    }
+                    return new { Area = area, Squares = squares.Select(q => q * Math.Sign(area)).ToArray() };
+                }).OrderByDescending(r => Math.Abs(r.Area)).ToList();
+                for (int r = 0; r < rings.Count; r++)
+                    for (int k = 0; k < 3; k++) sum[k] += (r == 0 ? 1 : -1) * rings[r].Squares[k] * Axis(n, k) / 2;
+            }
+            return new XYZ(sum[0] / volume, sum[1] / volume, sum[2] / volume);
+        }
+        private static double Axis(XYZ p, int k) => k == 0 ? p.X : k == 1 ? p.Y : p.Z;
 
         /// <summary>
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height

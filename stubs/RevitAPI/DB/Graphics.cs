@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
         public bool IsValid => !invalid;
     }
 
-    public class OverrideGraphicSettings
+    public class OverrideGraphicSettings : System.IDisposable
     {
         [JsonProperty("ProjectionLineColor")] internal Color projectionLineColor;
         [JsonProperty("CutLineColor")] internal Color cutLineColor;
@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
 
         public OverrideGraphicSettings() { }
         public OverrideGraphicSettings(OverrideGraphicSettings other) { ModelFile.CopyFields(other, this); }
+        public void Dispose() { }
 
         /// <summary>No override is an invalid colour, as in Revit.</summary>
         public Color ProjectionLineColor => projectionLineColor ?? Color.InvalidColorValue;

@@ -46,5 +46,9 @@ namespace Autodesk.Revit.DB
             return t;
         }
     }
-    public class ImportInstance : Element { }
+    public class ImportInstance : Element
+    {
+        [JsonProperty("IsLinked")] internal bool isLinked;
+        public bool IsLinked => isLinked;
+    }
 }

@@ -37,12 +37,13 @@ namespace Autodesk.Revit.DB
         internal override void TransformBy(Transform transform) => curve = curve.CreateTransformed(transform);
     }
 
-    public class BoundingBoxXYZ
+    public class BoundingBoxXYZ : System.IDisposable
     {
         [JsonProperty("Min")] private XYZ min = XYZ.Zero;
         [JsonProperty("Max")] private XYZ max = XYZ.Zero;
         public XYZ Min { get => min; set => min = value; }
         public XYZ Max { get => max; set => max = value; }
         public Transform Transform { get; set; } = Transform.Identity;
+        public void Dispose() { }
     }
 }

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
@@ -24,7 +25,10 @@ namespace Autodesk.Revit.DB
 
     public class InternalDefinition : Definition
     {
-        internal InternalDefinition(Parameter owner) : base(owner) { BuiltInParameter = owner.builtIn; }
+        internal InternalDefinition(Parameter owner) : base(owner) { BuiltInParameter = owner.builtIn; ownerId = owner.Id; }
+        private readonly ElementId ownerId;
+        /// <summary>The parameter element that defines it, or the id its parameters carry.</summary>
+        public ElementId Id => element?.Id ?? ownerId;
         internal InternalDefinition(ParameterElement element)
             : base(element.name, new ForgeTypeId(element.dataType), new ForgeTypeId(element.group)) { this.element = element; }
         private readonly ParameterElement element;
@@ -45,13 +49,21 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Spec")] internal string spec;
         /// <summary>The display unit's TypeId (e.g. "autodesk.unit.unit:meters-1.0.1"); none: the spec's metric unit.</summary>
         [JsonProperty("Unit")] internal string unit;
+        [JsonProperty("UserModifiable", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(true)] internal bool userModifiable = true;
+        /// <summary>In a family document: the family parameter (its element id) that drives this one.</summary>
+        [JsonProperty("AssociatedParameterId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long associatedId = -1;
 
         internal Element Owner;
 
         public Parameter() { }
 
         public Definition Definition => new InternalDefinition(this);
-        public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
+        /// <summary>A built-in's number; a project parameter's element; else a number of its name.</summary>
+        public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : ProjectParameter?.Id ?? new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
+        private ParameterElement ProjectParameter => Owner?.Document == null || Owner.Document.IsFamilyDocument ? null
+            : Owner.Document.elements.OfType<ParameterElement>().FirstOrDefault(p => p.binding != null && (IsShared ? (p as SharedParameterElement)?.GuidValue == GUID : !(p is SharedParameterElement) && p.name == name));
+        public Element Element => Owner;
+        public bool UserModifiable => userModifiable;
         public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();
         public bool IsReadOnly => readOnly;
         public bool HasValue => value != null;

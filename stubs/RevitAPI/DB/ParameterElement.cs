@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Visible")] internal bool visible = true;
         [JsonProperty("HideWhenNoValue")] internal bool hideWhenNoValue;
         [JsonProperty("Value")] internal object value;
+        /// <summary>In a project: a project parameter bound to elements ("Instance" or "Type"; none: not bound).</summary>
+        [JsonProperty("Binding")] internal string binding;
 
         internal override string NameScope => "parameter";
     }

@@ -158,12 +158,15 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => severity;
         public string GetDescriptionText() => description;
         public FailureDefinitionId GetFailureDefinitionId() => definition;
+        internal System.Collections.Generic.List<ElementId> failing = new System.Collections.Generic.List<ElementId>(), additional = new System.Collections.Generic.List<ElementId>();
+        public System.Collections.Generic.ICollection<ElementId> GetFailingElementIds() => failing;
+        public System.Collections.Generic.ICollection<ElementId> GetAdditionalElementIds() => additional;
     }
 
     public class FailureDefinitionId : IEquatable<FailureDefinitionId>
     {
         internal FailureDefinitionId(Guid guid) { Guid = guid; }
-        internal Guid Guid { get; }
+        public Guid Guid { get; }
         public bool Equals(FailureDefinitionId other) => other != null && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
         public override int GetHashCode() => Guid.GetHashCode();

@@ -1,7 +1,7 @@
 // Stand-in for Revit's Transform: an origin and three basis vectors, with real maths.
 namespace Autodesk.Revit.DB
 {
-    public class Transform
+    public class Transform : System.IDisposable
     {
         private Transform() { }
         public static Transform Identity => new Transform { Origin = XYZ.Zero, BasisX = XYZ.BasisX, BasisY = XYZ.BasisY, BasisZ = XYZ.BasisZ };
@@ -27,6 +27,8 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
+        public void Dispose() { }
+        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
         public double Determinant => BasisX.CrossProduct(BasisY).DotProduct(BasisZ);
         /// <summary>A turn by angle (radians, right-handed) about an axis through a point.</summary>
         internal static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)

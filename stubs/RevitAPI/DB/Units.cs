@@ -21,6 +21,14 @@ namespace Autodesk.Revit.DB
             public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
             public static ForgeTypeId MultilineText => new ForgeTypeId("autodesk.spec.string:multilineText-1.0.0");
         }
+        public static class Reference { public static ForgeTypeId Material => new ForgeTypeId("autodesk.spec.reference:material-1.0.0"); }
+    }
+
+    public static class GroupTypeId
+    {
+        public static ForgeTypeId IdentityData => new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
+        public static ForgeTypeId Geometry => new ForgeTypeId("autodesk.parameter.group:geometry-1.0.0");
+        public static ForgeTypeId Materials => new ForgeTypeId("autodesk.parameter.group:materials-1.0.0");
     }
 
     public static class UnitTypeId

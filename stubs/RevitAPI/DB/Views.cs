@@ -33,9 +33,17 @@ namespace Autodesk.Revit.DB
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
+        [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
+        [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
+        [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
+        public ViewDetailLevel DetailLevel { get => detailLevel; set { document?.EnsureModifiable(); detailLevel = value; } }
+        public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
+        /// <summary>Model categories (not subcategories) can be hidden in a graphic view (HiddenCategories).</summary>
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories?.Contains(categoryId.Value) == true;
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
@@ -123,7 +131,51 @@ namespace Autodesk.Revit.DB
     }
 
     public class ViewPlan : View { }
-    public class View3D : View { }
+
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, Detail, Drafting, Legend, Schedule, Sheet }
+
+    /// <summary>A 3D view's camera: where the eye is, its up direction and where it looks.</summary>
+    public class ViewOrientation3D
+    {
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
+        public XYZ EyePosition { get; }
+        public XYZ UpDirection { get; }
+        public XYZ ForwardDirection { get; }
+    }
+
+    /// <summary>A 3D view: its camera (the view's origin, up and towards-the-viewer directions) and its section box.</summary>
+    public class View3D : View
+    {
+        [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
+        [JsonProperty("IsSectionBoxActive")] internal bool sectionBoxActive;
+        public View3D() { viewType = ViewType.ThreeD; }
+
+        /// <summary>A new isometric view of the 3D view type, looking down from (+1, -1, +1) at the origin.</summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view type.");
+            document.EnsureModifiable();
+            XYZ towards = new XYZ(1, -1, 1).Normalize(), right = XYZ.BasisZ.CrossProduct(towards).Normalize();
+            string name = "{3D}";
+            for (int n = 1; document.elements.OfType<View3D>().Any(v => v.name == name); n++) name = "{3D} " + n;
+            return document.AddElement(new View3D { name = name, typeId = type.id, viewDirection = towards, rightDirection = right, upDirection = towards.CrossProduct(right), origin = towards * 100 });
+        }
+        public ViewOrientation3D GetOrientation() => new ViewOrientation3D(origin, upDirection, ViewDirection.Negate());
+        public void SetOrientation(ViewOrientation3D orientation)
+        {
+            document.EnsureModifiable();
+            XYZ towards = orientation.ForwardDirection.Negate().Normalize();
+            origin = orientation.EyePosition; viewDirection = towards; upDirection = orientation.UpDirection.Normalize(); rightDirection = upDirection.CrossProduct(towards);
+        }
+        public BoundingBoxXYZ GetSectionBox() => sectionBox == null ? null : new BoundingBoxXYZ { Min = sectionBox.Min, Max = sectionBox.Max };
+        public void SetSectionBox(BoundingBoxXYZ box)
+        {
+            document.EnsureModifiable();
+            sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max };
+        }
+        public bool IsSectionBoxActive { get => sectionBoxActive; set { document.EnsureModifiable(); sectionBoxActive = value; } }
+    }
     public class ViewSection : View { }
     public class ViewDrafting : View { }
 

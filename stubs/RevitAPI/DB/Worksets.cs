@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => obj is WorksetId other && other.IntegerValue == IntegerValue;
         public override int GetHashCode() => IntegerValue;
         public override string ToString() => IntegerValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public static bool operator ==(WorksetId a, WorksetId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
     }
 
     public class Workset

@@ -38,6 +38,10 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
         public static XYZ operator /(XYZ a, double f) => a.Divide(f);
+        public static XYZ operator -(XYZ a) => a.Negate();
+        public XYZ Negate() => new XYZ(-x, -y, -z);
+        /// <summary>The angle between the two vectors, from 0 to pi.</summary>
+        public double AngleTo(XYZ o) => Math.Atan2(CrossProduct(o).GetLength(), DotProduct(o));
 
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", x, y, z);
     }

@@ -143,6 +143,7 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId => view.Id;
         /// <summary>Shows all the view holds (forgets where it was zoomed to).</summary>
         public void ZoomToFit() => view.zoomCorners = null;
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { view.zoomCorners = new[] { viewCorner1, viewCorner2 }; }
         /// <summary>The corners of what the view shows: where it was zoomed to, else around all it shows.</summary>
         public IList<XYZ> GetZoomCorners()
             => view.zoomCorners ?? Around(view.Document.elements.Where(e => FilteredElementCollector.IsVisibleIn(e, view)), view) ?? new[] { view.Origin, view.Origin };

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
     public abstract class ElementFilter : IDisposable
     {
         public abstract bool PassesFilter(Element element);
+        public bool PassesFilter(Document document, ElementId id) => PassesFilter(document.GetElement(id));
         public void Dispose() { }
     }
     public abstract class ElementQuickFilter : ElementFilter { }
@@ -62,12 +63,12 @@ namespace Autodesk.Revit.DB
             tests.Add(e => IsVisibleIn(e, view));
         }
 
-        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place that it does not hide.</summary>
+        /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place or geometry that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
             if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
-            return !(e is ElementType) && !(e is View) && e.location != null && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && (e.location != null || e.geometry != null) && !view.hidden.Contains(e.id);
         }
 
         /// <summary>Views that show elements (not templates) can be collected.</summary>

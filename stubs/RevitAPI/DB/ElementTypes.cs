@@ -1,9 +1,11 @@
-// Stand-in for Revit's type classes that carry nothing beyond ElementType here: view family,
-// text note and filled region types (dimension types: Dimension.cs); a view type names its view family.
+// Stand-in for Revit's type classes that carry little beyond ElementType here: view family types
+// (their family), text note and filled region types (dimension types: Dimension.cs).
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    public enum ViewFamily { Invalid, ThreeDimensional }
+
     public class ViewFamilyType : ElementType
     {
         [JsonProperty("ViewFamily")] internal ViewFamily viewFamily;

@@ -1,9 +1,12 @@
 // Stand-in for Revit's geometry objects: edges, faces with their edge loops, solids, polylines,
-// instances of a type's geometry, planes and sketch planes (work planes, elements kept by normal and
-// origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the model file
-// ("Geometry": solids of planar faces, loose curves, polylines); a solid keeps only its planar faces,
-// each with its loops of curves in order. A face's mesh has the points of its loops as vertices (the
-// stand-in does not split faces into triangles).
+// meshes, instances of a type's geometry, planes and sketch planes (work planes, elements kept by
+// normal and origin), with real vector maths (curves: Curve.cs). An element keeps its geometry in the
+// model file ("Geometry": solids of planar faces, loose curves, polylines, meshes); a solid keeps only
+// its planar faces, each with its loops of curves in order. A mesh keeps three vertices a triangle; a
+// face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
+// are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
+// ("uid:N:END", N = 2 x curve + end). A solid's centroid, area and box come from its faces; an
+// instance's geometry is its type's moved by its transform.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,8 +17,11 @@ namespace Autodesk.Revit.DB
 {
     public abstract class GeometryObject
     {
-        /// <summary>The stand-in draws geometry in its element's category: no graphics style of its own.</summary>
-        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
+        /// <summary>The graphics style (a subcategory) drawing it, and whether it shows; unset: none, visible.</summary>
+        [JsonProperty("GraphicsStyleId")] internal long? graphicsStyleId;
+        [JsonProperty("Visibility")] internal Visibility? visibility;
+        public ElementId GraphicsStyleId => new ElementId(graphicsStyleId ?? -1);
+        public Visibility Visibility => visibility ?? Visibility.Visible;
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
@@ -24,6 +30,7 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
+        public View View { get; set; }
         public bool ComputeReferences { get; set; }
         public void Dispose() { }
     }
@@ -73,6 +80,7 @@ namespace Autodesk.Revit.DB
         private readonly Curve curve;
         internal Edge(Curve curve) { this.curve = curve; }
         public Curve AsCurve() => curve;
+        public IList<XYZ> Tessellate() => curve.Tessellate();
         /// <summary>The loops keep their curves head to tail, in the face's direction.</summary>
         public Curve AsCurveFollowingFace(Face faceForDir) => curve;
     }
@@ -101,6 +109,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The same face moved by a rigid transform.</summary>
         internal abstract Face Transformed(Transform t);
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
+        /// <summary>Set when the face is read from an element with references computed.</summary>
+        public Reference Reference { get; internal set; }
         /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
         public double Area
         {
@@ -115,7 +125,29 @@ namespace Autodesk.Revit.DB
                 return areas.Count == 0 ? 0 : 2 * areas[0] - areas.Sum();
             }
         }
-        public Mesh Triangulate() => new Mesh(loops.SelectMany(l => l.SelectMany(c => c.Tessellate())).Distinct(new PointComparer()).ToList());
+        /// <summary>A fan of triangles over its outer (largest) loop.</summary>
+        public Mesh Triangulate()
+        {
+            List<XYZ> ring = loops.Select(l => l.SelectMany(c => c.Tessellate()).Aggregate(new List<XYZ>(), (r, q) => { if (r.Count == 0 || !r[r.Count - 1].IsAlmostEqualTo(q)) r.Add(q); return r; }))
+                .OrderByDescending(r => Enumerable.Range(0, r.Count).Aggregate(XYZ.Zero, (sum, i) => sum + r[i].CrossProduct(r[(i + 1) % r.Count])).GetLength()).FirstOrDefault() ?? new List<XYZ>();
+            if (ring.Count > 1 && ring[0].IsAlmostEqualTo(ring[ring.Count - 1])) ring.RemoveAt(ring.Count - 1);
+            Mesh mesh = new Mesh();
+            for (int i = 1; i + 1 < ring.Count; i++) mesh.vertices.AddRange(new[] { ring[0], ring[i], ring[i + 1] });
+            return mesh;
+        }
+    }
+
+    public enum Visibility { Visible, Invisible }
+
+    /// <summary>Triangles, three vertices each (the model file's "Vertices" in that order).</summary>
+    public class Mesh : GeometryObject, IDisposable
+    {
+        [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        /// <summary>Each vertex once.</summary>
+        public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
+        public int NumTriangles => vertices.Count / 3;
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public void Dispose() { }
 
         private sealed class PointComparer : IEqualityComparer<XYZ>
         {
@@ -124,13 +156,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Mesh : GeometryObject, IDisposable
+    public class MeshTriangle
     {
-        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
-        public IList<XYZ> Vertices { get; }
-        /// <summary>A face's mesh is its outline fanned from the first vertex.</summary>
-        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
-        public void Dispose() { }
+        private readonly List<XYZ> vertices;
+        internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
+        public XYZ get_Vertex(int index) => vertices[index];
     }
 
     public class Point : GeometryObject
@@ -147,6 +177,7 @@ namespace Autodesk.Revit.DB
         internal PlanarFace(XYZ normal, XYZ origin) { this.normal = normal.Normalize(); this.origin = origin; }
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => loops.Select(l => new CurveLoop(l)).ToList();
         internal override Face Transformed(Transform t)
             => new PlanarFace(t.OfVector(normal), t.OfPoint(origin)) { loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
     }
@@ -178,20 +209,6 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces => new FaceArray(faces);
         public void Dispose() { }
         public double SurfaceArea => faces.Sum(f => f.Area);
-        /// <summary>Each edge once, though two faces bound it.</summary>
-        public EdgeArray Edges
-        {
-            get
-            {
-                List<Curve> edges = new List<Curve>();
-                foreach (Curve c in faces.SelectMany(f => f.loops).SelectMany(l => l))
-                {
-                    IList<XYZ> p = c.Tessellate();
-                    if (!edges.Any(e => { IList<XYZ> q = e.Tessellate(); return q.Count == p.Count && (q.Zip(p, (a, b) => a.IsAlmostEqualTo(b)).All(x => x) || q.Zip(p.Reverse(), (a, b) => a.IsAlmostEqualTo(b)).All(x => x)); })) edges.Add(c);
-                }
-                return new EdgeArray(edges.Select(c => new Edge(c)));
-            }
-        }
         public BoundingBoxXYZ GetBoundingBox()
         {
             List<XYZ> p = faces.SelectMany(f => f.loops).SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
@@ -233,6 +250,36 @@ namespace Autodesk.Revit.DB
             return new XYZ(sum[0] / volume, sum[1] / volume, sum[2] / volume);
         }
         private static double Axis(XYZ p, int k) => k == 0 ? p.X : k == 1 ? p.Y : p.Z;
+        /// <summary>Each edge of the faces' loops once (an edge two faces share is listed with the first).</summary>
+        public EdgeArray Edges
+        {
+            get
+            {
+                List<Curve> edges = new List<Curve>();
+                foreach (Curve c in faces.SelectMany(f => f.loops).SelectMany(l => l))
+                    if (!edges.Any(e => c.IsBound && e.IsBound && e.GetEndPoint(0).IsAlmostEqualTo(c.GetEndPoint(1)) && e.GetEndPoint(1).IsAlmostEqualTo(c.GetEndPoint(0)))) edges.Add(c);
+                return new EdgeArray(edges.Select(c => new Edge(c)));
+            }
+        }
+        /// <summary>Stand-in only: a model file may give an axis-aligned box by two corners (six faces).</summary>
+        [JsonProperty("Box")] private XYZ[] Box
+        {
+            get => null;
+            set
+            {
+                XYZ a = value[0], b = value[1];
+                Func<XYZ, XYZ[], Face> face = (normal, c) => new PlanarFace(normal, c[0]) { loops = { Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList() } };
+                faces = new List<Face>
+                {
+                    face(XYZ.BasisX * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, a.Y, b.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(a.X, b.Y, a.Z) }),
+                    face(XYZ.BasisX, new[] { new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(a.X, a.Y, b.Z) }),
+                    face(XYZ.BasisY, new[] { new XYZ(a.X, b.Y, a.Z), new XYZ(a.X, b.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(b.X, b.Y, a.Z) }),
+                    face(XYZ.BasisZ * -1, new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(a.X, b.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(b.X, a.Y, a.Z) }),
+                    face(XYZ.BasisZ, new[] { new XYZ(a.X, a.Y, b.Z), new XYZ(b.X, a.Y, b.Z), new XYZ(b.X, b.Y, b.Z), new XYZ(a.X, b.Y, b.Z) }),
+                };
+            }
+        }
 
         /// <summary>
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height

@@ -1,11 +1,14 @@
-// Stand-in for Revit's views, sheets and viewports.
+// Stand-in for Revit's views, sheets and viewports. A view keeps its template and zoom (the corners
+// its UIView last showed); a plan its level and view range offsets; a 3D view its section box and
+// orientation.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -33,7 +36,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
+        /// <summary>Visibility/Graphics: hidden categories (or all model ones), the filters applied, the template governing them.</summary>
         [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
+        [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
+        [JsonProperty("Filters")] internal List<ViewFilterSetting> filters;
+        [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
+        /// <summary>Of a template: the settings it leaves to its views.</summary>
+        [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
         [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
         [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
 
@@ -41,9 +50,7 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate => isTemplate;
         public ViewDetailLevel DetailLevel { get => detailLevel; set { document?.EnsureModifiable(); detailLevel = value; } }
         public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
-        /// <summary>Model categories (not subcategories) can be hidden in a graphic view (HiddenCategories).</summary>
-        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
-        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories?.Contains(categoryId.Value) == true;
+
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
@@ -71,6 +78,20 @@ namespace Autodesk.Revit.DB
                && viewType != ViewType.LoadsReport && viewType != ViewType.PresureLossReport;
         /// <summary>Graphic views that are not templates take temporary hide/isolate.</summary>
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
+        public ElementId ViewTemplateId { get => new ElementId(viewTemplateId); set { document?.EnsureModifiable(); viewTemplateId = value.Value; } }
+        /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
+        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
+        public bool AreModelCategoriesHidden => modelCategoriesHidden;
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
+        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories != null && hiddenCategories.Contains(categoryId.Value);
+        public ICollection<ElementId> GetFilters() => (filters ?? new List<ViewFilterSetting>()).Select(f => new ElementId(f.filterId)).ToList();
+        public bool GetIsFilterEnabled(ElementId filterId) => Filter(filterId).enabled;
+        public bool GetFilterVisibility(ElementId filterId) => Filter(filterId).visible;
+        private ViewFilterSetting Filter(ElementId filterId)
+            => filters?.FirstOrDefault(f => f.filterId == filterId.Value) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+        /// <summary>The stand-in keeps no temporary view properties.</summary>
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && IsTemporaryHideIsolateActive();
         public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
@@ -130,51 +151,70 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View { }
-
     public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, Detail, Drafting, Legend, Schedule, Sheet }
 
-    /// <summary>A 3D view's camera: where the eye is, its up direction and where it looks.</summary>
-    public class ViewOrientation3D
+    /// <summary>Stand-in only: a filter applied to a view, on (enabled) and showing its elements (visible) unless set.</summary>
+    internal class ViewFilterSetting
     {
-        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
-        public XYZ EyePosition { get; }
-        public XYZ UpDirection { get; }
-        public XYZ ForwardDirection { get; }
+        [JsonProperty("FilterId")] internal long filterId;
+        [JsonProperty("Enabled")] internal bool enabled = true;
+        [JsonProperty("Visible")] internal bool visible = true;
     }
 
-    /// <summary>A 3D view: its camera (the view's origin, up and towards-the-viewer directions) and its section box.</summary>
+    public enum PlanViewPlane { CutPlane, ViewDepthPlane }
+
+    public class ViewPlan : View
+    {
+        /// <summary>Each plane's offset from the view's level, in feet.</summary>
+        [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
+        public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
+    }
+
+    public class PlanViewRange : IDisposable
+    {
+        private readonly long levelId;
+        private readonly Dictionary<PlanViewPlane, double> offsets;
+        internal PlanViewRange(long levelId, Dictionary<PlanViewPlane, double> offsets) { this.levelId = levelId; this.offsets = offsets; }
+        public ElementId GetLevelId(PlanViewPlane plane) => new ElementId(levelId);
+        public double GetOffset(PlanViewPlane plane) { double offset; return offsets.TryGetValue(plane, out offset) ? offset : 0; }
+        public void Dispose() { }
+    }
+
+    public class ViewOrientation3D
+    {
+        [JsonProperty("EyePosition")] internal XYZ eye;
+        [JsonProperty("UpDirection")] internal XYZ up;
+        [JsonProperty("ForwardDirection")] internal XYZ forward;
+        [JsonConstructor] private ViewOrientation3D() { }
+        internal ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
+    }
+
     public class View3D : View
     {
-        [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
+        [JsonProperty("IsPerspective")] internal bool perspective;
         [JsonProperty("IsSectionBoxActive")] internal bool sectionBoxActive;
-        public View3D() { viewType = ViewType.ThreeD; }
+        [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
+        [JsonProperty("Orientation")] internal ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
 
-        /// <summary>A new isometric view of the 3D view type, looking down from (+1, -1, +1) at the origin.</summary>
+        public bool IsPerspective => perspective;
+        public bool IsSectionBoxActive { get => sectionBoxActive; set { document?.EnsureModifiable(); sectionBoxActive = value; } }
+        public BoundingBoxXYZ GetSectionBox() => sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ box) { document?.EnsureModifiable(); sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max }; }
+        public ViewOrientation3D GetOrientation() => orientation;
+        public void SetOrientation(ViewOrientation3D value) { document?.EnsureModifiable(); orientation = value; }
+
+        /// <summary>A new isometric 3D view of a 3D view family type, with its phase parameters.</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
-            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view type.");
             document.EnsureModifiable();
-            XYZ towards = new XYZ(1, -1, 1).Normalize(), right = XYZ.BasisZ.CrossProduct(towards).Normalize();
-            string name = "{3D}";
-            for (int n = 1; document.elements.OfType<View3D>().Any(v => v.name == name); n++) name = "{3D} " + n;
-            return document.AddElement(new View3D { name = name, typeId = type.id, viewDirection = towards, rightDirection = right, upDirection = towards.CrossProduct(right), origin = towards * 100 });
+            if ((document.GetElement(viewFamilyTypeId) as ViewFamilyType)?.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view family type.");
+            return document.AddElement(new View3D
+            {
+                viewType = ViewType.ThreeD, typeId = viewFamilyTypeId.Value, name = "3D View " + (document.elements.OfType<View3D>().Count() + 1),
+                parameters = { new Parameter { name = "Phase", builtIn = BuiltInParameter.VIEW_PHASE, storage = StorageType.ElementId, value = -1L },
+                               new Parameter { name = "Phase Filter", builtIn = BuiltInParameter.VIEW_PHASE_FILTER, storage = StorageType.ElementId, value = -1L } },
+            });
         }
-        public ViewOrientation3D GetOrientation() => new ViewOrientation3D(origin, upDirection, ViewDirection.Negate());
-        public void SetOrientation(ViewOrientation3D orientation)
-        {
-            document.EnsureModifiable();
-            XYZ towards = orientation.ForwardDirection.Negate().Normalize();
-            origin = orientation.EyePosition; viewDirection = towards; upDirection = orientation.UpDirection.Normalize(); rightDirection = upDirection.CrossProduct(towards);
-        }
-        public BoundingBoxXYZ GetSectionBox() => sectionBox == null ? null : new BoundingBoxXYZ { Min = sectionBox.Min, Max = sectionBox.Max };
-        public void SetSectionBox(BoundingBoxXYZ box)
-        {
-            document.EnsureModifiable();
-            sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max };
-        }
-        public bool IsSectionBoxActive { get => sectionBoxActive; set { document.EnsureModifiable(); sectionBoxActive = value; } }
     }
     public class ViewSection : View { }
     public class ViewDrafting : View { }
@@ -231,6 +271,7 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, XYZ point) { ElementId = id; GlobalPoint = point; }
         /// <summary>A sub-element reference: edge ("LINEAR") or face ("SURFACE") number index of the element.</summary>
         internal Reference(ElementId id, int index, string kind) { ElementId = id; this.index = index; this.kind = kind; }
+        internal Reference(ElementId id, XYZ point, int index, string kind) : this(id, index, kind) { GlobalPoint = point; }
         internal readonly int index = -1;
         internal readonly string kind;
         /// <summary>An element of a linked model, seen through the link instance ElementId names.</summary>

@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB
             name = p.name, guid = (p as SharedParameterElement)?.guid, spec = p.dataType, storage = FamilyManager.StorageOf(p.dataType),
             value = p.value, userModifiable = p.userModifiable,
         };
-        /// <summary>A group member goes with its group, a subcomponent with its parent.</summary>
-        internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other || superComponentId == other;
+        /// <summary>A group member goes with its group, a subcomponent with its parent, a hosted instance with its host.</summary>
+        internal override bool DependsOn(long other) => base.DependsOn(other) || GroupId.Value == other || superComponentId == other || hostId == other;
     }
 }

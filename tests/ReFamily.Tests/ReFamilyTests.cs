@@ -32,7 +32,7 @@ namespace ReFamily.Tests
         private static UIApplication Open(string selection = "20, 21", Func<string, string> edit = null)
         {
             UIApplication ui = Host.Open((edit ?? (s => s))(Model.Replace("\"Selection\": [20, 21]", "\"Selection\": [" + selection + "]")));
-            ui.Application.FamilyTemplatePath = Path.GetFullPath(Path.Combine(Root, "Family Templates"));
+            ui.Application.FamilyTemplatePath = Path.GetFullPath(Path.Combine(Root, "FamilyTemplates"));
             return ui;
         }
         private static Document Doc(UIApplication ui) => ui.ActiveUIDocument.Document;

@@ -30,7 +30,7 @@ namespace ReFamily.Tests
             string json = Model.Replace("\"Selection\": [20, 21]", "\"Selection\": [" + selection + "]").Replace("\"Id\": 22, ", "\"Id\": 22, " + bench);
             if (added != null) json = json.Replace("\n  ] }", ",\n    " + added + "\n  ] }");
             UIApplication ui = Host.Open(json);
-            ui.Application.FamilyTemplatePath = Path.GetFullPath(Path.Combine(Root, "Family Templates"));
+            ui.Application.FamilyTemplatePath = Path.GetFullPath(Path.Combine(Root, "FamilyTemplates"));
             return ui;
         }
         private static Document Doc(UIApplication ui) => ui.ActiveUIDocument.Document;

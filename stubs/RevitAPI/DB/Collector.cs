@@ -23,6 +23,14 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element e) => type.IsInstanceOfType(e) != inverted;
     }
 
+    public class ElementCategoryFilter : ElementQuickFilter
+    {
+        private readonly long category;
+        public ElementCategoryFilter(BuiltInCategory category) { this.category = (long)category; }
+        public ElementCategoryFilter(ElementId categoryId) { category = categoryId.Value; }
+        public override bool PassesFilter(Element e) => (long)e.category == category;
+    }
+
     public class ElementIsElementTypeFilter : ElementQuickFilter
     {
         private readonly bool inverted;
@@ -68,7 +76,7 @@ namespace Autodesk.Revit.DB
         {
             if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
             if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
-            return !(e is ElementType) && !(e is View) && (e.location != null || e.geometry != null) && !view.hidden.Contains(e.id);
+            return !(e is ElementType) && !(e is View) && (e.location != null || e is ModelCurve || e.geometry != null) && !view.hidden.Contains(e.id);
         }
 
         /// <summary>Views that show elements (not templates) can be collected.</summary>
@@ -76,12 +84,15 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
+        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter(false));
+        public FilteredElementCollector OwnedByView(ElementId viewId) { tests.Add(e => e.ownerViewId == viewId.Value); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
         public IList<Element> ToElements() => this.ToList();
         public int GetElementCount() => this.Count();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
+        public Element FirstElement() => this.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => doc.elements.Where(e => tests.All(t => t(e))).OrderBy(e => e.id).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(ToElementIds());

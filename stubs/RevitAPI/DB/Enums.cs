@@ -34,6 +34,20 @@ namespace Autodesk.Revit.DB
         PHASE_DEMOLISHED = -1012102,
         HOST_AREA_COMPUTED = -1012805,
         HOST_VOLUME_COMPUTED = -1012806,
+        BASEPOINT_EASTWEST_PARAM = -1001577,
+        BASEPOINT_NORTHSOUTH_PARAM = -1001576,
+        BASEPOINT_ELEVATION_PARAM = -1001578,
+        WALL_STRUCTURAL_SIGNIFICANT = -1001560,
+        FLOOR_PARAM_IS_STRUCTURAL = -1001552,
+        HASH_ID_KEY = -1153551,
+        ALL_MODEL_TYPE_NAME = -1002051,
+        ROOM_NAME = -1006921,
+        ROOM_NUMBER = -1006922,
+        ROOM_AREA = -1006902,
+        ROOM_PHASE_ID = -1012107,
+        VIEW_DESIGN_OPTION = -1012131,
+        OPTION_SET_ID = -1012033,
+        VIEWER_BOUND_FAR_CLIPPING = -1005113,
     }
 
     public enum BuiltInCategory
@@ -71,6 +85,12 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_WallTags = -2005020,
+        OST_WindowTags = -2000450,
+        OST_CeilingTags = -2005003,
+        OST_LightingFixtureTags = -2005009,
+        OST_Ceilings = -2000038,
+        OST_LightingFixtures = -2001120,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal }

@@ -54,10 +54,13 @@ namespace Autodesk.Revit.DB
     {
         [JsonProperty("FamilyId")] internal long familyId = -1;
         [JsonProperty("IsActive")] internal bool isActive = true;
+        /// <summary>A tag type: the tagged element's parameter its label shows (none: the element's name).</summary>
+        [JsonProperty("Label")] internal string label;
+
+        public bool IsActive => isActive;
+        public void Activate() { document?.EnsureModifiable(); isActive = true; }
 
         public Family Family => document?.GetElement(new ElementId(familyId)) as Family;
-        public bool IsActive => isActive;
-        public void Activate() { document.EnsureModifiable(); isActive = true; }
         /// <summary>Its own geometry, else its family document's (free-form solids, instances of nested families that are not shared).</summary>
         public override GeometryElement get_Geometry(Options options)
         {

@@ -146,7 +146,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices.Skip(index * 3).Take(3).ToList());
+        public MeshTriangle get_Triangle(int index)
+        {
+            List<XYZ> corners = vertices.Skip(index * 3).Take(3).ToList();
+            IList<XYZ> distinct = Vertices;
+            return new MeshTriangle(corners) { indices = corners.Select(c => (uint)Enumerable.Range(0, distinct.Count).First(i => distinct[i].IsAlmostEqualTo(c))).ToArray() };
+        }
         public void Dispose() { }
 
         private sealed class PointComparer : IEqualityComparer<XYZ>
@@ -161,6 +166,9 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> vertices;
         internal MeshTriangle(List<XYZ> vertices) { this.vertices = vertices; }
         public XYZ get_Vertex(int index) => vertices[index];
+        /// <summary>The corner's place in the mesh's Vertices.</summary>
+        internal uint[] indices;
+        public uint get_Index(int index) => indices[index];
     }
 
     public class Point : GeometryObject
@@ -250,6 +258,22 @@ namespace Autodesk.Revit.DB
             return new XYZ(sum[0] / volume, sum[1] / volume, sum[2] / volume);
         }
         private static double Axis(XYZ p, int k) => k == 0 ? p.X : k == 1 ? p.Y : p.Z;
+        /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
+            double enter = 0, leave = 1;
+            foreach (PlanarFace face in faces.OfType<PlanarFace>())
+            {
+                double along = face.FaceNormal.DotProduct(direction), outside = face.FaceNormal.DotProduct(start - face.Origin);
+                if (Math.Abs(along) < 1e-12) { if (outside > 1e-9) enter = leave = 0; continue; }
+                double t = -outside / along;
+                if (along < 0) enter = Math.Max(enter, t); else leave = Math.Min(leave, t);
+            }
+            List<Curve> inside = new List<Curve>();
+            if (leave - enter > 1e-9) inside.Add(Line.CreateBound(start + direction * enter, start + direction * leave));
+            return new SolidCurveIntersection(inside);
+        }
         /// <summary>Each edge of the faces' loops once (an edge two faces share is listed with the first).</summary>
         public EdgeArray Edges
         {
@@ -290,6 +314,30 @@ namespace Autodesk.Revit.DB
             List<double> areas = f.loops.Select(l => Math.Abs(Area(l.SelectMany(c => c.Tessellate()).ToList(), f.FaceNormal))).OrderByDescending(a => a).ToList();
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;
         });
+
+        /// <summary>The corners of the box around the solid's faces.</summary>
+        internal XYZ[] Extent()
+        {
+            List<XYZ> p = faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate()))).ToList();
+            return new[] { new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
+        }
+
+        /// <summary>The common part of two boxes; true when they meet (touching included).</summary>
+        internal static bool Overlap(XYZ[] a, XYZ[] b, out XYZ min, out XYZ max)
+        {
+            min = new XYZ(Math.Max(a[0].X, b[0].X), Math.Max(a[0].Y, b[0].Y), Math.Max(a[0].Z, b[0].Z));
+            max = new XYZ(Math.Min(a[1].X, b[1].X), Math.Min(a[1].Y, b[1].Y), Math.Min(a[1].Z, b[1].Z));
+            const double gap = 1e-9;
+            return min.X <= max.X + gap && min.Y <= max.Y + gap && min.Z <= max.Z + gap;
+        }
+
+        /// <summary>A box solid (six planar faces, as a model file's "Box").</summary>
+        internal static Solid CreateBox(XYZ min, XYZ max)
+        {
+            Solid box = new Solid();
+            box.Box = new[] { min, max };
+            return box;
+        }
 
         private static double Area(IList<XYZ> ring, XYZ normal)
         {

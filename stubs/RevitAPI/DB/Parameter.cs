@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
         internal Definition(Parameter owner) { this.owner = owner; }
         /// <summary>A definition of its own (a family parameter's, a shared parameter file's), not an element parameter's.</summary>
         internal Definition(string name, ForgeTypeId dataType, ForgeTypeId group) { ownName = name; this.dataType = dataType; this.group = group; }
-        private readonly Parameter owner;
+        internal readonly Parameter owner;
         private readonly string ownName;
         private readonly ForgeTypeId dataType, group;
         public string Name => owner != null ? owner.name : ownName;
@@ -25,16 +25,15 @@ namespace Autodesk.Revit.DB
 
     public class InternalDefinition : Definition
     {
-        internal InternalDefinition(Parameter owner) : base(owner) { BuiltInParameter = owner.builtIn; ownerId = owner.Id; }
-        private readonly ElementId ownerId;
-        /// <summary>The parameter element that defines it, or the id its parameters carry.</summary>
-        public ElementId Id => element?.Id ?? ownerId;
+        internal InternalDefinition(Parameter owner) : base(owner) { BuiltInParameter = owner.builtIn; }
         internal InternalDefinition(ParameterElement element)
             : base(element.name, new ForgeTypeId(element.dataType), new ForgeTypeId(element.group)) { this.element = element; }
         private readonly ParameterElement element;
         public bool Visible => element == null || element.visible;
         public bool HideWhenNoValue => element != null && element.hideWhenNoValue;
         public BuiltInParameter BuiltInParameter { get; } = BuiltInParameter.INVALID;
+        /// <summary>A project parameter's element id; an element parameter's own id.</summary>
+        public ElementId Id => element != null ? element.Id : owner.Id;
     }
 
     public class Parameter
@@ -61,7 +60,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A built-in's number; a project parameter's element; else a number of its name.</summary>
         public ElementId Id => builtIn != BuiltInParameter.INVALID ? new ElementId((long)builtIn) : ProjectParameter?.Id ?? new ElementId((long)(name ?? "").GetHashCode() & 0x3fffffff);
         private ParameterElement ProjectParameter => Owner?.Document == null || Owner.Document.IsFamilyDocument ? null
-            : Owner.Document.elements.OfType<ParameterElement>().FirstOrDefault(p => p.binding != null && (IsShared ? (p as SharedParameterElement)?.GuidValue == GUID : !(p is SharedParameterElement) && p.name == name));
+            : Owner.Document.elements.OfType<ParameterElement>().FirstOrDefault(p => p.boundCategories != null && (IsShared ? (p as SharedParameterElement)?.GuidValue == GUID : !(p is SharedParameterElement) && p.name == name));
         public Element Element => Owner;
         public bool UserModifiable => userModifiable;
         public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();

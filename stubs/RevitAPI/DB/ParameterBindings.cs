@@ -1,32 +1,48 @@
-// Stand-in for Revit's parameter bindings: a project's parameters bound to its elements, kept as
-// ParameterElements that name their binding ("Binding": "Instance" or "Type").
+// Stand-in for Revit's project parameter bindings: the document's parameter elements that are bound
+// to categories ("BoundCategories"), each as an instance or type binding.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
     public abstract class Binding { }
-    public abstract class ElementBinding : Binding { }
-    public class InstanceBinding : ElementBinding { }
-    public class TypeBinding : ElementBinding { }
+
+    public abstract class ElementBinding : Binding
+    {
+        internal ElementBinding(CategorySet categories) { Categories = categories; }
+        public CategorySet Categories { get; }
+    }
+
+    public class InstanceBinding : ElementBinding { internal InstanceBinding(CategorySet categories) : base(categories) { } }
+    public class TypeBinding : ElementBinding { internal TypeBinding(CategorySet categories) : base(categories) { } }
 
     public class BindingMap
     {
         private readonly Document doc;
         internal BindingMap(Document doc) { this.doc = doc; }
-        public DefinitionBindingMapIterator ForwardIterator()
-            => new DefinitionBindingMapIterator(doc.elements.OfType<ParameterElement>().Where(p => p.binding != null).OrderBy(p => p.id).ToList());
+        public int Size => Bound().Count();
+        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Bound().Select(Pair).ToList());
+
+        private IEnumerable<ParameterElement> Bound() => doc.elements.OfType<ParameterElement>().Where(p => p.boundCategories != null).OrderBy(p => p.id);
+
+        private KeyValuePair<Definition, Binding> Pair(ParameterElement p)
+        {
+            CategorySet categories = new CategorySet();
+            foreach (BuiltInCategory c in p.boundCategories) categories.Insert(doc.GetCategory(c));
+            return new KeyValuePair<Definition, Binding>(new InternalDefinition(p), p.isInstance ? (Binding)new InstanceBinding(categories) : new TypeBinding(categories));
+        }
     }
 
-    public class DefinitionBindingMapIterator : System.IDisposable
+    public class DefinitionBindingMapIterator : IDisposable
     {
-        private readonly List<ParameterElement> items;
+        private readonly List<KeyValuePair<Definition, Binding>> items;
         private int index = -1;
-        internal DefinitionBindingMapIterator(List<ParameterElement> items) { this.items = items; }
-        public void Reset() => index = -1;
+        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> items) { this.items = items; }
+        public Definition Key => items[index].Key;
+        public object Current => items[index].Value;
         public bool MoveNext() => ++index < items.Count;
-        public Definition Key => new InternalDefinition(items[index]);
-        public Binding Current => items[index].binding == "Type" ? (Binding)new TypeBinding() : new InstanceBinding();
+        public void Reset() { index = -1; }
         public void Dispose() { }
     }
 }

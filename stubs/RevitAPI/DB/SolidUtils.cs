@@ -1,7 +1,8 @@
-// Stand-in for Revit's SolidUtils, BooleanOperationsUtils and FreeFormElement: solids copied and
-// moved by rigid transforms (faces and their loops with them), and a family document's free-form
-// element holding one solid. Boolean operations are not computed: the stand-in keeps solids as
-// planar faces only, and says so as Revit does when an operation fails.
+// Stand-in for Revit's SolidUtils and FreeFormElement: solids copied and moved by rigid transforms
+// (faces and their loops with them), box solids (rooms), and a family document's free-form element
+// holding one solid. Boolean operations other than a box intersection are not computed
+// (SolidOperations.cs): the stand-in keeps solids as planar faces only, and says so as Revit does.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
@@ -14,14 +15,17 @@ namespace Autodesk.Revit.DB
             if (solid == null || transform == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
             return new Solid { faces = solid.faces.Select(f => f.Transformed(transform)).ToList() };
         }
-    }
 
-    public enum BooleanOperationsType { Union, Difference, Intersect }
-
-    public static class BooleanOperationsUtils
-    {
-        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-            => throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to perform the Boolean operation for the two solids (the stand-in computes none).");
+        /// <summary>An axis-aligned box, its faces' normals outward.</summary>
+        internal static Solid Box(XYZ min, XYZ max)
+        {
+            XYZ P(int x, int y, int z) => new XYZ(x == 0 ? min.X : max.X, y == 0 ? min.Y : max.Y, z == 0 ? min.Z : max.Z);
+            Face F(XYZ normal, params XYZ[] corners) => new PlanarFace(normal, corners[0]) { loops = new List<List<Curve>> { CurveLoop.Through(corners).ToList() } };
+            return new Solid { faces = new List<Face> {
+                F(XYZ.BasisZ.Negate(), P(0,0,0), P(0,1,0), P(1,1,0), P(1,0,0)), F(XYZ.BasisZ, P(0,0,1), P(1,0,1), P(1,1,1), P(0,1,1)),
+                F(XYZ.BasisY.Negate(), P(0,0,0), P(1,0,0), P(1,0,1), P(0,0,1)), F(XYZ.BasisY, P(0,1,0), P(0,1,1), P(1,1,1), P(1,1,0)),
+                F(XYZ.BasisX.Negate(), P(0,0,0), P(0,0,1), P(0,1,1), P(0,1,0)), F(XYZ.BasisX, P(1,0,0), P(1,1,0), P(1,1,1), P(1,0,1)) } };
+        }
     }
 
     /// <summary>A family document's element made from one solid; the family shows it as its geometry.</summary>

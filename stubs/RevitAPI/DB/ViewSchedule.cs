@@ -43,4 +43,7 @@ namespace Autodesk.Revit.DB
         internal SchedulableField(ElementId parameterId) { ParameterId = parameterId; }
         public ElementId ParameterId { get; }
     }
+
+    /// <summary>A schedule placed on a sheet (not model geometry).</summary>
+    public class ScheduleSheetInstance : Element { }
 }

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB
 {
     public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
@@ -24,6 +25,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
+        [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
         /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
         [JsonProperty("CropBox")] internal BoundingBoxXYZ cropBox;
         /// <summary>Stand-in only: the crop region's loops, corners in order in model coordinates (none: the crop box's rectangle).</summary>
@@ -43,8 +46,6 @@ namespace Autodesk.Revit.DB
         [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
         /// <summary>Of a template: the settings it leaves to its views.</summary>
         [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
-        [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
-        [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -150,8 +151,6 @@ namespace Autodesk.Revit.DB
             overrides[id.Value] = new OverrideGraphicSettings(settings);
         }
     }
-
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
     /// <summary>Stand-in only: a filter applied to a view, on (enabled) and showing its elements (visible) unless set.</summary>
     internal class ViewFilterSetting

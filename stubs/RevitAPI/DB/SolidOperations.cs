@@ -1,5 +1,5 @@
 // Stand-in for Revit's solid operations on the stand-in's solids (convex, of planar faces): curve
-// intersection results, transformed copies, a cut by a half-space, and box solids (rooms).
+// intersection results, the intersection of two solids' boxes and a cut by a half-space.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,28 +23,12 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public static class SolidUtils
-    {
-        public static Solid CreateTransformed(Solid solid, Transform transform)
-            => new Solid { faces = solid.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace(transform.OfVector(f.FaceNormal), transform.OfPoint(f.Origin))
-                { loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(transform)).ToList()).ToList() }).ToList() };
-
-        /// <summary>An axis-aligned box, its faces' normals outward.</summary>
-        internal static Solid Box(XYZ min, XYZ max)
-        {
-            XYZ P(int x, int y, int z) => new XYZ(x == 0 ? min.X : max.X, y == 0 ? min.Y : max.Y, z == 0 ? min.Z : max.Z);
-            Face F(XYZ normal, params XYZ[] corners) => new PlanarFace(normal, corners[0]) { loops = new List<List<Curve>> { CurveLoop.Through(corners).ToList() } };
-            return new Solid { faces = new List<Face> {
-                F(XYZ.BasisZ.Negate(), P(0,0,0), P(0,1,0), P(1,1,0), P(1,0,0)), F(XYZ.BasisZ, P(0,0,1), P(1,0,1), P(1,1,1), P(0,1,1)),
-                F(XYZ.BasisY.Negate(), P(0,0,0), P(1,0,0), P(1,0,1), P(0,0,1)), F(XYZ.BasisY, P(0,1,0), P(0,1,1), P(1,1,1), P(1,1,0)),
-                F(XYZ.BasisX.Negate(), P(0,0,0), P(0,0,1), P(0,1,1), P(0,1,0)), F(XYZ.BasisX, P(1,0,0), P(1,1,0), P(1,1,1), P(1,0,1)) } };
-        }
-    }
-
     public static class BooleanOperationsUtils
     {
+        /// <summary>An intersection of the solids' boxes; other operations are not computed, and fail as in Revit.</summary>
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-            => Solid.Overlap(solid0.Extent(), solid1.Extent(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
+            => booleanType != BooleanOperationsType.Intersect ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to perform the Boolean operation for the two solids (the stand-in computes none).")
+            : Solid.Overlap(solid0.Extent(), solid1.Extent(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
 
         /// <summary>The part of the solid on the plane's positive side: each face clipped, the cut closed by a cap; null when nothing is left.</summary>
         public static Solid CutWithHalfSpace(Solid solid, Plane plane)

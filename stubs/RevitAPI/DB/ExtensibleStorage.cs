@@ -123,6 +123,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             values[field.FieldName] = value;
         }
 
+        public void Set<FieldType>(string fieldName, FieldType value) => Set(Schema?.GetField(fieldName) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema."), value);
+        public FieldType Get<FieldType>(string fieldName) => Get<FieldType>(Schema?.GetField(fieldName));
+
         public FieldType Get<FieldType>(Field field)
         {
             if (!IsValid() || field == null || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");

@@ -6,7 +6,9 @@
 // face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
 // are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
 // ("uid:N:END", N = 2 x curve + end); a face's edges by their number among the element's edges
-// ("uid:N:LINEAR"). A planar face projects points into its UV and tells what lies inside its loops.
+// ("uid:N:LINEAR"). A planar face projects points into its UV and tells what lies inside its loops. A
+// solid's centroid, area and box come from its faces; an instance's geometry is its type's moved by its
+// transform.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -48,11 +50,31 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         private readonly GeometryElement symbol;
-        internal GeometryInstance(GeometryElement symbol, Transform transform) { this.symbol = symbol; Transform = transform; }
+        private readonly long symbolId;
+        internal GeometryInstance(GeometryElement symbol, Transform transform, long symbolId = -1) { this.symbol = symbol; Transform = transform; this.symbolId = symbolId; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => symbol;
-        /// <summary>The type's geometry placed by the transform (solids, curves and nested instances).</summary>
-        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(g => Solid.Transformed(g, Transform)));
+        public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(new ElementId(symbolId));
+        /// <summary>The type's geometry placed in the model: solids, curves and nested instances moved by the transform.</summary>
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(symbol.Select(o => Place(o, Transform)));
+        internal static GeometryObject Place(GeometryObject o, Transform t)
+        {
+            switch (o)
+            {
+                case Solid s: return SolidUtils.CreateTransformed(s, t);
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.symbol, t.Multiply(i.Transform), i.symbolId);
+                case PolyLine p: return new PolyLine { points = p.points.Select(t.OfPoint).ToList() };
+                default: return o;
+            }
+        }
+    }
+
+    /// <summary>Names the type whose geometry an instance shows.</summary>
+    public class SymbolGeometryId
+    {
+        internal SymbolGeometryId(ElementId symbolId) { SymbolId = symbolId; }
+        public ElementId SymbolId { get; }
     }
 
     public class Edge : GeometryObject
@@ -86,6 +108,10 @@ namespace Autodesk.Revit.DB
     public abstract class Face : GeometryObject
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
+        [JsonProperty("MaterialId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
+        /// <summary>The same face moved by a rigid transform.</summary>
+        internal abstract Face Transformed(Transform t);
         /// <summary>Set when the face is read from an element with references computed (its edges then too).</summary>
         public Reference Reference { get; internal set; }
         /// <summary>The element's edges (Solid.Edges across its solids) when references are computed; an edge's number is its place there.</summary>
@@ -202,6 +228,9 @@ namespace Autodesk.Revit.DB
             }
             return inside;
         }
+
+        internal override Face Transformed(Transform t)
+            => new PlanarFace(t.OfVector(normal), t.OfPoint(origin)) { loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
     }
 
     public class IntersectionResult
@@ -210,6 +239,19 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; }
         public XYZ XYZPoint { get; }
         public double Distance { get; }
+    }
+
+    /// <summary>A face on a circular cylinder: its axis through Origin and two radius vectors.</summary>
+    public class CylindricalFace : Face
+    {
+        [JsonProperty("Origin")] private XYZ origin = XYZ.Zero;
+        [JsonProperty("Axis")] private XYZ axis = XYZ.BasisZ;
+        [JsonProperty("Radius")] private XYZ[] radius = { XYZ.BasisX, XYZ.BasisY };
+        public XYZ Origin => origin;
+        public XYZ Axis => axis;
+        public XYZ get_Radius(int index) => radius[index];
+        internal override Face Transformed(Transform t)
+            => new CylindricalFace { origin = t.OfPoint(origin), axis = t.OfVector(axis), radius = radius.Select(t.OfVector).ToArray(), loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
     }
 
     public class FaceArray : IEnumerable
@@ -225,20 +267,48 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
         public FaceArray Faces => new FaceArray(faces);
         public void Dispose() { }
-
-        internal IEnumerable<XYZ> Corners => faces.SelectMany(f => f.loops.SelectMany(l => l.SelectMany(c => c.Tessellate())));
+        public double SurfaceArea => faces.Sum(f => f.Area);
         public BoundingBoxXYZ GetBoundingBox()
         {
-            List<XYZ> points = Corners.ToList();
-            return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)) };
+            List<XYZ> p = faces.SelectMany(f => f.loops).SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
+            if (p.Count == 0) return new BoundingBoxXYZ();
+            return new BoundingBoxXYZ { Min = new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)), Max = new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)) };
         }
-        /// <summary>The mean of the distinct corners (the centre of a box).</summary>
+        /// <summary>
+        /// By the divergence theorem on the planar faces: the integral of x over the body is half the
+        /// faces' integrals of x² times the normal's x; each loop is fanned into triangles, the largest
+        /// loop counted outward and the others as holes.
+        /// </summary>
         public XYZ ComputeCentroid()
         {
-            List<XYZ> points = new List<XYZ>();
-            foreach (XYZ p in Corners) if (!points.Any(q => q.IsAlmostEqualTo(p))) points.Add(p);
-            return points.Aggregate(XYZ.Zero, (sum, p) => sum + p) / points.Count;
+            double volume = Volume;
+            if (Math.Abs(volume) < 1e-15) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The solid has no volume.");
+            double[] sum = new double[3];
+            foreach (PlanarFace f in faces.OfType<PlanarFace>())
+            {
+                XYZ n = f.FaceNormal;
+                var rings = f.loops.Select(l => l.SelectMany(c => c.Tessellate()).ToList()).Select(ring =>
+                {
+                    double area = 0; double[] squares = new double[3];
+                    for (int i = 1; i + 1 < ring.Count; i++)
+                    {
+                        XYZ a = ring[0], b = ring[i], c = ring[i + 1];
+                        double t = (b - a).CrossProduct(c - a).DotProduct(n) / 2;
+                        area += t;
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double x = Axis(a, k), y = Axis(b, k), z = Axis(c, k);
+                            squares[k] += t / 6 * (x * x + y * y + z * z + x * y + y * z + z * x);
+                        }
+                    }
+                    return new { Area = area, Squares = squares.Select(q => q * Math.Sign(area)).ToArray() };
+                }).OrderByDescending(r => Math.Abs(r.Area)).ToList();
+                for (int r = 0; r < rings.Count; r++)
+                    for (int k = 0; k < 3; k++) sum[k] += (r == 0 ? 1 : -1) * rings[r].Squares[k] * Axis(n, k) / 2;
+            }
+            return new XYZ(sum[0] / volume, sum[1] / volume, sum[2] / volume);
         }
+        private static double Axis(XYZ p, int k) => k == 0 ? p.X : k == 1 ? p.Y : p.Z;
         /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
         {
@@ -318,26 +388,6 @@ namespace Autodesk.Revit.DB
             Solid box = new Solid();
             box.Box = new[] { min, max };
             return box;
-        }
-
-        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
-        internal static GeometryObject Transformed(GeometryObject g, Transform t)
-        {
-            switch (g)
-            {
-                case Solid s:
-                    Solid moved = new Solid();
-                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
-                    {
-                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin));
-                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
-                        moved.faces.Add(face);
-                    }
-                    return moved;
-                case Curve c: return c.CreateTransformed(t);
-                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
-                default: return g;
-            }
         }
 
         private static double Area(IList<XYZ> ring, XYZ normal)

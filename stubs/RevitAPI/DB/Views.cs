@@ -51,6 +51,9 @@ namespace Autodesk.Revit.DB
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
+        public ViewDetailLevel DetailLevel { get => detailLevel; set { document?.EnsureModifiable(); detailLevel = value; } }
+        public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
+
         public int Scale { get => scale; set { document?.EnsureModifiable(); scale = value; } }
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
@@ -70,8 +73,6 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
         public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
-        public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
-        public ViewDetailLevel DetailLevel => detailLevel;
         internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Revit's walls: host objects, wall types (kind, width) and walls drawn along a straight
+// Stand-in for Revit's walls: wall types (kind, width) and walls drawn along a straight
 // location line. Unless the model file gives its own "Geometry", a wall's geometry is its box: the
 // exterior face (Orientation: left of the line, as walls drawn clockwise face out; reversed when
 // flipped), the interior face, the two ends, top and bottom, from its level's elevation up its
@@ -12,8 +12,6 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public class HostObject : Element { }
-
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
 
     public enum ShellLayerType { Exterior, Interior }

@@ -191,6 +191,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("ForwardDirection")] internal XYZ forward;
         [JsonConstructor] private ViewOrientation3D() { }
         internal ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
+        public XYZ EyePosition => eye;
+        public XYZ UpDirection => up;
+        public XYZ ForwardDirection => forward;
     }
 
     public class View3D : View

@@ -49,7 +49,7 @@ namespace Rocks.ArrayFamilyByPath
     /// Dialog that collects the export options. Options and OutputPath are set only after
     /// validation on Export succeeds.
     /// </summary>
-    internal sealed class ThreeDPdfOptionsForm : Form
+    internal sealed partial class ThreeDPdfOptionsForm : Form
     {
         private readonly TextBox outputPathTextBox;
         private readonly ComboBox qualityComboBox;

@@ -101,8 +101,8 @@ namespace Zalnetra.QuasaLin.SeparatedModule
         {
             if (context == null)
                 throw new ArgumentNullException("context");
-            if (context.Reason == ZentanorModuleStopReason.ProcessShutdown ||
-                context.Reason == ZentanorModuleStopReason.HostInvalidation)
+            if (context.Reason == ZentanorModuleStopReason.RevitShutdown ||
+                context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
                 return ZentanorModuleStopDecision.Ready();
 
             ZentanorModuleActivity activity = ZentanorToolQuiescence.GetActivity();

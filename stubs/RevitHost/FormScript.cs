@@ -3,6 +3,8 @@
 // "click=X" clicks the control whose Name or Text is X (a control that is not a button in its middle;
 // else the item X of one of the window's menus; "X@r,c" a grid's cell, from 1), "rclick=X" right-clicks it, "close" closes the window, "show" prints the window's texts again (as they are now, grid rows too),
 // "key=K" presses key K (e.g. Space) on the control the last "name=value" set (a tree node: selected).
+// "move=ID:dx,dy,dz" moves element ID and "hide=ID" hides it in the active view, as the user edits the
+// model while a modeless window is open (each its own undo step).
 // "wait=X" lets Revit run until the button named X is enabled (and the raised external events have run), or, where no button has that name,
 // holds the rest of the steps until the window shows the text X (for modeless windows whose work runs
 // later), then prints the window again. "X[n]" names the n-th control whose Name, button text or class
@@ -118,6 +120,7 @@ namespace RevitHost
                 string name = action.Substring(0, eq), value = action.Substring(eq + 1);
                 if (name == "click") { ToolStripItem item = MenuItem(form, value); if (item != null) item.PerformClick(); else Click(form, value, MouseButtons.Left); continue; }
                 if (name == "rclick") { Click(form, value, MouseButtons.Right); continue; }
+                if (name == "move" || name == "hide") { Edit(name, value); continue; }
                 if (name == "key") { typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(last, new object[] { new KeyEventArgs((Keys)Enum.Parse(typeof(Keys), value)) }); continue; }
                 if (name == "wait")
                 {
@@ -157,6 +160,25 @@ namespace RevitHost
             MouseEventArgs at = new MouseEventArgs(mouse, 1, area.Left + area.Width / 2, area.Top + area.Height / 2, 0);
             foreach (string handler in new[] { "OnMouseDown", "OnClick", "OnMouseClick", "OnMouseUp" })
                 typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { handler == "OnClick" ? EventArgs.Empty : at });
+        }
+
+        /// <summary>"move=ID:dx,dy,dz" or "hide=ID" on the active document, in a transaction of its own.</summary>
+        private static void Edit(string kind, string value)
+        {
+            Autodesk.Revit.UI.UIDocument ui = Autodesk.Revit.UI.UIApplication.Current.ActiveUIDocument;
+            string[] parts = value.Split(':');
+            Autodesk.Revit.DB.ElementId id = new Autodesk.Revit.DB.ElementId(long.Parse(parts[0], CultureInfo.InvariantCulture));
+            using (Autodesk.Revit.DB.Transaction edit = new Autodesk.Revit.DB.Transaction(ui.Document, kind == "move" ? "Move" : "Hide in View"))
+            {
+                edit.Start();
+                if (kind == "hide") ui.ActiveView.HideElements(new[] { id });
+                else
+                {
+                    double[] d = parts[1].Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+                    Autodesk.Revit.DB.ElementTransformUtils.MoveElement(ui.Document, id, new Autodesk.Revit.DB.XYZ(d[0], d[1], d[2]));
+                }
+                edit.Commit();
+            }
         }
 
         /// <summary>"wait=TEXT": the rest of the steps run once the window shows TEXT; what it then shows is added to shown.</summary>

@@ -46,7 +46,13 @@ namespace Autodesk.Revit.ApplicationServices
             DocumentChanged(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(doc, ids(now.Keys.Where(i => !old.ContainsKey(i))),
                 ids(now.Keys.Where(i => old.ContainsKey(i) && old[i] != now[i])), ids(old.Keys.Where(i => !now.ContainsKey(i)))));
         }
-        internal void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc));
+        /// <summary>False when a handler cancelled the closing.</summary>
+        internal bool RaiseDocumentClosing(Document doc)
+        {
+            Autodesk.Revit.DB.Events.DocumentClosingEventArgs args = new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(doc);
+            DocumentClosing?.Invoke(this, args);
+            return !args.IsCancelled;
+        }
         /// <summary>Stand-in only: the comments written to the journal, oldest first.</summary>
         public List<string> Journal { get; } = new List<string>();
         public void WriteJournalComment(string comment, bool timeStamp) => Journal.Add(comment);

@@ -137,8 +137,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Hidden in the view by element (View.HideElements).</summary>
         public bool IsHidden(View view) => view.hidden.Contains(id);
-        /// <summary>Whether the view shows this element, so that it could be hidden there.</summary>
-        public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && FilteredElementCollector.IsVisibleIn(this, view);
+        /// <summary>Whether the view shows this element, so that it could be hidden there, or hides it already.</summary>
+        public bool CanBeHidden(View view) => category != BuiltInCategory.INVALID && (IsHidden(view) || FilteredElementCollector.IsVisibleIn(this, view));
         public void Dispose() { }
 
         /// <summary>Name scope in which Revit keeps names unique (null: names may repeat).</summary>

@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public ElementId(int id) { Value = id; }
         public ElementId(long id) { Value = id; }
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
+        public ElementId(BuiltInCategory category) { Value = (long)category; }
 
         public long Value { get; }
         public int IntegerValue => (int)Value;

@@ -7,7 +7,12 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB.Events
 {
     public class RevitAPIEventArgs : EventArgs { }
-    public class RevitAPIPreEventArgs : RevitAPIEventArgs { }
+    /// <summary>A handler may cancel what is about to happen (a document closing stays open).</summary>
+    public class RevitAPIPreEventArgs : RevitAPIEventArgs
+    {
+        public void Cancel() => IsCancelled = true;
+        internal bool IsCancelled { get; private set; }
+    }
 
     public class DocumentChangedEventArgs : RevitAPIEventArgs
     {

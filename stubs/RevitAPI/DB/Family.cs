@@ -35,7 +35,13 @@ namespace Autodesk.Revit.DB
         internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
-    public class FamilyInstance : Element
+    /// <summary>An element placed by a transform (family instances).</summary>
+    public abstract class Instance : Element
+    {
+        public virtual Transform GetTransform() => Transform.Identity;
+    }
+
+    public class FamilyInstance : Instance
     {
         [JsonProperty("Mirrored")] internal bool mirrored;
         [JsonProperty("HostId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long hostId = -1;
@@ -51,7 +57,7 @@ namespace Autodesk.Revit.DB
         /// <summary>+X turned by the location's rotation, reversed when mirrored.</summary>
         public XYZ HandOrientation => (location is LocationPoint p ? new XYZ(System.Math.Cos(p.Rotation), System.Math.Sin(p.Rotation), 0) : XYZ.BasisX) * (mirrored ? -1 : 1);
         /// <summary>The family's frame in the model: hand, facing and up through the location point.</summary>
-        public Transform GetTransform()
+        public override Transform GetTransform()
         {
             Transform t = Transform.Identity;
             t.Origin = (location as LocationPoint)?.Point ?? XYZ.Zero; t.BasisX = HandOrientation; t.BasisY = FacingOrientation;

@@ -83,6 +83,8 @@ namespace Autodesk.Revit.DB
     public abstract class Face : GeometryObject
     {
         [JsonProperty("Loops")] internal List<List<Curve>> loops = new List<List<Curve>>();
+        [JsonProperty("MaterialId")] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
         /// <summary>Set when the face is read from an element with references computed.</summary>
         public Reference Reference { get; internal set; }
@@ -118,6 +120,8 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject, IDisposable
     {
         [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        [JsonProperty("MaterialId")] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;
@@ -280,7 +284,7 @@ namespace Autodesk.Revit.DB
                     Solid moved = new Solid();
                     foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
                     {
-                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin));
+                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin)) { materialId = f.materialId };
                         face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
                         moved.faces.Add(face);
                     }

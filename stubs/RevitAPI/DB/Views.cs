@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
     public enum TemporaryViewMode { TemporaryHideIsolate, TemporaryViewProperties }
     public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
+    public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
+
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemBrowser }
 
     public class View : Element
@@ -25,6 +27,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("RightDirection")] internal XYZ rightDirection = XYZ.BasisX;
         [JsonProperty("UpDirection")] internal XYZ upDirection = XYZ.BasisY;
         [JsonProperty("CropBoxActive")] internal bool cropBoxActive;
+        [JsonProperty("CropBoxVisible")] internal bool cropBoxVisible;
         [JsonProperty("DisplayStyle")] internal DisplayStyle displayStyle = DisplayStyle.HLR;
         [JsonProperty("DetailLevel")] internal ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
         /// <summary>The crop box in the view's own axes (right, up, towards the viewer, from its origin).</summary>
@@ -65,7 +68,28 @@ namespace Autodesk.Revit.DB
         internal override string NameScope => isTemplate ? "template" : "view:" + viewType;
 
         public bool CropBoxActive { get => cropBoxActive; set { document?.EnsureModifiable(); cropBoxActive = value; } }
-        public BoundingBoxXYZ CropBox => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
+        public bool CropBoxVisible { get => cropBoxVisible; set { document?.EnsureModifiable(); cropBoxVisible = value; } }
+        /// <summary>Set in the view's own axes: its corners are kept, the view's axes stay.</summary>
+        public BoundingBoxXYZ CropBox
+        {
+            get => cropBox == null ? null : new BoundingBoxXYZ { Min = cropBox.Min, Max = cropBox.Max, Transform = ViewTransform };
+            set { document?.EnsureModifiable(); cropBox = new BoundingBoxXYZ { Min = value.Min, Max = value.Max }; }
+        }
+        /// <summary>Graphic views other than templates and sheets can be duplicated.</summary>
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) => !isTemplate && !(this is ViewSheet) && AreGraphicsOverridesAllowed();
+        /// <summary>A copy of the view with its settings, hidden elements and overrides; with detailing, the elements it owns are copied too.</summary>
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            document.EnsureModifiable();
+            if (!CanViewBeDuplicated(option)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated.");
+            View copy = ModelFile.Clone(this);
+            copy.id = 0; copy.uniqueId = null;
+            for (int n = 1; copy.name == name || document.elements.Any(e => e.NameScope == NameScope && e.name == copy.name); n++) copy.name = name + " Copy " + n;
+            document.AddElement(copy);
+            if (option == ViewDuplicateOption.WithDetailing)
+                foreach (Element owned in document.elements.Where(e => e.ownerViewId == id).ToList()) { Element c = ModelFile.Clone(owned); c.id = 0; c.uniqueId = null; c.ownerViewId = copy.id; document.AddElement(c); }
+            return copy.Id;
+        }
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
         public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
         public ViewDetailLevel DetailLevel => detailLevel;
@@ -128,7 +152,7 @@ namespace Autodesk.Revit.DB
             {
                 Element e = document.GetElement(id);
                 if (e == null || !e.CanBeHidden(this)) throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
-                hidden.Add(e.id);
+                if (!hidden.Contains(e.id)) hidden.Add(e.id);
             }
         }
         public void UnhideElements(ICollection<ElementId> elementIds)
@@ -185,6 +209,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("ForwardDirection")] internal XYZ forward;
         [JsonConstructor] private ViewOrientation3D() { }
         internal ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
+        public XYZ EyePosition => eye;
+        public XYZ UpDirection => up;
+        public XYZ ForwardDirection => forward;
     }
 
     public class View3D : View
@@ -193,13 +220,24 @@ namespace Autodesk.Revit.DB
         [JsonProperty("IsSectionBoxActive")] internal bool sectionBoxActive;
         [JsonProperty("SectionBox")] internal BoundingBoxXYZ sectionBox;
         [JsonProperty("Orientation")] internal ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
+        /// <summary>A locked view keeps its saved orientation (none saved: its current one).</summary>
+        [JsonProperty("IsLocked")] internal bool locked;
+        [JsonProperty("SavedOrientation")] internal ViewOrientation3D savedOrientation;
 
         public bool IsPerspective => perspective;
         public bool IsSectionBoxActive { get => sectionBoxActive; set { document?.EnsureModifiable(); sectionBoxActive = value; } }
         public BoundingBoxXYZ GetSectionBox() => sectionBox;
         public void SetSectionBox(BoundingBoxXYZ box) { document?.EnsureModifiable(); sectionBox = new BoundingBoxXYZ { Min = box.Min, Max = box.Max }; }
         public ViewOrientation3D GetOrientation() => orientation;
-        public void SetOrientation(ViewOrientation3D value) { document?.EnsureModifiable(); orientation = value; }
+        public void SetOrientation(ViewOrientation3D value)
+        {
+            if (locked) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view is locked.");
+            document?.EnsureModifiable(); orientation = value;
+        }
+        public bool IsLocked => locked;
+        public ViewOrientation3D GetSavedOrientation() => savedOrientation ?? orientation;
+        public void Unlock() { document?.EnsureModifiable(); locked = false; }
+        public void SaveOrientationAndLock() { document?.EnsureModifiable(); savedOrientation = orientation; locked = true; }
 
         /// <summary>A new isometric 3D view of a 3D view family type, with its phase parameters.</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)

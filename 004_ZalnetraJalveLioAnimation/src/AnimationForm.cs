@@ -79,13 +79,13 @@ namespace Zalnetra.JalveLio.Animation {
 
             status = new TextBox { Name = "status", Dock = DockStyle.Bottom, Height = 48, Multiline = true, ReadOnly = true, TabStop = false };
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(8, 4, 8, 4) };
-            captureButton = Action(actions, "captureButton", "Add Keyframe", () => Raise(CaptureRequested));
-            selectButton = Action(actions, "selectButton", "Select affected", () => Raise(SelectAffectedRequested));
-            saveButton = Action(actions, "saveButton", "Save scene", () => Raise(SaveRequested));
-            loadButton = Action(actions, "loadButton", "Load scene", () => Raise(LoadRequested));
-            previewButton = Action(actions, "previewButton", "Preview", () => Raise(PreviewRequested));
-            exportButton = Action(actions, "exportButton", "Export MP4", () => Raise(ExportRequested));
-            cancelButton = Action(actions, "cancelButton", "Cancel", () => Raise(CancelRequested));
+            captureButton = AddButton(actions, "captureButton", "Add Keyframe", () => Raise(CaptureRequested));
+            selectButton = AddButton(actions, "selectButton", "Select affected", () => Raise(SelectAffectedRequested));
+            saveButton = AddButton(actions, "saveButton", "Save scene", () => Raise(SaveRequested));
+            loadButton = AddButton(actions, "loadButton", "Load scene", () => Raise(LoadRequested));
+            previewButton = AddButton(actions, "previewButton", "Preview", () => Raise(PreviewRequested));
+            exportButton = AddButton(actions, "exportButton", "Export MP4", () => Raise(ExportRequested));
+            cancelButton = AddButton(actions, "cancelButton", "Cancel", () => Raise(CancelRequested));
 
             Controls.Add(lists);
             Controls.Add(settings);
@@ -198,7 +198,7 @@ namespace Zalnetra.JalveLio.Animation {
             panel.Controls.Add(input, column + 1, row);
         }
 
-        private static Button Action(FlowLayoutPanel panel, string name, string text, Action click) {
+        private static Button AddButton(FlowLayoutPanel panel, string name, string text, Action click) {
             Button button = new Button { Name = name, Text = text, AutoSize = true };
             button.Click += delegate { click(); };
             panel.Controls.Add(button);

@@ -81,10 +81,10 @@ namespace Autodesk.Revit.DB
         internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
-    /// <summary>An element placed by a transform (a family's instance).</summary>
+    /// <summary>An element placed by a transform (family instances).</summary>
     public abstract class Instance : Element
     {
-        public abstract Transform GetTransform();
+        public virtual Transform GetTransform() => Transform.Identity;
     }
 
     public class FamilyInstance : Instance

@@ -143,6 +143,8 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject, IDisposable
     {
         [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        [JsonProperty("MaterialId")] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;
@@ -337,6 +339,26 @@ namespace Autodesk.Revit.DB
             Solid box = new Solid();
             box.Box = new[] { min, max };
             return box;
+        }
+
+        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
+        internal static GeometryObject Transformed(GeometryObject g, Transform t)
+        {
+            switch (g)
+            {
+                case Solid s:
+                    Solid moved = new Solid();
+                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
+                    {
+                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin)) { materialId = f.materialId };
+                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
+                        moved.faces.Add(face);
+                    }
+                    return moved;
+                case Curve c: return c.CreateTransformed(t);
+                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
+                default: return g;
+            }
         }
 
         private static double Area(IList<XYZ> ring, XYZ normal)

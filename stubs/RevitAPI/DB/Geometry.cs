@@ -341,26 +341,6 @@ namespace Autodesk.Revit.DB
             return box;
         }
 
-        /// <summary>A geometry object moved by a transform (other kinds than solids, curves and instances stay as they are).</summary>
-        internal static GeometryObject Transformed(GeometryObject g, Transform t)
-        {
-            switch (g)
-            {
-                case Solid s:
-                    Solid moved = new Solid();
-                    foreach (PlanarFace f in s.faces.OfType<PlanarFace>())
-                    {
-                        PlanarFace face = new PlanarFace(t.OfVector(f.FaceNormal), t.OfPoint(f.Origin)) { materialId = f.materialId };
-                        face.loops = f.loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList();
-                        moved.faces.Add(face);
-                    }
-                    return moved;
-                case Curve c: return c.CreateTransformed(t);
-                case GeometryInstance i: return new GeometryInstance(i.GetSymbolGeometry(), t.Multiply(i.Transform));
-                default: return g;
-            }
-        }
-
         private static double Area(IList<XYZ> ring, XYZ normal)
         {
             XYZ sum = XYZ.Zero;

@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
 
         private static IEnumerable<XYZ> Points(IEnumerable<GeometryObject> geometry)
             => (geometry ?? Enumerable.Empty<GeometryObject>()).SelectMany(g =>
-                g is GeometryInstance i ? Points(i.GetInstanceGeometry()) : g is Solid s ? s.Corners : g is Mesh m ? m.vertices
+                g is GeometryInstance i ? Points(i.GetInstanceGeometry()) : g is Solid s ? s.faces.SelectMany(f => f.loops.SelectMany(lp => lp.SelectMany(cv => cv.Tessellate()))) : g is Mesh m ? m.vertices
                 : g is Curve c && c.IsBound ? c.Tessellate() : g is PolyLine l ? l.points : Enumerable.Empty<XYZ>());
 
         private static IEnumerable<long> Materials(IEnumerable<GeometryObject> geometry)

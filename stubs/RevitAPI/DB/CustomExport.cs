@@ -1,9 +1,9 @@
 // Stand-in for Revit's custom export: CustomExporter walks a 3D view's model elements (and the visible
 // Revit links' model elements, in the link's transform) and hands their geometry to an export context:
-// each solid's planar faces triangulated (Face.Triangulate) as polymeshes, meshes as they are, a type's
-// geometry inside its instance's transform, each after the element's material (its own first material,
-// else its type's: colour and transparency; none: an invalid colour). Points, curves, text, lights and
-// RPCs are not handed on. Every *End call follows its *Begin call, whatever that returned.
+// each solid's faces triangulated (Face.Triangulate) as polymeshes, meshes as they are, a type's geometry
+// inside its instance's transform, each after its material (the face's or mesh's, else the element's own
+// first material, else its type's: colour and transparency; none: an invalid colour). Points, curves,
+// text, lights and RPCs are not handed on. Every *End call follows its *Begin call, whatever it returned.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -152,11 +152,16 @@ namespace Autodesk.Revit.DB
         {
             GeometryElement geometry = element.get_Geometry(options);
             if (geometry == null) return;
-            if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed) Walk(geometry, Material(element));
+            if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
+            {
+                Element type = element.Document.GetElement(element.GetTypeId());
+                long own = element.GetMaterialIds(false).Concat(type?.GetMaterialIds(false) ?? new List<ElementId>()).Select(id => id.Value).DefaultIfEmpty(-1).First();
+                Walk(geometry, element.Document, Material(element.Document, own) ?? new MaterialNode(Color.InvalidColorValue, 0));
+            }
             context.OnElementEnd(element.Id);
         }
 
-        private void Walk(IEnumerable<GeometryObject> geometry, MaterialNode material)
+        private void Walk(IEnumerable<GeometryObject> geometry, Document source, MaterialNode material)
         {
             foreach (GeometryObject item in geometry)
             {
@@ -165,15 +170,15 @@ namespace Autodesk.Revit.DB
                     foreach (Face face in solid.faces)
                     {
                         FaceNode node = new FaceNode();
-                        if (context.OnFaceBegin(node) == RenderNodeAction.Proceed) Polymesh(face.Triangulate(), material);
+                        if (context.OnFaceBegin(node) == RenderNodeAction.Proceed) Polymesh(face.Triangulate(), Material(source, face.materialId) ?? material);
                         context.OnFaceEnd(node);
                     }
                 }
-                else if (item is Mesh mesh) Polymesh(mesh, material);
+                else if (item is Mesh mesh) Polymesh(mesh, Material(source, mesh.materialId) ?? material);
                 else if (item is GeometryInstance instance)
                 {
                     InstanceNode node = new InstanceNode(instance.Transform);
-                    if (context.OnInstanceBegin(node) == RenderNodeAction.Proceed) Walk(instance.GetSymbolGeometry(), material);
+                    if (context.OnInstanceBegin(node) == RenderNodeAction.Proceed) Walk(instance.GetSymbolGeometry(), source, material);
                     context.OnInstanceEnd(node);
                 }
             }
@@ -185,13 +190,8 @@ namespace Autodesk.Revit.DB
             context.OnPolymesh(new PolymeshTopology(mesh));
         }
 
-        private static MaterialNode Material(Element element)
-        {
-            Element type = element.Document.GetElement(element.GetTypeId());
-            Material material = element.GetMaterialIds(false).Concat(type?.GetMaterialIds(false) ?? new List<ElementId>())
-                .Select(id => element.Document.GetElement(id)).OfType<Material>().FirstOrDefault();
-            return material == null ? new MaterialNode(Color.InvalidColorValue, 0) : new MaterialNode(material.Color, material.Transparency / 100.0);
-        }
+        private static MaterialNode Material(Document document, long id)
+            => document.GetElement(new ElementId(id)) is Material material ? new MaterialNode(material.Color, material.Transparency / 100.0) : null;
 
         public void Dispose() { }
     }

@@ -83,10 +83,10 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, NotAReference, StrongReference, WeakReference }
 
-    /// <summary>An element placed by a transform (a family's instance).</summary>
+    /// <summary>An element placed by a transform (family instances).</summary>
     public abstract class Instance : Element
     {
-        public abstract Transform GetTransform();
+        public virtual Transform GetTransform() => Transform.Identity;
     }
 
     public class FamilyInstance : Instance

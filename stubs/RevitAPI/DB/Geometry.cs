@@ -154,6 +154,8 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject, IDisposable
     {
         [JsonProperty("Vertices")] internal List<XYZ> vertices = new List<XYZ>();
+        [JsonProperty("MaterialId")] internal long materialId = -1;
+        public ElementId MaterialElementId => new ElementId(materialId);
         /// <summary>Each vertex once.</summary>
         public IList<XYZ> Vertices => vertices.Distinct(new PointComparer()).ToList();
         public int NumTriangles => vertices.Count / 3;

@@ -130,8 +130,7 @@ namespace Rocks.ArrayFamilyByPath
                 ShadowViewsFileType = ImageFileType.JPEGLossless,
                 ZoomType = ZoomFitType.FitToPage,
                 PixelSize = 1600,
-                FitDirection = FitDirectionType.Horizontal,
-                ImageResolution = ImageResolution.DPI_150
+                FitDirection = FitDirectionType.Horizontal
             })
             {
                 image.SetViewsAndSheets(new List<ElementId> { view.Id });

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.Creation
             {
                 curve = Line.CreateUnbound(line.Origin, line.Direction),
                 references = references.Select(r => r.index < 0 ? new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint }
-                    : new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint ?? document.GetElement(r.ElementId).PointOf(r), index = r.index, kind = r.kind }).ToList(),
+                    : new DimensionReference { elementId = r.ElementId.Value, point = r.GlobalPoint ?? Autodesk.Revit.DB.Dimension.Measured(document, r, line), index = r.index, kind = r.kind }).ToList(),
                 ownerViewId = view.Id.Value,
                 typeId = dimensionType.Id.Value,
                 category = BuiltInCategory.OST_Dimensions,

@@ -57,6 +57,28 @@ namespace Autodesk.Revit.DB
         protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { this.filters = filters.ToList(); }
     }
 
+    /// <summary>A box in model coordinates, by its min and max corners.</summary>
+    public class Outline : IDisposable
+    {
+        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
+        public void Dispose() { }
+    }
+
+    /// <summary>Elements whose model bounding box meets the outline (touching counts).</summary>
+    public class BoundingBoxIntersectsFilter : ElementQuickFilter
+    {
+        private readonly Outline outline;
+        public BoundingBoxIntersectsFilter(Outline outline) { this.outline = outline; }
+        public override bool PassesFilter(Element e)
+        {
+            BoundingBoxXYZ box = e.get_BoundingBox(null);
+            XYZ a = outline.MinimumPoint, b = outline.MaximumPoint;
+            return box != null && box.Min.X <= b.X && box.Max.X >= a.X && box.Min.Y <= b.Y && box.Max.Y >= a.Y && box.Min.Z <= b.Z && box.Max.Z >= a.Z;
+        }
+    }
+
     public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private readonly Document doc;

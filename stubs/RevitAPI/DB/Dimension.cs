@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
+
         /// <summary>A one-segment dimension has no Segments; its value and texts are its own.</summary>
         public DimensionSegmentArray Segments => new DimensionSegmentArray(Enumerable.Range(0, NumberOfSegments).Select(i => new DimensionSegment(this, i)));
 
@@ -108,6 +109,35 @@ namespace Autodesk.Revit.DB
         }
 
         internal override bool DependsOn(long other) => base.DependsOn(other) || references.Any(r => r.elementId == other);
+        /// <summary>The line and the texts moved away from it move along; the measured points stay (a move off the line changes no value).</summary>
+        internal override void MoveBy(XYZ delta)
+        {
+            base.MoveBy(delta);
+            if (curve != null) curve = curve.CreateTransformed(Transform.CreateTranslation(delta));
+            foreach (DimensionSegmentState s in segments) { if (s.textPosition != null) s.textPosition += delta; if (s.leaderEnd != null) s.leaderEnd += delta; }
+        }
+
+        /// <summary>
+        /// Where a reference to an element's geometry falls on a dimension line: a face or reference
+        /// plane square to the line at its origin, an edge square to it at its start, a point or a
+        /// curve's end where it is. Others are refused as Revit does.
+        /// </summary>
+        internal static XYZ Measured(Document document, Reference reference, Line line)
+        {
+            Element e = document.GetElement(reference.ElementId);
+            GeometryObject g = e.GetGeometryObjectFromReference(reference);
+            if (g is PlanarFace face)
+            {
+                if (Math.Abs(face.FaceNormal.DotProduct(line.Direction)) < 1 - 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
+                return face.Origin;
+            }
+            if ((g as Edge)?.AsCurve() is Line edge)
+            {
+                if (Math.Abs(edge.Direction.DotProduct(line.Direction)) > 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not square to the dimension line.");
+                return edge.GetEndPoint(0);
+            }
+            return g is Point point ? point.Coord : e.PointOf(reference);
+        }
     }
 
     /// <summary>Stand-in only: what a dimension keeps of a reference (the element, and a point on its geometry).</summary>

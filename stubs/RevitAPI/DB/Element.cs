@@ -31,8 +31,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Monitoring")] internal string monitoring;
         [JsonProperty("Geometry")] internal List<GeometryObject> geometry;
         [JsonProperty("WorksetId", DefaultValueHandling = DefaultValueHandling.Ignore)] internal int worksetId;
-        /// <summary>Who created, last changed and now owns the element in a workshared model (WorksharingUtils).</summary>
+        /// <summary>Who created, last changed and now owns the element in a workshared model (WorksharingUtils), and how central's copy stands.</summary>
         [JsonProperty("Worksharing")] internal WorksharingTooltipInfo worksharing;
+        [JsonProperty("CentralStatus")] internal ModelUpdatesStatus? centralStatus;
 
         [JsonIgnore] internal Document document;
 
@@ -88,27 +89,33 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => AllParameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => AllParameters.FirstOrDefault(x => x.name == name);
         /// <summary>The box of its own geometry, else of its location.</summary>
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => (geometry != null ? GeometryBox() : null) ?? location?.Bounds();
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => GeometryBox(Shape) ?? location?.Bounds();
         /// <summary>The edge or face a sub-element reference names (null: the element has no such geometry).</summary>
         public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => OwnGeometry(reference);
 
         /// <summary>Its own geometry (null: none); with references computed, its faces and curve ends are numbered in order.</summary>
         public virtual GeometryElement get_Geometry(Options options)
         {
+            List<GeometryObject> geometry = Shape;
             if (geometry == null) return null;
             int faces = 0, curves = 0;
+            List<Edge> edges = geometry.OfType<Solid>().SelectMany(s => s.Edges.Cast<Edge>()).ToList();
             foreach (GeometryObject item in geometry)
             {
                 Solid solid = item as Solid;
                 Curve curve = item as Curve;
-                if (solid != null) foreach (Face face in solid.faces) face.Reference = options.ComputeReferences ? new Reference(Id, faces++, "SURFACE") : null;
+                if (solid != null) foreach (Face face in solid.faces) { face.Reference = options.ComputeReferences ? new Reference(Id, faces++, "SURFACE") : null; face.elementEdges = options.ComputeReferences ? edges : null; }
                 if (curve != null) { curve.owner = options.ComputeReferences ? this : null; curve.index = curves++; }
             }
             return new GeometryElement(geometry.Where(g => options.IncludeNonVisibleObjects || g.Visibility != Visibility.Invisible));
         }
 
-        private BoundingBoxXYZ GeometryBox()
+        /// <summary>The geometry the element has: the model file's (a wall's: its box unless the file gives its own).</summary>
+        internal virtual List<GeometryObject> Shape => geometry;
+
+        private static BoundingBoxXYZ GeometryBox(List<GeometryObject> geometry)
         {
+            if (geometry == null) return null;
             List<XYZ> points = geometry.OfType<Solid>().SelectMany(s => s.faces).SelectMany(f => f.loops).SelectMany(l => l).Concat(geometry.OfType<Curve>().Where(c => c.IsBound))
                 .SelectMany(c => c.Tessellate()).Concat(geometry.OfType<Mesh>().SelectMany(m => m.vertices)).Concat(geometry.OfType<PolyLine>().SelectMany(p => p.points)).ToList();
             return points.Count == 0 ? null : AnnotationGeometry.Box(points);
@@ -117,8 +124,9 @@ namespace Autodesk.Revit.DB
         /// <summary>A face ("SURFACE") or edge ("LINEAR") numbered across the element's solids, or the curve an end belongs to ("END").</summary>
         internal GeometryObject OwnGeometry(Reference reference)
         {
+            List<GeometryObject> geometry = Shape;
             if (geometry == null || reference.index < 0) return null;
-            if (reference.kind == "SURFACE") return geometry.OfType<Solid>().SelectMany(s => s.faces).ElementAtOrDefault(reference.index);
+            if (reference.kind == "SURFACE") return get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true })?.OfType<Solid>().SelectMany(s => s.faces).ElementAtOrDefault(reference.index);
             if (reference.kind == "LINEAR") return geometry.OfType<Solid>().SelectMany(s => s.Edges.Cast<GeometryObject>()).ElementAtOrDefault(reference.index);
             return reference.kind == "END" ? geometry.OfType<Curve>().ElementAtOrDefault(reference.index / 2) : null;
         }

@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet }
+    public enum ElementTypeGroup { ViewportType, TextNoteType, DimensionType, FloorType, WallType, ViewTypeSheet, LinearDimensionType }
 
     public enum BuiltInParameter
     {
@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
         VIS_GRAPHICS_FILTERS = -1006967,
         PROPERTY_SET_NAME = -1140001,
         REFERENCE_VIEWER_REFERENCE_TEXT = -1150504,
+        ROOM_PHASE = -1012210,
         ALL_MODEL_MARK = -1001203,
         SYMBOL_NAME_PARAM = -1002001,
         SYMBOL_FAMILY_NAME_PARAM = -1002002,
@@ -85,6 +86,11 @@ namespace Autodesk.Revit.DB
         OST_RoomTags = -2000480,
         OST_Viewers = -2000291,
         OST_FloorTags = -2005026,
+        OST_Columns = -2000100,
+        OST_StructuralColumns = -2001330,
+        OST_CurtainWallPanels = -2000170,
+        OST_CurtainWallMullions = -2000171,
+        OST_RoomSeparationLines = -2000066,
         OST_WallTags = -2005020,
         OST_WindowTags = -2000450,
         OST_CeilingTags = -2005003,

@@ -5,7 +5,7 @@
 // shows its family document's: its free-form solids and the instances of families nested in it that
 // are not shared; an instance of a shared nested family is placed as an element of its own (a
 // subcomponent, moved and deleted with its parent). An instance with solid geometry has the Volume
-// Revit computes (HOST_VOLUME_COMPUTED).
+// Revit computes (HOST_VOLUME_COMPUTED). An instance's centre planes are its references (GetReferences).
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -81,7 +81,9 @@ namespace Autodesk.Revit.DB
         internal override void Remap(System.Func<long, long> map) { base.Remap(map); familyId = map(familyId); }
     }
 
-    /// <summary>An element placed by a transform (family instances).</summary>
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, NotAReference, StrongReference, WeakReference }
+
+    /// <summary>An element placed by a transform (a family's instance).</summary>
     public abstract class Instance : Element
     {
         public virtual Transform GetTransform() => Transform.Identity;
@@ -114,6 +116,21 @@ namespace Autodesk.Revit.DB
         /// <summary>The instances of shared families nested in its family, placed with it.</summary>
         public ICollection<ElementId> GetSubComponentIds() => document.elements.OfType<FamilyInstance>().Where(i => i.superComponentId == id).Select(i => i.Id).ToList();
         private IEnumerable<FamilyInstance> SubComponents => document?.elements.OfType<FamilyInstance>().Where(i => i.superComponentId == id).ToList() ?? new List<FamilyInstance>();
+        /// <summary>
+        /// The family's reference planes of a kind: its centre planes (left/right square to its hand
+        /// direction, front/back to its facing) through its location; the stand-in's families have no others.
+        /// </summary>
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
+            => referenceType == FamilyInstanceReferenceType.CenterLeftRight || referenceType == FamilyInstanceReferenceType.CenterFrontBack
+                ? new List<Reference> { new Reference(Id, (int)referenceType, "INSTANCE") } : new List<Reference>();
+        /// <summary>A centre plane reference (GetReferences) is a plane through the location.</summary>
+        public override GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            if (reference.kind != "INSTANCE") return base.GetGeometryObjectFromReference(reference);
+            Transform t = GetTransform();
+            return reference.index == (int)FamilyInstanceReferenceType.CenterLeftRight ? new PlanarFace(t.BasisX, t.Origin)
+                : reference.index == (int)FamilyInstanceReferenceType.CenterFrontBack ? new PlanarFace(t.BasisY, t.Origin) : null;
+        }
         public MEPModel MEPModel => connectors == null ? null : new MEPModel(this);
         /// <summary>A transform that reflects mirrors the instance once more.</summary>
         internal override void TransformBy(Transform transform)

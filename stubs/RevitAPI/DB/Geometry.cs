@@ -5,8 +5,10 @@
 // its planar faces, each with its loops of curves in order. A mesh keeps three vertices a triangle; a
 // face's mesh is a fan of triangles over its outer loop. With references computed, an element's faces
 // are referenced by number across its solids ("uid:N:SURFACE") and its curves' ends by curve
-// ("uid:N:END", N = 2 x curve + end). A solid's centroid, area and box come from its faces; an
-// instance's geometry is its type's moved by its transform.
+// ("uid:N:END", N = 2 x curve + end); a face's edges by their number among the element's edges
+// ("uid:N:LINEAR"). A planar face projects points into its UV and tells what lies inside its loops. A
+// solid's centroid, area and box come from its faces; an instance's geometry is its type's moved by its
+// transform.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -79,6 +81,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly Curve curve;
         internal Edge(Curve curve) { this.curve = curve; }
+        /// <summary>Set when the edge is read from a face with references computed.</summary>
+        public Reference Reference { get; internal set; }
         public Curve AsCurve() => curve;
         public IList<XYZ> Tessellate() => curve.Tessellate();
         /// <summary>The loops keep their curves head to tail, in the face's direction.</summary>
@@ -108,9 +112,16 @@ namespace Autodesk.Revit.DB
         public ElementId MaterialElementId => new ElementId(materialId);
         /// <summary>The same face moved by a rigid transform.</summary>
         internal abstract Face Transformed(Transform t);
-        public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c)))));
-        /// <summary>Set when the face is read from an element with references computed.</summary>
+        /// <summary>Set when the face is read from an element with references computed (its edges then too).</summary>
         public Reference Reference { get; internal set; }
+        /// <summary>The element's edges (Solid.Edges across its solids) when references are computed; an edge's number is its place there.</summary>
+        internal List<Edge> elementEdges;
+        public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c) { Reference = EdgeReference(c) }).ToList())));
+        private Reference EdgeReference(Curve c)
+        {
+            int number = elementEdges == null ? -1 : elementEdges.FindIndex(e => e.AsCurve() == c || c.IsBound && e.AsCurve().IsBound && e.AsCurve().GetEndPoint(0).IsAlmostEqualTo(c.GetEndPoint(1)) && e.AsCurve().GetEndPoint(1).IsAlmostEqualTo(c.GetEndPoint(0)));
+            return number < 0 ? null : new Reference(Reference.ElementId, number, "LINEAR");
+        }
         /// <summary>The largest loop's area less the holes' (each loop by the cross products of its points).</summary>
         public double Area
         {
@@ -188,8 +199,48 @@ namespace Autodesk.Revit.DB
         public XYZ FaceNormal => normal.Normalize();
         public XYZ Origin => origin;
         public IList<CurveLoop> GetEdgesAsCurveLoops() => loops.Select(l => new CurveLoop(l)).ToList();
+        /// <summary>The face's U direction: level on a wall-like face (Z × normal), else the X axis laid in the plane.</summary>
+        public XYZ XVector => Math.Abs(FaceNormal.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(FaceNormal).Normalize() : FaceNormal.CrossProduct(XYZ.BasisX).CrossProduct(FaceNormal).Normalize();
+        public XYZ YVector => FaceNormal.CrossProduct(XVector);
+
+        /// <summary>The point dropped onto the face's plane: its UV, the point there and how far it was.</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+            XYZ offset = point - origin;
+            double distance = offset.DotProduct(FaceNormal);
+            return new IntersectionResult(new UV(offset.DotProduct(XVector), offset.DotProduct(YVector)), point - FaceNormal * distance, Math.Abs(distance));
+        }
+
+        /// <summary>Inside by the loops' parity (a point in the outer loop and in no hole); on a loop counts as inside.</summary>
+        public bool IsInside(UV point)
+        {
+            bool inside = false;
+            foreach (List<Curve> loop in loops)
+            {
+                List<UV> ring = loop.SelectMany(c => c.Tessellate()).Select(p => new UV((p - origin).DotProduct(XVector), (p - origin).DotProduct(YVector))).ToList();
+                for (int i = 0; i < ring.Count; i++)
+                {
+                    UV a = ring[i], b = ring[(i + 1) % ring.Count];
+                    double cross = (b.U - a.U) * (point.V - a.V) - (b.V - a.V) * (point.U - a.U);
+                    double along = (point.U - a.U) * (b.U - a.U) + (point.V - a.V) * (b.V - a.V), length = (b.U - a.U) * (b.U - a.U) + (b.V - a.V) * (b.V - a.V);
+                    if (length < 1e-18) continue;
+                    if (Math.Abs(cross) <= 1e-9 * Math.Max(1, Math.Sqrt(length)) && along >= -1e-9 && along <= length + 1e-9) return true;
+                    if ((a.V > point.V) != (b.V > point.V) && point.U < a.U + (point.V - a.V) * (b.U - a.U) / (b.V - a.V)) inside = !inside;
+                }
+            }
+            return inside;
+        }
+
         internal override Face Transformed(Transform t)
             => new PlanarFace(t.OfVector(normal), t.OfPoint(origin)) { loops = loops.Select(l => l.Select(c => c.CreateTransformed(t)).ToList()).ToList(), materialId = materialId };
+    }
+
+    public class IntersectionResult
+    {
+        internal IntersectionResult(UV uv, XYZ point, double distance) { UVPoint = uv; XYZPoint = point; Distance = distance; }
+        public UV UVPoint { get; }
+        public XYZ XYZPoint { get; }
+        public double Distance { get; }
     }
 
     /// <summary>A face on a circular cylinder: its axis through Origin and two radius vectors.</summary>

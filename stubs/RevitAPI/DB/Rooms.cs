@@ -1,6 +1,7 @@
-// Stand-in for Revit's rooms: a room is the box between its "Min" and "Max" corners (Revit bounds a room
-// by walls; the box stands for that boundary), with its name, number, area and phase as parameters; room
-// tag types; the geometry calculator giving a room's solid (room tags: Document.Create.NewRoomTag).
+// Stand-in for Revit's rooms: a room is bounded by its "Boundary" loops where the model file gives them
+// (Sketches.cs, Architecture/Rooms.cs), else it is the box between its "Min" and "Max" corners (Revit bounds
+// a room by walls; the box stands for that boundary), with its name, number, area and phase as parameters;
+// room tag types; the geometry calculator giving a room's solid (room tags: Document.Create.NewRoomTag).
 using System;
 using System.Linq;
 using Newtonsoft.Json;
@@ -12,10 +13,10 @@ namespace Autodesk.Revit.DB.Architecture
         [JsonProperty("Min")] internal XYZ min = XYZ.Zero;
         [JsonProperty("Max")] internal XYZ max = XYZ.Zero;
 
-        public double Area => Math.Max(0, max.X - min.X) * Math.Max(0, max.Y - min.Y);
+        public override double Area => boundary != null ? base.Area : Math.Max(0, max.X - min.X) * Math.Max(0, max.Y - min.Y);
         public bool IsPointInRoom(XYZ point)
             => point.X >= min.X && point.X <= max.X && point.Y >= min.Y && point.Y <= max.Y && point.Z >= min.Z && point.Z <= max.Z;
-        public override BoundingBoxXYZ get_BoundingBox(View view) => new BoundingBoxXYZ { Min = min, Max = max };
+        public override BoundingBoxXYZ get_BoundingBox(View view) => boundary != null ? base.get_BoundingBox(view) : new BoundingBoxXYZ { Min = min, Max = max };
         internal override void MoveBy(XYZ delta) { base.MoveBy(delta); min += delta; max += delta; }
     }
 
@@ -28,7 +29,7 @@ namespace Autodesk.Revit.DB
 
     public class SpatialElementBoundaryOptions : IDisposable
     {
-        public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; }
+        public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
         public bool StoreFreeBoundaryFaces { get; set; }
         public void Dispose() { }
     }

@@ -42,6 +42,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Temporary hide/isolate: the elements, or else the categories, left visible (both null: off).</summary>
         [JsonProperty("TemporaryIsolatedIds")] internal List<long> isolatedIds;
         [JsonProperty("TemporaryIsolatedCategories")] internal List<long> isolatedCategories;
+        /// <summary>The view a dependent view belongs to (-1: the view is not dependent).</summary>
+        [JsonProperty("PrimaryViewId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long primaryViewId = -1;
         /// <summary>Visibility/Graphics: hidden categories (or all model ones), the filters applied, the template governing them.</summary>
         [JsonProperty("HiddenCategories")] internal List<long> hiddenCategories;
         [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
@@ -59,6 +61,7 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => origin;
         public XYZ RightDirection => rightDirection;
         public XYZ UpDirection => upDirection;
+        public ElementId GetPrimaryViewId() => new ElementId(primaryViewId);
         /// <summary>The view's work plane (null when it has none).</summary>
         public SketchPlane SketchPlane
         {
@@ -191,6 +194,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Each plane's offset from the view's level, in feet.</summary>
         [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
         public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
+        /// <summary>The level the plan shows (its LevelId).</summary>
+        public Level GenLevel => document?.GetElement(LevelId) as Level;
     }
 
     public class PlanViewRange : IDisposable

@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
         public string Owner => owner;
     }
 
-    public static class WorksharingUtils
+    public static partial class WorksharingUtils
     {
         /// <summary>The element's creator, last editor and owner as the model keeps them ("Worksharing"); empty names where it keeps none.</summary>
         public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId)

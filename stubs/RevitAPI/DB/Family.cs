@@ -83,7 +83,7 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, NotAReference, StrongReference, WeakReference }
 
-    /// <summary>An element placed by a transform (family instances).</summary>
+    /// <summary>An element placed by a transform (a family's instance).</summary>
     public abstract class Instance : Element
     {
         public virtual Transform GetTransform() => Transform.Identity;

@@ -1,9 +1,10 @@
 // Stand-in for Revit itself (the host program). It does Revit's part and no more:
 //   RevitHost [--year 2024] [--addin FILE.addin]... [--model MODEL.json]
-//             [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
+//             [--module ASSEMBLY.dll TYPE]... [--run ASSEMBLY.dll TYPE[::METHOD[(N,...)]] | --view ID]... [--main PROGRAM.exe [ARG]...] [--pick ANSWER]...
 //             [--form STEPS]... [--save OUT.json]
 // --addin loads a manifest and calls OnStartup (OnShutdown at the end) and prints the ribbon built,
-// then the manifest's commands as Revit's External Tools menu lists them;
+// then the manifest's commands as Revit's External Tools menu lists them; --module starts a ZENTANOR tool
+// module with the services of ModuleHost, prints the ribbon after the runs and stops the module at the end;
 // --model opens a JSON model as the active document; --run runs an external command class, or a
 // public static method taking UIApplication (and the numbers given) or, as a wrapper starts its runtime,
 // UIControlledApplication (repeated: one after the other in the same session); --view activates a view
@@ -31,7 +32,7 @@ namespace RevitHost
         public static int Main(string[] args)
         {
             string year = "2024", model = null, save = null, mainProgram = null;
-            List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>(), modules = new List<KeyValuePair<string, string>>();
             List<string> addins = new List<string>(), forms = new List<string>(), mainArgs = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -44,6 +45,7 @@ namespace RevitHost
                     case "--save": save = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
                     case "--form": forms.Add(value); i++; break;
+                    case "--module": modules.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
                     case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
                     case "--view": runs.Add(new KeyValuePair<string, string>(null, value)); i++; break;
                     case "--main":
@@ -70,6 +72,8 @@ namespace RevitHost
             foreach (string manifest in addins) started.AddRange(StartAddins(manifest, ui, tools));
             if (started.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
             if (tools.Count > 0) Console.WriteLine("External Tools:\n" + string.Join("\n", tools));
+            ModuleHost services = modules.Count > 0 ? new ModuleHost(ui) : null;
+            List<Zalnetra.QuasaLin.Modules.IZentanorModuleV1> moduleList = modules.Select(m => ModuleHost.Start(services, m.Key, m.Value)).ToList();
 
             foreach (KeyValuePair<string, string> run in runs)
             {
@@ -79,6 +83,12 @@ namespace RevitHost
             }
             if (mainProgram != null) code = RunMain(mainProgram, mainArgs.ToArray());
             if (runs.Count == 0) PumpWhileWindowsOpen(ui);
+            if (moduleList.Count > 0) Console.WriteLine("Ribbon:\n" + ui.Ribbon.Describe());
+            foreach (Zalnetra.QuasaLin.Modules.IZentanorModuleV1 module in moduleList)
+            {
+                try { module.Stop(new Zalnetra.QuasaLin.Modules.ZentanorModuleStopContext(Zalnetra.QuasaLin.Modules.ZentanorModuleStopReason.RevitShutdown, DateTime.UtcNow)); Console.WriteLine("Stopped module " + module.Descriptor.ModuleId); }
+                catch (Exception ex) { Console.WriteLine("Stop module " + module.Descriptor.ModuleId + ": " + ex.Message); }
+            }
 
             foreach (KeyValuePair<IExternalApplication, UIControlledApplication> addin in started)
                 Console.WriteLine("OnShutdown " + addin.Key.GetType().FullName + ": " + addin.Key.OnShutdown(addin.Value));

@@ -13,6 +13,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication(Application application) { this.application = application; }
         public string VersionNumber => application.VersionNumber;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing { add => application.DocumentClosing += value; remove => application.DocumentClosing -= value; }
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged { add => application.DocumentChanged += value; remove => application.DocumentChanged -= value; }
     }
 
     public class Application

@@ -9,12 +9,14 @@ using Newtonsoft.Json;
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public enum AccessLevel { Public, Vendor, Application }
+    public enum ContainerType { Simple, Array, Map }
 
     public class Field
     {
-        internal Field(string name, Type valueType) { FieldName = name; ValueType = valueType; }
+        internal Field(string name, Type valueType, ContainerType container = ContainerType.Simple) { FieldName = name; ValueType = valueType; ContainerType = container; }
         public string FieldName { get; }
         public Type ValueType { get; }
+        public ContainerType ContainerType { get; }
     }
 
     public class FieldBuilder
@@ -57,10 +59,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetDocumentation(string documentation) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
-        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => AddField(fieldName, fieldType, ContainerType.Simple);
+        /// <summary>A field holding a list of values of the type (set and read as IList of it).</summary>
+        public FieldBuilder AddArrayField(string fieldName, Type fieldType) => AddField(fieldName, fieldType, ContainerType.Array);
+        private FieldBuilder AddField(string fieldName, Type fieldType, ContainerType container)
         {
             if (fields.Any(f => f.FieldName == fieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The schema already has a field " + fieldName + ".");
-            Field field = new Field(fieldName, fieldType);
+            Field field = new Field(fieldName, fieldType, container);
             fields.Add(field);
             return new FieldBuilder(field);
         }
@@ -86,11 +91,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public override bool PassesFilter(Element e) => e.entities != null && e.entities.Any(x => x.schemaId == schemaId);
     }
 
-    public class Entity
+    public class Entity : IDisposable
     {
         [JsonProperty("Schema")] internal Guid schemaId;
         [JsonProperty("SchemaName")] internal string schemaName;
-        /// <summary>Field names with their value types (type names), so the schema can be known again.</summary>
+        /// <summary>Field names with their value types (type names; an array field's as an array type), so the schema can be known again.</summary>
         [JsonProperty("Fields")] internal Dictionary<string, string> fieldTypes = new Dictionary<string, string>();
         [JsonProperty("Values")] internal Dictionary<string, object> values = new Dictionary<string, object>();
 
@@ -100,7 +105,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             schemaId = schema.GUID;
             schemaName = schema.SchemaName;
-            foreach (Field f in schema.ListFields()) fieldTypes[f.FieldName] = f.ValueType.FullName;
+            foreach (Field f in schema.ListFields()) fieldTypes[f.FieldName] = (f.ContainerType == ContainerType.Array ? f.ValueType.MakeArrayType() : f.ValueType).FullName;
         }
 
         public bool IsValid() => schemaId != Guid.Empty;
@@ -109,6 +114,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public void Set<FieldType>(Field field, FieldType value)
         {
             if (!IsValid() || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
+            if (field.ContainerType == ContainerType.Array)
+            {
+                if (typeof(FieldType) != typeof(IList<>).MakeGenericType(field.ValueType)) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not have the field's type.");
+                values[field.FieldName] = Activator.CreateInstance(typeof(List<>).MakeGenericType(field.ValueType), value);
+                return;
+            }
             if (typeof(FieldType) != field.ValueType) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not have the field's type.");
             values[field.FieldName] = value;
         }
@@ -117,14 +128,20 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             if (!IsValid() || field == null || !fieldTypes.ContainsKey(field.FieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the entity's schema.");
             object value;
+            // An array read back from the model file is JSON still; a missing one is empty.
+            if (field.ContainerType == ContainerType.Array)
+                return (FieldType)(values.TryGetValue(field.FieldName, out value) && value is Newtonsoft.Json.Linq.JArray json ? json.ToObject(typeof(List<>).MakeGenericType(field.ValueType))
+                    : Activator.CreateInstance(typeof(List<>).MakeGenericType(field.ValueType), value ?? Array.CreateInstance(field.ValueType, 0)));
             return values.TryGetValue(field.FieldName, out value) && value != null ? (FieldType)Convert.ChangeType(value, typeof(FieldType)) : default(FieldType);
         }
 
         /// <summary>Makes the entity's schema known to the session when a model that holds it is opened.</summary>
         internal void RegisterSchema()
         {
-            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => new Field(f.Key, Type.GetType(f.Value, true)))));
+            if (IsValid()) Schema.Register(new Schema(schemaId, schemaName, fieldTypes.Select(f => Type.GetType(f.Value, true)).Zip(fieldTypes.Keys, (t, n) => t.IsArray ? new Field(n, t.GetElementType(), ContainerType.Array) : new Field(n, t))));
         }
+
+        public void Dispose() { }
 
         internal Entity Copy()
         {

@@ -71,6 +71,7 @@ namespace Autodesk.Revit.UI.Selection
             }
         }
 
+        public IList<Reference> PickObjects(ObjectType type, string prompt) => PickObjects(type, null, prompt);
         public IList<Reference> PickObjects(ObjectType type, ISelectionFilter filter, string prompt) => Picked(PickAnswers.Next("e", prompt), filter, type);
 
         public XYZ PickPoint(string prompt) => PickPoint(ObjectSnapTypes.None, prompt);
@@ -86,6 +87,7 @@ namespace Autodesk.Revit.UI.Selection
             return point - p.Normal * (point - p.Origin).DotProduct(p.Normal);
         }
 
+        public IList<Element> PickElementsByRectangle(string prompt) => PickElementsByRectangle(null, prompt);
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt)
         {
             PickedBox box = Box(PickAnswers.Next("r", prompt));

@@ -1,0 +1,2 @@
+for element in elements:
+    report("Door %s" % element.Id)

@@ -14,8 +14,7 @@ namespace Zalnetra.JalveLio.ProjectTasks {
         internal static T Read<T>(byte[] data) {
             if (data == null || data.Length == 0) throw new InvalidDataException("The task data is empty.");
             object value;
-            try { using (var stream = new MemoryStream(data)) value = new DataContractJsonSerializer(typeof(T)).ReadObject(stream); }
-            catch (Exception ex) when (!(ex is InvalidDataException)) { throw new InvalidDataException("The task data could not be read: " + ex.Message, ex); }
+            using (var stream = new MemoryStream(data)) value = new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
             if (value == null) throw new InvalidDataException("The task data is empty.");
             return (T)value;
         }
@@ -45,7 +44,7 @@ namespace Zalnetra.JalveLio.ProjectTasks {
 
         internal static byte[] StorageBytes(IList<string> chunks) {
             if (chunks == null || chunks.Count == 0) throw new InvalidDataException("The stored project tasks are empty.");
-            foreach (var chunk in chunks) if (string.IsNullOrEmpty(chunk) || chunk.Length > ChunkLength) throw new InvalidDataException("The stored project tasks are damaged.");
+            foreach (var chunk in chunks) if (string.IsNullOrEmpty(chunk)) throw new InvalidDataException("The stored project tasks are damaged.");
             try { return Convert.FromBase64String(string.Concat(chunks)); }
             catch (FormatException) { throw new InvalidDataException("The stored project tasks are damaged."); }
         }

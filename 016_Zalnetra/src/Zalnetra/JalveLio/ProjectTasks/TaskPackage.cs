@@ -58,7 +58,6 @@ namespace Zalnetra.JalveLio.ProjectTasks {
         internal static TaskPackage Import(string path) {
             var extension = Path.GetExtension(path).ToLowerInvariant();
             if (extension != ".py" && extension != ".dyn" && extension != ".prctask") throw new InvalidOperationException("Choose a .py, .dyn or .prctask file.");
-            if (new FileInfo(path).Length > 64 * 1024 * 1024) throw new InvalidDataException("The script file exceeds bounds.");
             var content = File.ReadAllBytes(path);
             TaskPackage task;
             if (extension == ".prctask") task = Codec.Read<TaskPackage>(content);

@@ -85,5 +85,5 @@ namespace Autodesk.Revit.DB
             => Solids(first).Any(a => Solids(second).Any(b => Solid.Overlap(a.Extent(), b.Extent(), out XYZ min, out XYZ max)));
     }
 
-    public enum BooleanOperationsType { Intersect }
+    public enum BooleanOperationsType { Union, Difference, Intersect }
 }

@@ -205,7 +205,7 @@ namespace Autodesk.Revit.DB
     public class FailureDefinitionId : IEquatable<FailureDefinitionId>
     {
         internal FailureDefinitionId(Guid guid) { Guid = guid; }
-        internal Guid Guid { get; }
+        public Guid Guid { get; }
         public bool Equals(FailureDefinitionId other) => other != null && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
         public override int GetHashCode() => Guid.GetHashCode();

@@ -1,5 +1,5 @@
 // Stand-in for Revit's image export (ImageExportOptions, Document.ExportImage): a plain render of
-// each view as a PNG of the size asked. The model elements the view shows are drawn as flat boxes,
+// each view as a PNG (or JPEG) of the size asked. The model elements the view shows are drawn as flat boxes,
 // the extent of their geometry seen along the view (parallel projection, farthest first, moved by
 // the view's displacements), in their material's colour or grey, on white, framed by the crop box.
 using System;
@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { views = viewsAndSheets.ToList(); }
         public void Dispose() { }
 
-        /// <summary>Each view to one file: FilePath plus " - view type - view name.png" for a set of views, else FilePath as given.</summary>
+        /// <summary>Each view to one file: FilePath plus " - view type - view name.png" (.jpg) for a set of views, else FilePath as given.</summary>
         internal void Export(Document document)
         {
             if (string.IsNullOrEmpty(FilePath) || PixelSize < 1) throw new Autodesk.Revit.Exceptions.ArgumentException("The image options need a file path and a pixel size.");
@@ -38,10 +38,12 @@ namespace Autodesk.Revit.DB
             {
                 if (view == null || view.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("A view to export is missing or cannot be printed.");
                 bool shaded = view.DisplayStyle != DisplayStyle.Wireframe && view.DisplayStyle != DisplayStyle.HLR;
-                if ((shaded ? ShadowViewsFileType : HLRandWFViewsFileType) != ImageFileType.PNG) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stand-in writes PNG images only.");
-                string path = ExportRange == ExportRange.SetOfViews ? FilePath + " - " + (view.ViewType == ViewType.ThreeD ? "3D View" : view.ViewType.ToString()) + " - " + view.Name + ".png"
-                    : Path.HasExtension(FilePath) ? FilePath : FilePath + ".png";
-                using (Bitmap image = Render(document, view)) image.Save(path, ImageFormat.Png);
+                ImageFileType type = shaded ? ShadowViewsFileType : HLRandWFViewsFileType;
+                bool jpeg = type == ImageFileType.JPEGLossless || type == ImageFileType.JPEGMedium || type == ImageFileType.JPEGSmallest;
+                if (type != ImageFileType.PNG && !jpeg) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stand-in writes PNG and JPEG images only.");
+                string path = ExportRange == ExportRange.SetOfViews ? FilePath + " - " + (view.ViewType == ViewType.ThreeD ? "3D View" : view.ViewType.ToString()) + " - " + view.Name + (jpeg ? ".jpg" : ".png")
+                    : Path.HasExtension(FilePath) ? FilePath : FilePath + (jpeg ? ".jpg" : ".png");
+                using (Bitmap image = Render(document, view)) image.Save(path, jpeg ? ImageFormat.Jpeg : ImageFormat.Png);
             }
         }
 

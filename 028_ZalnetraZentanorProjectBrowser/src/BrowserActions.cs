@@ -116,7 +116,7 @@ namespace Zalnetra.ZentanorProjectBrowser
                         {
                             // One such cell aborts only this schedule, which is caught below and
                             // reported as not exported.
-                            if (sectionData.GetCellType(row, col) == CellType.ParameterText) throw new InvalidOperationException("Schedule contains graphic cells. Text-table export cannot preserve those graphics.");
+                            if (sectionData.GetCellType(row, col) == CellType.Graphic) throw new InvalidOperationException("Schedule contains graphic cells. Text-table export cannot preserve those graphics.");
                             fields.Add(view.GetCellText(section, row, col) ?? "");
                         }
                         table.Rows.Add(fields.ToArray());

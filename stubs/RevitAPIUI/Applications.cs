@@ -79,6 +79,7 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);
         public List<RibbonPanel> GetRibbonPanels() => Ribbon.Panels(null);
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Ribbon.RegisterDockablePane(id, title, provider);
+        public DockablePane GetDockablePane(DockablePaneId id) => new DockablePane(Ribbon.FindDockablePane(id) ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("No dockable pane is registered with this id."));
     }
 
     public class UIControlledApplication

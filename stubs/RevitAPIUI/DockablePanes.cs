@@ -1,5 +1,6 @@
 // Stand-in for Revit's dockable panes: registering a pane records it and asks its provider to set it
-// up at once, as Revit does, so the host can print the panes an add-in registered.
+// up at once, as Revit does, so the host can print the panes an add-in registered; a registered pane
+// is shown or hidden by its id.
 using System;
 
 namespace Autodesk.Revit.UI
@@ -18,6 +19,29 @@ namespace Autodesk.Revit.UI
     public class DockablePaneState
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
+        public DockablePaneId TabBehind { get; set; }
+    }
+
+    public static class DockablePanes
+    {
+        public static class BuiltInDockablePanes
+        {
+            public static DockablePaneId ProjectBrowser { get; } = new DockablePaneId(new Guid("B59EE2AE-5A91-4E64-B6CF-C7A8B0E0D0E7"));
+        }
+    }
+
+    /// <summary>A registered pane as the application finds it by id.</summary>
+    public class DockablePane
+    {
+        private readonly RegisteredDockablePane pane;
+        internal DockablePane(RegisteredDockablePane pane) { this.pane = pane; }
+        public DockablePaneId Id => pane.Id;
+        public string GetTitle() => pane.Title;
+        /// <summary>Stand-in: printed as "[Pane] title shown".</summary>
+        public void Show() { pane.Shown = true; Console.WriteLine("[Pane] " + pane.Title + " shown"); }
+        public void Hide() => pane.Shown = false;
+        public bool IsShown() => pane.Shown;
+        public static bool PaneIsRegistered(DockablePaneId id) => UIApplication.Current != null && UIApplication.Current.Ribbon.FindDockablePane(id) != null;
     }
 
     public class DockablePaneProviderData
@@ -41,5 +65,6 @@ namespace Autodesk.Revit.UI
         public string Title { get; }
         public IDockablePaneProvider Provider { get; }
         public DockablePaneProviderData Data { get; }
+        public bool Shown { get; internal set; }
     }
 }

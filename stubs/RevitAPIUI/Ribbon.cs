@@ -24,6 +24,7 @@ namespace Autodesk.Revit.UI
             provider.SetupDockablePane(data);
             DockablePanes.Add(new RegisteredDockablePane(id, title, provider, data));
         }
+        internal RegisteredDockablePane FindDockablePane(DockablePaneId id) => DockablePanes.FirstOrDefault(p => p.Id.Equals(id));
         internal void RegisterContextMenu(string name, IContextMenuCreator creator)
         {
             if (creator == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("creator");

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber => application.VersionNumber;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing { add => application.DocumentClosing += value; remove => application.DocumentClosing -= value; }
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged { add => application.DocumentChanged += value; remove => application.DocumentChanged -= value; }
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed { add => application.DocumentClosed += value; remove => application.DocumentClosed -= value; }
     }
 
     public class Application
@@ -52,6 +53,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
+        internal void RaiseDocumentClosed() => DocumentClosed?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentClosedEventArgs());
         /// <summary>Tells what changed since the state saved in a snapshot (Document.Snapshot).</summary>
         internal void RaiseDocumentChanged(Document doc, string before)
         {

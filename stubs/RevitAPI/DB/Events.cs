@@ -1,6 +1,6 @@
 // Stand-in for Revit's document events (Autodesk.Revit.DB.Events): the application raises
 // DocumentChanged after a transaction commits (or a group of committed ones is rolled back) and
-// DocumentClosing before a document closes.
+// DocumentClosing before a document closes, DocumentClosed after.
 using System;
 using System.Collections.Generic;
 
@@ -31,4 +31,7 @@ namespace Autodesk.Revit.DB.Events
         internal DocumentClosingEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
+
+    /// <summary>After a document closed (it is no longer valid).</summary>
+    public class DocumentClosedEventArgs : RevitAPIEventArgs { }
 }

@@ -28,7 +28,7 @@ namespace BrivotoBrowser.Tests
   { ""$type"": ""ViewSheet"", ""Id"": 11, ""UniqueId"": ""sheet-a101"", ""Name"": ""Plans"", ""SheetNumber"": ""A101"" },
   { ""$type"": ""ViewSheet"", ""Id"": 12, ""UniqueId"": ""sheet-a102"", ""Name"": ""Sections"", ""SheetNumber"": ""A102"" } ] }";
 
-        public void Dispose() { ZentanorProjectBrowserRuntime.Shutdown((UIApplication)null); }
+        public void Dispose() { ZentanorProjectBrowserRuntime.Shutdown((UIApplication)null); ZentanorProjectBrowserRuntime.ConfigureExporterHandoff(null); }
 
         /// <summary>The browser command as the wrapper runs it, then Revit's idle time (the pane's refresh).</summary>
         internal static void Open(UIApplication ui)
@@ -60,6 +60,129 @@ namespace BrivotoBrowser.Tests
                 Assert.Equal(new[] { "View:Level 1", "View:Level 2", "View:Section A", "Sheet:Plans", "Sheet:Sections", "Schedule:Door Schedule", "Schedule:Window Schedule", "Legend:Door Legend" },
                     snapshot.Items.Select(i => i.Kind + ":" + i.Name).ToArray());
             });
+        }
+
+        /// <summary>The pane's request for the items (as its context menu makes it), then Revit's idle time.</summary>
+        internal static void Act(UIApplication ui, BrowserAction kind, string folder, params string[] ids)
+        {
+            Document doc = ui.ActiveUIDocument.Document;
+            ZentanorProjectBrowserRuntime.RequestAction(new BrowserActionRequest { Kind = kind, ContextKey = BrowserCatalogBuilder.ContextKey(doc), DocumentKey = "project-tower", ExpectedDocument = doc, OutputFolder = folder, UniqueIds = ids });
+            ExternalEvent.RunPending(ui);
+        }
+
+        [Fact]
+        public void PlaceSetsTheItemsOnTheChosenSheetEachInItsOwnStep()
+        {
+            UIApplication ui = Host.Open(Model);
+            List<string> shown = Host.Run(() => { Open(ui); Act(ui, BrowserAction.Place, null, "view-level-2", "schedule-doors", "sheet-a101", "view-level-2", "gone"); },
+                "ListBox[1]=A102 | Sections;click=Place selected items", "close");
+            Document doc = ui.ActiveUIDocument.Document;
+            Viewport viewport = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>().Single();
+            Assert.Equal(new[] { 2L, 12L }, new[] { viewport.ViewId.Value, viewport.SheetId.Value });
+            ScheduleSheetInstance schedule = new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Single();
+            Assert.Equal(6L, schedule.ScheduleId.Value);
+            Assert.Equal(12L, schedule.OwnerViewId.Value);
+            // The second placement sits 0.1 ft right of and below the first.
+            Assert.Equal(viewport.GetBoxCenter().X + 0.1, schedule.Point.X, 6);
+            Assert.Equal(viewport.GetBoxCenter().Y - 0.1, schedule.Point.Y, 6);
+            string report = shown.Last();
+            Assert.Contains("gone: deleted or unsupported item.", report);
+            Assert.Contains("Level 2: placed on A102.", report);
+            Assert.Contains("Door Schedule: placed on A102.", report);
+            Assert.Contains("Plans: not placed — A sheet cannot be placed on another sheet.", report);
+        }
+
+        [Fact]
+        public void ExcelWritesAWorkbookOfEachTextSchedule()
+        {
+            UIApplication ui = Host.Open(Model);
+            string folder = Directory.CreateDirectory(Path.Combine(Host.Folder, Guid.NewGuid().ToString("N"))).FullName;
+            List<string> shown = Host.Run(() => { Open(ui); Act(ui, BrowserAction.Excel, folder, "schedule-doors", "schedule-windows", "view-level-1"); }, "click=OK", "close");
+            string report = shown.Last();
+            Assert.Contains("Level 1: not a schedule; skipped.", report);
+            Assert.Contains("Window Schedule: not exported — Schedule contains graphic cells.", report);
+            string workbook = Path.Combine(folder, "Door Schedule-6.xlsx");
+            Assert.True(File.Exists(workbook), report);
+            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(workbook))
+            using (StreamReader sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
+            {
+                string xml = sheet.ReadToEnd();
+                Assert.Contains("Door Schedule", xml);
+                Assert.Contains("D2", xml);
+            }
+            Assert.Single(Directory.GetFiles(folder));
+        }
+
+        [Fact]
+        public void PngDrawsTheScheduleTableBesideAnEarlierFile()
+        {
+            UIApplication ui = Host.Open(Model);
+            string folder = Directory.CreateDirectory(Path.Combine(Host.Folder, Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(folder, "Door Schedule-6.png"), "earlier");
+            Host.Run(() => { Open(ui); Act(ui, BrowserAction.Image, folder, "schedule-doors"); }, "click=OK", "close");
+            Assert.Equal("earlier", File.ReadAllText(Path.Combine(folder, "Door Schedule-6.png")));
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(Path.Combine(folder, "Door Schedule-6-2.png")))
+                Assert.Equal(3 * 240 + 48, image.Width);
+            Assert.Equal(2, Directory.GetFiles(folder).Length);
+        }
+
+        [Fact]
+        public void SendToExporterHandsTheDocumentAndIdsToTheHostBridge()
+        {
+            UIApplication ui = Host.Open(Model);
+            List<object[]> sent = new List<object[]>();
+            Host.Run(() =>
+            {
+                Open(ui);
+                ZentanorProjectBrowserRuntime.ConfigureExporterHandoff((app, doc, ids) => sent.Add(new object[] { app, doc, ids }));
+                Act(ui, BrowserAction.Exporter, null, "sheet-a101", "view-level-1");
+            });
+            object[] call = sent.Single();
+            Assert.Same(ui, call[0]);
+            Assert.Same(ui.ActiveUIDocument.Document, call[1]);
+            Assert.Equal(new[] { "sheet-a101", "view-level-1" }, (string[])call[2]);
+        }
+
+        [Fact]
+        public void WithoutTheBridgeOrTheSameDocumentNothingIsSent()
+        {
+            UIApplication ui = Host.Open(Model);
+            string missing = null, stale = null;
+            Host.Run(() =>
+            {
+                Open(ui);
+                Act(ui, BrowserAction.Exporter, null, "sheet-a101");
+                missing = Status();
+                bool called = false;
+                ZentanorProjectBrowserRuntime.ConfigureExporterHandoff((app, doc, ids) => called = true);
+                Document doc = ui.ActiveUIDocument.Document;
+                ZentanorProjectBrowserRuntime.RequestAction(new BrowserActionRequest { Kind = BrowserAction.Exporter, ContextKey = BrowserCatalogBuilder.ContextKey(doc), ExpectedDocument = new object(), UniqueIds = new[] { "sheet-a101" } });
+                ExternalEvent.RunPending(ui);
+                stale = Status();
+                Assert.False(called);
+            });
+            Assert.Equal("Browser action failed. The verified host-authorized Smart Exporter selection bridge is unavailable. No export was started.", missing);
+            Assert.Equal("Browser action failed. The browser's source document is no longer current. Refresh before sending selection.", stale);
+        }
+
+        [Fact]
+        public void OneActionAtATimeAndOnlyForTheBrowsedProject()
+        {
+            UIApplication ui = Host.Open(Model);
+            string busy = null, changed = null;
+            Host.Run(() =>
+            {
+                Open(ui);
+                Document doc = ui.ActiveUIDocument.Document;
+                ZentanorProjectBrowserRuntime.RequestAction(new BrowserActionRequest { Kind = BrowserAction.Place, ContextKey = "another project", UniqueIds = new[] { "view-level-1" } });
+                ZentanorProjectBrowserRuntime.RequestAction(new BrowserActionRequest { Kind = BrowserAction.Excel, ContextKey = BrowserCatalogBuilder.ContextKey(doc), UniqueIds = new[] { "schedule-doors" } });
+                busy = Status();
+                ExternalEvent.RunPending(ui);
+                changed = Status();
+            });
+            Assert.Equal("Browser action already queued or running.", busy);
+            Assert.Equal("Browser action failed. The browser project changed. Refresh and select items again.", changed);
+            Assert.Empty(new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(Viewport)));
         }
     }
 }

@@ -184,5 +184,51 @@ namespace BrivotoBrowser.Tests
             Assert.Equal("Browser action failed. The browser project changed. Refresh and select items again.", changed);
             Assert.Empty(new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(Viewport)));
         }
+
+        [Fact]
+        public void OpenActivatesTheItemsView()
+        {
+            UIApplication ui = Host.Open(Model);
+            string status = null;
+            Host.Run(() =>
+            {
+                Open(ui);
+                ZentanorProjectBrowserRuntime.RequestOpen("view-section-a");
+                ExternalEvent.RunPending(ui);
+                ZentanorProjectBrowserRuntime.RequestOpen("view-template");
+                ExternalEvent.RunPending(ui);
+                status = Status();
+            });
+            Assert.Equal(3L, ui.ActiveUIDocument.ActiveView.Id.Value);
+            Assert.Equal("The view could not be opened. The item no longer exists.", status);
+        }
+
+        private sealed class PlatformPane : IDockablePaneProvider
+        {
+            internal readonly System.Windows.Controls.Border Container = new System.Windows.Controls.Border();
+            public void SetupDockablePane(DockablePaneProviderData data) { data.FrameworkElement = Container; }
+        }
+
+        [Fact]
+        public void AnAttachedStartFillsThePlatformsPaneUntilItStops()
+        {
+            UIApplication ui = Host.Open(Model);
+            UIControlledApplication startup = new UIControlledApplication(ui);
+            PlatformPane platform = new PlatformPane();
+            // The platform registers its pane under its BrowserGuid and hands the module the container.
+            startup.RegisterDockablePane(new DockablePaneId(new Guid("B8561044-94DB-4CCB-87C0-7E97AB4E5BE8")), "BRIVOTO Browser", platform);
+            Host.Run(() =>
+            {
+                Assert.True(ZentanorProjectBrowserRuntime.InitializeAttached(startup, platform.Container, out string error), error);
+                Assert.False(ZentanorProjectBrowserRuntime.InitializeAttached(startup, new System.Windows.Controls.Border(), out error));
+                Assert.IsType<ZentanorProjectBrowserPane>(platform.Container.Child);
+                Open(ui);
+                Assert.Equal("8 items · Tower", Status());
+                Assert.True(ZentanorProjectBrowserRuntime.IsQuiescent());
+                ZentanorProjectBrowserRuntime.ShutdownAttached(startup);
+                Assert.Null(platform.Container.Child);
+                Assert.False(ZentanorProjectBrowserRuntime.IsInitialized);
+            });
+        }
     }
 }

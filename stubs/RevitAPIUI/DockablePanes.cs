@@ -35,11 +35,8 @@ namespace Autodesk.Revit.UI
     {
         private readonly RegisteredDockablePane pane;
         internal DockablePane(RegisteredDockablePane pane) { this.pane = pane; }
-        public DockablePaneId Id => pane.Id;
-        public string GetTitle() => pane.Title;
         /// <summary>Stand-in: printed as "[Pane] title shown".</summary>
         public void Show() { pane.Shown = true; Console.WriteLine("[Pane] " + pane.Title + " shown"); }
-        public void Hide() => pane.Shown = false;
         public bool IsShown() => pane.Shown;
         public static bool PaneIsRegistered(DockablePaneId id) => UIApplication.Current != null && UIApplication.Current.Ribbon.FindDockablePane(id) != null;
     }

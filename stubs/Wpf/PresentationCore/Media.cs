@@ -9,7 +9,6 @@ namespace System.Windows.Media
         public byte B { get; set; }
         public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
         public static Color FromRgb(byte r, byte g, byte b) => FromArgb(255, r, g, b);
-        public override string ToString() => "#" + A.ToString("X2") + R.ToString("X2") + G.ToString("X2") + B.ToString("X2");
     }
 
     public abstract class Brush : Freezable
@@ -24,7 +23,6 @@ namespace System.Windows.Media
         public SolidColorBrush(Color color) { Color = color; }
         public Color Color { get; set; }
         protected override Freezable CreateInstanceCore() => new SolidColorBrush();
-        public override string ToString() => Color.ToString();
     }
 
     public static class Brushes
@@ -36,7 +34,6 @@ namespace System.Windows.Media
     {
         public FontFamily(string familyName) { Source = familyName; }
         public string Source { get; }
-        public override string ToString() => Source;
     }
 
     public enum Stretch { None, Fill, Uniform, UniformToFill }
@@ -47,7 +44,6 @@ namespace System.Windows
     public struct FontWeight
     {
         internal int weight;
-        public int ToOpenTypeWeight() => weight;
     }
 
     public static class FontWeights

@@ -48,7 +48,6 @@ namespace System.Windows.Controls
     {
         private readonly List<UIElement> items = new List<UIElement>();
         public int Add(UIElement element) { items.Add(element); return items.Count - 1; }
-        public int Count => items.Count;
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 

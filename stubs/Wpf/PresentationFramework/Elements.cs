@@ -22,15 +22,12 @@ namespace System.Windows
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
         public event RoutedEventHandler Loaded;
         public void SetResourceReference(DependencyProperty dp, object name) => resourceReferences[dp] = name;
-        /// <summary>Stand-in only: the resource key a property refers to.</summary>
-        public object GetResourceReference(DependencyProperty dp) => resourceReferences.TryGetValue(dp, out object name) ? name : null;
     }
 
     public class ResourceDictionary
     {
         private readonly Dictionary<object, object> values = new Dictionary<object, object>();
         public object this[object key] { get => values.TryGetValue(key, out object value) ? value : null; set => values[key] = value; }
-        public bool Contains(object key) => values.ContainsKey(key);
     }
 
     public struct Thickness

@@ -41,6 +41,16 @@ namespace Autodesk.Revit.Creation
             return FamilyInstance.Place(document, symbol, location, 0, level?.id ?? -1, null, -1);
         }
 
+        /// <summary>A model curve on the sketch plane (the curve must lie in it); during a sketch edit it joins the sketch.</summary>
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
+        {
+            document.EnsureModifiable();
+            if (geometryCurve == null || sketchPlane == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            Plane plane = sketchPlane.GetPlane();
+            if (!geometryCurve.IsBound || geometryCurve.Tessellate().Any(p => System.Math.Abs((p - plane.Origin).DotProduct(plane.Normal)) > 1e-6)) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve is not in the sketch plane.");
+            return document.AddElement(new ModelCurve { curve = geometryCurve.Clone(), sketchId = document.editedSketch, category = document.editedSketch >= 0 ? BuiltInCategory.OST_SketchLines : BuiltInCategory.OST_Lines });
+        }
+
         /// <summary>A detail line drawn in the view (the stand-in draws straight lines only), in the Lines category.</summary>
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {

@@ -1,5 +1,7 @@
-// Stand-in for Revit's curves: Line (bound or unbound), Arc and Ellipse, with real vector maths. A
-// line's raw parameter is its length from the origin, an arc's the angle from its X direction. A
+// Stand-in for Revit's curves: Line (bound or unbound), Arc, Ellipse and NurbSpline, with real vector
+// maths. A line's raw parameter is its length from the origin, an arc's the angle from its X direction.
+// Arcs and ellipses are periodic; only a line can be made unbound. Projection and intersection are
+// computed numerically (PlanRegions.cs), intersections in plan. A
 // curve also measures points for the dimensions drawn along it (see Dimension).
 using System;
 using System.Collections.Generic;
@@ -54,6 +56,18 @@ namespace Autodesk.Revit.DB
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);
         public void Dispose() { }
+        public virtual bool IsCyclic => false;
+        public virtual double Period => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is not periodic.");
+        public virtual void MakeUnbound() => throw new Autodesk.Revit.Exceptions.InvalidOperationException("This curve cannot be made unbound.");
+        /// <summary>The nearest point of the curve (of its bound part), with its raw parameter.</summary>
+        public IntersectionResult Project(XYZ point) => PlanMath.Project(this, point, true);
+        /// <summary>The points where the curves cross or touch in plan; none: Disjoint and a null array.</summary>
+        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+        {
+            List<IntersectionResult> found = PlanMath.Intersections(this, curve);
+            resultArray = found.Count == 0 ? null : new IntersectionResultArray(found);
+            return found.Count == 0 ? SetComparisonResult.Disjoint : SetComparisonResult.Overlap;
+        }
 
         internal abstract double StartParameter { get; }
         internal abstract double EndParameter { get; }
@@ -121,6 +135,7 @@ namespace Autodesk.Revit.DB
             origin = PointAt(startParameter);
             length = endParameter - startParameter;
         }
+        public override void MakeUnbound() => length = null;
     }
 
     public class Arc : Curve
@@ -135,6 +150,21 @@ namespace Autodesk.Revit.DB
 
         public XYZ Center => center;
         public double Radius => radius;
+        public override bool IsCyclic => true;
+        public override double Period => 2 * Math.PI;
+        /// <summary>The arc from one end to the other through a point on it (turning about the side it turns round).</summary>
+        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
+        {
+            XYZ a = end1 - end0, b = pointOnArc - end0, normal = b.CrossProduct(a);
+            if (normal.GetLength() < 1e-9 * Math.Max(1, a.GetLength() * b.GetLength())) throw new Autodesk.Revit.Exceptions.ArgumentException("The three points lie on a line.");
+            // The circumcentre of the three points.
+            XYZ centre = end0 + (normal.CrossProduct(b) * a.DotProduct(a) + a.CrossProduct(normal) * b.DotProduct(b)) / (2 * normal.DotProduct(normal));
+            XYZ x = (end0 - centre).Normalize(), y = normal.Normalize().CrossProduct(x);
+            Arc arc = new Arc { center = centre, radius = end0.DistanceTo(centre), xDirection = x, yDirection = y, startAngle = 0 };
+            double end = arc.ParameterOf(end1);
+            arc.endAngle = end <= 0 ? end + 2 * Math.PI : end;
+            return arc;
+        }
         /// <summary>X direction × Y direction: the side from which the arc runs counter-clockwise.</summary>
         public XYZ Normal => xDirection.CrossProduct(yDirection).Normalize();
         public override bool IsBound => startAngle.HasValue && endAngle.HasValue;
@@ -186,6 +216,20 @@ namespace Autodesk.Revit.DB
 
         public override bool IsBound => true;
         public override XYZ GetEndPoint(int index) => PointAt(index == 0 ? startParameter : endParameter);
+        public override bool IsCyclic => true;
+        public override double Period => 2 * Math.PI;
+        public XYZ Center => center;
+        public double RadiusX => radiusX;
+        public double RadiusY => radiusY;
+        public XYZ XDirection => xDirection;
+        public XYZ YDirection => yDirection;
+        public static Curve CreateCurve(XYZ center, double xRadius, double yRadius, XYZ xAxis, XYZ yAxis, double startParameter, double endParameter)
+        {
+            if (xRadius <= 0 || yRadius <= 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The radii must be positive.");
+            if (Math.Abs(xAxis.Normalize().DotProduct(yAxis.Normalize())) > 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentException("The axes must be perpendicular.");
+            CheckBounds(startParameter, endParameter);
+            return new Ellipse { center = center, radiusX = xRadius, radiusY = yRadius, xDirection = xAxis.Normalize(), yDirection = yAxis.Normalize(), startParameter = startParameter, endParameter = endParameter };
+        }
         public override double Length => Enumerable.Range(0, 64).Sum(i => PointAt(Step(i)).DistanceTo(PointAt(Step(i + 1))));
         public override Curve CreateTransformed(Transform transform)
             => new Ellipse { center = transform.OfPoint(center), radiusX = radiusX * transform.OfVector(xDirection).GetLength(), radiusY = radiusY * transform.OfVector(yDirection).GetLength(), xDirection = transform.OfVector(xDirection).Normalize(), yDirection = transform.OfVector(yDirection).Normalize(), startParameter = startParameter, endParameter = endParameter };
@@ -209,5 +253,106 @@ namespace Autodesk.Revit.DB
             this.startParameter = startParameter;
             this.endParameter = endParameter;
         }
+    }
+
+    public enum SetComparisonResult { Disjoint, Overlap, Subset, Superset, Equal }
+
+    public class IntersectionResultArray : IEnumerable<IntersectionResult>
+    {
+        private readonly List<IntersectionResult> results;
+        internal IntersectionResultArray(IEnumerable<IntersectionResult> results) { this.results = results.ToList(); }
+        public int Size => results.Count;
+        public IntersectionResult get_Item(int index) => results[index];
+        public IEnumerator<IntersectionResult> GetEnumerator() => results.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>
+    /// A B-spline by its control points and weights (degree up to 3, clamped uniform knots from 0 to 1),
+    /// evaluated by de Boor's algorithm; derivatives by central differences.
+    /// </summary>
+    public class NurbSpline : Curve
+    {
+        [JsonProperty("ControlPoints")] internal List<XYZ> controlPoints = new List<XYZ>();
+        [JsonProperty("Weights")] internal List<double> weights;
+        [JsonProperty("Degree")] internal int degree = 3;
+        [JsonProperty("Knots")] internal List<double> knots;
+        [JsonProperty("StartParameter")] internal double start;
+        [JsonProperty("EndParameter")] internal double end = 1;
+
+        public static NurbSpline CreateCurve(IList<XYZ> controlPoints, IList<double> weights)
+        {
+            if (controlPoints == null || weights == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            if (controlPoints.Count < 2 || weights.Count != controlPoints.Count || weights.Any(w => w <= 0)) throw new Autodesk.Revit.Exceptions.ArgumentException("The control points or weights are not valid.");
+            NurbSpline spline = new NurbSpline { controlPoints = controlPoints.ToList(), weights = weights.ToList(), degree = Math.Min(3, controlPoints.Count - 1) };
+            spline.knots = spline.Clamped();
+            return spline;
+        }
+        private List<double> Clamped()
+        {
+            int spans = controlPoints.Count - degree;
+            return Enumerable.Repeat(0.0, degree).Concat(Enumerable.Range(0, spans + 1).Select(i => (double)i / spans)).Concat(Enumerable.Repeat(1.0, degree)).ToList();
+        }
+        private List<double> Knots => knots ?? (knots = Clamped());
+        public IList<XYZ> CtrlPoints => controlPoints.ToList();
+        public override bool IsBound => true;
+        public override XYZ GetEndPoint(int index) => PointAt(index == 0 ? start : end);
+        public override double Length { get { List<XYZ> p = Fine(); return Enumerable.Range(0, p.Count - 1).Sum(i => p[i].DistanceTo(p[i + 1])); } }
+        private List<XYZ> Fine() { List<double> t = PlanMath.Samples(this, start, end); return t.Select(PointAt).ToList(); }
+        public override IList<XYZ> Tessellate() => Fine();
+        public override Curve CreateTransformed(Transform transform) { NurbSpline c = (NurbSpline)Clone(); c.controlPoints = controlPoints.Select(transform.OfPoint).ToList(); return c; }
+        public override Curve CreateReversed()
+        {
+            List<double> k = Knots;
+            double sum = k[0] + k[k.Count - 1];
+            return new NurbSpline { controlPoints = controlPoints.AsEnumerable().Reverse().ToList(), weights = (weights ?? controlPoints.Select(p => 1.0).ToList()).AsEnumerable().Reverse().ToList(), degree = degree, knots = k.Select(x => sum - x).Reverse().ToList(), start = sum - end, end = sum - start };
+        }
+        public override void MakeBound(double startParameter, double endParameter)
+        {
+            CheckBounds(startParameter, endParameter);
+            if (startParameter < Knots[0] - 1e-9 || endParameter > Knots[Knots.Count - 1] + 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentException("The parameters lie outside the spline.");
+            start = startParameter; end = endParameter;
+        }
+        internal override double StartParameter => start;
+        internal override double EndParameter => end;
+        internal override double ParameterOf(XYZ point) => PlanMath.Project(this, point, true).Parameter;
+        internal override XYZ PointAt(double t)
+        {
+            List<double> k = Knots;
+            int n = controlPoints.Count, p = degree;
+            t = Math.Max(k[p], Math.Min(k[n], t));
+            int span = p;
+            while (span < n - 1 && t >= k[span + 1]) span++;
+            // De Boor in homogeneous coordinates (x w, y w, z w, w).
+            double[][] d = Enumerable.Range(0, p + 1).Select(j =>
+            {
+                XYZ c = controlPoints[j + span - p]; double w = weights == null ? 1 : weights[j + span - p];
+                return new[] { c.X * w, c.Y * w, c.Z * w, w };
+            }).ToArray();
+            for (int r = 1; r <= p; r++)
+                for (int j = p; j >= r; j--)
+                {
+                    double denominator = k[j + 1 + span - r] - k[j + span - p];
+                    double a = denominator == 0 ? 0 : (t - k[j + span - p]) / denominator;
+                    for (int q = 0; q < 4; q++) d[j][q] = (1 - a) * d[j - 1][q] + a * d[j][q];
+                }
+            return new XYZ(d[p][0] / d[p][3], d[p][1] / d[p][3], d[p][2] / d[p][3]);
+        }
+        internal override XYZ DerivativeAt(double t, int order)
+        {
+            const double h = 1e-5;
+            return order == 1 ? (PointAt(t + h) - PointAt(t - h)) / (2 * h) : (PointAt(t + h) - PointAt(t) * 2 + PointAt(t - h)) / (h * h);
+        }
+        internal override XYZ SideAt(double parameter, XYZ viewDirection) => viewDirection.CrossProduct(DerivativeAt(parameter, 1)).Normalize();
+    }
+
+    /// <summary>Curves in the order appended.</summary>
+    public class CurveArray : IEnumerable<Curve>
+    {
+        private readonly List<Curve> curves = new List<Curve>();
+        public void Append(Curve curve) => curves.Add(curve);
+        public int Size => curves.Count;
+        public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -122,6 +122,9 @@ namespace Autodesk.Revit.DB
         /// <summary>A curve of its own (an arc); none: the line from Start to End.</summary>
         [JsonProperty("Curve")] internal Curve curve;
         [JsonProperty("LineStyleId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long lineStyleId = -1;
+        /// <summary>The sketch the curve belongs to (it goes with it); none: -1.</summary>
+        [JsonProperty("SketchId", DefaultValueHandling = DefaultValueHandling.Ignore), System.ComponentModel.DefaultValue(-1L)] internal long sketchId = -1;
+        internal override bool DependsOn(long other) => base.DependsOn(other) || other == sketchId;
         /// <summary>Its curve, referring to the element (and, by GetEndPointReference, to its ends).</summary>
         public Curve GeometryCurve { get { Curve c = (curve ?? Line.CreateBound(start, end)).Clone(); c.reference = new Reference(this); c.owner = this; c.index = 0; return c; } }
         /// <summary>An end reference (GetEndPointReference) names the curve's end point.</summary>

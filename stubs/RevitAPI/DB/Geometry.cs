@@ -241,6 +241,8 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; }
         public XYZ XYZPoint { get; }
         public double Distance { get; }
+        /// <summary>A curve's raw parameter at the point (projections and intersections).</summary>
+        public double Parameter { get; internal set; }
     }
 
     /// <summary>A face on a circular cylinder: its axis through Origin and two radius vectors.</summary>
@@ -267,6 +269,8 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject, IDisposable
     {
         [JsonProperty("Faces")] internal List<Face> faces = new List<Face>();
+        /// <summary>Set on a vertical prism (PlanRegions.cs): its volume, containment and Boolean operations are computed from its plan curves.</summary>
+        internal PlanPrism plan;
         public FaceArray Faces => new FaceArray(faces);
         public void Dispose() { }
         public double SurfaceArea => faces.Sum(f => f.Area);
@@ -314,6 +318,13 @@ namespace Autodesk.Revit.DB
         /// <summary>The parts of a bound line inside the solid (convex, of planar faces with outward normals).</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
         {
+            if (plan != null && curve is Line vertical && vertical.IsBound && vertical.Direction.IsAlmostEqualTo(XYZ.BasisZ))
+            {
+                // A vertical line through a prism: inside over the prism's height where its plan holds the point.
+                double low = Math.Max(vertical.GetEndPoint(0).Z, plan.baseZ), high = Math.Min(vertical.GetEndPoint(1).Z, plan.baseZ + plan.height);
+                XYZ at = vertical.Origin;
+                return new SolidCurveIntersection(high - low > 1e-9 && plan.Contains(new XYZ(at.X, at.Y, plan.baseZ)) ? new List<Curve> { Line.CreateBound(new XYZ(at.X, at.Y, low), new XYZ(at.X, at.Y, high)) } : new List<Curve>());
+            }
             XYZ start = curve.GetEndPoint(0), direction = curve.GetEndPoint(1) - start;
             double enter = 0, leave = 1;
             foreach (PlanarFace face in faces.OfType<PlanarFace>())
@@ -362,7 +373,7 @@ namespace Autodesk.Revit.DB
         /// From the planar faces (divergence theorem): each face adds a third of its origin's height
         /// along its normal times its area, holes taken off the largest loop.
         /// </summary>
-        public double Volume => faces.OfType<PlanarFace>().Sum(f =>
+        public double Volume => plan != null ? plan.Volume : faces.OfType<PlanarFace>().Sum(f =>
         {
             List<double> areas = f.loops.Select(l => Math.Abs(Area(l.SelectMany(c => c.Tessellate()).ToList(), f.FaceNormal))).OrderByDescending(a => a).ToList();
             return areas.Count == 0 ? 0 : f.Origin.DotProduct(f.FaceNormal) * (2 * areas[0] - areas.Sum()) / 3;

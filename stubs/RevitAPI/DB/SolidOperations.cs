@@ -1,5 +1,6 @@
 // Stand-in for Revit's solid operations on the stand-in's solids (convex, of planar faces): curve
-// intersection results, the intersection of two solids' boxes and a cut by a half-space.
+// intersection results, the intersection of two solids' boxes and a cut by a half-space; prisms of
+// the same height: every operation, exactly (PlanRegions.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +28,9 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>An intersection of the solids' boxes; other operations are not computed, and fail as in Revit.</summary>
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-            => booleanType != BooleanOperationsType.Intersect ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to perform the Boolean operation for the two solids (the stand-in computes none).")
+            => solid0.plan != null && solid1.plan != null && Math.Abs(solid0.plan.baseZ - solid1.plan.baseZ) < 1e-9 && Math.Abs(solid0.plan.height - solid1.plan.height) < 1e-9
+            ? PlanPrism.Combine(solid0.plan, solid1.plan, booleanType).ToSolid()
+            : booleanType != BooleanOperationsType.Intersect ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to perform the Boolean operation for the two solids (the stand-in computes none).")
             : Solid.Overlap(solid0.Extent(), solid1.Extent(), out XYZ min, out XYZ max) ? Solid.CreateBox(min, max) : new Solid();
 
         /// <summary>The part of the solid on the plane's positive side: each face clipped, the cut closed by a cap; null when nothing is left.</summary>

@@ -9,6 +9,20 @@ namespace Autodesk.Revit.DB
 {
     public static class SolidUtils
     {
+        /// <summary>A prism's separate pieces (each outer loop with the holes it holds nearest); another solid is one piece.</summary>
+        public static IList<Solid> SplitVolumes(Solid solid)
+        {
+            if (solid.plan == null) return new List<Solid> { solid };
+            List<List<Curve>> loops = PlanMath.Chain(solid.plan.curves);
+            List<List<Curve>> outer = loops.Where(l => l.Sum(PlanMath.Green) > 0).OrderBy(l => l.Sum(PlanMath.Green)).ToList();
+            List<List<Curve>>[] parts = outer.Select(o => new List<List<Curve>> { o }).ToArray();
+            foreach (List<Curve> hole in loops.Where(l => l.Sum(PlanMath.Green) <= 0))
+            {
+                int host = outer.FindIndex(o => System.Math.Abs(PlanMath.Winding(o, hole[0].Evaluate(0.5, true))) > 0.5);
+                if (host >= 0) parts[host].Add(hole);
+            }
+            return parts.Select(p => new PlanPrism(p.SelectMany(l => l), solid.plan.baseZ, solid.plan.height).ToSolid()).ToList();
+        }
         public static Solid Clone(Solid solid) => CreateTransformed(solid, Transform.Identity);
         public static Solid CreateTransformed(Solid solid, Transform transform)
         {

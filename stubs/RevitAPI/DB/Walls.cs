@@ -133,6 +133,10 @@ namespace Autodesk.Revit.DB
 
     public static class HostObjectUtils
     {
+        /// <summary>The host's faces looking straight up (a floor's top).</summary>
+        public static IList<Reference> GetTopFaces(HostObject hostObject)
+            => (hostObject.get_Geometry(new Options { ComputeReferences = true }) ?? Enumerable.Empty<GeometryObject>()).OfType<Solid>().SelectMany(s => s.faces).OfType<PlanarFace>()
+                .Where(f => f.FaceNormal.Z > 1 - 1e-9).Select(f => f.Reference).ToList();
         /// <summary>A wall's faces that look out of its exterior (or interior) side.</summary>
         public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType shellLayerType)
         {

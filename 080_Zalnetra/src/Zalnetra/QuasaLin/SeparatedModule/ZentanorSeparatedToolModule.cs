@@ -82,7 +82,7 @@ namespace Zalnetra.QuasaLin.SeparatedModule
 
             // During host or dispatcher shutdown the module agrees to stop without checking
             // activity.
-            if (context.Reason == Zalnetra.QuasaLin.Modules.ZentanorModuleStopReason.Shutdown || context.Reason == Zalnetra.QuasaLin.Modules.ZentanorModuleStopReason.DispatcherShutdown)
+            if (context.Reason == Zalnetra.QuasaLin.Modules.ZentanorModuleStopReason.RevitShutdown || context.Reason == Zalnetra.QuasaLin.Modules.ZentanorModuleStopReason.ActivationFailureCleanup)
             {
                 return Zalnetra.QuasaLin.Modules.ZentanorModuleStopDecision.Ready();
             }

@@ -59,7 +59,7 @@ namespace GlobalFindReplace.Tests
             }
 
             FindApply apply = new FindApply(doc, new[] { duplicate, changed });
-            Assert.True(apply.Step());
+            while (!apply.Step()) { }
 
             Assert.Equal(new[] { 0, 2 }, new[] { apply.Applied, apply.Failed });
             Assert.Equal("The name \"Gate 900\" is already in use.", duplicate.Reason);

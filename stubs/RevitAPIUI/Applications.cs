@@ -122,6 +122,7 @@ namespace Autodesk.Revit.UI
         public View ActiveGraphicalView => Document.ActiveView != null && Document.ActiveView.AreGraphicsOverridesAllowed() ? Document.ActiveView : null;
         public void RefreshActiveView() { }
 
+        public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
         /// <summary>Zooms the active view to the elements it shows of these (the box around them).</summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {

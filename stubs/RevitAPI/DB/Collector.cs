@@ -49,12 +49,14 @@ namespace Autodesk.Revit.DB
     public class LogicalOrFilter : ElementLogicalFilter
     {
         public LogicalOrFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
+        public LogicalOrFilter(IList<ElementFilter> filters) : base(filters) { }
         public override bool PassesFilter(Element e) => filters.Any(f => f.PassesFilter(e));
     }
     public abstract class ElementLogicalFilter : ElementFilter
     {
         protected readonly List<ElementFilter> filters;
         protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { this.filters = filters.ToList(); }
+        internal IEnumerable<ElementFilter> Filters => filters;
     }
 
     /// <summary>A box in model coordinates, by its min and max corners.</summary>
@@ -111,6 +113,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
+        public FilteredElementCollector OfCategoryId(ElementId categoryId) { tests.Add(e => (long)e.category == categoryId.Value); return this; }
         public IList<Element> ToElements() => this.ToList();
         public int GetElementCount() => this.Count();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();

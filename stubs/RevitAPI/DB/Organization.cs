@@ -61,6 +61,10 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetCategories() => categories.Select(c => new ElementId(c)).ToList();
         /// <summary>Null: no rules.</summary>
         public ElementFilter GetElementFilter() => null;
+        /// <summary>A filter element takes parameter rules joined by and/or, for categories that take parameter filters.</summary>
+        public static bool ElementFilterIsAcceptableForParameterFilterElement(Document document, ISet<ElementId> categories, ElementFilter elementFilter)
+            => categories.All(ParameterFilterUtilities.GetAllFilterableCategories().Contains) && Acceptable(elementFilter);
+        private static bool Acceptable(ElementFilter f) => f is ElementParameterFilter || (f is ElementLogicalFilter l && l.Filters.All(Acceptable));
         internal override string NameScope => "filter";
     }
 

@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
         public bool UserModifiable => userModifiable;
         public StorageType StorageType => storage != StorageType.None ? storage : InferStorage();
         public bool IsReadOnly => readOnly;
-        public bool HasValue => value != null;
+        public bool HasValue => value != null || ShowsWorkset;
         public bool IsShared => !string.IsNullOrEmpty(guid);
         public Guid GUID => IsShared ? new Guid(guid) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("Not a shared parameter.");
 
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB
         }
 
         public double AsDouble() => value == null ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture);
-        public int AsInteger() => value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+        public int AsInteger() => ShowsWorkset ? Owner.worksetId : value == null ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         public ElementId AsElementId() => StorageType == StorageType.ElementId ? new ElementId(Convert.ToInt64(value ?? -1L, CultureInfo.InvariantCulture)) : ElementId.InvalidElementId;
         /// <summary>The value as Revit shows it: numbers in their display unit, yes/no as Yes/No, an id as its element's name.</summary>
         public string AsValueString()
@@ -106,6 +106,8 @@ namespace Autodesk.Revit.DB
         public string AsString() => ShowsName ? Owner.Name : StorageType == StorageType.String ? value as string : null;
         /// <summary>A parameter that shows its element's own name (a scope box's name): setting it renames the element.</summary>
         private bool ShowsName => builtIn == BuiltInParameter.VOLUME_OF_INTEREST_NAME && Owner != null;
+        /// <summary>An element's Workset parameter: setting it moves the element to that user workset.</summary>
+        private bool ShowsWorkset => builtIn == BuiltInParameter.ELEM_PARTITION_PARAM && Owner != null;
 
         public bool Set(string v) => Assign(StorageType.String, v);
         public bool Set(double v) => Assign(StorageType.Double, v);
@@ -119,9 +121,11 @@ namespace Autodesk.Revit.DB
             if (readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             if (StorageType != StorageType.None && StorageType != kind) return false;
             if (ShowsName) Owner.Name = (string)v;
+            if (ShowsWorkset && Owner.document?.GetWorksetTable().GetWorkset(new WorksetId((int)(long)v))?.Kind != WorksetKind.UserWorkset) return false;
             Owner?.Document?.EnsureModifiable();
             storage = kind;
             value = v;
+            if (ShowsWorkset) Owner.worksetId = (int)(long)v;
             return true;
         }
     }

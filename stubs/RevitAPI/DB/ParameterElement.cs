@@ -23,6 +23,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("BoundCategories")] internal List<BuiltInCategory> boundCategories;
 
         internal override string NameScope => "parameter";
+        public InternalDefinition GetDefinition() => new InternalDefinition(this);
     }
 
     public class SharedParameterElement : ParameterElement

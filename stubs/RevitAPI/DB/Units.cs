@@ -59,6 +59,8 @@ namespace Autodesk.Revit.DB
     {
         public static string GetLabelForUnit(ForgeTypeId unitTypeId) => UnitTable.Find(unitTypeId?.TypeId).Label;
         public static string GetLabelFor(DisplayUnitType displayUnitType) => UnitTable.Find(displayUnitType).Label;
+        /// <summary>The stand-in keeps no labels of built-in parameters (their names are the model file's, per element).</summary>
+        public static string GetLabelFor(BuiltInParameter builtInParameter) => throw new Autodesk.Revit.Exceptions.ArgumentException("No label is known for " + builtInParameter + ".");
     }
 
     public static class UnitUtils
@@ -67,6 +69,8 @@ namespace Autodesk.Revit.DB
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTable.Find(unitTypeId?.TypeId).PerInternal;
         public static double ConvertFromInternalUnits(double value, DisplayUnitType displayUnitType) => value * UnitTable.Find(displayUnitType).PerInternal;
         public static double ConvertToInternalUnits(double value, DisplayUnitType displayUnitType) => value / UnitTable.Find(displayUnitType).PerInternal;
+        /// <summary>Specs measured in units (length, area, volume, angle, number).</summary>
+        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => UnitTable.DefaultUnit(specTypeId?.TypeId) != null;
     }
 
     /// <summary>The display units known here: how many of each make one internal unit.</summary>

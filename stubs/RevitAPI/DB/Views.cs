@@ -51,6 +51,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
         /// <summary>Of a template: the settings it leaves to its views.</summary>
         [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
+        /// <summary>Workset visibility set in this view (by workset id); a workset not named uses its global setting.</summary>
+        [JsonProperty("WorksetVisibility")] internal Dictionary<int, WorksetVisibility> worksetVisibility;
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
@@ -108,7 +110,7 @@ namespace Autodesk.Revit.DB
         public bool CanUseTemporaryVisibilityModes() => !isTemplate && AreGraphicsOverridesAllowed();
         public ElementId ViewTemplateId { get => new ElementId(viewTemplateId); set { document?.EnsureModifiable(); viewTemplateId = value.Value; } }
         /// <summary>A template controls the categories and filters shown, less those it leaves to its views.</summary>
-        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
+        public ICollection<ElementId> GetTemplateParameterIds() => isTemplate ? new[] { BuiltInParameter.VIS_GRAPHICS_CATEGORIES, BuiltInParameter.VIS_GRAPHICS_FILTERS, BuiltInParameter.VIS_GRAPHICS_WORKSETS }.Select(p => new ElementId(p)).ToList() : new List<ElementId>();
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() => (nonControlled ?? new List<long>()).Select(i => new ElementId(i)).ToList();
         public bool AreModelCategoriesHidden => modelCategoriesHidden;
         public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && Category.GetCategory(document, categoryId) != null;
@@ -120,6 +122,14 @@ namespace Autodesk.Revit.DB
             => filters?.FirstOrDefault(f => f.filterId == filterId.Value) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
         /// <summary>The stand-in keeps no temporary view properties.</summary>
         public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && IsTemporaryHideIsolateActive();
+        public WorksetVisibility GetWorksetVisibility(WorksetId worksetId)
+            => worksetVisibility != null && worksetVisibility.TryGetValue(worksetId.IntegerValue, out WorksetVisibility v) ? v : WorksetVisibility.UseGlobalSetting;
+        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible)
+        {
+            if (document?.GetWorksetTable().GetWorkset(worksetId) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The workset is not in the document.");
+            document.EnsureModifiable();
+            (worksetVisibility ?? (worksetVisibility = new Dictionary<int, WorksetVisibility>()))[worksetId.IntegerValue] = visible;
+        }
         public bool IsTemporaryHideIsolateActive() => isolatedIds != null || isolatedCategories != null;
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedIds = isolatedCategories = null; }
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)

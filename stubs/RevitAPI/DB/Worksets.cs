@@ -8,6 +8,8 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
+    public enum WorksetVisibility { Visible, Hidden, UseGlobalSetting }
+
     public enum WorksetKind { OtherWorksets, UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset }
 
     public class WorksetId
@@ -26,6 +28,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Id")] internal int id;
         [JsonProperty("Name")] internal string name = "";
         [JsonProperty("Kind")] internal WorksetKind kind = WorksetKind.UserWorkset;
+        [JsonProperty("IsOpen")] internal bool isOpen = true;
+        public bool IsOpen => isOpen;
         public WorksetId Id => new WorksetId(id);
         public string Name => name;
         public WorksetKind Kind => kind;

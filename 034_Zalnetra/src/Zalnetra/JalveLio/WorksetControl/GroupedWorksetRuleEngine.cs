@@ -10,5 +10,5 @@ namespace Zalnetra.JalveLio.WorksetControl
     internal enum ReferenceValueDomain { None, ElementType, Material, Level, Unsupported }
     public enum RuleJoin { All, Any }
     public enum RuleOperator { Equals, NotEquals, Greater, GreaterOrEqual, Less, LessOrEqual, Contains, BeginsWith, EndsWith }
-    public enum RuleValueKind { String, Integer, Double, ElementId }
+    public enum RuleValueKind { String, Integer, Double, ElementId, None }
 }

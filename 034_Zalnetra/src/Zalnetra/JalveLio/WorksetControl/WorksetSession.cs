@@ -997,7 +997,7 @@ namespace Zalnetra.JalveLio.WorksetControl
                 LastRoute = Convert.ToString(form.Route.SelectedItem),
                 LastCategoryId = form.ChosenCategory,
                 LastTargetWorksetId = form.ChosenTarget,
-                LastJoin = form.Join.SelectedIndex == 1 ? RuleJoin.All : RuleJoin.Any,
+                LastJoin = form.Join.SelectedIndex == 1 ? RuleJoin.Any : RuleJoin.All,
                 LastParameterLines = form.ParameterId.Text,
                 LastValueLines = form.ParameterValue.Text
             };

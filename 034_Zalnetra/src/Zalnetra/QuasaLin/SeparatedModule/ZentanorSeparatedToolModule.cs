@@ -129,7 +129,7 @@ namespace Zalnetra.QuasaLin.SeparatedModule
     {
       if (context == null) throw new ArgumentNullException("context");
       // Host shutdown and forced stops are never refused, even while the tool is busy.
-      if (context.Reason == ZentanorModuleStopReason.HostShutdown || context.Reason == ZentanorModuleStopReason.Forced)
+      if (context.Reason == ZentanorModuleStopReason.RevitShutdown || context.Reason == ZentanorModuleStopReason.ActivationFailureCleanup)
         return ZentanorModuleStopDecision.Ready();
       ZentanorModuleActivity activity = ZentanorToolQuiescence.GetActivity();
       if (!activity.IsBusy && !activity.HasPendingWork) return ZentanorModuleStopDecision.Ready();

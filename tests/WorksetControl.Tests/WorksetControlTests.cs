@@ -188,6 +188,16 @@ namespace WorksetControl.Tests
         }
 
         [Fact]
+        public void ApplyRefusesAReportTheModelChangedSince()
+        {
+            UIApplication ui = Host.Open(Model);
+            string status = null;
+            Run(ui, Main("click=Scan;wait=Scan;move=20:1,0,0;Results=20 | Basic Wall | Workset1 -> Exterior [2] | WrongWorkset;click=Correct checked;wait=Scan", f => status = f.Status.Text));
+            Assert.Equal("Report is stale; scan again before correction.", status);
+            Assert.Equal(1, Doc(ui).GetElement(new ElementId(20)).WorksetId.IntegerValue);
+        }
+
+        [Fact]
         public void IsolatedWorksetsAreRestoredInTheView()
         {
             UIApplication ui = Host.Open(Model);

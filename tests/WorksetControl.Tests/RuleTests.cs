@@ -68,6 +68,19 @@ namespace WorksetControl.Tests
         }
 
         [Fact]
+        public void OnlyFreeElementsMoveToOpenUserWorksets()
+        {
+            Document doc = Host.Open(WorksetControlTests.Model).ActiveUIDocument.Document;
+            string Reason(long id, int workset) => NativeEligibility.Reason(doc, doc.GetElement(new ElementId(id)), doc.GetWorksetTable().GetWorkset(new WorksetId(workset)));
+            Assert.Null(Reason(20, 2));
+            Assert.Equal("Destination workset is closed.", Reason(20, 4));
+            Assert.Equal("Destination user workset is missing.", Reason(20, 5));
+            Assert.Equal("Element is owned by another user.", Reason(23, 2));
+            Assert.Equal("Group member; review separately.", Reason(24, 2));
+            Assert.Equal("Group container; review separately without moving its members.", Reason(30, 2));
+        }
+
+        [Fact]
         public void MatchingRulesDecideTheState()
         {
             WorksetRule a = Rule("a", 2), b = Rule("b", 2), c = Rule("c", 3);

@@ -66,18 +66,6 @@ namespace PdfPro.Tests
             return path;
         }
 
-        private static bool loopEnds = true;
-
-        /// <summary>
-        /// Under Mono, Application.Run ends by itself when its form closes only on the first thread that
-        /// ran windows; each later test thread ends its loop as the process's only loop would end.
-        /// </summary>
-        internal static void EndLoopOnClose(Form form)
-        {
-            if (loopEnds) { loopEnds = false; return; }
-            form.FormClosed += delegate { Application.ExitThread(); };
-        }
-
         /// <summary>Runs the program's Main with the arguments, as its process would.</summary>
         internal static int Main(params string[] args)
         {

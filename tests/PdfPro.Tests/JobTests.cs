@@ -73,7 +73,6 @@ namespace PdfPro.Tests
             var tabs = new List<string>();
             Host.Run(() => Assert.Equal(0, Engine.Main("--launch-v1", requestPath)), (Action<Form>)(form =>
             {
-                Engine.EndLoopOnClose(form);
                 var poll = new Timer { Interval = 50 };
                 poll.Tick += delegate
                 {
@@ -116,18 +115,21 @@ namespace PdfPro.Tests
         /// <summary>Answers the program's window with the steps.</summary>
         private static Action<Form> Steps(string steps) => form =>
         {
-            Engine.EndLoopOnClose(form);
             FormScript.Apply(form, steps);
         };
 
-        /// <summary>Closes the program's window once its own dialogs are closed and its status shows the text.</summary>
+        /// <summary>
+        /// Closes the program's window once its own dialogs are closed and its status shows the text. A closed
+        /// dialog's loop can still run this tick before its ShowDialog returns; closing there would end that
+        /// loop instead of Main's, so the window closes from Main's own loop only, as a user's click would.
+        /// </summary>
         private static Action<Form> CloseWhenAlone(string text) => form =>
         {
-            Engine.EndLoopOnClose(form);
             var poll = new Timer { Interval = 50 };
             poll.Tick += delegate
             {
                 if (Application.OpenForms.Count != 1 || !FormScript.Describe(form).Contains(text)) return;
+                if (new System.Diagnostics.StackTrace().GetFrames().Count(f => f.GetMethod().Name == "RunLoop") > 1) return;
                 poll.Dispose();
                 form.Close();
             };

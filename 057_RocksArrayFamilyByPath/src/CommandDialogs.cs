@@ -254,7 +254,7 @@ namespace Rocks.ArrayFamilyByPath
                 {
                     // Only centred runs with no corner treatment use the thermal planner directly.
                     // Every other case goes through the recipe planner.
-                    IList<InsulationPoint2> loops = drawOptions.Location == InsulationLocation.Centered && drawOptions.Corner == InsulationCorner.None
+                    IList<InsulationPoint2> loops = drawOptions.Location == InsulationLocation.Centered && drawOptions.Corner == InsulationCorner.Automatic
                         ? SmartInsulationThermalPlanner.Create(path, sample, densityMillimeters)
                         : SmartInsulationRecipePlanner.Thermal(profile);
                     PointF[] geometryPoints = new PointF[loops.Count];

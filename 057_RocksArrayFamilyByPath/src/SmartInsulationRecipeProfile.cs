@@ -155,7 +155,7 @@ namespace Rocks.ArrayFamilyByPath
                 // Only turns of at least 0.09 rad are rounded. Thermal chains round at Default
                 // corners, and other chains round only when Round is asked for.
                 bool circular = turn >= 0.09 && (entry.Corner == InsulationCorner.Round ||
-                    (entry.Corner == InsulationCorner.Default && DisplayType.Mode == SmartInsulationMode.Thermal));
+                    (entry.Corner == InsulationCorner.Automatic && DisplayType.Mode == SmartInsulationMode.Thermal));
                 bool changesThickness = Math.Abs(before.Width - after.Width) > 1e-9
                     || Math.Abs(before.Shift - after.Shift) > 1e-9
                     || Math.Abs(before.Density - after.Density) > 1e-9;

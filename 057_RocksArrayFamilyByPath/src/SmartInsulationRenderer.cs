@@ -28,7 +28,7 @@ namespace Rocks.ArrayFamilyByPath
                     displayBase.Mode, displayBase.WidthMillimeters,
                     displayBase.DensityPerMeter, displayBase.ColorArgb);
             Element element;
-            if (displayBase.Mode == InsulationMode.Waterproof)
+            if (displayBase.Mode == SmartInsulationMode.Waterproofing)
             {
                 // The second argument is 0.3/304.8 feet, which is 0.3 mm; the profile above is
                 // built with 1/304.8 feet, which is 1 mm.
@@ -130,7 +130,7 @@ namespace Rocks.ArrayFamilyByPath
             var frame = new SmartInsulationViewFrame(view, null);
             var path = worldPath.Select(frame.ToPlane).ToList();
             Element element;
-            if (settings.Mode == InsulationMode.Waterproof)
+            if (settings.Mode == SmartInsulationMode.Waterproofing)
             {
                 var plan = WaterproofRibbonPlanner.Create(path, settings.WidthFeet,
                     settings.RepeatsPerFoot, 0.5, true);

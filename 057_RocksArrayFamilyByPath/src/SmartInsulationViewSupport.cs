@@ -9,7 +9,7 @@ namespace Rocks.ArrayFamilyByPath
         {
             // Checked before the view so the family limitation is reported even when the view is
             // also unsuitable.
-            if (SmartInsulationFamilyContext.IsModelFamily(document) && mode == SmartInsulationMode.Waterproof && !SmartInsulationFamilyContext.SupportsModelFamilyRegions)
+            if (SmartInsulationFamilyContext.IsModelFamily(document) && mode == SmartInsulationMode.Waterproofing && !SmartInsulationFamilyContext.SupportsModelFamilyRegions)
             {
                 reason = "This Revit version cannot create waterproof filled regions in model families. Use a supported Revit version or a project detail view.";
                 return false;

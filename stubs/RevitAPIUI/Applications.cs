@@ -33,7 +33,7 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         private UIDocument active;
 

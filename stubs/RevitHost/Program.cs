@@ -11,7 +11,7 @@
 // as a user does, in its place among the runs, each activation printed; --main
 // runs a program's entry point with the arguments that follow it (up to the next --option); --pick
 // answers selection picks in order (see PickAnswers); --form answers the next window that opens (see
-// FormScript); while a modeless window is open, raised external events and Idling run between window
+// FormScript); while a modeless window is open, raised external events, a command they posted and Idling run between window
 // messages, and the host ends when the last window closes; --save writes the document back to JSON;
 // --family-templates is the folder of family templates Revit's options name (FamilyTemplatePath).
 using System;
@@ -173,6 +173,7 @@ namespace RevitHost
             EventHandler idle = delegate
             {
                 ExternalEvent.RunPending(ui);
+                ui.RunPostedCommand();
                 ui.RaiseIdling();
             };
             idle(null, EventArgs.Empty);

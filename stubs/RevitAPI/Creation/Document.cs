@@ -41,13 +41,14 @@ namespace Autodesk.Revit.Creation
             return FamilyInstance.Place(document, symbol, location, 0, level?.id ?? -1, null, -1);
         }
 
-        /// <summary>A detail line drawn in the view (the stand-in draws straight lines only), in the Lines category.</summary>
+        /// <summary>A detail curve drawn in the view (a straight one is a detail line), in the Lines category.</summary>
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {
             document.EnsureModifiable();
             if (view == null || geometryCurve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
             if (view is View3D || view.IsTemplate || document.GetElement(view.Id) != view) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot hold detail curves.");
-            if (!(geometryCurve is Line) || !geometryCurve.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve is not a bound line.");
+            if (!geometryCurve.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve is not bound.");
+            if (!(geometryCurve is Line)) return document.AddElement(new DetailCurve { start = geometryCurve.GetEndPoint(0), end = geometryCurve.GetEndPoint(1), curve = geometryCurve.Clone(), ownerViewId = view.Id.Value, category = BuiltInCategory.OST_Lines });
             return document.AddElement(new DetailLine { start = geometryCurve.GetEndPoint(0), end = geometryCurve.GetEndPoint(1), ownerViewId = view.Id.Value, category = BuiltInCategory.OST_Lines });
         }
     }
@@ -88,5 +89,13 @@ namespace Autodesk.Revit.Creation
     public class FamilyItemFactory : ItemFactoryBase
     {
         internal FamilyItemFactory(Autodesk.Revit.DB.Document document) : base(document) { }
+
+        /// <summary>A symbolic curve of the family on the sketch plane, in the family's category.</summary>
+        public SymbolicCurve NewSymbolicCurve(Curve curve, SketchPlane sketchPlane)
+        {
+            document.EnsureModifiable();
+            if (curve == null || sketchPlane == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            return document.AddElement(new SymbolicCurve { start = curve.GetEndPoint(0), end = curve.GetEndPoint(1), curve = curve is Line ? null : curve.Clone(), sketchPlaneId = sketchPlane.Id.Value, category = document.OwnerFamily?.FamilyCategory?.BuiltInCategory ?? BuiltInCategory.INVALID });
+        }
     }
 }

@@ -271,10 +271,23 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>One closed boundary loop, its corners in order.</summary>
         [JsonProperty("Boundary")] internal List<XYZ> boundary = new List<XYZ>();
+        /// <summary>The region's further loops, each its corners in order.</summary>
+        [JsonProperty("MoreBoundaries", NullValueHandling = NullValueHandling.Ignore)] internal List<List<XYZ>> more;
 
-        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); boundary = boundary.Select(p => p + delta).ToList(); }
-        public IList<CurveLoop> GetBoundaries() => new List<CurveLoop> { CurveLoop.Through(boundary) };
-        public override BoundingBoxXYZ get_BoundingBox(View view) => boundary.Count == 0 ? null : AnnotationGeometry.Box(boundary);
+        internal override void MoveBy(XYZ delta) { base.MoveBy(delta); boundary = boundary.Select(p => p + delta).ToList(); more = more?.Select(l => l.Select(p => p + delta).ToList()).ToList(); }
+        public IList<CurveLoop> GetBoundaries() => new[] { boundary }.Concat(more ?? new List<List<XYZ>>()).Select(CurveLoop.Through).ToList();
+        public override BoundingBoxXYZ get_BoundingBox(View view) => boundary.Count == 0 ? null : AnnotationGeometry.Box(boundary.Concat((more ?? new List<List<XYZ>>()).SelectMany(l => l)));
+
+        /// <summary>A region of the type in the view, bounded by the loops (their curves' start points as corners).</summary>
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+        {
+            document.EnsureModifiable();
+            if (!(document.GetElement(typeId) is FilledRegionType)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a filled region type.");
+            if (!(document.GetElement(viewId) is View view) || view is View3D) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot hold a filled region.");
+            if (boundaries == null || boundaries.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries are empty.");
+            List<List<XYZ>> loops = boundaries.Select(l => l.Select(c => c.GetEndPoint(0)).ToList()).ToList();
+            return document.AddElement(new FilledRegion { boundary = loops[0], more = loops.Count > 1 ? loops.Skip(1).ToList() : null, typeId = typeId.Value, ownerViewId = viewId.Value, category = BuiltInCategory.OST_DetailComponents });
+        }
 
         /// <summary>Edge N runs from corner N to the next; the face is the region's plane.</summary>
         public override GeometryObject GetGeometryObjectFromReference(Reference reference)

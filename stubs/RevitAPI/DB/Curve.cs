@@ -50,6 +50,8 @@ namespace Autodesk.Revit.DB
             t.BasisZ = XYZ.Zero;
             return t;
         }
+        /// <summary>A cyclic curve's period (a full turn of an arc or ellipse).</summary>
+        public double Period => this is Arc || this is Ellipse ? 2 * Math.PI : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is not cyclic.");
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);

@@ -147,4 +147,10 @@ namespace Autodesk.Revit.DB
     public class DetailCurve : CurveElement { }
     public class DetailLine : DetailCurve { }
     public class ModelCurve : CurveElement { }
+    public class SymbolicCurve : CurveElement
+    {
+        [JsonProperty("SketchPlaneId")] internal long sketchPlaneId = -1;
+        public SketchPlane SketchPlane => document?.GetElement(new ElementId(sketchPlaneId)) as SketchPlane;
+        internal override void Remap(System.Func<long, long> map) { base.Remap(map); sketchPlaneId = map(sketchPlaneId); }
+    }
 }

@@ -217,8 +217,15 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
         /// <summary>A subcategory's line graphics (its element's); a category's own are black, weight 1, solid.</summary>
-        public Color LineColor => Subcategory?.lineColor ?? new Color(0, 0, 0);
+        public Color LineColor { get => Subcategory?.lineColor ?? new Color(0, 0, 0); set { Edited().lineColor = value; } }
         public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => Subcategory?.lineWeight ?? 1;
+        public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) => Edited().lineWeight = lineWeight;
+        private SubcategoryElement Edited()
+        {
+            if (Subcategory == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a subcategory's graphics can be set here.");
+            doc.EnsureModifiable();
+            return Subcategory;
+        }
         public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => new ElementId(Subcategory?.linePatternId ?? -1);
         private SubcategoryElement Subcategory => parent == null ? null : doc.GetElement(new ElementId(subcategoryId)) as SubcategoryElement;
         public ElementId Id => new ElementId(parent != null ? subcategoryId : (long)BuiltInCategory);

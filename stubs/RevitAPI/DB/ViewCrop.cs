@@ -11,6 +11,13 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves;
         internal CurveLoop(IEnumerable<Curve> curves) { this.curves = curves.ToList(); }
+        public CurveLoop() { curves = new List<Curve>(); }
+        /// <summary>Adds a curve that starts where the last one ends.</summary>
+        public void Append(Curve curve)
+        {
+            if (curves.Count > 0 && !curves[curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(curve.GetEndPoint(0))) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve does not continue the loop.");
+            curves.Add(curve);
+        }
         /// <summary>Lines from each corner to the next, closing on the first.</summary>
         internal static CurveLoop Through(IList<XYZ> corners) => new CurveLoop(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % corners.Count])));
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();

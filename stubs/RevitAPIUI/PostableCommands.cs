@@ -1,0 +1,73 @@
+// Stand-in for Revit's postable commands: PostCommand queues one; the host runs it once the API
+// context returns (UIApplication.RunPostedCommand, between window messages). The drawing commands
+// (Detail Line, Symbolic Line) draw a chain of lines in the active view through the points picked
+// ("p:x,y,z" answers, projected onto the view's plane; Esc or no answer left ends the command), each
+// line committed on its own as Revit commits each one drawn.
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Selection;
+
+namespace Autodesk.Revit.UI
+{
+    public enum PostableCommand { DetailLine, SymbolicLine }
+
+    public class RevitCommandId
+    {
+        private RevitCommandId(PostableCommand command) { Command = command; }
+        internal PostableCommand Command { get; }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand postableCommand) => new RevitCommandId(postableCommand);
+    }
+
+    public partial class UIApplication
+    {
+        private RevitCommandId posted;
+
+        /// <summary>A drawing command needs an open document (a symbolic line, a family document).</summary>
+        public bool CanPostCommand(RevitCommandId commandId)
+            => commandId != null && ActiveUIDocument != null && (commandId.Command != PostableCommand.SymbolicLine || ActiveUIDocument.Document.IsFamilyDocument);
+
+        public void PostCommand(RevitCommandId commandId)
+        {
+            if (posted != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A command is already posted.");
+            posted = commandId ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("commandId");
+        }
+
+        /// <summary>Stand-in only: the host runs the posted command when Revit gets control back.</summary>
+        public void RunPostedCommand()
+        {
+            RevitCommandId command = posted;
+            posted = null;
+            if (command == null || ActiveUIDocument == null) return;
+            Document doc = ActiveUIDocument.Document;
+            View view = doc.ActiveView;
+            XYZ previous = null;
+            while (true)
+            {
+                XYZ point;
+                try { point = PickedPoint(view, command.Command + ": pick the next point (Esc finishes)"); }
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return; }
+                if (previous != null)
+                {
+                    using (Transaction t = new Transaction(doc, command.Command == PostableCommand.DetailLine ? "Detail Line" : "Symbolic Line"))
+                    {
+                        t.Start();
+                        Line line = Line.CreateBound(previous, point);
+                        if (command.Command == PostableCommand.DetailLine) doc.Create.NewDetailCurve(view, line);
+                        else doc.FamilyCreate.NewSymbolicCurve(line, SketchPlane.Create(doc, Plane.CreateByNormalAndOrigin(view.ViewDirection, view.Origin)));
+                        t.Commit();
+                    }
+                }
+                previous = point;
+            }
+        }
+
+        private static XYZ PickedPoint(View view, string prompt)
+        {
+            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
+            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0);
+            XYZ normal = view.ViewDirection.Normalize();
+            return point - normal * (point - view.Origin).DotProduct(normal);
+        }
+    }
+}

@@ -14,6 +14,8 @@ namespace Rocks.ArrayFamilyByPath
         BelowLine = -1,
         Centered = 0,
         AboveLine = 1,
+        // A band a full width off the line; the window offers none but Centered, AboveLine and
+        // BelowLine, and a stored recipe may name it (the renderer's direct thermal path tests it).
         Stagger = 2
     }
 

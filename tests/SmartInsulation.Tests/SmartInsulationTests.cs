@@ -158,5 +158,23 @@ namespace SmartInsulation.Tests
             Assert.Equal("roof-membrane", merged.ActiveTypeId);
             Assert.Equal(100, merged.Types[3].WidthMillimeters);
         }
+
+        [Fact]
+        public void DeletingATypeInUseAndApplyingWithoutAChainSelectedAreRefusedWithNothingChanged()
+        {
+            UIApplication ui = Host.Open(Model);
+            var failures = new List<string>();
+            Run(ui, failures, Draw("", "p:0,0,0", "p:3,0,0") + "click=Delete;wait=deleteTypeButton;click=Apply Type to Selection;wait=applyTypeButton;close");
+            Assert.Equal(new[]
+            {
+                "Smart Insulation stopped safely: This type is used by existing insulation. Change those chains to another type before deleting it.",
+                "Smart Insulation stopped safely: Select a Smart Insulation chain in Revit, choose its new project type, then use Apply Type to Selection."
+            }, failures);
+            // The window went back to the stored library, the chain and its type still there.
+            Assert.Contains("Dashed ribbon", Host.Closed.Last());
+            Assert.Equal("zentanor-waterproof-standard", SmartInsulationTypeStorage.Load(Doc(ui)).Types[0].Id);
+            Assert.Single(Runs(ui));
+            Assert.Equal(new[] { "Detail Line", "ZENTANOR Smart Insulation - Create Connected Chains" }, Doc(ui).UndoHistory);
+        }
     }
 }

@@ -52,6 +52,7 @@ namespace Autodesk.Revit.DB
             t.BasisZ = XYZ.Zero;
             return t;
         }
+        /// <summary>A cyclic curve's period (a full turn of an arc or ellipse).</summary>
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);
@@ -273,6 +274,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class NurbSpline : Curve
     {
+        public static Curve CreateCurve(HermiteSpline hermiteSpline) => hermiteSpline.Clone();
         [JsonProperty("ControlPoints")] internal List<XYZ> controlPoints = new List<XYZ>();
         [JsonProperty("Weights")] internal List<double> weights;
         [JsonProperty("Degree")] internal int degree = 3;

@@ -1,6 +1,4 @@
 using Autodesk.Revit.DB;
-using ZENTANOR2024;
-using ZENTANOR.DataExport;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.Attributes;

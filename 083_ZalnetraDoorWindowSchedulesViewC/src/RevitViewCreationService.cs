@@ -569,7 +569,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
             if (Math.Abs(delta) < 1e-7) return "Plan orientation already has " + label;
             Element crop = ResolvePlanCropBoundary(document, view);
             if (crop == null) throw new InvalidOperationException("The plan crop boundary could not be resolved for orientation normalization.");
-            BoundingBoxXYZ box = view.CropBox, transform = box == null ? null : box.Transform;
+            BoundingBoxXYZ box = view.CropBox; Transform transform = box == null ? null : box.Transform;
             if (transform == null) throw new InvalidOperationException("The plan crop box has no usable rotation axis.");
             XYZ centre = transform.OfPoint(box.Min.Add(box.Max).Multiply(0.5));
             ElementTransformUtils.RotateElement(document, crop.Id,

@@ -244,7 +244,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator {
     // narrower than the box and never wider than 1200 px. Example: 300 px of text, 17 px
     // scrollbar, 200 px box → 341.
     int width=combo.Width;foreach(object item in combo.Items){if(item!=null)width=Math.Max(width,TextRenderer.MeasureText(item.ToString(),combo.Font).Width+SystemInformation.VerticalScrollBarWidth+24);}
-    combo.DropDownWidth=Math.Min(Math.Max(width,combo.Width),1200);
+    combo.DropDownWidth=Math.Max(1,Math.Min(Math.Max(width,combo.Width),1200));
    }
    /// <summary>
    /// Walks the whole control tree depth-first, so combos inside nested panels and editors are

@@ -5,3 +5,4 @@ namespace Autodesk.Revit.DB.Architecture { internal static class NamespaceStandI
 namespace Autodesk.Revit.DB.ExtensibleStorage { internal static class NamespaceStandIn { } }
 namespace Autodesk.Revit.DB.Visual { internal static class NamespaceStandIn { } }
 namespace Autodesk.Revit.DB.PointClouds { internal static class NamespaceStandIn { } }
+namespace Autodesk.Revit.DB.DirectContext3D { internal static class NamespaceStandIn { } }

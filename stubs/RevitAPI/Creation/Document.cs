@@ -29,6 +29,22 @@ namespace Autodesk.Revit.Creation
             });
         }
 
+        /// <summary>A dimension of the document's default linear dimension type.</summary>
+        public Dimension NewDimension(View view, Line line, ReferenceArray references)
+            => NewDimension(view, line, references, document.GetElement(document.GetDefaultElementTypeId(ElementTypeGroup.LinearDimensionType)) as DimensionType
+                ?? document.elements.OfType<DimensionType>().FirstOrDefault());
+
+        /// <summary>An instance of a view-specific (detail, annotation or title block) type, drawn in the view.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView)
+        {
+            document.EnsureModifiable();
+            if (origin == null || symbol == null || specView == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("An argument is null.");
+            if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            FamilyInstance placed = FamilyInstance.Place(document, symbol, origin, 0, -1, null, -1);
+            placed.ownerViewId = specView.Id.Value;
+            return placed;
+        }
+
         /// <summary>An instance of an active type at the point (with its family's shared nested instances).</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType)
             => NewFamilyInstance(location, symbol, null, structuralType);

@@ -53,6 +53,18 @@ namespace Autodesk.Revit.DB
             set { document?.EnsureModifiable(); XYZ delta = value - coord; coord = value; MoveLeaders(delta); }
         }
 
+        /// <summary>A text note in the view at the point (paper size from its type), with the options' alignment.</summary>
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
+        {
+            document.EnsureModifiable();
+            if (!(document.GetElement(viewId) is View view) || view.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view that takes text.");
+            if (!(document.GetElement(options.TypeId) is TextNoteType)) throw new Autodesk.Revit.Exceptions.ArgumentException("The options name no text note type.");
+            if (string.IsNullOrEmpty(text)) throw new Autodesk.Revit.Exceptions.ArgumentException("The text is empty.");
+            return document.AddElement(new TextNote { coord = position, text = text, alignment = options.HorizontalAlignment, typeId = options.TypeId.Value, ownerViewId = view.id, category = BuiltInCategory.OST_TextNotes });
+        }
+        [JsonProperty("HorizontalAlignment")] internal HorizontalTextAlignment alignment;
+        public HorizontalTextAlignment HorizontalAlignment => alignment;
+
         public IList<Leader> GetLeaders()
         {
             foreach (Leader l in leaders) l.owner = this;
@@ -308,5 +320,17 @@ namespace Autodesk.Revit.DB
                 Max = new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)),
             };
         }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum HorizontalTextAlignment { Left, Center, Right }
+
+    public class TextNoteOptions
+    {
+        public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
+        public ElementId TypeId { get; set; }
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
     }
 }

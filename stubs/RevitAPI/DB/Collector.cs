@@ -31,6 +31,13 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element e) => (long)e.category == category;
     }
 
+    public class ElementMulticategoryFilter : ElementQuickFilter
+    {
+        private readonly HashSet<BuiltInCategory> categories;
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { this.categories = new HashSet<BuiltInCategory>(categories); }
+        public override bool PassesFilter(Element e) => categories.Contains(e.category);
+    }
+
     public class ElementIsElementTypeFilter : ElementQuickFilter
     {
         private readonly bool inverted;
@@ -111,6 +118,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.PassesFilter); return this; }
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(e => e.category == category); return this; }
+        public FilteredElementCollector OfCategoryId(ElementId categoryId) { tests.Add(e => (long)e.category == categoryId.Value); return this; }
         public IList<Element> ToElements() => this.ToList();
         public int GetElementCount() => this.Count();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();

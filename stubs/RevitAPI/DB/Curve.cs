@@ -50,6 +50,14 @@ namespace Autodesk.Revit.DB
             t.BasisZ = XYZ.Zero;
             return t;
         }
+        /// <summary>The nearest point of the curve (its raw parameter, the point, the distance), within its bounds.</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+            double parameter = ParameterOf(point);
+            if (IsBound) parameter = Math.Max(Math.Min(StartParameter, EndParameter), Math.Min(Math.Max(StartParameter, EndParameter), parameter));
+            XYZ nearest = PointAt(parameter);
+            return new IntersectionResult(null, nearest, nearest.DistanceTo(point)) { Parameter = parameter };
+        }
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);
@@ -134,6 +142,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("EndAngle")] internal double? endAngle;
 
         public XYZ Center => center;
+        public XYZ XDirection => xDirection;
+        public XYZ YDirection => yDirection;
         public double Radius => radius;
         /// <summary>X direction × Y direction: the side from which the arc runs counter-clockwise.</summary>
         public XYZ Normal => xDirection.CrossProduct(yDirection).Normalize();

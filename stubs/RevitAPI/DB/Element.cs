@@ -85,6 +85,15 @@ namespace Autodesk.Revit.DB
             => document.elements.Where(e => e.id != id && e.DependsOn(id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
 
         public ElementId GetTypeId() => new ElementId(typeId);
+        /// <summary>Gives the element another type of the same kind; returns the id it now has.</summary>
+        public ElementId ChangeTypeId(ElementId typeId)
+        {
+            document.EnsureModifiable();
+            ElementType type = document.GetElement(typeId) as ElementType, current = document.GetElement(GetTypeId()) as ElementType;
+            if (type == null || (current != null && type.GetType() != current.GetType())) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this element.");
+            this.typeId = type.id;
+            return Id;
+        }
         public Parameter get_Parameter(BuiltInParameter p) => AllParameters.FirstOrDefault(x => x.builtIn == p);
         public Parameter get_Parameter(Guid guid) => AllParameters.FirstOrDefault(x => x.IsShared && new Guid(x.guid) == guid);
         public Parameter LookupParameter(string name) => AllParameters.FirstOrDefault(x => x.name == name);

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily { Invalid, ThreeDimensional }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, StructuralPlan, Elevation, Section }
 
     public class ViewFamilyType : ElementType
     {

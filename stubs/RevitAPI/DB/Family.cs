@@ -123,6 +123,12 @@ namespace Autodesk.Revit.DB
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
             => referenceType == FamilyInstanceReferenceType.CenterLeftRight || referenceType == FamilyInstanceReferenceType.CenterFrontBack
                 ? new List<Reference> { new Reference(Id, (int)referenceType, "INSTANCE") } : new List<Reference>();
+        /// <summary>The named reference plane of its family (null when it has none), at the plane's place in the model.</summary>
+        public Reference GetReferenceByName(string name)
+        {
+            ReferencePlane plane = Symbol?.Family?.Definition?.elements.OfType<ReferencePlane>().FirstOrDefault(p => p.name == name);
+            return plane == null ? null : new Reference(Id, GetTransform().OfPoint(plane.bubbleEnd));
+        }
         /// <summary>A centre plane reference (GetReferences) is a plane through the location.</summary>
         public override GeometryObject GetGeometryObjectFromReference(Reference reference)
         {

@@ -114,6 +114,11 @@ namespace Autodesk.Revit.DB
         internal abstract Face Transformed(Transform t);
         /// <summary>Set when the face is read from an element with references computed (its edges then too).</summary>
         public Reference Reference { get; internal set; }
+        /// <summary>The point dropped onto the face (the stand-in projects onto planar faces only: null otherwise).</summary>
+        public virtual IntersectionResult Project(XYZ point) => null;
+        /// <summary>The outward normal at a point of the face (planar faces: their normal).</summary>
+        public XYZ ComputeNormal(UV point)
+            => this is PlanarFace planar ? planar.FaceNormal : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stand-in computes normals of planar faces only.");
         /// <summary>The element's edges (Solid.Edges across its solids) when references are computed; an edge's number is its place there.</summary>
         internal List<Edge> elementEdges;
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(loops.Select(l => new EdgeArray(l.Select(c => new Edge(c) { Reference = EdgeReference(c) }).ToList())));
@@ -204,7 +209,7 @@ namespace Autodesk.Revit.DB
         public XYZ YVector => FaceNormal.CrossProduct(XVector);
 
         /// <summary>The point dropped onto the face's plane: its UV, the point there and how far it was.</summary>
-        public IntersectionResult Project(XYZ point)
+        public override IntersectionResult Project(XYZ point)
         {
             XYZ offset = point - origin;
             double distance = offset.DotProduct(FaceNormal);
@@ -241,6 +246,8 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; }
         public XYZ XYZPoint { get; }
         public double Distance { get; }
+        /// <summary>Of a curve projection: the raw parameter of the point.</summary>
+        public double Parameter { get; internal set; }
     }
 
     /// <summary>A face on a circular cylinder: its axis through Origin and two radius vectors.</summary>

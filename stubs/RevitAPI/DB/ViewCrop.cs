@@ -7,10 +7,13 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class CurveLoop : IEnumerable<Curve>
+    public class CurveLoop : IEnumerable<Curve>, IDisposable
     {
         private readonly List<Curve> curves;
+        public CurveLoop() { curves = new List<Curve>(); }
         internal CurveLoop(IEnumerable<Curve> curves) { this.curves = curves.ToList(); }
+        public void Append(Curve curve) { curves.Add(curve); }
+        public void Dispose() { }
         /// <summary>Lines from each corner to the next, closing on the first.</summary>
         internal static CurveLoop Through(IList<XYZ> corners) => new CurveLoop(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % corners.Count])));
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
@@ -33,6 +36,22 @@ namespace Autodesk.Revit.DB
             Transform t = view.ViewTransform;
             XYZ min = view.cropBox.Min, max = view.cropBox.Max;
             return new List<CurveLoop> { CurveLoop.Through(new[] { new XYZ(min.X, min.Y, 0), new XYZ(max.X, min.Y, 0), new XYZ(max.X, max.Y, 0), new XYZ(min.X, max.Y, 0) }.Select(t.OfPoint).ToList()) };
+        }
+
+        /// <summary>Plans, elevations and sections take a crop shape of their own.</summary>
+        public bool CanHaveShape => view is ViewPlan || view is ViewSection;
+        /// <summary>Sets the crop region to the loop's corners; the crop box becomes the loop's extent in the view's axes.</summary>
+        public void SetCropShape(CurveLoop boundary)
+        {
+            if (!CanHaveShape) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot have a crop shape.");
+            view.Document.EnsureModifiable();
+            List<XYZ> corners = boundary.Select(c => c.GetEndPoint(0)).ToList();
+            if (corners.Count < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("The boundary is not a closed loop.");
+            view.cropShape = new List<List<XYZ>> { corners };
+            Transform inverse = view.ViewTransform.Inverse;
+            List<XYZ> local = corners.Select(inverse.OfPoint).ToList();
+            double far = view.cropBox?.Min.Z ?? -10, near = view.cropBox?.Max.Z ?? 0;
+            view.cropBox = new BoundingBoxXYZ { Min = new XYZ(local.Min(p => p.X), local.Min(p => p.Y), far), Max = new XYZ(local.Max(p => p.X), local.Max(p => p.Y), near) };
         }
 
         public XYZ GetSplitRegionOffset(int regionIndex)

@@ -49,6 +49,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("AreModelCategoriesHidden")] internal bool modelCategoriesHidden;
         [JsonProperty("Filters")] internal List<ViewFilterSetting> filters;
         [JsonProperty("ViewTemplateId")] internal long viewTemplateId = -1;
+        /// <summary>Stand-in only: its detail elements moved to the front or back, back first.</summary>
+        [JsonProperty("DrawOrder")] internal List<long> drawOrder = new List<long>();
         /// <summary>Of a template: the settings it leaves to its views.</summary>
         [JsonProperty("NonControlledTemplateParameterIds")] internal List<long> nonControlled;
 
@@ -97,6 +99,27 @@ namespace Autodesk.Revit.DB
             return copy.Id;
         }
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+        /// <summary>A template of the same view type fits the view.</summary>
+        public bool IsValidViewTemplate(ElementId templateId) => document.GetElement(templateId) is View template && template.isTemplate && template.viewType == viewType;
+        /// <summary>The crop box on paper (its corners divided by the scale), in the view's own axes.</summary>
+        public BoundingBoxUV Outline => cropBox == null ? null : new BoundingBoxUV(cropBox.Min.X / scale, cropBox.Min.Y / scale, cropBox.Max.X / scale, cropBox.Max.Y / scale);
+
+        /// <summary>Stand-in only: a new view of the type, named after it and numbered, with a crop box and a viewer's clipping parameters.</summary>
+        internal static T New<T>(Document document, ElementId viewFamilyTypeId, ViewFamily family, ViewType viewType, T view) where T : View
+        {
+            document.EnsureModifiable();
+            ViewFamilyType type = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
+            if (type == null || type.ViewFamily != family) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a " + family + " view family type.");
+            view.viewType = viewType; view.typeId = type.id; view.category = BuiltInCategory.OST_Views;
+            int n = 1;
+            while (document.elements.Any(e => e.NameScope == "view:" + viewType && e.name == type.Name + " " + n)) n++;
+            view.name = type.Name + " " + n;
+            if (view.cropBox == null) view.cropBox = new BoundingBoxXYZ { Min = new XYZ(-10, -10, -10), Max = new XYZ(10, 10, 0) };
+            view.parameters.Add(new Parameter { name = "Far Clipping", builtIn = BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING, storage = StorageType.Integer, value = 0L });
+            view.parameters.Add(new Parameter { name = "Far Clip Offset", builtIn = BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, storage = StorageType.Double, value = -view.cropBox.Min.Z });
+            view.parameters.Add(new Parameter { name = "Annotation Crop", builtIn = BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE, storage = StorageType.Integer, value = 0L });
+            return document.AddElement(view);
+        }
         internal Transform ViewTransform { get { Transform t = Transform.Identity; t.Origin = origin; t.BasisX = rightDirection; t.BasisY = upDirection; t.BasisZ = ViewDirection; return t; } }
 
         /// <summary>Views that draw model graphics take element overrides; schedules, reports and browsers do not.</summary>
@@ -194,6 +217,17 @@ namespace Autodesk.Revit.DB
         /// <summary>Each plane's offset from the view's level, in feet.</summary>
         [JsonProperty("ViewRange")] internal Dictionary<PlanViewPlane, double> range = new Dictionary<PlanViewPlane, double>();
         public PlanViewRange GetViewRange() => new PlanViewRange(levelId, range);
+        /// <summary>A floor or structural plan of the level, looking down.</summary>
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            Level level = document.GetElement(levelId) as Level;
+            if (level == null) throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
+            ViewFamily family = (document.GetElement(viewFamilyTypeId) as ViewFamilyType)?.ViewFamily ?? ViewFamily.Invalid;
+            ViewPlan plan = New(document, viewFamilyTypeId, family == ViewFamily.StructuralPlan ? ViewFamily.StructuralPlan : ViewFamily.FloorPlan,
+                family == ViewFamily.StructuralPlan ? ViewType.EngineeringPlan : ViewType.FloorPlan, new ViewPlan { levelId = level.id, origin = new XYZ(0, 0, level.Elevation) });
+            plan.parameters.Add(new Parameter { name = "Annotation Crop", builtIn = BuiltInParameter.VIEW_PLAN_SHOW_ANNOTATION_CROP, storage = StorageType.Integer, value = 0L });
+            return plan;
+        }
         /// <summary>The level the plan shows (its LevelId).</summary>
         public Level GenLevel => document?.GetElement(LevelId) as Level;
     }
@@ -258,7 +292,20 @@ namespace Autodesk.Revit.DB
             });
         }
     }
-    public class ViewSection : View { }
+    public class ViewSection : View
+    {
+        /// <summary>A section whose axes are the box's transform (X right, Y up, Z towards the viewer) and whose crop is the box.</summary>
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
+        {
+            Transform t = sectionBox.Transform ?? Transform.Identity;
+            return New(document, viewFamilyTypeId, ViewFamily.Section, ViewType.Section, new ViewSection
+            {
+                origin = t.Origin, rightDirection = t.BasisX, upDirection = t.BasisY, viewDirection = t.BasisZ,
+                cropBox = new BoundingBoxXYZ { Min = new XYZ(sectionBox.Min.X, sectionBox.Min.Y, -sectionBox.Max.Z), Max = new XYZ(sectionBox.Max.X, sectionBox.Max.Y, -sectionBox.Min.Z) },
+                cropBoxActive = true,
+            });
+        }
+    }
     public class ViewDrafting : View { }
 
     public class ViewSheet : View
@@ -269,11 +316,39 @@ namespace Autodesk.Revit.DB
         [JsonProperty("Outline")] internal BoundingBoxUV outline = new BoundingBoxUV(0, 0, 841 / 304.8, 594 / 304.8);
         public ViewSheet() { viewType = ViewType.DrawingSheet; }
 
-        public string SheetNumber => sheetNumber;
+        public string SheetNumber
+        {
+            get => sheetNumber;
+            set
+            {
+                document?.EnsureModifiable();
+                if (document != null && document.elements.OfType<ViewSheet>().Any(s => s != this && string.Equals(s.sheetNumber, value, StringComparison.OrdinalIgnoreCase)))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The sheet number is already in use.");
+                sheetNumber = value;
+            }
+        }
+        /// <summary>A new sheet, with an instance of the title block type when one is given.</summary>
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        {
+            document.EnsureModifiable();
+            FamilySymbol titleBlock = titleBlockTypeId == ElementId.InvalidElementId ? null : document.GetElement(titleBlockTypeId) as FamilySymbol;
+            if (titleBlockTypeId != ElementId.InvalidElementId && titleBlock == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The title block type is not in the document.");
+            int n = document.elements.OfType<ViewSheet>().Count() + 1;
+            while (document.elements.OfType<ViewSheet>().Any(s => s.sheetNumber == "S" + n)) n++;
+            ViewSheet sheet = document.AddElement(new ViewSheet { name = "Unnamed", sheetNumber = "S" + n, scale = 1, category = BuiltInCategory.OST_Sheets });
+            if (titleBlock != null)
+            {
+                FamilyInstance block = FamilyInstance.Place(document, titleBlock, XYZ.Zero, 0, -1, null, -1);
+                block.ownerViewId = sheet.id;
+            }
+            return sheet;
+        }
         public bool IsPlaceholder => isPlaceholder;
         public BoundingBoxUV Outline => outline;
         public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(document.elements.OfType<Viewport>().Where(v => v.sheetId == id).Select(v => v.Id));
     }
+
+    public enum ViewportRotation { None, Clockwise, Counterclockwise }
 
     public class Viewport : Element
     {
@@ -286,6 +361,18 @@ namespace Autodesk.Revit.DB
         public ElementId ViewId => new ElementId(viewId);
         public ElementId SheetId => new ElementId(sheetId);
         public XYZ GetBoxCenter() => center;
+        public void SetBoxCenter(XYZ point) { document.EnsureModifiable(); center = point; }
+        /// <summary>The viewport's box on the sheet: its view's crop on paper, around the centre.</summary>
+        public Outline GetBoxOutline()
+        {
+            BoundingBoxUV paper = (document.GetElement(ViewId) as View)?.Outline ?? new BoundingBoxUV(-0.05, -0.05, 0.05, 0.05);
+            double halfU = (paper.Max.U - paper.Min.U) / 2, halfV = (paper.Max.V - paper.Min.V) / 2;
+            return new Outline(new XYZ(center.X - halfU, center.Y - halfV, 0), new XYZ(center.X + halfU, center.Y + halfV, 0));
+        }
+        /// <summary>The document's viewport types.</summary>
+        public ICollection<ElementId> GetValidTypes() => document.elements.OfType<ElementType>().Where(t => t.category == BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
+        [JsonProperty("Rotation")] internal ViewportRotation rotation;
+        public ViewportRotation Rotation { get => rotation; set { document.EnsureModifiable(); rotation = value; } }
 
         /// <summary>
         /// A view goes on a sheet once (a legend on many); sheets, templates and schedules do not go

@@ -106,6 +106,32 @@ namespace Autodesk.Revit.DB
             return result.OrderBy(o => o[0]).ToList();
         }
 
+        /// <summary>The opening the insert cuts, as [from, to] along the wall and [bottom, top] (null: none).</summary>
+        internal double[] OpeningOf(FamilyInstance insert)
+        {
+            Line line = Axis;
+            if (line == null || !line.IsBound || insert.hostId != id) return null;
+            double z0 = (document?.GetElement(LevelId) as Level)?.ProjectElevation ?? line.Origin.Z;
+            XYZ d = new XYZ(line.Direction.X, line.Direction.Y, 0).Normalize(), start = new XYZ(line.Origin.X, line.Origin.Y, z0);
+            XYZ p = (insert.Location as LocationPoint)?.Point;
+            if (p == null) return null;
+            double s = (p - start).DotProduct(d);
+            return Openings(start, d, z0, line.Length, z0 + height).FirstOrDefault(o => o[0] <= s + 1e-9 && s <= o[1] + 1e-9);
+        }
+
+        /// <summary>An opening's corners at t towards the exterior (bottom left, bottom right, top right, top left).</summary>
+        internal IEnumerable<XYZ> OpeningCorners(double[] opening, double t)
+        {
+            Line line = Axis;
+            double z0 = (document?.GetElement(LevelId) as Level)?.ProjectElevation ?? line.Origin.Z;
+            XYZ d = new XYZ(line.Direction.X, line.Direction.Y, 0).Normalize(), n = Orientation;
+            XYZ start = new XYZ(line.Origin.X, line.Origin.Y, 0) + n * t;
+            yield return start + d * opening[0] + XYZ.BasisZ * opening[2];
+            yield return start + d * opening[1] + XYZ.BasisZ * opening[2];
+            yield return start + d * opening[1] + XYZ.BasisZ * opening[3];
+            yield return start + d * opening[0] + XYZ.BasisZ * opening[3];
+        }
+
         private static double Size(FamilyInstance insert, string name)
             => (insert.LookupParameter(name) ?? insert.Symbol?.LookupParameter(name))?.AsDouble() ?? 0;
 

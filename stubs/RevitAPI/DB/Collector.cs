@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
         /// <summary>What a view shows: elements it owns, datums drawn in it, and model elements with a place or geometry that it does not hide.</summary>
         internal static bool IsVisibleIn(Element e, View view)
         {
-            if (e.ownerViewId >= 0) return e.ownerViewId == view.id;
+            if (e.ownerViewId >= 0) return e.ownerViewId == view.id && (!(e is CropRegion) || view.cropBoxVisible);
             if (e is DatumPlane datum) return datum.ShownIn(view) && !view.hidden.Contains(e.id);
             return !(e is ElementType) && !(e is View) && (e.location != null || e is ModelCurve || e.geometry != null) && !view.hidden.Contains(e.id);
         }

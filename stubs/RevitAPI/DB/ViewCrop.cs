@@ -20,6 +20,32 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>
+    /// Stand-in only: a plan's crop boundary, an element of the plan that it shows while its crop box
+    /// is visible; turning it turns the plan (its axes and crop) about the same axis.
+    /// </summary>
+    public class CropRegion : Element
+    {
+        private View View => document?.GetElement(new ElementId(ownerViewId)) as View;
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            View owner = View;
+            if (owner?.cropBox == null) return null;
+            Transform t = owner.ViewTransform;
+            XYZ min = owner.cropBox.Min, max = owner.cropBox.Max;
+            List<XYZ> corners = new[] { new XYZ(min.X, min.Y, 0), new XYZ(max.X, min.Y, 0), new XYZ(max.X, max.Y, 0), new XYZ(min.X, max.Y, 0) }.Select(t.OfPoint).ToList();
+            return new BoundingBoxXYZ { Min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)), Max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z)) };
+        }
+        internal override void TransformBy(Transform transform)
+        {
+            View owner = View;
+            document.EnsureModifiable();
+            owner.origin = transform.OfPoint(owner.origin); owner.rightDirection = transform.OfVector(owner.rightDirection); owner.upDirection = transform.OfVector(owner.upDirection);
+            if (owner.viewDirection != null) owner.viewDirection = transform.OfVector(owner.viewDirection);
+            if (owner.cropShape != null) owner.cropShape = owner.cropShape.Select(loop => loop.Select(transform.OfPoint).ToList()).ToList();
+        }
+    }
+
     public class ViewCropRegionShapeManager : IDisposable
     {
         private readonly View view;

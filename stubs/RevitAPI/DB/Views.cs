@@ -226,6 +226,7 @@ namespace Autodesk.Revit.DB
             ViewPlan plan = New(document, viewFamilyTypeId, family == ViewFamily.StructuralPlan ? ViewFamily.StructuralPlan : ViewFamily.FloorPlan,
                 family == ViewFamily.StructuralPlan ? ViewType.EngineeringPlan : ViewType.FloorPlan, new ViewPlan { levelId = level.id, origin = new XYZ(0, 0, level.Elevation) });
             plan.parameters.Add(new Parameter { name = "Annotation Crop", builtIn = BuiltInParameter.VIEW_PLAN_SHOW_ANNOTATION_CROP, storage = StorageType.Integer, value = 0L });
+            document.AddElement(new CropRegion { ownerViewId = plan.id, category = BuiltInCategory.OST_Viewers });
             return plan;
         }
         /// <summary>The level the plan shows (its LevelId).</summary>

@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
             t.BasisZ = XYZ.Zero;
             return t;
         }
-        /// <summary>A cyclic curve's period (a full turn of an arc or ellipse).</summary>
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
         public abstract void MakeBound(double startParameter, double endParameter);
@@ -150,6 +149,8 @@ namespace Autodesk.Revit.DB
         [JsonProperty("EndAngle")] internal double? endAngle;
 
         public XYZ Center => center;
+        public XYZ XDirection => xDirection;
+        public XYZ YDirection => yDirection;
         public double Radius => radius;
         public override bool IsCyclic => true;
         public override double Period => 2 * Math.PI;

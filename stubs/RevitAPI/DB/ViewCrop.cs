@@ -7,11 +7,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class CurveLoop : IEnumerable<Curve>
+    public class CurveLoop : IEnumerable<Curve>, IDisposable
     {
         private readonly List<Curve> curves;
-        internal CurveLoop(IEnumerable<Curve> curves) { this.curves = curves.ToList(); }
         public CurveLoop() { curves = new List<Curve>(); }
+        internal CurveLoop(IEnumerable<Curve> curves) { this.curves = curves.ToList(); }
+        public void Dispose() { }
         /// <summary>Curves head to tail (each starting where the one before ends).</summary>
         public static CurveLoop Create(IList<Curve> curves)
         {
@@ -46,6 +47,32 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>
+    /// Stand-in only: a plan's crop boundary, an element of the plan that it shows while its crop box
+    /// is visible; turning it turns the plan (its axes and crop) about the same axis.
+    /// </summary>
+    public class CropRegion : Element
+    {
+        private View View => document?.GetElement(new ElementId(ownerViewId)) as View;
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            View owner = View;
+            if (owner?.cropBox == null) return null;
+            Transform t = owner.ViewTransform;
+            XYZ min = owner.cropBox.Min, max = owner.cropBox.Max;
+            List<XYZ> corners = new[] { new XYZ(min.X, min.Y, 0), new XYZ(max.X, min.Y, 0), new XYZ(max.X, max.Y, 0), new XYZ(min.X, max.Y, 0) }.Select(t.OfPoint).ToList();
+            return new BoundingBoxXYZ { Min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)), Max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z)) };
+        }
+        internal override void TransformBy(Transform transform)
+        {
+            View owner = View;
+            document.EnsureModifiable();
+            owner.origin = transform.OfPoint(owner.origin); owner.rightDirection = transform.OfVector(owner.rightDirection); owner.upDirection = transform.OfVector(owner.upDirection);
+            if (owner.viewDirection != null) owner.viewDirection = transform.OfVector(owner.viewDirection);
+            if (owner.cropShape != null) owner.cropShape = owner.cropShape.Select(loop => loop.Select(transform.OfPoint).ToList()).ToList();
+        }
+    }
+
     public class ViewCropRegionShapeManager : IDisposable
     {
         private readonly View view;
@@ -62,6 +89,22 @@ namespace Autodesk.Revit.DB
             Transform t = view.ViewTransform;
             XYZ min = view.cropBox.Min, max = view.cropBox.Max;
             return new List<CurveLoop> { CurveLoop.Through(new[] { new XYZ(min.X, min.Y, 0), new XYZ(max.X, min.Y, 0), new XYZ(max.X, max.Y, 0), new XYZ(min.X, max.Y, 0) }.Select(t.OfPoint).ToList()) };
+        }
+
+        /// <summary>Plans, elevations and sections take a crop shape of their own.</summary>
+        public bool CanHaveShape => view is ViewPlan || view is ViewSection;
+        /// <summary>Sets the crop region to the loop's corners; the crop box becomes the loop's extent in the view's axes.</summary>
+        public void SetCropShape(CurveLoop boundary)
+        {
+            if (!CanHaveShape) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot have a crop shape.");
+            view.Document.EnsureModifiable();
+            List<XYZ> corners = boundary.Select(c => c.GetEndPoint(0)).ToList();
+            if (corners.Count < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("The boundary is not a closed loop.");
+            view.cropShape = new List<List<XYZ>> { corners };
+            Transform inverse = view.ViewTransform.Inverse;
+            List<XYZ> local = corners.Select(inverse.OfPoint).ToList();
+            double far = view.cropBox?.Min.Z ?? -10, near = view.cropBox?.Max.Z ?? 0;
+            view.cropBox = new BoundingBoxXYZ { Min = new XYZ(local.Min(p => p.X), local.Min(p => p.Y), far), Max = new XYZ(local.Max(p => p.X), local.Max(p => p.Y), near) };
         }
 
         public XYZ GetSplitRegionOffset(int regionIndex)

@@ -74,6 +74,22 @@ namespace Autodesk.Revit.UI
         public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
         internal void RaiseViewActivated(View previous, View current) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(previous, current));
 
+        /// <summary>Posted commands: one add-in binding per command, for the whole session.</summary>
+        private static readonly Dictionary<PostableCommand, AddInCommandBinding> bindings = new Dictionary<PostableCommand, AddInCommandBinding>();
+        public bool CanPostCommand(RevitCommandId id) => id != null;
+        public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
+        {
+            if (bindings.ContainsKey(id.Command)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The command is already bound.");
+            return bindings[id.Command] = new AddInCommandBinding(id);
+        }
+        public void RemoveAddInCommandBinding(RevitCommandId id) { bindings.Remove(id.Command); }
+        /// <summary>Runs the command: its binding's BeforeExecuted, then Revit's own dialog, which the person closes at once.</summary>
+        public void PostCommand(RevitCommandId id)
+        {
+            if (bindings.TryGetValue(id.Command, out AddInCommandBinding binding)) binding.RaiseBeforeExecuted(ActiveUIDocument?.Document);
+            Console.WriteLine("[Command] " + id.Command);
+        }
+
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
         public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);

@@ -49,6 +49,12 @@ namespace Autodesk.Revit.DB
         VIEW_DESIGN_OPTION = -1012131,
         OPTION_SET_ID = -1012033,
         VIEWER_BOUND_FAR_CLIPPING = -1005113,
+        SHEET_CURRENT_REVISION = -1012304,
+        SHEET_WIDTH = -1011107,
+        SHEET_HEIGHT = -1011108,
+        PROJECT_NUMBER = -1006903,
+        PROJECT_NAME = -1006904,
+        MODEL_GRAPHICS_STYLE = -1006966,
     }
 
     public enum BuiltInCategory

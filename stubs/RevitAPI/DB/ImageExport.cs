@@ -26,6 +26,8 @@ namespace Autodesk.Revit.DB
         public ZoomFitType ZoomType { get; set; } = ZoomFitType.FitToPage;
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
         public int PixelSize { get; set; } = 512;
+        public bool ShouldCreateWebSite { get; set; }
+        public ImageResolution ImageResolution { get; set; } = ImageResolution.DPI_72;
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { views = viewsAndSheets.ToList(); }
         public void Dispose() { }
 

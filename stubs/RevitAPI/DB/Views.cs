@@ -54,6 +54,8 @@ namespace Autodesk.Revit.DB
 
         public ViewType ViewType => viewType;
         public bool IsTemplate => isTemplate;
+        /// <summary>Templates, browsers and placeholder sheets cannot be printed or exported.</summary>
+        public bool CanBePrinted => !isTemplate && viewType != ViewType.ProjectBrowser && viewType != ViewType.SystemBrowser && !(this is ViewSheet sheet && sheet.IsPlaceholder);
         public ViewDetailLevel DetailLevel { get => detailLevel; set { document?.EnsureModifiable(); detailLevel = value; } }
         public DisplayStyle DisplayStyle { get => displayStyle; set { document?.EnsureModifiable(); displayStyle = value; } }
 

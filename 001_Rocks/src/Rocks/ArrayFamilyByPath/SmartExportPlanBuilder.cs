@@ -308,7 +308,7 @@ namespace Rocks.ArrayFamilyByPath
             // numbered names were already chosen to avoid existing files.
             int existing = targets.Count(File.Exists);
             if (existing == 0) return;
-            if (request.OverwritePolicy == SmartExporterOverwritePolicy.Skip)
+            if (request.OverwritePolicy == SmartExporterOverwritePolicy.SkipExisting)
             {
                 plan.Issues.Add(new ExportValidationIssue(ExportIssueSeverity.Information,
                     existing + " combined-run target(s) exist; the combined PDF and all DWGs will be skipped together."));
@@ -329,7 +329,7 @@ namespace Rocks.ArrayFamilyByPath
             if (request.ExportDwg && File.Exists(item.DwgPath)) existing++;
             if (existing == 0) return;
 
-            if (request.OverwritePolicy == SmartExporterOverwritePolicy.Skip)
+            if (request.OverwritePolicy == SmartExporterOverwritePolicy.SkipExisting)
             {
                 item.Issues.Add(new ExportValidationIssue(
                     ExportIssueSeverity.Information,

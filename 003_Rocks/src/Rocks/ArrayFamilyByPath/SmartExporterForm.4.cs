@@ -464,7 +464,7 @@ namespace Rocks.ArrayFamilyByPath
 
             // The handler is read once into a local, so the null check and the call use the same
             // delegate.
-            Action<SmartExportRequest> accept = AcceptedHandler;
+            Action<SmartExportRequest> accept = ExportRequested;
             if (accept != null)
             {
                 accept(request);

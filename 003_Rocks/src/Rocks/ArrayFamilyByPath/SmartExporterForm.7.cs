@@ -11,58 +11,6 @@ namespace Rocks.ArrayFamilyByPath
 {
     sealed partial class SmartExporterForm : Form
     {
-        readonly Document document;
-        readonly List<SheetExportItem> sheets;
-        readonly TextBox outputFolderTextBox;
-        readonly TextBox namingTemplateTextBox;
-        readonly ComboBox exportFormatComboBox;
-        readonly ComboBox pdfPresetComboBox;
-        readonly ComboBox dwgPresetComboBox;
-        readonly ComboBox overwritePolicyComboBox;
-        readonly Button editPdfSetupButton;
-        readonly Button editDwgSetupButton;
-        readonly CheckBox keepDwgPcpFilesCheckBox;
-        readonly CheckBox formatSubfoldersCheckBox;
-        readonly ComboBox pdfOutputModeComboBox;
-        readonly TextBox combinedPdfFileNameTextBox;
-        readonly ComboBox sheetSetComboBox;
-        readonly Button updateSheetSetButton;
-        readonly Button saveSheetSetAsButton;
-        readonly Button renameSheetSetButton;
-        readonly Button deleteSheetSetButton;
-        readonly Label sheetSetStatusLabel;
-        readonly TextBox searchTextBox;
-        readonly DataGridView sheetGrid;
-        readonly Label statusLabel;
-        readonly Label pdfSupportLabel;
-        readonly Button pdfPreviewButton;
-        readonly Button exportButton;
-        readonly Button togetherButton;
-        readonly Button collectSheetsButton;
-        readonly ToolTip savedSettingsToolTip;
-        readonly Timer previewTimer;
-        readonly Timer settingsTimer;
-        readonly SmartExporterDocumentCache documentCache;
-        SmartExporterPdfSetup currentPdfSetup;
-        bool exportFormatTouched;
-        bool pdfPresetTouched;
-        bool dwgPresetTouched;
-        bool applyingState;
-        bool initializing;
-        bool executionInProgress;
-        bool sheetsCollected;
-        SmartExporterDwgSetupSession dwgSetupSession;
-        bool sheetSearchPending;
-        ComboBox sheetFilterParameterComboBox;
-        ComboBox sheetFilterOperatorComboBox;
-        ComboBox sheetFilterValueComboBox;
-        Button clearSheetFiltersButton;
-        SmartExporterWorkflowLayout workflow;
-        bool loadingWorkflowFields;
-        readonly List<Control> workflowPdfGroups = new List<Control>();
-        string workflowPreset;
-        SmartExporterPdfSetup workflowSetup;
-        bool workflowFieldsBuilt;
 
         void ConfigureWorkflowLayout(
             Panel oldContent,

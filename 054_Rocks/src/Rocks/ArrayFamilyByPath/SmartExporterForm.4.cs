@@ -860,48 +860,43 @@ namespace Rocks.ArrayFamilyByPath
             };
         }
 
-        private void RestoreCheckedSheets(IList<string> selectedUniqueIds)
+        private void EditDwgSetup()
         {
-            if (selectedUniqueIds == null)
+            if (!RunInRevitContext(EditDwgSetup))
             {
                 return;
             }
-            HashSet<string> selected = new HashSet<string>(
-                selectedUniqueIds.Where(value => !string.IsNullOrWhiteSpace(value)),
-                StringComparer.Ordinal);
-            foreach (SheetExportItem item in this.sheets)
-            {
-                // Every sheet is set explicitly, so a sheet absent from the saved list ends
-                // unchecked; UniqueIds are matched case-sensitively.
-                item.IsChecked = selected.Contains(item.UniqueId);
-            }
-        }
-
-        private void SaveSessionSettings()
-        {
-            if (this.outputFolderTextBox == null || this.exportFormatComboBox == null)
+            // Only one DWG setup session may be open, and none while an export runs.
+            if (dwgSetupSession != null || executionInProgress)
             {
                 return;
             }
-            SmartExporterSessionState state = BuildSessionState();
-            // The generation is read now, before any deferred save, so a later edit makes this
-            // save count as older.
-            int generation = this.settingsGeneration;
-            string documentKey = GetCurrentDocumentKey();
-            // The local recovery file is written first, so settings survive even if the project
-            // save cannot run.
-            bool recovery = SmartExporterSessionSettings.SaveRecovery(documentKey, state);
-            if (!RunInRevitContext(delegate { PersistSessionSettings(state, generation); }))
-            {
-                // If the project save could not be queued, the recovery state is shown only when
-                // project settings are not already the active source.
-                if (recovery && this.savedSettingsKind != SavedSettingsKind.Project)
+            var selected = dwgPresetComboBox.SelectedItem as string;
+            // The current selection and preset names are kept so CompleteDwgSetup can detect
+            // presets added during setup.
+            var previousNames = dwgPresetComboBox.Items.Cast<string>().ToArray();
+            dwgSetupSession = new SmartExporterDwgSetupSession(
+                new Autodesk.Revit.UI.UIApplication(document.Application), document, error =>
                 {
-                    SetRecoverySettingsState(documentKey);
+                    CompleteDwgSetup(selected, previousNames, error);
+                });
+            try
+            {
+                // Execution is marked in progress before opening so the dialog's actions stay
+                // disabled while the Revit setup is open.
+                SetExecutionInProgress(true);
+                dwgSetupSession.Open();
+                if (TopLevel)
+                {
+                    Hide();
                 }
-                return;
             }
-            PersistSessionSettings(state, generation);
+            catch (Exception exception)
+            {
+                // If opening fails, the same completion path runs, so the in-progress state and
+                // session are cleared as on a normal finish.
+                CompleteDwgSetup(selected, previousNames, exception);
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for Revit's TaskDialog: prints its text to standard output and answers its default
-// button (Ok for the static Show), as a user accepting it with Enter.
+// button (Ok for the static Show), as a user accepting it with Enter, unless an answer was queued
+// (the host's --task-dialog).
 using System;
+using System.Collections.Generic;
 
 namespace Autodesk.Revit.UI
 {
@@ -21,10 +23,14 @@ namespace Autodesk.Revit.UI
         public TaskDialogResult DefaultButton { get; set; }
         public TaskDialogIcon MainIcon { get; set; }
 
-        /// <summary>Answers the default button, else the first of its buttons.</summary>
+        /// <summary>Stand-in only: the person's answers to the next dialogs a command shows, in order.</summary>
+        public static readonly Queue<TaskDialogResult> Answers = new Queue<TaskDialogResult>();
+
+        /// <summary>Answers a queued answer, else the default button, else the first of its buttons.</summary>
         public TaskDialogResult Show()
         {
             Console.WriteLine("[TaskDialog] " + Title + ": " + MainInstruction + (string.IsNullOrEmpty(MainContent) ? "" : " | " + MainContent));
+            if (Answers.Count > 0) return Answers.Dequeue();
             if (DefaultButton != TaskDialogResult.None) return DefaultButton;
             foreach (TaskDialogCommonButtons button in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.Retry, TaskDialogCommonButtons.Close })
                 if ((CommonButtons & button) != 0) return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), button.ToString());

@@ -10,7 +10,7 @@
 // UIControlledApplication (repeated: one after the other in the same session); --view activates a view
 // as a user does, in its place among the runs, each activation printed; --main
 // runs a program's entry point with the arguments that follow it (up to the next --option); --pick
-// answers selection picks in order (see PickAnswers); --form answers the next window that opens (see
+// answers selection picks in order (see PickAnswers); --task-dialog Yes answers the next task dialog; --form answers the next window that opens (see
 // FormScript); while a modeless window is open, raised external events and Idling run between window
 // messages, and the host ends when the last window closes; --save writes the document back to JSON;
 // --family-templates is the folder of family templates Revit's options name (FamilyTemplatePath).
@@ -46,6 +46,7 @@ namespace RevitHost
                     case "--save": save = value; i++; break;
                     case "--family-templates": templates = value; i++; break;
                     case "--pick": PickAnswers.Enqueue(value); i++; break;
+                    case "--task-dialog": TaskDialog.Answers.Enqueue((TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), value)); i++; break;
                     case "--form": forms.Add(value); i++; break;
                     case "--module": modules.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;
                     case "--run": runs.Add(new KeyValuePair<string, string>(value, args[i + 2])); i += 2; break;

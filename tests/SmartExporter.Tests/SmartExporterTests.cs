@@ -61,5 +61,59 @@ namespace SmartExporter.Tests
             Assert.Equal(new[] { "\"Door Schedule\"\t\"\"", "\"Mark\"\t\"Comments\"", "\"D1\"\t\"Entrance\"", "\"D2\"\t\"Store\"" }, File.ReadAllLines(Path.Combine(folder, "Door Schedule.tsv")));
             using (var image = new System.Drawing.Bitmap(Path.Combine(folder, "Door Schedule.png"))) Assert.True(image.Width > 100 && image.Height > 50);
         }
+
+        [Fact]
+        public void CombinesCheckedSheetsIntoOnePdf()
+        {
+            string folder = NewFolder();
+            Run(Host.Open(Model), Choose(folder, "PDF only") + ";pdfOutputModeComboBox=One combined PDF;combinedPdfFileNameTextBox=Harbour set;wait=Create;click=Create;wait=Create;close", "wait=Export complete;close");
+
+            Assert.Equal(new[] { "Harbour set.pdf" }, Directory.GetFiles(folder).Select(Path.GetFileName));
+            Assert.Equal(new[] { "PDF Color Default DPI300", "Sheet A101 - Ground Plan", "Sheet C201 - Site: Drainage" }, File.ReadAllLines(Path.Combine(folder, "Harbour set.pdf")));
+        }
+
+        /// <summary>Runs a sheet-list command of the window (Rename and Delete sit in its "..." menu), then lets Revit run it.</summary>
+        private static void Command(Form form, string name)
+        {
+            form.GetType().GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, null);
+            FormScript.Apply(form, "wait=Next");
+        }
+
+        /// <summary>Lets Revit run until the window shows the text.</summary>
+        private static void Until(Form form, string text)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(20);
+            while (!FormScript.Describe(form).Contains(text))
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("No \"" + text + "\" in " + FormScript.Describe(form));
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        [Fact]
+        public void SavesRenamesAndDeletesSheetSets()
+        {
+            UIApplication ui = Host.Open(Model);
+            string loaded = null;
+            TaskDialog.Answers.Clear();
+            Run(ui, (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                FormScript.Apply(form, "click=sheetGrid@1,1;click=sheetGrid@3,1;wait=Next;click=Save List...;wait=Next;sheetSetComboBox=Plans and Civil  (2 sheet(s));wait=Next");
+                Command(form, "RenameSelectedSheetSet");
+                FormScript.Apply(form, "sheetSetComboBox=Ground Only  (1 sheet(s));wait=Next");
+                loaded = FormScript.Describe(form);
+                TaskDialog.Answers.Enqueue(TaskDialogResult.Yes);
+                Command(form, "DeleteSelectedSheetSet");
+                form.Close();
+            }), "nameTextBox=Plans and Civil;click=Save As", "nameTextBox=Civil Issue;click=Rename");
+
+            Assert.Contains("True / A101 / Ground Plan", loaded);
+            Assert.Contains("False / C201 / Site: Drainage", loaded);
+            ViewSheetSet set = new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(ViewSheetSet)).Cast<ViewSheetSet>().Single();
+            Assert.Equal("Civil Issue", set.Name);
+            Assert.Equal(new[] { "A101", "C201" }, set.Views.Cast<ViewSheet>().Select(s => s.SheetNumber).OrderBy(n => n));
+        }
     }
 }

@@ -115,5 +115,51 @@ namespace SmartExporter.Tests
             Assert.Equal("Civil Issue", set.Name);
             Assert.Equal(new[] { "A101", "C201" }, set.Views.Cast<ViewSheet>().Select(s => s.SheetNumber).OrderBy(n => n));
         }
+
+        [Fact]
+        public void ChoosesSheetsBySearchAndParameterFilter()
+        {
+            string filtered = null;
+            Run(Host.Open(Model), (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                FormScript.Apply(form, "sheetFilterParameterComboBox=Discipline;sheetFilterOperatorComboBox=Equals;sheetFilterValueComboBox=Architecture;click=Select Visible");
+                Until(form, "2 sheets selected");
+                filtered = FormScript.Describe(form);
+                FormScript.Apply(form, "click=clearSheetFiltersButton;searchTextBox=drain;click=Select Visible");
+                Until(form, "3 sheets selected");
+                form.Close();
+            }));
+
+            Assert.Contains("True / A101 / Ground Plan", filtered);
+            Assert.Contains("True / A102 / Upper Plan", filtered);
+            Assert.DoesNotContain("C201", filtered.Substring(0, filtered.IndexOf("sheets selected")));
+        }
+
+        [Fact]
+        public void KeepsSettingsInTheProject()
+        {
+            string folder = NewFolder(), saved = null, reopened = null;
+            UIApplication ui = Host.Open(Model);
+            Run(ui, (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                FormScript.Apply(form, "outputFolderTextBox=" + folder + ";exportFormatComboBox=DWG only;click=Save to Project");
+                Until(form, "Settings saved inside this Revit project.");
+                saved = FormScript.Describe(form);
+                form.Close();
+            }));
+            Run(ui, (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                reopened = FormScript.Describe(form);
+                form.Close();
+            }));
+
+            Assert.Contains("Saved to project: Harbour House", saved);
+            Assert.Contains("Output folder | " + folder, reopened);
+            Assert.Contains("Saved to project: Harbour House", reopened);
+            Assert.NotEmpty(new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(Autodesk.Revit.DB.ExtensibleStorage.DataStorage)).ToElements());
+        }
     }
 }

@@ -117,16 +117,23 @@ namespace SmartExporter.Tests
         }
 
         [Fact]
-        public void ChoosesSheetsBySearchAndParameterFilter()
+        public void ChoosesSheetsByParameterFilterSortAndSearch()
         {
             string filtered = null;
+            string[] sorted = null;
             Run(Host.Open(Model), (Action<Form>)(form =>
             {
                 Until(form, "3 sheets loaded.");
                 FormScript.Apply(form, "sheetFilterParameterComboBox=Discipline;sheetFilterOperatorComboBox=Equals;sheetFilterValueComboBox=Architecture;click=Select Visible");
                 Until(form, "2 sheets selected");
                 filtered = FormScript.Describe(form);
-                FormScript.Apply(form, "click=clearSheetFiltersButton;searchTextBox=drain;click=Select Visible");
+                FormScript.Apply(form, "click=clearSheetFiltersButton");
+                // A click on the active sort column's header (sheet number, ascending) sorts it descending.
+                DataGridView grid = (DataGridView)FormScript.Find(form, "sheetGrid");
+                typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(grid.Columns["SheetNumber"].Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+                sorted = grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["SheetNumber"].Value).ToArray();
+                FormScript.Apply(form, "searchTextBox=drain;click=Select Visible");
                 Until(form, "3 sheets selected");
                 form.Close();
             }));
@@ -134,6 +141,7 @@ namespace SmartExporter.Tests
             Assert.Contains("True / A101 / Ground Plan", filtered);
             Assert.Contains("True / A102 / Upper Plan", filtered);
             Assert.DoesNotContain("C201", filtered.Substring(0, filtered.IndexOf("sheets selected")));
+            Assert.Equal(new[] { "C201", "A102", "A101" }, sorted);
         }
 
         [Fact]

@@ -74,6 +74,14 @@ namespace Autodesk.Revit.UI
         public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
         internal void RaiseViewActivated(View previous, View current) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(previous, current));
 
+        /// <summary>Posted commands: one add-in binding per command, for the whole session.</summary>
+        private static readonly Dictionary<PostableCommand, AddInCommandBinding> bindings = new Dictionary<PostableCommand, AddInCommandBinding>();
+        public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
+        {
+            if (bindings.ContainsKey(id.Command)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The command is already bound.");
+            return bindings[id.Command] = new AddInCommandBinding(id);
+        }
+        public void RemoveAddInCommandBinding(RevitCommandId id) { bindings.Remove(id.Command); }
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
         public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public List<RibbonPanel> GetRibbonPanels(string tabName) => Ribbon.Panels(tabName);

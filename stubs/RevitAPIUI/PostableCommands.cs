@@ -10,15 +10,6 @@ using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.UI
 {
-    public enum PostableCommand { DetailLine, SymbolicLine }
-
-    public class RevitCommandId
-    {
-        private RevitCommandId(PostableCommand command) { Command = command; }
-        internal PostableCommand Command { get; }
-        public static RevitCommandId LookupPostableCommandId(PostableCommand postableCommand) => new RevitCommandId(postableCommand);
-    }
-
     public partial class UIApplication
     {
         private RevitCommandId posted;
@@ -38,7 +29,10 @@ namespace Autodesk.Revit.UI
         {
             RevitCommandId command = posted;
             posted = null;
-            if (command == null || ActiveUIDocument == null) return;
+            if (command == null) return;
+            if (bindings.TryGetValue(command.Command, out AddInCommandBinding binding)) binding.RaiseBeforeExecuted(ActiveUIDocument?.Document);
+            if (command.Command == PostableCommand.DWGExportSetup) { System.Console.WriteLine("[Command] " + command.Command); return; }
+            if (ActiveUIDocument == null) return;
             Document doc = ActiveUIDocument.Document;
             View view = doc.ActiveView;
             XYZ previous = null;

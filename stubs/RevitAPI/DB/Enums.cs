@@ -69,6 +69,12 @@ namespace Autodesk.Revit.DB
         TEXT_BACKGROUND = -1005159,
         LEADER_LINE_TYPE_PARAM = -1005160,
         LEADER_ARROWHEAD = -1005161,
+        SHEET_CURRENT_REVISION = -1012304,
+        SHEET_WIDTH = -1011107,
+        SHEET_HEIGHT = -1011108,
+        PROJECT_NUMBER = -1006903,
+        PROJECT_NAME = -1006904,
+        MODEL_GRAPHICS_STYLE = -1006966,
     }
 
     public enum BuiltInCategory

@@ -169,5 +169,24 @@ namespace SmartExporter.Tests
             Assert.Contains("Saved to project: Harbour House", reopened);
             Assert.NotEmpty(new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(Autodesk.Revit.DB.ExtensibleStorage.DataStorage)).ToElements());
         }
+
+        [Fact]
+        public void SavesAProfileAsAFileAndImportsItInAFreshRun()
+        {
+            string folder = NewFolder(), file = Path.Combine(folder, "harbour.zentanor-export.json"), format = null;
+            Run(Host.Open(Model), "wait=3 sheets loaded.;outputFolderTextBox=" + folder + ";exportFormatComboBox=DWG only;click=Save As...;wait=Active local profile;close", "ComboBox[2]=" + file + ";click=Save");
+            Run(Host.Open(Model), (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                FormScript.Apply(form, "click=Import...");
+                Until(form, "Active local profile: harbour.zentanor-export.json");
+                format = FormScript.Find(form, "exportFormatComboBox").Text;
+                form.Close();
+            }), "ComboBox[2]=" + file + ";click=Open");
+
+            Assert.Contains("\"ExportDwg\":true", File.ReadAllText(file));
+            Assert.Equal("DWG only", format);
+            Assert.Contains("Output folder | " + folder, Host.Closed.Last(t => t.StartsWith("ZENTANOR | BRIVOTO Exporter")));
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace Autodesk.Revit.UI
             while (true)
             {
                 XYZ point;
-                try { point = PickedPoint(view, command.Command + ": pick the next point (Esc finishes)"); }
+                try { point = PickAnswers.Point(Plane.CreateByNormalAndOrigin(view.ViewDirection, view.Origin), command.Command + ": pick the next point (Esc finishes)"); }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return; }
                 if (previous != null)
                 {
@@ -54,14 +54,6 @@ namespace Autodesk.Revit.UI
                 }
                 previous = point;
             }
-        }
-
-        private static XYZ PickedPoint(View view, string prompt)
-        {
-            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
-            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0);
-            XYZ normal = view.ViewDirection.Normalize();
-            return point - normal * (point - view.Origin).DotProduct(normal);
         }
     }
 }

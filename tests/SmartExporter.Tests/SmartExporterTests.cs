@@ -79,17 +79,7 @@ namespace SmartExporter.Tests
             FormScript.Apply(form, "wait=Next");
         }
 
-        /// <summary>Lets Revit run until the window shows the text.</summary>
-        private static void Until(Form form, string text)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(20);
-            while (!FormScript.Describe(form).Contains(text))
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException("No \"" + text + "\" in " + FormScript.Describe(form));
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
-        }
+        private static void Until(Form form, string text) => Host.Until(form, text, 20);
 
         [Fact]
         public void SavesRenamesAndDeletesSheetSets()

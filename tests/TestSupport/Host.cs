@@ -84,6 +84,18 @@ namespace TestSupport
             return shown;
         }
 
+        /// <summary>Lets Revit run (window messages) until the window shows the text, for at most the seconds given.</summary>
+        public static void Until(Form form, string text, int seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!FormScript.Describe(form).Contains(text))
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("The window never showed \"" + text + "\": " + FormScript.Describe(form));
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         /// <summary>
         /// Runs a tool that leaves a modeless window open: after it returns, its thread runs window
         /// messages, raised external events and Idling as the host does, until the last window

@@ -45,16 +45,7 @@ namespace WorksetControl.Tests
                 FormScript.Apply(form, "close");
             };
 
-        private static void Until(Form form, string text)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(30);
-            while (!FormScript.Describe(form).Contains(text))
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException("The window never showed \"" + text + "\": " + FormScript.Describe(form));
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
-        }
+        private static void Until(Form form, string text) => Host.Until(form, text, 30);
 
         internal static RuleBook Rules(Document doc) => ProjectRuleStore.Read(doc, doc.ProjectInformation.UniqueId);
         internal static string RuleList(WorksetForm form) => string.Join(" / ", form.Rules.Items.Cast<object>());

@@ -50,6 +50,13 @@ namespace Autodesk.Revit.UI.Selection
             return answer.Substring(kind.Length + 1);
         }
         internal static double[] Numbers(string text) => text.Split(',').Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+        /// <summary>A point answer ("p:x,y,z") projected onto the plane.</summary>
+        internal static XYZ Point(Plane plane, string prompt)
+        {
+            double[] v = Numbers(Next("p", prompt));
+            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0), normal = plane.Normal.Normalize();
+            return point - normal * (point - plane.Origin).DotProduct(normal);
+        }
     }
 
     public class Selection
@@ -81,10 +88,7 @@ namespace Autodesk.Revit.UI.Selection
         {
             SketchPlane plane = doc.ActiveView?.SketchPlane;
             if (plane == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view has no work plane.");
-            double[] v = PickAnswers.Numbers(PickAnswers.Next("p", prompt));
-            XYZ point = new XYZ(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0);
-            Plane p = plane.GetPlane();
-            return point - p.Normal * (point - p.Origin).DotProduct(p.Normal);
+            return PickAnswers.Point(plane.GetPlane(), prompt);
         }
 
         public IList<Element> PickElementsByRectangle(string prompt) => PickElementsByRectangle(null, prompt);

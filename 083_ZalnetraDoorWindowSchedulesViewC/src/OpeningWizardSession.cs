@@ -535,7 +535,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
             cancelled = closeRequested;
 
             StringBuilder report = new StringBuilder();
-            int committed = results.Count(result => result.Committed && result.Status.StartsWith("Created:", StringComparison.Ordinal));
+            int committed = results.Count(result => result.Committed && (result.Status.StartsWith("Created:", StringComparison.Ordinal) || result.Status.StartsWith("Replaced ", StringComparison.Ordinal)));
             int existing = results.Count(result => !result.Committed && result.Status.IndexOf("existing", StringComparison.OrdinalIgnoreCase) >= 0);
             int wouldFail = results.Count(result => !result.Committed && result.Status.IndexOf("existing", StringComparison.OrdinalIgnoreCase) < 0 && result.Status != "Not requested");
             // Operator precedence groups this as (not committed AND requested) OR has non-blocking

@@ -110,6 +110,7 @@ namespace DoorWindowViews.Tests
                 before = Views(ui).Select(v => v.Id.Value).ToList();
                 FormScript.Apply(form, Create);
                 replaced = Views(ui).Select(v => v.Id.Value).ToList();
+                Assert.Contains("Requested: 6 | Created: 6 | Existing skipped: 0 | Not created: 0", FormScript.Describe(form));
                 FormScript.Apply(form, Create + ";close");
             }), Backdrop, "click=Duplicate", Backdrop, "click=Replace", Backdrop, "click=Skip", "close");
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using Rocks.ArrayFamilyByPath;
 using TestSupport;
 using Wrappers.Tests;
 using Xunit;
+using Zalnetra.QuasaLin.Modules;
 using Zalnetra.QuasaLin.SeparatedModule;
 
 namespace ZoomSelection.Tests
@@ -31,6 +33,13 @@ namespace ZoomSelection.Tests
 
         private static string Corners(UIApplication ui) => string.Join(" ", ui.ActiveUIDocument.GetOpenUIViews()[0].GetZoomCorners().Select(p => p.X + "," + p.Y));
         private static void Select(UIApplication ui, params long[] ids) => ui.ActiveUIDocument.Selection.SetElementIds(ids.Select(i => new ElementId(i)).ToList());
+
+        private static void Reload(TestModuleHost host, ZentanorModuleStateEnvelope state)
+        {
+            ZentanorSeparatedToolModule module = new ZentanorSeparatedToolModule();
+            module.ImportState(state);
+            module.Start(host);
+        }
 
         /// <summary>A payload as the adapter writes it: schema 1, then per document a token and its ids.</summary>
         private static byte[] Payload(params string[][] rows)
@@ -63,6 +72,8 @@ namespace ZoomSelection.Tests
         {
             UIApplication ui = Open("202, 203");
             TestModuleHost host = new TestModuleHost(ui, 2026);
+            ZentanorSeparatedToolModule module = new ZentanorSeparatedToolModule();
+            module.Start(host);
             Zoom(ui);
             Select(ui, 201);
             Zoom(ui);
@@ -70,18 +81,30 @@ namespace ZoomSelection.Tests
             Assert.Equal(Result.Succeeded, Zoom(ui));
             Assert.Equal("2,3 2,3", Corners(ui));
 
-            // A reload: the module exports the history, the new load starts with none and applies it.
-            byte[] payload = ZentanorZoomHistoryStateAdapter.Export(host);
-            ZentanorZoomHistoryStateAdapter.Apply(Payload(), host);
+            // A reload: the module exports the history, the new load starts with none and imports it.
+            ZentanorModuleStateEnvelope state = module.ExportState();
+            byte[] history = state.Payload;
+            state.Payload = Payload();
+            Reload(host, state);
             Assert.Equal(Result.Cancelled, Zoom(ui));
-            ZentanorZoomHistoryStateAdapter.Validate(payload);
-            ZentanorZoomHistoryStateAdapter.Apply(payload, host);
+            state.Payload = history;
+            Reload(host, state);
             Assert.Equal(Result.Succeeded, Zoom(ui));
             Assert.Equal("2,3 2,3", Corners(ui));
 
             // Elements deleted since are left out; with none left there is nothing to zoom to.
             using (Transaction t = new Transaction(ui.ActiveUIDocument.Document, "Delete")) { t.Start(); ui.ActiveUIDocument.Document.Delete(new ElementId(201)); t.Commit(); }
             Assert.Equal(Result.Cancelled, Zoom(ui));
+        }
+
+        [Fact]
+        public void AStateOfAnotherModuleOrAMalformedPayloadIsRefused()
+        {
+            ZentanorModuleStateEnvelope state = new ZentanorModuleStateEnvelope { ModuleId = "model-check", SchemaVersion = 1, Scope = "process-session", Payload = Payload() };
+            Assert.Equal("The module state envelope is unsupported.", Assert.Throws<InvalidOperationException>(() => new ZentanorSeparatedToolModule().ImportState(state)).Message);
+            state.ModuleId = "zoom-selection";
+            state.Payload = Payload(new[] { "d", "" });
+            Assert.Throws<InvalidDataException>(() => new ZentanorSeparatedToolModule().ImportState(state));
         }
 
         [Fact]

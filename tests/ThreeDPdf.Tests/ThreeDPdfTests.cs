@@ -46,33 +46,43 @@ namespace ThreeDPdf.Tests
         }
 
         [Fact]
-        public void TheExportKeepsItsOptionsWithTheProjectAndEndsWhereTheConverterIsMissing()
+        public void TheExportWritesThePdfAroundTheConvertedMeshesAndKeepsItsOptionsWithTheProject()
         {
             UIApplication ui = Host.Open(Model);
             string path = Path.Combine(Host.Folder, "tower"), shown = null, message;
             int workFolders = Directory.GetDirectories(Path.GetTempPath(), "ZENTANOR-3DPDF-*").Length;
-            Assert.Equal(Result.Failed, Run(ui, out message, (Action<Form>)(form =>
+            Assert.Equal(Result.Succeeded, Run(ui, out message, (Action<Form>)(form =>
             {
                 shown = FormScript.Find(form, "outputPathTextBox").Text;
-                FormScript.Apply(form, "outputPathTextBox=" + path + ";qualityComboBox=Balanced;includeLinksCheckBox=false;click=Export");
-            })));
+                FormScript.Apply(form, "outputPathTextBox=" + path + ";qualityComboBox=Balanced;includeLinksCheckBox=false;openAfterExportCheckBox=false;click=Export");
+            }), "close"));
 
             Assert.Equal(Path.Combine(Path.GetDirectoryName(Doc(ui).PathName), "Tower - {3D}.pdf"), shown);
-            Assert.Equal("The interactive ZENTANOR model was not created.", message);
-            Assert.False(File.Exists(path + ".pdf"));
+            Assert.Contains("Export Complete | PDF: " + path + ".pdf\n3D view: {3D}\nMeshes: 2\nTriangles: 24", Host.Closed[1].Replace("\r", ""));
             Assert.Equal(workFolders, Directory.GetDirectories(Path.GetTempPath(), "ZENTANOR-3DPDF-*").Length);
+            // The converter's stream in the PDF: the view's two meshes (links off) as OBJ objects, millimetre
+            // vertices in the material's colour, triangles numbered across the file.
+            string text = Encoding.UTF8.GetString(File.ReadAllBytes(path + ".pdf"));
+            Match stream = Regex.Match(text, @"/Subtype /ZENTANOR /VA \[[^\]]*\] /DV 8 0 R /Length (\d+) >>\nstream\n");
+            string[] obj = text.Substring(stream.Index + stream.Length, int.Parse(stream.Groups[1].Value)).Split('\n');
+            Assert.Equal(new[] { "o Tower | Walls | Generic - 200mm | 20", "o Tower | Windows | Panel | 40" }, obj.Where(l => l.StartsWith("o ")));
+            List<double[]> window = obj.SkipWhile(l => l != "o Tower | Windows | Panel | 40").Where(l => l.StartsWith("v ")).Select(l => l.Split(' ').Skip(1).Select(c => double.Parse(c, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+            Assert.Equal(new[] { 2743.2, 1493.52, 914.4, 3352.8, 1554.48, 2133.6 }, Box(new SceneMesh { Vertices = window }));
+            Assert.All(window, v => Assert.Equal(new[] { 120 / 255.0, 180 / 255.0, 230 / 255.0 }.Select(c => Math.Round(c, 9)), v.Skip(3).Select(c => Math.Round(c, 9))));
+            Assert.Equal(new[] { 48, 24 }, new[] { obj.Count(l => l.StartsWith("v ")), obj.Count(l => l.StartsWith("f ")) });
+            Assert.Equal(Enumerable.Range(1, 48), obj.Where(l => l.StartsWith("f ")).SelectMany(l => l.Split(' ').Skip(1).Select(int.Parse)).Distinct().OrderBy(i => i));
             ThreeDPdfOptions saved;
             Assert.True(ThreeDPdfProjectSettingsStore.TryLoad(Doc(ui), out saved));
-            Assert.Equal(new object[] { path + ".pdf", ThreeDPdfQuality.Balanced, false, true }, new object[] { saved.OutputPath, saved.Quality, saved.IncludeLinkedModels, saved.OpenAfterExport });
+            Assert.Equal(new object[] { path + ".pdf", ThreeDPdfQuality.Balanced, false, false }, new object[] { saved.OutputPath, saved.Quality, saved.IncludeLinkedModels, saved.OpenAfterExport });
             Assert.Equal(saved.OutputPath, ZalnetraSessionSettings.LastThreeDPdfOptions.OutputPath);
 
             // The next run starts from the project's options; the same choice adds no undo step.
             int steps = Doc(ui).UndoHistory.Count;
-            Assert.Equal(Result.Failed, Run(ui, out message, (Action<Form>)(form =>
+            Assert.Equal(Result.Succeeded, Run(ui, out message, (Action<Form>)(form =>
             {
                 Assert.Equal(new object[] { path + ".pdf", 0, false }, new object[] { FormScript.Find(form, "outputPathTextBox").Text, ((System.Windows.Forms.ComboBox)FormScript.Find(form, "qualityComboBox")).SelectedIndex, ((CheckBox)FormScript.Find(form, "includeLinksCheckBox")).Checked });
                 FormScript.Apply(form, "click=Export");
-            })));
+            }), "close"));
             Assert.Equal(steps, Doc(ui).UndoHistory.Count);
         }
 

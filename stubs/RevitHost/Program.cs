@@ -13,7 +13,8 @@
 // answers selection picks in order (see PickAnswers); --task-dialog Yes answers the next task dialog; --form answers the next window that opens (see
 // FormScript); while a modeless window is open, raised external events, a command they posted and Idling run between window
 // messages, and the host ends when the last window closes; --save writes the document back to JSON;
-// --family-templates is the folder of family templates Revit's options name (FamilyTemplatePath).
+// --family-templates is the folder of family templates Revit's options name (FamilyTemplatePath). IronPython and
+// Dynamo (DynamoRevitDS) are loaded in its session at start, as pyRevit and Dynamo load them in Revit's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +33,7 @@ namespace RevitHost
         [STAThread]
         public static int Main(string[] args)
         {
+            LoadEngines();
             string year = "2024", model = null, save = null, mainProgram = null, templates = null;
             List<KeyValuePair<string, string>> runs = new List<KeyValuePair<string, string>>(), modules = new List<KeyValuePair<string, string>>();
             List<string> addins = new List<string>(), forms = new List<string>(), mainArgs = new List<string>();
@@ -125,6 +127,9 @@ namespace RevitHost
                 yield return new KeyValuePair<IExternalApplication, UIControlledApplication>(application, controlled);
             }
         }
+
+        /// <summary>Loads the engines tools find in Revit's session by reflection: IronPython (pyRevit's) and Dynamo's.</summary>
+        public static void LoadEngines() { Assembly.Load("IronPython"); Assembly.Load("DynamoRevitDS"); }
 
         /// <summary>
         /// Runs an external command class, or TYPE::METHOD, a public static method taking UIApplication

@@ -23,9 +23,13 @@ namespace ProjectTasks.Tests
   ""Title"": ""Tasks"", ""ActiveViewId"": 1, ""Selection"": [20, 21],
   ""Elements"": [
     { ""$type"": ""ViewPlan"", ""Id"": 1, ""Name"": ""Level 1"" },
-    { ""$type"": ""FamilyInstance"", ""Id"": 20, ""Category"": ""OST_Doors"", ""Location"": { ""$type"": ""LocationPoint"", ""Point"": [0, 0, 0] } },
-    { ""$type"": ""FamilyInstance"", ""Id"": 21, ""Category"": ""OST_Doors"", ""Location"": { ""$type"": ""LocationPoint"", ""Point"": [10, 0, 0] } }
+    { ""$type"": ""FamilyInstance"", ""Id"": 20, ""Category"": ""OST_Doors"", ""Parameters"": [ { ""Name"": ""Comments"", ""Value"": """" } ], ""Location"": { ""$type"": ""LocationPoint"", ""Point"": [0, 0, 0] } },
+    { ""$type"": ""FamilyInstance"", ""Id"": 21, ""Category"": ""OST_Doors"", ""Parameters"": [ { ""Name"": ""Comments"", ""Value"": """" } ], ""Location"": { ""$type"": ""LocationPoint"", ""Point"": [10, 0, 0] } }
   ] }";
+
+        // A Dynamo graph: a Number node and a node of the type NODE names.
+        private const string Graph = @"{ ""Nodes"": [ { ""ConcreteType"": ""CoreNodeModels.Input.DoubleInput, CoreNodeModels"", ""Id"": ""1"" }, { ""ConcreteType"": ""NODE"", ""Id"": ""2"" } ],
+  ""View"": { ""NodeViews"": [ { ""Id"": ""1"", ""Name"": ""Number"" }, { ""Id"": ""2"", ""Name"": ""Door mark"" } ] } }";
 
         private readonly ProjectTasksModule module = new ProjectTasksModule();
         private UIApplication ui;
@@ -49,13 +53,13 @@ namespace ProjectTasks.Tests
             return services;
         }
 
-        private static TaskPackage Task(string name, string engine = "IronPython", int minimum = 2019, int maximum = 2027)
+        private static TaskPackage Task(string name, string engine = "IronPython", int minimum = 2019, int maximum = 2027, string content = null)
         {
             string entry = name + (engine == "Dynamo" ? ".dyn" : ".py");
             return new TaskPackage
             {
                 Id = Guid.NewGuid().ToString(), Name = name, Description = "", Version = "1.0.0", Engine = engine, Entry = entry, MinimumRevit = minimum, MaximumRevit = maximum,
-                Files = new List<TaskFile> { new TaskFile { Path = entry, Content = Encoding.UTF8.GetBytes("report('" + name + "')\n") } }
+                Files = new List<TaskFile> { new TaskFile { Path = entry, Content = Encoding.UTF8.GetBytes(engine == "Dynamo" ? Graph.Replace("NODE", content ?? "CoreNodeModels.Watch, CoreNodeModels") : content ?? "report('" + name + "')\n") } }
             };
         }
 
@@ -148,19 +152,34 @@ namespace ProjectTasks.Tests
             Assert.Contains("FILE: Doors.py (16 bytes)\nreport('Doors')", review.Replace("\r", ""));
             Assert.False(TaskStorage.IsApproved(task));
 
-            // Trusted: the run goes on to the engine, which this machine lacks; the next run asks no more.
-            List<string> shown = Manage("grid=Doors;click=Run selected script;wait=No IronPython engine;close", "click=Trust this version and run");
+            // Trusted: the run goes on; the next run asks no more.
+            Manage("grid=Doors;click=Run selected script;wait=Task completed;close", "click=Trust this version and run");
             Assert.True(TaskStorage.IsApproved(task));
-            Assert.Contains("Running Doors…\nNo IronPython engine is loaded in this Revit session, so Python tasks cannot run.", shown.Last().Replace("\r", ""));
-            Manage("grid=Doors;click=Run selected script;wait=No IronPython engine;close");
+            Manage("grid=Doors;click=Run selected script;wait=Task completed;close");
         }
 
         [Theory]
-        [InlineData("IronPython", 2019, 2019, "This task does not support Revit 2020.")]
-        [InlineData("Dynamo", 2020, 2020, "The installed Dynamo engine is not initialized. Start Dynamo once, close its window, then retry.")]
-        public void ARunChecksTheTasksRevitVersionsAndItsEngine(string engine, int minimum, int maximum, string report)
+        [InlineData("IronPython", "for e in elements: report('Door %s' % e.Id); e.LookupParameter('Comments').Set('Checked')\n", "Door 20\nDoor 21\nTask completed.", "Checked")]
+        [InlineData("Dynamo", null, "Dynamo task completed.\nTask completed.", "")]
+        public void ATaskRunsOnItsEngine(string engine, string content, string reports, string comments)
         {
-            TaskPackage task = Task("Graph", engine, minimum, maximum);
+            TaskPackage task = Task("Doors", engine, content: content);
+            Store(task);
+            TaskStorage.Approve(task);
+            Start();
+
+            List<string> shown = Manage("grid=Doors;click=Run selected script;wait=Task completed;close");
+
+            Assert.Contains(reports, shown.Last().Replace("\r", ""));
+            Assert.Equal(comments, Doc.GetElement(new ElementId(20L)).LookupParameter("Comments").AsString());
+        }
+
+        [Theory]
+        [InlineData("IronPython", 2019, 2019, null, "This task does not support Revit 2020.")]
+        [InlineData("Dynamo", 2020, 2020, "DoorTools.Doors.SetMark, DoorTools", "Dynamo node requires attention: Door mark (Warning). Check installed packages and graph inputs.")]
+        public void ARunChecksTheTasksRevitVersionsAndItsGraphsNodes(string engine, int minimum, int maximum, string node, string report)
+        {
+            TaskPackage task = Task("Graph", engine, minimum, maximum, node);
             Store(task);
             TaskStorage.Approve(task);
             Start();
@@ -185,13 +204,11 @@ namespace ProjectTasks.Tests
 
             string message = "";
             Assert.Equal(Result.Cancelled, new TaskSlot2().Execute(new ExternalCommandData(ui), ref message, new ElementSet()));
-            // The platform hands the click to the manager command, which runs the slot's task: reviewed, then
-            // stopped at the engine, the command's message saying why.
-            Result result = Result.Succeeded;
+            // The platform hands the click to the manager command, which runs the slot's task once reviewed.
+            Result result = Result.Failed;
             Host.RunModeless(ui, () => result = new TaskSlot1().Execute(new ExternalCommandData(ui), ref message, new ElementSet()),
-                "wait=Running A mine;close", "click=Trust this version and run");
-            Assert.Equal(Result.Failed, result);
-            Assert.Equal("No IronPython engine is loaded in this Revit session, so Python tasks cannot run.", message);
+                "wait=Task completed;close", "click=Trust this version and run");
+            Assert.Equal(Result.Succeeded, result);
             Assert.Equal("project-scripts", ZentanorNativeRuntime.LastCommand);
             Assert.Contains("A mine | 1.0.0 | IronPython", Host.Closed.Single(t => t.Contains("Review task before running")));
         }

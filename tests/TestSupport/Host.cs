@@ -26,6 +26,7 @@ namespace TestSupport
             // Mono reads HOME once at start; LocalApplicationData follows XDG_DATA_HOME when it is set.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
             Environment.SetEnvironmentVariable("HOME", root);
+            Program.LoadEngines();
         }
 
         public static string Folder => root;

@@ -92,6 +92,8 @@ namespace SmartExporter.Tests
                 Until(form, "3 sheets loaded.");
                 FormScript.Apply(form, "click=sheetGrid@1,1;click=sheetGrid@3,1;wait=Next;click=Save List...;wait=Next;sheetSetComboBox=Plans and Civil  (2 sheet(s));wait=Next");
                 Command(form, "RenameSelectedSheetSet");
+                // The rename changed the model: the window collects its sheets again and shows the renamed set saved.
+                Until(form, "Saved set");
                 FormScript.Apply(form, "sheetSetComboBox=Ground Only  (1 sheet(s));wait=Next");
                 loaded = FormScript.Describe(form);
                 TaskDialog.Answers.Enqueue(TaskDialogResult.Yes);

@@ -253,7 +253,7 @@ namespace Zalnetra.PdfPro
         int rotation = PdfiumNative.Bind<PdfiumNative.Int1>("FPDFPage_GetRotation")(page);
         // Native rotation counts quarter turns (0 to 3), so adding the extra turns modulo 4 keeps
         // the value in range; 3 + 2 gives 1.
-        PdfiumNative.Bind<PdfiumNative.SetInt>("FPDFPage_SetRotation")(page, (rotation + element.AdditionalQuarterTurns) % 4);
+        PdfiumNative.Bind<PdfiumNative.SetInt>("FPDFPage_SetRotation")(page, (((rotation + element.AdditionalQuarterTurns) % 4) + 4) % 4);
         foreach (PdfMark mark in element.Marks) AddMark(newDocument, page, mark);
        }
        finally { PdfiumNative.Bind<PdfiumNative.Close>("FPDF_ClosePage")(page); }
@@ -277,7 +277,7 @@ namespace Zalnetra.PdfPro
        double height = element.AdditionalQuarterTurns % 2 == 0 ? expected.HeightPoints : expected.WidthPoints;
        // Rotation is compared modulo 360, so an original 270° page plus one extra quarter turn is
        // expected back as 0°. The 0.05 point tolerance absorbs float rounding of page sizes.
-       if (Math.Abs(width - actual.WidthPoints) > 0.05 || Math.Abs(height - actual.HeightPoints) > 0.05 || actual.RotationDegrees != (expected.RotationDegrees + element.AdditionalQuarterTurns * 90) % 360)
+       if (Math.Abs(width - actual.WidthPoints) > 0.05 || Math.Abs(height - actual.HeightPoints) > 0.05 || actual.RotationDegrees != (((expected.RotationDegrees + element.AdditionalQuarterTurns * 90) % 360) + 360) % 360)
         throw new InvalidDataException("Saved PDF geometry verification failed.");
       }
      }

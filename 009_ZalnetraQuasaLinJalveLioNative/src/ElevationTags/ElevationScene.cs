@@ -163,11 +163,13 @@ namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags
                 Dictionary<long, List<IndependentTag>> tagsByHost = new Dictionary<long, List<IndependentTag>>();
                 foreach (IndependentTag tag in existingTags)
                 {
-                    foreach (long hostId in ElevationTagApi.TaggedIds(tag))
+                    foreach (long taggedId in ElevationTagApi.TaggedIds(tag))
                     {
+                        long hostId;
+                        if (!state.Remap.TryGetValue(taggedId, out hostId)) hostId = taggedId;
                         List<IndependentTag> forHost;
                         if (!tagsByHost.TryGetValue(hostId, out forHost)) { forHost = new List<IndependentTag>(); tagsByHost[hostId] = forHost; }
-                        forHost.Add(tag);
+                        if (!forHost.Contains(tag)) forHost.Add(tag);
                     }
                 }
                 // Coverage is applied after the nested remap, so a covered parent drops out even

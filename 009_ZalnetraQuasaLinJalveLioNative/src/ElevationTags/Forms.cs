@@ -11,6 +11,8 @@ using Control = System.Windows.Forms.Control;
 using Form = System.Windows.Forms.Form;
 using Panel = System.Windows.Forms.Panel;
 using TextBox = System.Windows.Forms.TextBox;
+using View = Autodesk.Revit.DB.View;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags
 {

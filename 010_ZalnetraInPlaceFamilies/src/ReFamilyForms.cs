@@ -533,14 +533,20 @@ namespace Zalnetra.InPlaceFamilies
     }
 
     /// <summary>
-    /// Holds the per-tool settings folders under a fixed root.
+    /// Holds the per-tool settings folders under a fixed root, or under the user's local
+    /// application data folder when that root does not exist.
     /// </summary>
     internal static class ReFamilyWorkspace
     {
         internal const string Root = @"D:\02 CODEX\01 PROJECTS\02 ZENTANOR";
         internal static string DirectoryFor(string name)
         {
-            string path = Path.Combine(Root, "work", "tool-settings", "ReFamily", name);
+            string root = Directory.Exists(Root)
+                ? Root
+                : Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "ZENTANOR");
+            string path = Path.Combine(root, "work", "tool-settings", "ReFamily", name);
             // CreateDirectory creates any missing parent folders and does nothing if the folder
             // already exists, so callers can use the returned path straight away.
             Directory.CreateDirectory(path);

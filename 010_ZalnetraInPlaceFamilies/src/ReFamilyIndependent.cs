@@ -269,10 +269,16 @@ namespace Zalnetra.InPlaceFamilies
                             // A group still open here means an exception occurred before
                             // Assimilate, so it is rolled back and an unconfirmed rollback is
                             // reported as critical.
-                            if (group.GetStatus() == TransactionStatus.Started &&
-                                group.RollBack() != TransactionStatus.RolledBack)
-                                throw new InvalidOperationException(
-                                    "CRITICAL: independent rollback not confirmed.");
+                            if (group.GetStatus() == TransactionStatus.Started)
+                            {
+                                item.PartTargets.Clear();
+                                item.PartTypes.Clear();
+                                item.Target = null;
+                                item.TargetType = null;
+                                if (group.RollBack() != TransactionStatus.RolledBack)
+                                    throw new InvalidOperationException(
+                                        "CRITICAL: independent rollback not confirmed.");
+                            }
                         }
                         finally
                         {

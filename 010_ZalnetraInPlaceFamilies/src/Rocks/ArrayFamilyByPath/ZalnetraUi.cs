@@ -1620,13 +1620,15 @@ namespace Rocks.ArrayFamilyByPath
             // The text is inset 7 pixels on each side and 2 pixels top and bottom, and cut with an
             // ellipsis on a single line. The minimum width is 1.
             Rectangle textBounds = new Rectangle(7, 2, Math.Max(1, button.Width - 14), Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(
-                graphics,
-                button.Text,
-                button.Font,
-                textBounds,
-                text,
-                TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textBounds, format);
+            }
         }
 
         /// <summary>

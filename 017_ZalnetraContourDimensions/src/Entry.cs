@@ -202,6 +202,7 @@ namespace Zalnetra.ContourDimensions
                 catch (Autodesk.Revit.Exceptions.RegenerationFailedException) { throw; }
                 catch (Exception ex)
                 {
+                    if (Edges.Count > 150000) throw;
                     // Discard everything read from a partially read element.
                     Edges.RemoveRange(edgeCount, Edges.Count - edgeCount);
                     Faces.RemoveRange(faceCount, Faces.Count - faceCount);

@@ -927,8 +927,10 @@ namespace Rocks.ArrayFamilyByPath
             var footer = new Panel();
             footer.Left = 0;
             // The footer is added before FinalizeToolForm has run, so its Top will also be shifted
-            // by HeaderHeight. That matches the header height already added in ConfigureToolForm.
-            footer.Top = originalHeight;
+            // by HeaderHeight. The header height already counted in originalHeight is taken off
+            // here so the shift lands the footer at the bottom of the client area.
+            footer.Top = finalizedForms.Contains(form)
+                ? originalHeight : originalHeight - HeaderHeight;
             footer.Width = form.ClientSize.Width;
             footer.Height = VersionFooterHeight;
             footer.Name = "versionFooter";

@@ -107,8 +107,12 @@ namespace Zalnetra.LinkCenterStamp {
         var curve = edge.AsCurveFollowingFace(face);
         if (curve is Arc || curve is Ellipse)
           curved = true;
-        points.AddRange(curve.Tessellate().Select(transform.OfPoint));
+        foreach (var point in curve.Tessellate().Select(transform.OfPoint))
+          if (points.Count == 0 || !Near(points[points.Count - 1], point))
+            points.Add(point);
       }
+      if (points.Count > 1 && Near(points[points.Count - 1], points[0]))
+        points.RemoveAt(points.Count - 1);
       return ReadPoints(points, curved, right, up);
     }
 

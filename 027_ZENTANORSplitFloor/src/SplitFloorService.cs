@@ -38,7 +38,7 @@ namespace ZENTANOR.SplitFloor {
         }
       }
       // Every other dependent is protected and must still exist after the split.
-      var dependents = source.GetDependentElements(null).Where(id => !owned.Contains(id)).ToList();
+      var dependents = source.GetDependentElements(null).Where(id => !owned.Contains(id) && id != source.Id).ToList();
       var footprint = ReadFootprint(source);
       // Profiles are split before any change, so a bad cut fails without touching the model.
       var regions = SplitFloorProfiles.Split(footprint, cutter, document.Application.ShortCurveTolerance);

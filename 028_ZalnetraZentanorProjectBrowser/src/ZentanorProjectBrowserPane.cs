@@ -480,7 +480,7 @@ namespace Zalnetra.ZentanorProjectBrowser
                 var menu = NewMenuItem(folder.Name);
                 // Each pass of the loop binds its own copy of the folder for the Click lambda.
                 BrowserFolder captured = folder;
-                menu.Click += (sender, args) => { if (BrowserStateCore.AddItem(_state, captured.Id, item)) { SaveState(); RebuildTree(); } };
+                menu.Click += (sender, args) => { args.Handled = true; if (BrowserStateCore.AddItem(_state, captured.Id, item)) { SaveState(); RebuildTree(); } };
                 parent.Items.Add(menu);
                 if (folder.Children.Count > 0) AddFolderMenuItems(menu, folder.Children, item);
             }

@@ -946,7 +946,9 @@ namespace Rocks.ArrayFamilyByPath
                     if (label != null) label.UseCompatibleTextRendering = false;
                     // Must run after the font is set, because the colour is chosen from the new
                     // font's size and family.
+                    ApplyThemeRecursive(child);
                     child.ForeColor = GetControlTextColor(child);
+                    continue;
                 }
                 ApplyThemeRecursive(child);
             }

@@ -49,7 +49,9 @@ namespace Zalnetra.JalveLio.WorksetControl
             double value = Parse(doc, definition, predicate.Value);
             // The tolerance is parsed in the same display units as the value, so "5 mm" and a
             // tolerance of "1 mm" end up in the same internal scale.
-            double tolerance = Parse(doc, definition, predicate.Tolerance);
+            // A tolerance is a span, not a reading: half the gap between +t and -t drops any unit offset.
+            double reading = Parse(doc, definition, predicate.Tolerance);
+            double tolerance = (reading - Parse(doc, definition, "-" + predicate.Tolerance.Trim().TrimStart('+'))) / 2;
             if (tolerance < 0 || double.IsNaN(tolerance) || double.IsInfinity(tolerance))
                 throw new InvalidOperationException(
                     "Tolerance must be a nonnegative finite value.");

@@ -89,7 +89,11 @@ namespace Zalnetra.JalveLio.WorksetControl
             units.SelectedIndexChanged += (_, __) =>
             {
                 if (!loadingCondition && SelectedParameter != null && SelectedParameter.ValueKind == RuleValueKind.Double)
+                {
+                    int chosenUnits = units.SelectedIndex;
                     RequireDoubleReentry();
+                    loadingCondition = true; units.SelectedIndex = chosenUnits; loadingCondition = false;
+                }
             };
             op.SelectedIndexChanged += (_, __) => { ClearExactValues(); exactValues.Enabled = CanOfferExactValues(); };
             // Exact values are collected lazily, on the first drop-down after each clear.
@@ -342,7 +346,7 @@ namespace Zalnetra.JalveLio.WorksetControl
             // Selecting a group clears the condition fields and the re-entry state, so a later Add
             // condition does not carry over old values. loadingCondition stops the cleared text
             // from counting as user edits.
-            if (node.Kind == FilterNodeKind.Group) { ClearExactValues(); join.SelectedIndex = node.Join == RuleJoin.Any ? 1 : 0; loadingCondition = true; value.Text = ""; tolerance.Text = ""; units.SelectedIndex = 0; loadingCondition = false; requiresDoubleReentry = false; valueTouched = toleranceTouched = false; return; }
+            if (node.Kind == FilterNodeKind.Group) { ClearExactValues(); join.SelectedIndex = node.Join == RuleJoin.Any ? 1 : 0; loadingCondition = true; value.Text = ""; tolerance.Text = ""; units.SelectedIndex = 0; loadingCondition = false; requiresDoubleReentry = false; valueTouched = toleranceTouched = false; pickedValueId = 0L; pickedValueUniqueId = null; pickedValueName = null; return; }
             PredicateDescriptor p = node.Predicate;
             // Value, tolerance and units are set while loadingCondition is true, so they do not
             // mark the fields as touched or start a re-entry.

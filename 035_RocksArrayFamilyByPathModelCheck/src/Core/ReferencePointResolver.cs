@@ -38,6 +38,12 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.Core
                 throw new InvalidOperationException("The Project Base Point could not be found in this document.");
             }
 
+            var projectBasePoint = basePoint as BasePoint;
+            if (projectBasePoint != null)
+            {
+                return projectBasePoint.Position;
+            }
+
             var east = basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM);
             var north = basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM);
             var elevation = basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM);

@@ -128,6 +128,7 @@ namespace ZENTANOR.FilterSelectionPlus.Revit
                         active,
                         form == null || form.Snapshot == null ? FilterCaptureScope.SelectedElements : form.Snapshot.CaptureScope);
                     staleReported = false;
+                    applied = false;
                     if (form != null)
                     {
                         form.ReplaceSnapshot(refreshed);

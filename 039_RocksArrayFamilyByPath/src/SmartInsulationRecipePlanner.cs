@@ -174,7 +174,7 @@ internal sealed class SmartInsulationRecipe
     private static string Bucket(
         InsulationPoint2 point, double tolerance, int dx, int dy)
     {
-        return (long)Math.Floor(point.X / tolerance) + dx + ":" +
-               (long)Math.Floor(point.Y / tolerance) + dy;
+        return ((long)Math.Floor(point.X / tolerance) + dx) + ":" +
+               ((long)Math.Floor(point.Y / tolerance) + dy);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Rocks.ArrayFamilyByPath;
 
@@ -286,7 +287,8 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator {
       menu.Items.Add(copyItem);menu.Items.Add(pasteItem);combo.ContextMenuStrip=menu;
       Action copyValue=delegate{try{if(combo.SelectedItem!=null)Clipboard.SetText(combo.SelectedItem.ToString());}catch{}};
       Action pasteValue=delegate{if(!combo.Enabled)return;try{var value=Clipboard.GetText();
-        for(int index=0;index<combo.Items.Count;index++)if(string.Equals(combo.Items[index].ToString(),value,StringComparison.CurrentCultureIgnoreCase)){combo.SelectedIndex=index;break;}
+        for(int index=0;index<combo.Items.Count;index++)if(string.Equals(combo.Items[index].ToString(),value,StringComparison.CurrentCultureIgnoreCase)){combo.SelectedIndex=index;
+          typeof(ComboBox).GetMethod("OnSelectionChangeCommitted",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(combo,new object[]{EventArgs.Empty});break;}
       }catch{}};
       copyItem.Click+=delegate{copyValue();};pasteItem.Click+=delegate{pasteValue();};
       combo.KeyDown+=delegate(object sender,KeyEventArgs args){

@@ -37,7 +37,7 @@ namespace ModelCheck.Tests
     { ""$type"": ""ModelCurve"", ""Id"": 43, ""Category"": ""OST_Lines"", ""Start"": [40, 0, 0], ""End"": [40.016404199475066, 0, 0] },
     { ""$type"": ""DetailLine"", ""Id"": 44, ""Category"": ""OST_Lines"", ""OwnerViewId"": 1, ""Start"": [50, 0, 0], ""End"": [59.84251968503937, 13.123359580052494, 0] },
     { ""$type"": ""Grid"", ""Id"": 50, ""Name"": ""A"", ""Category"": ""OST_Grids"", ""Start"": [0, -5, 0], ""End"": [0, 30, 0] },
-    { ""$type"": ""Element"", ""Id"": 60, ""Category"": ""OST_ProjectBasePoint"", ""Parameters"": [ { ""BuiltIn"": ""BASEPOINT_EASTWEST_PARAM"", ""Value"": 0.0005 },
+    { ""$type"": ""BasePoint"", ""Id"": 60, ""Category"": ""OST_ProjectBasePoint"", ""Position"": [0.0005, 0, 0], ""Parameters"": [ { ""BuiltIn"": ""BASEPOINT_EASTWEST_PARAM"", ""Value"": 0.0005 },
       { ""BuiltIn"": ""BASEPOINT_NORTHSOUTH_PARAM"", ""Value"": 0.0 }, { ""BuiltIn"": ""BASEPOINT_ELEVATION_PARAM"", ""Value"": 0.0 } ] }
   ] }";
 

@@ -1,6 +1,6 @@
 // Stand-in for Revit's project organization elements: phases (a document's PhaseArray), phase filters (each status's
-// presentation; one not given is not shown), design options, area schemes, named positions, view
-// filters and sheet collections.
+// presentation; one not given is not shown), design options, area schemes, named positions, base
+// points, view filters and sheet collections.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -52,6 +52,14 @@ namespace Autodesk.Revit.DB
     public class ProjectLocation : Element
     {
         internal override string NameScope => "project-location";
+    }
+
+    /// <summary>The project base point or the survey point: Position is where it stands in the model's internal
+    /// coordinates; its parameters (BASEPOINT_EASTWEST_PARAM, ...) give it in shared coordinates.</summary>
+    public class BasePoint : Element
+    {
+        [JsonProperty("Position")] internal XYZ position = XYZ.Zero;
+        public XYZ Position => position;
     }
 
     /// <summary>Filters the elements of its categories; the stand-in keeps no rules, so it takes all of them.</summary>

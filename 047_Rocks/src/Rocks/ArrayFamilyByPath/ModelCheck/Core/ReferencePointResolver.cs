@@ -43,9 +43,9 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.Core
                 throw new InvalidOperationException("The Project Base Point coordinates are unavailable.");
             }
 
-            // Values stay in Revit internal units, matching the coordinates they are compared
-            // with.
-            return new XYZ(eastWest.AsDouble(), northSouth.AsDouble(), elevation.AsDouble());
+            // The position is in Revit internal coordinates, matching the coordinates it is
+            // compared with.
+            return ((BasePoint)basePoint).Position;
         }
     }
 }

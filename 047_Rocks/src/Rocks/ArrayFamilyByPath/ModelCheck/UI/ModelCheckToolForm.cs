@@ -16,6 +16,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
         private Control contentHost;
         private Control versionFooter;
         private Size requestedMinimumSize;
+        private int footerHeight;
         private bool arrangingShell;
 
         protected ModelCheckToolForm()
@@ -79,6 +80,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
 
             contentHost = host;
             versionFooter = footer;
+            footerHeight = footer.Height;
             requestedMinimumSize = minimumClientSize;
 
             // Docking is turned off because ArrangeShell sets both bounds explicitly; docking
@@ -131,7 +133,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
                 var bounds = ModelCheckWindowLayout.CalculateShell(
                     ClientSize,
                     headerBottom,
-                    versionFooter.Height,
+                    footerHeight,
                     1);
 
                 versionFooter.Bounds = bounds.Footer;

@@ -95,6 +95,11 @@ namespace Zalnetra.JalveLio.WorksetControl
             };
             parameter.SelectedIndexChanged += (sender, e) =>
             {
+                if (!loadingCondition)
+                {
+                    pickedValueId = 0L;
+                    pickedValueUniqueId = null;
+                }
                 ClearExactValues();
                 ApplyParameterKind();
                 if (!loadingCondition && tree.SelectedNode != null && ((FilterNode)tree.SelectedNode.Tag).Kind == FilterNodeKind.Predicate)
@@ -609,6 +614,8 @@ namespace Zalnetra.JalveLio.WorksetControl
                 value.Text = "";
                 tolerance.Text = "";
                 units.SelectedIndex = 0;
+                pickedValueId = 0L;
+                pickedValueUniqueId = null;
                 loadingCondition = false;
                 requiresDoubleReentry = false;
                 valueTouched = toleranceTouched = false;

@@ -367,7 +367,8 @@ namespace Zalnetra.JalveLio.WorksetControl
     {
       // Checked rows that are not correctable are dropped silently.
       return Results.CheckedIndices.Cast<int>()
-        .Where(i => findings[i].Correctable).Select(i => findings[i].ElementId).ToList();
+        .Where(i => i < findings.Count && findings[i].Correctable)
+        .Select(i => findings[i].ElementId).ToList();
     }
 
     internal long? SelectedFindingId

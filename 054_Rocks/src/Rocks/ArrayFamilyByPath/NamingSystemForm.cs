@@ -467,6 +467,15 @@ namespace Rocks.ArrayFamilyByPath
                 return;
             }
             NamingSystemComponent item = definition.Components[from];
+            // Each item keeps its own separator, except when the move involves the last position:
+            // there the two separators are exchanged so the last item stays blank.
+            if (Math.Max(from, to) == definition.Components.Count - 1)
+            {
+                NamingSystemComponent other = definition.Components[to];
+                string movedSeparator = item.SeparatorAfter;
+                item.SeparatorAfter = other.SeparatorAfter;
+                other.SeparatorAfter = movedSeparator;
+            }
             definition.Components.RemoveAt(from);
             definition.Components.Insert(to, item);
             RefreshComponentList(to);
@@ -535,16 +544,15 @@ namespace Rocks.ArrayFamilyByPath
                 return;
             }
             string separator = selectedSeparatorTextBox.Text ?? string.Empty;
-            // Skip equal text to avoid extra work. RefreshComponentList resets the selection,
-            // which raises SelectedIndexChanged and reloads this textbox; without this check that
-            // round trip could keep rewriting the separator.
+            // Skip equal text to avoid extra work. Selecting an item reloads this textbox with the
+            // stored separator, which raises TextChanged; this check ignores that echo.
             if (string.Equals(definition.Components[selected].SeparatorAfter, separator, StringComparison.Ordinal))
             {
                 return;
             }
             definition.Components[selected].SeparatorAfter = separator;
-            // Rebuild the list so the preview reflects the new separator.
-            RefreshComponentList(selected);
+            // Refresh the preview so it reflects the new separator.
+            RefreshPreview();
         }
 
         private void RefreshPreview()

@@ -57,7 +57,7 @@ namespace Rocks.ArrayFamilyByPath
                 if (request.ExportDwg) ValidateWritableFolder(plan.DwgOutputFolder, plan);
             }
 
-            foreach (ElementId id in request.SheetIds)
+            foreach (ElementId id in request.SheetIds ?? Enumerable.Empty<ElementId>())
             {
                 ViewSheet sheet = document.GetElement(id) as ViewSheet;
                 if (sheet == null)

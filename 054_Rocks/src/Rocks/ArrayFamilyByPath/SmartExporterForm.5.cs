@@ -153,18 +153,19 @@ namespace Rocks.ArrayFamilyByPath
                 try
                 {
                     var profile = SmartExporterProfileStore.Load(dialog.FileName);
-                    activeProfilePath = Path.GetFullPath(dialog.FileName);
+                    var importedProfilePath = Path.GetFullPath(dialog.FileName);
                     // The loaded state remembers its own source path so later saves update the
                     // same profile file.
-                    profile.ActiveProfilePath = activeProfilePath;
+                    profile.ActiveProfilePath = importedProfilePath;
                     if (!SmartExporterActiveProfileStore.EnsureTracked(
-                        GetCurrentDocumentKey(), activeProfilePath))
+                        GetCurrentDocumentKey(), importedProfilePath))
                     {
                         throw new IOException(
                             "The imported profile could not be activated for supplemental recovery.");
                     }
                     // The profile is applied only after tracking succeeds, so a failed activation
                     // leaves the controls unchanged.
+                    activeProfilePath = importedProfilePath;
                     ApplyProfileState(profile);
                     settingsGeneration++;
                     SaveSessionSettings();

@@ -92,12 +92,13 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
             table.Columns[1].FillWeight = 15f;
             table.Columns[2].FillWeight = 12f;
             table.Columns[3].FillWeight = 55f;
-            // Rows are added in record order and the grid does not allow adding or deleting rows,
-            // which keeps the index lookup in ShowSelected valid.
+            // Each row keeps its record's index in its Tag, so ShowSelected finds the record after
+            // the user sorts the grid.
             foreach (RoomBatchRecord record in result.Records)
             {
-                table.Rows.Add(record.Room.Number + " | " + record.Room.Name,
+                int row = table.Rows.Add(record.Room.Number + " | " + record.Room.Name,
                     record.Status, record.DimensionCount, record.Message);
+                table.Rows[row].Tag = row;
             }
             table.SelectionChanged += delegate(object sender, EventArgs args) {
                 ShowSelected();
@@ -156,7 +157,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
                 details.Text = "";
                 return;
             }
-            int index = table.SelectedRows[0].Index;
+            int index = (int)table.SelectedRows[0].Tag;
             // The bounds check guards against a selection index outside the records list.
             if (index < 0 || index >= result.Records.Count) return;
             RoomBatchRecord record = result.Records[index];

@@ -110,7 +110,7 @@ namespace Zalnetra.JalveLio.ProductionBatches
                 {
                     // The file is reloaded inside the lock, so the edit applies to the latest
                     // saved state rather than to this instance's possibly stale copy.
-                    BatchPreferences current = Load(file);
+                    BatchPreferences current = LoadCurrent(file);
                     edit(current);
                     current.Save(file);
                 }
@@ -118,6 +118,27 @@ namespace Zalnetra.JalveLio.ProductionBatches
                 {
                     gate.ReleaseMutex();
                 }
+            }
+        }
+
+        // Only a missing or malformed file yields empty preferences here; a file that exists but
+        // cannot be read now raises the error, so the save does not overwrite it.
+        private static BatchPreferences LoadCurrent(String file)
+        {
+            try
+            {
+                using (FileStream input = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+                using (BinaryReader reader = new BinaryReader(input))
+                {
+                    return BatchRegisterData.ReadPreferences(reader);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is InvalidDataException
+                    || ex is EndOfStreamException || ex is ArgumentException)
+                    return new BatchPreferences();
+                throw;
             }
         }
 

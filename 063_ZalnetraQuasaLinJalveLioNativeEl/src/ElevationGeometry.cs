@@ -183,7 +183,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags {
                                     IncludeNonVisibleObjects = false };
                                 try {
                                     builder.Walk(element.get_Geometry(detail),
-                                        Transform.Identity, sourceId, 0);
+                                        Transform.Identity, output, 0);
                                 } finally { detail.Dispose(); }
                             }
                         } catch (OperationCanceledException) {

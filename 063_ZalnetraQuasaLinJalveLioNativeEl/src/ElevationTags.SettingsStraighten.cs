@@ -13,7 +13,9 @@ namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags
     {
         internal static string StateDirectory()
         {
-            string path = Path.Combine(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR", "work", "tool-settings", "ElevationTags");
+            string root = @"D:\02 CODEX\01 PROJECTS\02 ZENTANOR";
+            if (!Directory.Exists(root)) root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANOR");
+            string path = Path.Combine(root, "work", "tool-settings", "ElevationTags");
             Directory.CreateDirectory(path);
             return path;
         }

@@ -508,13 +508,18 @@ namespace Zalnetra.QuasaLin.ModuleHost
                         ActiveModule current;
                         if (active.TryGetValue(moduleId, out current))
                         {
+                            // An original instance that is still active was never stopped, so it
+                            // keeps running as it is and its routes stay in place.
+                            if (original.Original != null &&
+                                object.ReferenceEquals(current.Instance, original.Original.Instance))
+                                continue;
                             // Stop the failed candidate before restoring the
                             // previous module.
                             RemoveCommands(moduleId);
                             active.Remove(moduleId);
                             // A candidate that is not the checkpointed instance is stopped as
-                            // failed activation cleanup. The original instance itself is not
-                            // stopped here; it is re-imported and restarted below.
+                            // failed activation cleanup. The original instance is re-imported
+                            // and restarted below.
                             if (original.Original == null ||
                                 !object.ReferenceEquals(current.Instance, original.Original.Instance))
                             {

@@ -83,6 +83,8 @@ namespace Zalnetra.QuasaLin.ModuleHost
                         // module is activated.
                         preparedPublish.Work.GetAwaiter().GetResult();
                         entry = preparedPublish.Module;
+                        package.Dispose();
+                        package = preparedPublish.Package;
                         preparedPublish = null;
                     }
                     else
@@ -121,7 +123,7 @@ namespace Zalnetra.QuasaLin.ModuleHost
                     // Cleared on every exit, including failures, so later resolution never falls
                     // back to a package that failed to load.
                     resolving = null;
-                    if (package != null) package.Dispose();
+                    if (package != null) { RemoveOwner(package); package.Dispose(); }
                 }
             }
         }
@@ -163,7 +165,10 @@ namespace Zalnetra.QuasaLin.ModuleHost
                             {
                                 // PrepareToolsPackage must return a task without blocking, because
                                 // it is called while the lock is held.
-                                preparedPublish = new PreparedPublish { ManifestHash = package.ManifestSha256, ManifestPath = Path.GetFullPath(manifestPath), Module = entry, Work = preparation.PrepareToolsPackage(services) };
+                                preparedPublish = new PreparedPublish { ManifestHash = package.ManifestSha256, ManifestPath = Path.GetFullPath(manifestPath), Module = entry, Package = package, Work = preparation.PrepareToolsPackage(services) };
+                                // The active release keeps the identities both packages list.
+                                foreach (var identity in package.ManagedFiles.Keys) if (!assemblyOwners.ContainsKey(identity)) assemblyOwners[identity] = package;
+                                package = null;
                             }
                             catch
                             {
@@ -197,13 +202,18 @@ namespace Zalnetra.QuasaLin.ModuleHost
             // The field is cleared before cancelling, so a throwing cancel still leaves no stale
             // preparation.
             var value = preparedPublish; preparedPublish = null;
-            if (value != null) ((IZentanorToolsPublishPreparationV1)value.Module).CancelToolsPreparation();
+            if (value != null)
+            {
+                try { ((IZentanorToolsPublishPreparationV1)value.Module).CancelToolsPreparation(); }
+                finally { RemoveOwner(value.Package); value.Package.Dispose(); }
+            }
         }
 
         private sealed class PreparedPublish
         {
             public string ManifestHash, ManifestPath;
             public IZentanorModuleV1 Module;
+            public ZentanorVerifiedModulePackage Package;
             public Task Work;
         }
 

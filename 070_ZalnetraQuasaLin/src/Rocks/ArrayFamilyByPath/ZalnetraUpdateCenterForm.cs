@@ -699,7 +699,7 @@ namespace Rocks.ArrayFamilyByPath
                         // Checks toolsClosed and stores the package in a single locked step, so a
                         // package staged after Dispose is disposed here instead of leaking.
                         lock (toolResultGate) { discard = toolsClosed; if (!discard) stagedTools = staged; }
-                        if (discard) staged.Dispose();
+                        if (discard) { try { ZentanorNativeRuntime.CancelPreparedToolsPublish(staged); } finally { staged.Dispose(); } }
                     }
                 }
                 catch (Exception exception) { downloadError = exception.Message; }

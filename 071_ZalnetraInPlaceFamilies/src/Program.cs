@@ -32,6 +32,7 @@ namespace Zalnetra.InPlaceFamilies
             if(item.PartTargets.Count>0) {Check(doc,item,report);item.Status="Created";NestedSample.Tx(doc,report,"Retain independent checkpoint",()=>ReFamilyStore.Save(doc,run));return;}
             if(!string.IsNullOrEmpty(item.Target))throw new InvalidOperationException("This original already uses assembly mode. Existing replacement retained.");
             List<NestedSourcePart> parts=NestedSourceGeometry.Read(source,64);string before=NestedSample.Snapshot(source);Stopwatch timer=Stopwatch.StartNew();
+            var priorTarget=item.Target;var priorTargetType=item.TargetType;
             using(TransactionGroup group=new TransactionGroup(doc,"ReFamily independent - "+item.SourceId))
             {
                 try
@@ -142,6 +143,7 @@ namespace Zalnetra.InPlaceFamilies
                         // Runs whether the body returned or threw. A group still Started here was
                         // never assimilated, so every placement, load and checkpoint inside it is
                         // undone. Source parts are disposed even if the rollback check throws.
+                        if(group.GetStatus()==TransactionStatus.Started) {item.PartTargets.Clear();item.PartTypes.Clear();item.Target=priorTarget;item.TargetType=priorTargetType;}
                         if(group.GetStatus()==TransactionStatus.Started && group.RollBack()!=TransactionStatus.RolledBack) throw new InvalidOperationException("CRITICAL: independent rollback not confirmed.");
                     }
                     finally {foreach(NestedSourcePart part in parts) part.Dispose();}

@@ -122,7 +122,7 @@ namespace Zalnetra.PdfPro
             Pages.EndUpdate();
             // An out-of-range request is clamped to a valid page. With no pages this sets -1,
             // which clears the selection.
-            Pages.SelectedIndex = Math.Max(0, Math.Min(Session.Pages.Count - 1, select));
+            Pages.SelectedIndex = Math.Min(Session.Pages.Count - 1, Math.Max(0, select));
         }
 
         private void DrawThumbnail(object sender, DrawItemEventArgs args)

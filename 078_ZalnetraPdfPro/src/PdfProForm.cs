@@ -200,7 +200,7 @@ namespace Zalnetra.PdfPro
             KeyDown += delegate (object sender, KeyEventArgs args)
             {
                 if (args.Control && args.KeyCode == Keys.O) { PickOpen(); args.SuppressKeyPress = true; }
-                if (args.Control && args.KeyCode == Keys.S) { SaveCurrent(); args.SuppressKeyPress = true; }
+                if (args.Control && args.KeyCode == Keys.S) { if (!busy) SaveCurrent(); args.SuppressKeyPress = true; }
                 if (args.Control && args.KeyCode == Keys.F) { SetMode("Read"); search.Focus(); args.SuppressKeyPress = true; }
             };
         }

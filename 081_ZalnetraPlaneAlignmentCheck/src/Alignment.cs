@@ -54,13 +54,10 @@ namespace Zalnetra.PlaneAlignmentCheck
                 "Pick a Revit reference plane");
             var plane = ui.Document.GetElement(reference) as ReferencePlane;
             if (plane == null) throw new InvalidOperationException("The selected element is not a reference plane.");
-            // The bubble-to-free vector and Direction both lie in the plane, so their cross
-            // product is its normal.
-            var edge = plane.FreeEnd.Subtract(plane.BubbleEnd);
-            var axis = plane.Direction;
-            var normal = edge.CrossProduct(axis);
-            // Coincident ends or an edge parallel to Direction give a near-zero cross product and
-            // no usable normal.
+            // The bubble-to-free vector and Direction are parallel in-plane vectors, so the
+            // plane's own normal is used.
+            var normal = plane.Normal;
+            // A near-zero normal gives no usable plane.
             if (normal.GetLength() <= PlaneMath.DefaultLinearEpsilonFeet)
                 throw new InvalidOperationException("The selected reference plane has degenerate geometry.");
             return Create(plane.BubbleEnd, normal, "Reference plane: " + plane.Name);

@@ -457,7 +457,15 @@ namespace Rocks.ArrayFamilyByPath
             if (index < 0 || destination < 0 || destination >= definition.Components.Count) return;
             NamingSystemComponent item = definition.Components[index];
             // Remove and then insert at the destination. For neighbours one step apart this swaps
-            // the two items, and each keeps its own SeparatorAfter.
+            // the two items, and each keeps its own SeparatorAfter unless the move involves the
+            // last position, where the two separators are exchanged so the last item stays blank.
+            NamingSystemComponent other = definition.Components[destination];
+            if (Math.Max(index, destination) == definition.Components.Count - 1)
+            {
+                string separatorAfter = item.SeparatorAfter;
+                item.SeparatorAfter = other.SeparatorAfter;
+                other.SeparatorAfter = separatorAfter;
+            }
             definition.Components.RemoveAt(index);
             definition.Components.Insert(destination, item);
             RefreshComponentList(destination);
@@ -515,14 +523,12 @@ namespace Rocks.ArrayFamilyByPath
             int selected = componentList.SelectedIndex;
             if (selected < 0 || selected >= definition.Components.Count) return;
             string separator = selectedSeparatorTextBox.Text ?? string.Empty;
-            // This check stops a loop. RefreshComponentList clears and refills the list, which
-            // changes the selection. That runs LoadSelectedSeparator, which writes this text box,
-            // which raises TextChanged and comes back here. When the value is unchanged, the chain
-            // ends.
+            // This check skips writes that change nothing, such as when LoadSelectedSeparator
+            // writes this text box and raises TextChanged, which comes back here.
             if (string.Equals(definition.Components[selected].SeparatorAfter, separator, StringComparison.Ordinal)) return;
             definition.Components[selected].SeparatorAfter = separator;
-            // Rebuild so the preview shows the new separator, keeping the same item selected.
-            RefreshComponentList(selected);
+            // Refresh the preview so it shows the new separator, keeping the same item selected.
+            RefreshPreview();
         }
 
         private void RefreshPreview()

@@ -110,6 +110,9 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
             Controls.Add(panel);
             selectAll.Click += delegate { list.CheckAll(); };
             clear.Click += delegate { list.ClearChecks(); };
+            bool running = false;
+            // The title bar close is refused while execute is still pumping messages.
+            FormClosing += (sender, e) => { if (running) e.Cancel = true; };
             list.CheckedBundlesChanged += delegate
             {
                 // Once a run has succeeded, ok stays disabled even if later check changes arrive,
@@ -140,6 +143,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                 ExecutionSucceeded = false;
                 ExecutionReport = null;
                 ExecutionError = null;
+                running = true;
                 // Every input is locked while execute runs, because pumped messages could
                 // otherwise let the user change the checks, close the form or click again mid-run.
                 list.Enabled = false;
@@ -180,6 +184,10 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                     clear.Enabled = true;
                     cancel.Enabled = true;
                     ok.Enabled = list.CheckedBundles.Any();
+                }
+                finally
+                {
+                    running = false;
                 }
             };
             // Closing after a successful run reports OK, so the caller can tell the deletion

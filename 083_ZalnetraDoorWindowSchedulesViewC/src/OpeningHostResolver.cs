@@ -148,11 +148,11 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                 IntersectionResult result = curve.Curve.Project(center);
                 if (result == null) throw new InvalidOperationException("Cannot project opening onto curtain wall.");
                 // The tangent at parameter 0 fixes which way the wall's plain perpendicular
-                // points; if it opposes Orientation, the local side at the opening is flipped to
-                // match.
+                // points; if it opposes the unflipped Orientation, the local side at the opening is
+                // flipped to match.
                 XYZ wallFront = Horizontal(curve.Curve.ComputeDerivatives(0, true).BasisX).CrossProduct(XYZ.BasisZ);
                 XYZ side = Horizontal(curve.Curve.ComputeDerivatives(result.Parameter, false).BasisX).CrossProduct(XYZ.BasisZ);
-                if (wallFront.DotProduct(wall.Orientation) < 0) side = side.Negate();
+                if (wallFront.DotProduct(wall.Flipped ? wall.Orientation.Negate() : wall.Orientation) < 0) side = side.Negate();
                 // Flipped walls reverse their exterior, so the side is negated a second time.
                 if (wall.Flipped) side = side.Negate();
                 return Horizontal(side);

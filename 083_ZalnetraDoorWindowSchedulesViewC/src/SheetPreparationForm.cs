@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Rocks.ArrayFamilyByPath;
 
@@ -394,7 +395,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                 try {
                     var clipboardValue = Clipboard.GetText();
                     for (var index = 0; index < combo.Items.Count; index++)
-                        if (string.Equals(combo.Items[index].ToString(), clipboardValue, StringComparison.CurrentCultureIgnoreCase)) { combo.SelectedIndex = index; break; }
+                        if (string.Equals(combo.Items[index].ToString(), clipboardValue, StringComparison.CurrentCultureIgnoreCase)) { combo.SelectedIndex = index; typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(combo, new object[] { EventArgs.Empty }); break; }
                 } catch { }
             };
             copy.Click += delegate { copyValue(); }; paste.Click += delegate { pasteValue(); };

@@ -57,10 +57,10 @@ namespace Zalnetra.QuasaLin.CustomToolModule
             {
                 try
                 {
-                    // This type name is fixed here and does not come from QuiescenceType in the
-                    // build info.
-                    var target = runtime.GetType("Rocks.ArrayFamilyByPath.SmartExporterSelectionEntry", true, false);
-                    var method = target.GetMethod("IsQuiescent", BindingFlags.Static | BindingFlags.Public, null, Type.EmptyTypes, null);
+                    // The type and method names come from QuiescenceType and QuiescenceMethod in
+                    // the build info.
+                    var target = runtime.GetType(ZentanorCustomBuildInfo.QuiescenceType, true, false);
+                    var method = target.GetMethod(ZentanorCustomBuildInfo.QuiescenceMethod, BindingFlags.Static | BindingFlags.Public, null, Type.EmptyTypes, null);
                     // The hook must be static, parameterless and return bool. Any other shape, or
                     // any exception it throws, reports the tool as busy rather than idle.
                     if (method == null || method.ReturnType != typeof(bool)) throw new MissingMethodException("A bool quiescence hook is required.");

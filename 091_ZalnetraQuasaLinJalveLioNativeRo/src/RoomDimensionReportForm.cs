@@ -91,11 +91,14 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
             table.Columns[2].FillWeight = 12;
             table.Columns[3].FillWeight = 55;
             foreach (RoomBatchRecord record in result.Records)
-                table.Rows.Add(
+            {
+                int row = table.Rows.Add(
                     record.Room.Number + " | " + record.Room.Name,
                     record.Status,
                     record.DimensionCount,
                     record.Message);
+                table.Rows[row].Tag = row;
+            }
             // The handler is attached before the first row is selected below, so that selection
             // also fills the details box. ShowSelected is called again explicitly to cover an
             // empty table.
@@ -161,9 +164,8 @@ namespace Zalnetra.QuasaLin.JalveLioNative.RoomDimensions
                 details.Text = "";
                 return;
             }
-            // Grid rows are added in the same order as result.Records and the grid allows no
-            // adding, deleting or sorting, so the row index maps straight to a record.
-            int index = table.SelectedRows[0].Index;
+            // Each row's Tag holds its record index, which a sort by a column header keeps.
+            int index = (int)table.SelectedRows[0].Tag;
             // Guards against an index outside Records, which would otherwise throw, by leaving the
             // previous details text in place.
             if (index < 0 || index >= result.Records.Count) return;

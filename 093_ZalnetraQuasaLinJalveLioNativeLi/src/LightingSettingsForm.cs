@@ -251,7 +251,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.LightingDim
                 Values["tolerance_mm"] = ParseMillimeters(tolerance.Text, true);
                 // A type is required for every action except PickType, which lets the user choose
                 // a type from the model instead.
-                if (typeBox.SelectedIndex >= 0) ChosenType = types[typeBox.SelectedIndex];
+                ChosenType = typeBox.SelectedIndex >= 0 ? types[typeBox.SelectedIndex] : null;
                 if (action != LightingSettingsAction.PickType && ChosenType == null)
                     throw new LightingSettingsException("Choose a linear dimension type.");
                 if (ChosenType != null)

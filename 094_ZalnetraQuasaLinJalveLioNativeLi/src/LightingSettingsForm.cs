@@ -71,7 +71,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.LightingDim
 			offset.Text = ((double)Values["offset_mm"]).ToString("G", CultureInfo.InvariantCulture);
 			tolerance.Text = ((double)Values["tolerance_mm"]).ToString("G", CultureInfo.InvariantCulture);
 			status.Text = statusText ?? "";
-			if (typeBox.SelectedIndex < 0) error.Text = "The saved dimension type is unavailable. Select a replacement explicitly.";
+			if (typeBox.SelectedIndex < 0) { ChosenType = null; error.Text = "The saved dimension type is unavailable. Select a replacement explicitly."; }
 			RefreshExclusions();
 			ZalnetraUi.ApplyFonts(this);
 		}

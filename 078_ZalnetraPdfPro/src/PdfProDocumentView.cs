@@ -248,7 +248,7 @@ namespace Zalnetra.PdfPro
         /// The target index is clamped to the valid page range, so stepping past either end stays
         /// on the first or last page.
         /// </summary>
-        internal void Navigate(int delta) { Pages.SelectedIndex = Math.Max(0, Math.Min(Session.Pages.Count - 1, CurrentPage + delta)); }
+        internal void Navigate(int delta) { Pages.SelectedIndex = Math.Min(Session.Pages.Count - 1, Math.Max(0, CurrentPage + delta)); }
         /// <summary>
         /// The pages are rebuilt after the edit because it may change the page count or order,
         /// which invalidates every cached thumbnail index.

@@ -112,6 +112,28 @@ namespace PdfPro.Tests
             Assert.Contains("Operation not completed | Enter page numbers or ranges from 1 to 3, for example 1,3-5.", Host.Closed[1]);
         }
 
+        [Fact]
+        public void CtrlSWhileASaveRunsStartsNoSecondSave()
+        {
+            string folder = Engine.Folder("busy");
+            string source = Engine.MakePdf(folder, "plan", 200, 300);
+            string target = Path.Combine(folder, "reviewed.pdf");
+            // PDFium's lock is held while the save starts, so its write is still running when Ctrl+S comes.
+            var held = new System.Threading.ManualResetEventSlim();
+            var release = new System.Threading.ManualResetEventSlim();
+            var engine = new System.Threading.Thread(() => { lock (PdfiumNative.Gate) { held.Set(); release.Wait(); } }) { IsBackground = true };
+            Host.Run(() => Assert.Equal(0, Engine.Main(source)), (Action<Form>)(form =>
+            {
+                Host.Until(form, "Page 1 / 1 |", 30);
+                engine.Start();
+                held.Wait();
+                FormScript.Apply(form, "click=Output;click=Save As...;key=Control, S");
+                release.Set();
+                FormScript.Apply(form, "wait=Saved verified new copy;close");
+            }), "ComboBox[2]=" + target + ";click=Save");
+            Assert.True(File.Exists(target));
+        }
+
         /// <summary>Answers the program's window with the steps.</summary>
         private static Action<Form> Steps(string steps) => form =>
         {

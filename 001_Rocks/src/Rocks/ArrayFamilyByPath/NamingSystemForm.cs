@@ -217,9 +217,8 @@ namespace Rocks.ArrayFamilyByPath
 
             separatorLayout.Controls.Add(CreateDockLabel("After selected item"), 2, 0);
             selectedSeparatorTextBox = CreateSeparatorTextBox();
-            // Each keystroke stores the separator on the selected component and rebuilds the list
-            // so the preview updates. The equality check in `SaveSelectedSeparator` stops the
-            // rebuild, reselect and reload cycle from repeating.
+            // Each keystroke stores the separator on the selected component and refreshes the
+            // preview. The equality check in `SaveSelectedSeparator` skips the echo of a reload.
             selectedSeparatorTextBox.TextChanged += delegate { SaveSelectedSeparator(); };
             separatorLayout.Controls.Add(selectedSeparatorTextBox, 3, 0);
 
@@ -447,7 +446,9 @@ namespace Rocks.ArrayFamilyByPath
 
         /// <summary>
         /// `direction` is -1 for up and +1 for down. A move with no selection, or one that would
-        /// leave the list, does nothing. The component keeps its own separator when moved.
+        /// leave the list, does nothing. The component keeps its own separator when moved, unless
+        /// the move involves the last position: then the two separators are exchanged so the last
+        /// item stays blank.
         /// </summary>
         private void MoveSelected(int direction)
         {
@@ -455,6 +456,13 @@ namespace Rocks.ArrayFamilyByPath
             var target = index + direction;
             if (index < 0 || target < 0 || target >= definition.Components.Count) return;
             var component = definition.Components[index];
+            if (Math.Max(index, target) == definition.Components.Count - 1)
+            {
+                var other = definition.Components[target];
+                var separator = component.SeparatorAfter;
+                component.SeparatorAfter = other.SeparatorAfter;
+                other.SeparatorAfter = separator;
+            }
             definition.Components.RemoveAt(index);
             definition.Components.Insert(target, component);
             RefreshComponentList(target);
@@ -513,7 +521,7 @@ namespace Rocks.ArrayFamilyByPath
             if (string.Equals(definition.Components[index].SeparatorAfter, separator, StringComparison.Ordinal))
                 return;
             definition.Components[index].SeparatorAfter = separator;
-            RefreshComponentList(index);
+            RefreshPreview();
         }
 
         private void RefreshPreview()

@@ -137,6 +137,26 @@ namespace SmartExporter.Tests
         }
 
         [Fact]
+        public void MovingTheLastNamePartUpKeepsTheSeparatorsBetweenParts()
+        {
+            string named = null;
+            Run(Host.Open(Model), (Action<Form>)(form =>
+            {
+                Until(form, "3 sheets loaded.");
+                FormScript.Apply(form, "click=sheetGrid@1,1;wait=Next;click=Set Naming System...");
+                Until(form, "HH-24_Ground Plan");
+                named = FormScript.Describe(form);
+                form.Close();
+            }), (Action<Form>)(form =>
+            {
+                ((ListBox)FormScript.Find(form, "componentList")).SelectedIndex = 2;
+                FormScript.Apply(form, "click=namingMoveUp;click=namingApply");
+            }));
+
+            Assert.Contains("True / A101 / Ground Plan / HH-24_Ground Plan_A101.pdf", named);
+        }
+
+        [Fact]
         public void KeepsSettingsInTheProject()
         {
             string folder = NewFolder(), saved = null, reopened = null;

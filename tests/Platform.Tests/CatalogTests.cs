@@ -9,6 +9,7 @@ using Xunit;
 using Zalnetra.QuasaLin.ModuleHost;
 using Zalnetra.QuasaLin.ModuleHost.Migration;
 using Zalnetra.QuasaLin.ModuleHost.Native;
+using Zalnetra.QuasaLin.Modules;
 
 namespace Platform.Tests
 {
@@ -124,6 +125,41 @@ namespace Platform.Tests
             port = new RecordingPort("commit", "rollback");
             string message = Assert.Throws<InvalidOperationException>(() => ZentanorNativeCatalogTransition.Apply(first, second, port)).Message;
             Assert.Equal("commit failed. Rollback failed: checkpoint:rollback failed.. Restart Revit before retrying.", message);
+        }
+
+        /// <summary>A module of the test's own that records what the lifecycle host calls on it.</summary>
+        private sealed class RecordingModule : IZentanorModuleV1
+        {
+            internal readonly List<string> Calls = new List<string>();
+            private readonly string id, family;
+            private readonly bool failStart;
+            internal RecordingModule(string id, string family, bool failStart = false) { this.id = id; this.family = family; this.failStart = failStart; }
+            public ZentanorModuleDescriptor Descriptor => new ZentanorModuleDescriptor { ModuleId = id, Release = "1.0.0", AssemblyIdentity = GetType().Assembly.FullName,
+                RuntimeFamily = family, SurfaceSchemaSha256 = new string('A', 64), ContractVersion = 1, MinimumRevitYear = 2019, MaximumRevitYear = 2027 };
+            public ZentanorCommandBinding[] Commands => new[] { new ZentanorCommandBinding { CommandId = id + "-run", EntryType = "X" } };
+            public void Start(IZentanorModuleHostV1 host) { Calls.Add("start"); if (failStart) throw new InvalidOperationException("start failed"); }
+            public ZentanorModuleActivity GetActivity() => ZentanorModuleActivity.Idle;
+            public ZentanorModuleStopDecision PrepareStop(ZentanorModuleStopContext context) => ZentanorModuleStopDecision.Ready();
+            public ZentanorModuleStateEnvelope ExportState() => new ZentanorModuleStateEnvelope { ModuleId = id, SchemaVersion = 1, Scope = "process-session", ScopeKey = "", Payload = new byte[0] };
+            public void ImportState(ZentanorModuleStateEnvelope state) => Calls.Add("import");
+            public void Stop(ZentanorModuleStopContext context) => Calls.Add("stop");
+        }
+
+        [Fact]
+        public void CatalogRollbackLeavesAListedModuleThatWasNeverReplacedRunningOnce()
+        {
+            PlatformTests.Compose(Host.Open("{ \"Title\": \"Platform\", \"Elements\": [] }"), 2024, "Production", out ZentanorRevitHostServices services, out _);
+            ZentanorModuleLifecycleHost lifecycle = new ZentanorModuleLifecycleHost(services);
+            RecordingModule kept = new RecordingModule("b-tool", services.RuntimeFamily);
+            Assert.Equal(ZentanorModuleActivationOutcome.Activated, lifecycle.Activate(kept).Outcome);
+
+            // The next catalog adds a-tool and changes b-tool; a-tool fails to start, so b-tool is never reached.
+            ZentanorModuleLifecycleHost.CatalogCheckpoint checkpoint = lifecycle.BeginCatalogCheckpoint(new[] { "a-tool", "b-tool" });
+            Assert.Equal(ZentanorModuleActivationOutcome.Rejected, lifecycle.Activate(new RecordingModule("a-tool", services.RuntimeFamily, true)).Outcome);
+            lifecycle.RestoreCatalogCheckpoint(checkpoint);
+
+            Assert.Equal(new[] { "start" }, kept.Calls);
+            Assert.Equal(ZentanorCommandReadiness.Ready, lifecycle.GetCommandReadiness("b-tool-run"));
         }
     }
 }

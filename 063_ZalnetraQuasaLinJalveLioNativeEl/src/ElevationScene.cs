@@ -82,7 +82,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags {
                 // do not both get tags.
                 foreach (Element candidate in result.Candidates) { FamilyInstance hosted = candidate as FamilyInstance; if (hosted == null) continue; FamilyInstance parent = hosted.SuperComponent as FamilyInstance; while (parent != null) { long parentId = ElevationRevit.Id(parent.Id); if (targetIds.Contains(parentId)) { long childId = ElevationRevit.Id(candidate.Id); result.Remap[childId] = parentId; contexts.Remove(childId); } parent = parent.SuperComponent as FamilyInstance; } }
                 Dictionary<long, List<IndependentTag>> labelsByOwner = new Dictionary<long, List<IndependentTag>>();
-                foreach (IndependentTag label in labels) foreach (long owner in ElevationTagApi.TaggedIds(label)) { List<IndependentTag> list; if (!labelsByOwner.TryGetValue(owner, out list)) { list = new List<IndependentTag>(); labelsByOwner[owner] = list; } list.Add(label); }
+                foreach (IndependentTag label in labels) foreach (long tagged in ElevationTagApi.TaggedIds(label)) { long owner; if (!result.Remap.TryGetValue(tagged, out owner)) owner = tagged; List<IndependentTag> list; if (!labelsByOwner.TryGetValue(owner, out list)) { list = new List<IndependentTag>(); labelsByOwner[owner] = list; } if (!list.Contains(label)) list.Add(label); }
                 // Elements that ElevationCoverage reports for this view are removed as targets,
                 // after the remap.
                 foreach (long id in result.Covered) contexts.Remove(id);

@@ -181,6 +181,18 @@ namespace ElevationTags.Tests
         }
 
         [Fact]
+        public void ATagOnANestedChildCountsAsAnExistingTagOfItsTargetedParent()
+        {
+            // Door 31 holds a nested leaf 32, already tagged by 61.
+            Document doc = Doc(Open(extra: @",
+    { ""$type"": ""FamilyInstance"", ""Id"": 32, ""TypeId"": 21, ""Category"": ""OST_Doors"", ""SuperComponentId"": 31, ""Location"": { ""$type"": ""LocationPoint"", ""Point"": [5, 0, 1] } },
+    { ""$type"": ""IndependentTag"", ""Id"": 61, ""TypeId"": 51, ""Category"": ""OST_DoorTags"", ""OwnerViewId"": 1, ""TaggedIds"": [32], ""TagHeadPosition"": [5, 0, 5] }"));
+            JObject door = ((JArray)Scene(doc, Config("door")).Scene["targets"]).Cast<JObject>().Single(t => (long)t["id"] == 31);
+
+            Assert.Equal(1, (int)door["existing_count"]);
+        }
+
+        [Fact]
         public void SceneRefusesLinkedModelsAndViewsWithNothingToTag()
         {
             Document linked = Doc(Open(extra: @",

@@ -26,7 +26,9 @@ namespace Zalnetra.QuasaLin.JalveLioNative
             {
                 // The directory is created on every call, so callers never need to check that it
                 // exists.
-                string directory = Path.Combine("D:\\02 CODEX\\01 PROJECTS\\02 ZENTANOR", "work", "tool-settings", "ElevationTags");
+                string root = "D:\\02 CODEX\\01 PROJECTS\\02 ZENTANOR";
+                if (!Directory.Exists(root)) root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANOR");
+                string directory = Path.Combine(root, "work", "tool-settings", "ElevationTags");
                 Directory.CreateDirectory(directory);
                 return directory;
             }

@@ -271,7 +271,7 @@ namespace Zalnetra.QuasaLin.JalveLioNative.ElevationTags
                             {
                                 using (Options fallback = new Options
                                        { DetailLevel = view.DetailLevel, IncludeNonVisibleObjects = false })
-                                    geometry.Walk(element.get_Geometry(fallback), Transform.Identity, id, 0);
+                                    geometry.Walk(element.get_Geometry(fallback), Transform.Identity, owner, 0);
                             }
                         }
                         catch (OperationCanceledException) { throw; }

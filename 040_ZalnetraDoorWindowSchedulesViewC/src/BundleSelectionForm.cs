@@ -111,6 +111,9 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
 
             selectAll.Click += delegate { list.CheckAll(); };
             clear.Click += delegate { list.ClearChecks(); };
+            bool running = false;
+            // The title bar close is refused while execute is still pumping messages.
+            FormClosing += (sender, e) => { if (running) e.Cancel = true; };
             list.CheckedBundlesChanged += delegate
             {
                 // After a successful run the action button stays disabled, so the same selection
@@ -134,6 +137,7 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                 ExecutionSucceeded = false;
                 ExecutionReport = null;
                 ExecutionError = null;
+                running = true;
                 // Every input is disabled before the callback runs. Application.DoEvents below
                 // pumps messages, and re-entrant clicks could otherwise start a second run or
                 // change the checked rows during the run.
@@ -175,6 +179,10 @@ namespace Zalnetra.DoorWindowSchedules.ViewCreator
                     clear.Enabled = true;
                     cancel.Enabled = true;
                     ok.Enabled = list.CheckedBundles.Any();
+                }
+                finally
+                {
+                    running = false;
                 }
             };
             cancel.Click += delegate

@@ -165,6 +165,38 @@ namespace DoorWindowViews.Tests
         }
 
         [Fact]
+        public void ClosingTheDeleteDialogMidRunKeepsItOpenUntilTheRunEnds()
+        {
+            UIApplication ui = Host.Open(Model);
+            string afterRun = null;
+            Run(ui, ToSettings, Create + ";click=Delete Created Views;wait=Create Views;close", Backdrop, (Action<Form>)(form =>
+            {
+                // The title bar's close, handled while the run pumps messages.
+                form.BeginInvoke((Action)form.Close);
+                FormScript.Apply(form, "click=Select All;click=Delete Selected Views");
+                afterRun = form.Visible ? FormScript.Describe(form) : "closed";
+                if (form.Visible) FormScript.Apply(form, "click=Close");
+            }));
+
+            Assert.Contains("Completed. You can close this window.", afterRun);
+            Assert.Empty(Views(ui));
+        }
+
+        [Fact]
+        public void APastedTitleBlockIsTheOneSavedForANewSheet()
+        {
+            UIApplication ui = Host.Open(Model);
+            Run(ui, ToSettings, Create + ";click=Add to Sheet", (Action<Form>)(form =>
+            {
+                Clipboard.SetText("A1 Title Block | A1");
+                ((ComboBox)FormScript.Find(form, "Title block")).ContextMenuStrip.Items[1].PerformClick();
+                FormScript.Apply(form, "click=Save Settings in Project;wait=Prepare Sheet;close");
+            }));
+
+            Assert.Equal(Doc(ui).GetElement(new ElementId(18)).UniqueId, SheetPreparationSettingsStore.Load(Doc(ui)).TitleBlockUniqueId);
+        }
+
+        [Fact]
         public void ScopesSelectDoorsWindowsAndCurtainWallOpenings()
         {
             Document doc = Doc(Host.Open(Model));

@@ -133,6 +133,21 @@ namespace ElevationTags.Tests
             Assert.Equal(new[] { "20", "1.5", "False" }, values);
         }
 
+        [Fact]
+        public void SettingsAreKeptOnAWorkstationWithoutTheDFolder()
+        {
+            string before = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Host.Folder, "no-d-" + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                Run(Open(), "wait=Ready.;sampling=20;click=Create Tags;wait=Create Tags;close");
+                string sampling = null;
+                Run(Open(), (Action<Form>)(form => { sampling = FormScript.Find(form, "sampling").Text; form.Close(); }));
+                Assert.Equal("20", sampling);
+            }
+            finally { Environment.CurrentDirectory = before; }
+        }
+
         // The rules the jobs rest on.
 
         [Theory]

@@ -67,6 +67,7 @@ namespace Zalnetra.JalveLio.WorksetControl
             categories.ItemCheck += (_, __) => { if (IsHandleCreated) BeginInvoke(new Action(() => Fire("Parameters"))); };
             parameter.SelectedIndexChanged += (_, __) =>
             {
+                if (!loadingCondition) { pickedValueId = 0L; pickedValueUniqueId = null; pickedValueName = null; }
                 ClearExactValues();
                 ApplyParameterKind();
                 // A stored double keeps its value only while the new parameter is also a double

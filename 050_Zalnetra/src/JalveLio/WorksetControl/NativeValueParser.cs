@@ -23,7 +23,8 @@ namespace Zalnetra.JalveLio.WorksetControl
             double internalValue = Parse(doc, definition, predicate.Value);
             // Tolerance goes through the same unit conversion as the value, so both share one
             // scale.
-            double internalTolerance = Parse(doc, definition, predicate.Tolerance);
+            // A tolerance is a span, not a reading: half the gap between +t and -t drops any unit offset.
+            double internalTolerance = (Parse(doc, definition, predicate.Tolerance) - Parse(doc, definition, "-" + predicate.Tolerance.Trim().TrimStart('+'))) / 2;
             if (internalTolerance < 0 || double.IsNaN(internalTolerance) || double.IsInfinity(internalTolerance)) throw new InvalidOperationException("Tolerance must be a nonnegative finite value.");
             // "R" with invariant culture round-trips the double exactly, whatever the user's
             // locale.

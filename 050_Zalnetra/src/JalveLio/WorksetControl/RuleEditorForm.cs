@@ -126,7 +126,11 @@ namespace Zalnetra.JalveLio.WorksetControl
                 // again.
                 if (!loadingCondition && SelectedParameter != null && SelectedParameter.ValueKind == RuleValueKind.Double)
                 {
+                    int chosenUnits = units.SelectedIndex;
                     RequireDoubleReentry();
+                    loadingCondition = true;
+                    units.SelectedIndex = chosenUnits;
+                    loadingCondition = false;
                 }
             };
             op.SelectedIndexChanged += (sender, e) =>

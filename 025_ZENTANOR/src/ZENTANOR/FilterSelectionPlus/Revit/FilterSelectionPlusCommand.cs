@@ -125,6 +125,7 @@ namespace ZENTANOR.FilterSelectionPlus.Revit {
                             ? FilterCaptureScope.SelectedElements
                             : form.Snapshot.CaptureScope);
                     staleReported = false;
+                    applied = false;
                     if (form != null) {
                         form.ReplaceSnapshot(replacement);
                     }

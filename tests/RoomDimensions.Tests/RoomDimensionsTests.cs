@@ -57,6 +57,7 @@ namespace RoomDimensions.Tests
                 Form report = Application.OpenForms.OfType<RoomDimensionReportForm>().FirstOrDefault(f => f.Visible);
                 if (report == null) return;
                 timer.Dispose();
+                Look?.Invoke(report);
                 Report = FormScript.Describe(report);
                 report.Close();
             };
@@ -64,6 +65,7 @@ namespace RoomDimensions.Tests
         }
 
         private static string Report;
+        private static Action<Form> Look;
         private static JObject LastJson => JObject.Parse(File.ReadAllText(Directory.GetFiles(Reports, "*.json").OrderBy(f => f).Last()));
 
         private static List<Dimension> Dimensions(UIApplication ui) => new FilteredElementCollector(Doc(ui)).OfClass(typeof(Dimension)).Cast<Dimension>().ToList();
@@ -131,6 +133,26 @@ namespace RoomDimensions.Tests
             Assert.All(first, d => Assert.Equal(steps == 1, d.IsValidObject));
             Assert.Equal(steps, Doc(ui).UndoHistory.Count);
             Assert.Contains("101 | Lobby / " + row, Report);
+        }
+
+        [Fact]
+        public void AfterASortTheSelectedRowShowsItsOwnRoomsDetails()
+        {
+            UIApplication ui = Open();
+            string row = null, details = null;
+            Look = report =>
+            {
+                DataGridView table = (DataGridView)FormScript.Find(report, "table");
+                table.Sort(table.Columns[0], System.ComponentModel.ListSortDirection.Descending);
+                table.Rows[0].Selected = true;
+                row = (string)table.Rows[0].Cells[0].Value;
+                details = FormScript.Find(report, "details").Text;
+            };
+            try { Run(ui, "Rooms to dimension=Pick rooms in current plan;click=Analyze only", "e:70,71"); }
+            finally { Look = null; }
+            Assert.Equal("102 | Store", row);
+            Assert.Contains("762.000 + 1219.200 + 914.400 mm", details);
+            Assert.DoesNotContain("1066.800", details);
         }
 
         [Theory]

@@ -83,6 +83,19 @@ namespace WorksetControl.Tests
         }
 
         [Fact]
+        public void ADoubleTypedInRevitInternalUnitsIsStoredAsTyped()
+        {
+            UIApplication ui = Host.Open(Model);
+            string[] rows = null;
+            Run(ui, Main("click=New rule;until=Rule saved;click=Scan;wait=Scan", f => rows = Rows(f)),
+                "name=Long walls;destination=Interior;categories=Walls;wait=Save rule;parameter=CURVE_ELEM_LENGTH  [built-in: CURVE_ELEM_LENGTH];op=Greater;units=Revit internal units;value=6;tolerance=0.001;click=Add condition;click=Save rule;wait=Save rule");
+            PredicateDescriptor p = Rules(Doc(ui)).Rules.Last().FilterRoot.Children.Single().Predicate;
+            Assert.Equal(("6", true), (p.Value, p.ValueIsInternal));
+            // Wall 20 is 10 ft long, 21 only 5 ft.
+            Assert.Contains("21 | Basic Wall | Workset1 -> no known destination | Ungoverned", rows);
+        }
+
+        [Fact]
         public void EditedRuleKeepsItsPlace()
         {
             UIApplication ui = Host.Open(Model);

@@ -140,6 +140,24 @@ namespace WorksetControl.Tests
         }
 
         [Fact]
+        public void ANewReferenceConditionDoesNotTakeTheReferencePickedForAnother()
+        {
+            // Wall 20 stands on Level 1 (5), through its Base Constraint.
+            UIApplication ui = Host.Open(Model.Replace("\"Value\": \"EXT-1\" },", "\"Value\": \"EXT-1\" }, { \"Name\": \"Base Constraint\", \"BuiltIn\": \"WALL_BASE_CONSTRAINT\", \"StorageType\": \"ElementId\", \"Value\": 5 },")
+                .Replace("{ \"$type\": \"ViewPlan\"", "{ \"$type\": \"Level\", \"Id\": 5, \"Name\": \"Level 1\", \"Category\": \"OST_Levels\", \"Elevation\": 0 }, { \"$type\": \"ViewPlan\""));
+            Run(ui, Main("click=New rule;until=Rule saved"), (Action<Form>)(editor =>
+            {
+                FormScript.Apply(editor, "name=Walls on level;destination=Interior;categories=Walls;wait=Save rule;parameter=WALL_BASE_CONSTRAINT  [built-in: WALL_BASE_CONSTRAINT];click=Choose reference");
+                Until(editor, "Element value selected");
+                // A second condition added from the group, with no reference chosen for it, is refused.
+                FormScript.Apply(editor, "click=Add condition;tree=ALL conditions;click=Add condition;click=Save rule");
+                Until(editor, "needs an explicit named destination-project choice.");
+                FormScript.Apply(editor, "click=Remove node;click=Save rule;wait=Save rule");
+            }), "list=Level 1  [5];click=Choose");
+            Assert.Equal(new long[] { 5 }, Rules(Doc(ui)).Rules.Last().FilterRoot.Children.Select(c => c.Predicate.ElementValueId));
+        }
+
+        [Fact]
         public void ChosenConflictTargetIsApplied()
         {
             UIApplication ui = Host.Open(Model);

@@ -86,6 +86,30 @@ namespace ProductionBatches.Tests
         }
 
         [Fact]
+        public void SettingsSavedWhileThePreferenceFileIsHeldKeepTheOtherPreferences()
+        {
+            UIApplication ui = Project(Panels);
+            string file = RevitBatchStore.PreferencesFile(Doc(ui));
+            string[] names = { "BATCH", "PANEL CLASS", "PANEL WIDTH" };
+            BatchPreferences.Load(file).StoreCatalog(file, "-2000151", names.Select(n => Field(Doc(ui), n)).ToArray());
+            Run(ui, (Action<Form>)(form =>
+            {
+                FormScript.Apply(form, "wait=New Batch;click=Settings;wait=Save Settings");
+                // Another Revit session has the file open for a moment.
+                using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    FormScript.Apply(form, "click=Save Settings");
+                    Host.Until(form, Path.GetFileName(file), 10);
+                }
+                FormScript.Apply(form, "click=Save Settings;wait=New Batch;close");
+            }));
+
+            BatchPreferences saved = BatchPreferences.Load(file);
+            Assert.Equal("BATCH [Instance]", saved.Settings.Membership.Label);
+            Assert.Equal(names.Select(n => n + " [Instance]"), saved.Catalogs["-2000151"].Select(f => f.Label));
+        }
+
+        [Fact]
         public void NewAndEditedBatchesAreStoredInTheModel()
         {
             UIApplication ui = Project(Panels);

@@ -16,11 +16,13 @@ namespace Zalnetra.JalveLio.AnnotationAlign
   /// exception.
   /// </summary>
   public string Mode="Center",Selection="Current selection",Reference="Line / datum element";
-  internal static string FileName{get{return Path.Combine(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR",@"work\tool-settings\AnnotationAlign\settings.xml");}}
+  // The fixed root, or the user's local application data folder where that root does not exist.
+  internal static string Root{get{string root=@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR";return Directory.Exists(root)?root:Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZENTANOR");}}
+  internal static string FileName{get{return Path.Combine(Root,@"work\tool-settings\AnnotationAlign\settings.xml");}}
   internal static AlignSettings Load(string path=null){try{using(FileStream s=File.OpenRead(Path.GetFullPath(path??FileName)))return(AlignSettings)new XmlSerializer(typeof(AlignSettings)).Deserialize(s);}catch{return new AlignSettings();}}
   internal void Save(string path=null)
   {
-   string full=Path.GetFullPath(path??FileName);string root=Path.GetFullPath(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR");
+   string full=Path.GetFullPath(path??FileName);string root=Path.GetFullPath(Root);
    // Refuses any path outside the root. The trailing separator stops a sibling folder whose name
    // only starts with the root name from passing.
    if(!full.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Settings must stay in the ZENTANOR workspace.");

@@ -7,9 +7,18 @@ namespace Zalnetra.JalveLio.AnnotationAlign
     public sealed class AlignSettings
     {
         public string Mode = "Center", Selection = "Current selection", Reference = "Line / datum element";
+        /// The fixed root, or the user's local application data folder where that root does not exist.
+        internal static string Root
+        {
+            get
+            {
+                string root = @"D:\02 CODEX\01 PROJECTS\02 ZENTANOR";
+                return Directory.Exists(root) ? root : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANOR");
+            }
+        }
         internal static string FileName
         {
-            get { return Path.Combine(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR", "work", "tool-settings", "AnnotationAlign", "settings.xml"); }
+            get { return Path.Combine(Root, "work", "tool-settings", "AnnotationAlign", "settings.xml"); }
         }
         /// <summary>
         /// Any failure, such as a missing file or unreadable XML, falls back to the defaults, so
@@ -32,7 +41,7 @@ namespace Zalnetra.JalveLio.AnnotationAlign
             var file = Path.GetFullPath(path ?? FileName);
             // The trailing separator stops a sibling folder that only shares the name prefix from
             // passing the check. The comparison ignores case, like Windows paths do.
-            if (!file.StartsWith(Path.GetFullPath(@"D:\02 CODEX\01 PROJECTS\02 ZENTANOR") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!file.StartsWith(Path.GetFullPath(Root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Settings must stay in the ZENTANOR workspace.");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             // The settings are written to a unique temp file first, so a failed write never

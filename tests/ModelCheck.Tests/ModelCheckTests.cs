@@ -170,6 +170,35 @@ namespace ModelCheck.Tests
             finally { module.Stop(new ZentanorModuleStopContext(ZentanorModuleStopReason.RevitShutdown, DateTime.UtcNow)); }
         }
 
+        [Fact]
+        public void TheProjectBasePointIsMeasuredFromAtItsPositionNotAtItsSharedCoordinates()
+        {
+            // The survey point lies 1000.001 ft west of the internal origin: the base point's shared east/west reads 1000.0015 ft.
+            UIApplication ui = Host.Open(Model.Replace(@"""BASEPOINT_EASTWEST_PARAM"", ""Value"": 0.0005", @"""BASEPOINT_EASTWEST_PARAM"", ""Value"": 1000.0015"));
+            List<string> rows = null;
+            Run(ui, "Reference=Project Base Point;click=Check Now", Then(form => rows = Rows(form)));
+
+            Assert.Equal(new[] { "20", "40", "42", "43", "50", "44" }, rows.Where(r => r.Contains("Coordinate Check")).Select(r => r.Split(' ')[0]));
+        }
+
+        [Fact]
+        public void TheResultsFooterKeepsItsHeightWhenTheWindowIsResized()
+        {
+            UIApplication ui = Host.Open(Model);
+            int before = -1, after = -1;
+            Run(ui, "click=Check Now", Then(form =>
+            {
+                Control footer = FormScript.Find(form, "__modelCheckVersionFooter");
+                before = footer.Height;
+                form.ClientSize = new System.Drawing.Size(form.ClientSize.Width + 40, form.ClientSize.Height + 40);
+                form.ClientSize = new System.Drawing.Size(form.ClientSize.Width - 40, form.ClientSize.Height - 40);
+                after = footer.Height;
+            }));
+
+            Assert.True(before > 0);
+            Assert.Equal(before, after);
+        }
+
         /// <summary>Ids of the elements a check reports in the active view, with the options changed as given.</summary>
         private static string Findings(IModelCheck check, Action<CheckOptions> change)
         {

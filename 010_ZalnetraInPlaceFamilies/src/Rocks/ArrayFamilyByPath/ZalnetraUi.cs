@@ -1019,13 +1019,14 @@ namespace Rocks.ArrayFamilyByPath
             }
 
             // The footer is placed at the current bottom of the client area, and the form grows by
-            // 58 pixels to hold it.
+            // 58 pixels to hold it. Before ApplyFonts has run, FinalizeToolForm will still move the
+            // footer down by HeaderHeight, so it is placed that much higher.
             int contentBottom = form.ClientSize.Height;
             form.ClientSize = new Size(form.ClientSize.Width, contentBottom + VersionFooterHeight);
 
             Panel footer = new Panel();
             footer.Left = 0;
-            footer.Top = contentBottom;
+            footer.Top = finalizedForms.Contains(form) ? contentBottom : contentBottom - HeaderHeight;
             footer.Width = form.ClientSize.Width;
             footer.Height = VersionFooterHeight;
             footer.Name = "versionFooter";

@@ -958,8 +958,11 @@ namespace Rocks.ArrayFamilyByPath
                         label.UseCompatibleTextRendering = false;
                     }
                     // The colour is chosen after the font is set, because GetControlTextColor
-                    // decides by the new font's size and family.
+                    // decides by the new font's size and family, and after the walk into the
+                    // control, which would reset it to the primary text colour.
+                    ApplyThemeRecursive(control);
                     control.ForeColor = GetControlTextColor(control);
+                    continue;
                 }
 
                 // The walk recurses into every non-chrome child, including buttons and grids.

@@ -770,7 +770,9 @@ namespace Rocks.ArrayFamilyByPath
                     if (chromeLabel != null) chromeLabel.UseCompatibleTextRendering = false;
                     // The colour is chosen after the new font is set, because GetControlTextColor
                     // decides from the font size and family.
+                    ApplyThemeRecursive(child);
                     child.ForeColor = GetControlTextColor(child);
+                    continue;
                 }
 
                 ApplyThemeRecursive(child);
@@ -837,7 +839,8 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel footer = new Panel();
             footer.Left = 0;
-            footer.Top = contentBottom;
+            // Before ApplyFonts, FinalizeToolForm still moves the footer down by HeaderHeight.
+            footer.Top = finalizedForms.Contains(form) ? contentBottom : contentBottom - HeaderHeight;
             footer.Width = form.ClientSize.Width;
             footer.Height = VersionFooterHeight;
             footer.Name = "versionFooter";
@@ -1378,7 +1381,15 @@ namespace Rocks.ArrayFamilyByPath
             // Exact-rectangle centring cuts combining marks at the top and left; keep
             // the measured glyph box inside the button instead.
             Rectangle textBounds = new Rectangle(7, 2, Math.Max(1, button.Width - 14), Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(graphics, button.Text, button.Font, textBounds, text, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textBounds, format);
+            }
         }
 
         static void ClearButtonRegion(Button button)

@@ -857,7 +857,9 @@ namespace Rocks.ArrayFamilyByPath
                         label.UseCompatibleTextRendering = false;
                     // The colour is chosen after the font is set, because GetControlTextColor
                     // reads the new font's size and family.
+                    ApplyThemeRecursive(control);
                     control.ForeColor = GetControlTextColor(control);
+                    continue;
                 }
                 // The recursion continues into every non-chrome control, including buttons and
                 // inputs.
@@ -1503,14 +1505,15 @@ namespace Rocks.ArrayFamilyByPath
             // 1 keeps the rectangle valid on tiny buttons.
             var textRect = new Rectangle(7, 2, Math.Max(1, button.Width - 14),
                                          Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(
-                graphics,
-                button.Text,
-                button.Font,
-                textRect,
-                text,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter |
-                TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textRect, format);
+            }
         }
 
         /// <summary>

@@ -855,7 +855,8 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel footer = new Panel();
             footer.Left = 0;
-            footer.Top = originalHeight;
+            // Before ApplyFonts, FinalizeToolForm still moves the footer down by HeaderHeight.
+            footer.Top = finalizedForms.Contains(form) ? originalHeight : originalHeight - HeaderHeight;
             footer.Width = form.ClientSize.Width;
             footer.Height = VersionFooterHeight;
             footer.Name = "versionFooter";
@@ -1465,12 +1466,15 @@ namespace Rocks.ArrayFamilyByPath
             Rectangle textBounds = new Rectangle(7, 2,
                 Math.Max(1, button.Width - 14),
                 Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(graphics, button.Text, button.Font,
-                textBounds, text,
-                TextFormatFlags.HorizontalCenter
-                | TextFormatFlags.VerticalCenter
-                | TextFormatFlags.SingleLine
-                | TextFormatFlags.EndEllipsis);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textBounds, format);
+            }
         }
 
         private static void ClearButtonRegion(Button button)

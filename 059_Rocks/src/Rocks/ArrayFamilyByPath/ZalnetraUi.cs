@@ -876,7 +876,9 @@ namespace Rocks.ArrayFamilyByPath
                     }
                     // This colour is chosen from the font just set, so the font must be assigned
                     // first.
+                    ApplyThemeRecursive(child);
                     child.ForeColor = GetControlTextColor(child);
+                    continue;
                 }
 
                 // Recursion runs for every non-chrome child, including those styled above, so
@@ -941,7 +943,8 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel footer = new Panel();
             footer.Left = 0;
-            footer.Top = footerTop;
+            // Before ApplyFonts, FinalizeToolForm still moves the footer down by HeaderHeight.
+            footer.Top = finalizedForms.Contains(form) ? footerTop : footerTop - HeaderHeight;
             footer.Width = form.ClientSize.Width;
             footer.Height = VersionFooterHeight;
             footer.Name = "versionFooter";
@@ -1480,13 +1483,15 @@ namespace Rocks.ArrayFamilyByPath
             // Text keeps seven pixels from each side and two from top and bottom; ellipsis and
             // single-line keep long captions on one row.
             Rectangle textBounds = new Rectangle(7, 2, Math.Max(1, button.Width - 14), Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(
-                graphics,
-                button.Text,
-                button.Font,
-                textBounds,
-                text,
-                TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textBounds, format);
+            }
         }
 
         private static void ClearButtonRegion(Button button)

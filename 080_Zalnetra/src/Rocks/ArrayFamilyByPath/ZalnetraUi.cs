@@ -654,7 +654,9 @@ namespace Rocks.ArrayFamilyByPath
                     if (styledLabel != null) styledLabel.UseCompatibleTextRendering = false;
                     // Set after the font swap, because GetControlTextColor decides the colour from
                     // the new font's size and family.
+                    ApplyThemeRecursive(childControl);
                     childControl.ForeColor = GetControlTextColor(childControl);
+                    continue;
                 }
 
                 ApplyThemeRecursive(childControl);
@@ -855,7 +857,8 @@ namespace Rocks.ArrayFamilyByPath
             form.ClientSize = new Size(form.ClientSize.Width, formerClientHeight + VersionFooterHeight);
 
             Panel footer = new Panel();
-            footer.Left = 0; footer.Top = formerClientHeight;
+            // Before ApplyFonts, FinalizeToolForm still moves the footer down by HeaderHeight.
+            footer.Left = 0; footer.Top = finalizedForms.Contains(form) ? formerClientHeight : formerClientHeight - HeaderHeight;
             footer.Width = form.ClientSize.Width; footer.Height = VersionFooterHeight; footer.Name = "versionFooter";
             footer.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
             footer.BackColor = PanelBackground;
@@ -1245,8 +1248,15 @@ namespace Rocks.ArrayFamilyByPath
             // The text inset is 7 px on the sides and 2 px top and bottom, with a minimum of 1 px
             // so very small buttons still give a valid rectangle.
             Rectangle textBounds = new Rectangle(7, 2, Math.Max(1, button.Width - 14), Math.Max(1, button.Height - 4));
-            TextRenderer.DrawText(graphics, button.Text, button.Font, textBounds, text,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
+            using (SolidBrush textBrush = new SolidBrush(text))
+            {
+                format.Alignment = StringAlignment.Center;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                format.HotkeyPrefix = System.Drawing.Text.HotkeyPrefix.Show;
+                graphics.DrawString(button.Text, button.Font, textBrush, textBounds, format);
+            }
         }
 
         private static void ClearButtonRegion(Button button)

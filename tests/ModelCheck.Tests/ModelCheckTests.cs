@@ -199,6 +199,16 @@ namespace ModelCheck.Tests
             Assert.Equal(before, after);
         }
 
+        [Fact]
+        public void NotesKeepTheirMutedColourWhenTheWindowIsThemed()
+        {
+            UIApplication ui = Host.Open(Model);
+            System.Drawing.Color note = System.Drawing.Color.Empty;
+            Run(ui, (Action<Form>)(form => { note = FormScript.All(form).OfType<Label>().Single(l => l.Text.StartsWith("Create a read-only")).ForeColor; form.Close(); }));
+
+            Assert.Equal(ZalnetraUi.TextMuted, note);
+        }
+
         /// <summary>Ids of the elements a check reports in the active view, with the options changed as given.</summary>
         private static string Findings(IModelCheck check, Action<CheckOptions> change)
         {

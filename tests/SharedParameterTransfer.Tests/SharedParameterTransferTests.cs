@@ -162,6 +162,22 @@ namespace SharedParameterTransfer.Tests
         }
 
         [Fact]
+        public void TheVersionFootersWhatsNewButtonLiesInsideTheWindow()
+        {
+            UIApplication ui = Open();
+            int buttonBottom = -1, clientHeight = 0;
+            Run(ui, (Action<Form>)(f =>
+            {
+                Control footer = FormScript.Find(f, "versionFooter");
+                buttonBottom = footer.Top + footer.Controls["whatsNewButton"].Bottom;
+                clientHeight = f.ClientSize.Height;
+                f.Close();
+            }));
+
+            Assert.InRange(buttonBottom, 1, clientHeight);
+        }
+
+        [Fact]
         public void StopIsRefusedWhileTheToolRunsAndNoFamilyItOpenedIsLeftOpen()
         {
             UIApplication ui = Open();

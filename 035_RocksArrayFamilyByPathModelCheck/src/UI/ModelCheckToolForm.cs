@@ -16,6 +16,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
         private Control contentHost;
         private Control versionFooter;
         private Size requestedMinimumSize;
+        private int footerHeight;
         private bool arrangingShell;
 
         protected ModelCheckToolForm()
@@ -92,6 +93,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
 
             this.contentHost = host;
             this.versionFooter = footer;
+            this.footerHeight = footer.Height;
             this.requestedMinimumSize = minimumClientSize;
 
             // Docking is turned off because ArrangeShell sets both bounds itself.
@@ -145,7 +147,7 @@ namespace Rocks.ArrayFamilyByPath.ModelCheck.UI
                 ModelCheckShellBounds bounds = ModelCheckWindowLayout.CalculateShell(
                     ClientSize,
                     contentTop,
-                    versionFooter.Height,
+                    footerHeight,
                     1);
                 versionFooter.Bounds = bounds.Footer;
                 contentHost.Bounds = bounds.Content;

@@ -108,9 +108,9 @@ namespace Autodesk.Revit.DB
         [JsonProperty("CutVector")] internal XYZ cutVector = XYZ.BasisZ;
         public XYZ BubbleEnd => bubbleEnd;
         public XYZ FreeEnd => freeEnd;
-        /// <summary>The plane holds the line from bubble to free end and its direction, the cut vector.</summary>
-        public XYZ Direction => cutVector.Normalize();
-        public XYZ Normal => (freeEnd - bubbleEnd).Normalize().CrossProduct(Direction).Normalize();
+        /// <summary>The plane holds the line from bubble to free end (its direction) and the cut vector.</summary>
+        public XYZ Direction => (freeEnd - bubbleEnd).Normalize();
+        public XYZ Normal => Direction.CrossProduct(cutVector.Normalize()).Normalize();
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, bubbleEnd);
         internal override string NameScope => "reference-plane";
     }

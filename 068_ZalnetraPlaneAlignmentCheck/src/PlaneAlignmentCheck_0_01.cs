@@ -232,10 +232,9 @@ namespace Zalnetra.PlaneAlignmentCheck
             Reference reference = ui.Selection.PickObject(ObjectType.Element, new ReferencePlaneSelectionFilter(), "Pick a Revit reference plane");
             ReferencePlane referencePlane = ui.Document.GetElement(reference) as ReferencePlane;
             if (referencePlane == null) throw new InvalidOperationException("The selected element is not a reference plane.");
-            // The plane normal is the cross product of the in-plane bubble-to-free direction and
-            // the plane's Direction; a near-zero result means the two are parallel or degenerate.
-            XYZ horizontal = referencePlane.FreeEnd.Subtract(referencePlane.BubbleEnd);
-            XYZ normal = horizontal.CrossProduct(referencePlane.Direction);
+            // Direction is the bubble-to-free direction, so the plane's own normal is used; a
+            // near-zero normal gives no usable plane.
+            XYZ normal = referencePlane.Normal;
             if (normal.GetLength() <= PlaneMath.DefaultLinearEpsilonFeet) throw new InvalidOperationException("The selected reference plane has degenerate geometry.");
             return Create(referencePlane.BubbleEnd, normal, "Reference plane: " + referencePlane.Name);
         }

@@ -77,5 +77,26 @@ namespace LinkCenterStamp.Tests
             Assert.Contains("Nothing placed | " + message, shown[0]);
             Assert.Empty(Copies(ui));
         }
+
+        [Fact]
+        public void AHoleShapedAsARoundedLIsNoOpeningAndTheRoundHoleBesideItGetsItsCopy()
+        {
+            // Plate 305 (link x 12..14, y 0..2, 0.1 ft thick): a round hole at (13, 1.5) and an L-shaped
+            // hole with one rounded corner, whose inner corner at (12.4, 0.4) turns the other way.
+            string L(double x0, double y0, double x1, double y1, double z) => "{\"$type\": \"Line\", \"Points\": [[" + x0 + ", " + y0 + ", " + z + "], [" + x1 + ", " + y1 + ", " + z + "]]}";
+            string A(double x, double y, double r, string from, string to, double z) => "{\"$type\": \"Arc\", \"Center\": [" + x + ", " + y + ", " + z + "], \"Radius\": " + r + ", \"StartAngle\": " + from + ", \"EndAngle\": " + to + "}";
+            string Face(double z, int up) => "{\"$type\": \"PlanarFace\", \"Normal\": [0, 0, " + up + "], \"Origin\": [12, 0, " + z + "], \"Loops\": ["
+                + "[" + L(12, 0, 14, 0, z) + ", " + L(14, 0, 14, 2, z) + ", " + L(14, 2, 12, 2, z) + ", " + L(12, 2, 12, 0, z) + "], "
+                + "[" + A(13, 1.5, 0.25, "0", "3.141592653589793", z) + ", " + A(13, 1.5, 0.25, "3.141592653589793", "6.283185307179586", z) + "], "
+                + "[" + A(12.3, 0.3, 0.1, "3.141592653589793", "4.71238898038469", z) + ", " + L(12.3, 0.2, 12.6, 0.2, z) + ", " + L(12.6, 0.2, 12.6, 0.4, z) + ", "
+                + L(12.6, 0.4, 12.4, 0.4, z) + ", " + L(12.4, 0.4, 12.4, 0.6, z) + ", " + L(12.4, 0.6, 12.2, 0.6, z) + ", " + L(12.2, 0.6, 12.2, 0.3, z) + "]]}";
+            string plate = "{ \"$type\": \"Element\", \"Id\": 305, \"Name\": \"Plate\", \"Category\": \"OST_GenericModel\", \"Geometry\": [{\"$type\": \"Solid\", \"Faces\": ["
+                + Face(0, 1) + ", " + Face(-0.1, -1) + "]}] },\n      ";
+            UIApplication ui = Host.Open(Model.Replace("\"Selection\": []", "\"Selection\": [61]").Replace("{ \"$type\": \"Element\", \"Id\": 304", plate + "{ \"$type\": \"Element\", \"Id\": 304"));
+            PickAnswers.Enqueue("e:50/305");
+            List<string> shown = Run(ui, "click=Apply");
+            Assert.Contains("1 placed at individual curved openings", shown[0]);
+            Assert.Equal(new[] { "33 11.5 0 in 1" }, Copies(ui));
+        }
     }
 }

@@ -63,6 +63,17 @@ namespace ReFamily.Tests
         }
 
         [Fact]
+        public void OnAMachineWithoutTheFixedWorkspaceTheReportsGoToTheUsersLocalData()
+        {
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Host.Folder, "workstation")).FullName;
+            UIApplication ui = Open("20");
+            ReFamily(ui, "click=1. Inspect;wait=2. Proceed;click=2. Proceed;wait=3. Check (optional);close", "click=Proceed");
+
+            Assert.Contains("20 / Created", Host.Closed.Last());
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANOR", "work", "tool-settings", "ReFamily", "reports")));
+        }
+
+        [Fact]
         public void IndependentPartsGetAFamilyEachAndIdenticalPegsShareOne()
         {
             UIApplication ui = Open("20");

@@ -11,7 +11,8 @@ namespace Zalnetra.InPlaceFamilies
     /// </summary>
     internal static string DirectoryFor(string name)
     {
-      var d=Path.Combine(Root,"work","tool-settings","ReFamily",name);
+      var root=Directory.Exists(Root)?Root:Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),"ZENTANOR");
+      var d=Path.Combine(root,"work","tool-settings","ReFamily",name);
       Directory.CreateDirectory(d);
       return d;
     }

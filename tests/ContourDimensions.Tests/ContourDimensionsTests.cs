@@ -67,6 +67,20 @@ namespace ContourDimensions.Tests
         }
 
         [Fact]
+        public void GeometryPastTheEdgeLimitStopsTheRunInsteadOfDimensioningTheRest()
+        {
+            // Terrain mesh 26 beside the boxes: 50,001 small triangles, 150,003 edges.
+            Func<double, string> n = v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            string triangles = string.Join(", ", Enumerable.Range(0, 50001).Select(i => "{ \"$type\": \"Mesh\", \"Vertices\": [[" + n(i * 0.01) + ", -2, 0], [" + n(i * 0.01) + ", -1, 0], [" + n(i * 0.01 + 0.005) + ", -1, 0]] }"));
+            UIApplication ui = Host.Open(Model.Replace("SELECTION", "20, 21, 26").Replace("VIEW", "30").Replace("[22, 23] } ] }", "[22, 23] },\n  { \"$type\": \"Element\", \"Id\": 26, \"Category\": \"OST_GenericModel\", \"Geometry\": [ " + triangles + " ] } ] }"));
+            string message = Run(ui);
+
+            Assert.Contains("Not created.", message);
+            Assert.Contains("Too much geometry for this preview. Select fewer pieces.", message);
+            Assert.Empty(Dimensions(ui));
+        }
+
+        [Fact]
         public void BothDirectionsAreDimensionedOnceAndARepeatSkipsThem()
         {
             UIApplication ui = Open();

@@ -4,7 +4,7 @@ using Autodesk.Revit.UI;
 
 namespace Zalnetra.JalveLio.ProjectTasks {
     /// <summary>
-    /// Slots 41 to 101, between the ones in ProjectTaskCommands.cs and ProjectTasksRuntime.2.cs, in the
+    /// Slots 41 to 101, between the ones in ProjectTaskCommands.cs and TaskSlots.Upper.cs, in the
     /// same form: each passes only its own number.
     /// </summary>
     [Transaction(TransactionMode.Manual)] public sealed class TaskSlot41 : IExternalCommand { public Result Execute(ExternalCommandData data, ref string message, ElementSet elements) { return ProjectTasksRuntime.DispatchScript(41, data, ref message, elements); } }

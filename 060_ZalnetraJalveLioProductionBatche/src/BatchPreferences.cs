@@ -46,15 +46,11 @@ namespace Zalnetra.JalveLio.ProductionBatches
         {
             try
             {
-                using (FileStream input = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
-                using (BinaryReader reader = new BinaryReader(input))
-                {
-                    return BatchRegisterData.ReadPreferences(reader);
-                }
+                return LoadCurrent(file);
             }
             catch (Exception ex)
             {
-                if (ex is InvalidDataException || ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
+                if (ex is IOException || ex is UnauthorizedAccessException)
                     return new BatchPreferences();
                 throw;
             }

@@ -290,9 +290,9 @@ namespace Rocks.ArrayFamilyByPath
             return new InsulationDrawOptions
             {
                 Location = locationCombo.SelectedIndex == 1
-                    ? InsulationLocation.Lower
+                    ? InsulationLocation.Upper
                     : locationCombo.SelectedIndex == 2
-                        ? InsulationLocation.Upper
+                        ? InsulationLocation.Lower
                         : InsulationLocation.Center,
                 Corner = (InsulationCorner)cornerCombo.SelectedIndex,
                 RadiusMillimeters = (double)radiusInput.Value,

@@ -86,6 +86,19 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void HeaderShowsTheWholeBrandNameBeforeItsDivider()
+        {
+            using (Form form = (Form)Activator.CreateInstance(typeof(Program).GetNestedType("WhatsNewForm", BindingFlags.NonPublic), true))
+            {
+                Label logo = FormScript.All(form).OfType<Label>().Single(l => l.Text == "ZENTANOR");
+                Control rule = logo.Parent.Controls.OfType<Panel>().Single();
+                Assert.InRange(TextRenderer.MeasureText(logo.Text, logo.Font).Width, 1, logo.Width);
+                Assert.InRange(logo.Right, 1, rule.Left - 1);
+                Assert.InRange(rule.Right, 1, FormScript.All(form).OfType<Label>().Single(l => l.Text == "ZALNETRA REVIT CENTER").Left - 1);
+            }
+        }
+
+        [Fact]
         public void SilentInstallStopsAtThePayloadPinAndWritesNothing()
         {
             Assert.Equal(1, Main("/silent"));

@@ -209,6 +209,20 @@ namespace ModelCheck.Tests
             Assert.Equal(ZalnetraUi.TextMuted, note);
         }
 
+        [Fact]
+        public void HeaderShowsTheWholeBrandNameBeforeItsDivider()
+        {
+            int text = 0, mark = 0, divider = 0, gap = 0;
+            Run(Host.Open(Model), (Action<Form>)(form =>
+            {
+                Control logo = FormScript.Find(form, "__zentanorMark"), rule = FormScript.Find(form, "__zentanorDivider");
+                text = TextRenderer.MeasureText(logo.Text, logo.Font).Width; mark = logo.Width; divider = rule.Left - logo.Right; gap = FormScript.Find(form, "__zentanorTitle").Left - rule.Right;
+                form.Close();
+            }));
+            Assert.InRange(text, 1, mark);
+            Assert.True(divider > 0 && gap > 0);
+        }
+
         /// <summary>Ids of the elements a check reports in the active view, with the options changed as given.</summary>
         private static string Findings(IModelCheck check, Action<CheckOptions> change)
         {

@@ -278,19 +278,20 @@ namespace Zalnetra.RevitToolbar.Installer
                 header.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
 
                 var logo = new Label();
-                logo.Left = 16; logo.Top = 8; logo.Width = HeaderHeight; logo.Height = 24;
+                logo.Left = 16; logo.Top = 8; logo.Height = 24;
                 logo.Text = "ZENTANOR"; logo.Font = CreateOfficialBrandFont(13f); logo.ForeColor = Accent;
+                logo.Width = TextRenderer.MeasureText(logo.Text, logo.Font).Width;
                 logo.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
                 logo.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
                 header.Controls.Add(logo);
                 var rule = new Panel();
-                rule.Left = 70; rule.Top = 11; rule.Width = 1; rule.Height = 25;
+                rule.Left = logo.Right + 6; rule.Top = 11; rule.Width = 1; rule.Height = 25;
                 rule.BackColor = BorderStrong;
                 header.Controls.Add(rule);
                 var company = new Label();
                 // Width is client width minus 190, with a floor of 160. For a 540-wide client that
                 // gives 350, which leaves room for the close button at the right.
-                company.Left = 84; company.Top = 5; company.Width = Math.Max(160, form.ClientSize.Width - 190); company.Height = 22;
+                company.Left = rule.Left + 14; company.Top = 5; company.Width = Math.Max(160, form.ClientSize.Width - 190); company.Height = 22;
                 company.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
                 company.Text = "ZALNETRA REVIT CENTER";
                 company.Font = CreateOfficialBrandFont(10.5f); company.ForeColor = TextPrimary;
@@ -298,7 +299,7 @@ namespace Zalnetra.RevitToolbar.Installer
                 company.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
                 header.Controls.Add(company);
                 var section = new Label();
-                section.Left = 84; section.Top = 27; section.Width = Math.Max(160, form.ClientSize.Width - 190); section.Height = 13;
+                section.Left = rule.Left + 14; section.Top = 27; section.Width = Math.Max(160, form.ClientSize.Width - 190); section.Height = 13;
                 section.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
                 section.Text = sectionTitle;
                 section.Font = new System.Drawing.Font("Calibri", 7.5f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);

@@ -1284,10 +1284,10 @@ namespace Rocks.ArrayFamilyByPath
             mark.Name = "__zentanorMark";
             mark.Left = OuterMargin - 12;
             mark.Top = 8;
-            mark.Width = 48;
             mark.Height = 24;
             mark.Text = "ZENTANOR";
             mark.Font = CreateBrandFont(13F, FontStyle.Regular);
+            mark.Width = TextRenderer.MeasureText(mark.Text, mark.Font).Width;
             mark.ForeColor = Accent;
             mark.TextAlign = ContentAlignment.MiddleLeft;
             mark.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
@@ -1295,7 +1295,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel divider = new Panel();
             divider.Name = "__zentanorDivider";
-            divider.Left = OuterMargin + 42;
+            divider.Left = mark.Right + 6;
             divider.Top = 11;
             divider.Width = 1;
             divider.Height = 25;
@@ -1304,7 +1304,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label titleLabel = new Label();
             titleLabel.Name = "__zentanorTitle";
-            titleLabel.Left = OuterMargin + 56;
+            titleLabel.Left = divider.Left + 14;
             titleLabel.Top = 5;
             // The title takes the form width minus 190, but never less than 160. A 580-pixel form
             // gives 390, and room for the minimize button takes 40 more.
@@ -1322,7 +1322,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label subtitle = new Label();
             subtitle.Name = "__zentanorPoweredBy";
-            subtitle.Left = OuterMargin + 56;
+            subtitle.Left = divider.Left + 14;
             subtitle.Top = 27;
             subtitle.Width = Math.Max(160, form.ClientSize.Width - 190);
             subtitle.Height = 17;

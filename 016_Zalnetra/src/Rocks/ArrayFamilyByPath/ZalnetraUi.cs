@@ -1068,10 +1068,10 @@ namespace Rocks.ArrayFamilyByPath
             mark.Name = "__zentanorMark";
             mark.Left = 16;
             mark.Top = 8;
-            mark.Width = 48;
             mark.Height = 24;
             mark.Text = "ZENTANOR";
             mark.Font = CreateBrandFont(13f, FontStyle.Regular);
+            mark.Width = TextRenderer.MeasureText(mark.Text, mark.Font).Width;
             mark.ForeColor = Accent;
             mark.TextAlign = ContentAlignment.MiddleLeft;
             mark.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
@@ -1079,7 +1079,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel divider = new Panel();
             divider.Name = "__zentanorDivider";
-            divider.Left = 70;
+            divider.Left = mark.Right + 6;
             divider.Top = 11;
             divider.Width = 1;
             divider.Height = 25;
@@ -1088,7 +1088,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label title = new Label();
             title.Name = "__zentanorTitle";
-            title.Left = 84;
+            title.Left = divider.Left + 14;
             title.Top = 5;
             // The title width leaves room for the mark on the left and the close button on the
             // right, but is never less than 160. For example, a client width of 520 gives 330.
@@ -1104,7 +1104,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label subtitle = new Label();
             subtitle.Name = "__zentanorPoweredBy";
-            subtitle.Left = 84;
+            subtitle.Left = divider.Left + 14;
             subtitle.Top = 27;
             subtitle.Width = Math.Max(160, form.ClientSize.Width - 190);
             subtitle.Height = 17;

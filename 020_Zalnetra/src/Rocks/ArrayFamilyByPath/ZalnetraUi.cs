@@ -1168,13 +1168,13 @@ namespace Rocks.ArrayFamilyByPath
                 Name = "__zentanorMark",
                 Left = 16,
                 Top = 8,
-                Width = 48,
                 Height = 24,
                 Text = "ZENTANOR",
                 Font = CreateBrandFont(13.0F, FontStyle.Regular),
                 ForeColor = Accent,
                 TextAlign = ContentAlignment.MiddleLeft
             };
+            mark.Width = TextRenderer.MeasureText(mark.Text, mark.Font).Width;
             mark.MouseDown += delegate(object sender, MouseEventArgs args)
             {
                 BeginWindowDrag(form, args);
@@ -1184,7 +1184,7 @@ namespace Rocks.ArrayFamilyByPath
             var divider = new Panel
             {
                 Name = "__zentanorDivider",
-                Left = 70,
+                Left = mark.Right + 6,
                 Top = 11,
                 Width = 1,
                 Height = 25,
@@ -1195,7 +1195,7 @@ namespace Rocks.ArrayFamilyByPath
             var title = new Label
             {
                 Name = "__zentanorTitle",
-                Left = 84,
+                Left = divider.Left + 14,
                 Top = 5,
                 Width = Math.Max(160, form.ClientSize.Width - 190),
                 Height = 22,
@@ -1216,7 +1216,7 @@ namespace Rocks.ArrayFamilyByPath
             var poweredBy = new Label
             {
                 Name = "__zentanorPoweredBy",
-                Left = 84,
+                Left = divider.Left + 14,
                 Top = 27,
                 Width = Math.Max(160, form.ClientSize.Width - 190),
                 Height = 17,

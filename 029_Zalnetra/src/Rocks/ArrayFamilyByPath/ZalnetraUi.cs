@@ -1248,10 +1248,10 @@ namespace Rocks.ArrayFamilyByPath
             mark.Name = "__zentanorMark";
             mark.Left = 16;
             mark.Top = 8;
-            mark.Width = HeaderHeight;
             mark.Height = 24;
             mark.Text = "ZENTANOR";
             mark.Font = CreateBrandFont(13, FontStyle.Regular);
+            mark.Width = TextRenderer.MeasureText(mark.Text, mark.Font).Width;
             mark.ForeColor = Accent;
             mark.TextAlign = ContentAlignment.MiddleLeft;
             mark.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
@@ -1259,7 +1259,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel divider = new Panel();
             divider.Name = "__zentanorDivider";
-            divider.Left = 70;
+            divider.Left = mark.Right + 6;
             divider.Top = 11;
             divider.Width = 1;
             divider.Height = 25;
@@ -1268,7 +1268,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label title = new Label();
             title.Name = "__zentanorTitle";
-            title.Left = 84;
+            title.Left = divider.Left + 14;
             title.Top = 5;
             title.Width = Math.Max(160, form.ClientSize.Width - 190);
             title.Height = 22;
@@ -1282,7 +1282,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label poweredBy = new Label();
             poweredBy.Name = "__zentanorPoweredBy";
-            poweredBy.Left = 84;
+            poweredBy.Left = divider.Left + 14;
             poweredBy.Top = 27;
             poweredBy.Width = Math.Max(160, form.ClientSize.Width - 190);
             poweredBy.Height = 17;

@@ -1101,10 +1101,10 @@ namespace Rocks.ArrayFamilyByPath
             markLabel.Name = "__zentanorMark";
             markLabel.Left = 16;
             markLabel.Top = 8;
-            markLabel.Width = 48;
             markLabel.Height = 24;
             markLabel.Text = "ZENTANOR";
             markLabel.Font = CreateBrandFont(13f, FontStyle.Regular);
+            markLabel.Width = TextRenderer.MeasureText(markLabel.Text, markLabel.Font).Width;
             markLabel.ForeColor = Accent;
             markLabel.TextAlign = ContentAlignment.MiddleLeft;
             markLabel.MouseDown += delegate(object sender, MouseEventArgs args)
@@ -1115,7 +1115,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Panel divider = new Panel();
             divider.Name = "__zentanorDivider";
-            divider.Left = 70;
+            divider.Left = markLabel.Right + 6;
             divider.Top = 11;
             divider.Width = 1;
             divider.Height = 25;
@@ -1124,7 +1124,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label titleLabel = new Label();
             titleLabel.Name = "__zentanorTitle";
-            titleLabel.Left = 84;
+            titleLabel.Left = divider.Left + 14;
             titleLabel.Top = 5;
             // The title and subtitle leave room for the close button on the right but are never
             // narrower than 160 pixels.

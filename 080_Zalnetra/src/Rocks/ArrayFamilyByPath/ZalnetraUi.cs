@@ -1031,21 +1031,22 @@ namespace Rocks.ArrayFamilyByPath
             Label mark = new Label();
             mark.Name = "__zentanorMark";
             mark.Left = 16; mark.Top = 8;
-            mark.Width = HeaderHeight; mark.Height = 24;
+            mark.Height = 24;
             mark.Text = "ZENTANOR";
             mark.Font = CreateBrandFont(ToolTitleFontSize + 1, FontStyle.Regular);
             mark.ForeColor = Accent; mark.TextAlign = ContentAlignment.MiddleLeft;
+            mark.Width = TextRenderer.MeasureText(mark.Text, mark.Font).Width;
             mark.MouseDown += delegate(object sender, MouseEventArgs args) { BeginWindowDrag(form, args); };
             header.Controls.Add(mark);
 
             Panel divider = new Panel();
             divider.Name = "__zentanorDivider";
-            divider.Left = 70; divider.Top = 11; divider.Width = 1; divider.Height = 25; divider.BackColor = BorderStrong;
+            divider.Left = mark.Right + 6; divider.Top = 11; divider.Width = 1; divider.Height = 25; divider.BackColor = BorderStrong;
             header.Controls.Add(divider);
 
             Label title = new Label();
             title.Name = "__zentanorTitle";
-            title.Left = 84; title.Top = 5; title.Width = Math.Max(160, form.ClientSize.Width - 190); title.Height = 22;
+            title.Left = divider.Left + 14; title.Top = 5; title.Width = Math.Max(160, form.ClientSize.Width - 190); title.Height = 22;
             title.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             title.Text = string.IsNullOrWhiteSpace(toolName) ? "ZALNETRA REVIT CENTER" : toolName.Trim().ToUpperInvariant();
             title.Font = CreateBrandFont(ToolTitleFontSize, FontStyle.Regular);
@@ -1055,7 +1056,7 @@ namespace Rocks.ArrayFamilyByPath
 
             Label tagline = new Label();
             tagline.Name = "__zentanorPoweredBy";
-            tagline.Left = 84; tagline.Top = 27; tagline.Width = Math.Max(160, form.ClientSize.Width - 190); tagline.Height = 17;
+            tagline.Left = divider.Left + 14; tagline.Top = 27; tagline.Width = Math.Max(160, form.ClientSize.Width - 190); tagline.Height = 17;
             tagline.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             tagline.Text = "POWERED BY ZALNETRA";
             tagline.Font = CreateTextFont(10f);

@@ -61,5 +61,19 @@ namespace Platform.Tests
             Assert.Contains("Catalog signature is invalid.", third.Detail);
             Assert.Equal("one", controller.CurrentCatalog.CatalogSha256);
         }
+
+        [Fact]
+        public void CandidateWithALegacyPathTooLongForTheCheckpointIsRejectedAndTheCheckpointStaysReadable()
+        {
+            ZentanorWindowsMigrationCheckpointStore store = new ZentanorWindowsMigrationCheckpointStore(Path.Combine(Host.Folder, "checkpoint-" + Guid.NewGuid().ToString("N")), "catalog.bin", "test", new PlainProtector());
+            ZentanorMigratingCatalogController controller = new ZentanorMigratingCatalogController(new ZentanorMigrationCheckpointCoordinator<ZentanorNativeCatalog>(store, new NamedVerifier()));
+            DateTime now = DateTime.UtcNow;
+            Assert.True(controller.Apply(Snapshot("one"), now, new CatalogTests.RecordingPort()).Applied);
+
+            ZentanorMigrationSignedSnapshot legacy = Snapshot("two");
+            legacy.Selector = ZentanorMigrationSelector.DefaultOneTime; legacy.LegacySourcePath = "/legacy/" + new string('a', 2000); legacy.LegacyEnvelope = new byte[] { 1 };
+            Assert.False(controller.Apply(legacy, now, new CatalogTests.RecordingPort()).Applied);
+            Assert.Equal("one", Encoding.UTF8.GetString(store.Read(now).ReplaySnapshot.NativePayload));
+        }
     }
 }

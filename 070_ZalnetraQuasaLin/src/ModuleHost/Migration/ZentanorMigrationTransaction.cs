@@ -165,9 +165,9 @@ namespace Zalnetra.QuasaLin.ModuleHost.Migration
             { throw new InvalidDataException("Signed checkpoint snapshot is invalid."); }
             bool hasLegacy = value.LegacyEnvelope != null;
             // A legacy envelope and a legacy source path must be present together or absent
-            // together. Only the BothAbsent selector may lack them, and BothAbsent must lack them.
-            // LegacyRevision is optional but limited to 160 characters.
-            if (hasLegacy != !String.IsNullOrWhiteSpace(value.LegacySourcePath) || hasLegacy && (value.LegacyEnvelope.Length < 1 || value.LegacyEnvelope.Length > MaximumLegacyEnvelope) || (!hasLegacy && value.Selector != ZentanorMigrationSelector.NativeOnly) || (hasLegacy && value.Selector == ZentanorMigrationSelector.NativeOnly) || (value.LegacyRevision != null && value.LegacyRevision.Length > 160))
+            // together. Only the NativeOnly selector may lack them, and NativeOnly must lack them.
+            // LegacySourcePath is limited to 1024 characters; LegacyRevision is optional, limited to 160.
+            if (hasLegacy != !String.IsNullOrWhiteSpace(value.LegacySourcePath) || (value.LegacySourcePath != null && value.LegacySourcePath.Length > 1024) || hasLegacy && (value.LegacyEnvelope.Length < 1 || value.LegacyEnvelope.Length > MaximumLegacyEnvelope) || (!hasLegacy && value.Selector != ZentanorMigrationSelector.NativeOnly) || (hasLegacy && value.Selector == ZentanorMigrationSelector.NativeOnly) || (value.LegacyRevision != null && value.LegacyRevision.Length > 160))
             { throw new InvalidDataException("Legacy checkpoint provenance is invalid."); }
         }
         internal static ZentanorMigrationSignedSnapshot Clone(ZentanorMigrationSignedSnapshot value)
